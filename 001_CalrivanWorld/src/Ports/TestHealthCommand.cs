@@ -1,0 +1,5 @@
+using Obririx.Sim.Kernel;
+namespace Calrivan.World.Ports;
+
+/// Test command carrying a health percent.
+public sealed record TestHealthCommand(int Percent) : Command;

@@ -1,0 +1,3 @@
+namespace Calrivan.Client.Persistence.Contracts;
+
+using System.Text.Json;

@@ -1,0 +1,4 @@
+using Godot;
+using Calrivan.Client.UiShell.Notifications;
+
+namespace Calrivan.Client.UiShell.Contracts;

@@ -1,0 +1,3 @@
+using Godot;
+
+namespace Calrivan.Client.UiShell.Contracts;

@@ -1,0 +1,26 @@
+namespace Obririx.Sim.Kernel;
+
+/// <summary>The per-tick driver runs these phases in this fixed order.</summary>
+public static class Phases
+{
+    /// <summary>Simulation tick length in milliseconds (= 50 ticks per second). Sim timers
+    /// due-check in TICK units: expected ticks = milliseconds / this.</summary>
+    public const int TickMilliseconds = 20;
+
+    /// <summary>50 — the tick rate derived from <see cref="TickMilliseconds"/>.</summary>
+    public const int TicksPerSecond = 1000 / TickMilliseconds;
+
+    /// <summary>
+    /// Per-tick driver order. Commands run first, so their effects are visible to every later phase
+    /// of the same tick.
+    /// </summary>
+    public static readonly Phase[] InOrder =
+    {
+        Phase.Commands,
+        Phase.Pre,
+        Phase.Simulate,
+        Phase.Resolve,
+        Phase.Post,
+        Phase.Publish,
+    };
+}
