@@ -335,6 +335,9 @@ public sealed partial class EntityTable<TRow>
         return ref _rows[i];
     }
 
+    /// <summary>Writes a whole row, creating it as <see cref="Ensure"/> does.</summary>
+    public void Set(EntityId e, in TRow row) => Ensure(e) = row;
+
     /// <summary>Whether a row was there to remove.</summary>
     public bool Remove(EntityId e)
     {

@@ -109,6 +109,3 @@ public interface IModuleBuilder
 
     ISystemBuilder System(string systemId, Phase phase, SystemRun run);
 }
-
-/// <summary>Migration chain for an older section version -> current (SCHEMA_COMPAT_POLICY.md).</summary>
-public delegate void SaveMigration(ref SimReader v1, SimWriter w2);

@@ -2,10 +2,6 @@ using System.Collections.Generic;
 
 namespace Obririx.Sim.Kernel;
 
-/// <summary>Declarative parameters handed to a scenario: master seed plus
-/// anything the scenario needs (e.g. a unit-type id). Immutable.</summary>
-public sealed record ScenarioParams(ulong MasterSeed, int ParticipantCount, string UnitTypeId);
-
 /// <summary>
 /// A headless simulation scenario: an ordered stream of commands per tick over a
 /// fresh world, for golden replay tests and pre-UI balance smoke runs (docs/design/

@@ -34,11 +34,11 @@ public sealed class ReplayFile
     public int HashEvery { get; init; } = 1;
 
     /// <summary>Commands that were dispatched at each tick, in dispatch order.</summary>
-    public IReadOnlyList<(long Tick, IReadOnlyList<byte[]> Payloads)> CommandTicks { get; init; }
+    public IReadOnlyList<(long Tick, IReadOnlyList<byte[]> Frames)> CommandTicks { get; init; }
         = Array.Empty<(long, IReadOnlyList<byte[]>)>();
 
     /// <summary>Section hash vectors sampled during the original run.</summary>
-    public IReadOnlyList<(long Tick, HashVector Vector)> Checkpoints { get; init; }
+    public IReadOnlyList<(long Tick, HashVector Fingerprint)> Checkpoints { get; init; }
         = Array.Empty<(long, HashVector)>();
 
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Text;
-using Obririx.Sim.Io;
 
 namespace Obririx.Sim.Kernel;
 

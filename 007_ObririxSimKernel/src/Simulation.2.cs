@@ -142,7 +142,7 @@ public sealed class Simulation
         BuildSchedule(SimRegistry.Build(modules), tieSeed);
 
     /// <summary>Def-aware build schedule.</summary>
-    internal static Schedule BuildSchedule(ModuleSet modules, DefDb defs, ulong? tieSeed) =>
+    internal static Schedule BuildSchedule(ModuleSet modules, DefDb defs, ulong? tieSeed = null) =>
         BuildSchedule(SimRegistry.Build(modules, defs), tieSeed);
 
     /// <summary>
@@ -157,8 +157,8 @@ public sealed class Simulation
     /// Their place in the schedule is the only thing that orders them against module systems.
     /// </summary>
     private static Schedule BuildSchedule(SimRegistry reg, ulong? tieSeed) => ScheduleBuilder.Build(
-        [new SystemDecl(KernelSection, CommandsSystem, Phase.Commands, [], [], [], [], 0, null),
-         new SystemDecl(KernelSection, TimerDrainSystem, Phase.Pre, [], [], [], [], 0, null)]
+        new SystemDecl[] { new SystemDecl(KernelSection, CommandsSystem, Phase.Commands, [], [], [], [], 0, null),
+         new SystemDecl(KernelSection, TimerDrainSystem, Phase.Pre, [], [], [], [], 0, null) }
             .Concat(reg.Systems).ToList(), reg.OwnerOfKey, tieSeed);
 
     /// <summary>The loaded module's view by type — the module wires its systems with it at build.</summary>
