@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Calrivan.Define;
 
 namespace Calrivan.World.DungeonGen;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Obririx.Sim.Kernel;
-using Calrivan.World.Data;
 using Calrivan.World.Ports;
 
 namespace Calrivan.World.Modules;

@@ -2,7 +2,6 @@ namespace Calrivan.World.Ports;
 
 using System.Text.Json;
 using Obririx.Sim.Kernel;
-using Calrivan.World.Wire;
 
 /// <summary>The keys of a monster attack object in the packs and the parsers for its shape, its optional flags and its optional
 /// <c>surface</c>.</summary>

@@ -1,4 +1,3 @@
-using Calrivan.World.Scene;
 
 namespace Calrivan.World.Ports;
 

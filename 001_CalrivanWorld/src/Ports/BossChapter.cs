@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using Obririx.Serialization;
 using Obririx.Sim.Kernel;
 
 namespace Calrivan.World.Ports;

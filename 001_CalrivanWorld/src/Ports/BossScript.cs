@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Obririx.Serialization;
 using Obririx.Sim.Kernel;
 
 namespace Calrivan.World.Ports;

@@ -10,9 +10,7 @@ public sealed record SetEncounterSlotCommand(uint Slot, EncounterSlotState State
 /// </summary>
 public sealed record TestDouseLanternCommand(uint Lantern) : Command;
 public sealed record TestBrandCommand(bool Carry) : Command;
-public enum TestBraziersOp { Carry, Lose, Relight, Snuff }
 public sealed record TestBraziersCommand(TestBraziersOp Op, int Brazier) : Command;
-public enum TestBarrelsOp { Carry, Lose, Open, Smash }
 public sealed record TestBarrelsCommand(TestBarrelsOp Op, int Barrel) : Command;
 
 /// <summary>

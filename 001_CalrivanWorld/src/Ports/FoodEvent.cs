@@ -13,5 +13,9 @@ public enum FoodEventKind
     FoodLost,
     BuffApplied,
     BuffEnded,
-    Refused
+    Refused,
+    MealTaken,
+    EffectWorn,
+    MealDone,
+    MealSpoiled
 }

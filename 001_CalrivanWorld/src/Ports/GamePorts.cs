@@ -339,15 +339,6 @@ public enum DodgeKind : byte
     Heavy = 2
 }
 
-public enum DurabilityChange : byte
-{
-    Death = 1,
-    Revive = 2,
-    Smith = 3,
-    Kit = 4,
-    Use = 5
-}
-
 public enum EconomySwitch : byte
 {
     VendorBuy = 1,
@@ -478,15 +469,6 @@ public static class FocusSection
 {
     public const ushort Version = 2;
     public const int Bytes = 16;
-}
-
-public enum FoodEventKind : byte
-{
-    None = 0,
-    Eat = 1,
-    Interrupted = 2,
-    Eaten = 3,
-    BuffEnded = 4
 }
 
 public static class FoodRules

@@ -23,3 +23,20 @@ public interface IFishingSection : ICharacterSection
 {
     FishLogEntries Log(EntityId entity);
 }
+
+public interface IBankSection : ICharacterSection { }
+public interface IBodiesSection : ICharacterSection { }
+public interface ICombatSection : ICharacterSection { }
+public interface ICraftingSection : ICharacterSection { }
+public interface IDescentSection : ICharacterSection { }
+public interface IDiscoverySection : ICharacterSection { }
+public interface IFocusSection : ICharacterSection { }
+public interface IFoodSection : ICharacterSection { }
+public interface IInventorySection : ICharacterSection { }
+public interface ILoadoutSection : ICharacterSection { }
+public interface IQuestsSection : ICharacterSection { }
+public interface ISkillsSection : ICharacterSection { }
+public interface IStandingSection : ICharacterSection { }
+public interface IStatsSection : ICharacterSection { }
+public interface ITalentsSection : ICharacterSection { }
+public interface IWalletSection : ICharacterSection { }

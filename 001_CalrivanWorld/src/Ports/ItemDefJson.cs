@@ -22,7 +22,7 @@ internal static class ItemDefJson
         {
             Kind = DefJson.Enum(e, "kind", ItemKind.Gear),
             StackMax = DefJson.Int(e, "stack_max", 1),
-            Bind = DefJson.Enum(e, "bind", ItemBind.BindOnPickup),
+            Bind = DefJson.Enum(e, "bind", ItemBind.Pickup),
             Rarity = DefJson.Enum(e, "rarity", ItemRarity.Common),
             NameKey = DefJson.Str(e, "name_key", ItemDef.DefaultKey(id)),
             IconKey = DefJson.Str(e, "icon_key", ItemDef.DefaultKey(id)),

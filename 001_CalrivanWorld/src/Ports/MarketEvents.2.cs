@@ -2,19 +2,6 @@ using Obririx.Sim.Kernel;
 
 namespace Calrivan.World.Ports;
 
-public enum MarketSide
-{
-    Buy,
-    Sell,
-}
-
-public enum MarketClose
-{
-    Filled,
-    Cancelled,
-    Expired,
-}
-
 public sealed record MarketOrderPlacedEvent(
     uint Market,
     long OrderId,

@@ -13,7 +13,7 @@ int Unmodified, int Leader) : Command;
 public sealed record SetStairLeaderCommand(int Leader) : Command;
 
 public sealed record RunRouteCommand(int Embers, int FreeRerolls,
-int CreepAfterTicks = KeepCreep, int CreepEveryTicks = 0) : Command
+int CreepAfterTicks = RunRouteCommand.KeepCreep, int CreepEveryTicks = 0) : Command
 {
 /// <summary>
 /// Sentinel default for CreepAfterTicks. It is negative, so it cannot be mistaken for a real tick

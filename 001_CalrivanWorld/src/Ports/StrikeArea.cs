@@ -1,7 +1,6 @@
 namespace Calrivan.World.Ports;
 
 using Obririx.Sim.Kernel;
-using Calrivan.World.Monster;
 
 /// <summary>A boss attack's phases, in server ticks: the telegraph's anticipation, its committed tail (rounded up to server ticks), the
 /// impact's active span, the held end pose, and the recovery after the strike.</summary>

@@ -4,9 +4,6 @@ using Obririx.Sim.Kernel;
 
 namespace Calrivan.World.Ports;
 
-/// <summary>One line on a vendor's shelf.</summary>
-public sealed record VendorStock(uint Item, string ItemId, int Price, int Limit, string? Requires);
-
 /// <summary>A vendor shelf, loaded from its def JSON.</summary>
 /// <param name="Stock">Catalogue order is canonical: it orders the canonical bytes.</param>
 /// <param name="RestockTicks">The restock interval, in ticks.</param>

@@ -5,11 +5,6 @@ using System.Collections.Generic;
 using Obririx.Sim.Kernel;
 using Calrivan.World.Ports;
 
-/// <summary>
-/// Path and Cum are marked for Walk and start as empty arrays rather than null.
-/// </summary>
-public enum VSegKind { Walk, Place, Stand, Done }
-
 /// <summary>One stretch of a plan: walk a route, work a spot, idle, or finish.</summary>
 public sealed class VSeg
 {
