@@ -30,6 +30,30 @@ public sealed partial class InputHistory<T, TPolicy> : IInputSource<T>
     /// The next input's sequence number, as it goes on the wire.
     public ushort NextSeq => (ushort)_next;
 
+    /// Stamp `entry` with the next sequence and keep it, rotating the oldest
+    /// out once `Size` are held. Returns the sequence stamped.
+    public ushort Push(ref T entry)
+    {
+        ushort seq = NextSeq;
+        entry = TPolicy.WithSeq(in entry, seq);
+        _ring[seq % _ring.Length] = entry;
+        _next++;
+        if (Count < _ring.Length) Count++;
+        return seq;
+    }
+
+    public bool TryGet(ushort seq, out T entry)
+    {
+        // 16-bit distance back from the newest held: 0 for the newest, Count - 1 for the oldest.
+        if ((ushort)(NextSeq - 1 - seq) < Count)
+        {
+            entry = _ring[seq % _ring.Length];
+            return true;
+        }
+        entry = default;
+        return false;
+    }
+
     /// Copy the newest inputs not yet acknowledged (every held one before any
     /// acknowledgement), at least one and at most `maxEntries`, oldest first,
     /// into `into`. Returns the entries written.

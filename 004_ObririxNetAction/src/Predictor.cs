@@ -74,6 +74,28 @@ public sealed class Predictor<TState, TInput, TContext, TPolicy>
     /// </summary>
     public ref TState At(long seq) => ref _ring[(int)(seq % _ring.Length)];
 
+    /// Reconcile from the server's `state` after input `ack`: count a
+    /// misprediction when the state recorded for `ack` does not match it, then
+    /// step `state` through every held input after `ack` and before `next`,
+    /// recording each, and stand on the result. A replay stops at an input the
+    /// source no longer holds.
+    public TState Replay(TContext context, ref TState state, long ack, long next, IInputSource<TInput> inputs)
+    {
+        Reconciles++;
+        if (Holds(ack) && !TPolicy.Matches(in At(ack), in state, ack + 1)) Mispredictions++;
+        // An input's sequence is the tick it runs at.
+        for (long seq = ack + 1; seq < next; seq++)
+        {
+            if (!inputs.TryGet((ushort)seq, out TInput input)) break;
+            TPolicy.Step(context, ref state, in input, seq);
+            Record(seq, in state);
+            Replayed++;
+        }
+        _now = state;
+        HasPrediction = true;
+        return state;
+    }
+
     /// The full sequence a 16-bit acknowledgement stands for, unwrapped
     /// around the newest sequence sent (`next - 1`).
     public static long AckOf(ushort ackSeq, long next)

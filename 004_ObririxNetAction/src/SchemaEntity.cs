@@ -8,6 +8,12 @@ public readonly partial struct SchemaEntity<T, TSchema> : ISnapshotEntity<T>
     where T : unmanaged
     where TSchema : IEntitySchema<T>
 {
+    public static uint IdOf(in T entry) => TSchema.IdOf(in entry);
+
+    /// The decoder ages every entity a snapshot carried without writing it;
+    /// one it wrote has age 0.
+    public static bool Updated(in T entry) => TSchema.AgeOf(in entry) == 0;
+
     static uint ISnapshotEntity<T>.IdOf(in T entry) => SchemaEntity<T, TSchema>.IdOf(in entry);
 
     static bool ISnapshotEntity<T>.Updated(in T entry) => SchemaEntity<T, TSchema>.Updated(in entry);

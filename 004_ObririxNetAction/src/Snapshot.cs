@@ -160,4 +160,78 @@ public sealed partial class SnapshotHistory<T, TPolicy> where T : struct where T
         receivedMs = _received[bestSlot];
         return true;
     }
+
+    /// Mark the slot `Prepare` gave for `seq` filled with `count` states of
+    /// server tick `tick`. Each entity's change tick is `tick` when this
+    /// snapshot wrote it (or it is new, or the snapshot is full), else the one
+    /// it had in the baseline it was carried from.
+    public void Commit(ushort seq, int count, long tick, long receivedMs,
+        ReadOnlySpan<T> baseline, bool delta, ushort baselineSeq)
+    {
+        int slot = seq % _states.Length;
+        int baseSlot = baselineSeq % _states.Length;
+        // The baseline's change ticks are only still there if its slot was not the one just prepared.
+        bool carried = delta && baseSlot != slot && _valid[baseSlot] && _seq[baseSlot] == baselineSeq;
+        T[] states = _states[slot];
+        long[] updated = _updated[slot]!;
+        for (int i = 0; i < count; i++)
+        {
+            int at = carried && !TPolicy.Updated(in states[i]) ? Find(baseline, TPolicy.IdOf(in states[i])) : -1;
+            updated[i] = at >= 0 ? _updated[baseSlot][at] : tick;
+        }
+        _seq[slot] = seq;
+        _count[slot] = count;
+        _tick[slot] = tick;
+        _received[slot] = receivedMs;
+        _valid[slot] = true;
+    }
+
+    /// The entity's states around `atMs` on the server clock (a snapshot of
+    /// tick t stands at t times the tick length): `From` the newest at or
+    /// before it, `To` the oldest after it. With nothing at or before, `From`
+    /// is the oldest after (`FromAfter`); with nothing after, there is no `To`
+    /// and the sample is starved. False when no held snapshot has the entity.
+    public bool TrySample(uint id, long atMs, out InterpolationSample<T> sample)
+    {
+        int fromSlot = -1, fromIndex = -1, toSlot = -1, toIndex = -1;
+        for (int i = 0; i < _states.Length; i++)
+        {
+            if (!_valid[i]) continue;
+            int index = Find(_states[i].AsSpan(0, _count[i]), id);
+            if (index < 0) continue;
+            long ms = _tick[i] * _msPerTick;
+            if (ms <= atMs)
+            {
+                if (fromSlot < 0 || ms > _tick[fromSlot] * _msPerTick) { fromSlot = i; fromIndex = index; }
+            }
+            else if (toSlot < 0 || ms < _tick[toSlot] * _msPerTick) { toSlot = i; toIndex = index; }
+        }
+        if (fromSlot < 0 && toSlot < 0)
+        {
+            sample = default;
+            return false;
+        }
+        bool after = fromSlot < 0;
+        if (after) (fromSlot, fromIndex) = (toSlot, toIndex);
+        bool hasTo = !after && toSlot >= 0;
+        sample = new InterpolationSample<T>(in _states[fromSlot][fromIndex], _tick[fromSlot] * _msPerTick,
+            _updated[fromSlot][fromIndex], after, hasTo,
+            hasTo ? _states[toSlot][toIndex] : default, hasTo ? _tick[toSlot] * _msPerTick : 0, !after && !hasTo);
+        return true;
+    }
+
+    /// Index of `id` in a snapshot's states, which the decoder leaves in
+    /// ascending id order; -1 when absent.
+    private static int Find(ReadOnlySpan<T> states, uint id)
+    {
+        int lo = 0, hi = states.Length - 1;
+        while (lo <= hi)
+        {
+            int mid = (lo + hi) >>> 1;
+            uint at = TPolicy.IdOf(in states[mid]);
+            if (at == id) return mid;
+            if (at < id) lo = mid + 1; else hi = mid - 1;
+        }
+        return -1;
+    }
 }

@@ -9,6 +9,7 @@ public enum Delivery : byte
     Sequenced,
     ReliableOrdered,
     ReliableUnordered,
+    Reliable,
 }
 
 public enum DisconnectKind : byte
@@ -18,4 +19,8 @@ public enum DisconnectKind : byte
     Timeout,
     Local,
     Other,
+    /// <summary>A connect the server rejected: the same close as <see cref="Rejected"/>.</summary>
+    Refused = Rejected,
+    /// <summary>A live session the server ended: the same close as <see cref="ClosedByRemote"/>.</summary>
+    Kicked = ClosedByRemote,
 }

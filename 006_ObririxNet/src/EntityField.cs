@@ -1,19 +1,6 @@
 namespace Obririx.Net;
 
 /// <summary>
-/// How one scalar field crosses the wire. The fixed-width codings write
-/// their declared width; <see cref="Bits"/> writes the width given by
-/// <see cref="EntityField.BitCount"/>.
-/// </summary>
-public enum FieldCoding {
-	U8, U16, U32,
-	I8, I16, I32,
-	VarU, VarS,
-	/// <summary>Packed: <see cref="EntityField.BitCount"/> carries the width.</summary>
-	Bits,
-}
-
-/// <summary>
 /// One scalar field of an entity: its name, coding, group and bit width,
 /// plus optional delta coding, a quantization step and a presence
 /// condition. Immutable; the modifiers return changed copies.

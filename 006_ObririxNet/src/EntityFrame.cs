@@ -12,6 +12,12 @@ public static class EntityFrame
     /// <summary>Bytes before the body: the section's sequence and the baseline's.</summary>
     public const int HeaderBytes = 4;
 
+    /// <summary>The name the stream and the view use for <see cref="NoBaseline"/>.</summary>
+    public const ushort NoSeq = NoBaseline;
+
+    /// <summary>The name the stream and the view use for <see cref="HeaderBytes"/>.</summary>
+    public const int HeaderSize = HeaderBytes;
+
     /// <summary>The next section number: one above, wrapping; 65535 is reserved for
     /// "no baseline" and a decoder reports a wrapped-to-it number as malformed.</summary>
     public static ushort Next(ushort seq) => seq + 1 < NoBaseline ? (ushort)(seq + 1) : (ushort)0;

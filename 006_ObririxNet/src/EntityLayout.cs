@@ -166,7 +166,7 @@ public sealed partial class EntityLayout
     private static class Cache<T, TSchema> where T : unmanaged where TSchema : IEntitySchema<T>
     {
         static Cache() => EntitySchemaCheck.Verify<T, TSchema>();
-        public static readonly EntityLayout Layout = Of(typeof(T));
+        public static readonly EntityLayout Layout = From(TSchema.Fields);
     }
 
     // ---- coding ---------------------------------------------------------

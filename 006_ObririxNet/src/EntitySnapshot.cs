@@ -95,6 +95,145 @@ public sealed partial class EntitySnapshotBuilder<T, TSchema> where T : unmanage
         for (int i = 0; i < L.MaskBytes; i++) { w.U8((byte)mask); mask >>= 8; }
     }
 
+    /// <summary>Raw field values kept per candidate, for the layout-coded path.</summary>
+    private static int RawPerEntity => L.FieldCount;
+
+    /// <summary>
+    /// Writes one snapshot section into <paramref name="dest"/> in the form
+    /// <see cref="EntitySnapshotDecoder{T, TSchema}"/> reads, and leaves in
+    /// <paramref name="known"/> exactly the set the client decodes from it. Both
+    /// <paramref name="baseline"/> and <paramref name="current"/> are in ascending id order; a
+    /// full section (<paramref name="isDelta"/> false) ignores the baseline. Entities that changed or
+    /// are new go by priority, weight times one more than their age, until the entries would pass
+    /// <paramref name="budget"/> bytes or number <paramref name="maxExpectations"/>; the rest are
+    /// deferred and keep their baseline version. A delta whose removals leave no room falls back to
+    /// a full section.
+    /// </summary>
+    public EntitySnapshotStats Build(ReadOnlySpan<T> baseline, bool isDelta, ReadOnlySpan<T> current,
+        ReadOnlySpan<int> weight, int budget, int maxExpectations, Span<byte> dest, Span<T> known, out int knownCount)
+    {
+        if (!isDelta) baseline = default;
+        Ensure(Math.Max(baseline.Length, current.Length));
+        Array.Clear(_bucketCount);
+        int removed = 0, cands = 0, b = 0;
+        for (int i = 0; i < current.Length; i++)
+        {
+            uint id = TSchema.IdOf(in current[i]);
+            for (; b < baseline.Length && TSchema.IdOf(in baseline[b]) < id; b++) _removed[removed++] = TSchema.IdOf(in baseline[b]);
+            bool held = b < baseline.Length && TSchema.IdOf(in baseline[b]) == id;
+            uint change = L.SpawnBit;
+            if (!TSchema.HandCoded)
+            {
+                TSchema.Get(in current[i], Cur(cands));
+                if (held) TSchema.Get(in baseline[b], Base(cands));
+            }
+            // A changed identity is a respawn, sent as a spawn.
+            if (held && (TSchema.HandCoded
+                    ? TSchema.Changed(in baseline[b], in current[i], out uint groups)
+                    : L.ChangedGroups(Cur(cands), Base(cands), out groups)))
+                change = groups;
+            int age = held ? TSchema.AgeOf(in baseline[b]) : NewEntityAge;
+            _baseIdx[cands] = held ? b++ : -1;
+            if (change == 0) continue;
+            _cand[cands] = i;
+            _change[cands] = change;
+            _sel[cands] = false;
+            _keys[cands] = Bucket((i < weight.Length ? weight[i] : 1) * (long)(age + 1));
+            _bucketCount[_keys[cands]]++;
+            cands++;
+        }
+        for (; b < baseline.Length; b++) _removed[removed++] = TSchema.IdOf(in baseline[b]);
+
+        int head = WireWriter.VarUSize((uint)removed) + RemovalBytes(removed) + UpdateCountBytes;
+        if (isDelta && head > budget)
+            return Build(default, false, current, weight, budget, maxExpectations, dest, known, out knownCount);
+
+        // Highest bucket first; an entry that does not fit is deferred and a smaller one may still.
+        int room = budget - head, updates = 0;
+        for (int k = Buckets - 1; k >= 0 && room >= MinEntryBytes; k--)
+        {
+            if (_bucketCount[k] == 0) continue;
+            for (int j = 0; j < cands && updates < maxExpectations; j++)
+            {
+                if (_keys[j] != k) continue;
+                int size = EntrySize(j, current, baseline);
+                if (size > room) continue;
+                _sel[j] = true;
+                room -= size;
+                updates++;
+            }
+        }
+
+        var w = new WireWriter(dest);
+        w.VarU((uint)removed);
+        uint last = 0;
+        for (int i = 0; i < removed; i++) { w.VarU(_removed[i] - last); last = _removed[i]; }
+        int countAt = w.Position;
+        w.Position += UpdateCountBytes;
+        Span<long> values = stackalloc long[L.FieldCount];
+        int n = 0;
+        for (int i = 0, j = 0; i < current.Length; i++)
+        {
+            int at = j < cands && _cand[j] == i ? j++ : -1;
+            if (at >= 0 && _sel[at])
+            {
+                // The entry is read back as the client will, so known holds what the client holds.
+                int start = w.Position;
+                WriteEntry(ref w, at, current[i], baseline);
+                var back = new WireReader(dest[start..w.Position]);
+                uint id = back.VarU();
+                uint mask = 0;
+                for (int m = 0; m < L.MaskBytes; m++) mask |= (uint)back.U8() << (8 * m);
+                known[n++] = EntitySnapshotDecoder<T, TSchema>.ReadEntry(ref back, id, mask,
+                    _baseIdx[at] >= 0 ? baseline[_baseIdx[at]] : default, values);
+            }
+            // A deferred or unchanged entity keeps the version the client holds, if it holds one.
+            else if ((at >= 0 ? _baseIdx[at] : BaselineIndex(baseline, TSchema.IdOf(in current[i]))) is int held and >= 0)
+                known[n++] = EntitySnapshotDecoder<T, TSchema>.Aged(baseline[held]);
+        }
+        dest[countAt] = (byte)updates;
+        dest[countAt + 1] = (byte)(updates >> 8);
+        dest[countAt + 2] = (byte)(updates >> 16);
+        knownCount = n;
+        return new EntitySnapshotStats(w.Position, n, current.Length, updates, cands - updates, removed, !isDelta);
+    }
+
+    private static int BaselineIndex(ReadOnlySpan<T> baseline, uint id)
+    {
+        int lo = 0, hi = baseline.Length - 1;
+        while (lo <= hi)
+        {
+            int mid = (lo + hi) >>> 1;
+            uint at = TSchema.IdOf(in baseline[mid]);
+            if (at == id) return mid;
+            if (at < id) lo = mid + 1; else hi = mid - 1;
+        }
+        return -1;
+    }
+
+    private int EntrySize(int j, ReadOnlySpan<T> current, ReadOnlySpan<T> baseline)
+    {
+        ref readonly T c = ref current[_cand[j]];
+        bool spawn = (_change[j] & L.SpawnBit) != 0;
+        int payload = TSchema.HandCoded
+            ? spawn ? TSchema.SpawnSize(in c) : TSchema.UpdateSize(in baseline[_baseIdx[j]], in c, _change[j])
+            : L.Size(Cur(j), spawn ? default : Base(j), spawn ? AllGroups : _change[j], spawn);
+        return WireWriter.VarUSize(TSchema.IdOf(in c)) + L.MaskBytes + payload;
+    }
+
+    private void WriteEntry(ref WireWriter w, int j, in T c, ReadOnlySpan<T> baseline)
+    {
+        bool spawn = (_change[j] & L.SpawnBit) != 0;
+        w.VarU(TSchema.IdOf(in c));
+        WriteMask(ref w, _change[j]);
+        if (!TSchema.HandCoded)
+            L.Write(ref w, Cur(j), spawn ? default : Base(j), spawn ? AllGroups : _change[j], spawn);
+        else if (spawn)
+            TSchema.WriteSpawn(ref w, in c);
+        else
+            TSchema.WriteUpdate(ref w, in baseline[_baseIdx[j]], in c, _change[j]);
+    }
+
     private int RemovalBytes(int removed)
     {
         int n = 0;

@@ -109,4 +109,28 @@ public sealed partial class EntityView<T, TSchema> : IEntitySnapshotReceiver
         Applied++;
         return true;
     }
+
+    /// <summary>
+    /// Builds "next" from the decoded state, stamping each entity with the sequence it last changed
+    /// in: this one for an entity the state wrote (age 0) or one the view did not hold, the held
+    /// stamp otherwise; then "next" becomes "latest". A full state (no baseline) wrote everything.
+    /// </summary>
+    private void Merge(ReadOnlySpan<T> state, ushort seq, ushort baseSeq) {
+        if (_next.Length < state.Length) {
+            _next = new T[state.Length * 2];
+            _nextFrom = new ushort[state.Length * 2];
+        }
+        for (int i = 0, held = 0; i < state.Length; i++) {
+            uint id = TSchema.IdOf(in state[i]);
+            // Both states are in ascending id order, so one cursor walks the held one.
+            while (held < _count && TSchema.IdOf(in _latest[held]) < id) held++;
+            bool kept = baseSeq != EntityFrame.NoSeq && TSchema.AgeOf(in state[i]) != 0
+                && held < _count && TSchema.IdOf(in _latest[held]) == id;
+            _next[i] = state[i];
+            _nextFrom[i] = kept ? _latestFrom[held] : seq;
+        }
+        (_latest, _next) = (_next, _latest);
+        (_latestFrom, _nextFrom) = (_nextFrom, _latestFrom);
+        _count = state.Length;
+    }
 }

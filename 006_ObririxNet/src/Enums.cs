@@ -10,6 +10,9 @@ public enum EndReason : byte
     Refused,
     Kicked,
     RefusedOther,
+    Aborted,
+    Ended,
+    Rejected,
 }
 
 public enum FieldCoding : byte

@@ -67,7 +67,7 @@ public interface IConnectRequest
     /// On a version mismatch, this data is VersionedKey.RejectData, which the client reads back
     /// with TryReadReject.
     /// </summary>
-    void Reject(ReadOnlySpan<byte> data);
+    void Reject(ReadOnlySpan<byte> data = default);
 }
 
 /// <summary>The optional second half of a connect request: holding it unanswered until it can

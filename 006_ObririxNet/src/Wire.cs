@@ -185,6 +185,16 @@ public ref struct WireReader
 
     public int VarS() => WireWriter.UnZigZag(VarU());
 
+    /// <summary>A u8 count then the items, as WireWriter.List writes them; a count over max fails the packet, named by what.</summary>
+    public T[] List<T>(int max, string what) where T : struct, IWireItem<T>
+    {
+        var count = U8();
+        if (count > max) throw new FormatException(what + " count");
+        var items = new T[count];
+        for (var i = 0; i < count; i++) items[i] = T.Read(ref this);
+        return items;
+    }
+
     public ReadOnlySpan<byte> Bytes(int n) { Need(n); var s = _buf.Slice(Position, n); Position += n; return s; }
 }
 
