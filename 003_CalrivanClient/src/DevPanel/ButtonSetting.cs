@@ -1,3 +1,5 @@
+using System;
+
 namespace Calrivan.Client.DevPanel;
 
 /// <summary>An action a developer fires, not a value the simulation reads.</summary>

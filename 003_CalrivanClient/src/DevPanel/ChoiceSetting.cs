@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Calrivan.Client.DevPanel;
 
 /// <summary>A setting that picks one of a few named options, shown as a cycling button.</summary>

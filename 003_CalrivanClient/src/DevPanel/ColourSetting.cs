@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+
 namespace Calrivan.Client.DevPanel;
 
 /// <summary>A colour, stored as its <c>#rrggbb</c> text.</summary>

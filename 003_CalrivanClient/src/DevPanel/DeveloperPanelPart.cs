@@ -1,5 +1,7 @@
 using System.Runtime.CompilerServices;
 using Calrivan.Client.DevPanel;
+using Calrivan.Client.Settings.Contracts;
+using Calrivan.Client.Settings.KeyInput;
 using Calrivan.Client.Shell.Contracts;
 using Calrivan.Client.Shell.Runtime;
 using Godot;
@@ -29,6 +31,8 @@ public sealed class DeveloperPanelPart : ILaunchPart
     /// <summary>The open panel, or null if none was built.</summary>
     public DeveloperPanel? Panel { get; private set; }
 
+    private HotkeyDispatcher? _hotkeys;
+
     public void Attach(ClientContext context)
     {
         // Outside played sessions nothing is built and Panel stays null.
@@ -44,10 +48,21 @@ public sealed class DeveloperPanelPart : ILaunchPart
             DevPanelTabs.All(failure => GD.PushError($"dev panel: tab factory failed: {failure}")),
             "user://dev-panel");
         context.ScreenRoot.AddChild(Panel);
+        // The debug-window key (interfaceDebug) opens the panel where the build allows cheats.
+        _hotkeys = context.Service<IHotkeyDispatcher>() as HotkeyDispatcher;
+        if (_hotkeys is not null)
+        {
+            _hotkeys.OpenCheats = Panel.Toggle;
+        }
     }
 
     public void Detach()
     {
+        if (_hotkeys is not null)
+        {
+            _hotkeys.OpenCheats = null;
+        }
+        _hotkeys = null;
         LaunchNodes.Free(Panel);
     }
 }

@@ -1,3 +1,5 @@
+using System;
+
 namespace Calrivan.Client.DevPanel;
 
 /// <summary>A reading the developer watches.</summary>

@@ -1,6 +1,7 @@
 namespace Calrivan.Client.DevPanel;
 
 using Calrivan.Client.Net;
+using System.Collections.Generic;
 using System.Globalization;
 
 /// <summary>

@@ -57,9 +57,9 @@ public static class GameKeys
 		bool rebindable = true
 	)
 		=> new(
-			Id: id, Name: name, Description: description, Group: group,
-			Default: def, Fixed: fix ?? InputBinding.NoKey, Rebindable: rebindable,
-			GamepadDefault: pad ?? None
+			Id: id, DisplayName: name, Description: description, GroupId: group,
+			DefaultBinding: def, FixedBinding: fix ?? InputBinding.NoKey, Rebindable: rebindable,
+			PadBinding: pad ?? None
 		);
 
 	/// <summary>

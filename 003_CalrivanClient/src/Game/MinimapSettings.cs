@@ -1,5 +1,3 @@
-using Calrivan.Client.WorldRendering.Minimap;
-
 namespace Calrivan.Client.Game;
 
 /// <summary>

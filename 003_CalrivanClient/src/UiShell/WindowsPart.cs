@@ -157,17 +157,17 @@ public sealed class WindowsPart : ILaunchPart
     }
 
     // What the hotkey dispatcher asks before it acts, answered from the
-    // chrome's state. No escape block is ever active here; a bare Escape
-    // opens pause when the pad drives the UI.
+    // chrome's state. Cheats are a development build's; the UI holds the
+    // focus while the pad drives it.
     private static InputContext InputContextFor(ClientContext context, WindowController windows, UiInputMode mode)
     {
         return new InputContext(
-            isGameInputLocked: () => context.Locks.GameInput.IsLocked,
-            textFieldFocused: () => TextFieldFocused(windows),
-            escapeBlockActive: () => false,
-            escapeHasContext: windows.CloseForemost,
-            releaseFocus: () => ReleaseFocus(windows),
-            escapeOpensPause: () => mode.PadDrivesUi);
+            locked: () => context.Locks.GameInput.IsLocked,
+            textFocused: () => TextFieldFocused(windows),
+            cheatsAllowed: OS.IsDebugBuild,
+            closeForemostWindow: windows.CloseForemost,
+            endTextEditing: () => ReleaseFocus(windows),
+            uiFocused: () => mode.PadDrivesUi);
     }
 
     // Whether the focused control is a text field, so typing does not fire

@@ -23,7 +23,7 @@ namespace Calrivan.Client.EngineContract.Services
         /// Captured when the node is constructed. Every public call must come from this thread,
         /// though _Process and _ExitTree do not check it.
         /// </summary>
-        private readonly int _thread = Environment.CurrentManagedThreadId;
+        private readonly int _thread = System.Environment.CurrentManagedThreadId;
         private readonly Dictionary<string, AudioEventDefinition> _catalogue = new(StringComparer.Ordinal);
         private readonly Dictionary<string, Dictionary<string, float>> _snapshots = new(StringComparer.Ordinal);
         private readonly Dictionary<long, Voice> _voices = [];
@@ -257,7 +257,7 @@ namespace Calrivan.Client.EngineContract.Services
         private static long _nextHandle;
         private void AssertThread()
         {
-            if (Environment.CurrentManagedThreadId != _thread) { throw new InvalidOperationException("Audio events require their owning main thread."); }
+            if (System.Environment.CurrentManagedThreadId != _thread) { throw new InvalidOperationException("Audio events require their owning main thread."); }
         }
     }
 }

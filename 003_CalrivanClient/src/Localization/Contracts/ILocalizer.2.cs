@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Calrivan.Client.Localization.Contracts;
 
 /// <summary>A source of translatable strings for the PO template.</summary>

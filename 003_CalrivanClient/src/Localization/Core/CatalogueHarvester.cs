@@ -1,5 +1,8 @@
 namespace Calrivan.Client.Localization.Core;
 
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Calrivan.Client.Localization.Contracts;
 
 /// <summary>

@@ -1,5 +1,7 @@
 namespace Calrivan.Client.Localization.Format;
 
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 
 /// <summary>

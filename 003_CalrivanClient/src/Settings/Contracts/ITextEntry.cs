@@ -1,5 +1,6 @@
 namespace Calrivan.Client.Settings.Contracts;
 
+using System.Threading.Tasks;
 using Godot;
 
 /// <summary>

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Calrivan.Client.Settings.Contracts;
 
 /// <summary>
@@ -36,4 +38,14 @@ public sealed record InterfaceSettings(float InterfaceScale)
     /// holding it while the key is held.
     /// </summary>
     public HeldActionMode HeldActionMode { get; init; }
+
+    /// <summary>
+    /// The notification categories whose toasts are muted; their history stays.
+    /// </summary>
+    public IReadOnlyList<string> NotificationCategoryMutes { get; init; } = [];
+
+    /// <summary>
+    /// Whether an urgent notification pauses the game.
+    /// </summary>
+    public bool PauseOnUrgent { get; init; }
 }

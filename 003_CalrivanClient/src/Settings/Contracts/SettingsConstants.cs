@@ -7,12 +7,6 @@ using Godot;
 /// </summary>
 public enum TextEntryMode { SingleLine, Multiline, Password }
 
-public enum MinimapCorner { TopRight, BottomRight }
-
-public enum MinimapShape { Round, Square }
-
-public enum MinimapSize { Small, Medium, Large }
-
 /// <summary>
 /// This is the sort key for the save list.
 /// </summary>

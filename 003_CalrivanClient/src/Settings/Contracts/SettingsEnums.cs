@@ -48,6 +48,10 @@ public enum SettingsChange
     ColourTheme = 12,
     PromptStyle = 13,
     HeldActionMode = 14,
+    PauseOnUrgent = 15,
+    NotificationCategoryMutes = 16,
+    /// <summary>Everything may have changed at once.</summary>
+    All = 17,
 }
 
 public enum ShadowLevel { Off, Low, High }

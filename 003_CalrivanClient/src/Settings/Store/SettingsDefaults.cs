@@ -42,16 +42,16 @@ public static class SettingsDefaults
     /// </summary>
     public static UserSettings Create(string localeCode) => new(
         Version: SettingsMigrations.CurrentVersion,
-        Camera: new CameraSettings(CameraIdle: true),
-        Interface: new InterfaceSettings(UiScale: 1.0f),
-        Identity: new IdentitySettings(Locale: localeCode),
+        Camera: new CameraSettings(RunInBackground: true),
+        Interface: new InterfaceSettings(InterfaceScale: 1.0f),
+        Identity: new IdentitySettings(LocaleCode: localeCode),
         Graphics: new GraphicsSettings(
             AntiAliasing: AntiAliasing.Temporal,
             VerticalSync: true,
             VerticalSyncCount: 1),
         Audio: new AudioSettings(Volumes: new float[] { 1f, 1f, 1f, 1f, 1f, 1f, 1f, 1f }),
-        KeyBindings: new Dictionary<string, InputBinding>(StringComparer.Ordinal),
-        WindowPlacements: new Dictionary<string, WindowRecord>(StringComparer.OrdinalIgnoreCase))
+        KeyOverrides: new Dictionary<string, InputBinding>(StringComparer.Ordinal),
+        Windows: new Dictionary<string, WindowRecord>(StringComparer.OrdinalIgnoreCase))
     {
         // Sections is set through an initializer rather than the constructor. Each call builds a
         // fresh volume array and fresh dictionaries, so one result can be changed without

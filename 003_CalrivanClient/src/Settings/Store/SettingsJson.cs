@@ -31,6 +31,8 @@ public static class SettingsJson {
 				["colourTheme"] = interfaceAndAccessibility.ColourTheme.ToString(),
 				["promptStyle"] = interfaceAndAccessibility.PromptStyle.ToString(),
 				["heldActionMode"] = interfaceAndAccessibility.HeldActionMode.ToString(),
+				["notificationCategoryMutes"] = new Json.JsonArray([.. interfaceAndAccessibility.NotificationCategoryMutes.Select(m => Json.JsonValue.Create(m))]),
+				["pauseOnUrgent"] = interfaceAndAccessibility.PauseOnUrgent,
 			},
 			["identity"] = IdentityJson(identity),
 			["graphics"] = GraphicsJson(graphics),

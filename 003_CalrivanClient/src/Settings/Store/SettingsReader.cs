@@ -74,6 +74,8 @@ public sealed class SettingsReader
         ColourTheme = Enum(o, "colourTheme", i.ColourTheme),
         PromptStyle = Enum(o, "promptStyle", i.PromptStyle),
         HeldActionMode = Enum(o, "heldActionMode", i.HeldActionMode),
+        NotificationCategoryMutes = Strings(o, "notificationCategoryMutes", i.NotificationCategoryMutes),
+        PauseOnUrgent = Bool(o, "pauseOnUrgent", i.PauseOnUrgent),
     };
 
     internal IdentitySettings Identity(JsonObject o, IdentitySettings id) => new(Str(o, "localeCode", id.LocaleCode))

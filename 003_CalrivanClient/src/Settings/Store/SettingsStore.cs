@@ -302,6 +302,16 @@ public sealed class SettingsStore : ISettingsStore
 			Raise(SettingsChange.HeldActionMode);
 		}
 
+		if (after.Interface.PauseOnUrgent != before.Interface.PauseOnUrgent)
+		{
+			Raise(SettingsChange.PauseOnUrgent);
+		}
+
+		if (!after.Interface.NotificationCategoryMutes.SequenceEqual(before.Interface.NotificationCategoryMutes))
+		{
+			Raise(SettingsChange.NotificationCategoryMutes);
+		}
+
 		if (after.Identity.LocaleCode != before.Identity.LocaleCode)
 		{
 			Raise(SettingsChange.Locale);
@@ -432,7 +442,7 @@ public sealed class SettingsStore : ISettingsStore
 	private static void WriteDurably(string path, string text)
 	{
 		// CreateNew makes the write fail rather than overwrite when the temp path already exists.
-		using (FileStream stream = new(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+		using (FileStream stream = new(path, FileMode.CreateNew, System.IO.FileAccess.Write, FileShare.None))
 		{
 			byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
 			stream.Write(bytes, 0, bytes.Length);

@@ -1,3 +1,5 @@
+using System;
+
 namespace Calrivan.Client.Shell.Contracts;
 
 /// <summary>Bit flags so a tool's disallowance set and a feature's requirement share one encoding.</summary>
@@ -15,6 +17,9 @@ public enum GameFeature
 
 /// <summary>How the world pointer is driven: mouse cursor, reticle or touch.</summary>
 public enum WorldPointerKind { MouseCursor, Reticle, Touch }
+
+/// <summary>The mouse cursor's soft-snapped footprint on a ground column (ADR 0057).</summary>
+public readonly record struct WorldPointerTarget;
 
 /// <summary>Bit-addressed visibility channels; a client may carry more than one.</summary>
 [Flags]

@@ -1,5 +1,4 @@
 using Godot;
-using Calrivan.Client.Core;
 using Calrivan.Client.Shell.Contracts;
 using Calrivan.Client.Shell.Runtime;
 

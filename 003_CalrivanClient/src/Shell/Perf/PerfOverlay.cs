@@ -51,7 +51,7 @@ public partial class PerfOverlay : CanvasLayer
         // Keeps reading and refreshing with the tree paused.
         ProcessMode = ProcessModeEnum.Always;
         // Kept for _Ready, which picks the launch size only when the overlay starts visible and
-        // otherwise starts at Off.
+        // otherwise starts at Hidden.
         _startVisible = startVisible;
         Visible = startVisible;
     }
@@ -134,7 +134,7 @@ public partial class PerfOverlay : CanvasLayer
         _panel.AddChild(Text);
         AddChild(_panel);
 
-        SetSize(_startVisible ? PerfLaunch.StartSize(args.Values) : PerfSize.Off);
+        SetSize(_startVisible ? PerfLaunch.StartSize(args.Values) : PerfSize.Hidden);
     }
 
     public override void _EnterTree()
@@ -227,8 +227,8 @@ public partial class PerfOverlay : CanvasLayer
     private void SetSize(PerfSize size)
     {
         Size = size;
-        // Off is the only hidden size; every other size shows the panel.
-        Visible = size != PerfSize.Off;
+        // Hidden is the only hidden size; every other size shows the panel.
+        Visible = size != PerfSize.Hidden;
 
         // Appearing must show useful numbers the same frame, not 0 bought by waiting out a period.
         if (Visible)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using Calrivan.Client.Core;
 using GodotNode = Godot.Node;
 using Calrivan.Client.Settings.Contracts;
 using Calrivan.Client.Settings.KeyInput;
@@ -104,6 +103,8 @@ public partial class ClientShell : GodotNode
         // detaches nothing.
         if (boot.HandOff(GetTree()))
             return;
+        // The process tail: settles the collector as the tree tears down.
+        AddChild(new ShutdownSettle { Name = nameof(ShutdownSettle) });
 
         // The arguments are read before the window step because the played decision depends on
         // them.
@@ -141,11 +142,10 @@ public partial class ClientShell : GodotNode
         // "en".
         Settings = new SettingsStore(System.IO.Path.Combine(Layout.Root, "settings.json"),
             new SettingsEnvironment(
-                RuntimeWatched: null,
-                GodotUiLanguage: OS.GetLocaleLanguage(),
-                LoadedLocales: locales.Length == 0 ? new[] { "en" } : locales,
-                CpuParallelism: null,
-                GraphicsPreset: boot.DetectPreset),
+                PlatformLanguage: null!,
+                OsLanguage: OS.GetLocaleLanguage(),
+                AvailableLocales: locales.Length == 0 ? new[] { "en" } : locales,
+                DetectPreset: boot.DetectPreset),
             new LocaleDetector(),
             SettingsEngine);
 

@@ -159,12 +159,14 @@ public sealed class LaunchPartRunner
 
     void Fail(string partId, string what, Exception exception)
     {
-        // Every failure shares this step and kind. Only the message tells them apart, carrying the
+        // Every failure shares this step and kind. The path names the part; the message carries the
         // part id and the exception's full text.
         var error = new BootError(
             BootStep.LoadingContent,
             BootErrorKind.Other,
-            $"launch part {partId}: {what} failed: {exception}");
+            $"launch part {partId}: {what} failed: {exception}",
+            partId,
+            CloudSyncHint: false);
         _errors.Add(error);
         _report(error);
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Godot;
-using Calrivan.Client.Core;
 using Calrivan.Client.Settings.Contracts;
 
 namespace Calrivan.Client.Shell.Runtime;

@@ -1,12 +1,11 @@
 namespace Calrivan.Client.UiShell.Contracts;
 
+using System.Collections.Generic;
 using Godot;
 using Calrivan.Client.Persistence.Contracts;
 using Calrivan.Client.Localization.Contracts;
-using Calrivan.Client.CatalogueMetadata;
 using Calrivan.Client.Settings.Contracts;
 using Calrivan.Client.Shell.Contracts;
-using Calrivan.Client.Art.Contracts;
 
 /// <summary>
 /// Flexible leaves both axes free. The other two pin one axis.

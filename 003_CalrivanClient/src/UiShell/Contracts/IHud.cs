@@ -1,5 +1,7 @@
 namespace Calrivan.Client.UiShell.Contracts;
 
+using System;
+using System.Collections.Generic;
 using Godot;
 using Calrivan.Client.Settings.Contracts;
 

@@ -1,4 +1,3 @@
 using Godot;
-using Calrivan.Client.UiShell.Notifications;
 
 namespace Calrivan.Client.UiShell.Contracts;

@@ -1,4 +1,3 @@
-using Calrivan.Client.UiShell.Notifications;
 
 namespace Calrivan.Client.UiShell.Contracts;
 

@@ -1,3 +1,5 @@
+using System;
+
 namespace Calrivan.Client.UiShell.Contracts;
 
 /// <summary>

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 namespace Calrivan.Client.UiShell.Contracts;
 
 /// <summary>The colours used for status states (<c>StatusColours</c>).</summary>

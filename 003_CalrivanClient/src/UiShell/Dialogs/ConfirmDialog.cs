@@ -66,7 +66,7 @@ public partial class ConfirmDialog : WindowContent
         CustomMinimumSize = column.GetCombinedMinimumSize();
     }
 
-    public override WindowSettings Settings => base.Settings.ContentSized();
+    public override WindowSettings Settings => WindowFit.ContentSized(base.Settings);
 
     public override string Title => _text.Get(_titleKey);
 

@@ -75,7 +75,7 @@ public partial class CauseTooltipView : Control, ICauseTooltips
         Model = CauseTooltipContent.Build(
             report,
             Tunables,
-            linked: openTarget != null,
+            canOpen: openTarget != null,
             device: _services.Device,
             localizer: _services.Localizer,
             format: ActiveUiFormat.Current);

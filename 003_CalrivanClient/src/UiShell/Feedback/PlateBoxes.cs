@@ -81,6 +81,10 @@ public static class PlateBoxes
         return (track, fill);
     }
 
+    /// <summary>The toast stripe's width: one spacing step for an info toast, two for the louder tiers.</summary>
+    public static int StripeWidth(Control themed, Contracts.NotificationTier tier) =>
+        new UiTokens(themed).Space(tier == Contracts.NotificationTier.Info ? 1 : 2);
+
     private static int EdgeWidth(Control themed) =>
         PlateStyle.Edge(themed.GetThemeStylebox(PanelStyle, TooltipPanel), Side.Top);
 

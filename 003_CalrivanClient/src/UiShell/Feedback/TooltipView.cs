@@ -50,8 +50,9 @@ public partial class TooltipView : Control, ITooltipController
 	public TooltipView(FeedbackServices services)
 	{
 		_services = services ?? throw new ArgumentNullException(nameof(services));
-		// The latch's clock starts at zero; later requests are stamped with the services clock.
-		_state = new TooltipState(hoverDelay: HoverDelaySeconds, now: 0d);
+		// The show clock starts at zero until _Ready reads the motion token; requests are stamped
+		// with the services clock.
+		_state = new TooltipState(appearDelaySeconds: HoverDelaySeconds, showSeconds: 0d);
 		Name = "Tooltip";
 		// Ignore keeps the full-rect overlay from swallowing pointer input meant for the screens
 		// below.
@@ -83,7 +84,7 @@ public partial class TooltipView : Control, ITooltipController
 	public void ShowText(string text, TooltipStyle style = TooltipStyle.Default, bool instant = false)
 	{
 		// Null text is treated as empty, so the latch always receives a string.
-		var resolved = TooltipText.ReplaceKeys(text ?? "", _services.Localizer, _services.KeyName);
+		var resolved = Model.TooltipText.ReplaceKeys(text ?? "", _services.Localizer, _services.KeyName);
 		_state.Request(new TooltipContent(resolved, null), instant, _services.Now);
 		_state.ApplyStyle(style);
 		Render();

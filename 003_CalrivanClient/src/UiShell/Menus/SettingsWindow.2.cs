@@ -144,7 +144,7 @@ public partial class SettingsWindow : MenuPanel
         // them onto the scroll wrappers.
         ScrollPages();
 
-        AddButton("Close", text.Get("Close"), EmitFinished, cancel: false);
+        AddButton("Close", text.Get("Close"), EmitFinished);
     }
 
     public TabContainer Tabs { get; }

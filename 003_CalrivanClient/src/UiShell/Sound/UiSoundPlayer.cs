@@ -13,7 +13,7 @@ namespace Calrivan.Client.UiShell.Sound;
 /// it as a plain node (ADR 0035's split) and forwards the shell's cues to
 /// it; volume arrives on the bus, so its slider moves it too.
 /// </summary>
-public partial class UiSoundPlayer : Node, IUiSoundCues, IUiCueSink
+public partial class UiSoundPlayer : Node, IUiCueSink
 {
     /// <summary>What a bus routes to when the running settings file predates the bus.</summary>
     private const string FallbackBus = "Master";

@@ -1,5 +1,4 @@
 using Godot;
-using Calrivan.Client.ClientCore.Model;
 
 namespace Calrivan.Client.UiShell.Theme;
 

@@ -35,7 +35,7 @@ public sealed class InspectorHost : IInspectorHost
         // An open frame already hosting this content is reused; otherwise a new one is spawned
         // undocked and then docked, so the same content never gets two frames.
         var frame = HostedFrame(content)
-            ?? _controller.SpawnContent(content, anchor: null, docked: false);
+            ?? _controller.SpawnContent(content, null, route: false);
         frame.Docked = true;
         RecordDockChoice(frame);
         OpenFrame(frame, origin);
@@ -116,7 +116,7 @@ public sealed class InspectorHost : IInspectorHost
         // the same slot.
         _pinTab.Visible = pinned != null && collapsed && ShownCurrent() != null;
         _pinTab.Text = (pinned == null ? "" : _controller.Text(_showPinnedTab ? "Return to inspector" : "Pinned") + " · " + pinned.Title);
-        _pinTab.CustomMinimumSize = new Vector2(InspectorWidth, tokens.ControlHeight());
+        _pinTab.CustomMinimumSize = new Vector2(InspectorWidth, tokens.ControlHeight(false));
         foreach (var frame in _frames.Values.Where(f => f.IsOpen).ToArray()) frame.RefreshChrome();
         // PlacePanes reads the tab's Visible flag through PinTabRow, so visibility must be set
         // first.

@@ -58,6 +58,12 @@ public partial class WindowContent : Control, IWindowContent
 
     public Bindings Bindings { get; } = new();
 
+    /// <summary>The content's tab set, or null for content without tabs.</summary>
+    public TabGroup? Tabs { get; set; }
+
+    /// <summary>The object window hosting this content, or null.</summary>
+    public IWindowContent? Adapter { get; set; }
+
     // the frame hosting this content. null until attached.
     public IWindowFrame? Frame { get; private set; }
 
@@ -76,16 +82,16 @@ public partial class WindowContent : Control, IWindowContent
             // up on the next read and callers never share one instance.
             var settings = new WindowSettings(
                 WindowTag,
-                CanResize: WindowResizeAxes.Horizontal | WindowResizeAxes.Vertical,
-                CanPin: CanPin,
-                CanClose: CanClose,
-                CloseHides: !KeepWhenClosed,
+                Resizable: WindowResizeAxes.Horizontal | WindowResizeAxes.Vertical,
+                Pinnable: CanPin,
+                Closable: CanClose,
+                DestroyWhenClosed: !KeepWhenClosed,
                 Modal: IsModal,
                 Minimizable: CanMinimize,
-                Activatable: false,
-                MinSize: 0f,
-                MaxSize: 0f,
-                MaximumSpawnLocation: WindowSpawnLocation.Free,
+                ContentSized: false,
+                MaxWidth: 0f,
+                MaxHeight: 0f,
+                SpawnLocation: WindowSpawnLocation.Free,
                 0.5f,
                 0.5f,
                 Backdrop: Backdrop
@@ -93,7 +99,7 @@ public partial class WindowContent : Control, IWindowContent
 
             // Dockable is assigned after construction, so it applies only to these built defaults
             // and never to an override.
-            settings.Dockable = Dockable;
+            settings = settings with { Dockable = Dockable };
 
             return settings;
         }

@@ -312,7 +312,7 @@ public partial class WindowController : Control, IWindowController, IUiCueSeam {
 		// With route false, or for a floating frame, the frame is only shown, not opened in the
 		// inspector.
 		if (route && frame.Docked) {
-			Inspector.OpenFrame(frame);
+			Inspector.OpenFrame(frame, InspectorOrigin.Hud);
 		} else {
 			frame.SetShown(true);
 		}
@@ -473,7 +473,7 @@ public partial class WindowController : Control, IWindowController, IUiCueSeam {
 			ReopenKept(existing);
 		}
 		if (route && existing.Docked) {
-			Inspector.OpenFrame(existing);
+			Inspector.OpenFrame(existing, InspectorOrigin.Hud);
 		}
 		BringToFront(existing);
 		// A reopened frame needs full placement; an already-open one is only raised and
@@ -656,7 +656,7 @@ public partial class WindowController : Control, IWindowController, IUiCueSeam {
 			// Each resolver's offset is applied in turn. LimitToScreen then clamps the result
 			// using the title height.
 			frame.Position += Layout.Resolve(frame.Rect, titleHeight, resolver,
-					1f, anchorResting: false, Screen);
+					1f, pushOut: false, Screen);
 		}
 		frame.Position = Layout.LimitToScreen(frame.Rect, titleHeight, Screen).Position;
 		frame.RefreshChrome();
@@ -922,7 +922,7 @@ public partial class WindowController : Control, IWindowController, IUiCueSeam {
 		ApplyDockRule(frame);
 		Activate(frame);
 		if (route && frame.Docked) {
-			Inspector.OpenFrame(frame);
+			Inspector.OpenFrame(frame, InspectorOrigin.Hud);
 		} else {
 			frame.SetShown(true);
 		}

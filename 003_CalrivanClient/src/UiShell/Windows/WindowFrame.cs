@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Godot;
+using Calrivan.Client.Settings.Contracts;
 using Calrivan.Client.UiShell.Contracts;
 using Calrivan.Client.UiShell.Model;
 using Calrivan.Client.UiShell.Theme;
@@ -790,7 +791,7 @@ public partial class WindowFrame : PanelContainer, IWindowFrame
     internal Rect2 RestingRect =>
         _maximised == Vector2.Zero ? Rect : new Rect2(_barMoved ? _maximisedPosition : Position, _maximised);
 
-    private bool CanResize => !Docked && !Minimized && Content.Settings.Resizable != Resizability.Fixed;
+    private bool CanResize => !Docked && !Minimized && Content.Settings.Resizable != WindowResizeAxes.None;
 
     /// <summary>Steps the hold-then-collapse clock. Called every frame while open.</summary>
     public void AdvanceAnimation(double delta, bool pointerInside, bool mouseDown)

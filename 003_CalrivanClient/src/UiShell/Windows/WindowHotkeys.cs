@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Calrivan.Client.Settings.Contracts;
 
 namespace Calrivan.Client.UiShell.Windows;

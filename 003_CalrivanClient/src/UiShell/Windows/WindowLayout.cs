@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Godot;
 using Calrivan.Client.Settings.Contracts;
 using Calrivan.Client.UiShell.Contracts;

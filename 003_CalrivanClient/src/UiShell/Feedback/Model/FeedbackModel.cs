@@ -34,6 +34,6 @@ public interface IFeedbackCueSink
 
 public enum TierBadge
 {
-    Disc,
+    Circle,
     Triangle,
 }

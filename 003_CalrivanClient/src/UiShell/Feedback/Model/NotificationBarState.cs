@@ -436,6 +436,20 @@ public sealed partial class NotificationBarState {
             : null;
     }
 
+    /// <summary>An item as its toast card shows it, from its latest notification.</summary>
+    private ToastCard Card(NotificationItem item, ILocalizer localizer, UiFormat format) {
+        var notification = NotificationOf(item);
+        var tier = item.Latest.Tier;
+        return new(
+            item.Id, tier, notification.Type, notification.Header, notification.Detail,
+            CountText(item.Count, localizer, format), tier.StripeToken(), tier.IconPath(),
+            CanOpen: notification.Subject != null,
+            CanShow: notification.Location != null,
+            notification.Completion,
+            CauseLine(item, localizer, format),
+            CanExplain: _causeReports.ContainsKey(item.Id));
+    }
+
     private static string CountText(int count, ILocalizer localizer, UiFormat format) {
         // A count of 0 or 1 shows no count text.
         return count >= 2 ? localizer.Get("×{0}", format.Count(count)) : null;

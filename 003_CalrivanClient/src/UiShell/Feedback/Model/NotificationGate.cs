@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Calrivan.Client.UiShell.Contracts;
 
 namespace Calrivan.Client.UiShell.Feedback.Model;

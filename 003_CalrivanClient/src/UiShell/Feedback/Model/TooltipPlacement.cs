@@ -21,6 +21,15 @@ public static class TooltipPlacement
     public static Vector2 AtCursor(Vector2 cursor, Vector2 offset, float dpiFactor, Vector2 contentSize, Rect2 screen) =>
         Clamp(cursor + offset * dpiFactor, contentSize, screen);
 
+    /// <summary>A point beside an anchor: above it when the panel fits there, else below it,
+    /// still on screen.</summary>
+    public static Vector2 NextTo(Rect2 anchor, Vector2 contentSize, float gap, Rect2 screen)
+    {
+        var above = anchor.Position.Y - gap - contentSize.Y;
+        var y = above >= screen.Position.Y ? above : anchor.End.Y + gap;
+        return Clamp(new Vector2(anchor.Position.X, y), contentSize, screen);
+    }
+
     /// <summary>The nearest point at which a panel of this size fits inside the screen.</summary>
     /// <remarks>Done per axis on purpose. A panel wider than the screen has
     /// nowhere fully on screen to go, and the degenerate answer is to pin its

@@ -3,18 +3,6 @@ using Chrome = Calrivan.Client.UiShell.Contracts;
 
 namespace Calrivan.Client.UiShell.Feedback.Model;
 
-/// <summary>One screen space holds one tooltip at a time.</summary>
-public enum TooltipPhase
-{
-    Hidden,
-    /// <summary>Content arrived; the appear delay has not run out yet.</summary>
-    Waiting,
-    /// <summary>The show clock is running.</summary>
-    Showing,
-    /// <summary>Fully shown; counting down to being hidden again.</summary>
-    Shown,
-}
-
 /// <summary>The timing of one tooltip: appear delay, show clock and keep-open time.</summary>
 /// <remarks>The class never frees a panel. When rich content is replaced or
 /// hidden, its factory is handed back through <see cref="TakeReleased"/> and the

@@ -1,8 +1,4 @@
 using Godot;
-using Calrivan.Audio.Contract;
-using Calrivan.Audio.Contract.Model;
-using Calrivan.Audio.Sfx;
-using Calrivan.Client.WorldRendering.Interaction.Model;
 
 namespace Calrivan.Client.UiShell.Sound.Model;
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Calrivan.Client.Settings.Contracts;
 
