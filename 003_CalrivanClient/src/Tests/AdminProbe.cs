@@ -31,8 +31,8 @@ namespace Calrivan.Client.Tests
 
         public void Answer(string text)
         {
-            var line = new Calrivan.ClientCore.ChatLine(1, Calrivan.Protocol.ChatKind.Announce,
-                (byte)Calrivan.Client.ChatSpeaker.Admin, Calrivan.ClientCore.LocalChat.None, 0, "Admin", text,
+            var line = new Calrivan.ClientCore.ChatLine(1, Calrivan.Protocol.ChatKind.Admin,
+                0, 0, 0, "Admin", text,
                 null, 0);
             _admin.Model.Take(line);
         }

@@ -23,11 +23,11 @@ public partial class FishLogProbe : Node
     {
         _log.TestLines = new[]
         {
-            new Protocol.FishLogLine(World.Ports.ContentId.Hash("tardale:pond_perch"), 23, 29, 4, true),
-            new Protocol.FishLogLine(World.Ports.ContentId.Hash("tardale:silver_roach"), 6, 27, 1, true),
-            new Protocol.FishLogLine(World.Ports.ContentId.Hash("tardale:mill_bream"), 2, 48, 0, true),
-            new Protocol.FishLogLine(World.Ports.ContentId.Hash("tardale:old_mossback"), 0, 0, 0, true),
-            new Protocol.FishLogLine(World.Ports.ContentId.Hash("tardale:ember_grayling"), 1, 71, 1, true),
+            new Protocol.FishLogLine(Calrivan.World.Ports.ContentId.Hash("tardale:pond_perch"), 23, 29, 4, true),
+            new Protocol.FishLogLine(Calrivan.World.Ports.ContentId.Hash("tardale:silver_roach"), 6, 27, 1, true),
+            new Protocol.FishLogLine(Calrivan.World.Ports.ContentId.Hash("tardale:mill_bream"), 2, 48, 0, true),
+            new Protocol.FishLogLine(Calrivan.World.Ports.ContentId.Hash("tardale:old_mossback"), 0, 0, 0, true),
+            new Protocol.FishLogLine(Calrivan.World.Ports.ContentId.Hash("tardale:ember_grayling"), 1, 71, 1, true),
         };
     }
 
@@ -44,12 +44,12 @@ public partial class FishLogProbe : Node
             Board = 1,
             Lines = new[]
             {
-                new Protocol.FishBoardLine(World.Ports.ContentId.Hash("tardale:silver_roach"), new[]
+                new Protocol.FishBoardLine(Calrivan.World.Ports.ContentId.Hash("tardale:silver_roach"), new[]
                 {
                     new Protocol.FishRecord("Elin", 31), new Protocol.FishRecord("Astrid", 28),
                 }),
-                new Protocol.FishBoardLine(World.Ports.ContentId.Hash("tardale:weir_pike"), top),
-                new Protocol.FishBoardLine(World.Ports.ContentId.Hash("tardale:old_mossback"), new[]
+                new Protocol.FishBoardLine(Calrivan.World.Ports.ContentId.Hash("tardale:weir_pike"), top),
+                new Protocol.FishBoardLine(Calrivan.World.Ports.ContentId.Hash("tardale:old_mossback"), new[]
                 {
                     new Protocol.FishRecord("Hakon", 211),
                 }),

@@ -48,8 +48,8 @@ public partial class FishProbe : Node
     public bool ToSurge()
     {
         _source.SpotNear = 0;
-        _source.SpotKind = World.Ports.ContentId.Hash("tardale:pond_spot");
-        _source.Cast(0, new World.Ports.FishSetup(5, 0, World.Ports.FishBehaviour.Surge | World.Ports.FishBehaviour.Breakpoint, 8, 0, 3));
+        _source.SpotKind = Calrivan.World.Ports.ContentId.Hash("tardale:pond_spot");
+        _source.Cast(0, new Calrivan.World.Ports.FishSetup(5, 0, Calrivan.World.Ports.FishBehaviour.Surge | Calrivan.World.Ports.FishBehaviour.Breakpoint, 8, 0, 3));
         ToBite(40);
         _source.Press();                            // bitið
         ToBand(0);
@@ -67,7 +67,7 @@ public partial class FishProbe : Node
 
     // --- líflína línunnar ---
 
-    public void SpotNear(string kind) { _source.SpotNear = kind.Length == 0 ? -1 : 0; _source.SpotKind = kind.Length == 0 ? 0 : World.Ports.ContentId.Hash(kind); }
+    public void SpotNear(string kind) { _source.SpotNear = kind.Length == 0 ? -1 : 0; _source.SpotKind = kind.Length == 0 ? 0 : Calrivan.World.Ports.ContentId.Hash(kind); }
 
     public void Hold(string item, bool held) { if (held) _source.Give(item, 1); else _source.Take(item); }
 
@@ -76,7 +76,7 @@ public partial class FishProbe : Node
     /// large uint.
     /// </summary>
     public void Cast(int behaviours, int need, int tension, int seed) =>
-        _source.Cast(0, new World.Ports.FishSetup((uint)seed, 0, (World.Ports.FishBehaviour)(byte)behaviours, need, 0, tension));
+        _source.Cast(0, new Calrivan.World.Ports.FishSetup((uint)seed, 0, (Calrivan.World.Ports.FishBehaviour)(byte)behaviours, need, 0, tension));
 
     public void ToBite(int ms) => _source.NowMs = _source.Line.BiteMs(_source.NowMs) + ms;
     public void ToBand(int ms) => _source.NowMs = _source.Line.NextBandMs(_source.NowMs) + ms;
@@ -87,8 +87,8 @@ public partial class FishProbe : Node
     /// </summary>
     public void AnswerCatch(string fish, int sizeCm, bool perfect) => _source.Answer(new Protocol.FishResultPacket
     {
-        Outcome = World.Ports.FishOutcome.Caught, Grade = World.Ports.ReelGrade.Perfect,
-        Fish = World.Ports.ContentId.Hash(fish), SizeCm = (byte)sizeCm, Perfect = perfect,
+        Outcome = Calrivan.World.Ports.FishOutcome.Caught, Grade = Calrivan.World.Ports.ReelGrade.Perfect,
+        Fish = Calrivan.World.Ports.ContentId.Hash(fish), SizeCm = (byte)sizeCm, Perfect = perfect,
     });
 
     /// <summary>Veggklukka.</summary>

@@ -46,7 +46,7 @@ public partial class GatherProbe : Node
 
     public void Hold(string item, bool held)
     {
-        if (held) _source.Give(item); else _source.Take(item);
+        if (held) _source.Give(item, 1); else _source.Take(item);
     }
 
     public string State() => _part.StateText();

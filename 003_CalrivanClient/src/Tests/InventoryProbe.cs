@@ -9,6 +9,8 @@ using Calrivan.Client.Ui.Inventory;
 using Calrivan.Client.Ui.Items;
 using Calrivan.Protocol;
 using Calrivan.World.Ports;
+using ItemKind = Calrivan.Client.Ui.Items.ItemKind;
+using ItemRarity = Calrivan.Client.Ui.Items.ItemRarity;
 
 namespace Calrivan.Client.Tests;
 

@@ -171,11 +171,7 @@ public partial class MapProbe : Node
             _party.AddRange(_net.Party);                                           // the host's own relayed members
             foreach (var o in _offsets)                                            // plus ours, stamped with the same cave
             {
-                var m = o;
-                m.X = SelfX + o.X;
-                m.Y = SelfY + o.Y;
-                m.CaveKey = CaveKey;
-                _party.Add(m);
+                _party.Add(o with { X = SelfX + o.X, Y = SelfY + o.Y, CaveKey = CaveKey });
             }
         }
     }

@@ -54,17 +54,17 @@ public partial class RunesProbe : Node
     /// model with one rune in the bag.
     /// </summary>
     private RuneBenchModel Bench(ItemSlot weapon) =>
-        weapon == ItemSlot.Weapon
-            ? new(ItemSlot.Weapon, 99, "item.base.sword", "base:sword_shield", 2,
-                new() { _mendIn
+        weapon == ItemSlot.MainHand
+            ? new(ItemSlot.MainHand, 99, "item.base.sword", "base:sword_shield", 2,
+                new List<BenchSocket> { _mendIn
                     ? new BenchSocket(0, 2, "item.base.rune_ember_mend", 40)
                     : new BenchSocket(0, 0, "", 0),
                     new BenchSocket(1, 0, "", 0) },
-                new() { new BenchRune(4, 1, "item.base.rune_brand_strike", 50, true, ""),
+                new List<BenchRune> { new BenchRune(4, 1, "item.base.rune_brand_strike", 50, true, ""),
                     new BenchRune(2, 3, "item.base.rune_kindling_cleave", 60, false, "base:two_handed") },
                 40, 1)
             : new(weapon, 0, "", null, 0,
-                new(), new() { new BenchRune(4, 1, "item.base.rune_brand_strike", 50, false, "base:sword_shield") },
+                new List<BenchSocket>(), new List<BenchRune> { new BenchRune(4, 1, "item.base.rune_brand_strike", 50, false, "base:sword_shield") },
                 40, 1);
 
     /// <summary>fixture with its mend rune worn (default) or loose, for the retract drill.</summary>

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Godot;
 using Calrivan.Client.Net.Views;
 using Calrivan.Client.World;

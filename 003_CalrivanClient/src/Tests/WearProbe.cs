@@ -1,3 +1,4 @@
+using System.Linq;
 using Godot;
 
 using Calrivan.Client.Shell.Runtime;

@@ -31,7 +31,8 @@ namespace Calrivan.Client.Ui.Admin
         readonly Label _answer;
         readonly List<Button> _tabs = new();
         readonly List<Control> _pages = new();
-        readonly OptionButton _skill, _item, _count, _place, _monster, _tier;
+        readonly OptionButton _skill, _item, _place, _monster, _tier;
+        readonly SpinBox _count;
         AdminChoice[] _skills = Array.Empty<AdminChoice>();
         AdminChoice[] _monsters = Array.Empty<AdminChoice>();
         AdminChoice[] _items = Array.Empty<AdminChoice>();

@@ -108,7 +108,7 @@ public sealed class BankPart : ILaunchPart
     {
         var window = new BankWindow(model, _text!, _input!, ItemIconAtlas.Shipped);
         Window = window;
-        _windows!.SpawnContent(window, movable: true).Closing += () =>
+        _windows!.SpawnContent(window).Closing += () =>
         {
             // A newer window may already have replaced this one; only clear the field if it still
             // points here.

@@ -327,7 +327,7 @@ public partial class BankWindow : WindowContent
             Tooltip.HideTip();
             return;
         }
-        ItemTooltipInfo built = ItemTooltipInfo.Shipped.Add(
+        var built = ItemTooltipInfo.Shipped.Add(
             ItemTooltipRows.Build(view, null, _text), view, _text);
         Tooltip.Show(built, slot.GetGlobalRect(),
             Host.Icons?.For(view, 128, out _));

@@ -7,10 +7,6 @@ using Calrivan.World.Ports;
 
 namespace Calrivan.Client.Ui.Board;
 
-/// <summary>What a slot offers the walker: nothing (posted by others, filled,
-/// closed), take, or turn in.</summary>
-public enum BoardAction { None, Take, TurnIn }
-
 /// <summary>
 /// One posted contract, fully resolved — text, announced wages, the action
 /// it offers — for the board's cards. The view renders these; it never

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Calrivan.Client.Localization.Contracts;
 using Calrivan.Client.UiShell.Menus;
 using Calrivan.Protocol;

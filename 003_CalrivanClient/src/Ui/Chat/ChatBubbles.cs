@@ -79,7 +79,7 @@ public partial class ChatBubbles : Node
             _bubbles[0].Tip.Remove();
             _bubbles.RemoveAt(0);
         }
-        IWorldTooltip tip = _tooltips.Create(here + Vector3.Up * (HeadHeight + Lift(entity)), text, unified: false, opaque: false);
+        IWorldTooltip tip = _tooltips.Create(here + Vector3.Up * (HeadHeight + Lift(entity)), text);
         _bubbles.Add(new Bubble(entity, tip, until));
     }
 

@@ -1,7 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 using Godot;
 using Calrivan.Client.Ui.Login;
-using Calrivan.Client.Ui.Theme;
 using Calrivan.Client;
 using Calrivan.Client.Localization.Contracts;
 using Calrivan.Client.Settings.Contracts;

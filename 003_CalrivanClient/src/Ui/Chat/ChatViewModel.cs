@@ -151,10 +151,10 @@ public sealed class ChatViewModel
             {
                 case "/s":
                     SetChannel(ChatChannel.Say);
-                    return rest.Length > 0 ? Source.Send(ChatOp.Say, rest) : 0;
+                    return rest.Length > 0 ? Source.Send(ChatOp.Say, rest) : (ushort)0;
                 case "/p":
                     SetChannel(ChatChannel.Party);
-                    return rest.Length > 0 ? Source.Send(ChatOp.Party, rest) : 0;
+                    return rest.Length > 0 ? Source.Send(ChatOp.Party, rest) : (ushort)0;
                 case "/w":
                 {
                     string body = rest.TrimStart();
@@ -166,7 +166,7 @@ public sealed class ChatViewModel
                     SetChannel(ChatChannel.Whisper, target);
                     // "/w Ann hello there" whispers "hello there" to Ann, while "/w Ann" only
                     // switches the channel.
-                    return gap < 0 ? 0 : Source.Send(ChatOp.Whisper, body[(gap + 1)..], target);
+                    return gap < 0 ? (ushort)0 : Source.Send(ChatOp.Whisper, body[(gap + 1)..], target);
                 }
                 case "/invite":
                     // Explicit: a name in chat says who to reach, so it never
@@ -178,7 +178,7 @@ public sealed class ChatViewModel
                     // With no last whisperer the channel stays, but any text is still sent with an
                     // empty target.
                     if (to.Length > 0) SetChannel(ChatChannel.Whisper, to);
-                    return rest.Length == 0 ? 0
+                    return rest.Length == 0 ? (ushort)0
                         : Source.Send(ChatOp.Whisper, rest, to);
                 }
                 // anything else starting with a slash is ordinary speech

@@ -93,7 +93,7 @@ public sealed class NetChatSource : IChatSource
     public ushort Invite(uint entity, string name) =>
         Current is { } c
             ? entity != uint.MaxValue ? c.InviteToParty(entity) : c.InviteToParty(name)
-            : 0;
+            : (ushort)0;
 
     public ushort Report(ulong characterId, PlayerReportReason reason) =>
         Current?.ReportPlayer(characterId, reason) ?? (ushort)0;

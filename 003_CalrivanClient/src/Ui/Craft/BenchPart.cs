@@ -174,7 +174,7 @@ public sealed class BenchPart : ILaunchPart
         RecipeBook book = new(Source, _text, _input);
         Book = book;
         // The check stops a late close of an older book from clearing a newer one.
-        _windows.SpawnContent(book, startLocked: true).Closing += () =>
+        _windows.SpawnContent(book).Closing += () =>
         {
             if (ReferenceEquals(Book, book))
             {
@@ -199,7 +199,7 @@ public sealed class BenchPart : ILaunchPart
 
         WorkWindow work = new(Source, _text, _windows, _input, settings: _settings);
         Work = work;
-        _windows.SpawnContent(work, startLocked: true).Closing += () =>
+        _windows.SpawnContent(work).Closing += () =>
         {
             if (ReferenceEquals(Work, work))
             {
@@ -225,7 +225,7 @@ public sealed class BenchPart : ILaunchPart
 
         RendererWindow window = new(Source, npc, _text, _input);
         Renderer = window;
-        _windows.SpawnContent(window, startLocked: true).Closing += () =>
+        _windows.SpawnContent(window).Closing += () =>
         {
             if (ReferenceEquals(Renderer, window))
             {

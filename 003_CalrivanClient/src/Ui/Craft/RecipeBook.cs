@@ -376,7 +376,7 @@ public partial class RecipeBook : WindowContent
     var skill = r.SkillHash;
     // A level below 1 counts as 1, so a level-1 recipe never blocks on skill.
     var level = _source.Skills.FirstOrDefault(s => s.Skill == skill).Level;
-    if (Math.Max(1, level) < r.Level) return "ui.recipes.need_level";
+    if (Math.Max(1, (int)level) < r.Level) return "ui.recipes.need_level";
     // A work recipe checks its inputs once; a batch checks them times the count. Two of an input
     // over a count of 5 needs 10 held.
     var times = r.Kind == CraftKind.Batch ? count : 1;

@@ -451,7 +451,7 @@ public partial class WorkWindow : WindowContent
             if (IsInsideTree()) Leave.CallDeferred(Control.MethodName.GrabFocus);
         };
         PendingConfirm = dialog;
-        _windows.SpawnContent(dialog, root: true);
+        _windows.SpawnContent(dialog);
     }
 
     // What a broken sit costs: the recipe's base inputs.

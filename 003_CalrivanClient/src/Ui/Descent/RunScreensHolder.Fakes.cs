@@ -58,8 +58,8 @@ public partial class RunScreensHolder : Control
         var packet = new ObjectivePacket
         {
             Kind = (ObjectiveKind)(byte)kind, Progress = (byte)progress, Total = (byte)total,
-            StartTick = 0, ParTicks = (uint)(parS * RunRules.TicksPerSecond),
-            CreepFromTick = (uint)((parS + 60) * RunRules.TicksPerSecond), PingCount = 2,
+            StartTick = 0, ParTicks = (uint)(parS * Obririx.Sim.Kernel.Phases.TicksPerSecond),
+            CreepFromTick = (uint)((parS + 60) * Obririx.Sim.Kernel.Phases.TicksPerSecond), PingCount = 2,
         };
         packet.Pings[0] = new ObjectivePoint(1036000, 1030000);
         packet.Pings[1] = new ObjectivePoint(1004000, 994000);
@@ -113,7 +113,7 @@ public partial class RunScreensHolder : Control
             RiseTicks = 80,
             RiseTick = (uint)(FakeTick - (phase == 0 ? 40 : 200)),
             RadiusMm = 1250,
-            PullTick = (uint)(phase >= 2 ? FakeTick + RunRules.TicksPerSecond * FakePullSeconds : 0),
+            PullTick = (uint)(phase >= 2 ? FakeTick + Obririx.Sim.Kernel.Phases.TicksPerSecond * FakePullSeconds : 0),
             Leader = selfLeads ? self : FakeAlly,
         };
         packet.Stairs[0] = new RunStair(x - FakeStairApartMm, y - FakeStairSouthMm, 2,
@@ -130,7 +130,7 @@ public partial class RunScreensHolder : Control
         })
         {
             packet.Voters[packet.VoterCount++] = new RunStairVoter(peer, (sbyte)fakeChoice, true);
-            if (fakeChoice >= 0) packet.Stairs[fakeChoice].Votes++;
+            if (fakeChoice >= 0) packet.Stairs[fakeChoice] = packet.Stairs[fakeChoice] with { Votes = (byte)(packet.Stairs[fakeChoice].Votes + 1) };
         }
         _part.FakeNames[FakeAlly] = "Rowan";
         _part.FakeNames[FakeIdle] = "Wren";
@@ -141,8 +141,8 @@ public partial class RunScreensHolder : Control
 
     public void FakeEnd(int outcome, int depth, int earned)
         => _part.ShowEnd(new RunEndView(
-            (RunOutcome)(byte)outcome, Act: 1, DeepestDepth: depth, DepthTotal: 5,
-            Earned: earned));
+            (RunOutcome)(byte)outcome, Act: 1, Depth: depth, LastDepth: 5,
+            EmbersEarned: earned));
 
     public void OpenCamp() => _part.OpenCamp();
 

@@ -8,6 +8,7 @@ using Calrivan.Protocol;
 using Calrivan.Client.Ui.Descent.Model;
 using Calrivan.Client.Ui.Party;
 using ReadyAnswer = Calrivan.Client.Ui.Party.ReadyAnswer;
+using PartyFrame = Calrivan.ClientCore.PartyFrame;
 
 namespace Calrivan.Client.Ui.Entry;
 

@@ -317,7 +317,7 @@ public sealed class EntryPart : ILaunchPart
     {
         var current = Model.Current;
         // With no check, or an active one, the outcome timer is reset.
-        if (current == null || current.Outcome == ReadyCheckOutcome.Active)
+        if (current == null || current.Outcome == ReadyOutcome.Open)
         {
             _endedAtMs = -1;
             return;

@@ -97,7 +97,7 @@ public sealed class FishLogPart : ILaunchPart
         // Record the count at open, so Tick does not rebuild the lines just built from the same
         // data.
         _logsSeen = _host?.Client?.FishLogs ?? 0;
-        _windows.SpawnContent(window, follow: true).Closing += () =>
+        _windows.SpawnContent(window).Closing += () =>
         {
             // Only clear Window if it is still this one, so a late Closing from an older window
             // cannot null a newer one.
@@ -229,7 +229,7 @@ public sealed class RecordsBoardPart : ILaunchPart
         var window = new RecordsBoardWindow(board, _text);
         window.Closed += () => window.Frame?.Close();
         Window = window;
-        _windows.SpawnContent(window, follow: true).Closing += () =>
+        _windows.SpawnContent(window).Closing += () =>
         {
             if (ReferenceEquals(Window, window)) Window = null;
             // Closing drops the client's board and the test packet, so the next Tick sees no

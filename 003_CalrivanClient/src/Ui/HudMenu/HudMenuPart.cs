@@ -3,6 +3,7 @@ using Calrivan.Client.Shell.Contracts;
 using Calrivan.Client.Ui.Character;
 using Calrivan.Client.Ui.Map;
 using Calrivan.Client.UiShell.Windows;
+using Calrivan.Client.Settings.Contracts;
 
 namespace Calrivan.Client.Ui.HudMenu;
 
@@ -50,7 +51,9 @@ public sealed class HudMenuPart : ILaunchPart
         holder.SetAnchorsPreset(Control.LayoutPreset.FullRect);
         _canvas.AddChild(holder);
 
-        Level = new LevelBadge(() => Source?.Stats, text.Get);
+        // The XP bar runs under the quick slots, as wide as their row.
+        Level = new LevelBadge(() => Source?.Stats, text.Get,
+            QuickUse.QuickSlotBar.Well * QuickUse.QuickSlotSet.Count + QuickUse.QuickSlotBar.Gap * (QuickUse.QuickSlotSet.Count - 1));
         holder.AddChild(Level);
 
         Row = new HudMenuRow(Entries(text), id => Run(id, keys), id => KeyLabel(context.Keys, id));
@@ -69,27 +72,27 @@ public sealed class HudMenuPart : ILaunchPart
     private static HudMenuEntry[] Entries(Localization.Contracts.ILocalizer t) =>
     [
         // The bag, drawn as a stitched pouch: cord loop above, flat body.
-        new("Bag", UiActionIds.InterfaceInventory,
+        new("Bag", ActionIds.InterfaceInventory,
             "M8 9V7c0-2.2 1.8-4 4-4s4 1.8 4 4v2M5 9h14l-1 11H6z",
             t.Get("ui.inventory.title"), t.Get("ui.hudmenu.bag")),
-        new("Character", UiActionIds.InterfaceCharacter,
+        new("Character", ActionIds.InterfaceCharacter,
             "O12 7.5 3.5 M5 20c1-4 4-6 7-6s6 2 7 6",
             t.Get("ui.character.title"), t.Get("ui.hudmenu.character")),
         // A sapling: trunk, forking branches, three crown leaves.
-        new("Talents", UiActionIds.InterfaceTalents,
+        new("Talents", ActionIds.InterfaceTalents,
             "M12 21v-8M12 13L7.5 8.5M12 13l4.5-4.5M12 13V6 " +
             "O6.5 7.5 2 O17.5 7.5 2 O12 4 2",
             t.Get("ui.hudmenu.talents"), t.Get("ui.hudmenu.talents_line")),
         // A scroll: rolled top and bottom, two text lines.
-        new("Quests", UiActionIds.InterfaceQuests,
+        new("Quests", ActionIds.InterfaceQuests,
             "M8 4h10v13c0 1.7 1.3 3 3 3H9c-1.7 0-3-1.3-3-3V6C6 4.9 5.1 4 4 4h4M10 9h5M10 13h5",
             t.Get("ui.quests.title"), t.Get("ui.hudmenu.quests")),
         new("Skills", "", "M13 4l7 7-3 3-7-7zM11.5 8.5L4 16l4 4 7.5-7.5",
             t.Get("ui.hudmenu.skills"), t.Get("ui.hudmenu.skills_soon")),
-        new("Runes", UiActionIds.InterfaceRuneBench,
+        new("Runes", ActionIds.InterfaceRuneBench,
             "M12 3l8 5v8l-8 5-8-5V8zM12 8v8M9 10l3 2 3-2",
             t.Get("ui.runes.menu"), t.Get("ui.hudmenu.runes")),
-        new("Social", UiActionIds.InterfaceParty,
+        new("Social", ActionIds.InterfaceParty,
             "O9 8 3 M3 19c.8-3.2 3.2-5 6-5s5.2 1.8 6 5 O17 9 2.5 " +
             "M16.5 14c2.3 0 4 1.5 4.5 4",
             t.Get("ui.hudmenu.social"), t.Get("ui.hudmenu.social_line")),
@@ -108,7 +111,7 @@ public sealed class HudMenuPart : ILaunchPart
 
     /// <summary>Unbound hotkeys show "".</summary>
     private static string KeyLabel(Settings.Contracts.IKeyMappingRegistry keys, string id) =>
-        keys.KeyDisplayName(id == MenuAction ? UiActionIds.GeneralCancel : id) switch
+        keys.KeyDisplayName(id == MenuAction ? ActionIds.GeneralCancel : id) switch
             { "Escape" => "Esc", "None" => "", var s => s };
 
     /// <summary>Per-frame: swap key glyphs on the last-active device, and stack
@@ -122,7 +125,7 @@ public sealed class HudMenuPart : ILaunchPart
         if (pad != _pad || Engine.GetProcessFrames() % 30 == 0) { Row.Refresh(pad); }
         _pad = pad;
 
-        Hud.HudDock.ShrinkCorner(Row, fromRight: true, fromTop: false);
+        Hud.HudDock.ShrinkCorner(Row, true, false);
         float vp = Row.GetViewportRect().Size.Y;
 
         // Hub stacks at the bottom edge.

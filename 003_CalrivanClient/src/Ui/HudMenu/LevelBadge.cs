@@ -183,6 +183,25 @@ public partial class LevelBadge : Control
     private float Glow => _flash <= 0 ? 0 : Mathf.Sin(Mathf.Pi * Mathf.Min(1, (FlashS - _flash) / 0.35f)) * 0.5f
         + _flash / FlashS * 0.5f;
 
+    /// <summary>The badge: a dark disc in a gold ring with the level in its middle, haloed by
+    /// <see cref="Glow"/> while a level-up flashes.</summary>
+    private void DrawBadge()
+    {
+        var centre = _badge.Size / 2;
+        float radius = Badge / 2;
+        if (Glow > 0)
+            _badge.DrawCircle(centre, radius + 4 * Glow, new Color(Gold, 0.5f * Glow));
+        _badge.DrawCircle(centre, radius, BadgeFill);
+        _badge.DrawArc(centre, radius - 1, 0, Mathf.Tau, 48, GoldRim, 2, true);
+        if (_level <= 0) return;
+        var font = _badge.GetThemeDefaultFont();
+        const int size = 15;
+        string text = _level.ToString(CultureInfo.InvariantCulture);
+        float width = font.GetStringSize(text, HorizontalAlignment.Left, -1, size).X;
+        _badge.DrawString(font, new Vector2(centre.X - width / 2, centre.Y + size * 0.35f), text,
+            HorizontalAlignment.Left, -1, size, Gold);
+    }
+
     /// <summary>The bar: the dock's dark plate, the green fill (gold while a level-up flashes)
     /// and nine ticks marking the tenths.</summary>
     private void DrawBar()

@@ -195,7 +195,7 @@ public partial class DollView : Control
         // With no Hand source the default intent is all false, leaving the sword and shield.
         DollHand hand = Hand?.Invoke() ?? default;
         _shownHand = hand;
-        _bow?.Update(hand.Bow);
+        _bow?.Update(hand.Bow, false, 0f);
 
         // A bow intent suppresses both, and a model that failed to load is never shown.
         bool greataxe = hand.TwoHanded && !hand.Bow && _greataxe is not null;
@@ -338,7 +338,7 @@ public partial class DollView : Control
         }
 
         // A new rig for each actor, since the old one was built against the freed actor.
-        _bow = new BowRig(_actor, kit, idleMode: false);
+        _bow = new BowRig(_actor, kit, false);
 
         // Freckles only where the look has them.
         _actor.ShowParts("freckles", look.Freckles != 0);

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Calrivan.Client.Ui.Items;
 
@@ -182,7 +185,7 @@ public sealed class InventoryViewModel : ISlotModel
     /// Item-page action state: the affordances follow the item, and each
     /// row says whether it is currently available.
     /// </summary>
-    public IReadOnlyList<(string id, string label, bool enabled)> Actions(SlotRef slot)
+    public IReadOnlyList<(string Id, string LabelKey, bool Enabled)> Actions(SlotRef slot)
     {
         var item = At(slot);
         if (item is null) return Array.Empty<(string, string, bool)>();

@@ -10,6 +10,7 @@ using Calrivan.World;
 using Calrivan.World.Ports;
 using ItemKind = Calrivan.Client.Ui.Items.ItemKind;
 using ItemRarity = Calrivan.Client.Ui.Items.ItemRarity;
+using ItemSlot = Calrivan.World.Ports.ItemSlot;
 
 namespace Calrivan.Client.Ui.Inventory;
 
@@ -157,7 +158,7 @@ public sealed class ItemCatalog
         // The property bonus is added to the base gear stats, and the stat rows are rebuilt from
         // the sum so zero totals drop out.
         GearStats total = GearStats.Sum(ref gear, ref bonus);
-        named.Stats = Stats(total);
+        named = named with { Stats = Stats(total) };
         return named;
     }
 
@@ -168,7 +169,7 @@ public sealed class ItemCatalog
         {
             ItemSlot.MainHand => "weapon1",
             ItemSlot.OffHand => "offhand",
-            ItemSlot.TwoHand => "weapon2",
+            ItemSlot.Ranged => "weapon2",
             ItemSlot.Head => "head",
             ItemSlot.Chest => "chest",
             ItemSlot.Legs => "legs",

@@ -9,6 +9,7 @@ using Calrivan.World.Ports;
 using Calrivan.Protocol;
 using System;
 using System.Collections.Generic;
+using ItemRarity = Calrivan.Client.Ui.Items.ItemRarity;
 
 namespace Calrivan.Client.Ui.Inventory
 {

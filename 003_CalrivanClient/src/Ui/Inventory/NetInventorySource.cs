@@ -7,6 +7,7 @@ using Calrivan.Protocol;
 using Calrivan.Client.Ui.Items;
 using Calrivan.Client.Ui.Party;
 using Calrivan.World.Ports;
+using ItemSlot = Calrivan.World.Ports.ItemSlot;
 
 namespace Calrivan.Client.Ui.Inventory;
 
@@ -140,7 +141,7 @@ public sealed class NetInventorySource : IInventorySource, IPolledSource, IHando
         return seq != 0 ? MoveResult.Accepted : MoveResult.Reject("ui.reject.empty");
     }
 
-    public IReadOnlyList<(string Id, string Name)> GiveTargets(SlotRef slot)
+    public IReadOnlyList<(string, string)> GiveTargets(SlotRef slot)
     {
         var c = _client();
         if (c == null || slot.Container != "bag") return Array.Empty<(string, string)>();

@@ -1,3 +1,5 @@
+using System;
+
 namespace Calrivan.Client.Ui.Items;
 
 /// <summary>A named stat value of an item.</summary>

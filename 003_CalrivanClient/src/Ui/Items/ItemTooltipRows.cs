@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Calrivan.Client.Data.Items;
 using Calrivan.Client.Localization;
 using Calrivan.Client.Localization.Contracts;
 
@@ -23,33 +22,6 @@ public sealed record TooltipRow(
     /// none.</summary>
     string Cue = "",
     string CueToken = "ink-muted");
-
-/// <summary>The row kinds of a tooltip.</summary>
-public enum TooltipRowKind
-{
-    /// <summary>The item's name (headline).</summary>
-    Title,
-
-    /// <summary>Its band, path and rarity.</summary>
-    Subtitle,
-
-    /// <summary>A stat with its signed compared delta.</summary>
-    Stat,
-
-    /// <summary>The use text, for a consumable.</summary>
-    Use,
-
-    /// <summary>A full-width heading (ui.md:1224 — the Runes
-    /// section heading inside the Gear description block).</summary>
-    Section,
-
-    /// <summary>A free-text line — a rune gem inside its socket, an
-    /// empty slot, and the other gear notes (ui.md:1222-1231).</summary>
-    Note,
-
-    /// <summary>A price.</summary>
-    Price,
-}
 
 /// <summary>The rows of the one description block for any item a player
 /// can look at (ui.md:1318-1323): the name, the band or rarity tag with

@@ -78,8 +78,9 @@ public partial class CharacterSelect : MenuPanel
         _create.Pressed += () => { if (!_busy) CreatePressed?.Invoke(); };
         Body.AddChild(_create);
 
-        _places = AddText("Places", "", focusable: true);
-        _detail = AddText("Detail", "", focusable: false);
+        _places = AddText("Places", "");
+        _places.FocusMode = FocusModeEnum.All;
+        _detail = AddText("Detail", "");
 
         _deleteBox = new VBoxContainer { Name = "DeleteBox", Visible = false };
         _deleteLine = new Label { Name = "DeleteLine" };
@@ -88,9 +89,9 @@ public partial class CharacterSelect : MenuPanel
         _deleteName.TextChanged += _ => SyncDelete();
         _deleteBox.AddChild(_deleteName);
 
-        // The keyboard writes into the name field this step reads, and confirm submits the delete.
+        // The keyboard writes into the name field this step reads.
         DeleteKeyboard = new PadKeyboard("DeleteKeyboard", "abcdefghijklmnopqrstuvwxyzåäöéü-", _deleteName,
-            _ => SyncDelete(), submitOnConfirm: true, submitLabel: text.Get(DeleteText), spaceLabel: text.Get("Space"));
+            _ => SyncDelete(), names: true, text.Get(DeleteText), text.Get("Space"));
         _deleteBox.AddChild(DeleteKeyboard);
         HBoxContainer choice = new HBoxContainer { Name = "DeleteButtons" };
         Button keep = new Button { Name = Keep, Text = text.Get(Keep), ThemeTypeVariation = "SecondaryButton" };
@@ -102,8 +103,9 @@ public partial class CharacterSelect : MenuPanel
         _deleteBox.AddChild(choice);
         Body.AddChild(_deleteBox);
 
-        _status = AddText("Status", "", focusable: true);
-        DeleteButton = AddButton("Delete", text.Get(DeleteText), () => ShowDelete(true), confirm: false);
+        _status = AddText("Status", "");
+        _status.FocusMode = FocusModeEnum.All;
+        DeleteButton = AddButton("Delete", text.Get(DeleteText), () => ShowDelete(true));
         EnterButton = AddButton("Enter", text.Get(Enter), ConfirmEnter);
 
         Sync();

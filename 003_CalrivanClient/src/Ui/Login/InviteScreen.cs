@@ -22,7 +22,7 @@ namespace Calrivan.Client.Ui.Login
             _text = text;
             WidthSteps = 16;
 
-            AddText("Intro", text.Get("This server needs an invite. Paste the code the owner gave you, or type it. It makes a key for this computer; your invite is personal."), wrap: true);
+            AddText("Intro", text.Get("This server needs an invite. Paste the code the owner gave you, or type it. It makes a key for this computer; your invite is personal."));
 
             Body.AddChild(new Label { Text = text.Get("Invite code"), ThemeTypeVariation = "LabelMuted" });
             var row = new HBoxContainer { Name = "CodeRow" };
@@ -38,11 +38,11 @@ namespace Calrivan.Client.Ui.Login
             Body.AddChild(row);
 
             // Crockford's base32 alphabet, with the dash.
-            Keyboard = new PadKeyboard("Keyboard", "0123456789ABCDEFGHJKMNPQRSTVWXYZ-", _code, _ => Sync(), accent: false, text.Get("Delete"), "", cyrillic: false);
+            Keyboard = new PadKeyboard("Keyboard", "0123456789ABCDEFGHJKMNPQRSTVWXYZ-", _code, _ => Sync(), names: false, text.Get("Delete"), "", space: false);
             Body.AddChild(Keyboard);
 
-            _hint = AddText("Hint", "", wrap: true);
-            _server = AddText("Server", "", wrap: true);
+            _hint = AddText("Hint", "");
+            _server = AddText("Server", "");
             RedeemButton = AddButton("Redeem", text.Get("Redeem"), Confirm, primary: true);
             // An empty code starts with Redeem disabled and no hint.
             Sync();

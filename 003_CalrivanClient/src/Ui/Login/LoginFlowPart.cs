@@ -155,10 +155,10 @@ namespace Calrivan.Client.Ui.Login
         {
             // Only one picker is open at a time; a second Create press does nothing.
             if (Create != null) return;
-            var appearance = new Look.LookPicker(_text!, LookChoice.Default, editPlayer: false, enterName: true);
+            var appearance = new Look.LookPicker(_text!, LookChoice.Default, beforeJoin: false, create: true);
             var keyboard = new PadKeyboard("NameKeyboard", "abcdefghijklmnopqrstuvwxyz\u00E5\u00E4\u00F6\u00E9\u00FC-",
-                appearance.NicknameField, appearance.NicknameTyped, accent: true,
-                _text!.Get("Delete"), _text!.Get("Space"), cyrillic: false);
+                appearance.NicknameField, appearance.NicknameTyped, names: true,
+                _text!.Get("Delete"), _text!.Get("Space"), space: false);
             appearance.NameSlot.AddChild(keyboard);
             appearance.Confirmed += look =>
             {

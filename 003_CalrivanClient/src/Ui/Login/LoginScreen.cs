@@ -21,9 +21,10 @@ namespace Calrivan.Client.Ui.Login
             // 0 means no key file for this address.
             AddText("Key", keyId != 0
                 ? text.Get("Key {0} on this computer.", keyId)
-                : text.Get("Logging in with your Steam account."), wrap: true);
+                : text.Get("Logging in with your Steam account."));
             // No wrap, so the server line stays on one row.
-            _server = AddText("Server", "", wrap: false);
+            _server = AddText("Server", "");
+            _server.AutowrapMode = TextServer.AutowrapMode.Off;
 
             AddButton("UseInvite", text.Get("Use an invite code"), () => InviteWanted?.Invoke());
             LogInButton = AddButton("LogIn", text.Get("Log in"), () => LogInPressed?.Invoke(), primary: true);

@@ -1,3 +1,4 @@
+using System;
 using Godot;
 using Calrivan.Client.Settings.Contracts;
 using Calrivan.Client.UiShell.Windows;
@@ -46,9 +47,9 @@ public partial class PadKeyboard : GridContainer
         }
         if (_space)
         {
-            var space = new Button { Name = "Space", Text = spaceText, ThemeTypeVariation = "SecondaryButton" };
-            space.Pressed += () => Type(' ');
-            AddChild(space);
+            var spaceKey = new Button { Name = "Space", Text = spaceText, ThemeTypeVariation = "SecondaryButton" };
+            spaceKey.Pressed += () => Type(' ');
+            AddChild(spaceKey);
         }
         var delete = new Button { Name = "Delete", Text = deleteText, ThemeTypeVariation = "SecondaryButton" };
         delete.Pressed += Backspace;

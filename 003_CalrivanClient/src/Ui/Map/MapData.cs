@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using Godot;
 using Calrivan.Client.Instance;
 using Calrivan.Client.Ui.Map.Model;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Godot;
 using Calrivan.Client.Ui.Map.Model;
 

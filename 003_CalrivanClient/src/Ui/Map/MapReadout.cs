@@ -3,7 +3,6 @@ using Calrivan.Client.Cave;
 using Calrivan.Protocol;
 using Calrivan.World.Ports;
 using Calrivan.Client.Ui.Party;
-using Calrivan.Client.Ui.State;
 using Godot;
 
 namespace Calrivan.Client.Ui.Map;

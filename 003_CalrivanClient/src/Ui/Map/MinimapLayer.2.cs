@@ -87,6 +87,20 @@ public partial class MinimapLayer
         }
 
 
+        /// <summary>One marker: a dot in its kind's ink, ringed in the outline ink; sizes in face px.</summary>
+        void DrawMarker(Vector2 at, MapMarkerKind kind, float px)
+        {
+            var (ink, radius) = kind switch
+            {
+                MapMarkerKind.Hearth or MapMarkerKind.RestHearth => (Minimap.HearthInk, 4f),
+                MapMarkerKind.DungeonDoor or MapMarkerKind.Exit or MapMarkerKind.CaveMouth => (Minimap.DoorInk, 4f),
+                MapMarkerKind.Lantern => (Minimap.LanternInk, 3f),
+                _ => (Minimap.BuildingInk, 3f),
+            };
+            DrawCircle(at, radius * px, ink);
+            DrawArc(at, radius * px, 0, Mathf.Tau, 16, PlayerHud.Outline, px, true);
+        }
+
         /// <summary>A point shows when it lies on the shared floor 0 or on the current floor.</summary>
         bool OnFloor(MapFeatures f, MapVec p) { var (x, y) = f.ToServer(p); var fl = f.FloorAt(x, y); return fl == 0 || fl == _floor; }
 

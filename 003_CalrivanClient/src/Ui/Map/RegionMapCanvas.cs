@@ -141,6 +141,10 @@ public partial class RegionMapCanvas : Control
 
     public bool IsFound(MapPlace p) => RevealAll || (IsLive(p) && IsKnown(PlaceCell(p)));
 
+    /// <summary>Whether a place stands on the chart now: one with no live key always does, one
+    /// with a live key only while the live zone resolves it.</summary>
+    public bool IsLive(MapPlace p) => p.Live.Length == 0 || LiveCell(p) is not null;
+
     public void ClearHot()
     {
         if (Hot is null) return;
@@ -203,7 +207,7 @@ public partial class RegionMapCanvas : Control
         var z = Zone;
         // An empty live key means the saved cell is used.
         if (z is null || p.Live.Length == 0) return null;
-        if (p.Live == LiveHearth) return RegionZone.Near(z.Hearths, p.Cell);
+        if (p.Live == LiveHearth) return RegionZone.Near(z.Hearths, p.Cell, SnapCells);
         // The door key is hashed after the prefix is stripped. The cave key is passed as is.
         if (p.Live.StartsWith(LiveDoor, StringComparison.Ordinal)) return z.DoorOf(Calrivan.World.Ports.ContentId.Hash(p.Live[LiveDoor.Length..]));
         if (p.Live.StartsWith(LiveCave, StringComparison.Ordinal)) return z.MouthOf(p.Live[LiveCave.Length..]);
@@ -363,7 +367,7 @@ public partial class RegionMapCanvas : Control
                 var colour = MapIcons.MateColours[n++ % MapIcons.MateColours.Length];
                 if (mate.Cell is { } c)
                     MapIcons.Mate(this, ToPx(c), mate.Name, colour, scale, font,
-                                  _map.Colour("ink"), showName: true);
+                                  _map.Colour("ink"), label: true);
             }
         }
         // Field markers: the quest stone first, the go-to diamond over it

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using Calrivan.Client.Localization.Contracts;
 using Calrivan.Client.Ui.Map.Model;
 
 namespace Calrivan.Client.Ui.Map;

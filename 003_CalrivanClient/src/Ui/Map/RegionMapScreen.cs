@@ -46,6 +46,17 @@ public partial class RegionMapScreen : Control
         _map = map;
         _text = text;
         _axes = [];
+        Canvas = new RegionMapCanvas(map) { Text = text };
+        Canvas.HotChanged += ShowTip;
+        _frame = new PanelContainer { Name = "Frame" };
+        _side = new VBoxContainer { Name = "Side" };
+        _where = new Label { Name = "Where" };
+        _progressText = new Label { Name = "Progress" };
+        _progress = new ProgressBar { Name = "ProgressBar", ShowPercentage = false };
+        _party = new VBoxContainer { Name = "Party" };
+        _hints = new Label { Name = "Hints" };
+        _tip = new PanelContainer { Name = "Tip", Visible = false, MouseFilter = MouseFilterEnum.Ignore };
+        _tipText = new Label { Name = "TipText" };
         // The countable places are taken once here, so the discovered total stays fixed for this
         // window's life.
         _counted = [.. MapCountable(map)];
@@ -166,6 +177,11 @@ public partial class RegionMapScreen : Control
         _tip.AddChild(_tipText);
         AddChild(_tip);
     }
+
+    /// <summary>The places the discovered count runs over: every place the chart pins, which
+    /// leaves out the town (it shows through its buildings).</summary>
+    private static IEnumerable<MapPlace> MapCountable(RegionLayout map) =>
+        map.Places.Where(p => p.Kind != "town");
 
     private VBoxContainer Panel(string name)
     {

@@ -208,6 +208,16 @@ public sealed partial class OnboardingPart : ILaunchPart
         }
     }
 
+    /// <summary>What the hints watch: the test's fake signals, else the live client's down flag,
+    /// loot grants and open vendor.</summary>
+    private OnboardingSignals Signals(bool inWorld)
+    {
+        if (FakeSignals is { } fake)
+            return fake;
+        GameClient? c = _host?.Client;
+        return new OnboardingSignals(inWorld, c?.OwnDown ?? false, c?.LootGrants ?? 0, c?.Vendor is not null);
+    }
+
     /// <summary>A couple of field names for tests; deeper state isn't worth poking from outside.</summary>
     public string Probe() =>
         $"card={Card?.Visible ?? false} prompt='{Card?.PromptText}' objective='{(Objective is { Visible: true } o ? o.Text : "")}' " +

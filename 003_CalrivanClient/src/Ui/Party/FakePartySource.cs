@@ -222,7 +222,7 @@ public sealed class FakePartySource : IPartySource, IPolledSource
         // decline ends the check at once; Completed needs every member, self included.
         var answers = _members.Select(m => _answers.GetValueOrDefault(m.Id, ReadyAnswer.Pending)).ToArray();
         var outcome = answers.Contains(ReadyAnswer.Declined) ? ReadyOutcome.Declined
-            : answers.All(a => a == ReadyAnswer.Accepted) ? ReadyOutcome.Completed
+            : answers.All(a => a == ReadyAnswer.Accepted) ? ReadyOutcome.AllReady
             : NowMs >= _check!.DeadlineMs ? ReadyOutcome.TimedOut
             : ReadyOutcome.Open;
         _check = Build(outcome);

@@ -6,16 +6,6 @@ using Calrivan.Client.UiShell.Layout;
 
 namespace Calrivan.Client.Ui.Party;
 
-/// <summary>One slot a character is wearing, with its name, band and maker
-/// already worked out for the panel to write down.</summary>
-public sealed class InspectPiece
-{
-    public required string SlotKey { get; init; }
-    public required string NameKey { get; init; }
-    public string BandKey { get; init; } = "";
-    public required string MakerName { get; init; }
-}
-
 /// <summary>The gear another character is wearing, one row per slot, with a
 /// button to close it.</summary>
 public partial class GearPanel : VBoxContainer

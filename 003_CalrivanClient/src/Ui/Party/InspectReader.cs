@@ -1,8 +1,11 @@
+using System;
+using System.Collections.Generic;
 using Calrivan.Client.Ui.Inventory;
 using Calrivan.Client.Ui.Items;
 using Calrivan.ClientCore;
 using Calrivan.Protocol;
 using Calrivan.World.Ports;
+using ItemSlot = Calrivan.World.Ports.ItemSlot;
 
 namespace Calrivan.Client.Ui.Party;
 

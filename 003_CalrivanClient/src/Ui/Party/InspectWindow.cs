@@ -1,3 +1,4 @@
+using System;
 using Godot;
 using Calrivan.Client.Localization.Contracts;
 using Calrivan.Client.UiShell.Contracts;

@@ -1,7 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using Calrivan.Client.Net;
-using Calrivan.Client.UiShell.Inventory;
 using Calrivan.Protocol;
 using Calrivan.World.Ports;
 

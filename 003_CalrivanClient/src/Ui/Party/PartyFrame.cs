@@ -61,7 +61,7 @@ public partial class PartyFrame : VBoxContainer
             (row, r) => row.Fill(r));
         // Disposed on leaving the tree, so a stale handler does not run into a freed panel while
         // the model still outlives it.
-        _bindings.On(h => _model.Changed += h, h => _model.Changed -= h, Sync, now: true);
+        _bindings.On(h => _model.Changed += h, h => _model.Changed -= h, Sync, runNow: true);
     }
 
     /// <summary>How many rows the frame has made.</summary>

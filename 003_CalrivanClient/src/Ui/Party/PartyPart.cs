@@ -1,5 +1,4 @@
 using Godot;
-using Calrivan.Client.Input.Contracts;
 using Calrivan.Client.Localization.Contracts;
 using Calrivan.Client.Net;
 using Calrivan.Client.Settings.Contracts;
@@ -98,7 +97,8 @@ public sealed class PartyPart : ILaunchPart
 
         Model = new PartyViewModel(source);
         Model.Changed += OnChanged;
-        Hud = new PartyFrame(Model, _text);
+        // The HUD's member stack is the one frame drawn on its own plate.
+        Hud = new PartyFrame(Model, _text, "PartyFrame", 200f, plated: true);
         _holder.AddChild(Hud);
         Toast = new PartyInviteToast(Model, _text, _settings);
         _canvas.AddChild(Toast);
@@ -168,7 +168,7 @@ public sealed class PartyPart : ILaunchPart
         Model.Poll();
 
         var now = Model.Current;
-        if (now is null || now.Outcome == ReadyCheckOutcome.None)
+        if (now is null || now.Outcome == ReadyOutcome.Open)
         {
             _endedAtMs = -1;
             return;
@@ -197,7 +197,7 @@ public sealed class PartyPart : ILaunchPart
         var r = Model?.Current;
         // A dialog opens only for a check still running (outcome None), and never while one is
         // already open.
-        if (r is null || r.Outcome != ReadyCheckOutcome.None || Dialog is not null ||
+        if (r is null || r.Outcome != ReadyOutcome.Open || Dialog is not null ||
             _windows is null || _text is null) return;
         var dialog = new ReadyCheckDialog(_text, Model);
         Dialog = dialog;

@@ -9,7 +9,6 @@
 // A pure value; the view-model below builds one per member, ≤ 4
 // wide (the run's 4-player cap).
 
-using Calrivan.ClientCore.Source.Party;
 
 namespace Calrivan.Client.Ui.Party;
 

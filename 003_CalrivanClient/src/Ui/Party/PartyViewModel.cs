@@ -20,8 +20,9 @@
 // the source state; rendering paints). Starting the ready check and
 // deciding it are the LEADER's / each member's world action — agency.
 
-using Calrivan.ClientCore.Party;
-using Calrivan.ClientCore.Source.Party;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Calrivan.Client.Ui.Party;
 

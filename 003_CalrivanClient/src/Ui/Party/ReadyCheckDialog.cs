@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Godot;
 using Calrivan.Client.UiShell.Windows;
 using Calrivan.Client.Localization.Contracts;
@@ -94,7 +97,7 @@ public partial class ReadyCheckDialog : WindowContent
     {
         _model.Changed -= Sync;
         // 本机未作答则不进——中途关掉这个窗等同于没接受。
-        if (_model.Current is { Outcome: ReadyOutcome.Pending } check && check.Self is { Answer: ReadyAnswer.Pending })
+        if (_model.Current is { Outcome: ReadyOutcome.Open } check && check.Self is { Answer: ReadyAnswer.Pending })
             _model.Answer(false);
         base.OnClosed();
     }
@@ -135,7 +138,7 @@ public partial class ReadyCheckDialog : WindowContent
 
         // Answering is only possible while there is no outcome and this client has not answered.
         // With no IsSelf member, Self is null and the controls stay off.
-        var pending = check.Outcome == ReadyOutcome.Pending && check.Self is { Answer: ReadyAnswer.Pending };
+        var pending = check.Outcome == ReadyOutcome.Open && check.Self is { Answer: ReadyAnswer.Pending };
         AcceptButton.Disabled = !pending;
         DeclineButton.Disabled = !pending;
         AcceptButton.GetParent<Control>().Visible = pending;
@@ -146,7 +149,7 @@ public partial class ReadyCheckDialog : WindowContent
     private void UpdateCountdown()
     {
         if (_model.Current is not { } check) return;
-        if (check.Outcome != ReadyOutcome.Pending)
+        if (check.Outcome != ReadyOutcome.Open)
         {
             _countdown.Text = OutcomeText(check);
             _bar.Value = 0;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Godot;
 using Calrivan.Client.Localization.Contracts;
 using Calrivan.Client.Net;
@@ -119,7 +121,7 @@ public sealed class QuestLogPart : ILaunchPart
         _seen = -1;
         Refresh();
         // A late close of an older window must not clear a newer one.
-        _windows.SpawnContent(window, null, showFrame: true).Closing += () => { if (Window == window) Window = null; };
+        _windows.SpawnContent(window, null, true).Closing += () => { if (Window == window) Window = null; };
     }
 
     public void Tick()

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Godot;
 using Calrivan.Client.Localization.Contracts;
 using Calrivan.Client.Ui.Inventory;
@@ -606,7 +608,7 @@ public partial class QuestLogWindow : WindowContent
         }
 
         var focused = GetViewport()?.GuiGetFocusOwner() as Button;
-        var focus = focused != null && all.Contains(focused) ? focused.Name : "-";
+        var focus = focused != null && all.Contains(focused) ? focused.Name.ToString() : "-";
         // This looks the pick up among all entries, not only the shown ones. With no entries or no
         // pick it reads "-".
         var shown = _entries is { Count: > 0 } ? new List<QuestEntry>(_entries).Find(e => e.Hash == _picked) : null;

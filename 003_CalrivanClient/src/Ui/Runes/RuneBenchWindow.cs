@@ -9,6 +9,7 @@ using Calrivan.Client.Ui.Items;
 using Calrivan.Client.Ui.Runes.Model;
 using Calrivan.Client.Ui.Vendor.Model;
 using Calrivan.World.Ports;
+using ItemSlot = Calrivan.World.Ports.ItemSlot;
 
 namespace Calrivan.Client.Ui.Runes;
 

@@ -87,7 +87,7 @@ public sealed class StartScreensPart : ILaunchPart
         }
         else
         {
-            title.ShowUpToDate();
+            title.ShowUpToDate(null);
         }
     }
 

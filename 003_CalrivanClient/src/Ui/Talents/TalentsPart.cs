@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.CompilerServices;
 using Godot;
 using Calrivan.Client.Localization.Contracts;
@@ -299,7 +300,7 @@ public sealed class TalentsPart : ILaunchPart
         {
             // A new rejection: its note is folded into the window.
             _rejects = c.TalentRejects;
-            string intent = c.LastTalentReject.Intent;
+            string intent = c.LastTalentReject.Item2;
             _reject = _text.Get(TalentText.RejectKey(intent), intent);
             _signature = 0L;
         }
@@ -329,7 +330,7 @@ public sealed class TalentsPart : ILaunchPart
         if (Test is { } test)
         {
             (TalentStatePacket testState, int level) = test();
-            return TalentsModel.Of(integration, testState, level, _tree);
+            return TalentsModel.Of(integration, testState, level, _tree, 0);
         }
 
         if (_host?.Client is not { } c || c.TalentState is not { } state || !c.HasStats)

@@ -1,7 +1,6 @@
 using Godot;
 using Calrivan.Client.Localization.Contracts;
 using Calrivan.Client.Settings.Contracts;
-using Calrivan.Client.UiShell.Components.Primitives;
 using Calrivan.Client.UiShell.Layout;
 using Calrivan.Client.UiShell.Reactive;
 using Calrivan.Client.UiShell.Theme;

@@ -31,6 +31,9 @@ public sealed partial class NetBankSource : IBankSource
 
     public NetBankSource(Func<GameClient?> client) => _client = client ?? throw new ArgumentNullException(nameof(client));
 
+    /// <summary>Open while a bank packet is held that no local Close has masked.</summary>
+    public bool IsOpen => _packet is not null && !_closedHere;
+
     /// <summary>
     /// Read from the last accepted packet; 0 while closed.
     /// </summary>

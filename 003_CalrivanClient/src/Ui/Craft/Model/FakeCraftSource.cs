@@ -124,7 +124,7 @@ public sealed class FakeCraftSource : ICraftSource
         {
             if (s.Skill == skill)
             {
-                return Math.Max(1, s.Level);
+                return Math.Max(1, (int)s.Level);
             }
         }
         return 1;
@@ -434,7 +434,7 @@ public sealed class FakeCraftSource : ICraftSource
         var b = Bag;
         // Salvage needs a unique instance whose id matches the one the caller saw. A slot that
         // shifted since then is refused rather than salvaging a different item.
-        if (slot < 0 || slot >= b.Count || b[slot] is not { ItemId: var id, Def: var def }
+        if (slot < 0 || slot >= b.Count || b[slot] is not { ItemId: var id and not 0, Def: var def }
             || id == 0 || id != itemId
             || PartRules.SalvageRecipe(_catalog.Recipes, def) is not { } def_)
         {

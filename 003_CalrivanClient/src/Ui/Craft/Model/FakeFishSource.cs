@@ -68,7 +68,7 @@ public sealed class FakeFishSource : IFishSource
     {
         // The cast time is stamped from NowMs before the predictor sees the setup, so its timeline
         // starts at this moment.
-        setup.CastMs = NowMs;
+        setup = setup with { CastMs = NowMs };
         Setup = setup;
         CastSpot = spot;
         // A new cast clears the previous answer and prediction.

@@ -8,6 +8,7 @@ using Calrivan.Client.Ui.Inventory;
 using Calrivan.Client.Ui.Items;
 using Calrivan.World;
 using Calrivan.World.Ports;
+using ItemKind = Calrivan.World.Ports.ItemKind;
 namespace Calrivan.Client.Ui.Craft.Model;
 /// <summary>
 /// Draws "What this item is used for" from the same books the server reads.

@@ -47,6 +47,10 @@ public sealed class NetCraftSource : ICraftSource
         ? SwingMeter.PhaseMs(s.MeterStartMs, c.MeterClock(_now())) : -1;
 
     public long Steps => Live?.WorkStepsReceived ?? 0;
+
+    /// <summary>The kind of the zone node the running meter works, or 0.</summary>
+    public uint MeterKind => Meter is { Running: true } m && _zone() is { } zone && m.Node < zone.Nodes.Length
+        ? zone.Nodes[m.Node].Kind : 0;
     public IReadOnlyList<SkillXpEntry> Skills => Live?.Skills ?? Array.Empty<SkillXpEntry>();
 
     public int Held(uint def)
@@ -136,7 +140,7 @@ public sealed class NetCraftSource : ICraftSource
         => Live?.SendCraftIntent(CraftOp.Start, recipe, count, default, 0L, property) is > 0;
 
     public bool Act(CraftAction action)
-        => Live?.SendCraftIntent(CraftOp.Act, action: action, actionTime: _now()) is > 0;
+        => Live?.SendCraftIntent(CraftOp.Act, action: action, nowMs: _now()) is > 0;
 
     public bool Abandon()
         => Live?.SendCraftIntent(CraftOp.Abandon) is > 0;

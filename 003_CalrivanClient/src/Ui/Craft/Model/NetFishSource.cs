@@ -67,6 +67,37 @@ public sealed partial class NetFishSource : IFishSource
     public int SpotNear => Nearest().Item1;
     public uint SpotKind => Nearest().Item2;
 
+    /// <summary>The cast spot's node kind, 0 while nothing is cast.</summary>
+    public uint CastKind => CastSpot is var spot and >= 0 && _zone() is { } zone && spot < zone.Nodes.Length
+        ? zone.Nodes[spot].Kind : 0;
+
+    /// <summary>
+    /// The nearest spot node within the cast's 3 m, less the prompt margin, of the predicted
+    /// position: its index and kind, or (-1, 0).
+    /// </summary>
+    private (int, uint) Nearest()
+    {
+        var c = Live;
+        if (c is null || c.InInstance || !c.HasPrediction || c.OwnDown || _zone() is not { } zone) return (-1, 0);
+        var nodes = zone.Nodes;
+        var fx = c.Predicted.X; var fy = c.Predicted.Y;
+        var reach = 3000L - NetCraftSource.PromptMarginMm;
+        var limit = reach * reach; var best = long.MaxValue; var at = -1;
+        for (var i = 0; i < nodes.Length; i++)
+        {
+            if (CraftCatalog.Shipped.Node(nodes[i].Kind) is not { IsSpot: true }) continue;
+            var dx = (long)nodes[i].X - fx;
+            var dy = (long)nodes[i].Y - fy;
+            var d = dx * dx + dy * dy;
+            if (d <= limit && d < best)
+            {
+                best = d;
+                at = i;
+            }
+        }
+        return at < 0 ? (-1, 0) : (at, nodes[at].Kind);
+    }
+
     /// <summary>Where THIS press leaves the needle (#280). Counted only when
     /// the press was made.</summary>
     public (FishOutcome, ReelGrade)? Press()

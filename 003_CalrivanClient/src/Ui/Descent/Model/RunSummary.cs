@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Calrivan.Protocol;
 using Calrivan.World.Ports;
 
@@ -127,7 +129,7 @@ public sealed record RunHudView(
     /// the objective becomes its own HUD view, and <see cref="Held"/> reads the same
     /// nullable slots.
     /// </summary>
-    public static RunHudView Of(in RunView v) =>
+    public static RunHudView Of(in RunHudView v) =>
         new(
             v.Act,
             v.Depth,
@@ -139,7 +141,7 @@ public sealed record RunHudView(
             v.BleedOutSeconds,
             v.OtherWisps,
             Armory.SlotsView(v.Slots),
-            ObjectiveHudView.Of(in v.Objective));
+            ObjectiveHudView.Of(v.Objective));
 
     /// <summary>
     /// Slots may hold null entries despite its element type; for ["a", null, "b"] this is 2.
@@ -160,7 +162,7 @@ public sealed record ObjectiveHudView(
     bool Stalled,
     IReadOnlyList<ObjectivePoint> Pings)
 {
-    public static ObjectiveHudView Of(in ObjectiveView o) =>
+    public static ObjectiveHudView Of(in ObjectiveHudView o) =>
         new(o.Kind, o.Progress, o.Total, o.Done, o.UnderPar, o.ParSecondsLeft, o.Creeping,
             o.CreepWaves, o.Holding, o.Stalled, o.Pings);
 }

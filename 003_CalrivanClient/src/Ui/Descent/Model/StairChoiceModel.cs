@@ -6,9 +6,6 @@ namespace Calrivan.Client.Ui.Descent.Model;
 using Calrivan.Protocol;
 using Calrivan.World.Ports;
 
-/// <summary>One person tabled behind a door.</summary>
-public sealed record StairVoterView(uint Entity, string Name, bool Self, bool Leader);
-
 /// <summary>One card in the stair picker, with its markup already worked out.</summary>
 public sealed record StairCardView(
     int Index, int X, int Y, int Depth,

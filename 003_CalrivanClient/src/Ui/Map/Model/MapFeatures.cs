@@ -161,6 +161,60 @@ public sealed class MapFeatures
         };
     }
 
+    /// <summary>A dungeon's map: each room as a <see cref="MapShapeKind.Room"/> on its floor, and its
+    /// hearths, exits and lanterns as markers on their room's floor.</summary>
+    public static MapFeatures FromDungeon(DungeonFile file)
+    {
+        var d = file.Dungeon;
+        int ox = file.Zone.OriginX, oy = file.Zone.OriginY;
+        // The same projection as ToMap, for the object not yet built.
+        MapVec At(int x, int y) => new((x - ox) / 1000f, -(y - oy) / 1000f);
+        var shapes = new List<MapShape>();
+        var markers = new List<MapMarker>();
+        float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
+        for (var i = 0; i < d.Rooms.Length; i++)
+        {
+            var r = d.Rooms[i];
+            MapVec[] corners = [At(r.MinX, r.MinY), At(r.MaxX, r.MinY), At(r.MaxX, r.MaxY), At(r.MinX, r.MaxY)];
+            foreach (var c in corners)
+            {
+                minX = MathF.Min(minX, c.X); minY = MathF.Min(minY, c.Y);
+                maxX = MathF.Max(maxX, c.X); maxY = MathF.Max(maxY, c.Y);
+            }
+            shapes.Add(new MapShape(MapShapeKind.Room, corners, r.Floor, i < file.RoomNames.Count ? file.RoomNames[i] : ""));
+        }
+        for (var i = 0; i < d.Points.Length; i++)
+        {
+            var pt = d.Points[i];
+            MapMarkerKind? kind = pt.Kind switch
+            {
+                DungeonPointKind.BrandHearth => MapMarkerKind.Hearth,
+                DungeonPointKind.RestHearth => MapMarkerKind.RestHearth,
+                DungeonPointKind.Exit => MapMarkerKind.Exit,
+                DungeonPointKind.Lantern => MapMarkerKind.Lantern,
+                _ => null,
+            };
+            if (kind is not { } k) continue;
+            // A point sits on its room's floor.
+            int floor = pt.Room >= 0 && pt.Room < d.Rooms.Length ? d.Rooms[pt.Room].Floor : 0;
+            markers.Add(new MapMarker(k, At(pt.X, pt.Y), i < file.PointNames.Count ? file.PointNames[i] : "", floor));
+        }
+        // A dungeon without rooms keeps a zero box.
+        if (shapes.Count == 0) minX = minY = maxX = maxY = 0;
+        return new MapFeatures
+        {
+            OriginXMm = ox, OriginYMm = oy,
+            Min = new MapVec(minX, minY), Max = new MapVec(maxX, maxY),
+            Lines = [], Shapes = shapes, Markers = markers,
+            FloorNames = file.FloorNames, Dungeon = d,
+        };
+    }
+
+    /// <summary>The dungeon floor a server point stands on, or 0 where no room holds it (and
+    /// everywhere above ground).</summary>
+    public int FloorAt(int xMm, int yMm) =>
+        Dungeon.RoomOf(xMm, yMm) is var room and >= 0 ? Dungeon.Rooms[room].Floor : 0;
+
     /// <summary><c>tardale:rooms.cave</c> → <c>rooms.cave</c>.</summary>
     private static string KeyOf(string contentId) =>
         contentId[(contentId.IndexOf(':') + 1)..];

@@ -18,4 +18,5 @@ public enum MapMarkerKind
     /// <summary>A forge, bank, vendor or other station.</summary>
     Station,
     CaveMouth,
+    BuildingSite,
 }

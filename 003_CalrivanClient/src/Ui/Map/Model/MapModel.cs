@@ -19,17 +19,6 @@ public readonly record struct MapVec(float X, float Y)
     public float Length { get { return MathF.Sqrt(X * X + Y * Y); } }
 }
 
-public enum MapLineKind { Road, River, Railway, Fence, Wall, Grid }
-
-public enum MapShapeKind { Lake, Building }
-
-public enum MapMarkerKind
-{
-    Fire, Cold, Rain, Gale,
-    Waypoint,
-    Event, Metropolis
-}
-
 /// <summary>A drawn polyline with its width in metres.</summary>
 public sealed record MapLine(MapLineKind Kind, float WidthM, MapVec[] Points);
 

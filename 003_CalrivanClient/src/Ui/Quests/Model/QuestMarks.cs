@@ -5,10 +5,6 @@ using Calrivan.World.Ports;
 
 namespace Calrivan.Client.Ui.Quests.Model;
 
-/// <summary>How loudly a mark over an NPC calls: a quest to take, one under
-/// way, or one ready to hand in.</summary>
-public enum QuestMarkKind : byte { Available, Progress, Ready }
-
 /// <summary>The quest marks worn over NPCs, taken off what the server says.
 /// "!" on someone who would give a quest a character has not had, "?" on
 /// whoever a character's step is waiting on. The requirements and the step
@@ -121,7 +117,7 @@ public static class QuestMarks
 
     private static void Raise(Dictionary<string, QuestMarkKind> marks, string npc, QuestMarkKind kind)
     {
-        // The kinds rank by enum order, Available < Progress < Ready. Reordering QuestMarkKind
+        // The kinds rank by enum order, Progress < Available < Ready. Reordering QuestMarkKind
         // changes which mark wins.
         if (!marks.TryGetValue(npc, out var existing) || existing < kind) marks[npc] = kind;
     }

@@ -5,10 +5,6 @@ using Calrivan.World.Ports;
 
 namespace Calrivan.Client.Ui.Quests.Model;
 
-/// <summary>What a prompt near the character calls for: lighting a village,
-/// a kiln, a quest point, or a secret place.</summary>
-public enum QuestPromptKind { None, Kindle, Kiln, Point, Secret }
-
 /// <param name="Kind">Which call this names.</param>
 /// <param name="Village">The village's hash, or the quest's for
 /// <see cref="Calrivan.Client.Ui.Quests.Model.QuestPromptKind.Point"/>, or the place's for
@@ -56,7 +52,7 @@ public static class VillagePrompt
             {
                 // A village with no row offers nothing. Without the brand only Kindle is offered,
                 // and with it only kilns.
-                if (!brand && row.State == VillageState.Cold) Offer(v.FrameX, v.FrameY, 3000, new(QuestPromptKind.Kindle, v.Hash, -1));
+                if (!brand && (VillageState)row.State == VillageState.Cold) Offer(v.FrameX, v.FrameY, 3000, new(QuestPromptKind.Kindle, v.Hash, -1));
                 if (brand)
                     for (int k = 0; k < v.Kilns.Count; k++)
                         if ((row.Kilns >> k & 1) == 0) Offer(v.Kilns[k].Item1, v.Kilns[k].Item2, 3000, new(QuestPromptKind.Kiln, v.Hash, k));

@@ -143,7 +143,7 @@ public sealed class NetTradeSource : ITradeSource
             if (c.TradeRejects != _rejects)
             {
                 _rejects = c.TradeRejects;
-                Rejected?.Invoke("reject." + c.LastTradeReject.reason);
+                Rejected?.Invoke("reject." + c.LastTradeReject.Item2);
             }
             // Re-build only when the packet actually changed.
             var p = c.Trade;
@@ -209,8 +209,8 @@ public sealed class NetTradeSource : ITradeSource
         // A report at stage None shows as no trade. Flag bit 0x01 is your seal, 0x02 theirs.
         if (_packet is not { Stage: not TradeStageWire.None } t) return;
         // A partner without a shown name reads as the placeholder.
-        _view = new TradeView(t.Stage,
-            Partner: c.TryAppearance(t.Partner, ref a) && !string.IsNullOrEmpty(a.Name) ? a.Name : _noName,
+        _view = new TradeView((TradeStage)t.Stage,
+            Partner: c.TryAppearance(t.Partner, out a) && !string.IsNullOrEmpty(a.Name) ? a.Name : _noName,
             Revision: (int)t.Revision,
             MineConfirmed: (t.Flags & 0x01) != 0,
             TheirsConfirmed: (t.Flags & 0x02) != 0,

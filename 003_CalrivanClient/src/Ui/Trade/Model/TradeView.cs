@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Calrivan.Client.Ui.Trade.Model;
 
 /// <summary>A desk read model: pure data, the window draws only this. One model for both sides of the trade: the same rows,

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Calrivan.ClientCore;
 using Calrivan.Protocol;
 using Calrivan.World;
@@ -132,13 +134,13 @@ public sealed class NetVendorSource : IVendorSource
             if (c.VendorRejects != _rejects)
             {
                 _rejects = c.VendorRejects;
-                Rejected?.Invoke("reject." + c.LastVendorReject.reason);
+                Rejected?.Invoke("reject." + c.LastVendorReject.Item2);
             }
 
             if (c.RepairRejects != _repairRejects)
             {
                 _repairRejects = c.RepairRejects;
-                Rejected?.Invoke("reject." + c.LastRepairReject.reason);
+                Rejected?.Invoke("reject." + c.LastRepairReject.Item2);
             }
 
             if (c.DialogueReceived != _dialogues)

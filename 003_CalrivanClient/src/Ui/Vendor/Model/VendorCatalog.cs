@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using Obririx.Sim;
 using Obririx.Sim.Kernel;
 using Calrivan.World;
