@@ -234,8 +234,8 @@ public partial class AudioProbe : Node
         // an instance.
         var inOpenWorld = true;
         var village = new VillageDef(
-            id: "test:camp", exterior: "village.test", townName: "pilot",
-            statueX: 968000, statueY: 1057000, spawns: [], level: 1);
+            Id: "test:camp", Name: "village.test", Zone: "pilot",
+            FrameX: 968000, FrameY: 1057000, Kilns: [], LitMinutes: 1);
         var probe = new CampAmbience(
             FileAccess.GetFileAsString("res://audio/ambience.json"),
             static p => ResourceLoader.Exists(p) ? ResourceLoader.Load<AudioStream>(p, cacheMode: ResourceLoader.CacheMode.Reuse) : null,

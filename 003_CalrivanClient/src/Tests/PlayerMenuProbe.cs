@@ -51,7 +51,7 @@ public partial class PlayerMenuProbe : Node
         {
             // Interaction may step only while no UI element holds focus; a missing UiInputMode
             // counts as unfocused.
-            arbiter.Step(ui is not { UiHasFocus: true }, keys.IsHeld("generalInteract"));
+            arbiter.Step(ui is not { UiHasFocus: true }, keys.IsHeld("generalInteract"), (long)Time.GetTicksMsec());
             _menu.Tick();
         }) { Name = "PlayerMenuTicker" });
         return true;

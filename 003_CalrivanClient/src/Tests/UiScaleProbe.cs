@@ -32,6 +32,6 @@ public partial class UiScaleProbe : Node
         // Invariant culture keeps the decimal point a dot on any locale, and "0.##" rounds to at
         // most two decimals.
         return string.Join(" ", probes.Select(s => string.Create(CultureInfo.InvariantCulture,
-            $"{s.Item1}x{s.Item2}@{s.Item3}={UiScale.Compute(tunables, new Vector2(s.Item1, s.Item2), s.Item3, 1f):0.##}")));
+            $"{s.Item1}x{s.Item2}@{s.Item3}={UiScale.Compute(tunables, new Vector2(s.Item1, s.Item2), s.Item3, 1f, false):0.##}")));
     }
 }

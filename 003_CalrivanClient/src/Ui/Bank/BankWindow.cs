@@ -43,6 +43,45 @@ public partial class BankWindow : WindowContent
     private int _shownCapacity;
     private bool _buyShown;
 
+    public BankWindow(BankModel model, ILocalizer text, IActiveInput input, ItemIconAtlas icons)
+    {
+        Model = model;
+        _text = text;
+        _input = input;
+        Name = "BankWindow";
+        Host = new SlotHost(model, text) { Icons = icons };
+        Host.Inspected += Inspect;
+        Host.Rejected += ShowReject;
+        Tooltip = new ItemTooltipView();
+        _slotsLine = new Label { Name = "SlotsLine", ThemeTypeVariation = "LabelMuted" };
+        _bagTitle = new Label { Name = "BagTitle", ThemeTypeVariation = "SectionHead" };
+        _block = new Label { Name = "Block", AutowrapMode = TextServer.AutowrapMode.WordSmart };
+        _purse = new CoinView { Name = "Purse" };
+        _status = new Label { Name = "Status", AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(1, 0) };
+        _hint = new Label { Name = "Hint", ThemeTypeVariation = "LabelMuted", AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(1, 0) };
+
+        var column = new VBoxContainer { Name = "Column" };
+        column.AddThemeConstantOverride("separation", Spacing.Default(3));
+        var panes = new HBoxContainer { Name = "Panes" };
+        panes.AddThemeConstantOverride("separation", Spacing.Default(4));
+        panes.AddChild(VaultPane());
+        panes.AddChild(BagPane());
+        column.AddChild(panes);
+        column.AddChild(_status);
+        column.AddChild(_hint);
+        AddChild(column);
+        AddChild(Tooltip);
+        CustomMinimumSize = column.GetCombinedMinimumSize();
+        column.MinimumSizeChanged += () => CustomMinimumSize = column.GetCombinedMinimumSize();
+
+        // Released with the window's bindings when it closes.
+        Bindings.On(h => Model.Changed += h, h => Model.Changed -= h, Sync);
+        if (_input is not null)
+            Bindings.On(h => _input.Changed += h, h => _input.Changed -= h, ShowHint);
+        else
+            ShowHint();
+    }
+
     /// <summary>The bank session.</summary>
     public BankModel Model { get; }
 

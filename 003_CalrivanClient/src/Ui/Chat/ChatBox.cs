@@ -3,6 +3,8 @@ using Godot;
 using Calrivan.Client.Hud;
 using Calrivan.Client.UiShell.Theme;
 using Calrivan.ClientCore;
+using Calrivan.Client.Localization.Contracts;
+using Calrivan.Client.Settings.Contracts;
 namespace Calrivan.Client.Ui.Chat;
 /// <summary>
 /// The chat's window on the HUD, and its three states. Off, it is lines
@@ -35,6 +37,36 @@ public partial class ChatBox : PanelContainer
     // Saved and restored with the script's state on a reload, so the fade
     // never restarts on a swap+restore.
     private double _idleS;
+
+    public ChatBox(ChatViewModel model, ILocalizer text, IEscapeHierarchy escape)
+    {
+        _model = model;
+        Name = "ChatBox";
+        // The lines overlay surrenders every click; Expand turns the plate on.
+        MouseFilter = MouseFilterEnum.Ignore;
+        CustomMinimumSize = new Vector2(Width, 0);
+
+        var column = new VBoxContainer { Name = "Column", MouseFilter = MouseFilterEnum.Ignore };
+        Panel = new ChatPanel(model, text, escape);
+        column.AddChild(Panel);
+        _log = new VBoxContainer { Name = "Log", MouseFilter = MouseFilterEnum.Ignore };
+        column.AddChild(_log);
+        _inputRow = new HBoxContainer { Name = "InputRow", Visible = false };
+        _channel = new Label { Name = "Channel" };
+        _inputRow.AddChild(_channel);
+        Field = new LineEdit { Name = "Field", MaxLength = 201, SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        Field.TextSubmitted += Submit;
+        // Esc or a click away moves focus off the field; the row closes a frame later.
+        Field.FocusExited += CloseIfUnfocusedDeferred;
+        _inputRow.AddChild(Field);
+        column.AddChild(_inputRow);
+        AddChild(column);
+
+        // Unhooked in _ExitTree.
+        _model.Changed += Sync;
+        _model.Source.LineAdded += OnLine;
+        Sync();
+    }
 
     public LineEdit Field { get; }
     public ChatPanel Panel { get; }

@@ -41,6 +41,45 @@ public partial class InventoryWindow : WindowContent
     private readonly List<ItemSlot> _left;
     private readonly List<ItemSlot> _right;
 
+    public InventoryWindow(InventoryViewModel model, ILocalizer text, IEscapeHierarchy? escape,
+        WindowController? windows, IActiveInput? input, ICharacterSource sheet)
+    {
+        Model = model;
+        _text = text;
+        _windows = windows;
+        _input = input;
+        Name = "InventoryWindow";
+        // One kept window, prepared ahead and reopened as it is.
+        WindowTag = "inventory";
+        KeepWhenClosed = true;
+        Filter = Filters[0].Id;
+        _filterButtons = new();
+        _left = new();
+        _right = new();
+        _status = new Label { Name = "Status" };
+        _bagTitle = new Label { Name = "BagTitle" };
+        _hint = new Label { Name = "Hint", ThemeTypeVariation = "LabelMuted" };
+        Host = new SlotHost(model, text, escape) { Icons = ItemIconAtlas.Shipped };
+        Host.Inspected += Inspect;
+        Host.ContextRequested += OpenMenu;
+        Host.Rejected += ShowReject;
+        Menu = new UiContextMenu(escape) { Name = "SlotMenu" };
+        Tooltip = new ItemTooltipView();
+        Sheet = new CharacterSheet(sheet, text);
+
+        // The sheet, the equipment and the bag, left to right: the panes the trigger cycles.
+        var panes = new HBoxContainer { Name = "Panes" };
+        panes.AddThemeConstantOverride("separation", 12);
+        panes.AddChild(Sheet);
+        panes.AddChild(EquipmentPane());
+        panes.AddChild(BagPane());
+        AddChild(panes);
+        AddChild(Tooltip);
+        AddChild(Menu);
+        CustomMinimumSize = panes.GetCombinedMinimumSize();
+        panes.MinimumSizeChanged += () => CustomMinimumSize = panes.GetCombinedMinimumSize();
+    }
+
     public CharacterSheet Sheet { get; private set; } = null!;
     public SlotGrid Bag { get; private set; } = null!;
 

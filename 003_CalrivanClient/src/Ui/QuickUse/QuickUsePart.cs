@@ -75,10 +75,14 @@ public sealed class QuickUsePart : ILaunchPart
         if (_dispatcher is null || localizer is null || _mode is null) return;
         _input = context.Service<Calrivan.Client.Settings.Contracts.IActiveInput>();
         _gameInput = context.Locks.GameInput;
-        // Checked before the fallback below, because after it Source is never null.
-        _realSource = context.Service<IQuickUseSource>() is not null;
         _host = context.Service<NetSimHost>();
-        Source = context.Service<IQuickUseSource>() ?? new FakeQuickUseSource();
+        // A provided source wins; a played session otherwise reads its own bag. Checked before the
+        // fallback below, because after it Source is never null.
+        NetSimHost? played = context.Played ? _host : null;
+        IQuickUseSource? real = context.Service<IQuickUseSource>()
+            ?? (played is null ? null : new NetQuickUseSource(() => played.Client));
+        _realSource = real is not null;
+        Source = real ?? new FakeQuickUseSource();
         Slots = new QuickSlotSet(Source);
 
         IKeyMappingRegistry keys = context.Keys;
@@ -101,6 +105,7 @@ public sealed class QuickUsePart : ILaunchPart
         // Polled every frame: the bar shows while Live, and PlayerHud learns whether the quick-slot bar is up.
         root.AddChild(new Calrivan.Client.Ui.Vendor.VendorTicker(() =>
         {
+            (Source as NetQuickUseSource)?.Poll();
             // Visible is written only when it differs from Live.
             if (Bar is not null && Bar.Visible != Live) Bar.Visible = Live;
             // After Detach, Bar is null and this reports false.

@@ -70,6 +70,72 @@ namespace Calrivan.Client.Ui.Trade
         long? _coinDraft;
         bool _shown;
 
+        public TradeWindow(TradeModel model, ILocalizer text, IActiveInput input, ItemCatalog items = null,
+            ItemIconAtlas icons = null, VendorCatalog vendors = null)
+        {
+            Model = model;
+            _text = text;
+            _input = input;
+            _items = items ?? ItemCatalog.Shipped;
+            _icons = icons;
+            _vendors = vendors ?? VendorCatalog.Shipped;
+            Name = "TradeWindow";
+
+            _line = new Label { Name = "Line", ThemeTypeVariation = "Heading" };
+            _body = new HBoxContainer { Name = "Body" };
+            _body.AddThemeConstantOverride("separation", Spacing.Default(4));
+            _actions = new HBoxContainer { Name = "Actions" };
+            _actions.AddThemeConstantOverride("separation", Spacing.Default(2));
+            _status = new Label { Name = "Status", AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(1, 0) };
+            _hint = new Label { Name = "Hint", ThemeTypeVariation = "LabelMuted", AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(1, 0) };
+            _ownHeading = new Label { Name = "OwnHeading", ThemeTypeVariation = "SectionHead" };
+            _theirHeading = new Label { Name = "TheirHeading", ThemeTypeVariation = "SectionHead" };
+            _myCoins = new CoinView(16) { Name = "MyCoins" };
+            _theirCoins = new CoinView(16) { Name = "TheirCoins" };
+            _nothing = new Label { Name = "Nothing", ThemeTypeVariation = "LabelMuted" };
+            _mineValue = ValueLabel("MineValue");
+            _theirValue = ValueLabel("TheirValue");
+            _coinButtons = new Button[CoinSteps.Length];
+
+            // The own column holds the silver, the offer and then the bag beneath it.
+            _mine = new KeyedRows<TradeLine, ItemRow>(BuildOwnSide(), SlotKey,
+                l => NewStackRow("Mine_", l.Slot, true), FillStackRow);
+            _bag = new KeyedRows<TradeLine, ItemRow>(BuildBag(), SlotKey,
+                l => NewStackRow("Bag_", l.Slot, false), FillStackRow);
+            _theirs = new KeyedRows<TradeLine, HBoxContainer>(BuildTheirSide(), SlotKey,
+                l => NewTheirLine(l.Slot), FillTheirLine);
+
+            _request = AddAction("Request", "ui.trade.request", () => Model.Source.RequestNearest());
+            _cancel = AddAction("Cancel", "ui.trade.cancel", () => Model.Source.Cancel(), true);
+            _decline = AddAction("Decline", "ui.trade.decline", () => Model.Source.Answer(false), true);
+            _accept = AddAction("Accept", "ui.trade.accept", () => Model.Source.Answer(true));
+            _confirm = AddAction("Confirm", "ui.trade.confirm", () => Model.Source.Confirm());
+            _leave = AddAction("Leave", "ui.trade.leave", () => Model.Source.Cancel(), true);
+
+            VBoxContainer column = new VBoxContainer { Name = "Column" };
+            column.AddThemeConstantOverride("separation", Spacing.Default(3));
+            column.AddChild(_line);
+            column.AddChild(_body);
+            column.AddChild(_status);
+            column.AddChild(_actions);
+            column.AddChild(_hint);
+            AddChild(column);
+            CustomMinimumSize = column.GetCombinedMinimumSize();
+            column.MinimumSizeChanged += () => CustomMinimumSize = column.GetCombinedMinimumSize();
+
+            // Released with the window's bindings when it closes.
+            Bindings.On(h => Model.Source.Changed += h, h => Model.Source.Changed -= h, Sync);
+            Bindings.On<string>(h => Model.Source.Rejected += h, h => Model.Source.Rejected -= h, ShowReject);
+            if (_input != null)
+            {
+                Bindings.On(h => _input.Changed += h, h => _input.Changed -= h, ShowHint);
+            }
+            else
+            {
+                ShowHint();
+            }
+        }
+
         public TradeModel Model { get; }
 
         /// <summary>What the window last said when it refused something, for the capture pass.</summary>

@@ -49,6 +49,62 @@ public partial class VendorWindow : WindowContent
     int _detailIndex;
     int _countValue;
 
+    public VendorWindow(VendorModel model, ILocalizer text, WindowController? windows, IActiveInput? input,
+        ItemCatalog? items = null, ItemIconAtlas? icons = null)
+    {
+        Model = model;
+        _text = text;
+        _windows = windows;
+        _input = input;
+        _items = items ?? ItemCatalog.Shipped;
+        _icons = icons;
+        Name = "VendorWindow";
+        _body = new ListDetail(RowWidth, RowHeight, 7, SideWidth);
+        _lines = new KeyedRows<Line, ItemRow>(_body.Rows, l => l.Key, NewRow, FillRow);
+        _detailName = new Label { Name = "DetailName", ThemeTypeVariation = "Heading" };
+        _detailNote = new Label { Name = "DetailNote", ThemeTypeVariation = "LabelMuted", AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(1, 0) };
+        _stepper = new HBoxContainer { Name = "Stepper" };
+        _count = new Label { Name = "Count", CustomMinimumSize = new Vector2(32, 0), HorizontalAlignment = HorizontalAlignment.Center };
+        _total = new CoinView(16) { Name = "Total" };
+        _block = new Label { Name = "Block", AutowrapMode = TextServer.AutowrapMode.WordSmart };
+        _bagLine = new Label { Name = "BagLine", ThemeTypeVariation = "LabelMuted" };
+        _purse = new CoinView(16) { Name = "Purse" };
+        _status = new Label { Name = "Status", AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(1, 0) };
+        _hint = new Label { Name = "Hint", ThemeTypeVariation = "LabelMuted", AutowrapMode = TextServer.AutowrapMode.WordSmart, CustomMinimumSize = new Vector2(1, 0) };
+
+        var column = new VBoxContainer { Name = "Column" };
+        column.AddThemeConstantOverride("separation", Spacing.Default(3));
+        // One toggle per page, in Tab order; a shop that does not repair hides that page.
+        var tabRow = new HBoxContainer { Name = "Tabs" };
+        var group = new ButtonGroup();
+        _tabs = new Button[4];
+        for (var i = 0; i < _tabs.Length; i++)
+        {
+            var tab = (Tab)i;
+            _tabs[i] = new Button { Name = "Tab_" + tab, ToggleMode = true, ButtonGroup = group };
+            _tabs[i].Pressed += () => SetTab(tab);
+            tabRow.AddChild(_tabs[i]);
+        }
+        _tabs[(int)Tab.Repair].Visible = Model.IsSmith;
+        column.AddChild(tabRow);
+        FillSide();
+        column.AddChild(_body);
+        column.AddChild(_status);
+        column.AddChild(_hint);
+        AddChild(column);
+        CustomMinimumSize = column.GetCombinedMinimumSize();
+        column.MinimumSizeChanged += () => CustomMinimumSize = column.GetCombinedMinimumSize();
+
+        SetTab(Order[0]);
+        // Released with the window's bindings when it closes.
+        Bindings.On(h => Model.Source.Changed += h, h => Model.Source.Changed -= h, Sync);
+        Bindings.On<string>(h => Model.Source.Rejected += h, h => Model.Source.Rejected -= h, ShowReject);
+        if (_input is not null)
+            Bindings.On(h => _input.Changed += h, h => _input.Changed -= h, ShowHint);
+        else
+            ShowHint();
+    }
+
     public ConfirmDialog? PendingConfirm { get; private set; }
 
     public VendorModel Model { get; }

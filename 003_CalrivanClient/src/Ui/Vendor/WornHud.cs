@@ -68,7 +68,7 @@ public partial class WornHud : PanelContainer
         row.AddChild(new AnvilGlyph());
         row.AddChild(_label);
         AddChild(row);
-        AddToGroup(PlayerHud.FitGroup);
+        AddToGroup(HudDock.FitGroup);
         Visible = false;
     }
 
