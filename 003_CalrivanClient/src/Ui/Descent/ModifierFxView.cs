@@ -88,7 +88,7 @@ public partial class ModifierFxView : Node3D
             InnerRadius = RingInner, OuterRadius = 1f,
             Rings = 32, RingSegments = 6,
         };
-        _meshes[(int)ModifierFxShape.Disc] = new CylinderMesh
+        _meshes[(int)ModifierFxShape.Patch] = new CylinderMesh
         {
             TopRadius = 1f, BottomRadius = 1f, Height = 0.02f, RadialSegments = 32,
         };

@@ -82,9 +82,9 @@ public class StairVotePanel : Control
         _phase.Text = _text.Get(StairVoteRules.PhaseKey(v.Phase), seconds);
         RunHud.SetInk(_phase, v.Phase == StairPhase.Voting ? Gold : v.Phase == StairPhase.Chosen ? Met : P.Cream);
         var tie = new System.Collections.Generic.List<string>(2);
-        // The tie and idle lines appear only once the vote is Pulling or Chosen, so nothing is
-        // shown while players are still voting.
-        bool settled = v.Phase is StairPhase.Pulling or StairPhase.Chosen;
+        // The tie and idle lines appear only once the vote counts down its pull (Voting) or is
+        // Chosen, so nothing is shown while the stairs rise or stand open.
+        bool settled = v.Phase is StairPhase.Voting or StairPhase.Chosen;
         // An empty tie name falls back to "someone", so the tie text always gets a name.
         if (settled && v.TieKey.Length > 0) tie.Add(_text.Get(v.TieKey, v.TieName.Length > 0 ? v.TieName : _text.Get("descent.vote.someone")));
         if (settled && v.Idle > 0) tie.Add(_text.Get("descent.vote.idle", v.Idle.ToString(CultureInfo.InvariantCulture)));
@@ -144,9 +144,9 @@ public class StairVotePanel : Control
         var names = Voters(s);
         c.Who.Text = names.Length > 0 ? names : _text.Get("descent.vote.nobody");
         RunHud.SetInk(c.Who, names.Length > 0 ? P.Cream : new Color(Ink, 0.6f));
-        // Chosen outranks yours, and yours is not shown while the phase is Idle.
+        // Chosen outranks yours, and yours is not shown while the stairs still rise.
         c.Badge.Text = s.Chosen ? _text.Get("descent.vote.chosen")
-                     : s.Own && v.Phase != StairPhase.Idle ? _text.Get("descent.vote.yours") : "";
+                     : s.Own && v.Phase != StairPhase.Rising ? _text.Get("descent.vote.yours") : "";
         c.Badge.Visible = c.Badge.Text.Length > 0;
         RunHud.SetInk(c.Badge, s.Chosen ? Met : Gold);
         // Each card has its own style box from NewCard, so changing it here affects only this
