@@ -1,5 +1,6 @@
 namespace Calrivan.Client.Hud;
 
+using System.Collections.Generic;
 using Godot;
 
 /// <summary>

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Calrivan.Client.World;
 using Calrivan.World;
 using Calrivan.World.Ports;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 using Calrivan.Client.Net;
 using Calrivan.Client.Net.Views;

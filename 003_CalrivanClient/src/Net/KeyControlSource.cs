@@ -1,3 +1,4 @@
+using System;
 using Godot;
 using Calrivan.Client.Game;
 using Calrivan.Client.Settings.Contracts;

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Calrivan.Protocol;
 using Obririx.Net;
 using Godot;
@@ -147,7 +149,7 @@ public sealed class KeyFileLogin
         else if (reply.Op == CharacterOp.List)
         {
             // With nothing kept, a new one stands up.
-            if (look.Name.Length == 0) look.Name = "Wanderer";
+            if (look.Name.Length == 0) look = look with { Name = "Wanderer" };
             GD.Print($"login: no character yet; creating {look.Name}");
             Send(sendReliable, CharacterOp.Create, 0, look);
         }

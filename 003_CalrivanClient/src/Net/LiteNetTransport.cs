@@ -1,3 +1,4 @@
+using System;
 using Obririx.Net;
 using Calrivan.Protocol;
 

@@ -1,3 +1,4 @@
+using System;
 using Calrivan.Client.Settings.Contracts;
 using Calrivan.Client.Shell.Contracts;
 using Calrivan.Client.Shell.Runtime;

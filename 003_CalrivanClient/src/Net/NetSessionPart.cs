@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Net.Sockets;
 using Calrivan.Client.Localization.Contracts;
 using Calrivan.Client.Settings.Contracts;
@@ -144,8 +146,8 @@ public sealed class NetSessionPart : ILaunchPart
         var hasTicket = _server.Invite != null || KeyFileLogin.CanLogIn(_server);
         // A server with key login: LogIn with a ticket, else Invite. A server without key login:
         // Look. No answer: LogIn with a ticket, else Unreachable.
-        var gate = hello is { Login: true } ? (hasTicket ? LoginGate.LogIn : LoginGate.Invite)
-            : hello != null ? LoginGate.Look : (hasTicket ? LoginGate.LogIn : LoginGate.Unreachable);
+        var gate = hello is { Login: true } ? (hasTicket ? LoginGate.Login : LoginGate.Invite)
+            : hello != null ? LoginGate.Look : (hasTicket ? LoginGate.Login : LoginGate.Unreachable);
         SetGate(gate);
     }
 

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 
 using System.Text;
@@ -82,8 +84,8 @@ public partial class NetSimHost : Node, INetSimHost, IPerfWorldSource {
     }
 
     /// <summary>Begin a connection attempt to <paramref name="server"/> over <paramref name="transport"/>, pulling per-frame input from
-    /// <paramref name="controls"/>; <paramref name="autoPick"/> is handed to the login.</summary>
-    public void Start(ServerEndpoint server, INetTransport transport, IControlSource controls, bool autoPick = true) {
+    /// <paramref name="controls"/>; <paramref name="sendCharacterLogin"/> is handed to the login as its auto-pick.</summary>
+    public void Start(ServerEndpoint server, INetTransport transport, IControlSource controls, bool sendCharacterLogin = true) {
         System.ArgumentNullException.ThrowIfNull(server);
         // Stop runs first, so a second Start disposes the earlier transport and drops the old
         // client. Listeners see Offline and then Connecting.
@@ -97,7 +99,7 @@ public partial class NetSimHost : Node, INetSimHost, IPerfWorldSource {
             (ReadOnlySpan<byte> data) => { _transport?.Send(data); },
             (ReadOnlySpan<byte> data) => { _transport?.SendReliable(data); }) { SendBulk = (ReadOnlySpan<byte> data) => { _transport?.SendBulk(data); } };
         SetState(NetSessionState.Connecting);
-        _login = new KeyFileLogin { AutoPick = autoPick };
+        _login = new KeyFileLogin { AutoPick = sendCharacterLogin };
         // The handler is attached to the freshly made login. CharacterReplied is forwarded from
         // whichever login the last Start created.
         _login.Replied += reply => CharacterReplied?.Invoke(reply);

@@ -5,7 +5,7 @@ namespace Calrivan.Client.Net;
 /// <summary>
 /// None is first and so 0, the value a default LoginGate holds.
 /// </summary>
-public enum LoginGate { None, Probing, Look, Invite, Login }
+public enum LoginGate { None, Probing, Look, Invite, Login, Unreachable }
 
 public enum NetSessionState { Offline, Connecting, Handshaking, InWorld, Disconnected }
 

@@ -1,3 +1,5 @@
+using System;
+
 namespace Calrivan.Client.WorldRendering;
 
 /// Frame-rate-independent exponential smoothing shared by the renderer parts that follow a target.

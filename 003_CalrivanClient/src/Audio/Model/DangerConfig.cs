@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace Calrivan.Client.Audio.Model;
 
 /// <summary>

@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 using Obririx.Sim.Kernel;
 using Godot;
 using Calrivan.ClientCore;

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace Calrivan.Client.Net.Views;
 
 /// <summary>One band a ring mustn't paint through: the segment from A to B, padded by

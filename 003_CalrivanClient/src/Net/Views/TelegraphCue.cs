@@ -1,3 +1,5 @@
+using System;
+
 namespace Calrivan.Client.Net.Views;
 
 /// <summary>

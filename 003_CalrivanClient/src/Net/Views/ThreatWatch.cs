@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Calrivan.ClientCore;
 using Calrivan.World.Ports;
 using Godot;

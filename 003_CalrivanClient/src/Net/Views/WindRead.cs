@@ -1,3 +1,4 @@
+using System;
 using Calrivan.ClientCore;
 using Calrivan.World;
 using Calrivan.World.Ports;
