@@ -20,7 +20,7 @@ public partial class GameSfx : Node, IWorldSfx
     /// <summary>
     /// The environment is read once, when the type is initialised.
     /// </summary>
-    public static readonly bool LogEvents = Environment.GetEnvironmentVariable("HG_SFX_LOG") == "1";
+    public static readonly bool LogEvents = System.Environment.GetEnvironmentVariable("HG_SFX_LOG") == "1";
     public const int RecentCount = 5;
     private readonly Predicate<long> _ended;
     private readonly AudioEvents _events = new() { Name = "AudioEvents" };

@@ -72,7 +72,7 @@ public sealed class WorldCues
         RemoteSample me = default;
         long sampledAt = default;
         // Work is 0 when the own player has no sample yet.
-        var own0 = c.TryLatest(c.Self, ref me, ref sampledAt) ? me.Work : (byte)0;
+        var own0 = c.TryLatest(c.Self, out me, out sampledAt) ? me.Work : (byte)0;
         Play(_actions.Swing(c.LastSwing, c.WorkMeter?.Work ?? 0, quiet), own);
         Play(_actions.Work(c.WorkStepsReceived, c.WorkStep, own0, quiet), own);
         Play(_actions.Quests(c.Quests, quiet), own);
@@ -217,7 +217,7 @@ public sealed class WorldCues
             RemoteSample state = default;
             long sampledAt = default;
             // Falls back to the own position when the npc has no sample.
-            var at = npc != 0 && c.TryLatest(npc, ref state, ref sampledAt)
+            var at = npc != 0 && c.TryLatest(npc, out state, out sampledAt)
                 ? WorldSpace.ToScene(state.X, state.Y)
                 : own;
             if (npc == 0)

@@ -1,6 +1,4 @@
 using Calrivan.Client.Instance;
-using Calrivan.Client.Memory;
-using Calrivan.Client.Observability;
 using Calrivan.Client.Shell.Contracts;
 using Calrivan.Protocol;
 using Calrivan.World;

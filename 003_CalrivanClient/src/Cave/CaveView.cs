@@ -87,6 +87,15 @@ public partial class CaveView : Node
     /// rather than holding its own copy of the same expression.</summary>
     public bool InCave() => Shown != NoCave;
 
+    /// <summary>The zone's cave that holds a point, as its index in the cave table; <see cref="NoCave"/> on the open map.</summary>
+    public static int CaveAt(Calrivan.World.Ports.ZoneData zone, int x, int y)
+    {
+        var caves = zone.Caves;
+        for (int i = 0; i < caves.Length; i++)
+            if (caves[i].Contains(x, y)) return i;
+        return NoCave;
+    }
+
     public override void _Process(double delta)
     {
         // Once pinned by TestShowCave the view stops following the client, and nothing here ever
@@ -136,7 +145,7 @@ public partial class CaveView : Node
                 _fadingOut = true;
                 // Treat each tick as 20 ms, with at least one tick: 15 ticks gives 0.3 s, and 0
                 // ticks gives 0.02 s.
-                _fadeOutS = Math.Max(1, fade.Ticks) * 20 / 1000.0;
+                _fadeOutS = Math.Max(1, (int)fade.Ticks) * 20 / 1000.0;
                 Fades++;
             }
         }
@@ -178,7 +187,7 @@ public partial class CaveView : Node
         CozyScene? cozy = CozyScene.Of(_openWorld.World);
         // Art is null when the world has no CozyScene or nothing is built for this key; the swap
         // still counts.
-        _art = cozy?.BuildInstanceArt(file.Key);
+        _art = cozy?.BuildInstanceArt(file.Key, []);
         if (_art is not null)
         {
             // Art is placed at the cave file's own origin, converted to scene space.

@@ -48,7 +48,7 @@ public partial class FoodSlot : Control
         var c = bowl.GetCenter();
         if (_view.HasFood)
         {
-            Texture2D icon = ItemIconAtlas.Shipped.ForKey(_view.NameKey);   // the item's own icon, 36px in the socket
+            Texture2D icon = ItemIconAtlas.Shipped.ForKey(_view.NameKey, 36);   // the item's own icon, 36px in the socket
             if (icon != null) DrawTextureRect(icon, new Rect2(c - new Vector2(18, 18), new Vector2(36, 36)), false);
             else
             {

@@ -134,7 +134,7 @@ public partial class HudDock : Control
             return;
         }
 
-        DrawStyleBox(UiSkin.Card(steel: false, 0), _plate);
+        DrawStyleBox(UiSkin.Card(0, 0), _plate);
         UiSkin.DrawTrim(this, _plate, Radius);
     }
 

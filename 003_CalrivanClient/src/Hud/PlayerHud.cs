@@ -6,7 +6,6 @@ using System.Text;
 using Godot;
 using Calrivan.Client.Net;
 using Calrivan.Client.Settings.Contracts;
-using Calrivan.Client.Settings.Runtime;
 using Calrivan.Client.UiShell.Theme;
 using Calrivan.ClientCore;
 using Calrivan.Protocol;
@@ -324,7 +323,7 @@ public partial class PlayerHud : CanvasLayer
         var s = _model.Update(_host.Client, _host.NowMs);
         // The mock overrides only Down and RiseInMs. Everything else still comes from the model,
         // and Last records the overridden state.
-        if (_fakeDown is { } fd) { s.Down = true; s.RiseInMs = fd.RiseInMs; }
+        if (_fakeDown is { } fd) s = s with { Down = true, RiseInMs = fd.RiseInMs };
         Last = s;
         // The chip's parent is the whole health row, icon included, so all of it hides outside the
         // world.

@@ -56,7 +56,7 @@ public partial class RuneButton : Control
             // The item's own icon when one is shipped (18px inset): intent and reality
             // read as one thing. Without an icon, a diamond seal. Cooldown sweep stays;
             // the word stays small.
-            Texture2D icon = ItemIconAtlas.Shipped.ForKey(_view.NameKey);
+            Texture2D icon = ItemIconAtlas.Shipped.ForKey(_view.NameKey, 36);
             if (icon != null)
             {
                 const float i = 18;

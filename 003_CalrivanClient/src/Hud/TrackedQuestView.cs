@@ -9,4 +9,4 @@ namespace Calrivan.Client.Hud;
 public sealed record TrackedQuestView(
     string Title,
     string Now,
-    IReadOnlyList<(string Label, bool Done)> Lines);
+    IReadOnlyList<(string Text, bool Met)> Lines);

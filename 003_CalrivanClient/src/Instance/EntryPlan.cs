@@ -3,27 +3,6 @@ using System.Globalization;
 
 namespace Calrivan.Client.Instance;
 
-/// <summary>What the open-world loader is entering, in which order (LK-7145).</summary>
-public enum EntryStep : byte
-{
-    /// <summary>Not running: initial, or after a reset.</summary>
-    Idle,
-    /// <summary>Precomputed zone facts missing: waiting on the decoder.</summary>
-    Decode,
-    /// <summary>The previous zone's maps and mesh imports go.</summary>
-    Teardown,
-    /// <summary>Gray floor + the back-of-walls texture.</summary>
-    Graybox,
-    /// <summary>Art rows and portals attached in budgeted slices.</summary>
-    Art,
-    /// <summary>Route objects, guards, the wrap band.</summary>
-    Objects,
-    /// <summary>Settling frames before the world is shown.</summary>
-    Warm,
-    /// <summary>The entry is finished.</summary>
-    Done,
-}
-
 /// <summary>
 /// The instance entry's BUILD plan (LK-7145) — testable without Godot: the step
 /// order, the per-step timings and the worst step, and the decode wait bound.

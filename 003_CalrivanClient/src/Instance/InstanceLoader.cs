@@ -129,8 +129,8 @@ public partial class InstanceLoader : Node
 		OpenWorldScene openWorld,
 		IGameLocks locks,
 		ISettingsStore settings,
-		Func<MenuStrings> text,
-		Func<NetWorldView> view)
+		Func<MenuStrings> menus,
+		Func<NetWorldView> worldView)
 	{
 		Name = "InstanceLoader";
 		// Adopting a dungeon playfield pauses the loose leaves (item 33), so the
@@ -139,8 +139,8 @@ public partial class InstanceLoader : Node
 		_host = host;
 		_zones = zones;
 		_locks = locks;
-		_text = text;
-		_view = view;
+		_text = menus;
+		_view = worldView;
 		_openWorld = openWorld;
 
 		// The layer starts hidden and is only shown by Begin.

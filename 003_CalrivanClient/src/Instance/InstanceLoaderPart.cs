@@ -5,7 +5,6 @@ using Calrivan.Client.Shell.Contracts;
 using Calrivan.Client.Shell.Runtime;
 using Calrivan.Client.UiShell.Contracts;
 using Calrivan.Client.UiShell.Menus;
-using Calrivan.Client.UiShell.Overlays;
 using Calrivan.Client.UiShell.Windows;
 using Calrivan.Protocol;
 

@@ -5,7 +5,6 @@ using Godot;
 using Calrivan.Client.Localization.Contracts;
 using Calrivan.Client.Shell.Contracts;
 using Calrivan.Client.UiShell.Contracts;
-using Calrivan.Client.UiShell.Docks;
 using Calrivan.Client.UiShell.Menus;
 using Calrivan.Client.UiShell.Windows;
 using Calrivan.World.Ports;

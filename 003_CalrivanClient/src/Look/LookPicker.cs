@@ -56,8 +56,8 @@ public partial class LookPicker : MenuPanel
         Body.AddChild(_nickname);
         NameSlot = new VBoxContainer { Name = "NameSlot" };
         Body.AddChild(NameSlot);
-        _nicknameHint = AddText("NicknameHint", "", selectable: true);
-        _summary = AddText("Summary", "", selectable: true);
+        _nicknameHint = AddText("NicknameHint", "");
+        _summary = AddText("Summary", "");
         // Only before joining: which server is being joined, and how that went.
         if (_beforeJoin) _server = AddText("Server", "", false);
 

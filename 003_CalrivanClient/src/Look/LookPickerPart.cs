@@ -94,7 +94,7 @@ public sealed class LookPickerPart : ILaunchPart
         _menu!.Close();
         // The pause menu closes either way, and a second picker never opens over the first.
         if (Picker is not null) return;
-        var picker = new LookPicker(_text!, Remembered());
+        var picker = new LookPicker(_text!, Remembered(), beforeJoin: false);
         picker.Confirmed += look => { Remember(look); _session!.SendLook(look); Close(); };
         Open(picker, Close);
     }

@@ -329,7 +329,7 @@ public partial class NetWorldView : Node3D
         victim.Root.Flash();
         var at = victim.Root.GlobalPosition + new Vector3(0, 0.9f, 0);
         f.Fx.Ring(at, new Color(0.92f, 0.97f, 1f, 1f));
-        f.Fx.Spark(at, new Color(1f, 1f, 1f, 1f), 18, attackerSide: e.Attacker == self);
+        f.Fx.Spark(at, new Color(1f, 1f, 1f, 1f), 18, e.Attacker == self);
         if (e.Attacker != self)
         {
             return;

@@ -340,7 +340,7 @@ public partial class NetWorldView : Node3D
         {
             // Only kind 2 samples are monsters here, and the own entity is skipped. s is reused
             // across iterations by ref.
-            if (id == client.Self || !client.TrySample(id, f.RenderMs, ref s) || s.Kind != 2) continue;
+            if (id == client.Self || !client.TrySample(id, f.RenderMs, out s) || s.Kind != 2) continue;
             if (!_kit.Available) Place(id, in s, false);
             else if (client.TrySpecies(id, out uint species))
             {
@@ -505,7 +505,7 @@ public partial class NetWorldView : Node3D
         long sampleMs = default;
         foreach (WolfView w in _wolves.Values)
         {
-            if (!w.Alive || !client.TryLatest(w.Id, ref s, ref sampleMs)) continue;
+            if (!w.Alive || !client.TryLatest(w.Id, out s, out sampleMs)) continue;
             if ((s.Flags2 & 8) == 0) continue;
             bool big = w.Entry.Rig?.Boss != null;
             // Operator precedence makes this (had entry && was) || big, so once any boss targets a

@@ -86,7 +86,7 @@ public partial class NetWorldView : Node3D
         RemoteSample s = default;
         long stamp = default;
         foreach (var (_, wolf) in _wolves)
-            if (client.TryLatest(wolf.Id, ref s, ref stamp) && (s.Flags2 & 8) != 0)
+            if (client.TryLatest(wolf.Id, out s, out stamp) && (s.Flags2 & 8) != 0)
                 targets.Add(s.TargetId);
         return "targets=" + string.Join(",", targets);
     }
@@ -104,7 +104,7 @@ public partial class NetWorldView : Node3D
             foreach (var (_, wolf) in _wolves)
             {
                 // The target is compared as uint, so only its low 32 bits count.
-                if (!client.TryLatest(wolf.Id, ref s, ref stamp) || (s.Flags2 & 8) == 0 || s.TargetId != (uint)target) continue;
+                if (!client.TryLatest(wolf.Id, out s, out stamp) || (s.Flags2 & 8) == 0 || s.TargetId != (uint)target) continue;
                 hunters.Add(wolf.Id);
                 // The low three bits of Flags carry the monster state.
                 if ((MonsterState)(byte)(s.Flags & 7) == MonsterState.WindUp) winding.Add(wolf.Id);
@@ -159,7 +159,7 @@ public partial class NetWorldView : Node3D
             liveTick = Math.Max(liveTick, wolf.LiveHitNow.Item2);
             cards += wolf.Card?.Count ?? 0;
             // An action name is recorded only during WindUp or Attack, and never for action 0.
-            if (client.TryLatest(wolf.Id, ref s, ref stamp)
+            if (client.TryLatest(wolf.Id, out s, out stamp)
                 && (MonsterState)(byte)(s.Flags & 7) is MonsterState.WindUp or MonsterState.Attack
                 && GameClient.MonsterAction(ref s) != 0)
                 actions.Add(MonsterAttacks.ActionName(GameClient.MonsterAction(ref s)));
@@ -187,7 +187,7 @@ public partial class NetWorldView : Node3D
         {
             // Only the first living, sampled monster of the species in dictionary order is
             // measured. The method returns from inside the loop.
-            if (!wolf.Alive || !client.TrySpecies(wolf.Id, out var sp) || sp != kind || !client.TryLatest(wolf.Id, ref s, ref stamp)) continue;
+            if (!wolf.Alive || !client.TrySpecies(wolf.Id, out var sp) || sp != kind || !client.TryLatest(wolf.Id, out s, out stamp)) continue;
             int contact = BodyBlock.Contact(wolf.BodyRadiusMm(client));
             int inside = 0;
             var distances = new List<long>();
@@ -197,7 +197,7 @@ public partial class NetWorldView : Node3D
                 // Our own position comes from prediction and everyone else's from their latest
                 // sample. A player with no sample yet is left out of the list.
                 if (id == client.Self) { x = client.Predicted.X; y = client.Predicted.Y; }
-                else if (client.TryLatest(id, ref other, ref stamp)) { x = other.X; y = other.Y; }
+                else if (client.TryLatest(id, out other, out stamp)) { x = other.X; y = other.Y; }
                 else continue;
                 // The distance is truncated to whole mm. For example, offsets of 3000 and 4000
                 // give 5000.
@@ -580,7 +580,7 @@ public partial class NetWorldView : Node3D
         long stamp = default;
         foreach (var (_, w) in _wolves)
         {
-            if (!w.Alive || !client.TryLatest(w.Id, ref s, ref stamp)) continue;
+            if (!w.Alive || !client.TryLatest(w.Id, out s, out stamp)) continue;
             var t = ThreatWatch.Of(in s, client.Self);
             if (t == Threat.None) continue;
             _threats.Add((w.Root.GlobalPosition, t));

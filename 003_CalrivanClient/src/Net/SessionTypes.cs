@@ -7,7 +7,7 @@ namespace Calrivan.Client.Net;
 /// </summary>
 public enum LoginGate { None, Probing, Look, Invite, Login, Unreachable }
 
-public enum NetSessionState { Offline, Connecting, Handshaking, InWorld, Disconnected }
+public enum NetSessionState { Offline, Connecting, Handshaking, InWorld, Disconnected, Idle = Offline }
 
 public enum NetSimPhase { None, BeforeClientUpdate, AfterClientUpdate }
 

@@ -103,7 +103,7 @@ public partial class HerdView : Node3D
             AddChild(actor);
             // A model that fails setup is freed and skipped, so _cows may hold fewer cows than the
             // plan. Index keeps the plan's index so pets and samples still line up.
-            if (!actor.Setup(_kit, model))
+            if (!actor.Setup(_kit, model, null, Colors.White, 0f))
             {
                 actor.QueueFree();
                 continue;
@@ -155,7 +155,7 @@ public partial class HerdView : Node3D
             HPose pose = _plan.Sample(cow.Index, pet.PlanClockMs(now));
             if (pet.PettedAt(now))
             {
-                pose.Clip = PetClip(cow, in pet, in pose, now, client);  // animate from the arrived head
+                pose = pose with { Clip = PetClip(cow, in pet, in pose, now, client) };  // animate from the arrived head
             }
             Draw(cow, pose, now, dt, camera);
         }
@@ -206,7 +206,7 @@ public partial class HerdView : Node3D
             {
                 (hx, hz) = (client.Predicted.X, client.Predicted.Y);
             }
-            else if (client.TrySample(pet.By.Index, now, ref o))
+            else if (client.TrySample(pet.By.Index, now, out o))
             {
                 (hx, hz) = (o.X, o.Y);
             }

@@ -231,7 +231,7 @@ public partial class VillageLifeView : Node3D
         var actor = new CharacterActor { Name = $"Villager_{v.Name}", Visible = false, ClockedLoops = true };
         AddChild(actor);
         // A villager whose rig fails setup is freed and never added to the list.
-        if (!actor.Setup(_kit, $"human_{v.Build}", slots, Colors.White))
+        if (!actor.Setup(_kit, $"human_{v.Build}", slots, Colors.White, 0f))
         {
             actor.QueueFree();
             return;

@@ -155,7 +155,7 @@ public sealed class VillagePropsPart : ILaunchPart
         clone.SetMeta("model", model); // the same intent tag scenery uses, so layers remap like any authored prop
         clone.Visible = false;         // the first tick shows or hides: no frame of the wrong state
         world.AddChild(clone);
-        scene.Sockets(clone);
+        scene.Sockets(clone, false);
         return clone;
     }
 }

@@ -2,11 +2,6 @@ using System;
 using Godot;
 using Calrivan.Client.UiShell.Contracts;
 using Calrivan.Client.UiShell.Menus;
-using Calrivan.Client.WorldRendering.Cohorts;
-using Calrivan.Client.WorldRendering.Environment;
-using Calrivan.Client.WorldRendering.Environment.Model;
-using Calrivan.Client.WorldRendering.Reconcile;
-using Calrivan.Client.WorldRendering.Reconcile.Model;
 
 namespace Calrivan.Client.World;
 

@@ -83,7 +83,7 @@ public sealed record MusicSettings(
                 AttackS: PieceMix.F(intensity, "attack_s"),
                 HoldS: PieceMix.F(intensity, "hold_s"),
                 ReleaseS: PieceMix.F(intensity, "release_s"),
-                ZoneBias: zones),
+                Zones: zones),
             Sidechain: new SidechainConfig(
                 FromBus: sidechain.GetProperty("from_bus").GetString() ?? "WorldEffects",
                 ThresholdDb: PieceMix.F(sidechain, "threshold_db"),
@@ -92,7 +92,7 @@ public sealed record MusicSettings(
                 ReleaseMs: PieceMix.F(sidechain, "release_ms")),
             TelegraphDuckDb: PieceMix.F(root, "telegraph_duck_db"),
             Danger: new DangerConfig(
-                ZoneBase: dangerZones,
+                Zones: dangerZones,
                 Camp: PieceMix.F(danger, "camp"),
                 CampRadiusM: PieceMix.F(danger, "camp_radius_m"),
                 PerAware: PieceMix.F(danger, "per_aware"),

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using Calrivan.Client.Game;
 using static Calrivan.Client.Game.AimLookStyle;
 
 namespace Calrivan.Client.Net.Views;
@@ -143,7 +144,7 @@ public static class AimTextures
         for (var y = 0; y < h; y++)
         for (var x = 0; x < w; x++)
             coverage[y * w + x] = alpha(x, y);
-        return new AimTexture(TelegraphEdge.Texture(w, h, coverage, glow: false), TelegraphEdge.Texture(w, h, coverage, glow: true));
+        return new AimTexture(TelegraphEdge.Texture(w, h, coverage, false), TelegraphEdge.Texture(w, h, coverage, true));
     }
 
     /// <summary>Grey under an alpha - an RGBA texture.</summary>
@@ -156,6 +157,6 @@ public static class AimTextures
             rgba[i * 4] = rgba[i * 4 + 1] = rgba[i * 4 + 2] = (byte)Mathf.RoundToInt(Mathf.Clamp(grey[i], 0, 1) * 255f);
             rgba[i * 4 + 3] = (byte)Mathf.RoundToInt(Mathf.Clamp(alpha[i], 0, 1) * 255f);
         }
-        return ImageTexture.CreateFromImage(Image.CreateFromData(w, h, mipmaps: false, Image.Format.Rgba8, rgba));
+        return ImageTexture.CreateFromImage(Image.CreateFromData(w, h, false, Image.Format.Rgba8, rgba));
     }
 }

@@ -164,7 +164,7 @@ public sealed class CastFx
         WolfView next = NextHop(f, imbue, struck);
         if (next == null) return;
         Color colour = ColourOf(DamageType.Storm, burns: false);
-        f.Fx.Spark(Chest(struck), colour, 8, lit: false);
+        f.Fx.Spark(Chest(struck), colour, 8, false);
         ArcsDrawn++;
         MeshInstance3D node = _arcNodes.Take() ?? NewArcNode();
         _arcs.Add(new Arc { Node = node, Points = new[] { Chest(next), Chest(struck) }, Colour = colour, Life = ArcSeconds, Seed = seed });
@@ -188,13 +188,13 @@ public sealed class CastFx
         for (WolfView hit = first; hit != null && _struck.Count <= def.ChainJumps && _struck.Count < MaxHops; )
         {
             _struck.Add(hit);
-            f.Fx.Spark(Chest(hit), colour, 10, lit: false);
+            f.Fx.Spark(Chest(hit), colour, 10, false);
             // NextHop skips everything in _struck, so the chain never returns to a wolf it has
             // already passed through.
             hit = _struck.Count <= def.ChainJumps ? NextHop(f, def, hit) : null;
             if (hit != null) points.Add(Chest(hit));
         }
-        if (first == null) f.Fx.Spark(to, colour, 8, lit: false); // a cast that hit nothing still lands on something
+        if (first == null) f.Fx.Spark(to, colour, 8, false); // a cast that hit nothing still lands on something
         ArcsDrawn++;
         MeshInstance3D node = _arcNodes.Take() ?? NewArcNode();
         _arcs.Add(new Arc { Node = node, Points = points.ToArray(), Colour = colour, Life = ArcSeconds, Seed = seed });

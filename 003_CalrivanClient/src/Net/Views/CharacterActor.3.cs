@@ -1,7 +1,5 @@
 using System;
 using Godot;
-using Calrivan.Avatar;
-using Calrivan.Avatar.Systems;
 using Calrivan.World;
 namespace Calrivan.Client.Net.Views;
 

@@ -107,7 +107,7 @@ public partial class SpellFxPreview : Node3D
         // idle.
         _actor = new CharacterActor { Name = "Caster" };
         AddChild(_actor);
-        if (!_actor.Setup(kit, "human_" + look.Build, look.Slots, Colors.White))
+        if (!_actor.Setup(kit, "human_" + look.Build, look.Slots, Colors.White, 0f))
             return false;
 
         // The gather clip joins the tree beside idle and run.

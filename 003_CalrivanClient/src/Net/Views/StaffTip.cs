@@ -24,7 +24,7 @@ public static class StaffTip
     {
         if (NodeTree.Bounds(staff) is not { } bounds)
             return null;
-        var axis = bounds.GetLongestAxisIndex();
+        var axis = (int)bounds.GetLongestAxisIndex();
         var centre = bounds.GetCenter();
         var start = bounds.Position[axis];
         var end = bounds.End[axis];

@@ -54,7 +54,7 @@ public partial class TelegraphDecal : Node3D
         s_fill ??= Texture();
         if (s_rimMaterial == null)
         {
-            s_rimMaterial = Mats.Unshaded(RimColour, transparent: false);
+            s_rimMaterial = Mats.Unshaded(RimColour);
             // The rim is drawn from both sides.
             s_rimMaterial.CullMode = BaseMaterial3D.CullModeEnum.Disabled;
         }

@@ -1,6 +1,4 @@
 using Godot;
-using Calrivan.Client.Output;
-using Calrivan.Client.WorldRendering.Camera.Model;
 using Calrivan.Protocol;
 
 namespace Calrivan.Client.WorldRendering.Camera;

@@ -1,5 +1,4 @@
 using Godot;
-using Calrivan.Client.Net.Character;
 using Calrivan.ClientCore;
 using Godot.Collections;
 
