@@ -59,7 +59,7 @@ public partial class CharacterActor : Node3D
 	private Color _cueColour = new(1f, 0.42f, 0.18f, 1f);
 	private float _setCue = float.NaN;
 	private float _setStipple = float.NaN;
-	private readonly Dictionary<string, (string, List<MeshInstance3D>)> _worn = new(StringComparer.Ordinal);
+	private readonly Dictionary<string, (string Piece, List<MeshInstance3D> Nodes)> _worn = new(StringComparer.Ordinal);
 	private GearMeta _gear = new();
 	private string _clearBuild = "";
 	/// <summary>

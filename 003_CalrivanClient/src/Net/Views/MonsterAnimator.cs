@@ -390,10 +390,10 @@ public sealed class MonsterBody
     private float _lean, _look, _bend;
     private readonly List<(string, Vector3)> _pose = [];
 
-    public MonsterBody(MonsterMotion motion, bool turnClip)
+    public MonsterBody(MonsterMotion motion, bool turnsOnSpot)
     {
         _m = motion;
-        _turnClip = turnClip;
+        _turnClip = turnsOnSpot;
     }
 
     /// <summary>Ease the heading toward a target yaw. The turn rate is capped at

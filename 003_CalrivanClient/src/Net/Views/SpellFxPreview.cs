@@ -101,7 +101,7 @@ public partial class SpellFxPreview : Node3D
         _glow.Visible = false;
 
         ActorKit kit = ActorKit.Load();
-        CharacterLook look = CharacterLook.Of(Appearance.Default());
+        CharacterLook look = CharacterLook.Of(Appearance.Default(0));
 
         // _actor is set before Setup, so a failed Setup leaves _staff null and _Process stays
         // idle.

@@ -152,7 +152,7 @@ public static class SurfaceStage
             var cy = ty * 1000 + 500;
             if (!Lunge.InCapsule(cx, cy, x0, y0, x1, y1, r))
                 continue;
-            var id = SurfaceStripWire.IdAt(cx, cy, ref index);
+            var id = SurfaceStripWire.IdAt(cx, cy, out index);
             // A new id starts from the default strip. The strip is edited as a copy, so it must be
             // written back.
             strips.TryGetValue(id, out var strip);

@@ -73,10 +73,7 @@ public sealed class WolfView
                 rig.Idle,
                 rig.Move,
                 windClips,
-                locoRootMotion: null,
-                run: rig.Run,
-                dormant: null,
-                death: null
+                run: rig.Run
             );
             _show = new MonsterActionShow(parent, this, rig, entry.Species);
             if (rig.Boss is not null)
@@ -92,10 +89,7 @@ public sealed class WolfView
                 "idle",
                 "prowl",
                 System.Array.Empty<string>(),
-                locoRootMotion: null,
-                run: "gallop",
-                dormant: null,
-                death: null
+                run: "gallop"
             );
         }
         _body = new MonsterBody(
@@ -471,7 +465,7 @@ public sealed class WolfView
         // is down.
         bool wantAlert = Alive && (IsAlert(state) || (hasLatest && IsAlert((MonsterState)((byte)latest.Flags & 0x07))) || f.NowMs < _previewAlertUntilMs);
         Alert(f, wantAlert);
-        _body.Turn(yaw, absorbed: wantAlert, f.Dt);
+        _body.Turn(yaw, wantAlert, f.Dt);
         Animate(f, in s);
         _flinch.Step(Root, f.Fx.Tune, f.Dt, f.AnimDtOf(HeldBody.Monster, Id));
     }

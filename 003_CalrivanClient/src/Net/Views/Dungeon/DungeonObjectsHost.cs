@@ -38,9 +38,9 @@ public partial class DungeonObjectsHost : Node3D
         View = new DungeonObjectsView(f, position, load);
         AddChild(View);
 
-        if (Decor.TaprootPreview.Wants(DungeonStates.LaunchScene()))
+        if (TaprootPreview.Wants(DungeonStates.LaunchScene()))
         {
-            var taproots = new Decor.TaprootPreview { Name = "TaprootPreview" };
+            var taproots = new TaprootPreview { Name = "TaprootPreview" };
             AddChild(taproots);
             taproots.Build(DungeonStates.LaunchScene(), f.Dungeon, position, load);
         }
@@ -51,7 +51,7 @@ public partial class DungeonObjectsHost : Node3D
             // Without the kit, _bearer stays null and _Process does nothing.
             if (_kit.Available)
             {
-                _bearer = new PlayerView(this, 9001, false, _kit, Calrivan.Protocol.Looks.Neutral);
+                _bearer = new PlayerView(this, 9001, false, _kit, Looks.Neutral);
                 _bearer.Root.Position = Bearer;
                 _bearer.Root.Rotation = new Vector3(0, Mathf.DegToRad(BearerYawDeg), 0);
                 _bearer.Root.PlayLocomotion(0);

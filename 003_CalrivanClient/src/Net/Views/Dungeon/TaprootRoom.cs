@@ -37,6 +37,23 @@ public static class TaprootRoom
         return false;
     }
 
+    /// The braziers of the room at a point, with where they stand and whether they burn, up to
+    /// <see cref="MaxBraziers"/>; the count filled. None outside a room.
+    public static int Braziers(int x, int y, (int X, int Y, bool Lit)[] into)
+    {
+        var data = DungeonStates.Fake?.Data;
+        var src = DungeonStates.Current;
+        if (data is null || src is null || !TryRoom(x, y, out var room)) return 0;
+        var n = 0;
+        foreach (var p in data.Points)
+        {
+            if (n == into.Length || n == MaxBraziers) break;
+            if (p.Kind != DungeonPointKind.Brazier || p.X < room.MinX || p.X > room.MaxX || p.Y < room.MinY || p.Y > room.MaxY) continue;
+            into[n++] = (p.X, p.Y, Lit(src, p.Id));
+        }
+        return n;
+    }
+
     /// Lit and not rotted: the braziers' slots.
     static bool Lit(IDungeonStateSource src, uint id)
     {
