@@ -266,13 +266,13 @@ public sealed class GameAudioPart : ILaunchPart
                 continue;
             }
             // Dead monsters (hp 0) and every non-monster sample are left out of both lists.
-            if (s.Kind != SampleKind.Monster || s.Hp == 0) continue;
+            if (s.Kind != (byte)BodyKind.Monster || s.Hp == 0) continue;
             var mx = s.X - px;
             var my = s.Y - py;
             var distance = MathF.Sqrt(mx * mx + my * my) / 1000f;
             // Only a monster that knows the player and targets it counts as a threat. Every other
             // live monster is only "aware" and goes to the second list.
-            if ((s.Flags2 & NetMonsterFlags.KnowsYou) != 0 && s.TargetId == client.Self) _distances.Add(distance);
+            if ((s.Flags2 & EntityFlags2.HasTarget) != 0 && s.TargetId == client.Self) _distances.Add(distance);
             else _aware.Add(distance);
         }
 

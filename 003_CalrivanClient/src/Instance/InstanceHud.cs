@@ -189,7 +189,7 @@ public sealed class RevivePart : PromptHudPart
         : c.TryAppearance(id, out Appearance look) && look.Name is { Length: > 0 } n ? n : Text!.Get("ui.party.no_name");
     // Only a player attacker is named; anything else reads as the monster.
     private string KillerOf(GameClient c, uint id)
-        => c.TryLatest(id, out RemoteSample k, out _) && k.Kind == Net.SampleKind.Player
+        => c.TryLatest(id, out RemoteSample k, out _) && k.Kind == (byte)Calrivan.World.Ports.BodyKind.Player
         ? NameOf(c, id)
         : Text!.Get("ui.wipe.monster");
 

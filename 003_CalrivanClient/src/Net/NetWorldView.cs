@@ -80,7 +80,7 @@ public partial class NetWorldView : Node3D
     private int _fireHintFrame;
     private bool _fireNear;
     private HazardView? _hazards;
-    private FrameCost? _frameCost;
+    private FrameCost _frameCost;
     public const float HitFromS = 1.2f;
     private bool? _kickOverride;
     private HitstopProfile? _hitstopOverride;
@@ -467,7 +467,7 @@ public partial class NetWorldView : Node3D
         // A floor hit bursts with no normal; a blocked one bursts back toward where the arrow came
         // from. Others' bursts are scaled by the "others" tune and played as distant.
         f.Fx.Impact(off, ground ? Vector3.Zero : -flight, feel.ForSurface(a.Material),
-            a.Own ? 1f : feel.BurstScale("others"), play: true, distant: !a.Own);
+            a.Own ? 1f : feel.BurstScale("others"), true, !a.Own);
         // Bolts, and hits with no material, leave a burst but no shaft.
         if (_kit is null || a.Bolt || a.Material == SurfaceMaterial.None) return;
         var shaft = ArrowView.Stub(_kit);
@@ -567,9 +567,9 @@ public partial class NetWorldView : Node3D
         // impact only once.
         if (bolt.Ended) return;
         bolt.Ended = true;
-        f.Fx.EndBolt(bolt.Fx, stopped: true, splash: bolt.SplashM, settle: 0.45f);
+        f.Fx.EndBolt(bolt.Fx, true, bolt.SplashM, 0.45f);
         if (bolt.Loop != 0) f.Fx.Sound.StopLoop(bolt.Loop);
-        f.Fx.Sound.Play("bolt_impact", bolt.At, tag: null, distant: !bolt.Own);
+        f.Fx.Sound.Play("bolt_impact", bolt.At, null, !bolt.Own);
     }
 
     /// <summary>

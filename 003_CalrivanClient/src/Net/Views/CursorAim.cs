@@ -37,6 +37,24 @@ public static class CursorAim
         return (origin + (dir * s));
     }
 
+    /// <summary>The body the ray enters first, as its index in <paramref name="bodies"/>; -1 when it
+    /// enters none. At an equal entry the earlier body wins.</summary>
+    public static int Under(Vector3 origin, Vector3 dir, ReadOnlySpan<Body> bodies)
+    {
+        int best = -1;
+        float bestAt = Single.MaxValue;
+        for (int i = 0; i < bodies.Length; i++)
+        {
+            if (Enters(origin, dir, in bodies[i]) is { } at && at < bestAt)
+            {
+                bestAt = at;
+                best = i;
+            }
+        }
+
+        return best;
+    }
+
     /// <summary>The ray's entry along it (>= 0) into a target's local box standing at
     /// <c>body.Ground</c> facing <c>body.Yaw</c> (+Y up; ground-anchored).
     /// Null when it misses. Zero-direction axes test as containment.</summary>

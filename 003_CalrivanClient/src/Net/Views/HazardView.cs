@@ -110,6 +110,25 @@ public sealed class HazardView
 
     public void Clear() => _pools.Clear(p => p.Free());
 
+    /// <summary>One frame: a pool for every live hazard, built the first time its id is seen and
+    /// rebuilt when its wire changes, shaded on the threat clock; pools of hazards gone are retired.</summary>
+    public void Update(ReadOnlySpan<HazardWire> hazards, long threatMs, Func<float, float, float> height)
+    {
+        _pools.BeginMarks();
+        foreach (ref readonly HazardWire h in hazards)
+        {
+            _pools.Mark(h.Id);
+            if (!_pools.TryGetValue(h.Id, out Pool pool) || !pool.Wire.Equals(h))
+            {
+                pool?.Free();
+                pool = new Pool(h, Build(in h, height));
+                _pools[h.Id] = pool;
+            }
+            Shade(pool, threatMs);
+        }
+        _pools.SweepUnmarked(p => p.Free());
+    }
+
     /// <summary>
     /// Turns simulation ticks into milliseconds at 20ms per tick. Arming, pulse and fade are
     /// computed from the given clock only, so the same clock value always gives the same look,
