@@ -52,10 +52,10 @@ public sealed partial class CaveDoorPart : PromptHudPart
             Priority = 25,
             Prompt = Prompt!,
             Forward = false,
-            Clear = () => { Door = -1; Side = DoorSide.Inside; },
+            Clear = () => { Door = -1; Side = DoorSide.Inner; },
             Query = Find,
             Label = () => Text.Get(
-                Side == DoorSide.Outside ? "ui.cave.enter" : "ui.cave.leave",
+                Side == DoorSide.Outer ? "ui.cave.enter" : "ui.cave.leave",
                 KeyLabel,
                 Text.Get(CaveName())),
             Act = Press,

@@ -304,7 +304,7 @@ public sealed class RuneFoodHud
 
         // A Socket binding names its socket directly. Any other kind falls back to the slot's
         // default socket, and only sockets 0 to 2 are shown.
-        int rune = binding.Kind == AbilityKind.Socket ? (int)binding.Value : RuneRules.DefaultSocket(slot);
+        int rune = binding.Kind == AbilityKind.RuneSocket ? (int)binding.Value : RuneRules.DefaultSocket(slot);
         if (rune < 0 || rune >= 3 || !client.HasGear)
         {
             return new RuneButtonView(slot, 0, "", RuneEffect.Heal, 0, false, 0, 0);

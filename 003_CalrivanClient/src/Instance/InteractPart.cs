@@ -343,7 +343,7 @@ public sealed class InteractPart : PromptHudPart
     /// A dungeon point's label key by its kind and live state (held, on).
     public static string Key(InteractTarget t) => t.Kind switch
     {
-        DungeonPointKind.Brand => "ui.interact.brand",
+        DungeonPointKind.BrandHearth => "ui.interact.brand",
         DungeonPointKind.Lantern => t.Held ? "ui.interact.lantern_held" : "ui.interact.lantern",
         DungeonPointKind.Brazier => "ui.interact.brazier",
         DungeonPointKind.Vent => t.On ? "ui.interact.vent_close" : "ui.interact.vent_open",

@@ -104,7 +104,7 @@ public sealed class LeavePart : PromptHudPart
         var limit = (long)LeavePart.PortalReachMm * LeavePart.PortalReachMm + 1;
         foreach (var point in zone.File.Dungeon.Points)
         {
-            if (point.Kind != DungeonPointKind.Portal)
+            if (point.Kind != DungeonPointKind.Exit)
                 continue;
             // Widened to long before subtracting, so neither the difference nor its square
             // overflows int.

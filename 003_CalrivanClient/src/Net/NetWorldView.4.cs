@@ -225,7 +225,7 @@ public partial class NetWorldView : Node3D
             long dy = wolf.SampleY - client.Predicted.Y;
             long sq = dx * dx + dy * dy;
             // Alerted is printed as "Alert".
-            string state = wolf.State == MonsterState.Alerted ? "Alert" : wolf.State.ToString();
+            string state = wolf.State == MonsterState.Alert ? "Alert" : wolf.State.ToString();
             // Squared mm become metres with one decimal, for example 2500 mm gives "2.5m".
             rows.Add((sq, $"{wolf.Id}:{state}@{Math.Sqrt(sq) / 1000d:F1}m{(wolf.Alive ? "" : "(dead)")}"));
         }

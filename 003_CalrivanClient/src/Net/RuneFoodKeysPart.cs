@@ -49,7 +49,7 @@ public sealed class RuneFoodKeysPart : INetSimPart
             // rune socket the slot names.
             var binding = client.ActiveTalents.Bar[ability];
             if (binding.Kind == AbilityKind.Talent) client.RequestTalentCast(ability, frame.AimX, frame.AimY);
-            else client.RequestRune(binding.Kind == AbilityKind.Socket ? (int)binding.Value : RuneRules.DefaultSocket(ability),
+            else client.RequestRune(binding.Kind == AbilityKind.RuneSocket ? (int)binding.Value : RuneRules.DefaultSocket(ability),
                 frame.AimX, frame.AimY);
         }
         if (_controls.EatPressed()) Eat(client, nowMs);

@@ -42,7 +42,7 @@ public sealed class BodyMarks
         bool alive = true, bool wading = false)
     {
         // A dead actor reads as Plain, so it refreshes no hold and takes no burn.
-        Under = alive ? f.Client.SurfaceAt(x, y) : SurfaceType.Plain;
+        Under = alive ? f.Client.SurfaceAt(x, y) : SurfaceType.None;
         long now = f.NowMs;
         if (Under == SurfaceType.Water || (alive && wading)) _wetUntil = now + WetMs;
         if (Under == SurfaceType.Rot && rotWeakens) _rotUntil = now + RotMs;

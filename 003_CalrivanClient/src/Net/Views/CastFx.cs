@@ -163,7 +163,7 @@ public sealed class CastFx
         _struck.Add(struck);
         WolfView next = NextHop(f, imbue, struck);
         if (next == null) return;
-        Color colour = ColourOf(DamageType.Storm, burns: false);
+        Color colour = ColourOf(DamageType.Lightning, burns: false);
         f.Fx.Spark(Chest(struck), colour, 8, false);
         ArcsDrawn++;
         MeshInstance3D node = _arcNodes.Take() ?? NewArcNode();
@@ -467,7 +467,7 @@ public sealed class CastFx
     {
         DamageType.Fire => FireColour,
         DamageType.Frost => FrostColour,
-        DamageType.Storm => StormColour,
+        DamageType.Lightning => StormColour,
         DamageType.Rot => RotColour,
         _ => burns ? FireColour : PhysicalColour,
     };

@@ -101,7 +101,7 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
     public byte Heading { get; private set; }
     /// <summary>The strike time of a damaging wind-up; long.MinValue otherwise.</summary>
     public long PendingStrikeMs =>
-        _state == MonsterState.WindingUp && _strikeTick >= 0 && Calrivan.World.Ports.MonsterAttacks.Of((Calrivan.World.Ports.AttackId)_action) is { DamagePercent: > 0 }
+        _state == MonsterState.WindUp && _strikeTick >= 0 && Calrivan.World.Ports.MonsterAttacks.Of((Calrivan.World.Ports.AttackId)_action) is { DamagePercent: > 0 }
             ? _strikeMs
             : long.MinValue;
     private long _strikeTick = -1;
@@ -112,7 +112,7 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
     /// <summary>Areas the ground-telegraph check withheld.</summary>
     public int AreasHidden { get; private set; }
     /// <summary>When the current wind-up strikes; long.MinValue when not winding.</summary>
-    public long WindStrikeMs => _state == MonsterState.WindingUp && _strikeTick >= 0 ? _strikeMs : long.MinValue;
+    public long WindStrikeMs => _state == MonsterState.WindUp && _strikeTick >= 0 ? _strikeMs : long.MinValue;
     /// <summary>The current attack's Dryrot flag, from the shared table.</summary>
     public bool Dryrot => Calrivan.World.Ports.MonsterAttacks.Of((Calrivan.World.Ports.AttackId)_action) is { Dryrot: true };
     /// <summary>The current attack's Unguardable flag, from the shared table.</summary>
@@ -185,23 +185,23 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
         // back to idle.
         var action = haveLatest ? GameClient.MonsterAction(in latest) : (byte)0;
 
-        if ((state is MonsterState.WindingUp or MonsterState.Recovering) && _rig.Actions.ContainsKey(action)
+        if ((state is MonsterState.WindUp or MonsterState.Recover) && _rig.Actions.ContainsKey(action)
             && state is not MonsterState.Leaving) {
             var spec = _rig.Actions[action];
-            if (state == MonsterState.WindingUp) {
+            if (state == MonsterState.WindUp) {
                 var strike = GameClient.StrikeTick(in latest);
                 // A new wind-up is told apart from the running one by a changed strike tick, a
                 // changed action, or entering the wind-up state.
-                if (strike != _strikeTick || action != _action || _state != MonsterState.WindingUp) {
+                if (strike != _strikeTick || action != _action || _state != MonsterState.WindUp) {
                     StartWindUp(f, latest, action, strike);
                 } else {
                     // The area follows the attacker's aim until the strike.
                     Reaim(f, in latest, action);
                 }
-            } else if (_state != MonsterState.Recovering || action != _action) {
+            } else if (_state != MonsterState.Recover || action != _action) {
                 // Back swing: a recovery that follows its own wind-up keeps the clock running
                 // from the strike.
-                _recoverStartMs = action == _action && _state == MonsterState.WindingUp
+                _recoverStartMs = action == _action && _state == MonsterState.WindUp
                     ? Math.Min(_strikeMs, f.ThreatMs)
                     : f.ThreatMs;
                 // The recovery clip is seeked at the wind length plus the time since recovery
@@ -220,7 +220,7 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
             Busy = true;
             Clip(f, spec, state);
             Strike(f, state);
-            if (state == MonsterState.WindingUp) TaprootFloor(f, action);
+            if (state == MonsterState.WindUp) TaprootFloor(f, action);
             BreakMeter(f, in latest);
             DrawAreas(f, keepPending: true);
             return;
@@ -252,11 +252,11 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
     }
 
     private void StartWindUp(ViewFrame f, in RemoteSample latest, byte action, long strike) {
-        if (action == 6 && !_struck && _state == MonsterState.WindingUp) StartLiveArea(f);
+        if (action == 6 && !_struck && _state == MonsterState.WindUp) StartLiveArea(f);
         var beat = SecondBeatMs(action, strike);
         var dialect = beat > 0 ? beat : GameClient.TelegraphTicks(in latest, f.Rules.TelegraphTicks) * 20;
         // A volley's second circle is the same wind-up run: the wind clock keeps rolling.
-        var combo = Calrivan.World.Ports.MonsterAttacks.IsVolley((Calrivan.World.Ports.AttackId)action) && Calrivan.World.Ports.MonsterAttacks.IsVolley((Calrivan.World.Ports.AttackId)_action) && _state == MonsterState.WindingUp;
+        var combo = Calrivan.World.Ports.MonsterAttacks.IsVolley((Calrivan.World.Ports.AttackId)action) && Calrivan.World.Ports.MonsterAttacks.IsVolley((Calrivan.World.Ports.AttackId)_action) && _state == MonsterState.WindUp;
         _strikeTick = strike;
         _telegraphMs = dialect;
         // The clock anchors on the strike tick, not on the packet's arrival.
@@ -295,7 +295,7 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
 
     private void Clip(ViewFrame f, MonsterAction spec, MonsterState state) {
         var actor = _view.Root;
-        if (state == MonsterState.Recovering && spec.Recover is { } recover) {
+        if (state == MonsterState.Recover && spec.Recover is { } recover) {
             var back = PhaseClip(recover);
             if (actor.State != back) actor.Play(back, 0.08f);
             return;
@@ -303,18 +303,18 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
         var clip = PhaseClip(spec.Wind, spec.P3);
         if (spec.Loop) {
             // Looping wind clips play freely instead of being seeked to the server clock.
-            if (state == MonsterState.WindingUp && actor.State != clip) {
+            if (state == MonsterState.WindUp && actor.State != clip) {
                 actor.Play(clip, 0.1f);
                 return;
             }
-            if (state == MonsterState.Recovering && actor.State != clip && actor.State != "loco")
+            if (state == MonsterState.Recover && actor.State != clip && actor.State != "loco")
                 actor.PlayLocomotion(0.2f);
             return;
         }
         if (actor.State != clip) actor.Play(clip, 0.06f);
         // Wind-ups seek by time since the wind started. Recoveries continue from the end of the
         // wind length.
-        var at = state == MonsterState.WindingUp
+        var at = state == MonsterState.WindUp
             ? (f.ThreatMs - _windStartMs) / 1000f
             : (_windMs + (f.ThreatMs - _recoverStartMs)) / 1000f;
         // The seek stops 10 ms short of the end so the last pose holds. The outer Max keeps the
@@ -323,7 +323,7 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
     }
 
     private void Strike(ViewFrame f, MonsterState state) {
-        if (state == MonsterState.WindingUp && f.ThreatMs < _strikeMs) {
+        if (state == MonsterState.WindUp && f.ThreatMs < _strikeMs) {
             // With a 1000 ms telegraph striking at 10000, a frame at 9500 gives 0.5. The Max
             // guards a zero telegraph.
             Progress = Mathf.Clamp((float)(f.ThreatMs - (_strikeMs - _telegraphMs)) / Math.Max(_telegraphMs, 1), 0f, 1f);
@@ -670,7 +670,7 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
     private bool HeartrotBar(ViewFrame f, in RemoteSample latest) {
         HeartrotFill = -1;
         if (Calrivan.World.Ports.MonsterAttacks.Of((Calrivan.World.Ports.AttackId)GameClient.MonsterAction(in latest)) is not { Def: "tardale:old_taproot_heartrot" }
-            || (MonsterState)(latest.Flags & 7) != MonsterState.WindingUp
+            || (MonsterState)(latest.Flags & 7) != MonsterState.WindUp
             || !TaprootRoom.TryBoss(_view.Id, out var boss))
             return false;
         // The boss meter is clamped to 0..100 before the bar takes it as a fraction.
@@ -739,7 +739,7 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
     /// <summary>The wind-up of a second beat that follows the running wind-up within its window,
     /// in ms; 0 when this wind-up is no second beat.</summary>
     private int SecondBeatMs(byte action, long strike) {
-        if (_state != MonsterState.WindingUp || _strikeTick < 0) return 0;
+        if (_state != MonsterState.WindUp || _strikeTick < 0) return 0;
         var gap = strike - _strikeTick;
         foreach (var beat in _beats ??= BeatsOf(_species)) {
             // The gap is in server ticks and must lie between the pair's minimum and twice its

@@ -210,7 +210,7 @@ public sealed partial class NodeView
         }
 
         // Ripples run faster while a fish is being fought.
-        _spotT += dt * (look?.Phase == FishPhase.Fight ? 2.2f : 1f);
+        _spotT += dt * (look?.Phase == FishPhase.Reel ? 2.2f : 1f);
 
         for (int i = 0; i < _ripples!.Length; i++)
         {
@@ -248,7 +248,7 @@ public sealed partial class NodeView
             BobberState = "cast";
             _plunge = 0f;
         }
-        else if (state.Phase == FishPhase.Fight)
+        else if (state.Phase == FishPhase.Reel)
         {
             // Sinks fully in 1/6 s during a fight (0.16 m) and in 0.1 s on a bite (0.14 m). The
             // fight adds a ±5 cm sideways shake.
@@ -278,6 +278,6 @@ public sealed partial class NodeView
         _bobber.Rotation = new Vector3((castValid && state.Nibble) ? 0.25f : 0f, 0f, 0f);
 
         // The line is taut only after a valid cast, during a fight or a bite.
-        LineStep(rest, castValid && (state.Phase == FishPhase.Fight || state.Bite));
+        LineStep(rest, castValid && (state.Phase == FishPhase.Reel || state.Bite));
     }
 }

@@ -122,12 +122,12 @@ public partial class RuneHoldMark : Node3D
         _ringMaterial.AlbedoColor = kind switch
         {
             DamageType.Fire => EmberColour,
-            DamageType.Ice => FrostColour,
+            DamageType.Frost => FrostColour,
             _ => PinColour,
         };
         // The light's colour is fixed to ember, so it only suits Fire.
         _glow.Visible = kind == DamageType.Fire; // the light fakes the glow
-        _stakes.Visible = kind is not (DamageType.Fire or DamageType.Ice);
+        _stakes.Visible = kind is not (DamageType.Fire or DamageType.Frost);
     }
 
     /// <summary>Whether the mark is live.</summary>

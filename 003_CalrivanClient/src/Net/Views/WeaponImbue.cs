@@ -63,7 +63,7 @@ namespace Calrivan.Client.Net.Views
         /// </summary>
         private static Look LookOf(DamageType kind) => kind switch
         {
-            DamageType.Ember => Ember,
+            DamageType.Fire => Ember,
             DamageType.Frost => Frost,
             _ => Storm,
         };
@@ -179,7 +179,7 @@ namespace Calrivan.Client.Net.Views
         public void Glow(long nowMs, uint seed)
         {
             // Every element other than Storm keeps the steady values set in Put.
-            if (Weapon == null || Kind != DamageType.Storm || _overlay == null || _light == null)
+            if (Weapon == null || Kind != DamageType.Lightning || _overlay == null || _light == null)
                 return;
             // Keeping the top 24 bits of the roll and dividing by 2^24 gives a fraction in [0, 1),
             // so the flicker runs from 0.5 up to just under 1.5. The roll changes once per 70 ms

@@ -601,7 +601,7 @@ public sealed class WolfView
             return;
         }
         // The card shows only on going from Idle or Returning to awake.
-        if (IsAwake(state) && _engagedFrom is MonsterState.Idle or MonsterState.Returning)
+        if (IsAwake(state) && _engagedFrom is MonsterState.Idle or MonsterState.Return)
         {
             _card.Show(f.Text(id));
         }
@@ -1029,7 +1029,7 @@ public sealed class WolfView
     /// Only slow-state travel above 0.3 counts as walking; chasing and acting states are left out.
     /// </summary>
     bool Walking(MonsterState state) =>
-        _speed > 0.3f && state is MonsterState.Idle or MonsterState.Acquire or MonsterState.Returning;
+        _speed > 0.3f && state is MonsterState.Idle or MonsterState.Acquire or MonsterState.Return;
 
     void Animate(ViewFrame f, in RemoteSample s)
     {
