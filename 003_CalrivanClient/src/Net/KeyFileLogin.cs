@@ -23,6 +23,10 @@ public sealed class KeyFileLogin
     public CharacterReplyPacket? LastReply { get; private set; }
     public event Action<CharacterReplyPacket>? Replied;
 
+    /// <summary>Where the login's progress lines go: Godot's output, unless code run without the
+    /// engine sets its own.</summary>
+    public static Action<string> Print { get; set; } = GD.Print;
+
     public static string KeyPath(ServerEndpoint server)
     {
         var path = server.KeyFile ?? DefaultPath;
@@ -72,7 +76,7 @@ public sealed class KeyFileLogin
             // this path is replaced.
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             File.WriteAllText(path, fresh.Serialize());
-            GD.Print($"login: redeeming the invite for key {claimed.KeyId}; key file {path}");
+            Print($"login: redeeming the invite for key {claimed.KeyId}; key file {path}");
             Active = true;
             return KeyLoginRequest.Redeem(fresh.Key, claimed, world, nowMs,
                 KeyLoginRequest.NewNonce()).ToBytes();
@@ -104,7 +108,7 @@ public sealed class KeyFileLogin
             GD.PushWarning("login: Steam has no ticket ready yet; try again in a moment");
             return [];
         }
-        GD.Print($"login: logging in with Steam (app {steam.AppId})");
+        Print($"login: logging in with Steam (app {steam.AppId})");
         Active = true;
         return new SteamLoginRequest
         {
@@ -143,14 +147,14 @@ public sealed class KeyFileLogin
         if (reply.Characters.Length > 0)
         {
             var first = reply.Characters[0];
-            GD.Print($"login: playing {first.Look.Name} (character {first.Id})");
+            Print($"login: playing {first.Look.Name} (character {first.Id})");
             Send(sendReliable, CharacterOp.Select, first.Id, default);
         }
         else if (reply.Op == CharacterOp.List)
         {
             // With nothing kept, a new one stands up.
             if (look.Name.Length == 0) look = look with { Name = "Wanderer" };
-            GD.Print($"login: no character yet; creating {look.Name}");
+            Print($"login: no character yet; creating {look.Name}");
             Send(sendReliable, CharacterOp.Create, 0, look);
         }
     }
