@@ -100,7 +100,7 @@ public partial class MeterRing : Control
     /// <summary>The per-swing flash over the disc, colored by grade (cream for normal, gold for perfect).</summary>
     public void Flash(SwingGrade grade, string text) => Flash(grade, text, grade switch
     {
-        SwingGrade.Normal => new Color(0.98f, 0.9f, 0.75f, 1f),
+        SwingGrade.Good => new Color(0.98f, 0.9f, 0.75f, 1f),
         SwingGrade.Perfect => PerfectBand,
         _ => new Color(0.85f, 0.78f, 0.7f, 1f),
     });

@@ -289,7 +289,7 @@ public partial class NetWorldView : Node3D
     static int AffinitySize(DamageAffinity a) => a switch
     {
         DamageAffinity.Weak => 6,
-        DamageAffinity.Resist => -6,
+        DamageAffinity.Resists => -6,
         _ => 0,
     };
 
@@ -297,7 +297,7 @@ public partial class NetWorldView : Node3D
     {
         // One affinity word per target inside AffinityWordMs. A hit on another target shows its
         // word at once and takes over the window.
-        if (e.Affinity == DamageAffinity.Neutral
+        if (e.Affinity == DamageAffinity.Normal
             || (_affinityTarget == e.Target && f.NowMs - _affinityAtMs < AffinityWordMs))
         {
             return;

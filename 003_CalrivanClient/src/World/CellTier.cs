@@ -15,4 +15,4 @@ public enum CellTier { Near, Mid, Far }
 /// Solid is 0 and Void is 7, and these numbers are the draw order, so a new role goes where it
 /// should draw.
 /// </summary>
-public enum MeshRole { Solid, Foliage, Glow, GlowCore, DryrotGlow, Flame, Flow, Void }
+public enum MeshRole { Solid, Foliage, Glow, GlowCore, DryrotGlow, Flame, Flow, Void, EyesWhite, Mat, Paint }
