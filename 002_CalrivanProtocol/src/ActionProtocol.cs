@@ -49,19 +49,3 @@ internal readonly struct InputEntrySeq : ISequencedInput<InputEntry>
         return copy;
     }
 }
-
-/// One client frame's intentions for one host tick.
-public record struct InputEntry
-    (ushort Seq, long ViewMs, sbyte DodgeDx = 0, sbyte DodgeDy = 0,
-     bool Sprint = false, bool GuardHeld = false,
-     long DodgeViewMs = 0, long GuardViewMs = 0,
-     long ReleaseFlashMs = 0, long AttackViewMs = 0,
-     short Vx = 0, short Vy = 0,
-     byte DrawHeading = 0,
-     short AimX = 0, short AimY = 0,
-     long ReleaseViewMs = 0,
-     short AttackAimX = 0, short AttackAimY = 0,
-     ulong TargetIndex = 0, byte TargetGen = 0,
-     byte ActionId = InputActionId.None, byte ActionArg = 0, long ActionViewMs = 0,
-     short ActionAimX = 0, short ActionAimY = 0,
-     byte Actions = 0);

@@ -145,14 +145,14 @@ internal static class ArenaReader
             Role = RoleOf(Str(e, "role"), id),
             Template = room.Id,
             Art = Str(e, "art"),
-            From = e.TryGetProperty("from", out var from) ? from.GetString() ?? "" : ""
+            From = e.TryGetProperty("from", out var from) ? from.GetString() ?? "" : "",
+            // Room, slots and marks are set before CheckCover, which reads them through the arena.
+            Slots = slots,
+            Marks = marks,
+            Room = room,
+            Cover = Cover(e, room, id),
+            Reach = ReachOf(e, id),
         };
-        // Room, slots and marks are set before CheckCover, which reads them through the arena.
-        a.Slots = slots;
-        a.Marks = marks;
-        a.Room = room;
-        a.Cover = Cover(e, room, id);
-        a.Reach = ReachOf(e, id);
         // Slot ids must be unique across everything SlotIds returns.
         var seen = new List<string>();
         foreach (var s in a.SlotIds())

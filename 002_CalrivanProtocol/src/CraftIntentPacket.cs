@@ -499,6 +499,23 @@ public partial struct RunLevelPacket : IPacket<RunLevelPacket>
     public static PacketType Type => PacketType.RunLevel;
     public static int MaxBytes => MaxSize;
 
+    public readonly int Write(Span<byte> dest)
+    {
+        var w = new WireWriter(dest);
+        w.U8((byte)PacketType.RunLevel);
+        w.U32(InstanceId);
+        w.U8(Depth);
+        w.U16(RiseTicks);
+        w.U8(Count);
+        for (int i = 0; i < Count; i++)
+        {
+            w.U32(Pieces[i].Arena);
+            w.U32((uint)Pieces[i].XMm);
+            w.U32((uint)Pieces[i].ZMm);
+        }
+        return w.Position;
+    }
+
     public static RunLevelPacket Read(ref WireReader r)
     {
         var p = new RunLevelPacket

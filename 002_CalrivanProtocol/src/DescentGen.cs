@@ -16,4 +16,4 @@ internal readonly record struct ArenaSlotAt(int Piece, string Name, EncounterSlo
 
 /// <summary>An objective cell: the piece and cell a level's aim stands on,
 /// and its name.</summary>
-public readonly record struct ObjectiveSlot(int Piece, string Name, int X, int Y);
+public record struct ObjectiveSlot(int Piece, string Name, int X, int Y);

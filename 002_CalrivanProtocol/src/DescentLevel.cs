@@ -90,6 +90,47 @@ public sealed partial class DescentLevel
     }
 
     /// <summary>
+    /// From pieces in chain order: the level file is written and read back, and the marks, slots,
+    /// stairs and landing are given where they landed, in the server's coordinates. Each room is
+    /// named by its arena and its place in the chain, so an arena used twice stays two rooms.
+    /// </summary>
+    public static DescentLevel Build(IReadOnlyList<LevelPiece> pieces, DescentArenas arenas)
+    {
+        var defs = new DescentArena[pieces.Count];
+        var rooms = new string[pieces.Count];
+        for (var i = 0; i < pieces.Count; i++)
+        {
+            defs[i] = arenas[pieces[i].Arena];
+            rooms[i] = Inv($"{pieces[i].Arena}_{i}");
+        }
+        var (markSlots, doorSlots) = ObjectiveSlots(pieces, defs, rooms);
+        var routeSlots = RouteSlotsOf(pieces, defs, rooms);
+        var file = DungeonFile.Parse(Write(pieces, defs, rooms, arenas, markSlots, doorSlots, routeSlots), () => arenas.Templates);
+        var marks = PlaceMarks(pieces, defs);
+        var last = pieces.Count - 1;
+        // The stair marks of the last piece, the first of them the exit WriteStair writes.
+        var stairs = marks.Where(m => m.Kind == LevelMarkKind.Stair && m.Piece == last)
+            .Select(m => new ObjectivePoint(m.X, m.Y)).ToList();
+        var landing = pieces.Select((p, i) => (p, i)).FirstOrDefault(x => x.p.Role == ArenaRole.Landing);
+        return new DescentLevel
+        {
+            File = file,
+            ArenaSlots = ArenaSlotsOf(file, defs, rooms),
+            Pieces = pieces,
+            Rooms = rooms,
+            Marks = marks,
+            Stair = stairs.Count > 0 ? ContentId.Hash(rooms[last] + "_down") : 0,
+            MarkSlots = Server(markSlots),
+            DoorSlots = Server(doorSlots),
+            RouteSlots = Server(routeSlots),
+            Landing = landing.p.Arena is null ? null : new CampArea(
+                OriginMm + landing.p.XMm, OriginMm - (landing.p.ZMm + defs[landing.i].Room.SizeZ),
+                OriginMm + landing.p.XMm + defs[landing.i].Room.SizeX, OriginMm - landing.p.ZMm),
+            Stairs = stairs,
+        };
+    }
+
+    /// <summary>
     /// Positions here are level millimetres, the piece offset plus the mark or socket. The server's
     /// origin and axis flip are not applied.
     /// </summary>

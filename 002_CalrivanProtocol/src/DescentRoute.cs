@@ -3,8 +3,6 @@ using Calrivan.World.Ports;
 
 namespace Calrivan.Protocol;
 
-internal enum RouteKind { Warning, Boon }
-
 // a run's difficulty layer: a Warning that pays embers for a harder run
 // or a Boon it gives:
 //   EachArena   applies in every route slot, else the last one

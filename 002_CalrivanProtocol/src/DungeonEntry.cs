@@ -316,8 +316,8 @@ public struct InstanceTransferPacket : IPacket<InstanceTransferPacket>
             Tier = r.U8(),
             AtTick = r.I64(),
         };
-        // Accepted ops are Handover through Rolled inclusive.
-        if (p.Op is < TransferOp.Handover or > TransferOp.Rolled)
+        // Accepted ops are Enter through Rolled inclusive.
+        if (p.Op is < TransferOp.Enter or > TransferOp.Rolled)
             throw new FormatException("bad transfer op");
         r.End("instance transfer");
         return p;

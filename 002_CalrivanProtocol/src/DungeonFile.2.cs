@@ -96,4 +96,4 @@ internal sealed class RoomTemplate
 
 /// <summary>A generated floor and how it arrived: its bytes, the record of every attempt they were judged
 /// by, and which attempt that was.</summary>
-internal sealed record GeneratedDungeon(byte[] Json, DungeonFile File, DungeonGen.FloorScore[] Scores, int Attempt);
+internal sealed record GeneratedDungeon(byte[] Json, DungeonFile File, Calrivan.World.DungeonGen.FloorScore[] Scores, int Attempt);

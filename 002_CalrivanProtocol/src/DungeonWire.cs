@@ -27,4 +27,5 @@ public enum WorldObjectKind : byte
     DungeonBoss = 4,
     SurfaceStrip = 5,
     Cow = 6,
+    SurfaceStripItem = SurfaceStrip,
 }

@@ -149,4 +149,8 @@ public static partial class EncounterFile
             commands.Add(new SetEncounterSlotCommand(ContentId.Hash(name), EncounterSlotState.Unfought));
         return commands;
     }
+
+    /// <summary>The kind of the layout's slot with this id; null with no layout or no such slot.</summary>
+    static EncounterSlotKind? KindOf(DungeonData? layout, uint slot)
+        => layout?.SlotIndex(slot) is >= 0 and var i ? layout.Slots[i].Kind : null;
 }

@@ -101,4 +101,10 @@ public static class PlayerFacing
     /// </summary>
     public static int Rhythm(byte facing) => (facing & RhythmMask) >> RhythmShift;
     public static bool InTrueWindow(byte facing) => (facing & TrueWindow) != 0;
+    /// <summary>The octant and the attunement <see cref="Pack"/> put in.</summary>
+    public static void Unpack(byte facing, out byte octant, out Calrivan.World.Ports.DamageType attunement)
+    {
+        octant = (byte)(facing & OctantMask);
+        attunement = (Calrivan.World.Ports.DamageType)((facing & AttuneMask) >> AttuneShift);
+    }
 }

@@ -6,6 +6,7 @@ public enum EntryOp : byte
     Start = 2,
     Ready = 3,
     Leave = 4,
+    Use = Door,
 }
 
 public enum ReadyAnswer : byte
@@ -16,6 +17,8 @@ public enum ReadyAnswer : byte
     Pending = 0,
     Yes = 1,
     No = 2,
+    Accepted = Yes,
+    Declined = No,
 }
 
 public enum ReadyState : byte
@@ -23,6 +26,10 @@ public enum ReadyState : byte
     Running = 1,
     Passed = 2,
     Failed = 3,
+    AllReady = 4,
+    Open = Running,
+    Fired = Passed,
+    Cancelled = Failed,
 }
 
 public enum TransferOp : byte
@@ -31,4 +38,11 @@ public enum TransferOp : byte
     Leave = 2,
     LeaveCountdown = 3,
     CountdownCancelled = 4,
+    Unsealed = 5,
+    Rolled = 6,
+    Instance = Enter,
+    Arrive = Enter,
+    Overworld = Leave,
+    ArrangementQueued = LeaveCountdown,
+    ArrangementCancelled = CountdownCancelled,
 }

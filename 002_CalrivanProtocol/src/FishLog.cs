@@ -3,11 +3,6 @@ using Calrivan.World.Ports;
 
 namespace Calrivan.Protocol;
 
-/// One species in the catch log: lifetime count, largest length, perfect catches.
-/// Ten bytes wire.
-public readonly record struct FishLogLine
-    (uint Fish, ushort Count, byte BestCm, ushort Perfects, bool Seen);
-
 /// Client → server, once per connection.
 public struct FishLogPacket : IPacket<FishLogPacket>
 {

@@ -1,6 +1,3 @@
-using Obririx.Sim.Actions;
-using Obririx.Sim.Core;
-
 namespace Calrivan.Protocol;
 
 /// <summary>

@@ -67,6 +67,57 @@ public static class InputPacket
         }
     }
 
+    /// <summary>
+    /// The layout Read takes, after the type byte: the entries must run on from the first one's
+    /// seq. The first entry's view is the base; it is left out when nothing is stamped.
+    /// </summary>
+    public static int Write(Span<byte> dest, ushort snapshotAck, ReadOnlySpan<InputEntry> entries)
+    {
+        bool stamped = false;
+        foreach (var e in entries) stamped |= (e.Actions & StampedFlags) != 0 || e.ActionId != 0;
+        long baseView = stamped ? entries[0].ViewMs : 0;
+        var w = new WireWriter(dest);
+        w.U8((byte)PacketType.Input);
+        w.U16(snapshotAck);
+        w.U16(entries[0].Seq);
+        w.U8((byte)(entries.Length | (stamped ? 0 : NoBaseView)));
+        if (stamped) w.U32((uint)baseView);
+        bool sprint = false, guard = false;
+        for (int i = 0; i < entries.Length; i++)
+        {
+            ref readonly var e = ref entries[i];
+            byte flags = (byte)(e.Actions & 126);
+            // Velocity is sent on the first entry and then only when it changes.
+            bool velocity = i == 0 || e.Vx != entries[i - 1].Vx || e.Vy != entries[i - 1].Vy;
+            byte ext = (byte)(ExtBits(in e, flags, e.Sprint != sprint) | (e.GuardHeld != guard ? InputEntry.ExtGuardToggle : 0));
+            sprint = e.Sprint;
+            guard = e.GuardHeld;
+            w.U8((byte)(flags | (velocity ? 1 : 0) | (ext != 0 ? 128 : 0)));
+            if (velocity)
+            {
+                w.I16(e.Vx);
+                w.I16(e.Vy);
+            }
+            if ((flags & 2) != 0)
+            {
+                w.U8((byte)e.DodgeDx);
+                w.U8((byte)e.DodgeDy);
+                w.VarS((int)(e.DodgeViewMs - baseView));
+            }
+            if ((flags & 4) != 0) w.VarS((int)(e.GuardViewMs - baseView));
+            if ((flags & 8) != 0) w.VarS((int)(e.AttackViewMs - baseView));
+            if ((flags & 32) != 0) w.U8(e.DrawHeading);
+            if ((flags & 64) != 0)
+            {
+                w.I16(e.AimX);
+                w.I16(e.AimY);
+                w.VarS((int)(e.ReleaseViewMs - baseView));
+            }
+            if (ext != 0) WriteExtended(ref w, in e, ext, baseView);
+        }
+        return w.Position;
+    }
+
     public static int Read(ref WireReader r, out ushort ack, Span<InputEntry> dest)
     {
         ack = r.U16();

@@ -2,15 +2,6 @@ using Calrivan.World;
 
 namespace Calrivan.Protocol;
 
-public enum ItemContainer : byte
-{
-    /// <summary>
-    /// Bag is zero, so an unset container byte means the bag.
-    /// </summary>
-    Bag = 0,
-    Equipment = 1,
-}
-
 public enum ItemOp : byte
 {
     Move = 1,
@@ -19,6 +10,7 @@ public enum ItemOp : byte
     Sort = 4,
     Equip = 5,
     Unequip = 6,
+    Discard = Destroy,
 }
 
 public enum RuneOp : byte
@@ -26,4 +18,5 @@ public enum RuneOp : byte
     Socket = 0,
     Unsocket = 1,
     Last = 1,
+    Clear = 2,
 }

@@ -3,7 +3,7 @@ using Obririx.Net;
 namespace Calrivan.Protocol;
 
 /// Closed alphabet, range-checked on read.
-public enum ItemContainer : byte { Inventory = 0, World = 1 }
+public enum ItemContainer : byte { Inventory = 0, World = 1, Gear = 1 }
 
 /// <summary>
 /// One slot's item, shared by item bags and inspections.

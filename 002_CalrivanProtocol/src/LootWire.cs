@@ -9,6 +9,8 @@ public enum LootChestState : byte
     Opened = 1,
     Closed = 2,
     Locked = 3,
+    Empty = 4,
+    Open = Opened,
 }
 
 public enum LootOp : byte
@@ -17,4 +19,6 @@ public enum LootOp : byte
     Give = 2,
     OpenChest = 3,
     CloseChest = 4,
+    PickUpPile = PickUp,
+    Transfer = Give,
 }

@@ -15,6 +15,7 @@ public enum CombatOutcome : byte
     CleanDodge = 0x17, CounterChop = 0x18, Practice = 0x19,
     Down = 0x20, Revived = 0x21, Wipe = 0x22, BledOut = 0x23,
     SecondWind = 0x24,
+    Hit = SwingHit, Slain = ArrowKill, ZoneDanger = Reaction, EntityDown = Down,
 }
 
 /// <summary>The craft kinds.</summary>
@@ -30,20 +31,29 @@ public enum CraftOp : byte
     /// too.
     /// </summary>
     Last = 0x04,         // the high edge
+    SplitStack = 0x05,
+    Craft = Act, Use = Start, RenderParts = Render,
 }
 
 /// <summary>Bank operations.</summary>
-public enum BankOp : byte { Open = 1, Deposit = 2, Withdraw = 3, BuySlots = 4, Close = 5, Last = 5 }
+public enum BankOp : byte { Open = 1, Deposit = 2, Withdraw = 3, BuySlots = 4, Close = 5, Last = 5, Expand = BuySlots }
 
 /// <summary>
 /// ChatTab starts at 0, while ChatOp and ChatKind start at 1.
 /// </summary>
-public enum ChatTab : byte { All = 0, Say = 1, Party = 2, Whisper = 3, Log = 4 }
+public enum ChatTab : byte { All = 0, Say = 1, Party = 2, Whisper = 3, Log = 4, Group = 5, Combat = Log }
 
-public enum ChatOp : byte { Say = 1, Party = 2, Whisper = 3, Block = 4, Unblock = 5 }
+public enum ChatOp : byte { Say = 1, Party = 2, Whisper = 3, Block = 4, Unblock = 5, MuteClear = 6 }
 
-public enum ChatKind : byte { Say = 1, Party = 2, Whisper = 3, WhisperSent = 4, NpcSay = 5, Server = 6 }
+public enum ChatKind : byte
+{
+    Say = 1, Party = 2, Whisper = 3, WhisperSent = 4, NpcSay = 5, Server = 6,
+    Shout = 7, Admin = 8, System = 9,
+    /// <summary>A line the client writes into its own log; above System, so never read off the wire.</summary>
+    Game = 10,
+    WhisperFrom = Whisper, WhisperTo = WhisperSent, Announce = Server,
+}
 
-public enum CharacterOp : byte { List = 1, Create = 2, Delete = 3, Play = 4 }
+public enum CharacterOp : byte { List = 1, Create = 2, Delete = 3, Play = 4, Listed = List, Select = Play, Enter = Play }
 
 public struct AppearanceEntry { public uint Id; public byte Gen; public Appearance Look; public WornGear Worn; }

@@ -140,6 +140,40 @@ public static partial class Nickname
         catch (ArgumentException) { throw new FormatException("nickname is not valid UTF-8"); }
     }
 
+    /// <summary>Composes the Latin base+mark pairs of <see cref="LatinComposition"/>: the marks after a base are put
+    /// in canonical order, then each joins the base unless an earlier mark left standing has the same or a higher
+    /// class. Everything outside the tables passes unchanged.</summary>
+    internal static string ComposeLatin(string text)
+    {
+        var sb = new StringBuilder(text.Length);
+        var marks = new System.Collections.Generic.List<char>();
+        for (int i = 0; i < text.Length;)
+        {
+            char starter = text[i++];
+            marks.Clear();
+            while (i < text.Length && MarkClass.ContainsKey(text[i])) marks.Add(text[i++]);
+            // A stable sort by class: marks of the same class keep their order.
+            for (int a = 1; a < marks.Count; a++)
+                for (int b = a; b > 0 && MarkClass[marks[b - 1]] > MarkClass[marks[b]]; b--)
+                    (marks[b - 1], marks[b]) = (marks[b], marks[b - 1]);
+            int at = sb.Length;
+            sb.Append(starter);
+            byte lastClass = 0;
+            foreach (char mark in marks)
+            {
+                byte cls = MarkClass[mark];
+                if (lastClass < cls && Compose.TryGetValue((sb[at] << MaxChars) | mark, out char composed))
+                {
+                    sb[at] = composed;
+                    continue;
+                }
+                sb.Append(mark);
+                lastClass = cls;
+            }
+        }
+        return sb.ToString();
+    }
+
     /// <summary>Strict UTF-8: bytes that are not valid UTF-8 fault rather than becoming U+FFFD.</summary>
     static readonly UTF8Encoding Strict = new(false, throwOnInvalidBytes: true);
 

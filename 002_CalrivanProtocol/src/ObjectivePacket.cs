@@ -54,6 +54,41 @@ public partial struct ObjectivePacket : IPacket<ObjectivePacket>, IEquatable<Obj
     /// </summary>
     private static int Round(int mm) => (mm >= 0 ? mm + PingQuantumMm / 2 : mm - PingQuantumMm / 2) / PingQuantumMm * PingQuantumMm;
 
+    public readonly int Write(Span<byte> dest)
+    {
+        var w = new WireWriter(dest);
+        w.U8((byte)PacketType.Objective);
+        w.U8((byte)Kind);
+        w.U8((byte)Flags);
+        w.U8(Progress);
+        w.U8(Total);
+        w.U32(StartTick);
+        w.U32(ParTicks);
+        w.U32(CreepFromTick);
+        w.U32(DoneTick);
+        w.U8(CreepWaves);
+        w.U32((uint)HoldX);
+        w.U32((uint)HoldY);
+        w.U16(HoldRadiusMm);
+        w.U8(LanternCount);
+        for (int i = 0; i < LanternCount; i++)
+        {
+            var l = Lanterns[i];
+            w.U32((uint)l.X);
+            w.U32((uint)l.Y);
+            w.U8((byte)l.State);
+            w.U32(l.Channeler);
+            w.U32(l.ChannelEndTick);
+        }
+        w.U8(PingCount);
+        for (int i = 0; i < PingCount; i++)
+        {
+            w.U32((uint)Pings[i].X);
+            w.U32((uint)Pings[i].Y);
+        }
+        return w.Position;
+    }
+
     public static ObjectivePacket Read(ref WireReader r)
     {
         var p = new ObjectivePacket

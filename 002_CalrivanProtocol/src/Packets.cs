@@ -2,8 +2,6 @@ using System;
 using System.Buffers;
 using Obririx.Net;
 using Obririx.Net.Action;
-using Obririx.Sim.Actions;
-using Obririx.Sim.Core;
 using Calrivan.World;
 using Calrivan.World.Ports;
 
@@ -15,6 +13,19 @@ public interface IPacket<TSelf> : Obririx.Net.IPacket<TSelf>
 {
     /// <summary>This packet's type byte.</summary>
     static abstract PacketType Type { get; }
+
+    static byte Obririx.Net.IPacket<TSelf>.TypeId => (byte)TSelf.Type;
+}
+
+/// <summary>A whole datagram read as one packet: the type byte is skipped, the packet reads the rest.</summary>
+public static class Packet
+{
+    public static T Read<T>(ReadOnlySpan<byte> data) where T : struct, IPacket<T>
+    {
+        var r = new WireReader(data);
+        r.U8();
+        return T.Read(ref r);
+    }
 }
 
 /// <summary>
@@ -104,6 +115,24 @@ public enum PacketType : byte
     RunEnd = 86,
     RunBoard = 87,
     Trinkets = 88,
+    /// <summary>The first byte of a Steam login proof (<see cref="SteamLoginRequest"/>).</summary>
+    SteamLogin = 89,
+    ArrowExile = ArrowEnd,
+
+    // An intent's reject carries the intent's own type byte (IntentRejectPacket.Intent).
+    ItemReject = ItemIntent,
+    PartyReject = PartyIntent,
+    ChatReject = ChatSend,
+    EntryReject = EntryIntent,
+    LootReject = LootIntent,
+    VendorReject = VendorIntent,
+    BankReject = BankIntent,
+    TradeReject = TradeIntent,
+    RepairReject = RepairIntent,
+    RuneReject = RuneIntent,
+    TalentReject = TalentIntent,
+    CraftReject = CraftIntent,
+    RunShopReject = RunShop,
 }
 
 public enum LoginKind : byte
@@ -153,12 +182,14 @@ public enum RepairOp : byte
     Smith = 0,
     Kit = 1,
     Last = 1,
+    UseKit = Kit,
 }
 
 public enum ReportKind : byte
 {
     Bug = 0,
     Crash = 1,
+    Exception = Crash,
 }
 
 public enum ReportResult : byte
@@ -170,6 +201,7 @@ public enum ReportResult : byte
     TooSoon = 1,
     Bad = 2,
     Off = 3,
+    MarkOff = Off,
 }
 
 public enum TalentOp : byte
@@ -184,6 +216,8 @@ public enum TalentOp : byte
     /// Last shares Switch's value; keep it on the highest op.
     /// </summary>
     Last = 5,
+    Spend = AttributeSpend,
+    RefundAttribute = AttributeRefund,
 }
 
 public enum VendorOp : byte
@@ -194,4 +228,5 @@ public enum VendorOp : byte
     Buyback = 3,
     Close = 4,
     Last = 4,
+    BuyBack = Buyback,
 }

@@ -14,6 +14,9 @@ public enum ObjectiveFlags : byte
     UnderPar = 1 << 1,
     Holding = 1 << 2,
     Stalled = 1 << 3,
+    PointsKnown = 1 << 4,
+    PingPlaced = 1 << 5,
+    Complete = Done,
 }
 
 /// <summary>

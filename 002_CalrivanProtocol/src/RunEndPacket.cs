@@ -4,7 +4,7 @@ namespace Calrivan.Protocol;
 
 /// <summary>How a run came to its end. Cleared and Lost are the campaign's own verdicts; the other two are ways a live
 /// run is taken away before it has one.</summary>
-public enum RunEndReason : byte { Cleared, Lost, Disbanded, Abandoned }
+public enum RunEndReason : byte { Cleared, Lost, Disbanded, Abandoned, Wiped = Lost, Left = Disbanded }
 
 public struct RunEndPacket : IPacket<RunEndPacket>, IEquatable<RunEndPacket>
 {
@@ -57,9 +57,6 @@ public struct RunEndPacket : IPacket<RunEndPacket>, IEquatable<RunEndPacket>
     public override readonly bool Equals(object obj) => obj is RunEndPacket other && Equals(other);
     public override readonly int GetHashCode() => HashCode.Combine(Reason, Act, Depth, LastDepth, Earned);
 }
-
-/// <summary>What a run-shop request does with one card.</summary>
-public enum RunShopOp : byte { Buy, Remove, Save }
 
 /// <summary>One of the cards for sale, as the host priced it.</summary>
 public readonly record struct RunOffer(uint Modifier, ushort Price, bool Sold);

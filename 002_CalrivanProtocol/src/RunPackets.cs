@@ -13,6 +13,7 @@ public enum RunShopOp : byte
     /// Last shares ChipIn's value; move it when adding an op.
     /// </summary>
     Last = 2,
+    Save = 3,
 }
 
 /// <summary>Which candle a route came out on.</summary>
@@ -21,17 +22,12 @@ public enum RouteKind : byte
     None = 0,
     Warning = 1,
     Boon = 2,
-}
-
-public enum RunEndReason : byte
-{
-    /// <summary>
-    /// ActCleared is zero, so an unset end reason reads as a cleared act, not a wipe.
-    /// </summary>
-    ActCleared = 0,
-    Wiped = 1,
-    Left = 2,
-    Closed = 3,
+    Unknown = 3,
+    Ruined = 4,
+    Choice = 5,
+    Modified = 6,
+    Convenience = 7,
+    Combat = 8,
 }
 
 [InlineArray(8)]
@@ -48,6 +44,12 @@ public enum RunLife : byte
     SecondWind = 2,
     /// <summary>Done, but still wandering — the kit back, out of the fight.</summary>
     Wisp = 3,
+    SecondWindReady = 4,
+    Seconded = 5,
+    Restored = 6,
+    Bleeding = Down,
+    Dead = Wisp,
+    Returned = Wisp,
 }
 
 /// <summary>
@@ -68,6 +70,7 @@ public enum RunStairsFlags : byte
     Chosen = 1 << 2,
     /// <summary>You opened it, or took it over.</summary>
     Leader = 1 << 3,
+    Tied = 1 << 4,
 }
 
 /// <summary>The modifier slots on the wire.</summary>

@@ -45,6 +45,32 @@ public struct RunCampPacket : IPacket<RunCampPacket>, IEquatable<RunCampPacket>
     public static PacketType Type => PacketType.RunCamp;
     public static int MaxBytes => MaxSize;
 
+    public readonly int Write(Span<byte> dest)
+    {
+        var w = new WireWriter(dest);
+        w.U8((byte)PacketType.RunCamp);
+        w.U8(Camp);
+        w.Bool(Open);
+        w.Bool(Aura);
+        w.U8(Heads);
+        w.U16(RerollPrice);
+        for (var i = 0; i < 3; i++)
+        {
+            w.U32(Offers[i].Modifier);
+            w.U16(Offers[i].Price);
+            w.Bool(Offers[i].Sold);
+        }
+        for (var side = 0; side < 2; side++)
+        {
+            var pot = Pots[side];
+            w.U8((byte)pot.Buy);
+            w.U16(pot.Price);
+            w.U16(pot.Filled);
+            w.U16(pot.Given);
+        }
+        return w.Position;
+    }
+
     public static RunCampPacket Read(ref WireReader r)
     {
         var p = new RunCampPacket
@@ -215,6 +241,32 @@ public struct RunStairsPacket : IPacket<RunStairsPacket>, IEquatable<RunStairsPa
 
     public static PacketType Type => PacketType.RunStairs;
     public static int MaxBytes => MaxSize;
+
+    public readonly int Write(Span<byte> dest)
+    {
+        var w = new WireWriter(dest);
+        w.U8((byte)PacketType.RunStairs);
+        w.U8((byte)Flags);
+        w.U8(Unmodified);
+        w.U8((byte)Chosen);
+        w.U32(RiseTick); w.U16(RiseTicks); w.U32(PullTick); w.U32(ChosenTick);
+        w.U16(RadiusMm);
+        w.U32(Leader);
+        for (var i = 0; i < 2; i++)
+        {
+            var s = Stairs[i];
+            w.U32((uint)s.X); w.U32((uint)s.Y); w.U8(s.Depth); w.U8((byte)s.Kind); w.U8((byte)s.Route);
+            w.U32(s.RouteId); w.U16(s.Embers); w.U8(s.Votes);
+        }
+        w.U8(VoterCount);
+        for (var i = 0; i < VoterCount; i++)
+        {
+            w.U32(Voters[i].Entity);
+            w.U8((byte)Voters[i].Stair);
+            w.Bool(Voters[i].Standing);
+        }
+        return w.Position;
+    }
     public readonly bool Risen => (Flags & RunStairsFlags.Risen) != 0;
     /// <summary>
     /// PullTick - nowTick is worked out as a long, so a tick already passed goes negative and
@@ -283,6 +335,14 @@ public struct RunStairsPacket : IPacket<RunStairsPacket>, IEquatable<RunStairsPa
     }
 
     public override readonly bool Equals(object? obj) => obj is RunStairsPacket other && Equals(other);
+
+    /// <summary>The stair <paramref name="entity"/>'s vote is on, -1 for none or no voter.</summary>
+    public readonly int StairOf(uint entity)
+    {
+        for (var i = 0; i < VoterCount; i++)
+            if (Voters[i].Entity == entity) return Voters[i].Stair;
+        return -1;
+    }
 
     public override readonly int GetHashCode()
         => HashCode.Combine(Flags, Chosen, RiseTick, PullTick, VoterCount);

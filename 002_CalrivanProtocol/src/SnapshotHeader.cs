@@ -1,5 +1,3 @@
-using Obririx.Sim.Core;
-using Obririx.Sim.Traits.ActionSlot;
 using Calrivan.World;
 
 namespace Calrivan.Protocol;
@@ -11,6 +9,7 @@ public struct SnapshotHeader
     /// </summary>
     public const int Size = 12;
     public const ushort NoBase = 0xFFFF;
+    public const ushort FullSend = NoBase;
 
     public uint Tick;
     public ushort Seq;

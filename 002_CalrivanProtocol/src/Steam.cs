@@ -58,20 +58,6 @@ public struct SteamLoginRequest
     }
 }
 
-/// <summary>
-/// These values are wire bytes. TalentIntentPacket.Read rejects anything above RemoveEntropy, so a
-/// new op must move that check.
-/// </summary>
-public enum TalentOp : byte
-{
-    AllocateStat = 0,
-    ClassAbility = 1,
-    AllocateEntropy = 2,
-    RemoveStat = 3,
-    RemoveClassAbility = 4,
-    RemoveEntropy = 5,
-}
-
 public struct TalentIntentPacket : IPacket<TalentIntentPacket>
 {
     /// <summary>
@@ -112,7 +98,7 @@ public struct TalentIntentPacket : IPacket<TalentIntentPacket>
         };
         // Both enums are byte-backed, so one upper-bound check per field covers every undefined
         // value.
-        if (p.Op > TalentOp.RemoveEntropy || p.Kind > AbilityKind.Roster) throw new FormatException("talent intent");
+        if (p.Op > TalentOp.Last || p.Kind > AbilityKind.Roster) throw new FormatException("talent intent");
         r.End("talent intent");
         return p;
     }

@@ -19,6 +19,8 @@ public enum TradeEndWire : byte
     Expired = 6,
     /// <summary>They went down.</summary>
     Down = 7,
+    Closed = 8,
+    Hostility = 9,
 }
 
 /// <summary>
@@ -45,4 +47,7 @@ public enum TradeStageWire : byte
     /// <summary>Yours is.</summary>
     Asked = 2,
     Open = 3,
+    Applied = 4,
+    Ended = 5,
+    Finished = 6,
 }
