@@ -276,7 +276,7 @@ internal sealed class BodyTable
         // Only the overlap of the state and target spans is scanned.
         for (int i = 0; i < st.Length && i < target.Length; i++)
         {
-            if (st[i] is not (MonsterState.Attack or MonsterState.Spin or MonsterState.Windup or MonsterState.Alert)) continue;
+            if (st[i] is not (MonsterState.Chase or MonsterState.WindUp or MonsterState.Recover or MonsterState.Alert)) continue;
             int slot = (int)target[i].Index;
             // The generation check drops targets whose slot has since been freed or reused. Only
             // player bodies get marked.
@@ -324,7 +324,7 @@ internal sealed class BodyTable
         // this.
         EnsureCapacity(i); Gen[i] = e.Generation; KindCol[i] = kind; XCol[i] = x; YCol[i] = y;
         FacingCol[i] = 0; IntentVx[i] = IntentVy[i] = 0; DodgeUntil[i] = DodgeReadyAt[i] = 0; DodgeVx[i] = DodgeVy[i] = 0;
-        DodgeStart[i] = DodgeJudged[i] = DodgeFloor[i] = Never; LagBound[i] = 0; DodgeKindCol[i] = DodgeKind.Roll; ClearWork(i); ClearDoor(i); ClearSprint(i); ClearNudge(i); Player[i] = player; CharacterCol[i] = 0; Array.Fill(HistX, x, i * H, H); Array.Fill(HistY, y, i * H, H);
+        DodgeStart[i] = DodgeJudged[i] = DodgeFloor[i] = Never; LagBound[i] = 0; DodgeKindCol[i] = Ports.DodgeKind.Roll; ClearWork(i); ClearDoor(i); ClearSprint(i); ClearNudge(i); Player[i] = player; CharacterCol[i] = 0; Array.Fill(HistX, x, i * H, H); Array.Fill(HistY, y, i * H, H);
         // Slots grows to cover the new index, and Bodies counts every call.
         if (i >= Slots) Slots = i + 1; Bodies++;
         if (kind == BodyKind.Player)
@@ -372,8 +372,8 @@ internal sealed class BodyTable
     static (WorkKind, long, byte) ReadWork(ref SimReader r)
     {
         var w = (WorkKind)r.ReadByte(); long u = r.ReadInt64(); byte s = r.ReadByte();
-        // Kinds past Dispose are rejected.
-        if ((byte)w > (byte)WorkKind.Dispose) throw new InvalidOperationException("bodies save: work kind");
+        // Kinds past Last are rejected.
+        if ((byte)w > (byte)WorkKind.Last) throw new InvalidOperationException("bodies save: work kind");
         return (w, u, s);
     }
 

@@ -242,7 +242,7 @@ internal sealed partial class BrainTable : IBrainView
         if (!Chilled(i, tick)) return;
         // Only movement states are slowed; a chilled monster winding up is stretched through
         // `Telegraph` instead.
-        if (StateCol[i] is not (MonsterState.Chase or MonsterState.Lunge or MonsterState.Return)) return;
+        if (StateCol[i] is not (MonsterState.Chase or MonsterState.Return)) return;
         // Monsters that use hold are slowed less than others.
         int slow = UsesHold(i) ? 150 : 300;
         WantVx[i] = (short)TalentPassives.Less(WantVx[i], slow);

@@ -24,7 +24,8 @@ internal sealed partial class CombatModule : IModule
     }
 
     private void BuildCounters(IModuleBuilder b)
-        => b.Command<TestCounterCommand>("hg.test-counter", ValidateTestCounter, ExecuteTestCounter);
+        => b.Command<TestCounterCommand>("hg.test-counter", ValidateTestCounter, ExecuteTestCounter,
+            (w, c) => w.WriteInt64(c.ViewMs), (ref SimReader r) => new TestCounterCommand { ViewMs = r.ReadInt64() });
 
     internal static long Counter(HealthTable t, CombatTuning tuning, int player, EntityId counterer, EntityId monster, long judgedMs)
     {
@@ -45,7 +46,7 @@ internal sealed partial class CombatModule : IModule
     private static bool Countered(HealthTable t, in PendingHit p, int player, long now)
     {
         if (!t.Counters.Answered(p.Defender, p.Monster, p.LandMs)) return false;
-        t.Journal.Add(new StrikeJudgedEvent(player, p.Monster, p.HitMs, now, p.HitMs, StrikeOutcome.Countered));
+        t.Journal.Add(new StrikeJudgedEvent(player, p.Monster, p.HitMs, now, p.HitMs, StrikeOutcome.Countered, 0));
         return true;
     }
 
@@ -113,12 +114,21 @@ internal sealed partial class CombatModule : IModule
         _t.Talents = b.ViewLater<ITalentView>();
         _t.Focus = b.ViewLater<IRuneView>();
 
-        b.Command<AttackCommand>("hg.attack", ValidateAttack, ExecuteAttack);
-        b.Command<GuardCommand>("hg.guard", ValidateGuard, ExecuteGuard);
-        b.Command<GuardHoldCommand>("hg.guard-hold", ValidateGuardHold, ExecuteGuardHold);
-        b.Command<DrawCommand>("hg.draw", ValidateDraw, ExecuteDraw);
-        b.Command<ReleaseCommand>("hg.release", ValidateRelease, ExecuteRelease);
-        b.Command<RiseCommand>("hg.rise", ValidateRise, ExecuteRise);
+        b.Command<AttackCommand>("hg.attack", ValidateAttack, ExecuteAttack,
+            (w, c) => { w.WriteInt64(c.ViewMs); c.Aim.Write(w); w.WriteEntity(c.Target); },
+            (ref SimReader r) => new AttackCommand { ViewMs = r.ReadInt64(), Aim = CastAim.Read(ref r), Target = r.ReadEntity() });
+        b.Command<GuardCommand>("hg.guard", ValidateGuard, ExecuteGuard,
+            (w, c) => w.WriteInt64(c.ViewMs), (ref SimReader r) => new GuardCommand { ViewMs = r.ReadInt64() });
+        b.Command<GuardHoldCommand>("hg.guard-hold", ValidateGuardHold, ExecuteGuardHold,
+            (w, c) => w.WriteBool(c.Held), (ref SimReader r) => new GuardHoldCommand(r.ReadBool()));
+        b.Command<DrawCommand>("hg.draw", ValidateDraw, ExecuteDraw,
+            (w, c) => { }, (ref SimReader r) => new DrawCommand());
+        b.Command<ReleaseCommand>("hg.release", ValidateRelease, ExecuteRelease,
+            (w, c) => { w.WriteInt32(c.AimX); w.WriteInt32(c.AimY); w.WriteInt64(c.ViewMs); w.WriteInt64(c.FlashMs); w.WriteEntity(c.Target); },
+            (ref SimReader r) => new ReleaseCommand(r.ReadInt32(), r.ReadInt32())
+                { ViewMs = r.ReadInt64(), FlashMs = r.ReadInt64(), Target = r.ReadEntity() });
+        b.Command<RiseCommand>("hg.rise", ValidateRise, ExecuteRise,
+            (w, c) => { }, (ref SimReader r) => new RiseCommand());
         BuildTestHooks(b);
         BuildRevive(b);
         BuildRunDowns(b);
@@ -131,8 +141,11 @@ internal sealed partial class CombatModule : IModule
         BuildReactions(b);
         BuildImbues(b);
 
-        b.FollowUpCommand<AddHealthCommand>("hg.add-health", ValidateAddHealth, (_, c) => AddTableHealth(_t, c));
-        b.FollowUpCommand<RemoveHealthCommand>("hg.remove-health", ValidateRemoveHealth, (_, c) => RemoveHealth(_t, c));
+        b.FollowUpCommand<AddHealthCommand>("hg.add-health", ValidateAddHealth, (_, c) => AddTableHealth(_t, c),
+            (w, c) => { w.WriteEntity(c.Entity); w.WriteInt32(c.MaxHp); },
+            (ref SimReader r) => new AddHealthCommand(r.ReadEntity(), r.ReadInt32()));
+        b.FollowUpCommand<RemoveHealthCommand>("hg.remove-health", ValidateRemoveHealth, (_, c) => RemoveHealth(_t, c),
+            (w, c) => w.WriteEntity(c.Entity), (ref SimReader r) => new RemoveHealthCommand(r.ReadEntity()));
 
         b.System("resolve", Phase.Resolution, Resolve).Reads<IBodyView>().Reads<ITalentView>().Reads<IStatView>().Reads<ICellView>()
             .Reads<ITuningView>().Reads<IZoneView>().Reads<ILoadoutView>().Reads<IDungeonView>().Reads<IBrainView>()
@@ -142,7 +155,7 @@ internal sealed partial class CombatModule : IModule
 
         // The section number keys the saved combat data, so it must stay stable for existing saves
         // to load.
-        b.SaveSection(39, HealthTable.Save, HealthTable.Load);
+        b.SaveSection(39, _t.Write, _t.Read);
     }
 
     private CommandResult ValidateAddHealth(CommandReadContext ctx, AddHealthCommand c)
@@ -162,7 +175,7 @@ internal sealed partial class CombatModule : IModule
         var a = _t.Actions((int)e.Index, ctx.Tick);
         if (a.Down) return CommandResult.Reject("combat.down");
         // Also rejects during a weapon swap, until SwapReadyAt.
-        if (a.Weapon != PlayerWeapon.Melee || ctx.Tick < a.SwapReadyAt)
+        if (a.Weapon != Weapon.SwordAndShield || ctx.Tick < a.SwapReadyAt)
             return CommandResult.Reject("combat.wrong-weapon");
         if (!PlayerActions.AttackReady(in a, ctx.Tick)) return CommandResult.Reject("combat.attack-cooldown");
         return PlayerActions.CanAttack(in a, ctx.Tick) ? CommandResult.Accept : CommandResult.Reject("combat.no-stamina");

@@ -509,7 +509,7 @@ internal sealed partial class CombatModule : IModule
         if (t.RunMods.Holds(defender))
         {
             var bodies = ctx.Read<IBodyView>();
-            RunTrigger(ctx, t, defender, ModifierTrigger.GuardedStrike, bodies.X[me], bodies.Y[me],
+            RunTrigger(ctx, t, defender, ModifierTrigger.PerfectGuard, bodies.X[me], bodies.Y[me],
                 ItemSlot.MainHand, 0, -1);
         }
 

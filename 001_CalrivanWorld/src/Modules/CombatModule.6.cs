@@ -754,7 +754,7 @@ internal sealed partial class CombatModule : IModule
                 && !t.IsDown(i, ctx.Tick))
             {
                 RunTrigger(
-                    ctx, t, holder, ModifierTrigger.Dodge,
+                    ctx, t, holder, ModifierTrigger.Roll,
                     bodies.X[i], bodies.Y[i], ItemSlot.MainHand);
             }
         }

@@ -141,7 +141,7 @@ internal sealed partial class CombatModule : IModule
         t.Journal.Add(new SwingHitEvent(bodies.PlayerAt((int)holder.Index), target, now, blow.Dealt, blow.Killed)
             { Affinity = affinity, Type = type, Immune = blow.Immune, Burn = burn });
         SendBlow(ctx, target, holder, blow.Dealt, blow.Killed, AttackId.None, 0,
-            surface: true, disturbs: false, spent: false, burn: false, judged: false, counts: true);
+            hurt: true, paid: false, heavy: false, dot: false, counter: false, added: true);
     }
 
     // ----- supports -----
@@ -219,7 +219,7 @@ internal sealed partial class CombatModule : IModule
         // truncates, e.g. 57 at 20 percent gives 11.
         if (damage <= 0 || t.SupportCount == 0) return (outcome, damage);
         // Ward eats a struck hit whole (013).
-        if (t.TakeWard(p.Defender, tick)) return (StrikeOutcome.Ward, 0);
+        if (t.TakeWard(p.Defender, tick)) return (StrikeOutcome.Warded, 0);
         // Bulwark chips a hit or a broken guard down to guard chip damage (018).
         if ((outcome == StrikeOutcome.Hit || outcome == StrikeOutcome.GuardBroken)
             && t.Bulwarked(bodies, i, p.X0, p.Y0, tick))
@@ -292,7 +292,7 @@ internal sealed partial class CombatModule : IModule
                     int final = Surfaces.BurnDamage(t.MaxHpCol[i], surfaces.Wet(e, tick), per);
                     MonsterBlow blow = t.DamageMonster(i, final, tick);
                     SendBlow(ctx, e, EntityId.None, blow.Dealt, blow.Killed, AttackId.None, 0,
-                        surface: true, disturbs: false, spent: false, burn: true, judged: false, counts: false);
+                        hurt: true, paid: false, heavy: false, dot: true, counter: false, added: false);
                 }
             }
             else if (surface == SurfaceType.Rot && heal && kind == BodyKind.Monster
@@ -521,7 +521,7 @@ internal sealed partial class CombatModule : IModule
                 t.Journal.Add(new SwingHitEvent(burn.Player, burn.Target, now, blow.Dealt, blow.Killed)
                 { Attack = burn.Attack, Type = burn.Type, Burn = true, Immune = blow.Immune });
                 SendBlow(ctx, burn.Target, burn.Attacker, blow.Dealt, blow.Killed, burn.Attack,
-                    impact: 0, surface: true, disturbs: false, spent: burn.Paid, burn: true, judged: false, counts: false);
+                    poise: 0, hurt: true, paid: burn.Paid, heavy: false, dot: true, counter: false, added: false);
                 // A burn that kills is dropped with its remaining steps.
                 if (blow.Killed) continue;
             }

@@ -120,7 +120,7 @@ internal sealed partial class CombatModule : IModule
                 }
 
                 live.Dodged.Add(defender);
-                t.Journal.Add(new StrikeJudgedEvent(playerSlot, live.Monster, now, now, now, StrikeOutcome.Dodged));
+                t.Journal.Add(new StrikeJudgedEvent(playerSlot, live.Monster, now, now, now, StrikeOutcome.Dodged, 0));
                 continue;
             }
 
@@ -130,7 +130,7 @@ internal sealed partial class CombatModule : IModule
             {
                 int damage = StrikeDamage(t, live.Monster, strike.Shape, strike.Damage, jtick);
                 PerfectGuard(ctx, t, tuning, defender, live.Monster, damage, now);
-                t.Journal.Add(new StrikeJudgedEvent(playerSlot, live.Monster, now, now, now, StrikeOutcome.Parried));
+                t.Journal.Add(new StrikeJudgedEvent(playerSlot, live.Monster, now, now, now, StrikeOutcome.Parried, 0));
                 continue;
             }
 
@@ -533,7 +533,7 @@ internal sealed partial class CombatModule : IModule
                 Immune = blow.Immune
             });
         int poise = ShotPoise(ctx, t, tuning, in a, player, monster, dealt, killed, now);
-        SendBlow(ctx, monster, a.Shooter, dealt, killed, AttackId.PlayerArrow, poise, player != 0, shove: false, grounds: false, clipped: false, splashes: poise > 0, ward: false);
+        SendBlow(ctx, monster, a.Shooter, dealt, killed, AttackId.PlayerArrow, poise, player != 0, paid: false, heavy: false, dot: false, counter: poise > 0, added: false);
         // A player's shot also carries its imbue.
         if (player != 0)
         {

@@ -115,7 +115,9 @@ internal enum GuardRaise : byte
 {
     Held = 0,
     Perfect = 1,
-    Late = 2
+    Late = 2,
+    None = 3,
+    Deflect = 4
 }
 
 internal enum HoldPhase : byte

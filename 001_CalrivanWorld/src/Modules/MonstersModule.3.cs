@@ -19,7 +19,7 @@ internal sealed partial class MonstersModule : IModule
         }
 
         var state = t.StateCol[i];
-        return state != MonsterState.Resting && state != MonsterState.Dead;
+        return state != MonsterState.Return && state != MonsterState.Dead;
     }
 
     private static bool InFight(MonsterState state) =>
@@ -701,7 +701,7 @@ internal sealed partial class MonstersModule : IModule
         int i = (int)b.Monster.Index;
         int max = t.PoiseMax(i);
         var state = t.StateCol[i];
-        if (max <= 0 || state is MonsterState.Resting or MonsterState.Dead || tick < t.PoiseCalmUntil[i])
+        if (max <= 0 || state is MonsterState.Return or MonsterState.Dead || tick < t.PoiseCalmUntil[i])
         {
             return;
         }
@@ -748,7 +748,7 @@ internal sealed partial class MonstersModule : IModule
             else
             {
                 // Only a Mob hit by a Heavy blow is knocked; every other break is a plain stun.
-                PoiseBreak(t, i, tick, rank == MonsterRank.Mob && b.Heavy);
+                PoiseBreak(t, i, tick, rank == MonsterRank.Common && b.Heavy);
             }
 
             // A knocked monster faces whoever hit it.

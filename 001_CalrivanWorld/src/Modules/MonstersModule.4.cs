@@ -12,7 +12,7 @@ internal sealed partial class MonstersModule : IModule
     /// </summary>
     private static void KnockedBack(BrainTable t, int i, long tick)
     {
-        if (t.ActionCol[i] != (byte)MonsterAttackId.KnockedBack) return;
+        if (t.ActionCol[i] != (byte)AttackId.StunKnocked) return;
         // Knockback is taken to start 100 ticks before StateUntil, so this counts ticks since it
         // began. Only ticks 1 to 6 push. For example, with StateUntil 1100 and tick 1003, stepped
         // is 3.
@@ -287,7 +287,7 @@ internal sealed partial class MonstersModule : IModule
             row.StopMeter();
             row.OpenUntil = tick + 250;
             t.StateCol[i] = MonsterState.Recover;
-            t.ActionCol[i] = (byte)MonsterAttackId.Stunned;
+            t.ActionCol[i] = (byte)AttackId.StunRecover;
             t.StateUntil[i] = tick + 250;
             // A stunned boss stops moving at once rather than sliding on its last velocity.
             t.WantVx[i] = 0;
@@ -457,11 +457,11 @@ internal sealed partial class MonstersModule : IModule
             }
             if (onFire) continue;
             // The circle is centred on the player, so it always covers them.
-            Strike(ctx, self, a, new StrikeArea(StrikeShape.Circle, bodies.X[p], bodies.Y[p],
+            Strike(ctx, self, a, new StrikeArea(StrikeShape.Pool, bodies.X[p], bodies.Y[p],
                 bodies.X[p], bodies.Y[p], a.RadiusMm), l.Damage);
             if (keel)
             {
-                SpawnHazardMessage hazard = Hazards.Spawn(HazardKind.RotPoint, bodies.X[p], bodies.Y[p],
+                SpawnHazardMessage hazard = Hazards.Spawn(HazardKind.HeartrotPool, bodies.X[p], bodies.Y[p],
                     t.Strike(i), a.Id, a.RadiusMm);
                 ctx.Send(self, ref hazard);
             }
@@ -552,7 +552,7 @@ internal sealed partial class MonstersModule : IModule
             // The freeze ends with the final stun end, which may be the longer existing one.
             if (e.Payload.Frost) t.FrozenTill[i] = t.StateUntil[i];
             t.StateCol[i] = MonsterState.Recover;
-            t.ActionCol[i] = (byte)MonsterAttackId.Stunned;
+            t.ActionCol[i] = (byte)AttackId.StunRecover;
             t.WantVx[i] = 0;
             t.WantVy[i] = 0;
         }

@@ -89,7 +89,7 @@ internal sealed class WarmthModule : IModule
         ReadOnlySpan<MonsterState> state = brain.State;
         for (int i = 0; i < target.Length; i++)
         {
-            if (target[i] == me && state[i] is MonsterState.Seek or MonsterState.Windup or MonsterState.Attack or MonsterState.Alert)
+            if (target[i] == me && state[i] is MonsterState.Chase or MonsterState.WindUp or MonsterState.Recover or MonsterState.Alert)
             {
                 return true;
             }

@@ -412,8 +412,8 @@ public sealed record AttackDef(
     {
         // At None, size and duration are not checked, so their values there carry no meaning.
         if (Surface.Type == SurfaceType.None) return;
-        // Any kind past Bastion is refused along with out-of-range size or duration.
-        if (Surface.Type is > SurfaceType.Bastion || Surface.SizeMm is < 1 or > 15000
+        // Any kind past Rot is refused along with out-of-range size or duration.
+        if (Surface.Type is > SurfaceType.Rot || Surface.SizeMm is < 1 or > 15000
             || Surface.DurationTicks is < 0 or > 30000)
             throw new FormatException(
                 $"attack {Id}: surface size_mm must be 1 to {15000} and duration_ticks 0 to {30000}");

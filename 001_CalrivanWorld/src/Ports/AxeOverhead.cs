@@ -17,7 +17,7 @@ public static partial class AxeOverhead
 
     /// <summary>A two-handed weapon of this kind with at least two charged moves.</summary>
     public static bool Axe(in ActionState a) =>
-        a.Weapon == WeaponKind.Sword && a.TwoHanded && a.Moveset.Charged.Length >= Levels;
+        a.Weapon == Weapon.SwordAndShield && a.TwoHanded && a.Moveset.Charged.Length >= Levels;
 
     /// <summary>
     /// The gate the overhead passes through: on the tick a combo swing of step one to three
@@ -46,5 +46,33 @@ public static partial class AxeOverhead
         return age >= FullTicks && Affords(a, 2)
             ? 2
             : (age >= HeavyTicks && Affords(a, 1) ? 1 : 0);
+    }
+}
+
+public static partial class AxeOverhead
+{
+    /// <summary>The charged move a level releases: the moveset's charged hit for that level.</summary>
+    static int HitOf(int level) => MovesetDef.ChargedHit + level - 1;
+
+    /// <summary>A level is affordable when its move's cost leaves the stamina floor standing.</summary>
+    static bool Affords(in ActionState a, int level) =>
+        a.Stamina - PlayerActions.AttackCost(in a, HitOf(level)) >= StaminaFloor;
+
+    /// <summary>
+    /// Release the hold: the level's charged move latched as the swing, its recovery and its
+    /// stamina spent, and the level handed back. 0 releases nothing.
+    /// </summary>
+    public static int Release(ref ActionState a, long tick, CastAim aim = default)
+    {
+        // Level needs Drawing, so it is read before the hold is cleared.
+        int level = Level(in a, tick);
+        a.Drawing = false;
+        if (level == 0) return 0;
+        PlayerActions.AimRelease(ref a, aim);
+        int hit = HitOf(level);
+        a.ComboStep = (byte)(hit + 1);
+        a.AttackReadyAt = tick + PlayerActions.RecoveryTicks(in a, hit);
+        PlayerActions.Spend(ref a, PlayerActions.AttackCost(in a, hit), tick);
+        return level;
     }
 }

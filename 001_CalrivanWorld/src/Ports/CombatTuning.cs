@@ -88,7 +88,7 @@ public sealed record CombatTuning {
     Need(In(GuardBreakStaggerMs, 0, 5000), nameof(GuardBreakStaggerMs));
     Need(In(RewindCapMs, 0, 280), nameof(RewindCapMs));
     Need(In(ArrowRewindCapMs, 0, 280), nameof(ArrowRewindCapMs));
-    Need(CounterCap is CounterCap.Arrow or CounterCap.ArrowElite, nameof(CounterCap));
+    Need(CounterCap is CounterCap.Melee or CounterCap.Arrow, nameof(CounterCap));
     Need(In(CommitWindowMs, 0, 65535), nameof(CommitWindowMs));
     Need(PlayerMaxHp >= 1 && MonsterMaxHp >= 1, nameof(PlayerMaxHp));
     Need(ComboDamage1 >= 0 && ComboDamage2 >= 0 && ComboDamage3 >= 0, nameof(ComboDamage1));

@@ -64,9 +64,7 @@ public sealed class DungeonData
             {
                 // This runs before Validate. A non-switch door whose need equals its link count is
                 // cleared here rather than refused.
-                var d = _doors[i];
-                d.Need = 0;
-                _doors[i] = d;
+                _doors[i] = _doors[i] with { Need = 0 };
             }
         _points = points.ToArray();
         _slots = slots.ToArray();

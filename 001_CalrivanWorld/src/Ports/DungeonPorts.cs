@@ -105,7 +105,8 @@ public enum EncounterSlotState : byte
 {
     Empty = 0,
     Live = 1,
-    Cleared = 2
+    Cleared = 2,
+    Win = Cleared
 }
 
 public enum HazardKind : byte

@@ -59,7 +59,10 @@ public enum AttackId : byte
     PlayerSwing1 = 2,
     PlayerSwing2 = 3,
     PlayerFinisher = 4,
-    PlayerArrow = 5
+    PlayerArrow = 5,
+    StunFlinch = 6,
+    StunKnocked = 7,
+    StunRecover = 8
 }
 
 public static class BankLimits

@@ -24,7 +24,7 @@ public sealed partial record MonsterBrain(BrainMove[] Moves)
     public bool FearsFire { get; init; }
     public bool FacesWalk { get; init; }
     public string? Steering { get; init; }
-    public bool TurnsInPlace => Walk is BrainWalk.Stalk or BrainWalk.Strafe;
+    public bool TurnsInPlace => Walk is BrainWalk.Stalk or BrainWalk.Front;
     public bool NeedsSight => AnyMove(m => m.Sight);
     public bool Blooms => AnyMove(m => m.AlliesHurt);
 

@@ -18,7 +18,7 @@ public sealed record PlayerDownEvent(int Player, EntityId Killer, long RiseAtTic
     : SimEvent
 {
     /// <summary>What put the player down; only Entity targets accrue a combat kill.</summary>
-    public KillerKind KillerKind { get; init; } = KillerKind.Entity;
+    public KillerKind KillerKind { get; init; } = KillerKind.RootWolf;
 
     /// <summary>The landing blow's gameplay effect id. <see cref="AttackId.None"/> for
     /// environment deaths and (for now) fishmen — the source has the same two holes

@@ -289,6 +289,15 @@ public static class PlayerMotion
 
 public static partial class MoveCast
 {
+    /// <summary>
+    /// The pace a swing lets its body walk at, in per cent: the recovery's own once the swing's
+    /// step curve has run out, and 0 while it steps or when no swing is under way.
+    /// </summary>
+    public static int Percent(in ActionState a, long tick) =>
+        PlayerActions.Swinging(in a, tick) && tick - PlayerActions.SwingStart(in a) >= RecoveryFromTicks(in a)
+            ? RecoveryPercent(in a)
+            : 0;
+
     public static bool Walks(in ActionState a, long tick) => Percent(in a, tick) > 0;
 
     public static int RecoveryPercent(in ActionState a) => a.Moveset?.RecoveryWalkPercent ?? 40;

@@ -15,8 +15,8 @@ namespace Calrivan.World.Ports
         /// this false.
         /// </summary>
         public bool Switches =>
-            Rule == DoorRule.AnyPlateRetracts ||
-            Rule == DoorRule.PlatesMustStayLit;
+            Rule == DoorRule.Roots ||
+            Rule == DoorRule.Vents;
         /// <summary>
         /// A Need of 0 means every linked plate is required: with three Links and Need 0, Needed is
         /// 3, while Need 2 gives 2.

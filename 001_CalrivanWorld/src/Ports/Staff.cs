@@ -74,6 +74,33 @@ public static class StaffCharge
         return level == 3 && focus < Level3FocusCost ? 2 : level;
     }
 
+    /// <summary>Whether a staff draw may START: on the tick a combo swing of step one to three
+    /// begins, on a sword and shield with the staff, when not down, not drawing and past the swap.</summary>
+    public static bool CanStart(in ActionState a, long tick) =>
+        a.Staff && a.Weapon == Weapon.SwordAndShield && !a.Down && !a.Drawing
+            && tick >= a.SwapReadyAt
+            && a.ComboStep is > 0 and <= 3
+            && PlayerActions.SwingStart(in a) == tick;
+
+    /// <summary>
+    /// Release the draw: the level's charged move latched as the swing, its recovery and its
+    /// stamina spent, and the level handed back. 0 releases nothing. The focus the top level
+    /// costs is the caller's to take.
+    /// </summary>
+    public static int Release(ref ActionState a, long tick, int focus, CastAim aim = default)
+    {
+        // Level needs Drawing, so it is read before the draw is cleared.
+        int level = Level(in a, tick, focus);
+        a.Drawing = false;
+        if (level == 0) return 0;
+        PlayerActions.AimRelease(ref a, aim);
+        int hit = MovesetDef.ChargedHit + level - 1;
+        a.ComboStep = (byte)(hit + 1);
+        a.AttackReadyAt = tick + PlayerActions.RecoveryTicks(in a, hit);
+        PlayerActions.Spend(ref a, PlayerActions.AttackCost(in a, hit), tick);
+        return level;
+    }
+
     /// <summary>True once the hold has outlasted <see cref="DrainAfterTicks"/> - the draw is paying
     /// its stamina toll now.</summary>
     public static bool Draining(in ActionState a, long tick) => Charging(a) && tick - a.DrawStart >= DrainAfterTicks;

@@ -22,4 +22,5 @@ public enum StrikeOutcome : byte
     GuardBroken = 6,
     Warded = 7,
     Countered = 8,
+    Bulwarked = 9,
 }

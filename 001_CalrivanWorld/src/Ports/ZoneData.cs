@@ -69,7 +69,7 @@ public sealed partial class ZoneData
     /// <summary>The zone's aggression dial in per-mille; 1000 unless the build
     /// authored a value through <see cref="WithAggression"/>. Part of
     /// <see cref="Hash"/> only when it differs from 1000.</summary>
-    public int AggressionPerMille { get; private set; } = AttackTokens.Baseline;
+    public int AggressionPerMille { get; private set; } = AttackTokens.AggressionDefault;
 
     /// <summary>
     /// The bounds default to the full map, 0..2,047,999, the same as Read assumes for pre-v2
