@@ -335,8 +335,8 @@ internal sealed partial class CombatModule : IModule
 	void BuildRevive(IModuleBuilder b)
 	{
 		b.Command<ReviveCommand>("hg.revive", ValidateRevive, ExecuteRevive,
-			static (c, w) => { w.WriteU16(c.Player); w.WriteEntity(c.Target); },
-			static r => new ReviveCommand(r.ReadU16(), r.ReadEntity()));
+			static (w, c) => w.WriteEntity(c.Target),
+			static (ref SimReader r) => new ReviveCommand(r.ReadEntity()));
 		b.System("revive", Phase.Execute, StepRevives)
 			.Reads<IBodyView>().Reads<IStatView>().Reads<ILoadoutView>()
 			.Reads<IDungeonView>().Writes<HealthTable>().After("combat/resolve");

@@ -77,25 +77,14 @@ internal sealed partial class CombatModule : IModule
         b.FollowUpCommand<RunDownsCommand>(
             "hg.run-downs",
             ValidateRunDowns,
-            (ctx, command) =>
-            {
-                _t.RunDown.Rules = command.Rules;
-                // Coverage is sized to the generation table, so every slot has an entry.
-                _t.Downs = command.Rules.CoverageFor(_t.Gen.Length);
-            },
+            (ctx, command) => _t.RunDown.Rules = command.Rules,
             static (w, c) =>
             {
-                w.WriteInt32(c.Rules.DownedHealthMax);
+                // The read order must match this write order.
                 w.WriteInt32(c.Rules.BleedOutTicks);
                 w.WriteInt32(c.Rules.StandPercent);
-                w.WriteInt32(c.Rules.DaggerLimit);
-                // Only the coverage length goes over the wire. The reader rebuilds an empty
-                // CoverSet of that size, and the read order must match this write order.
-                w.WriteInt32(c.Rules.CoverageFor(0).Covered.Length);
             },
-            static r => new RunDownsCommand(
-                new(r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32()),
-                new CoverSet(r.ReadInt32())));
+            static (ref SimReader r) => new RunDownsCommand(new(r.ReadInt32(), r.ReadInt32())));
 
         b.Command<RestoreRunDownCommand>(
             "hg.run-restore-down",
@@ -107,7 +96,7 @@ internal sealed partial class CombatModule : IModule
                 w.WriteInt32(c.BleedTicks);
                 w.WriteBool(c.Wisp);
             },
-            static r => new RestoreRunDownCommand(r.ReadEntity(), r.ReadInt32(), r.ReadBool()));
+            static (ref SimReader r) => new RestoreRunDownCommand(r.ReadEntity(), BleedTicks: r.ReadInt32(), Wisp: r.ReadBool()));
     }
 
     CommandResult ValidateRestoreDown(
@@ -277,10 +266,9 @@ internal sealed partial class CombatModule : IModule
                 c.Aim.Write(w);
                 w.WriteInt32(c.AimMm);
             },
-            static r => new RuneStartCommand(
-                r.ReadEntity(), r.ReadInt32(), r.ReadUInt32(),
-                new(r.ReadInt32(), r.ReadInt32()), r.ReadInt32(), r.ReadInt64(),
-                r.ReadByte()));
+            static (ref SimReader r) => new RuneStartCommand(
+                r.ReadEntity(), r.ReadInt32(), r.ReadUInt32(), r.ReadInt64())
+                { Rank = r.ReadByte(), Aim = CastAim.Read(ref r), AimMm = r.ReadInt32() });
 
         b.System("runes", Phase.Contacts, LandRunes)
             .Reads<IBodyView>().Reads<ITalentView>().Reads<IRuneView>()

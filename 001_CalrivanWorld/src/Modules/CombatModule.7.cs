@@ -349,8 +349,7 @@ internal sealed partial class CombatModule : IModule
         IntGeometry.ScaleTo(dx, dy, 1000, out int fx, out int fy);
         // Ignites only, a fixed step ahead along the facing.
         var ignite = Surfaces.Circle(SurfaceType.Fire, x + fx, y + fy, 0,
-            SurfaceSource.Brand, 0);
-        ignite.IgniteOnly = true;
+            SurfaceSource.Brand, 0) with { IgniteOnly = true };
         ctx.Send(attacker, ref ignite);
     }
 
@@ -452,7 +451,7 @@ internal sealed partial class CombatModule : IModule
                 // many such targets the lane reaches.
                 if (!railConducted && def.Effect == RuneEffect.Chain) { chain++; railConducted = true; }
             }
-            Land(ctx, t, bodies, def, in p, target, fromX - tx, fromY - ty, per, now, modifiers: false);
+            Land(ctx, t, bodies, def, in p, target, fromX - tx, fromY - ty, per, now);
             // Flashpoint fires only on the first target and takes the unboosted damage.
             if (hits == 1) Flashpoint(ctx, t, bodies, def, in p, target, tx, ty, damage, judged, now);
             // With Chain, hits counts the first target plus jumps, so ChainJumps 3 allows up to 4
@@ -534,12 +533,13 @@ internal sealed partial class CombatModule : IModule
     {
         b.Command<TestRevivingCommand>("hg.test-reviving",
             ValidateTestReviving, ExecuteTestReviving,
-            TestRevivingCommand.Encode, TestRevivingCommand.Decode);
+            static (w, c) => w.WriteBool(c.On), static (ref SimReader r) => new TestRevivingCommand(r.ReadBool()));
         b.Command<TestKillCommand>("hg.test-kill",
             ValidateTestKill, ExecuteTestKill,
-            TestKillCommand.Encode, TestKillCommand.Decode);
+            static (w, c) => w.WriteBool(c.All), static (ref SimReader r) => new TestKillCommand { All = r.ReadBool() });
         b.Command<TestBlowCommand>("hg.test-blow",
             ValidateTestBlow, ExecuteTestBlow,
-            TestBlowCommand.Encode, TestBlowCommand.Decode);
+            static (w, c) => { w.WriteInt32(c.Percent); w.WriteUInt32(c.Species); w.WriteBool(c.Heavy); },
+            static (ref SimReader r) => new TestBlowCommand(r.ReadInt32()) { Species = r.ReadUInt32(), Heavy = r.ReadBool() });
     }
 }

@@ -387,7 +387,7 @@ internal sealed partial class DungeonModule(DungeonData layout) : IModule
 
         // A pass stands only while its own fight is live.
         for (var i = t.Passed.Count - 1; i >= 0; i--)
-            if (!t.FightLive(t.Passed[i].Room))
+            if (!t.FightLive(t.Passed[i].room))
                 t.Passed.RemoveAt(i);
 
         var b = ctx.Read<IBodyView>();
@@ -424,7 +424,7 @@ internal sealed partial class DungeonModule(DungeonData layout) : IModule
             // For example, a room left empty at tick 1000 forgets them at tick 1150. The unchecked
             // subtraction wraps rather than throwing if the tick counter has wrapped past the
             // stored tick.
-            if (unchecked(ctx.Tick - t.Empty[empty].Tick) >= 150)
+            if (unchecked(ctx.Tick - t.Empty[empty].tick) >= 150)
                 t.ForgetPasses(r);
         }
     }

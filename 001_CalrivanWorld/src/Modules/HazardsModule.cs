@@ -107,7 +107,7 @@ internal sealed class HazardsModule : IModule
         var i = (int)e.Index;
         // The hazard lands at the player's position, and the command's damage replaces the kind's
         // own.
-        _t.Add(e, Hazards.Spawn(c.Kind, body.X[i], body.Y[i], 1) with { Damage = c.Damage },
+        _t.Add(e, Hazards.Spawn(c.Kind, body.X[i], body.Y[i], 1, AttackId.None) with { Damage = c.Damage },
             ctx.Tick);
     }
 }

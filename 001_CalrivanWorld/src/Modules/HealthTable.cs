@@ -945,11 +945,22 @@ internal sealed class HealthTable : ICombatSection, ICharacterSection, IHealthVi
     public int Scaled(int baseDamage, EntityId attacker, ItemSlot slot, ILoadoutView loadouts, IStatView stats, long tick) =>
         RunMods.Bonused(attacker, Unbonused(baseDamage, attacker, slot, loadouts, stats, tick));
 
+    /// <summary>
+    /// The body's light hit: the first swing of its chain, its moveset's own when it wields one,
+    /// scaled by the main hand like any swing.
+    /// </summary>
+    public int LightHit(EntityId e, CombatTuning tuning, ILoadoutView loadouts, IStatView stats, long tick)
+    {
+        ActionState a = Actions((int)e.Index, tick);
+        int baseDamage = PlayerActions.MoveOf(in a, 0, out MovesetMove move) ? move.Damage : tuning.ComboDamage(0);
+        return Scaled(baseDamage, e, ItemSlot.MainHand, loadouts, stats, tick);
+    }
+
     public int Unbonused(int baseDamage, EntityId attacker, ItemSlot slot, ILoadoutView loadouts, IStatView stats, long tick)
     {
         ItemStack worn = loadouts.WornAt(attacker, slot);
         int damage = baseDamage;
-        if (!worn.IsEmpty && Weapons.TryGetValue(worn.Def, out WeaponScaling? scaling))
+        if (!worn.IsEmpty && Weapons.TryGetValue(worn.Def, out WeaponScaling scaling))
         {
             StatBlock block = stats.At((int)attacker.Index, attacker.Generation);
             damage = StatMath.WeaponDamage(baseDamage, scaling.Family, in block, scaling.PowerPerMille);

@@ -265,17 +265,47 @@ internal sealed partial class MonstersModule : IModule
         b.Table(_t);                                       // save order: table first
         b.View<IBrainView, BrainTable>(_t);
         _talents = b.ViewLater<ITalentView>();
-        b.Command<PopulateCommand>("hg.populate", ValidatePopulate, ExecutePopulate);
-        b.Command<SpawnMonsterCommand>("hg.spawn-monster", ValidateSpawn, ExecuteSpawn);
-        b.Command<SpawnCampCommand>("hg.spawn-camp", ValidateCamp, ExecuteCamp);
-        b.Command<SpawnNightMembersCommand>("hg.spawn-night-members", ValidateNightMembers, ExecuteNightMembers);
-        b.Command<SpawnHoldPoolCommand>("hg.spawn-hold-pool", ValidateHoldPool, ExecuteHoldPool);
-        b.Command<TestWolfCommand>("hg.test-wolf", ValidateTestWolf, ExecuteTestWolf);
+        b.Command<PopulateCommand>("hg.populate", ValidatePopulate, ExecutePopulate,
+            (w, c) => w.WriteInt32(c.Count), (ref SimReader r) => new PopulateCommand(r.ReadInt32()));
+        b.Command<SpawnMonsterCommand>("hg.spawn-monster", ValidateSpawn, ExecuteSpawn,
+            (w, c) => { w.WriteInt32(c.X); w.WriteInt32(c.Y); },
+            (ref SimReader r) => new SpawnMonsterCommand(r.ReadInt32(), r.ReadInt32()));
+        b.Command<SpawnCampCommand>("hg.spawn-camp", ValidateCamp, ExecuteCamp,
+            (w, c) =>
+            {
+                w.WriteInt32(c.X); w.WriteInt32(c.Y); w.WriteInt32(c.RadiusMm); w.WriteInt32(c.Count);
+                w.WriteInt32(c.LeashMm); w.WriteUInt32(c.Species); w.WriteInt32(c.Level);
+            },
+            (ref SimReader r) => new SpawnCampCommand(r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32(),
+                r.ReadInt32()) { Species = r.ReadUInt32(), Level = r.ReadInt32() });
+        b.Command<SpawnNightMembersCommand>("hg.spawn-night-members", ValidateNightMembers, ExecuteNightMembers,
+            (w, c) => w.WriteInt32(c.Camp), (ref SimReader r) => new SpawnNightMembersCommand(r.ReadInt32()));
+        b.Command<SpawnHoldPoolCommand>("hg.spawn-hold-pool", ValidateHoldPool, ExecuteHoldPool,
+            (w, c) => { w.WriteUInt32(c.Site); w.WriteInt32(c.X); w.WriteInt32(c.Y); w.WriteUInt32(c.Species); w.WriteInt32(c.Count); },
+            (ref SimReader r) => new SpawnHoldPoolCommand(r.ReadUInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadUInt32(), r.ReadInt32()));
+        b.Command<TestWolfCommand>("hg.test-wolf", ValidateTestWolf, ExecuteTestWolf,
+            (w, c) => { w.WriteByte((byte)c.Op); w.WriteInt32(c.Dx); w.WriteInt32(c.Dy); w.WriteUInt32(c.Species); },
+            (ref SimReader r) => new TestWolfCommand((TestWolfOp)r.ReadByte(), r.ReadInt32(), r.ReadInt32()) { Species = r.ReadUInt32() });
         BuildAdmin(b);
-        b.Command<SpawnEncounterCommand>("hg.spawn-encounter", ValidateEncounter, ExecuteEncounter);
-        b.Command<SetCopyScaleCommand>("hg.copy-scale", ValidateCopyScale, ExecuteCopyScale);
+        b.Command<SpawnEncounterCommand>("hg.spawn-encounter", ValidateEncounter, ExecuteEncounter,
+            (w, c) =>
+            {
+                w.WriteUInt32(c.Slot); w.WriteUInt32(c.Species); w.WriteInt32(c.Count); w.WriteInt32(c.LeashMm);
+                w.WriteInt32(c.LevelOffset); w.WriteInt32(c.HealthPerMille); w.WriteInt32(c.DamagePerMille);
+                w.WriteBool(c.Hunt); w.WriteInt32(c.ExtraPatterns);
+            },
+            (ref SimReader r) => new SpawnEncounterCommand(r.ReadUInt32(), r.ReadUInt32(), r.ReadInt32(), r.ReadInt32())
+            {
+                LevelOffset = r.ReadInt32(), HealthPerMille = r.ReadInt32(), DamagePerMille = r.ReadInt32(),
+                Hunt = r.ReadBool(), ExtraPatterns = r.ReadInt32(),
+            });
+        b.Command<SetCopyScaleCommand>("hg.copy-scale", ValidateCopyScale, ExecuteCopyScale,
+            (w, c) => { w.WriteInt32(c.HealthPerMille); w.WriteInt32(c.DamagePerMille); },
+            (ref SimReader r) => new SetCopyScaleCommand(r.ReadInt32(), r.ReadInt32()));
         // A floor's step: monsters summoned into the slot's Live circle.
-        b.Command<SummonToSlotCommand>("hg.summon-to-slot", ValidateSummon, ExecuteSummon);
+        b.Command<SummonToSlotCommand>("hg.summon-to-slot", ValidateSummon, ExecuteSummon,
+            (w, c) => { w.WriteUInt32(c.Slot); w.WriteUInt32(c.Species); w.WriteInt32(c.Count); w.WriteEntity(c.Target); w.WriteInt64(c.Called); },
+            (ref SimReader r) => new SummonToSlotCommand(r.ReadUInt32(), r.ReadUInt32(), r.ReadInt32(), r.ReadEntity()) { Called = r.ReadInt64() });
         b.System("cleared", Phase.Spawn, ExecuteCleared)
             .Writes<BrainTable>();
         // A simulation reset leaves no living monster under the old plans.

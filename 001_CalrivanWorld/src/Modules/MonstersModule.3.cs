@@ -557,7 +557,7 @@ internal sealed partial class MonstersModule : IModule
         int target = (int)t.Target[i].Index; // bodies never repack: occupants stay where this tick found them
         bool inSight = !brain.NeedsSight || t.Paths.InSight(x, y, bodies.X[target], bodies.Y[target]);
         var view = ViewOf(ctx, t, bodies, health, i, x, y, d2, want, inSight, tokens);
-        long seed = ctx.Rng.Draw(new EntityId((uint)i, t.Gen[i]), 0x8000_0100u);
+        ulong seed = ctx.Rng.Draw(new EntityId((uint)i, t.Gen[i]), 0x8000_0100u);
         held = MovePick.Pick(brain, sp, in view, seed, out _);
         t.Picked[i] = (sbyte)held;
         // A "nothing" pick is held only 5 ticks before a fresh draw; a real pick is held
@@ -573,15 +573,15 @@ internal sealed partial class MonstersModule : IModule
         var brain = t.Sp[i].Brain;
         bool blooms = ctx.Tick >= t.NextBloom[i];
         return new PickView(
-            DistMm: d2,
-            HeadingGapDeg: MonsterAttacks.HeadingGap(want, t.Heading[i]),
+            D2: d2,
+            FacingGap: MonsterAttacks.HeadingGap(want, t.Heading[i]),
             InSight: inSight,
             History: t.History[i],
-            BloomDue: blooms,
-            BloomWanted: blooms && brain.Blooms && BloomWanted(t, bodies, health, i),
-            OwnHpPercent: health.MaxHp[i] > 0 ? (int)(health.Hp[i] * 100L / health.MaxHp[i]) : 100,
-            TokensAvailable: tokens,
-            CrowdCount: brain.CrowdMm > 0 ? NearPlayers(ctx, bodies, health, i, x, y, brain.CrowdMm, -1, stackalloc int[5]) : 0);
+            ClockReady: blooms,
+            AlliesHurt: blooms && brain.Blooms && BloomWanted(t, bodies, health, i),
+            HealthPercent: health.MaxHp[i] > 0 ? (int)(health.Hp[i] * 100L / health.MaxHp[i]) : 100,
+            Tokens: tokens,
+            PlayersNear: brain.CrowdMm > 0 ? NearPlayers(ctx, bodies, health, i, x, y, brain.CrowdMm, -1, stackalloc int[5]) : 0);
     }
 
     /// <summary>Another roster slot's move outranks index order — forcing wins by role, not position.</summary>
@@ -631,7 +631,7 @@ internal sealed partial class MonstersModule : IModule
         }
 
         int target = (int)t.Target[i].Index;
-        if (AttackTokens.Of(sp, move).Kind != RosterTokenKind.None
+        if (AttackTokens.Of(sp, move).Token != TokenClass.None
             && !AttackTokens.InView(x - bodies.X[target], y - bodies.Y[target])) // D1.1-14: a token can't start off-screen
         {
             return false;

@@ -256,11 +256,10 @@ internal sealed partial class MonstersModule : IModule
         // With no follow-up move, the mother pool keeps the spawn's own damage and cause.
         if (then < 0) return pool;
         var move = t.Sp[i].Move(then);
-        pool.Damage = (int)IntMath.Max(1L, (long)t.Strike(i) * move.DamagePercent / 100);
+        return pool with { Damage = (int)IntMath.Max(1L, (long)t.Strike(i) * move.DamagePercent / 100),
         // A cooldown of 0 keeps the spawn's own period.
-        pool.Cause = move.Id; pool.PeriodTicks = move.CooldownTicks > 0
-            ? move.CooldownTicks : pool.PeriodTicks;
-        return pool;
+        Cause = move.Id, PeriodTicks = move.CooldownTicks > 0
+            ? move.CooldownTicks : pool.PeriodTicks };
     }
 
     /// <summary>Players within <paramref name="radius"/> of (x,y) near monster i's cell,

@@ -22,9 +22,7 @@ internal sealed partial class MonstersModule : IModule
             // that drives the body.
             t.StartTravel(i, tick, a.ActiveTicks, x, y, tdx, tdy);
             var carriedMessage = StrikeWindow.Strike(in a, in carried, damage);
-            carriedMessage.TravelX = tdx;
-            carriedMessage.TravelY = tdy;
-            return carriedMessage;
+            return carriedMessage with { TravelX = tdx, TravelY = tdy };
         }
 
         MonsterAttacks.Area(in a, x, y, heading, t.LobCol[i],

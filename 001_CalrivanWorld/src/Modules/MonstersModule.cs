@@ -78,7 +78,7 @@ internal sealed partial class MonstersModule : IModule
             w.WriteUInt32(c.Species);
             w.WriteInt32(c.Count);
         },
-        r => new AdminSpawnCommand(r.ReadPlayerId(), r.ReadUInt32(), r.ReadInt32()));
+        (ref SimReader r) => new AdminSpawnCommand(r.ReadUInt32(), r.ReadInt32()));
 
     /// <summary>How many of the boss's arena objects for a role are on and within <paramref name="mm"/> of its home.</summary>
     private static int ArenaLitNear(BrainTable t, IDungeonView dungeon, int i, string role, int mm)

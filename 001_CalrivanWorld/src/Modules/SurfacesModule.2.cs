@@ -27,7 +27,7 @@ internal sealed partial class SurfacesModule : IModule
 
         b.Command<TestSurfaceCommand>("hg.test-surface",
             ValidateTest, ExecuteTest,
-            (ref SimWriter w, TestSurfaceCommand c) =>
+            (w, c) =>
             {
                 // Field order must match the reader below: type byte, then radius.
                 w.WriteByte((byte)c.Type);
@@ -48,7 +48,7 @@ internal sealed partial class SurfacesModule : IModule
             .Reads<IBodyView>().Writes<SurfaceTable>().After("surfaces/step").After("bodies/aftermath");
 
         b.SaveSection(2,
-            (ref SimWriter w) => _t.Write(ref w),
+            w => _t.Write(w),
             (ref SimReader r, int v) => _t.Read(ref r, v),
             Array.Empty<SaveMigration>());
     }

@@ -15,8 +15,8 @@ internal sealed class WarmthModule : IModule
 
     public ModuleManifest Manifest { get; } = new(
         Id,
-        definitionVersion: 1,
-        requires: new[] { BodiesModule.Id, CombatModule.Id, MonstersModule.Id, RunesModule.Id, ZoneModule.Id });
+        1,
+        new[] { BodiesModule.Id, CombatModule.Id, MonstersModule.Id, RunesModule.Id, ZoneModule.Id });
 
     private uint[] _fireKinds = Array.Empty<uint>();
 

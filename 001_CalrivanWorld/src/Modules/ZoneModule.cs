@@ -14,8 +14,8 @@ internal sealed partial class ZoneModule(ZoneData zone) : IModule
 
     public ModuleManifest Manifest { get; } = new(
         Id,
-        definitionVersion: 1,
-        requires: new[] { BodiesModule.Id, CellsModule.Id, CombatModule.Id, TuningModule.Id });
+        1,
+        new[] { BodiesModule.Id, CellsModule.Id, CombatModule.Id, TuningModule.Id });
 
     private readonly ZoneTable _t = new(zone);
 

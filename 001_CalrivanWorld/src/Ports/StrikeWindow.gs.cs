@@ -49,9 +49,7 @@ public static class StrikeWindow
         // Every case except a Grow from exactly the body's point, with contact inside the reach,
         // returns the message unchanged.
         if (s.Motion != StrikeMotion.Grow || s.X0 != x || s.Y0 != y || contactMm >= s.HalfWidthMm) return s;
-        MonsterStrikeMessage g = s;
-        g.GrowMinMm = contactMm;
-        return g;
+        return s with { GrowMinMm = contactMm };
     }
 
     /// <summary>The distance covered to finish tick <paramref name="k"/> of a message lasting <paramref name="ticks"/>.</summary>

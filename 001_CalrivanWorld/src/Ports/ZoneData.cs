@@ -110,6 +110,47 @@ public sealed partial class ZoneData
     {
     }
 
+    /// <summary>
+    /// The whole static layer: the points, the bounds, the colliders, the caves and the doors,
+    /// with the collision built over them. Nodes, stations and hearths start empty; the With
+    /// methods fill them in.
+    /// </summary>
+    public ZoneData(
+        int originX,
+        int originY,
+        int spawnX,
+        int spawnY,
+        int hearthX,
+        int hearthY,
+        int respawnRadiusMm,
+        int minX,
+        int minY,
+        int maxX,
+        int maxY,
+        ReadOnlySpan<ZoneCollider> colliders,
+        ReadOnlySpan<ZoneCave> caves,
+        ReadOnlySpan<ZoneDoor> doors)
+    {
+        OriginX = originX;
+        OriginY = originY;
+        SpawnX = spawnX;
+        SpawnY = spawnY;
+        HearthX = hearthX;
+        HearthY = hearthY;
+        RespawnRadiusMm = respawnRadiusMm;
+        MinX = minX;
+        MinY = minY;
+        MaxX = maxX;
+        MaxY = maxY;
+        _colliders = colliders.ToArray();
+        _caves = caves.ToArray();
+        _doors = doors.ToArray();
+        _nodes = [];
+        _stations = [];
+        _hearths = [];
+        Collision = new ZoneCollision(_colliders, minX, minY, maxX, maxY, _caves);
+    }
+
     /// <summary>The index of the door with this <paramref name="id"/>, or
     /// <c>-1</c>.</summary>
     public int DoorIndex(uint id)
