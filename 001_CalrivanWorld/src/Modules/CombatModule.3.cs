@@ -261,7 +261,7 @@ internal sealed partial class CombatModule : IModule
     /// </summary>
     private static void Kindle(SystemContext ctx, ref Arrow a, int x0, int y0)
     {
-        if (a.Kind != ArrowKind.Ranged) return;
+        if (a.Kind != ProjectileKind.Arrow) return;
         if (!a.Burning && !Catches(ctx.Read<ISurfaceView>(), ctx.Read<IHazardView>(), a.X, a.Y, ref x0, ref y0)) return;
         a.Burning = true;
         var lane = Surfaces.Lane(SurfaceType.Fire, x0, y0, a.X, a.Y, 500, SurfaceSource.Arrow, 0) with { IgniteOnly = true };

@@ -7,10 +7,12 @@ public static partial class PlayerActions
     /// hit 3 and on its charged moves, one per charge level. False with no moveset, or for a
     /// hit the moveset does not author.
     /// </summary>
-    public static bool MoveOf(in ActionState a, int hit, out MovesetMove move)
+    public static bool MoveOf(in ActionState a, int hit, out MovesetMove move) => MoveOf(a.Moveset, hit, out move);
+
+    /// <summary>A moveset's move for a zero-based hit, as <see cref="MoveOf(in ActionState, int, out MovesetMove)"/>.</summary>
+    public static bool MoveOf(MovesetDef? set, int hit, out MovesetMove move)
     {
         move = default;
-        var set = a.Moveset;
         if (set is null || hit < 0) return false;
         var moves = hit < MovesetDef.ChargedHit ? set.Moves : set.Charged;
         int k = hit < MovesetDef.ChargedHit ? hit : hit - MovesetDef.ChargedHit;
