@@ -450,6 +450,31 @@ internal sealed partial class BrainTable : IBrainView
         return _campMembers.AsSpan(_campStart[camp], _campStart[camp + 1] - _campStart[camp]);
     }
 
+    /// <summary>Rebuilds the camp index: each camp's members in slot order, counted then filled
+    /// over the monster list. Monsters of no camp (a negative camp) are left out.</summary>
+    void IndexCamps()
+    {
+        if (_campStart.Length < CampTotal + 1) _campStart = new int[CampTotal + 1];
+        System.Array.Clear(_campStart, 0, CampTotal + 1);
+        for (int k = 0; k < MonsterTotal; k++)
+        {
+            int c = Camp[Monsters[k]];
+            if ((uint)c < (uint)CampTotal) _campStart[c + 1]++;
+        }
+        for (int c = 0; c < CampTotal; c++) _campStart[c + 1] += _campStart[c];
+        if (_campMembers.Length < _campStart[CampTotal]) _campMembers = new int[_campStart[CampTotal] * 2];
+        // Each camp's next free place starts at its own start, so the fill keeps slot order.
+        int[] next = new int[CampTotal];
+        System.Array.Copy(_campStart, next, CampTotal);
+        for (int k = 0; k < MonsterTotal; k++)
+        {
+            int i = Monsters[k];
+            int c = Camp[i];
+            if ((uint)c < (uint)CampTotal) _campMembers[next[c]++] = i;
+        }
+        _campsDirty = false;
+    }
+
     public int NewCamp()
     {
         _campsDirty = true;

@@ -333,7 +333,7 @@ internal sealed partial class MonstersModule : IModule
             .Writes<BrainTable>().After("monsters/hold");
         b.System("tokens", Phase.Aftermath, SettleTokens)
             .Reads<IBodyView>().Writes<BrainTable>().After("monsters/lands").After("bodies/aftermath");
-        b.SaveSection(30, Save, Load);
+        b.SaveSection(30, WriteTable, ReadTable);
     }
 
     private CommandResult ValidatePopulate(CommandReadContext ctx, PopulateCommand c)

@@ -502,7 +502,7 @@ internal sealed partial class MonstersModule : IModule
         int e = d.Data.SlotIndex(c.Slot);
         if (e < 0) return CommandResult.Reject("dungeon.no-such-object");
         // Only a monster-group slot may spawn an encounter.
-        if (d.Slot(e) != DungeonSlotRole.MonsterGroup)
+        if (d.Slot(e) != EncounterSlotState.Live)
             return CommandResult.Reject("dungeon.bad-slot-step");
         var s = d.Data.Slots[e];
         CommandResult spawn = ctx.Check(new AddBodyCommand(

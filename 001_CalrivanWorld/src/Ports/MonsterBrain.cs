@@ -125,6 +125,21 @@ public sealed partial record MonsterBrain(BrainMove[] Moves)
             throw new FormatException($"{where}: brain back_off ticks 0 to 1000, percent 0 to 100, within_mm 0 to 50000");
     }
 
+    /// <summary>One move's own limits: its minimum range, its weight and repeat rules, its force
+    /// and the wait before its follow-up.</summary>
+    private static void ValidateMove(string where, BrainMove m)
+    {
+        if (m.MinMm is < 0 or > 50_000 || m.FirstAfterTicks is < 0)
+            throw new FormatException($"{where}: brain move min_mm must be 0 to 50000 and first_after_ticks 0 or more");
+        if (m.Weight is < 1 or > 1000)
+            throw new FormatException($"{where}: brain move weight must be 1 to 1000");
+        if (m.MinAttacksBetween is < 0 or > MovePick.MaxRepeatRule || m.MaxConsecutive is < 0 or > MovePick.MaxRepeatRule)
+            throw new FormatException($"{where}: brain move min_attacks_between and max_consecutive must be 0 to {MovePick.MaxRepeatRule}");
+        ValidateForce(where, m.Force);
+        if (m.FollowUp is { } f && f.AfterTicks is < BrainFollowUp.MinTicks or > BrainFollowUp.MaxTicks)
+            throw new FormatException($"{where}: brain follow_up after_ticks must be {BrainFollowUp.MinTicks} to {BrainFollowUp.MaxTicks}");
+    }
+
     private static void ValidateForce(string where, BrainForce f)
     {
         // A zero BeyondMm puts no upper bound on WithinMm beyond the 50000 range.
