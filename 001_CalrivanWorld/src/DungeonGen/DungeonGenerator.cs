@@ -454,7 +454,7 @@ public sealed class DungeonGenerator
             {
                 // A single run keeps the bare stem; longer halls number their runs from 1.
                 string joint = hall.Runs.Length == 1 ? stem : $"{stem}_{i + 1}";
-                next = AddRoom(new GenRoom(joint, floor, DungeonRoomKind.Corridor, null, hall.Runs[i], null), NoTemplate);
+                next = AddRoom(new GenRoom(joint, floor, DungeonRoomKind.Hall, null, hall.Runs[i], null), NoTemplate);
             }
             // A corridor room has no switches or slots to gate a door with, so only the first door out of the
             // parent carries the exit gate; every other door is Open.

@@ -388,6 +388,16 @@ public static partial class DungeonSolver
         return br;
     }
 
+    /// <summary>Whether a cleared door is the room's own fight: every slot it waits on stands in
+    /// that room.</summary>
+    private static bool OwnFight(DungeonData d, in DungeonDoor door, int room)
+    {
+        if (door.Links.Length == 0) return false;
+        foreach (int s in door.Links)
+            if (d.Slots[s].Room != room) return false;
+        return true;
+    }
+
     private static bool BrandReached(DungeonData d, bool[] reached)
     {
         foreach (var p in d.Points)

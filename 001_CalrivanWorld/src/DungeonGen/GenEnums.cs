@@ -15,7 +15,8 @@ public enum GenGate : byte
     Cleared = 2,
     Switches = 3,
     OneWay = 4,
-    Carried = 5
+    Carried = 5,
+    Lock = 6
 }
 
 /// <summary>

@@ -14,7 +14,8 @@ public enum DungeonRoomKind : byte
     MiniBoss = 6,
     Boss = 7,
     Stair = 8,
-    Exit = 9
+    Exit = 9,
+    Market = 10
 }
 
 public enum DungeonPointKind : byte
