@@ -70,7 +70,8 @@ internal sealed partial class DungeonTable
         }
     }
 
-    /// <summary>Whether a floor's packs are paid: every required pack slot on it has been won.</summary>
+    /// <summary>Whether a floor's packs are paid: no required pack slot on it is standing, the
+    /// way a cleared door waits on nothing still live.</summary>
     public bool PacksClear(byte floor)
     {
         var slots = Layout.Slots;
@@ -79,7 +80,7 @@ internal sealed partial class DungeonTable
         {
             var slot = slots[s];
             if (slot.Optional || slot.Kind is not (EncounterSlotKind.Trash or EncounterSlotKind.Elite)) continue;
-            if (rooms[slot.Room].Floor == floor && Slots[s] != EncounterSlotState.Cleared) return false;
+            if (rooms[slot.Room].Floor == floor && Slots[s] == EncounterSlotState.Live) return false;
         }
         return true;
     }
