@@ -12,7 +12,7 @@ internal sealed partial class MonstersModule : IModule
     /// </summary>
     private static void KnockedBack(BrainTable t, int i, long tick)
     {
-        if (t.ActionCol[i] != (byte)AttackId.StunKnocked) return;
+        if (t.ActionCol[i] != MonsterAttacks.KnockedDownAction) return;
         // Knockback is taken to start 100 ticks before StateUntil, so this counts ticks since it
         // began. Only ticks 1 to 6 push. For example, with StateUntil 1100 and tick 1003, stepped
         // is 3.
@@ -287,7 +287,7 @@ internal sealed partial class MonstersModule : IModule
             row.StopMeter();
             row.OpenUntil = tick + 250;
             t.StateCol[i] = MonsterState.Recover;
-            t.ActionCol[i] = (byte)AttackId.StunRecover;
+            t.ActionCol[i] = MonsterAttacks.StunnedAction;
             t.StateUntil[i] = tick + 250;
             // A stunned boss stops moving at once rather than sliding on its last velocity.
             t.WantVx[i] = 0;
@@ -552,7 +552,7 @@ internal sealed partial class MonstersModule : IModule
             // The freeze ends with the final stun end, which may be the longer existing one.
             if (e.Payload.Frost) t.FrozenTill[i] = t.StateUntil[i];
             t.StateCol[i] = MonsterState.Recover;
-            t.ActionCol[i] = (byte)AttackId.StunRecover;
+            t.ActionCol[i] = MonsterAttacks.StunnedAction;
             t.WantVx[i] = 0;
             t.WantVy[i] = 0;
         }

@@ -60,9 +60,9 @@ public enum AttackId : byte
     PlayerSwing2 = 3,
     PlayerFinisher = 4,
     PlayerArrow = 5,
-    StunFlinch = 6,
-    StunKnocked = 7,
-    StunRecover = 8
+    StunRecover = 8,
+    StunFlinch = 9,
+    StunKnocked = 10
 }
 
 public static class BankLimits
