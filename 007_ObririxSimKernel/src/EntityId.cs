@@ -33,6 +33,9 @@ public readonly struct EntityId : IEquatable<EntityId>, IComparable<EntityId>
     public static EntityId FromPacked(ulong packed) =>
         new((uint)packed, (uint)(packed >> 32));
 
+    /// <summary>The slot index as the tables index their columns, and the generation.</summary>
+    public (int Index, uint Generation) Unpack() => ((int)Index, Generation);
+
     public int CompareTo(EntityId other)
     {
         // Sorting is by index first, so handles for one slot across generations sit adjacent.

@@ -221,7 +221,7 @@ internal sealed class BankModule : IModule
         var prices = _t.Def.ExpansionPrices;
         // a stale expansion index is rejected instead of charging twice
         if (c.Expansion != bought || bought >= prices.Count) return CommandResult.Reject("bank.no-expansion");
-        return ctx.Check(new CoinsTakeCommand(me, prices[bought], CoinReason.PurchaseExpanded, _t.Def.Hash));
+        return ctx.Check(new CoinsTakeCommand(me, prices[bought], CoinReason.BankSlots, _t.Def.Hash));
     }
 
     private void ExecuteBuySlots(CommandContext ctx, BankBuySlotsCommand c)
@@ -231,7 +231,7 @@ internal sealed class BankModule : IModule
         // The price is read at the current Bought count before it is incremented, so the charge is
         // for the expansion being bought; incrementing first would charge the next tier and could
         // index past the price list.
-        ctx.Issue(new CoinsTakeCommand(me, _t.Def.ExpansionPrices[(int)r.Bought], CoinReason.PurchaseExpanded, _t.Def.Hash));
+        ctx.Issue(new CoinsTakeCommand(me, _t.Def.ExpansionPrices[(int)r.Bought], CoinReason.BankSlots, _t.Def.Hash));
         r.Bought++;
         _t.Journal.Add(new BankChangedEvent(c.Player));
     }

@@ -45,6 +45,16 @@ internal sealed partial class BankTable : IBankView, IBankSection, ICharacterSec
             if (Vaults[i] is not null && Rows.IdAt(i) == EntityId.None) Vaults[i] = null!;
     }
 
+    /// <summary>The character's row, opened with an empty vault the first time or on a
+    /// reused slot.</summary>
+    public ref BankRow Ensure(EntityId e)
+    {
+        int slot = (int)e.Index;
+        if (slot >= Vaults.Length) EntityColumns.Grow(ref Vaults, EntityColumns.GrownCapacity(Vaults.Length, slot));
+        if (!Rows.Has(e) || Vaults[slot] is null) Vaults[slot] = new ItemStack[N];
+        return ref Rows.Ensure(e);
+    }
+
     public void Close(EntityId e)
     {
         ref var r = ref Rows.Get(e);

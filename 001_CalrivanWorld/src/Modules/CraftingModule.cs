@@ -120,7 +120,7 @@ internal sealed class CraftingModule : IModule
         if (r < 0) return CommandResult.Reject("craft.no-recipe");
         var d = _t.Defs[r];
         // An atelier craft makes exactly one piece. A batch asks for 1 to 20.
-        if (d.Kind == CraftKind.Atelier ? c.Count != 1 : c.Count is < 1 or > 20)
+        if (d.Kind == CraftKind.Work ? c.Count != 1 : c.Count is < 1 or > 20)
             return CommandResult.Reject("craft.bad-count");
         int i = me.Unpack().Index;
         // Busy means already crafting or gathering at a node.
@@ -133,7 +133,7 @@ internal sealed class CraftingModule : IModule
         // A chosen property is only for an atelier recipe with a Property slot,
         // and must be a material that carries one.
         var bag = ctx.View<IInventoryView>();
-        if (c.Property != 0 && (d.Kind != CraftKind.Atelier || d.PropertySlot < 0 || !CarriesProperty(bag, c.Property)))
+        if (c.Property != 0 && (d.Kind != CraftKind.Work || d.PropertySlot < 0 || !CarriesProperty(bag, c.Property)))
             return CommandResult.Reject("craft.no-property");
         return Plan(bag, me, d, c.Count, false, c.Property) is null
             ? CommandResult.Reject("craft.no-inputs") : CommandResult.Accept;
@@ -277,7 +277,7 @@ internal sealed class CraftingModule : IModule
         var bodies = ctx.View<IBodyView>();
         if (!bodies.TryGetPlayer(c.Player, out var me)) return CommandResult.Reject("body.not-joined");
         int i = me.Unpack().Index;
-        if (!_t.Busy(me) || _t.Defs[_t.WRecipe[i]].Kind != CraftKind.Atelier) return CommandResult.Reject("craft.not-crafting");
+        if (!_t.Busy(me) || _t.Defs[_t.WRecipe[i]].Kind != CraftKind.Work) return CommandResult.Reject("craft.not-crafting");
         var d = _t.Defs[_t.WRecipe[i]];
         // Only action bytes 0 to 4 exist, and the action must be defined and within the player's
         // skill level.
@@ -407,7 +407,7 @@ internal sealed class CraftingModule : IModule
             // The next step is due from now, not from the previous due tick, so a late step pushes
             // the rest later.
             _t.WBatchDue[i] = ctx.Tick + d.BatchTicks;
-            _t.Journal.Add(new WorkStepEvent(c.Player, me, _t.StateOf(i), WorkOutcome.Announce,
+            _t.Journal.Add(new WorkStepEvent(c.Player, me, _t.StateOf(i), WorkOutcome.Batch,
                                           NoAction, SwingGrade.Good, FinishBand.Plain));
         }
     }
@@ -449,7 +449,7 @@ internal sealed class CraftingModule : IModule
         ctx.View<IBodyView>().TryGetPlayer(c.Player, out var me);
         int i = me.Unpack().Index;
         var d = _t.Defs[_t.WRecipe[i]];
-        bool cracks = d.Kind == CraftKind.Atelier && _t.WStep[i] > 0;
+        bool cracks = d.Kind == CraftKind.Work && _t.WStep[i] > 0;
         if (cracks && PlanOf(ctx.View<IInventoryView>(), me, i, d, true) is { } cut) Take(ctx, me, cut);
         End(ctx, c.Player, me, i, cracks ? WorkOutcome.Cracked : WorkOutcome.Stopped, NoAction, SwingGrade.Good, FinishBand.Plain);
     }

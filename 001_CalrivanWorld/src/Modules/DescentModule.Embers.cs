@@ -32,14 +32,14 @@ internal sealed partial class DescentModule
                 w.WriteInt32(c.Landing.X1);
                 w.WriteInt32(c.Landing.Y1);
             },
-            decode: static r => new RunCampCommand(
+            decode: static (ref SimReader r) => new RunCampCommand(
                 r.ReadUInt64(), r.ReadUInt32(), r.ReadInt32(), r.ReadInt32(),
                 new KillShare(r.ReadInt64(), r.ReadInt64()),
                 new CampArea(r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32())));
 
         b.Command<PayEmbersCommand>("hg.pay-embers", ValidatePay, ExecutePay,
             encode: static (w, c) => w.WriteByte((byte)c.Reason),
-            decode: static r => new PayEmbersCommand((EmberPay)r.ReadByte()));
+            decode: static (ref SimReader r) => new PayEmbersCommand((EmberPay)r.ReadByte()));
 
         b.System("embers", Phase.Fixed, Embers)
             .Reads<IBrainView>().Writes<DescentTable>()
@@ -78,7 +78,7 @@ internal sealed partial class DescentModule
         }
     }
 
-    private CommandResult ValidateCamp(CommandReadContext ctx, in RunCampCommand command)
+    private CommandResult ValidateCamp(CommandReadContext ctx, RunCampCommand command)
     {
         if (!_t.Active) return CommandResult.Reject("descent.no-level");
         // A nonzero economy hash marks the camp as already run for this level.
@@ -93,7 +93,7 @@ internal sealed partial class DescentModule
         return CommandResult.Accept;
     }
 
-    private void ExecuteCamp(CommandContext ctx, in RunCampCommand c)
+    private void ExecuteCamp(CommandContext ctx, RunCampCommand c)
     {
         _t.RunSeed = c.Seed;
         _t.EconomyHash = c.Economy;
@@ -126,16 +126,16 @@ internal sealed partial class DescentModule
         foreach (var body in _t.Bodies) _t.OpenShop(body);
     }
 
-    private CommandResult ValidatePay(CommandReadContext ctx, in PayEmbersCommand command)
+    private CommandResult ValidatePay(CommandReadContext ctx, PayEmbersCommand command)
     {
         if (_t.Economy is null) return CommandResult.Reject("descent.no-economy");
         // The reason is read off the wire as any byte, so every value but these two is refused.
-        return command.Reason is EmberPay.Objective or EmberPay.Thresholds
+        return command.Reason is EmberPay.Objective or EmberPay.ParBonus
             ? CommandResult.Accept
             : CommandResult.Reject("descent.bad-pay");
     }
 
-    private void ExecutePay(CommandContext ctx, in PayEmbersCommand c)
+    private void ExecutePay(CommandContext ctx, PayEmbersCommand c)
     {
         var economy = _t.Economy!;
         // An objective pays the economy's objective plus the route's embers, e.g. 40 + 10 = 50;

@@ -12,15 +12,15 @@ internal sealed partial class DescentModule
     {
         b.Command<AddSparksCommand>("hg.add-sparks", ValidateAddSparks, ExecuteAddSparks,
             encode: static (w, c) => w.WriteInt32(c.Count),
-            decode: static r => new AddSparksCommand(r.ReadInt32()));
+            decode: static (ref SimReader r) => new AddSparksCommand(r.ReadInt32()));
 
         b.Command<RunLivesCommand>("hg.run-lives", ValidateLives, ExecuteLives,
             encode: static (w, c) => { w.WriteInt32(c.Sparks); w.WriteInt32(c.SecondWinds); },
-            decode: static r => new RunLivesCommand(r.ReadInt32(), r.ReadInt32()));
+            decode: static (ref SimReader r) => new RunLivesCommand(r.ReadInt32(), r.ReadInt32()));
 
         b.Command<RunAwayCommand>("hg.run-away", ValidateAway, ExecuteAway,
             encode: static (w, c) => w.WriteInt32(c.Standing),
-            decode: static r => new RunAwayCommand(r.ReadInt32()));
+            decode: static (ref SimReader r) => new RunAwayCommand(r.ReadInt32()));
 
         b.System("lives", Phase.Fixed, Lives)
             .Reads<IBodyView>().Reads<IHealthView>().Writes<DescentTable>()
@@ -28,7 +28,7 @@ internal sealed partial class DescentModule
         b.System("publish", Phase.Post, Publish).Writes<DescentTable>();
     }
 
-    private CommandResult ValidateAddSparks(CommandReadContext ctx, in AddSparksCommand command)
+    private CommandResult ValidateAddSparks(CommandReadContext ctx, AddSparksCommand command)
     {
         if (!_t.Active) return CommandResult.Reject("descent.no-level");
         if (!RunLevelRules.AddedSparksInRange(command.Count)) return CommandResult.Reject("descent.bad-lives");
@@ -38,10 +38,10 @@ internal sealed partial class DescentModule
     /// <summary>
     /// Sparks never go above 10, however many are added.
     /// </summary>
-    private void ExecuteAddSparks(CommandContext ctx, in AddSparksCommand c)
+    private void ExecuteAddSparks(CommandContext ctx, AddSparksCommand c)
         => _t.CopySparks = IntMath.Min(10, _t.CopySparks + c.Count);
 
-    private CommandResult ValidateLives(CommandReadContext ctx, in RunLivesCommand command)
+    private CommandResult ValidateLives(CommandReadContext ctx, RunLivesCommand command)
     {
         if (!_t.Active) return CommandResult.Reject("descent.bad-level");
         if (!RunLevelRules.SparksInRange(command.Sparks))
@@ -51,13 +51,13 @@ internal sealed partial class DescentModule
         return CommandResult.Accept;
     }
 
-    private void ExecuteLives(CommandContext ctx, in RunLivesCommand c)
+    private void ExecuteLives(CommandContext ctx, RunLivesCommand c)
     {
         _t.CopySparks = c.Sparks;
         _t.CopySecondWinds = c.SecondWinds;
     }
 
-    private CommandResult ValidateAway(CommandReadContext ctx, in RunAwayCommand c)
+    private CommandResult ValidateAway(CommandReadContext ctx, RunAwayCommand c)
     {
         if (!_t.Active) return CommandResult.Reject("descent.bad-level");
         // The standing accepts only 0..4.
@@ -68,7 +68,7 @@ internal sealed partial class DescentModule
     /// <summary>
     /// Any nonzero standing stops the wipe check in Lives.
     /// </summary>
-    private void ExecuteAway(CommandContext ctx, in RunAwayCommand c) => _t.CopyAwayStanding = c.Standing;
+    private void ExecuteAway(CommandContext ctx, RunAwayCommand c) => _t.CopyAwayStanding = c.Standing;
 
     /// <summary>
     /// Spends a spark, or a Second Wind for a revive with no helpers, on each run revive

@@ -19,11 +19,11 @@ internal sealed partial class DescentModule
         b.Command<LightObjectiveCommand>("hg.run-light",
             ValidateLight, ExecuteLight,
             encode: static (w, c) => w.WriteInt32(c.Lantern),
-            decode: static r => new LightObjectiveCommand(r.ReadInt32()));
+            decode: static (ref SimReader r) => new LightObjectiveCommand(r.ReadInt32()));
         b.Command<TestObjectiveDoneCommand>("hg.run-test-done",
             ValidateTestDone, ExecuteTestDone,
             encode: static (_, _) => { },
-            decode: static _ => new TestObjectiveDoneCommand());
+            decode: static (ref SimReader _) => new TestObjectiveDoneCommand());
 
         b.System("objective", Phase.Fixed, ObjectiveSystem.Step)
             .Reads<IBodyView>().Reads<IHealthView>().Reads<IDungeonView>().Reads<IBrainView>()
@@ -31,7 +31,7 @@ internal sealed partial class DescentModule
             .After("dungeon/floor").After("monsters/tokens").After("descent/lives");
     }
 
-    private CommandResult ValidateObjective(CommandReadContext ctx, in SetObjectiveCommand command)
+    private CommandResult ValidateObjective(CommandReadContext ctx, SetObjectiveCommand command)
     {
         if (!_t.Active) return CommandResult.Reject("descent.no-level");
         // A level holds only one objective.
@@ -41,9 +41,9 @@ internal sealed partial class DescentModule
         return CommandResult.Accept;
     }
 
-    private void ExecuteObjective(CommandContext ctx, in SetObjectiveCommand c) => _t.Objective.Set(c, ctx.Tick);
+    private void ExecuteObjective(CommandContext ctx, SetObjectiveCommand c) => _t.Objective.Set(c, ctx.Tick);
 
-    private CommandResult ValidateLight(CommandReadContext ctx, in LightObjectiveCommand command)
+    private CommandResult ValidateLight(CommandReadContext ctx, LightObjectiveCommand command)
     {
         var o = _t.Objective;
         if (o.Kind != ObjectiveKind.Light) return CommandResult.Reject("descent.not-light");
@@ -73,7 +73,7 @@ internal sealed partial class DescentModule
                == EncounterSlotState.Live;
     }
 
-    private void ExecuteLight(CommandContext ctx, in LightObjectiveCommand c)
+    private void ExecuteLight(CommandContext ctx, LightObjectiveCommand c)
     {
         // Validation has already found this player, so the result is not checked again.
         ctx.View<IBodyView>().TryGetPlayer(c.Player, out var body);
@@ -89,7 +89,7 @@ internal sealed partial class DescentModule
         o.ChannelHp[n] = ctx.View<IHealthView>().Hp[i];
     }
 
-    private CommandResult ValidateTestDone(CommandReadContext ctx, in TestObjectiveDoneCommand command)
+    private CommandResult ValidateTestDone(CommandReadContext ctx, TestObjectiveDoneCommand command)
     {
         // This hook runs only with test hooks on in tuning.
         if (!ctx.View<ITuningView>().Tuning.TestHooks) return CommandResult.Reject("monsters.test-hooks-off");
@@ -101,5 +101,5 @@ internal sealed partial class DescentModule
     /// <summary>
     /// Done is recorded as the current tick.
     /// </summary>
-    private void ExecuteTestDone(CommandContext ctx, in TestObjectiveDoneCommand c) => _t.Objective.DoneAt = ctx.Tick;
+    private void ExecuteTestDone(CommandContext ctx, TestObjectiveDoneCommand c) => _t.Objective.DoneAt = ctx.Tick;
 }

@@ -18,24 +18,24 @@ internal sealed partial class DescentModule
                 w.WriteInt32(c.Offer);
                 w.WriteInt32(c.Slot);
             },
-            decode: static r => new BuyModifierCommand(r.ReadInt32(), r.ReadInt32()));
+            decode: static (ref SimReader r) => new BuyModifierCommand(r.ReadInt32(), r.ReadInt32()));
         b.Command<RerollOffersCommand>("hg.reroll-offers", ValidateReroll, ExecuteReroll,
             encode: static (_, _) => { },
-            decode: static _ => new RerollOffersCommand());
+            decode: static (ref SimReader _) => new RerollOffersCommand());
         b.Command<ChipInCommand>("hg.chip-in", ValidateChipIn, ExecuteChipIn,
             encode: static (w, c) =>
             {
                 w.WriteInt32(c.Pot);
                 w.WriteInt32(c.Embers);
             },
-            decode: static r => new ChipInCommand(r.ReadInt32(), r.ReadInt32()));
+            decode: static (ref SimReader r) => new ChipInCommand(r.ReadInt32(), r.ReadInt32()));
         b.Command<TestModifiersCommand>("hg.run-test-modifiers", ValidateTestModifiers, ExecuteTestModifiers,
             encode: static (w, c) =>
             {
                 w.WriteInt32(c.Modifiers.Length);
                 foreach (var m in c.Modifiers) w.WriteUInt32(m);
             },
-            decode: static r =>
+            decode: static (ref SimReader r) =>
             {
                 int n = r.ReadInt32();
                 // unbounded count could allocate an arbitrarily large array
@@ -63,7 +63,7 @@ internal sealed partial class DescentModule
         return null;
     }
 
-    private CommandResult ValidateBuy(CommandReadContext ctx, in BuyModifierCommand command)
+    private CommandResult ValidateBuy(CommandReadContext ctx, BuyModifierCommand command)
     {
         string? refuse = Shopper(ctx, command.Player, out var e);
         if (refuse is not null) return CommandResult.Reject(refuse);
@@ -92,7 +92,7 @@ internal sealed partial class DescentModule
         return -1;
     }
 
-    private void ExecuteBuy(CommandContext ctx, in BuyModifierCommand c)
+    private void ExecuteBuy(CommandContext ctx, BuyModifierCommand c)
     {
         ctx.View<IBodyView>().TryGetPlayer(c.Player, out var e);
         // This picks the same slot the validator accepted, since nothing changed in between.
@@ -106,7 +106,7 @@ internal sealed partial class DescentModule
         if (_t.Modifiers(e, out var msg)) ctx.Send(e, msg);
     }
 
-    private CommandResult ValidateTestModifiers(CommandReadContext ctx, in TestModifiersCommand c)
+    private CommandResult ValidateTestModifiers(CommandReadContext ctx, TestModifiersCommand c)
     {
         if (!ctx.View<ITuningView>().Tuning.TestHooks) return CommandResult.Reject("monsters.test-hooks-off");
         var bodies = ctx.View<IBodyView>();
@@ -119,7 +119,7 @@ internal sealed partial class DescentModule
         return CommandResult.Accept;
     }
 
-    private void ExecuteTestModifiers(CommandContext ctx, in TestModifiersCommand c)
+    private void ExecuteTestModifiers(CommandContext ctx, TestModifiersCommand c)
     {
         ctx.View<IBodyView>().TryGetPlayer(c.Player, out var e);
         ref var row = ref _t.Bodies.Get(e);
@@ -128,7 +128,7 @@ internal sealed partial class DescentModule
         if (_t.Modifiers(e, out var msg)) ctx.Send(e, msg);
     }
 
-    private CommandResult ValidateReroll(CommandReadContext ctx, in RerollOffersCommand command)
+    private CommandResult ValidateReroll(CommandReadContext ctx, RerollOffersCommand command)
     {
         string? refuse = Shopper(ctx, command.Player, out var e);
         if (refuse is not null) return CommandResult.Reject(refuse);
@@ -136,7 +136,7 @@ internal sealed partial class DescentModule
         return CommandResult.Accept;
     }
 
-    private void ExecuteReroll(CommandContext ctx, in RerollOffersCommand c)
+    private void ExecuteReroll(CommandContext ctx, RerollOffersCommand c)
     {
         ctx.View<IBodyView>().TryGetPlayer(c.Player, out var e);
         // The price is read before this reroll is counted.
@@ -147,7 +147,7 @@ internal sealed partial class DescentModule
         _t.DrawOffers(ref row);
     }
 
-    private CommandResult ValidateChipIn(CommandReadContext ctx, in ChipInCommand command)
+    private CommandResult ValidateChipIn(CommandReadContext ctx, ChipInCommand command)
     {
         string? refuse = Shopper(ctx, command.Player, out var e);
         if (refuse is not null) return CommandResult.Reject(refuse);
@@ -166,7 +166,7 @@ internal sealed partial class DescentModule
 
     private int Needs(int pot) => _t.Pots[pot].Price - _t.Pots[pot].Filled;
 
-    private void ExecuteChipIn(CommandContext ctx, in ChipInCommand c)
+    private void ExecuteChipIn(CommandContext ctx, ChipInCommand c)
     {
         ctx.View<IBodyView>().TryGetPlayer(c.Player, out var e);
         // The amount taken is capped at what the pot still needs, so a pot never overfills.

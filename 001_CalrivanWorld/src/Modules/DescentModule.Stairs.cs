@@ -27,13 +27,13 @@ internal sealed partial class DescentModule
                 // Decode rebuilds the two points and then five ints, nine in all, in this order.
                 w.WriteInt32(c.Leader);
             },
-            decode: static r => new SetStairsCommand(
+            decode: static (ref SimReader r) => new SetStairsCommand(
                 new ObjectivePoint(r.ReadInt32(), r.ReadInt32()),
                 new ObjectivePoint(r.ReadInt32(), r.ReadInt32()),
                 r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32()));
         b.Command<SetStairLeaderCommand>("hg.run-stair-leader", ValidateStairLeader, ExecuteStairLeader,
             encode: static (w, c) => w.WriteInt32(c.Leader),
-            decode: static r => new SetStairLeaderCommand(r.ReadInt32()));
+            decode: static (ref SimReader r) => new SetStairLeaderCommand(r.ReadInt32()));
         b.Command<RunRouteCommand>("hg.run-route", ValidateRoute, ExecuteRoute,
             encode: static (w, c) =>
             {
@@ -42,7 +42,7 @@ internal sealed partial class DescentModule
                 w.WriteInt32(c.CreepAfterTicks);
                 w.WriteInt32(c.CreepEveryTicks);
             },
-            decode: static r => new RunRouteCommand(
+            decode: static (ref SimReader r) => new RunRouteCommand(
                 r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32()));
 
         b.System("stairs", Phase.Fixed, StepStairs)
@@ -50,7 +50,7 @@ internal sealed partial class DescentModule
             .After("descent/objective").After("descent/embers").After("descent/camp");
     }
 
-    private CommandResult ValidateStairLeader(CommandReadContext ctx, in SetStairLeaderCommand command)
+    private CommandResult ValidateStairLeader(CommandReadContext ctx, SetStairLeaderCommand command)
     {
         if (!_t.Stairs.IsSet) return CommandResult.Reject("descent.bad-stairs");
         // Any nonnegative leader is taken; no upper bound is checked here.
@@ -59,9 +59,9 @@ internal sealed partial class DescentModule
         return CommandResult.Accept;
     }
 
-    private void ExecuteStairLeader(CommandContext ctx, in SetStairLeaderCommand c) => _t.Stairs.LeaderValue = c.Leader;
+    private void ExecuteStairLeader(CommandContext ctx, SetStairLeaderCommand c) => _t.Stairs.LeaderValue = c.Leader;
 
-    private CommandResult ValidateStairs(CommandReadContext ctx, in SetStairsCommand command)
+    private CommandResult ValidateStairs(CommandReadContext ctx, SetStairsCommand command)
     {
         if (!_t.Active) return CommandResult.Reject("descent.no-level");
         // The stairs are set once per level, and only after an objective exists.
@@ -73,9 +73,9 @@ internal sealed partial class DescentModule
         return CommandResult.Accept;
     }
 
-    private void ExecuteStairs(CommandContext ctx, in SetStairsCommand c) => _t.Stairs.Apply(c);
+    private void ExecuteStairs(CommandContext ctx, SetStairsCommand c) => _t.Stairs.Apply(c);
 
-    private CommandResult ValidateRoute(CommandReadContext ctx, in RunRouteCommand command)
+    private CommandResult ValidateRoute(CommandReadContext ctx, RunRouteCommand command)
     {
         if (!_t.Active) return CommandResult.Reject("descent.no-level");
         if (_t.RouteSet) return CommandResult.Reject("descent.route-set");
@@ -97,7 +97,7 @@ internal sealed partial class DescentModule
         return CommandResult.Accept;
     }
 
-    private void ExecuteRoute(CommandContext ctx, in RunRouteCommand c)
+    private void ExecuteRoute(CommandContext ctx, RunRouteCommand c)
     {
         _t.RouteSet = true;
         _t.RouteEmbers = c.Embers;

@@ -17,7 +17,7 @@ internal sealed partial class DescentModule : IModule
     private readonly DescentTable _t = new();
 
     public ModuleManifest Manifest { get; } = new ModuleManifest(
-        Id, 1, dependencies: (string[])["bodies", "combat", "dungeon", "monsters", "tuning"]);
+        Id, 1, (string[])["bodies", "combat", "dungeon", "monsters", "tuning"]);
 
     public void Build(IModuleBuilder b)
     {
@@ -39,14 +39,14 @@ internal sealed partial class DescentModule : IModule
                 w.WriteInt32(c.Downs.BleedOutTicks);
                 w.WriteInt32(c.Downs.StandPercent);
             },
-            decode: static r => new RunLevelCommand(
+            decode: static (ref SimReader r) => new RunLevelCommand(
                 r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32(),
                 new RunDownRules(r.ReadInt32(), r.ReadInt32())));
 
         b.Command<MakeRunBodyCommand>("hg.run-body",
             validate: ValidateBody, execute: ExecuteBody,
             encode: static (w, c) => { w.WriteEntity(c.Entity); w.WriteByte(c.Seat); },
-            decode: static r => new MakeRunBodyCommand(r.ReadEntity(), r.ReadByte()));
+            decode: static (ref SimReader r) => new MakeRunBodyCommand(r.ReadEntity(), r.ReadByte()));
 
         b.System("import", Phase.Commit, Import).Writes<DescentTable>();
 
@@ -61,7 +61,7 @@ internal sealed partial class DescentModule : IModule
             read: (ref r, v) => _t.Read(ref r, v));
     }
 
-    private CommandResult ValidateLevel(CommandReadContext ctx, in RunLevelCommand command)
+    private CommandResult ValidateLevel(CommandReadContext ctx, RunLevelCommand command)
     {
         // A level is set at most once while it is active.
         if (_t.Active) return CommandResult.Reject("descent.level-set");
@@ -77,7 +77,7 @@ internal sealed partial class DescentModule : IModule
         return ctx.Check(new RunDownsCommand(command.Downs));
     }
 
-    private void ExecuteLevel(CommandContext ctx, in RunLevelCommand c)
+    private void ExecuteLevel(CommandContext ctx, RunLevelCommand c)
     {
         _t.CopyAct = c.Act;
         _t.CopyDepth = c.Depth;
@@ -87,7 +87,7 @@ internal sealed partial class DescentModule : IModule
         ctx.Issue(new RunDownsCommand(c.Downs));
     }
 
-    private CommandResult ValidateBody(CommandReadContext ctx, in MakeRunBodyCommand command)
+    private CommandResult ValidateBody(CommandReadContext ctx, MakeRunBodyCommand command)
     {
         // A preview skips the liveness check, but the remaining checks still apply.
         if (!ctx.IsPreview && !ctx.IsAlive(command.Entity)) return CommandResult.Reject("body.no-entity");
@@ -105,7 +105,7 @@ internal sealed partial class DescentModule : IModule
         return i < bodies.Kind.Length && bodies.Kind[i] == BodyKind.Player;
     }
 
-    private void ExecuteBody(CommandContext ctx, in MakeRunBodyCommand c)
+    private void ExecuteBody(CommandContext ctx, MakeRunBodyCommand c)
     {
         _t.Bodies.Set(c.Entity, new RunBodyRow { Seat = c.Seat });
         // A body made while the camp is open is offered its lineup at once.

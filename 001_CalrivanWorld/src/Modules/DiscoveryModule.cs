@@ -181,9 +181,9 @@ internal sealed class DiscoveryModule : IModule
     {
         PlaceReward r = place.Reward;
         if (r.Item != null)
-            yield return new GrantItemCommand(me, r.ItemHash, (ushort)r.Count, ItemSource.Find, place.Hash);
+            yield return new GrantItemCommand(me, r.ItemHash, (ushort)r.Count, ItemSource.Loot, place.Hash);
         if (r.Coins > 0)
-            yield return new CoinsAddCommand(me, r.Coins, CoinReason.Find, place.Hash);
+            yield return new CoinsAddCommand(me, r.Coins, CoinReason.Loot, place.Hash);
         // An unknown quest hash, or a quest the player already has in any status, yields no quest
         // command. ValidateFind already refused the unknown case.
         if (r.Quest is not null && quests.IndexOf(r.QuestHash) is { } quest and >= 0
@@ -223,7 +223,7 @@ internal sealed class DiscoveryModule : IModule
 
         for (int i = 0; i < bodies.SlotCount; i++)
         {
-            if (!bodies.IsAlive(i) || bodies.Kind[i] != BodyKind.Player) continue;
+            if (bodies.Generation[i] == 0 || bodies.Kind[i] != BodyKind.Player) continue;
 
             foreach (int place in table.Live)
             {

@@ -197,8 +197,8 @@ internal sealed class FishTable : IFishingView
         row.TiredUntilTick = r.ReadInt64();
         row.TreasureDef = r.ReadInt32();
         row.TreasureEntry = r.ReadInt32();
-        // Rejects phases past Run, and a reel whose cycle length is not positive.
-        if (row.Phase > FishPhase.Run || (row.Phase == FishPhase.Reel && row.Reel.CycleMs <= 0)) throw new SimFormatException("skills save: a fishing row in an unknown phase");
+        // Rejects phases past Reel, and a reel whose cycle length is not positive.
+        if (row.Phase > FishPhase.Reel || (row.Phase == FishPhase.Reel && row.Reel.CycleMs <= 0)) throw new SimFormatException("skills save: a fishing row in an unknown phase");
         return row;
     });
 }

@@ -265,7 +265,7 @@ internal sealed class FoodModule : IModule
         // The command is accepted only when the bag take that Execute issues would also pass.
         return refusal is null
             ? ctx.Check(new TakeBagItemCommand(e, c.BagSlot, stack.Def,
-                stack.ItemId, 1, ItemSource.PlayerAction))
+                stack.ItemId, 1, ItemSource.Used))
             : CommandResult.Reject(refusal);
     }
 
@@ -282,9 +282,9 @@ internal sealed class FoodModule : IModule
         _t.Row(i).EatEnd = ctx.Tick + 40;
         _t.Journal.Add(new FoodEvent(e, FoodEventKind.MealTaken, stack.Def));
         ctx.Issue(new TakeBagItemCommand(e, c.BagSlot, stack.Def, stack.ItemId,
-            1, ItemSource.PlayerAction));
+            1, ItemSource.Used));
         ctx.Issue(new EatStartCommand(e));
-        ctx.Issue(new SetWorkCommand(e, WorkKind.Eating, ctx.Tick + 40));
+        ctx.Issue(new SetWorkCommand(e, WorkKind.Eat, ctx.Tick + 40));
     }
 
     private static void Import(SystemContext ctx)

@@ -103,8 +103,8 @@ internal sealed unsafe class GuardTable
                 throw new SimFormatException("combat save: guard rows out of order or without a row");
             last = index;
             byte raise = r.ReadByte();
-            // Any raise byte above Deflect is rejected rather than cast to an unknown enum value.
-            if (raise > (byte)GuardRaise.Deflect) throw new SimFormatException("combat save: unknown guard raise");
+            // Any raise byte above Late is rejected rather than cast to an unknown enum value.
+            if (raise > (byte)GuardRaise.Late) throw new SimFormatException("combat save: unknown guard raise");
             Raise[index] = (GuardRaise)raise;
             UpSince[index] = r.ReadInt64();
             UpSinceJudged[index] = r.ReadInt64();

@@ -392,7 +392,7 @@ internal sealed class InventoryModule : IModule
         from[c.Slot] = ItemStack.Empty;
         // HandedOver is added and the item's other flags are kept.
         _t.Row(_t.Ensure(c.To))[slot] = it with { Flags = it.Flags | ItemStates.HandedOver };
-        _t.Journal.Add(new ItemMovedEvent(c.From, c.To, it.Def, it.Count, it.ItemId, ItemSource.Transfer));
+        _t.Journal.Add(new ItemMovedEvent(c.From, c.To, it.Def, it.Count, it.ItemId, ItemSource.Handover));
     }
 
     private int FreeSlot(EntityId e)

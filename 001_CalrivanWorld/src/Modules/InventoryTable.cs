@@ -76,6 +76,23 @@ internal sealed partial class InventoryTable : IInventoryView, IInventorySection
 
     private void WriteBag(SimWriter w, int i) => WriteSlots(w, Row(i));
 
+    // The occupied slots in ascending order, each as EntryBytes: the form ReadSlots reads back.
+    internal static void WriteSlots(SimWriter w, ReadOnlySpan<ItemStack> slots)
+    {
+        var n = 0;
+        foreach (var s in slots) if (!s.IsEmpty) n++;
+        w.WriteByte((byte)n);
+        for (var i = 0; i < slots.Length; i++)
+        {
+            var s = slots[i];
+            if (s.IsEmpty) continue;
+            w.WriteByte((byte)i);
+            w.WriteUInt32(s.Def); w.WriteUInt16(s.Count); w.WriteInt64(s.ItemId); w.WriteByte((byte)s.Flags);
+            w.WriteInt64(s.TradeUntilTick); w.WriteUInt32(s.TradeParty);
+            WriteInstance(w, in s);
+        }
+    }
+
     internal static bool ReadSlots(ref SimReader r, scoped Span<ItemStack> into)
     {
         // Slots are bounded by `into`, which is N long for every reader, so a slot past it is

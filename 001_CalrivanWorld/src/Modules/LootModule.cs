@@ -20,8 +20,8 @@ internal sealed class LootModule : IModule
     private readonly LootTable _t = new();
     private StatRulesDef _rules = StatRulesDef.Flat;
 
-    public ModuleManifest Manifest { get; } = new ModuleManifest(Id, ContentVersion: 1,
-        HardDependencies: new[] { "bodies", "combat", "descent", "dungeon", "inventory", "monsters", "party", "stats", "tuning" });
+    public ModuleManifest Manifest { get; } = new ModuleManifest(Id, 1,
+        new[] { "bodies", "combat", "descent", "dungeon", "inventory", "monsters", "party", "stats", "tuning" });
 
     public void Build(IModuleBuilder b)
     {
@@ -37,27 +37,27 @@ internal sealed class LootModule : IModule
             (ctx, c) => c.BonusRolls is >= 0 and <= 3 ? CommandResult.Accept : CommandResult.Reject("dungeon.bad-tier"),
             (ctx, c) => { _t.PlaceHash = c.Place; _t.BonusRolls = c.BonusRolls; },
             (w, c) => { w.WriteUInt32(c.Place); w.WriteInt32(c.BonusRolls); },
-            r => new SetLootPlaceCommand(r.ReadUInt32()) { BonusRolls = r.ReadInt32() });
+            (ref SimReader r) => new SetLootPlaceCommand(r.ReadUInt32()) { BonusRolls = r.ReadInt32() });
         b.Command<LootPickUpCommand>("hg.loot.pickup",
             ValidatePickUp,
             ExecutePickUp,
             (w, c) => w.WriteUInt32(c.Pile),
-            r => new LootPickUpCommand(r.ReadUInt32()));
+            (ref SimReader r) => new LootPickUpCommand(r.ReadUInt32()));
         b.Command<GiveItemCommand>("hg.loot.give",
             ValidateGive,
             ExecuteGive,
             (w, c) => { w.WriteInt64(c.ItemId); w.WriteEntity(c.To); },
-            r => new GiveItemCommand(r.ReadInt64(), r.ReadEntity()));
+            (ref SimReader r) => new GiveItemCommand(r.ReadInt64(), r.ReadEntity()));
         b.Command<OpenChestCommand>("hg.loot.chest.open",
             ValidateOpenChest,
             ExecuteOpenChest,
             (w, c) => w.WriteUInt32(c.Chest),
-            r => new OpenChestCommand(r.ReadUInt32()));
+            (ref SimReader r) => new OpenChestCommand(r.ReadUInt32()));
         b.Command<CloseChestCommand>("hg.loot.chest.close",
             ValidateCloseChest,
             ExecuteCloseChest,
             (w, c) => w.WriteUInt32(c.Chest),
-            r => new CloseChestCommand(r.ReadUInt32()));
+            (ref SimReader r) => new CloseChestCommand(r.ReadUInt32()));
 
         b.System("parts", Phase.Simulate, ImportParts).Writes<LootTable>();
         b.System("credit", Phase.Resolve, Credit)

@@ -31,24 +31,24 @@ internal sealed class MarketModule : IModule
         _t.SetDefs(b.Defs);
         b.Table(_t);
         b.View<IMarketView, MarketTable>(_t);
-        b.Command("hg.market-open", ValidateOpen, ExecuteOpen, static (w, c) => w.WriteEntity(c.Npc), r => new MarketOpenCommand(r.ReadEntity()));
-        b.Command("hg.market-close", ValidateClose, ExecuteClose, static (w, c) => { }, _ => new MarketCloseCommand());
+        b.Command("hg.market-open", ValidateOpen, ExecuteOpen, static (w, c) => w.WriteEntity(c.Npc), (ref SimReader r) => new MarketOpenCommand(r.ReadEntity()));
+        b.Command("hg.market-close", ValidateClose, ExecuteClose, static (w, c) => { }, static (ref SimReader _) => new MarketCloseCommand());
         b.Command("hg.market-place", ValidatePlace, ExecutePlace, static (w, c) =>
         {
             w.WriteEntity(c.Npc); w.WriteInt64(c.Owner); w.WriteByte((byte)c.Side);
             w.WriteUInt32(c.Item); w.WriteInt64(c.Price); w.WriteInt32(c.Qty);
-        }, r => new MarketPlaceCommand(r.ReadEntity(), r.ReadInt64(), (MarketSide)r.ReadByte(),
+        }, (ref SimReader r) => new MarketPlaceCommand(r.ReadEntity(), r.ReadInt64(), (MarketSide)r.ReadByte(),
             r.ReadUInt32(), r.ReadInt64(), r.ReadInt32()));
         b.Command("hg.market-cancel", ValidateCancel, ExecuteCancel, static (w, c) =>
         {
             w.WriteEntity(c.Npc); w.WriteInt64(c.Owner); w.WriteInt64(c.OrderId);
-        }, r => new MarketCancelCommand(r.ReadEntity(), r.ReadInt64(), r.ReadInt64()));
+        }, (ref SimReader r) => new MarketCancelCommand(r.ReadEntity(), r.ReadInt64(), r.ReadInt64()));
         b.Command("hg.market-collect", ValidateCollect, ExecuteCollect, static (w, c) =>
         {
             w.WriteEntity(c.Npc); w.WriteInt64(c.Owner); w.WriteByte(c.Line);
-        }, r => new MarketCollectCommand(r.ReadEntity(), r.ReadInt64(), r.ReadByte()));
+        }, (ref SimReader r) => new MarketCollectCommand(r.ReadEntity(), r.ReadInt64(), r.ReadByte()));
         b.Command("hg.market-load", ValidateLoad, ExecuteLoad,
-            static (w, c) => w.WriteBytes(c.Data), r => new LoadMarketCommand(r.ReadBytes().ToArray()));
+            static (w, c) => w.WriteBytes(c.Data), (ref SimReader r) => new LoadMarketCommand(r.ReadBytes().ToArray()));
 
         // After the host's body sync (`combat/import-character`, whose output a join lands in): the
         // walk-away check reads the placed bodies, not last tick's.
@@ -148,7 +148,7 @@ internal sealed class MarketModule : IModule
         long up = fee + (c.Side == MarketSide.Buy ? value : 0);
         if (up > 0)
         {
-            var r = ctx.Check(new CoinsTakeCommand(me, up, CoinReason.MarketBail, c.Item));
+            var r = ctx.Check(new CoinsTakeCommand(me, up, CoinReason.MarketEscrow, c.Item));
             if (!r.Ok) return r;
         }
 
@@ -173,7 +173,7 @@ internal sealed class MarketModule : IModule
         long fee = def.Fee(value);
         if (fee > 0) ctx.Issue(new CoinsTakeCommand(me, fee, CoinReason.MarketFee, c.Item));
         if (c.Side == MarketSide.Buy)
-            ctx.Issue(new CoinsTakeCommand(me, value, CoinReason.MarketBail, c.Item));
+            ctx.Issue(new CoinsTakeCommand(me, value, CoinReason.MarketEscrow, c.Item));
         else
         {
             // The held goods: bailed out of the bag now; quantity-stacked, greedy.
@@ -184,7 +184,7 @@ internal sealed class MarketModule : IModule
                 var s = inv.At(me, i);
                 if (!Sellable(s, c.Item)) continue;
                 int take = IntMath.Min(left, s.Count);
-                ctx.Issue(new TakeBagItemCommand(me, (byte)i, s.Def, s.ItemId, (ushort)take, ItemSource.BAILMENT));
+                ctx.Issue(new TakeBagItemCommand(me, (byte)i, s.Def, s.ItemId, (ushort)take, ItemSource.Market));
                 left -= take;
             }
         }
@@ -255,7 +255,7 @@ internal sealed class MarketModule : IModule
         // One stack per line: a line wider than the def's cap (only a def set that lowered the cap
         // could strand one) hands over what fits and keeps the rest in the box.
         return ctx.Check(new GrantItemCommand(me, line.Item, (ushort)IntMath.Min(line.Count, def.StackMax),
-            ItemSource.BAILMENT, _t.Defs[m].Hash));
+            ItemSource.Market, _t.Defs[m].Hash));
     }
 
     private void ExecuteCollect(CommandContext ctx, MarketCollectCommand c)
@@ -276,7 +276,7 @@ internal sealed class MarketModule : IModule
             int part = IntMath.Min(line.Count, ctx.View<IInventoryView>().Def(line.Item)!.StackMax);
             if (part == line.Count) box.Lines.RemoveAt(c.Line);
             else box.Lines[c.Line] = line with { Count = line.Count - part };  // a part of a stack: the rest stays, in order
-            ctx.Issue(new GrantItemCommand(me, line.Item, (ushort)part, ItemSource.BAILMENT, _t.Defs[m].Hash));
+            ctx.Issue(new GrantItemCommand(me, line.Item, (ushort)part, ItemSource.Market, _t.Defs[m].Hash));
         }
         book.DropIfEmpty(c.Owner);
         _t.Journal.Add(new MarketOwnerChangedEvent(_t.Defs[m].Hash, c.Owner));

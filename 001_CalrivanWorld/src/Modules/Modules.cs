@@ -354,7 +354,7 @@ internal sealed class RunModTable
 			r.ReadUInt32());
 		SaveRule.Require((byte)effect.Trigger <= (byte)ModifierTrigger.Kill, "combat save: a run modifier's trigger unknown");
 		var block = effect.Block;
-		SaveRule.Require((byte)block is >= (byte)ModifierBlock.Mark and <= (byte)ModifierBlock.Vengeance, "combat save: a run modifier's block unknown");
+		SaveRule.Require((byte)block is >= (byte)ModifierBlock.Damage and <= (byte)ModifierBlock.EmberGreed, "combat save: a run modifier's block unknown");
 		int value = effect.Value;
 		SaveRule.Require(value is >= 0 and <= 1000, "combat save: a run modifier's value outside its range");
 		value = effect.ReachMm;

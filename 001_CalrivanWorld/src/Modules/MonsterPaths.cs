@@ -97,7 +97,7 @@ internal sealed class MonsterPaths
     {
         int i = (int)e.Index;
         WalkGrid grid = _grid;
-        if (grid == null || state != MonsterState.Wander && state != MonsterState.Chase && state != MonsterState.Return)
+        if (grid == null || state != MonsterState.Idle && state != MonsterState.Chase && state != MonsterState.Return)
             return;
         if (i >= _aimed.Length || !_aimed[i] || (wx | wy) == 0)
             return;

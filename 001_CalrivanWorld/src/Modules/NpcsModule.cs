@@ -38,7 +38,7 @@ internal sealed class NpcsModule : IModule
     public ModuleManifest Manifest { get; } = new(
         Id,
         FormatTable,
-        Requires: ["bodies", "combat", "descent", "inventory", "monsters", "quests", "tuning"]);
+        ["bodies", "combat", "descent", "inventory", "monsters", "quests", "tuning"]);
 
     private readonly NpcTable _t = new();
 
@@ -238,7 +238,7 @@ internal sealed class NpcsModule : IModule
         _t.Seq[row]++;
         _t.Journal.Add(new DialogueOpenedEvent(_t.Player[row], npc, def.Hash, node, _t.Seq[row]));
         // The talker is marked as talking until 60 ticks from now.
-        ctx.Issue(new SetWorkCommand(me, WorkKind.Talking, ctx.Tick + 60));
+        ctx.Issue(new SetWorkCommand(me, WorkKind.Talk, ctx.Tick + 60));
     }
 
     private void Close(int row, bool faceHome, Action<EntityId, byte>? face)

@@ -258,8 +258,8 @@ internal sealed class ObjectiveState : IObjectiveView
         StallTicks = stall;
         GapTicks = gap;
         var phase = r.ReadByte();
-        // Any byte above Done is refused before it is cast.
-        SaveRule.Require(phase <= (int)HoldPhase.Done, "descent save: bad hold phase");
+        // Any byte above Fighting is refused before it is cast.
+        SaveRule.Require(phase <= (int)HoldPhase.Fighting, "descent save: bad hold phase");
         Phase = (HoldPhase)phase;
         PartsUp = r.ReadInt32();
         NextWaveAt = r.ReadInt64();

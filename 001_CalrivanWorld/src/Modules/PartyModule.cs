@@ -30,10 +30,10 @@ internal sealed class PartyModule : IModule
         b.SaveSection(1, (w) => _t.Write(w), (ref SimReader r, int v) => _t.Read(ref r, v), System.Array.Empty<SaveMigration>());
     }
 
-    private static CommandResult Validate(in CommandReadContext ctx, in SetPartyCommand c)
+    private static CommandResult Validate(CommandReadContext ctx, SetPartyCommand c)
         => !ctx.IsPreview && !ctx.IsAlive(c.Entity) ? CommandResult.Reject("body.no-entity") : CommandResult.Accept;
 
-    private void Execute(CommandContext ctx, in SetPartyCommand c)
+    private void Execute(CommandContext ctx, SetPartyCommand c)
     {
         _t.Set(c.Entity, c.PartyId);
         // Leaving the party resets a nonzero sync to zero.

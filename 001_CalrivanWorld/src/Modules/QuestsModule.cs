@@ -132,7 +132,7 @@ internal sealed class QuestsModule() : IModule
                     foreach (var act in choice.Actions)
                     {
                         // For start and finish actions the A field is read as a quest hash.
-                        if ((act.Kind is DialogueActionKind.StartQuest or DialogueActionKind.FinishQuest)
+                        if ((act.Kind is DialogueActionKind.QuestAccept or DialogueActionKind.QuestTurnIn)
                             && !questHashes.Contains((uint)act.A))
                             throw new SimFormatException(
                                 $"content: dialogue '{dlg.Id}' node {node.Id} names an unknown quest");
@@ -512,7 +512,7 @@ internal sealed class QuestsModule() : IModule
         var o = objs[c.Objective];
         if (row.Counters[c.Objective] >= o.Count) return CommandResult.Reject("quest.no-point");
         var h = (int)me.Index;
-        if (o.Kind == QuestObjectiveKind.Kindle || o.Kind == QuestObjectiveKind.Bank)
+        if (o.Kind == QuestObjectiveKind.Kindle || o.Kind == QuestObjectiveKind.VillageLit)
         {
             // A shared fire (#245): lit and in reach of you.
             if (!SharedFireInReach(ctx.View<IVillageView>(), o, bodies.X[h], bodies.Y[h]))
@@ -520,7 +520,7 @@ internal sealed class QuestsModule() : IModule
         }
         else
         {
-            // Apart from Kindle and Bank, only Interact objectives can be filled by hand.
+            // Apart from Kindle and VillageLit, only Interact objectives can be filled by hand.
             if (o.Kind != QuestObjectiveKind.Interact) return CommandResult.Reject("quest.no-point");
             if (!o.LivesIn(ctx.View<IDungeonView>())) return CommandResult.Reject("quest.no-point");
             long dx = bodies.X[h] - o.X;
@@ -701,11 +701,11 @@ internal sealed class QuestsModule() : IModule
     private static void CheckWhen(DialogueDef t, DialogueCondition c,
         SortedSet<uint> quests, SortedSet<uint> villages)
     {
-        // FlagSet conditions are checked against quest hashes too.
-        if ((c.Kind == DialogueConditionKind.OnQuest
+        // The kinds that read A as a quest hash (DialogueFacts).
+        if ((c.Kind == DialogueConditionKind.QuestCanAccept
             || c.Kind == DialogueConditionKind.QuestDone
             || c.Kind == DialogueConditionKind.QuestActive
-            || c.Kind == DialogueConditionKind.FlagSet) && !quests.Contains((uint)c.A))
+            || c.Kind == DialogueConditionKind.QuestReady) && !quests.Contains((uint)c.A))
             throw new SimFormatException($"content: dialogue '{t.Id}' names an unknown quest");
         if (c.Kind == DialogueConditionKind.VillageLit && !villages.Contains((uint)c.A))
             throw new SimFormatException($"content: dialogue '{t.Id}' names an unknown village");

@@ -118,7 +118,7 @@ internal sealed class RunesModule : IModule
             bodies.Facing[i], Rewind.StateMs(ctx.Tick)) { Socket = c.Socket, Aim = c.Aim, AimMm = c.AimMm });
         ctx.Issue(new RuneStartCommand(e, c.Player, def.Hash, c.ViewMs) { Aim = c.Aim, AimMm = c.AimMm });
         // The work lasts CastTicks from this tick.
-        ctx.Issue(new SetWorkCommand(e, WorkKind.RuneCast, ctx.Tick + def.CastTicks));
+        ctx.Issue(new SetWorkCommand(e, WorkKind.Rune, ctx.Tick + def.CastTicks));
     }
 
     // -------------------------------------------------------- Source charges
@@ -191,7 +191,7 @@ internal sealed class RunesModule : IModule
         var gift = _book.Of(stack.Def);
         if (gift == null) return CommandResult.Reject("rune.none");
         if (!gift.Fits(def.Family)) return CommandResult.Reject("rune.family");
-        var take = ctx.Check(new CoinsTakeCommand(e, 10, CoinReason.RuneTake, gift.Hash));
+        var take = ctx.Check(new CoinsTakeCommand(e, 10, CoinReason.RuneSocket, gift.Hash));
         if (!take.Ok) return take;
         // ExecuteSocket issues these same fee and bag commands, so the two must stay in step.
         return ctx.Check(new TakeBagItemCommand(e, c.BagSlot, stack.Def, stack.ItemId, 1, ItemSource.Rune));
@@ -203,7 +203,7 @@ internal sealed class RunesModule : IModule
         var stack = ctx.View<IInventoryView>().At(e, c.BagSlot);
         // These are issued in the order ValidateSocket checked them: fee, bag take, then the
         // socket itself.
-        ctx.Issue(new CoinsTakeCommand(e, 10, CoinReason.RuneTake, stack.Def));
+        ctx.Issue(new CoinsTakeCommand(e, 10, CoinReason.RuneSocket, stack.Def));
         ctx.Issue(new TakeBagItemCommand(e, c.BagSlot, stack.Def, stack.ItemId, 1, ItemSource.Rune));
         ctx.Issue(new SetSocketCommand(e, (ItemSlot)c.Weapon, c.Socket, stack.Def));
     }
@@ -217,7 +217,7 @@ internal sealed class RunesModule : IModule
         if (c.BagSlot >= 24) return CommandResult.Reject("inventory.foreign-slot");
         // The target bag slot has to be empty before the rune is paid for and granted back.
         if (!ctx.View<IInventoryView>().At(e, c.BagSlot).IsEmpty) return CommandResult.Reject("inventory.slot-taken");
-        var fee = ctx.Check(new CoinsTakeCommand(e, 10, CoinReason.RuneTake, rune));
+        var fee = ctx.Check(new CoinsTakeCommand(e, 10, CoinReason.RuneSocket, rune));
         if (!fee.Ok) return fee;
         return ctx.Check(new GrantItemCommand(e, rune, 1, ItemSource.Rune, 0));
     }
@@ -226,7 +226,7 @@ internal sealed class RunesModule : IModule
     {
         var bodies = ctx.View<IBodyView>(); bodies.TryGetPlayer(c.Player, out var e);
         var rune = ctx.View<ILoadoutView>().WornAt(e, (ItemSlot)c.Weapon).Rune(c.Socket);
-        ctx.Issue(new CoinsTakeCommand(e, 10, CoinReason.RuneTake, rune));
+        ctx.Issue(new CoinsTakeCommand(e, 10, CoinReason.RuneSocket, rune));
         // The socket is cleared before the rune is granted back.
         ctx.Issue(new SetSocketCommand(e, (ItemSlot)c.Weapon, c.Socket, 0));
         ctx.Issue(new GrantItemCommand(e, rune, 1, ItemSource.Rune, 0));
@@ -319,7 +319,7 @@ internal sealed class RunesModule : IModule
             // A zero installment still uses up its step.
             if (step > 0) ctx.Send(e, new RuneHealMessage(step));
             if (t.Row(i).MendSteps > 0) continue;
-            t.Journal.Add(new RuneEvent(bodies.PlayerAt(i), e, RuneEventKind.MendEnd, t.Row(i).MendRune, bodies.X[i], bodies.Y[i], bodies.Facing[i], Rewind.StateMs(tick)));
+            t.Journal.Add(new RuneEvent(bodies.PlayerAt(i), e, RuneEventKind.MendDone, t.Row(i).MendRune, bodies.X[i], bodies.Y[i], bodies.Facing[i], Rewind.StateMs(tick)));
             t.StopMend(i);
         }
         TalentHeals(ctx, t, health, bodies);
@@ -351,7 +351,7 @@ internal sealed class RunesModule : IModule
             t.Ensure(player); t.Row(i).LastFight = tick;   // a landed blow is the fight restarting inside the halo
             // Being hit breaks a running mend and journals MendBreak; talent heals carry on.
             if (t.Row(i).MendRune == 0) continue;
-            t.Journal.Add(new RuneEvent(bodies.PlayerAt(i), player, RuneEventKind.MendBreak, t.Row(i).MendRune, bodies.X[i], bodies.Y[i], bodies.Facing[i], Rewind.StateMs(tick)));
+            t.Journal.Add(new RuneEvent(bodies.PlayerAt(i), player, RuneEventKind.MendBroken, t.Row(i).MendRune, bodies.X[i], bodies.Y[i], bodies.Facing[i], Rewind.StateMs(tick)));
             t.StopMend(i);
         }
         // Focus is held to the cap; once the halo after the last fight has passed, it drains one point every 50 ticks.

@@ -212,8 +212,8 @@ namespace Calrivan.World.Modules
                 FishDef hooked = _f.DefOf(_f.Row(i).Fish);
                 if (best < 0 || hooked.Level > _f.DefOf(_f.Row(best).Fish).Level) best = i;
             }
-            FishBoardDef? def = _f.Treasures.FirstOrDefault(d => d.Water == water
-                && (best < 0 || _f.DefOf(_f.Row(best).Fish).Level >= d.FishLevel));
+            int ti = _f.TreasureOf(water);
+            FishTreasureDef? def = ti < 0 ? null : _f.Treasures[ti];
             if (def == null) return (-1, -1);
             uint hash = best < 0 ? 0u : _f.DefOf(_f.Row(best).Fish).Hash;
             // The fish is the only bar. A poor fish in a treasured water keeps
@@ -229,7 +229,7 @@ namespace Calrivan.World.Modules
                 draw -= (uint)def.Entries[pick].Weight;
                 pick++;
             }
-            return (_t.Defs.ToList().FindIndex(d => d.Id == def.Id), pick);
+            return (ti, pick);
         }
 
         /// <summary>The carried or wielded rod with the most tension pips,
@@ -365,7 +365,7 @@ namespace Calrivan.World.Modules
             // of the xp table: levelling a skill is never a quest's doing.
             ctx.Send(me, new QuestCreditMessage(QuestObjectiveKind.Fish, def.Hash, 1));
             _f.EndCast(i);
-            ctx.Issue(new SetWorkCommand(me, WorkKind.Idle, 0));
+            ctx.Issue(new SetWorkCommand(me, WorkKind.None, 0));
         }
 
         private FishFind GrantTreasure(CommandContext ctx, EntityId me, in FishRow row, uint fish)
@@ -374,7 +374,7 @@ namespace Calrivan.World.Modules
             // An item that will not fit is lost and the line still closes:
             // the catch was already earned.
             if (found.Item != 0) GrantGathered(ctx, me, found.Item, found.Count, fish);
-            else if (found.Coins > 0) ctx.Issue(new CoinsAddCommand(me, found.Coins, CoinReason.FishTreasure, fish));
+            else if (found.Coins > 0) ctx.Issue(new CoinsAddCommand(me, found.Coins, CoinReason.Fishing, fish));
             return found;
         }
 

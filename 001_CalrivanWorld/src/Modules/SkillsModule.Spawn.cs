@@ -41,9 +41,7 @@ namespace Calrivan.World.Modules
         private void ExecuteSpawn(CommandContext ctx, SpawnNodesCommand _)
         {
             IZoneView zone = ctx.View<IZoneView>();
-            for (int i = 0; i < zone.Zone.Nodes.Length; i++)
-                ctx.Issue(new AddBodyCommand(EntityId.None, BodyKind.Node, zone.Zone.Nodes[i].X, zone.Zone.Nodes[i].Y));
-            _t.Spawn(ctx, i => _t.Defs[zone.Zone.Nodes[i].Kind]);
+            _t.Spawn(ctx, i => _t.KindOf(zone.Zone.Nodes[i].Kind)!);
         }
 
         /// <summary>

@@ -101,7 +101,7 @@ namespace Calrivan.World.Modules
             _t.Journal.Add(new GatheredEvent(player, me, node, kind.Hash, clean));
             _t.StopRow(i);
             _t.Journal.Add(new GatherStoppedEvent(player, me, GatherStop.Done));
-            ctx.Issue(new SetWorkCommand(me, WorkKind.Idle, 0));
+            ctx.Issue(new SetWorkCommand(me, WorkKind.None, 0));
         }
     }
 }

@@ -32,7 +32,7 @@ namespace Calrivan.World.Modules
 
         private readonly SkillsTable _t = new();
         private readonly FishTable _f;
-        public ModuleManifest Manifest { get; } = new(Id, 1, "bodies", "combat", "inventory", "loadout", "monsters", "tuning", "zone");
+        public ModuleManifest Manifest { get; } = new(Id, 1, ["bodies", "combat", "inventory", "loadout", "monsters", "tuning", "zone"]);
 
         public SkillsModule()
         {

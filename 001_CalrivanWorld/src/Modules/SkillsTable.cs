@@ -411,6 +411,27 @@ internal sealed class SkillsTable : ISkillsView, ISkillsSection, ICharacterSecti
         BodyNode[slot] = node;
     }
 
+    /// <summary>Open the node columns, one per zone node of the kind
+    /// <paramref name="kindOf"/> names, full of charges, each with a body of its own.</summary>
+    public void Spawn(CommandContext ctx, Func<int, NodeKindDef> kindOf)
+    {
+        var nodes = ctx.View<IZoneView>().Zone.Nodes;
+        NodeKind = new uint[nodes.Length];
+        ChargesCol = new int[nodes.Length];
+        RespawnAt = new long[nodes.Length];
+        NodeEntityCol = new EntityId[nodes.Length];
+        for (var i = 0; i < nodes.Length; i++)
+        {
+            var kind = kindOf(i);
+            NodeKind[i] = kind.Hash;
+            ChargesCol[i] = kind.Charges;
+            var e = ctx.Entities.Create();
+            ctx.Issue(new AddBodyCommand(e, BodyKind.Node, nodes[i].X, nodes[i].Y));
+            AddNodeBody(i, e);
+        }
+        Spawned = true;
+    }
+
     public void TakeCharge(long tick, int node)
     {
         // When the last charge is taken, the respawn is scheduled: charges 1 at tick 50 with

@@ -29,7 +29,7 @@ internal sealed class StatsModule : IModule
         b.View<ILevelSyncView, StatTable>(_t);
         // Tiers outside 0 to 50 are rejected before execute runs, so Sync only ever sees levels in
         // that range.
-        b.Command<SetLevelSyncCommand>(command: "hg.stats.sync",
+        b.Command<SetLevelSyncCommand>(typeId: "hg.stats.sync",
             validate: static (ctx, c) => c.Level is >= 0 and <= 50
                 ? CommandResult.Accept : CommandResult.Reject("dungeon.bad-tier"),
             execute: (_, c) => _t.Sync(c.Level),

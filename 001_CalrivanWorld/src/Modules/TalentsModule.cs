@@ -184,7 +184,7 @@ internal sealed class TalentsModule : IModule
         _t.ReadyCol[(int)e.Index * _t.NodeList.Length + n] = ctx.Tick + rune.CooldownTicks;
         ctx.Issue(new TalentFocusCommand(e, c.Player, rune.Hash, rune.FocusCost) { Rank = (byte)rank, Aim = c.Aim });
         ctx.Issue(new RuneStartCommand(e, c.Player, rune.Hash, c.ViewMs) { Rank = (byte)rank, Aim = c.Aim });
-        ctx.Issue(new SetWorkCommand(e, WorkKind.TalentCast, ctx.Tick + rune.CastTicks));
+        ctx.Issue(new SetWorkCommand(e, WorkKind.Rune, ctx.Tick + rune.CastTicks));
     }
 
     private static CommandResult ValidateTestLevel(CommandReadContext ctx, TestLevelCommand c)

@@ -121,7 +121,7 @@ internal sealed class TradeTable : ITradeView
                                                       && StageCol[j] != TradeStage.None
                                                       && Partner[j] == EntityOf(i);
 
-    public void Pair(int i, int j, TradeStage stage, long until)
+    public void Pair(int i, int j, TradeStage stage, long until = 0)
     {
         // Both offers start empty whenever a pair is formed.
         ClearOffer(i); ClearOffer(j);
@@ -207,8 +207,8 @@ internal sealed class TradeTable : ITradeView
             prev = idx;
             int i = Ensure(new EntityId((uint)idx, gen));
             var stage = (TradeStage)r.ReadByte();
-            // Any stage byte past Traded is refused.
-            if (stage > TradeStage.Traded) throw new SimFormatException("trade save: an unknown stage");
+            // Any stage byte past Open is refused.
+            if (stage > TradeStage.Open) throw new SimFormatException("trade save: an unknown stage");
             StageCol[i] = stage;
             Partner[i] = r.ReadEntity();
             Until[i] = r.ReadInt64();

@@ -112,7 +112,7 @@ internal sealed class VendorTable : IVendorView
         return BuyItem[i * B + index];
     }
 
-    public bool SwitchedOff(EconomySwitch kind) => kind >= EconomySwitch.Identification && kind <= EconomySwitch.Post
+    public bool SwitchedOff(EconomySwitch kind) => kind >= EconomySwitch.VendorBuy && kind <= EconomySwitch.Last
                                                    && Off[(int)kind];
 
     // ---- states --------------------------------------------------------

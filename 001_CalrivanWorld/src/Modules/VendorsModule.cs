@@ -288,7 +288,7 @@ internal sealed class VendorsModule : IModule
  /// <summary>Host only: the operator's lever. Kinds outside the four switches are rejected.</summary>
  private static CommandResult ValidateSwitch(CommandReadContext ctx, SetEconomySwitchCommand c) =>
   c.Player != 0 ? CommandResult.Reject("economy.host-only")
-  : c.Kind is >= EconomySwitch.Scripts and <= EconomySwitch.VendorBuyback ? CommandResult.Accept
+  : c.Kind is >= EconomySwitch.VendorBuy and <= EconomySwitch.Last ? CommandResult.Accept
   : CommandResult.Reject("vendor.bad-switch");
 
  private void ExecuteSwitch(CommandContext ctx, SetEconomySwitchCommand c) => _t.Off[(int)c.Kind] = c.Off;

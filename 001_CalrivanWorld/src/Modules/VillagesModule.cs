@@ -93,8 +93,8 @@ internal sealed class VillagesModule : IModule
         // The brand lasts 4500 ticks. Taken at tick 1000, it holds until tick 5500.
         _t.SetBrand(me, v, ctx.Tick + BrandTicks);
         _t.AddHelper(v, me);
-        ctx.Issue(new SetWorkCommand(me, WorkKind.Fire, ctx.Tick + 100));
-        ctx.Send(me, new QuestCreditMessage(QuestObjectiveKind.Kindle, c.Village));
+        ctx.Issue(new SetWorkCommand(me, WorkKind.Kindle, ctx.Tick + 100));
+        ctx.Send(me, new QuestCreditMessage(QuestObjectiveKind.Kindle, c.Village, 1));
     }
 
     // --- Who carries it to a kiln ---.
@@ -138,7 +138,7 @@ internal sealed class VillagesModule : IModule
         _t.LitUntil[v] = ctx.Tick + _t.DefList[v].LitTicks;
         // Only living helpers are credited. Dead ones are still dropped with the list.
         foreach (var id in _t.Helpers[v])
-            if (ctx.Entities.IsAlive(id)) ctx.Send(id, new QuestCreditMessage(QuestObjectiveKind.VillageLit, _t.DefList[v].Hash));
+            if (ctx.Entities.IsAlive(id)) ctx.Send(id, new QuestCreditMessage(QuestObjectiveKind.VillageLit, _t.DefList[v].Hash, 1));
         _t.Helpers[v].Clear();
         foreach (var id in _t.Brands) if (_t.Brands.Get(id).Village == v) _t.Brands.Remove(id);
     }

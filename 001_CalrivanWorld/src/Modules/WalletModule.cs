@@ -11,8 +11,8 @@ internal sealed class WalletModule : IModule
 
     public ModuleManifest Manifest { get; } = new(
         Id,
-        definitionVersion: 1,
-        requires: new[] { BodiesModule.Id, TuningModule.Id });
+        1,
+        new[] { BodiesModule.Id, TuningModule.Id });
 
     private readonly WalletTable _t = new();
 

@@ -76,7 +76,7 @@ public static class FishLine
     private const uint StreamSize    = 5;
 
     private static uint Roll(uint seed, uint stream, long index, uint n)
-        => CounterRng.Below(CounterRng.Draw(seed, stream, index), n);
+        => CounterRng.Below(CounterRng.Draw(seed, stream, index, EntityId.None, 0), n);
 
     /// <summary>The ease in ms, more for more levels above, capped.</summary>
     public static int EaseMs(int levelsAbove)

@@ -26,7 +26,7 @@ internal static class ItemDefJson
             Rarity = DefJson.Enum(e, "rarity", ItemRarity.Common),
             NameKey = DefJson.Str(e, "name_key", ItemDef.DefaultKey(id)),
             IconKey = DefJson.Str(e, "icon_key", ItemDef.DefaultKey(id)),
-            Family = DefJson.OptStr(e, "family"), Grade = DefJson.Enum(e, "grade", MaterialGrade.Parted),
+            Family = DefJson.OptStr(e, "family"), Grade = DefJson.Enum(e, "grade", MaterialGrade.None),
             Property = DefJson.OptStr(e, "property"),
             MaxDurability = DefJson.Int(e, "max_durability", 0), PowerPerMille = DefJson.Int(e, "power", 1000),
             BaseValue = DefJson.Int(e, "base_value", 0), PartTier = DefJson.Int(e, "part_tier", 0), GearTier = DefJson.Int(e, "gear_tier", 0),

@@ -3,12 +3,12 @@ using Obririx.Sim.Kernel;
 namespace Calrivan.World.Ports;
 
 /// One item stack: its def, count, unique id, state flags and any open trade.
-public readonly record struct ItemStack(
+public record struct ItemStack(
     uint Def,
     ushort Count,
-    long ItemId,
-    ItemStates Flags,
-    long TradeUntilTick,
+    long ItemId = 0,
+    ItemStates Flags = ItemStates.None,
+    long TradeUntilTick = 0,
     uint TradeParty = 0)
 {
     public static readonly ItemStack Empty = default;
@@ -21,13 +21,13 @@ public readonly record struct ItemStack(
 
     /// Per-instance fields on top of what `Def` names: wear, grade, property,
     /// maker and up to three socketed runes.
-    public ushort Wear { get; init; }
-    public byte Grade { get; init; }
-    public uint Property { get; init; }
-    public long MakerId { get; init; }
-    public uint Rune0 { get; init; }
-    public uint Rune1 { get; init; }
-    public uint Rune2 { get; init; }
+    public ushort Wear { get; set; }
+    public byte Grade { get; set; }
+    public uint Property { get; set; }
+    public long MakerId { get; set; }
+    public uint Rune0 { get; set; }
+    public uint Rune1 { get; set; }
+    public uint Rune2 { get; set; }
 
     /// <summary>
     /// Sockets outside 0 to 2 read as no rune, while WithRune throws for them.

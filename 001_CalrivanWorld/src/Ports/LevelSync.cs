@@ -42,7 +42,7 @@ public static class LevelSync
     GearStats stats2 = StatMath.WithPoints(total2, commitment);
     StatBlock block = StatMath.Derive(rules, sync, xp, stats2);
     // The pane is derived at the sync level but still reports the character's own level.
-    block.Level = level;
+    block = block with { Level = level };
     return block;
   }
 }

@@ -12,5 +12,5 @@ public readonly record struct Loadout(uint MainHand, uint OffHand, uint Ranged, 
     /// <summary>
     /// Two-handed comes only from the moveset; with no moveset it is false.
     /// </summary>
-    public bool TwoHanded => Moveset?.Code == Obririx.Sim.Kernel.Moveset.TwoHanded;
+    public bool TwoHanded => Moveset?.Code == MovesetDef.CodeTwoHanded;
 }

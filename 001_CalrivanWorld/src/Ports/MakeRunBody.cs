@@ -38,7 +38,7 @@ public static class RunBody
         };
         // Each kit entry is granted once with count 1, so a repeated item id is granted twice.
         foreach (var typ in kit)
-            commands.Add(new GrantItemCommand(entity, typ, 1, ItemSource.AdminGrant, 0) { Player = player });
+            commands.Add(new GrantItemCommand(entity, typ, 1, ItemSource.Admin, 0) { Player = player });
         // THE WORN half -- after EVERY grant, so an equip finds what it wears.
         for (var i = 0; i < kit.Count; i++)
         {

@@ -174,7 +174,7 @@ public static class MovePick
         if (m.Front && view.FacingGap > 64) return false;
         if ((m.Sight && !view.InSight) || (m.Cooldown && !view.ClockReady) || (m.AlliesHurt && !view.AlliesHurt))
             return false;
-        if ((view.Tokens & AttackTokens.Bit(AttackTokens.Of(sp, m).Type)) == 0) return false;
+        if ((view.Tokens & AttackTokens.Bit(AttackTokens.Of(sp, m).Token)) == 0) return false;
         // The repeat checks come last, so the relaxed pass still applies every other gate.
         if (!repeatRules) return true;
         if (m.MinAttacksBetween > 0 && MoveHistory.AttacksSince(view.History, k) < m.MinAttacksBetween) return false;

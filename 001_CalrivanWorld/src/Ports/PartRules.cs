@@ -41,24 +41,24 @@ public static class PartRules
         return (2000 + per - 1) / per;
     }
 
-    /// The refine recipe whose output is <paramref name="def"/>. First by id.
+    /// The work recipe whose output is <paramref name="def"/>. First by id.
     public static RecipeDef? SalvageRecipe(IEnumerable<RecipeDef> recipes, uint def)
     {
         RecipeDef? best = null;
         foreach (var r in recipes)
-            if (r.Kind == RecipeKind.Refine && r.OutputHash == def
+            if (r.Kind == CraftKind.Work && r.OutputHash == def
                 && (best is null || string.CompareOrdinal(r.Id, best.Id) < 0)) best = r;
         return best;
     }
 
-    /// Half the mat in; other inputs never come back. Truncates.
+    /// Half the base in; other inputs never come back. Truncates.
     public static IEnumerable<(uint Item, int Count)> SalvageReturns(RecipeDef d)
     {
         foreach (RecipeInput x in d.Inputs)
         {
             // Truncates, e.g. 3 in gives 1 back and 1 in gives 0, which is skipped.
             int n = x.Count * SalvagePerMille / 1000;
-            if (x.Role == RecipeInputRole.Mat && n > 0) yield return (x.Item, n);
+            if (x.Role == InputRole.Base && n > 0) yield return (x.Item, n);
         }
     }
 }

@@ -47,14 +47,14 @@ public readonly record struct FishingState(FishPhase Phase, int Spot, uint Fish,
 /// <summary>A catch came up: what the sea took, at what size.</summary>
 public sealed record FishCaughtEvent(int Player, EntityId Entity, int Spot, uint Fish,
                                      int SizeCm, bool Perfect, int X, int Y)
-    : SimEvent(Player, Entity, SimCat.World, SimAct.FishCaught, TimeMs: 0, World: 41, Q0: Spot, Q1: (int)Fish);
+    : SimEvent;
 
 /// <summary>An attempt resolved: how it ended, at what grade, and when it was judged.</summary>
 public sealed record FishResultEvent(int Player, EntityId Entity, FishOutcome Outcome, ReelGrade Grade,
                                      int Progress, int Tension, long JudgedMs,
-                                     uint Fish, int SizeCm, bool Perfect,
-                                     FishStop Stop)
-    : SimEvent(Player, Entity, SimCat.World, SimAct.FishResult, TimeMs: 0, World: 51, Q0: (int)Outcome)
+                                     uint Fish, int SizeCm = 0, bool Perfect = false,
+                                     FishStop Stop = FishStop.None)
+    : SimEvent
 {
     /// <summary>
     /// Defaults unless set by initializer or with.

@@ -38,4 +38,13 @@ public struct RunModifierSet
     /// All six slots always exist, however many are in use.
     /// </summary>
     public RunEffects Effects;
+
+    /// <summary>What the passive blocks in use lend <paramref name="effect"/>; 0 when none does.</summary>
+    public readonly int PassiveValue(TalentEffect effect)
+    {
+        int value = 0;
+        for (int i = 0; i < Count; i++)
+            if (Effects[i].Block == ModifierBlock.Passive && Effects[i].Passive == effect) value += Effects[i].Value;
+        return value;
+    }
 }

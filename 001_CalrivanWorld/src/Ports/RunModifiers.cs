@@ -48,7 +48,7 @@ internal static class RunModifierCheck
         if (d.Block != ModifierBlock.Passive && d.Passive != TalentEffect.None)
             throw new FormatException($"run modifier {d.Id}: passive only on a passive block");
 
-        if (d.Block is ModifierBlock.Mark or ModifierBlock.Chill or ModifierBlock.Patch && d.ReachMm == 0)
+        if (d.Block is ModifierBlock.Shockwave or ModifierBlock.Patch && d.ReachMm == 0)
             throw new FormatException($"run modifier {d.Id}: a {d.Block} block needs reach_mm");
 
         // A patch must last at least 10 ticks.
@@ -61,7 +61,7 @@ internal static class RunModifierCheck
             throw new FormatException($"run modifier {d.Id}: a split fires on a charged hit with a count of shards");
 
         // A modifier that hurts on its own is rated against the run's damage cap.
-        var hurts = d.Block is ModifierBlock.Mark or ModifierBlock.Chill or ModifierBlock.Patch
+        var hurts = d.Block is ModifierBlock.Shockwave or ModifierBlock.Patch
                     || d.Passive == TalentEffect.Riposte;
         // A Damage block is exempt, so it may carry a rating or not. For every other block, a
         // rating is required exactly when it hurts.

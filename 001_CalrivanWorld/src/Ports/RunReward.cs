@@ -90,7 +90,7 @@ public static class RunShop
                 offers[i] = 0;
                 continue;
             }
-            uint draw = CounterRng.Draw(seed, Stream, camp, default, tag + (uint)i);
+            ulong draw = CounterRng.Draw(seed, Stream, camp, default, tag + (uint)i);
             // Picks from the untaken tail, pool[i..n-1], then swaps the pick to the front, so no
             // hash comes up twice. With n = 5 and i = 1, the pick is 1 to 4.
             int pick = i + (int)CounterRng.Below(draw, (uint)(n - i));

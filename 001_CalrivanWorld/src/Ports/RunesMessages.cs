@@ -47,16 +47,16 @@ public sealed record RuneEvent(
         long AtMs) : SimEvent
 {
     /// <summary>Which cast caught it: the active weapon's CastSlot (0=Left,
-    /// 1=Right — the bumper cycling), `DisplaySlot.None` for command/auto-tap
+    /// 1=Right — the bumper cycling), 255 for command/auto-tap
     /// catches. The HUD's W13 section-highlight source — mechanism
     /// event-carried exactly like `Aim`, named source/target resolved
     /// adapter-side at the consume-time index snapshot.</summary>
-    public byte Socket { get; init; } = DisplaySlot.None;
+    public byte Socket { get; init; } = 255;
 
     /// <summary>Per-kind origin aim-frame tag (W6) — meaningful on the two
     /// migrated turn-point-origin emit sites only (CastAura / PickRune's plain
     /// hold); the passive 12 sites keep an exact `Origin`.</summary>
-    public CastAim Aim { get; init; } = CastAim.AtOrigin;
+    public CastAim Aim { get; init; } = CastAim.Facing;
 
     /// <summary>The resolved length (mm) of a CAST_DISTANCE-origin cast, forwarded
     /// here out of the kernel-owned pending action so the client need not re-read it

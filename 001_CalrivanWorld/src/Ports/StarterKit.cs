@@ -21,11 +21,11 @@ public static class StarterKit
         // today.
         var commands = new List<Command>(Items + Rows.Length + 1);
         foreach (var (id, _) in Rows)
-            commands.Add(new GrantItemCommand(entity, id, 1) { Player = player });
+            commands.Add(new GrantItemCommand(entity, id, 1, ItemSource.Starter, 0) { Player = player });
         foreach (var id in BagRows)
-            commands.Add(new GrantItemCommand(entity, id, 1) { Player = player });
+            commands.Add(new GrantItemCommand(entity, id, 1, ItemSource.Starter, 0) { Player = player });
         foreach (var id in ToolRows)
-            commands.Add(new GrantItemCommand(entity, id, 1) { Player = player });
+            commands.Add(new GrantItemCommand(entity, id, 1, ItemSource.Starter, 0) { Player = player });
         // Worn rows are granted first and in this order, so index i pairs with the i-th grant.
         // Reordering the grant loops breaks that pairing.
         for (int i = 0; i < Rows.Length; i++)
@@ -50,9 +50,9 @@ public static class StarterKit
     /// </summary>
     private static readonly (uint Item, ItemSlot Slot)[] Rows =
     [
-        (ContentId.Hash("base:sword"), ItemSlot.Mainhand),
-        (ContentId.Hash("base:shield"), ItemSlot.Offhand),
-        (ContentId.Hash("base:bow"), ItemSlot.Bow),
+        (ContentId.Hash("base:sword"), ItemSlot.MainHand),
+        (ContentId.Hash("base:shield"), ItemSlot.OffHand),
+        (ContentId.Hash("base:bow"), ItemSlot.Ranged),
         (ContentId.Hash("base:chest_linen"), ItemSlot.Chest),
     ];
 

@@ -71,7 +71,7 @@ public static class SwordHeavy
     /// <summary>
     /// A sword with no moveset.
     /// </summary>
-    public static bool Sword(in ActionState a) => a.Weapon == ActionWeapon.Sword && a.Moveset == null;
+    public static bool Sword(in ActionState a) => a.Weapon == Weapon.SwordAndShield && a.Moveset == null;
 
     /// <summary>Whether a heavy may START.</summary>
     public static bool CanStart(in ActionState a, long tick)
