@@ -64,7 +64,7 @@ public sealed partial class ZoneData
 
     /// <summary>The zone's authored safe area; empty for every zone that
     /// authors none.</summary>
-    public SafeArea Safe { get; init; }
+    public SafeArea Safe { get; init; } = SafeArea.None;
 
     /// <summary>The zone's aggression dial in per-mille; 1000 unless the build
     /// authored a value through <see cref="WithAggression"/>. Part of
