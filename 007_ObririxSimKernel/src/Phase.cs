@@ -29,16 +29,12 @@ public enum Phase
     /// <summary>AbilityPreviews — derived metadata only, never a packet trigger.</summary>
     Publish,
 
-    // The modules' own names for their slots. Each runs in the kernel phase it belongs to; a
-    // system that publishes events sits in Publish.
-    Setup = Pre, Index = Pre, PreStep = Pre, BeforeNeed = Pre, BeforePrepare = Pre, BeforeSimulation = Pre,
-    Changes = Pre, Send = Pre,
-    Update = Simulate, Gameplay = Simulate, Integrate = Simulate, Movement = Simulate, Bodies = Simulate,
-    Step = Simulate, Craft = Simulate, Statuses = Simulate, Encounter = Simulate, Hazards = Simulate,
-    Fixed = Simulate, Simulation = Simulate, World = Simulate, Lifecycle = Simulate, Apply = Simulate,
-    Execute = Simulate, Contacts = Simulate, Effects = Simulate, Spawn = Simulate,
-    Resolution = Resolve, Deliver = Resolve,
-    Aftermath = Post, PostPhysics = Post, SimulationPost = Post, Late = Post, CleanUp = Post,
-    Projection = Publish, Present = Publish, View = Publish, Publication = Publish, Reactions = Publish,
-    Commit = Publish, Events = Publish,
+    // The world modules' own slots, each a phase of its own, run where Phases.InOrder puts them.
+    // Names that stand for one slot share its value.
+    Setup, PreStep, BeforeNeed, BeforePrepare, BeforeSimulation, Send, Commit, Movement, Craft, Statuses,
+    Changes, Simulation, Apply, Effects, Spawn, Update, Gameplay, Bodies, Step, Deliver, Index, Integrate,
+    Encounter, World, Reactions, PostPhysics, SimulationPost, Late, CleanUp, Hazards, Events, Fixed,
+    Contacts = Movement, Lifecycle = Movement, Execute = Movement, Resolution = Movement,
+    Aftermath = Deliver,
+    Projection = Publish, Present = Publish, View = Publish, Publication = Publish,
 }

@@ -17,10 +17,17 @@ public static class Phases
     public static readonly Phase[] InOrder =
     {
         Phase.Commands,
-        Phase.Pre,
-        Phase.Simulate,
-        Phase.Resolve,
-        Phase.Post,
+        Phase.Pre, Phase.Setup, Phase.PreStep, Phase.BeforeNeed, Phase.BeforePrepare, Phase.BeforeSimulation,
+        Phase.Send, Phase.Commit,
+        Phase.Simulate, Phase.Movement, Phase.Craft, Phase.Statuses, Phase.Changes, Phase.Simulation, Phase.Apply,
+        Phase.Effects, Phase.Spawn, Phase.Update, Phase.Gameplay, Phase.Bodies, Phase.Step, Phase.Deliver,
+        Phase.Index, Phase.Integrate, Phase.Encounter, Phase.World,
+        Phase.Resolve, Phase.Reactions,
+        Phase.Post, Phase.PostPhysics, Phase.SimulationPost, Phase.Late, Phase.CleanUp, Phase.Hazards,
+        Phase.Events, Phase.Fixed,
         Phase.Publish,
     };
+
+    /// <summary>A phase's place in <see cref="InOrder"/>.</summary>
+    public static int Rank(Phase phase) => Array.IndexOf(InOrder, phase);
 }

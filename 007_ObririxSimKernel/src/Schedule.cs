@@ -132,7 +132,7 @@ public static class ScheduleBuilder
                     continue;
                 }
 
-                bool wantsLater = isBefore ? (int)other.Phase > (int)phase : (int)other.Phase < (int)phase;
+                bool wantsLater = isBefore ? Phases.Rank(other.Phase) > Phases.Rank(phase) : Phases.Rank(other.Phase) < Phases.Rank(phase);
                 if (!wantsLater)
                     errors.Add($"{s.QualifiedId} ({phase}) cannot run {(isBefore ? "before" : "after")} {target} ({other.Phase})");
             }

@@ -84,7 +84,7 @@ internal sealed class BankModule : IModule
                 EntityId npc = t.Rows.Get(e).OpenNpc;
                 if (npc != EntityId.None && NpcReach.Left(ctx.Entities, bodies, health, (int)e.Index, npc, ctx.Tick, 6000)) t.Close(e);
             }
-        }).Reads<IBodyView>().Reads<IHealthView>().Writes<BankTable>().After("combat/import-character");
+        }).Reads<IBodyView>().Reads<IHealthView>().Writes<BankTable>().After("combat/import-character").After("bodies/integrate");
         b.System("publish", Phase.Publish, static ctx =>
         {
             var t = ctx.Write<BankTable>();

@@ -57,7 +57,7 @@ internal sealed class CraftingModule : IModule
         b.System("watch", Phase.Integrate, Watch)
             .Reads<IBodyView>().Reads<IHealthView>()
             .Writes<CraftingTable>().After("bodies/aftermath");
-        b.System("publish", Phase.Reactions, Publish).Writes<CraftingTable>();
+        b.System("publish", Phase.Publish, Publish).Writes<CraftingTable>();
         // The table is saved as section 2, and the version read back is handed to Read.
         b.SaveSection(2, w => _t.Write(w), (ref SimReader r, int v) => _t.Read(ref r, v));
     }

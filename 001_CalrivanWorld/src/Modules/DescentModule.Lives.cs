@@ -25,7 +25,7 @@ internal sealed partial class DescentModule
         b.System("lives", Phase.Fixed, Lives)
             .Reads<IBodyView>().Reads<IHealthView>().Writes<DescentTable>()
             .After("bodies/aftermath");
-        b.System("publish", Phase.Post, Publish).Writes<DescentTable>();
+        b.System("publish", Phase.Publish, Publish).Writes<DescentTable>();
     }
 
     private CommandResult ValidateAddSparks(CommandReadContext ctx, AddSparksCommand command)

@@ -75,7 +75,7 @@ internal sealed class DiscoveryModule : IModule
             .After("bodies/aftermath");
         // Presentation is fed here, at the same stage the loot receipts are: the client
         // hears what the world decided, after it is settled.
-        b.System("publish", Phase.Events, Publish).Writes<DiscoveryTable>();
+        b.System("publish", Phase.Publish, Publish).Writes<DiscoveryTable>();
 
         b.SaveSection(1, Write, Read, []);
     }

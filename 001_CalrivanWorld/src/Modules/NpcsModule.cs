@@ -90,11 +90,11 @@ internal sealed class NpcsModule : IModule
 
         b.System("update", Phase.Update, Update)
             .Reads<IBodyView>().Reads<IHealthView>().Writes<NpcTable>()
-            .After("combat/import-character");
+            .After("combat/import-character").After("bodies/integrate");
         b.System("barks", Phase.Events, Barks)
             .Reads<IBodyView>().Reads<IDescentView>().Writes<NpcTable>()
             .Before("descent/lives").After("bodies/aftermath");
-        b.System("publish", Phase.Commit, Publish).Writes<NpcTable>();
+        b.System("publish", Phase.Publish, Publish).Writes<NpcTable>();
 
         // With no migrations, only format 1 can be read.
         b.SaveSection(FormatTable, SaveWrite, SaveRead, Array.Empty<SaveMigration>());

@@ -23,7 +23,7 @@ namespace Calrivan.World.Modules
                 .Reads<IBodyView>()
                 .Writes<FishLogTable>()
                 .Writes<SkillsTable>()
-                .After("skills/update");
+                .After("skills/update").After("bodies/integrate");
         }
 
         /// <summary>

@@ -116,7 +116,7 @@ internal sealed class VendorsModule : IModule
    (ref SimReader r) => new SetEconomySwitchCommand((EconomySwitch)r.ReadByte(), r.ReadBool()));
 
   b.System("update", Phase.Update, Update).Reads<IBodyView>().Reads<IHealthView>()
-   .Writes<VendorTable>().After("combat/import-character");
+   .Writes<VendorTable>().After("combat/import-character").After("bodies/integrate");
   b.System("restock", Phase.PostPhysics, Restock).Writes<VendorTable>();
   b.System("publish", Phase.Publish, Publish).Writes<VendorTable>();
   b.SaveSection(2, Write, Read, Array.Empty<SaveMigration>());
