@@ -22,9 +22,7 @@ internal sealed partial class MonstersModule : IModule
             // that drives the body.
             t.StartTravel(i, tick, a.ActiveTicks, x, y, tdx, tdy);
             var carriedMessage = StrikeWindow.Strike(in a, in carried, damage);
-            carriedMessage.TravelX = tdx;
-            carriedMessage.TravelY = tdy;
-            return carriedMessage;
+            return carriedMessage with { TravelX = tdx, TravelY = tdy };
         }
 
         MonsterAttacks.Area(in a, x, y, heading, t.LobCol[i],
@@ -504,7 +502,7 @@ internal sealed partial class MonstersModule : IModule
         int e = d.Data.SlotIndex(c.Slot);
         if (e < 0) return CommandResult.Reject("dungeon.no-such-object");
         // Only a monster-group slot may spawn an encounter.
-        if (d.Slot(e) != DungeonSlotRole.MonsterGroup)
+        if (d.Slot(e) != EncounterSlotState.Live)
             return CommandResult.Reject("dungeon.bad-slot-step");
         var s = d.Data.Slots[e];
         CommandResult spawn = ctx.Check(new AddBodyCommand(

@@ -116,7 +116,7 @@ internal sealed class VendorsModule : IModule
    (ref SimReader r) => new SetEconomySwitchCommand((EconomySwitch)r.ReadByte(), r.ReadBool()));
 
   b.System("update", Phase.Update, Update).Reads<IBodyView>().Reads<IHealthView>()
-   .Writes<VendorTable>().After("combat/import-character");
+   .Writes<VendorTable>().After("combat/import-character").After("bodies/integrate");
   b.System("restock", Phase.PostPhysics, Restock).Writes<VendorTable>();
   b.System("publish", Phase.Publish, Publish).Writes<VendorTable>();
   b.SaveSection(2, Write, Read, Array.Empty<SaveMigration>());
@@ -288,7 +288,7 @@ internal sealed class VendorsModule : IModule
  /// <summary>Host only: the operator's lever. Kinds outside the four switches are rejected.</summary>
  private static CommandResult ValidateSwitch(CommandReadContext ctx, SetEconomySwitchCommand c) =>
   c.Player != 0 ? CommandResult.Reject("economy.host-only")
-  : c.Kind is >= EconomySwitch.Scripts and <= EconomySwitch.VendorBuyback ? CommandResult.Accept
+  : c.Kind is >= EconomySwitch.VendorBuy and <= EconomySwitch.Last ? CommandResult.Accept
   : CommandResult.Reject("vendor.bad-switch");
 
  private void ExecuteSwitch(CommandContext ctx, SetEconomySwitchCommand c) => _t.Off[(int)c.Kind] = c.Off;
