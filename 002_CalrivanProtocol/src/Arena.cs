@@ -128,15 +128,15 @@ public sealed class DescentArenas
     {
         var pool = new List<ArenaShape>(run.Pool.Count);
         // Each pool id must name an Encounter arena, or Role throws.
-        foreach (var id in run.Pool) pool.Add(Role(id, ArenaRole.Encounter).Shape());
+        foreach (var id in run.Pool) pool.Add(Role(id, ArenaRole.Arena).Shape());
 
         // A level takes at least one arena and no more than the pool holds.
         if (run.ArenasPerLevel < 1 || run.ArenasPerLevel > pool.Count)
             throw new FormatException($"descent run: {run.ArenasPerLevel} arenas per level from a pool of {pool.Count}");
 
         return new LevelRecipe(levels, run.ArenasPerLevel, pool,
-            Role(run.Landing, ArenaRole.Entry).Shape(),
-            Role(run.Stair, ArenaRole.Descent).Shape(),
+            Role(run.Landing, ArenaRole.Landing).Shape(),
+            Role(run.Stair, ArenaRole.Stair).Shape(),
             run.Boss is not null ? Role(run.Boss, ArenaRole.Boss).Shape() : null);
     }
 
@@ -203,13 +203,13 @@ public sealed class DescentArenas
         // checked for a slot, then one hold mark, then exactly three lights.
         var bad = a.Role switch
         {
-            ArenaRole.Encounter when !kinds => "an encounter slot",
-            ArenaRole.Encounter when Count(LevelMarkKind.Hold, a) != 1 => "one hold mark",
-            ArenaRole.Encounter when Count(LevelMarkKind.Light, a) != DescentArenas.LightsPerArena
+            ArenaRole.Arena when !kinds => "an encounter slot",
+            ArenaRole.Arena when Count(LevelMarkKind.Hold, a) != 1 => "one hold mark",
+            ArenaRole.Arena when Count(LevelMarkKind.Light, a) != DescentArenas.LightsPerArena
                 => $"{DescentArenas.LightsPerArena} light marks",
             ArenaRole.Boss when !bossable => "a boss slot",
-            ArenaRole.Descent when Count(LevelMarkKind.Stair, a) != 2 => "2 stair marks (stair, stair_b)",
-            ArenaRole.Entry when a.Room.Kind != "entry" => "an entry template",
+            ArenaRole.Stair when Count(LevelMarkKind.Stair, a) != 2 => "2 stair marks (stair, stair_b)",
+            ArenaRole.Landing when a.Room.Kind != "entry" => "an entry template",
             _ => null,
         };
 
@@ -277,7 +277,7 @@ internal sealed class CardDraw
     {
         var slots = new List<string>();
         foreach (var p in Placed)
-            if (level.Pieces[p.Piece].Role == ArenaRole.Encounter) slots.AddRange(p.Slots);
+            if (level.Pieces[p.Piece].Role == ArenaRole.Arena) slots.AddRange(p.Slots);
         return slots;
     }
 
@@ -302,7 +302,7 @@ internal sealed class CardDraw
         {
             // Entry and descent pieces are in neither list and receive no card.
             if (level.Pieces[k].Role == ArenaRole.Boss) spots.Add(k);
-            else if (level.Pieces[k].Role == ArenaRole.Encounter) pool.Add(k);
+            else if (level.Pieces[k].Role == ArenaRole.Arena) pool.Add(k);
         }
 
         // The run's peak pool in miniature, doc 022: one encounter arena, drawn at random, takes a

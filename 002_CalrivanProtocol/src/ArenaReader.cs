@@ -177,11 +177,11 @@ internal static class ArenaReader
     }
 
     /// <summary>
-    /// File role names differ from the enum: "arena" maps to Normal.
+    /// File role names are the enum's, in lower case.
     /// </summary>
     private static ArenaRole RoleOf(string role, string id) => role switch
     {
-        "arena" => ArenaRole.Normal,
+        "arena" => ArenaRole.Arena,
         "landing" => ArenaRole.Landing,
         "stair" => ArenaRole.Stair,
         "boss" => ArenaRole.Boss,

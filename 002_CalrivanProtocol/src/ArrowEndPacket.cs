@@ -33,7 +33,7 @@ public struct ArrowEndPacket : IPacket<ArrowEndPacket>
     /// The attack that fired the arrow.
     public AttackId Attack;
     /// True for every attack but the plain arrow.
-    public readonly bool Bolt => Attack != AttackId.Arrow;
+    public readonly bool Bolt => Attack != AttackId.PlayerArrow;
 
     public readonly int Write(Span<byte> dest)
     {
@@ -68,8 +68,8 @@ public struct ArrowEndPacket : IPacket<ArrowEndPacket>
         p.Attack = (AttackId)r.U8();
         // A fizzle only ends a bolt.
         if (p.Reason == ArrowEndReason.Fizzle && !p.Bolt) throw new FormatException("arrow end");
-        // Material values above Dirt are refused.
-        if (p.Material > SurfaceMaterial.Dirt) throw new FormatException("arrow end");
+        // Material values above Earth are refused.
+        if (p.Material > SurfaceMaterial.Earth) throw new FormatException("arrow end");
         r.End("arrow end");
         return p;
     }

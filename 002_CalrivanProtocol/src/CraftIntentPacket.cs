@@ -70,7 +70,7 @@ public struct CraftIntentPacket : IPacket<CraftIntentPacket>
         };
         // Op and Action are checked only after every field has been read, so an out-of-range byte
         // is refused rather than cast into an enum value nothing handles.
-        if ((byte)p.Op > (byte)CraftOp.SplitStack || (byte)p.Action > (byte)CraftAction.Work)
+        if ((byte)p.Op > (byte)CraftOp.SplitStack || (byte)p.Action > (byte)CraftAction.Last)
             throw new System.FormatException("craft intent");
         r.End("craft intent");
         return p;
@@ -201,13 +201,13 @@ public struct WorkStepPacket : IPacket<WorkStepPacket>
         // Action also accepts byte.MaxValue besides the CraftAction range, so a step that carries
         // no action still reads back. Flags above 3 are refused because only bits 0 and 1 are
         // packed.
-        if ((byte)p.Outcome > (byte)WorkOutcome.Discarded ||
-            (byte)p.Condition > (byte)CraftCondition.Chanced ||
-            (byte)p.Next > (byte)CraftCondition.Chanced ||
+        if ((byte)p.Outcome > (byte)WorkOutcome.Last ||
+            (byte)p.Condition > (byte)CraftCondition.Last ||
+            (byte)p.Next > (byte)CraftCondition.Last ||
             p.Flags > 3 ||
-            (p.Action > (byte)CraftAction.Work && p.Action != byte.MaxValue) ||
-            (byte)p.Grade > (byte)SwingGrade.Planted ||
-            (byte)p.Band > (byte)FinishBand.Razor)
+            (p.Action > (byte)CraftAction.Last && p.Action != byte.MaxValue) ||
+            (byte)p.Grade > (byte)SwingGrade.Perfect ||
+            (byte)p.Band > (byte)FinishBand.Masterwork)
             throw new System.FormatException("work step");
         r.End("work step");
         return p;

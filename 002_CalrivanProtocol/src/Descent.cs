@@ -142,7 +142,7 @@ internal sealed record DescentAct(
         foreach (var slot in slots)
             commands.Add(new Calrivan.World.Ports.SetEncounterSlotCommand(
                 Calrivan.World.Ports.ContentId.Hash(slot),
-                Calrivan.World.Ports.EncounterSlotState.Spawned));
+                Calrivan.World.Ports.EncounterSlotState.Live));
         return commands;
     }
 

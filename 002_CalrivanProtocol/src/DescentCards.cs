@@ -44,7 +44,7 @@ internal sealed record DescentCard(
     {
         // A boss card fits only a boss arena, and a boss arena takes only a boss card; a miniboss
         // gets no such rule.
-        if (Boss != (arena.Role == ArenaRole.BossArena)) return false;
+        if (Boss != (arena.Role == ArenaRole.Boss)) return false;
         foreach (var p in Packs)
         {
             var want = 0;

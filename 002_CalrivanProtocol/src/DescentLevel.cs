@@ -142,7 +142,7 @@ public sealed partial class DescentLevel
         for (var i = 0; i < pieces.Count; i++)
         {
             // Only encounter rooms get mark and door slots; other roles contribute none.
-            if (pieces[i].Role != ArenaRole.Encounter) continue;
+            if (pieces[i].Role != ArenaRole.Arena) continue;
 
             // Counts only Light marks, so names run mark0, mark1 … within each room, whatever
             // other marks lie between them.
@@ -190,7 +190,7 @@ public sealed partial class DescentLevel
         var routes = new List<ObjectiveSlot>();
         for (var i = 0; i < pieces.Count; i++)
         {
-            if (pieces[i].Role != ArenaRole.Encounter) continue;
+            if (pieces[i].Role != ArenaRole.Arena) continue;
             foreach (var mark in defs[i].Marks)
                 if (mark.Kind == LevelMarkKind.Hold)
                     routes.Add(new(i, Inv($"{rooms[i]}_route"), pieces[i].XMm + mark.X, pieces[i].ZMm + mark.Z));
@@ -279,7 +279,7 @@ public sealed partial class DescentLevel
             json.WriteString("template", defs[i].Template);
             // Only encounter rooms whose kind is miniboss or boss are tagged "pack"; other rooms
             // carry no kind.
-            if (pieces[i].Role == ArenaRole.Encounter
+            if (pieces[i].Role == ArenaRole.Arena
                 && defs[i].Room.Kind is MiniBossKind or BossKind)
                 json.WriteString("kind", "pack");
             Pair(json, "at", pieces[i].XMm, pieces[i].ZMm);

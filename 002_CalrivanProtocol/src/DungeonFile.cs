@@ -84,7 +84,7 @@ public sealed partial class DungeonFile
         "pack" => DungeonRoomKind.Pack,
         "puzzle" => DungeonRoomKind.Puzzle,
         "rest" => DungeonRoomKind.Rest,
-        "miniboss" => DungeonRoomKind.Miniboss,
+        "miniboss" => DungeonRoomKind.MiniBoss,
         "boss" => DungeonRoomKind.Boss,
         "stair" => DungeonRoomKind.Stair,
         "exit" => DungeonRoomKind.Exit,
@@ -95,7 +95,7 @@ public sealed partial class DungeonFile
     {
         "trash" => EncounterSlotKind.Trash,
         "elite" => EncounterSlotKind.Elite,
-        "miniboss" => EncounterSlotKind.Miniboss,
+        "miniboss" => EncounterSlotKind.MiniBoss,
         "boss" => EncounterSlotKind.Boss,
         _ => throw new FormatException("unknown slot kind " + kind),
     };
@@ -239,8 +239,8 @@ public sealed partial class DungeonFile
             // the Points calls also fixes point indices, which ExitKinds is keyed by.
             Floors();
             Rooms();
-            Points("lanterns", DungeonPointKind.TarLantern);
-            Points("vents", DungeonPointKind.ElementVent);
+            Points("lanterns", DungeonPointKind.Lantern);
+            Points("vents", DungeonPointKind.Vent);
             Points("brand_hearths", DungeonPointKind.BrandHearth);
             Points("rest_hearths", DungeonPointKind.RestHearth);
             Points("exits", DungeonPointKind.Exit);
@@ -425,13 +425,13 @@ public sealed partial class DungeonFile
                 {
                     // "closed" and "open" are read only when a hatch is present, and either branch
                     // may still be missing.
-                    hatch = PointNamed(h.GetString() ?? "", DungeonPointKind.ElementVent, id);
+                    hatch = PointNamed(h.GetString() ?? "", DungeonPointKind.Vent, id);
                     closed = Branch(c, "closed", names, id);
                     open = Branch(c, "open", names, id);
                 }
                 var lights = -1;
                 if (c.TryGetProperty("lights", out var l))
-                    lights = PointNamed(l.GetString() ?? "", DungeonPointKind.TarLantern, id);
+                    lights = PointNamed(l.GetString() ?? "", DungeonPointKind.Lantern, id);
 
                 var src = c.TryGetProperty("source", out var s) && s.GetBoolean();
                 _channels.Add(new DungeonChannel(ContentId.Hash(id), path.ToArray(), src, hatch, closed, open, lights));
@@ -490,12 +490,12 @@ public sealed partial class DungeonFile
                         switches.Add(Switch(s.GetString() ?? "", name));
 
                     // Switches are all lanterns or all vents.
-                    var kind = switches.Count > 0 ? _points[switches[0]].Kind : DungeonPointKind.TarLantern;
+                    var kind = switches.Count > 0 ? _points[switches[0]].Kind : DungeonPointKind.Lantern;
                     foreach (var s in switches)
                         if (_points[s].Kind != kind)
                             throw new FormatException("door " + name + ": switches are all lanterns or all vents");
 
-                    rule = kind == DungeonPointKind.TarLantern ? DoorRule.Lanterns : DoorRule.Vents;
+                    rule = kind == DungeonPointKind.Lantern ? DoorRule.Roots : DoorRule.Vents;
                     // need stays 0 when the key is absent. When given, it must be at least 1.
                     if (d.TryGetProperty("need", out var n) && (need = n.GetInt32()) < 1)
                         throw new FormatException("door " + name + ": need at least 1");
@@ -553,7 +553,7 @@ public sealed partial class DungeonFile
         private static bool RuleKey(DoorRule rule, string key) => rule switch
         {
             DoorRule.Cleared => key == "slots",
-            DoorRule.Lanterns or DoorRule.Vents => key is "switches" or "need",
+            DoorRule.Roots or DoorRule.Vents => key is "switches" or "need",
             DoorRule.Item => key == "key",
             DoorRule.Carried => key == "carried",
             DoorRule.OneWay => key == "from",
@@ -565,7 +565,7 @@ public sealed partial class DungeonFile
             for (var i = 0; i < _points.Count; i++)
             {
                 var kind = _points[i].Kind;
-                if (kind is not (DungeonPointKind.TarLantern or DungeonPointKind.ElementVent)) continue;
+                if (kind is not (DungeonPointKind.Lantern or DungeonPointKind.Vent)) continue;
                 if (_pointNames[i] == name) return i;
             }
             throw new FormatException("door " + door + ": no lantern or vent " + name);

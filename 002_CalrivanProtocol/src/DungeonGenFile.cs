@@ -335,7 +335,7 @@ internal static class DungeonGenFile
             case GenGate.Carried: w.WriteString("rule", "carried"); w.WriteString("carried", "brand"); break;
             // Oneway needs at least one link. A recipe cannot name it, since Gate maps only the
             // four other names, but Door still writes it when a layout carries it.
-            case GenGate.Oneway: w.WriteString("rule", "oneway"); w.WriteString("from", d.Links[0]); break;
+            case GenGate.OneWay: w.WriteString("rule", "oneway"); w.WriteString("from", d.Links[0]); break;
             default: w.WriteString("rule", "open"); break;
         }
         w.WriteEndObject();

@@ -146,7 +146,7 @@ public static partial class EncounterFile
         }
         // Openings follow every spawn, so no slot is opened before all of its groups are queued.
         foreach (var name in open)
-            commands.Add(new SetEncounterSlotCommand(ContentId.Hash(name), EncounterSlotState.Unfought));
+            commands.Add(new SetEncounterSlotCommand(ContentId.Hash(name), EncounterSlotState.Live));
         return commands;
     }
 

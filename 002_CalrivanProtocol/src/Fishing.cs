@@ -180,8 +180,8 @@ public struct FishResultPacket : IPacket<FishResultPacket>
         };
         // Only upper bounds are checked. Each value is compared as a byte, so nothing below zero
         // can arrive.
-        if ((byte)p.Outcome > (byte)FishOutcome.BitTooSlow || (byte)p.Grade > (byte)ReelGrade.Perfect
-            || (byte)p.Stop > (byte)FishStop.Felt)
+        if ((byte)p.Outcome > (byte)FishOutcome.Stop || (byte)p.Grade > (byte)ReelGrade.Perfect
+            || (byte)p.Stop > (byte)FishStop.Idle)
             throw new FormatException("fish result");
         r.End("fish result");
         return p;

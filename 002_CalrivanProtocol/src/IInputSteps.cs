@@ -4,7 +4,7 @@ namespace Calrivan.Protocol;
 /// Steps are static abstract, so generic code calls them through the type argument with no
 /// instance; the context comes by ref for steps to change.
 /// </summary>
-interface IInputSteps<TContext>
+public interface IInputSteps<TContext>
 {
     static abstract void Move(ref TContext c, in InputEntry e);
     static abstract void Dodge(ref TContext c, in InputEntry e);

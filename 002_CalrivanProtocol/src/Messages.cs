@@ -14,8 +14,12 @@ public enum CombatOutcome : byte
     CounterHit = 0x14, Reaction = 0x15, CounterThrust = 0x16,
     CleanDodge = 0x17, CounterChop = 0x18, Practice = 0x19,
     Down = 0x20, Revived = 0x21, Wipe = 0x22, BledOut = 0x23,
-    SecondWind = 0x24,
+    SecondWind = 0x24, Expired = 0x25,
     Hit = SwingHit, Slain = ArrowKill, ZoneDanger = Reaction, EntityDown = Down,
+    // The client's names; a crit rides in the hit's flags, not in its outcome.
+    Crit = SwingHit, KillCrit = Kill, Struck = StrikeHit, TargetDied = Down, Death = Down,
+    Timeout = BledOut, Miss = Dodged, Blocked = Guarded, Out = Evaded, Immune = Warded,
+    Counter = Countered,
 }
 
 /// <summary>The craft kinds.</summary>

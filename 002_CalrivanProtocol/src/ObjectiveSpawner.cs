@@ -29,9 +29,9 @@ internal sealed class ObjectiveSpawner(DescentAct act, DescentLevel level, int p
         {
             // the spawn names its slot by hash, so the state is read through the slot index
             EncounterSlotState populated = dungeon.Slot(dungeon.Data.SlotIndex(spawn.Slot));
-            if (populated == EncounterSlotState.Dormant)
+            if (populated == EncounterSlotState.Cleared)
                 into.Add(new SetEncounterSlotCommand(spawn.Slot, EncounterSlotState.Empty));
-            // a slot released just now still reads Dormant here, so its spawn waits for a later
+            // a slot released just now still reads Cleared here, so its spawn waits for a later
             // call that finds it Empty; a slot hash with no door or mark name never spawns
             if (populated != EncounterSlotState.Empty || !_names.TryGetValue(spawn.Slot, out string? slot)) continue;
             var groups = new List<EncounterFile.Group>();

@@ -90,9 +90,9 @@ public struct RunCampPacket : IPacket<RunCampPacket>, IEquatable<RunCampPacket>
         for (var side = 0; side < 2; side++)
         {
             var pot = new RunPot((PotBuy)r.U8(), r.U16(), r.U16(), r.U16());
-            // A buy above Trinket is rejected. Filled never exceeds Price in a packet that was
+            // A buy above Aura is rejected. Filled never exceeds Price in a packet that was
             // read, so Bought there means Filled == Price exactly.
-            if ((int)pot.Buy > (int)PotBuy.Trinket || pot.Filled > pot.Price)
+            if ((int)pot.Buy > (int)PotBuy.Aura || pot.Filled > pot.Price)
                 throw new FormatException($"run camp: pot {side}");
             p.Pots[side] = pot;
         }
@@ -175,7 +175,7 @@ public struct ModifierFxPacket : IPacket<ModifierFxPacket>
             X = (int)r.U32(), Y = (int)r.U32(),
             ReachMm = r.U16(), DurationTicks = r.U16(),
         };
-        if (p.Block is < ModifierBlock.Enemies or > ModifierBlock.Look)
+        if (p.Block is < ModifierBlock.Damage or > ModifierBlock.EmberGreed)
             throw new FormatException($"modifier fx: block {(byte)p.Block}");
         r.End("modifier fx");
         return p;
@@ -296,7 +296,7 @@ public struct RunStairsPacket : IPacket<RunStairsPacket>, IEquatable<RunStairsPa
             // Tuple elements are evaluated left to right, so this follows the wire order x, y,
             // depth, kind, route. Kind and route are checked as raw bytes before the enum cast.
             var (x, y, depth, kind, route) = ((int)r.U32(), (int)r.U32(), r.U8(), r.U8(), r.U8());
-            if (kind > (byte)ObjectiveKind.Rope || route > (byte)RouteKind.Combat)
+            if (kind > (byte)ObjectiveKind.Hunt || route > (byte)RouteKind.Combat)
                 throw new FormatException($"run stairs: kind {kind}, route {route}");
             // Route id, embers and votes are read as arguments, also left to right, only after the
             // check has passed.

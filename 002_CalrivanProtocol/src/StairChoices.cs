@@ -79,7 +79,7 @@ internal static class StairChoices
         DescentObjectives plan = act.Objectives;
         if (plan is null) return new ObjectiveKind[2];
         if (depth == act.Levels && recipe.Boss is not null)
-            return [ObjectiveKind.BossArena, ObjectiveKind.BossArena];
+            return [ObjectiveKind.Boss, ObjectiveKind.Boss];
         List<ObjectiveKind> options = [];
         foreach (ObjectiveKind kind in plan.Kinds) if (kind != previous) options.Add(kind);
         // If only the previous kind is left, it may come again.

@@ -98,7 +98,7 @@ public struct TalentIntentPacket : IPacket<TalentIntentPacket>
         };
         // Both enums are byte-backed, so one upper-bound check per field covers every undefined
         // value.
-        if (p.Op > TalentOp.Last || p.Kind > AbilityKind.Roster) throw new FormatException("talent intent");
+        if (p.Op > TalentOp.Last || p.Kind > AbilityKind.RuneSocket) throw new FormatException("talent intent");
         r.End("talent intent");
         return p;
     }

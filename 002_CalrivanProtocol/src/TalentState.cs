@@ -124,7 +124,7 @@ public struct TalentStatePacket : IPacket<TalentStatePacket>
             {
                 bar[n] = new AbilityBinding((AbilityKind)r.U8(), r.U32());
                 // Only Kind is range-checked. Value is taken as sent.
-                if (bar[n].Kind > AbilityKind.Item) throw new FormatException("talent bar entry");
+                if (bar[n].Kind > AbilityKind.RuneSocket) throw new FormatException("talent bar entry");
             }
             message.Slots[i] = new TalentSlotState(spread, ranks, bar);
         }

@@ -48,7 +48,7 @@ public struct VendorIntentPacket : IPacket<VendorIntentPacket>
     {
         var message = new VendorIntentPacket { Seq = r.U16(), Op = (VendorOp)r.U8() };
         // Checked before the npc, so an unknown op fails before any op-specific field is parsed.
-        if (message.Op > VendorOp.Buyback) throw new FormatException("vendor op");
+        if (message.Op > VendorOp.Last) throw new FormatException("vendor op");
         message.Npc = r.VarU();
         switch (message.Op)
         {

@@ -28,7 +28,7 @@ public struct VendorResultPacket : IPacket<VendorResultPacket>
     public static VendorResultPacket Read(ref WireReader r)
     {
         var message = new VendorResultPacket { Seq = r.U16(), Op = (VendorOp)r.U8() };
-        if (message.Op > VendorOp.Buyback) throw new FormatException("vendor op");
+        if (message.Op > VendorOp.Last) throw new FormatException("vendor op");
         r.End("vendor result");
         return message;
     }

@@ -34,9 +34,9 @@ public struct WorkMeterPacket : IPacket<WorkMeterPacket>
     public static WorkMeterPacket Read(ref WireReader r)
     {
         var p = new WorkMeterPacket { Work = (WorkKind)r.U8(), Node = r.U16(), StartMs = r.U32(), Progress = r.U8(), Stop = (GatherStop)r.U8() };
-        // Deliver and MeterUnwatched are treated as the highest values; anything past them is
+        // WorkKind.Last and Depleted are treated as the highest values; anything past them is
         // refused. Node and Progress are not range-checked.
-        if ((int)p.Work > (int)WorkKind.Deliver || (int)p.Stop > (int)GatherStop.MeterUnwatched) throw new FormatException("work meter");
+        if ((int)p.Work > (int)WorkKind.Last || (int)p.Stop > (int)GatherStop.Depleted) throw new FormatException("work meter");
         r.End("work meter");
         return p;
     }

@@ -50,7 +50,8 @@ public enum ArrowEndReason : byte
     Range = 0,
     Monster = 1,
     Collider = 2,
-    Border = 3
+    Border = 3,
+    Fizzle = 4
 }
 
 public enum AttackId : byte
