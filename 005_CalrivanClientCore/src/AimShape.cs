@@ -86,3 +86,8 @@ public readonly record struct AimShape(AimShapeKind Kind, MovesetMove Move, int 
   public static readonly AimShape Sword = new(AimShapeKind.Arc, new(
     "", 0, 0, 0, 0, 2500, 0, 0), 0);
 }
+
+/// <summary>what an aimed move draws: nothing, a lane, an arc, a whole ring, a bow's arrow, a held
+/// charge (a dash, with its level), and the figures the view names for shots, traced and followed
+/// strikes.</summary>
+public enum AimShapeKind : byte { None, Lane, Arc, Ring, Arrow, Dash, Shot, Trace, Followed }

@@ -1,6 +1,5 @@
 using Calrivan.Protocol;
 using Calrivan.World.Ports;
-using Calrivan.World.Zones;
 
 namespace Calrivan.ClientCore;
 
@@ -54,4 +53,19 @@ public sealed record ClientConfig
     /// wider bounds and diverges sim equivalence.</summary>
     public Func<RunLevelPacket, ZoneData> RunZoneFor { get; init; } =
         _ => DemoZone.Zone;
+}
+
+/// <summary>The clock the own threat channel (dodge and guard stamps) reads: the render clock, or the
+/// uncapped server-time estimate.</summary>
+public enum ThreatClock : byte { Render, ServerEstimate }
+
+/// <summary>The zone a config left at its defaults draws from: the pilot zone file
+/// (<see cref="ZoneFile.DefaultPath"/>) found upward from the build output, loaded once; the empty
+/// zone where there is none.</summary>
+public static class DemoZone
+{
+    private static readonly Lazy<ZoneData> _zone = new(() =>
+        ZoneFile.Find("", AppContext.BaseDirectory) is { } path ? ZoneFile.Load(path).Zone : ZoneData.Empty);
+
+    public static ZoneData Zone => _zone.Value;
 }

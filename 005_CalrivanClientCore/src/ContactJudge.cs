@@ -30,4 +30,44 @@ public static partial class ContactJudge
       Span<int> struck) =>
     Swept<SwordStrike>(new SwordStrike(
         hit, ax, ay, fx, fy), count, samples, struck);
+
+  /// <summary>the sweep: `samples` holds `count` bodies, each a run of
+  /// equal length (its swept positions); a body is struck when `reach`
+  /// takes any one of them. Writes the struck bodies' indices into
+  /// `struck` and answers how many.</summary>
+  private static int Swept<TReach>(TReach reach, int count,
+      ReadOnlySpan<DrawnBody> samples, Span<int> struck)
+      where TReach : struct, IReachTest
+  {
+    if (count <= 0) return 0;
+    int per = samples.Length / count, n = 0;
+    for (int b = 0; b < count && n < struck.Length; b++)
+      foreach (var s in samples.Slice(b * per, per))
+        if (reach.Reaches(s.X, s.Y)) { struck[n++] = b; break; }
+    return n;
+  }
+
+  /// <summary>the first drawn body a bolt's step from `x, y` along
+  /// `dx, dy` meets, by the server's own path test (a body's radius plus
+  /// the bolt's and the inflation), skipping the body `pierced` names;
+  /// a first-only bolt never meets a body behind the step's start.
+  /// Answers its index, or `None`.</summary>
+  public static int FirstOnPath(ReadOnlySpan<DrawnBody> drawn, int x, int y,
+      int dx, int dy, uint pierced, int boltMm, bool firstOnly)
+  {
+    long len2 = (long)dx * dx + (long)dy * dy;
+    int best = None;
+    long bestT = long.MaxValue;
+    for (int i = 0; i < drawn.Length; i++)
+    {
+      var b = drawn[i];
+      long ox = b.X - x, oy = b.Y - y;
+      if (b.Id == pierced || (firstOnly && ox * dx + oy * dy < 0)) continue;
+      if (!ProjectileHit.OnPath(ox, oy, dx, dy, len2,
+          ProjectileHit.ReachMm(b.RadiusMm, boltMm), out long t)) continue;
+      // Equal distances keep the earlier body.
+      if (t < bestT) { best = i; bestT = t; }
+    }
+    return best;
+  }
 }

@@ -31,3 +31,13 @@ public readonly record struct DungeonDoorState(
 /// the same line either way.</remarks>
 public readonly record struct DungeonBossState(
     uint Entity, int Meter, bool HasArea, int X, int Y, int RadiusMm, long EndTick);
+
+/// <summary>The dungeon's point, boss and brand state a view reads: the server's (<see cref="GameClient.DungeonState"/>)
+/// or a stand-in scene's. <see cref="Version"/> moves when the state is rebuilt.</summary>
+public interface IDungeonStateSource
+{
+    int Version { get; }
+    System.ReadOnlySpan<DungeonPointState> Points { get; }
+    System.ReadOnlySpan<DungeonBossState> Bosses { get; }
+    bool CarriesBrand(uint entity);
+}

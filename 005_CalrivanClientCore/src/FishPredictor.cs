@@ -119,6 +119,28 @@ public sealed class FishPredictor
         || (Phase == FishPhase.Reeling && FishLine.CycleOf(in _reel, view) >= 0);
 
     /// <summary>
+    /// A press at <paramref name="view"/>, judged as the server will judge it: while reeling it
+    /// settles on the reel (its grade in <paramref name="grade"/>); while casting it is a hook
+    /// against the bite, perfect (Won), in the window (Bit) or early or late (Missed), and the line
+    /// waits for the server's word before it reels.
+    /// </summary>
+    public FishOutcome Press(long view, out ReelGrade grade)
+    {
+        grade = ReelGrade.Miss;
+        if (Phase == FishPhase.Reeling)
+        {
+            grade = FishLine.Press(in _setup, ref _reel, view) ?? ReelGrade.Miss;
+            return FishOutcome.Reeled;
+        }
+        return FishLine.HookOf(BiteMs(view), view) switch
+        {
+            HookGrade.Perfect => FishOutcome.Won,
+            HookGrade.Good => FishOutcome.Bit,
+            _ => FishOutcome.Missed,
+        };
+    }
+
+    /// <summary>
     /// Folds the server's word into the same line. A roll on the actual fish keeps the same line
     /// alive (another contest), so a second roll is ignored rather than fed twice: the client's
     /// arming plays once per bite.

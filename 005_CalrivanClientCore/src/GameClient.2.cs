@@ -339,7 +339,7 @@ private void OnDayClock(ReadOnlySpan<byte> data)
 /// uncapped <see cref="ServerTimeEstimate"/> when the config picks it.
 /// </summary>
 public long ThreatTime(long nowMs) =>
-    Config.ThreatClock == HurtSurfaceClock.Render ? RenderTime(nowMs) : ServerTimeEstimate(nowMs);
+    Config.ThreatClock == ThreatClock.Render ? RenderTime(nowMs) : ServerTimeEstimate(nowMs);
 
 // ---- response ping -------------------------------------------------------
 /// <summary>Whether the clock sync is calibrated.</summary>
@@ -369,7 +369,7 @@ private void OnCombatEvents(ReadOnlySpan<byte> data)
     r.U8();                             // type
     uint tick = 0;
     // Fills at most n entries of the 48-slot scratch. The scratch is reused every packet.
-    var n = CombatEventsPacket.Read(ref r, ref tick, _combatScratch);
+    var n = CombatEventsPacket.Read(ref r, out tick, _combatScratch);
     for (int i = 0; i < n; i++)
     {
         // Each event goes to the UI queue, the own-hit ring and the log in that order.
@@ -451,7 +451,7 @@ public bool RequestTestCounter(long nowMs)
 {
     if (!Welcomed) return false;
     // Overwrites any pending action id, unlike the buffered cast, which waits for an empty slot.
-    _pendActionId = (byte)ActionKind.TestCounter; _pendActionArg = 0;
+    _pendActionId = InputActionId.TestCounter; _pendActionArg = 0;
     _pendActionView = ThreatTime(nowMs); return true;
 }
 
@@ -553,7 +553,7 @@ private readonly IntentRejectRouter _rejects = new();
 private readonly HashSet<uint> _discovered = new();
 private readonly Queue<uint> _newPlaces = new();
 private readonly Dictionary<ulong, PartyMatePosition> _matePositions = new();
-private readonly Dictionary<uint, (byte, uint)> _species = new();
+private readonly Dictionary<uint, (byte Gen, uint Species)> _species = new();
 private readonly EntityInfoEntry[] _infoIn = new EntityInfoEntry[64];
 private readonly FishPredictor _fishLine = new();
 public FishLogLine[] FishLog { get; private set; } = Array.Empty<FishLogLine>();
@@ -594,19 +594,19 @@ public GameClient(ClientConfig cfg, PacketSender send, PacketSender sendReliable
 /// <summary>Each intent lane's reject packet goes to its own handler.</summary>
 private void RouteRejects()
 {
-    _rejects.On(PacketType.ItemReject, _itemIntent.Reject);
-    _rejects.On(PacketType.PartyReject, OnPartyReject);
-    _rejects.On(PacketType.ChatReject, OnChatReject);
-    _rejects.On(PacketType.EntryReject, OnEntryReject);
-    _rejects.On(PacketType.LootReject, _lootIntent.Reject);
-    _rejects.On(PacketType.VendorReject, _vendorIntent.Reject);
-    _rejects.On(PacketType.BankReject, _bankIntent.Reject);
-    _rejects.On(PacketType.TradeReject, _tradeIntent.Reject);
-    _rejects.On(PacketType.RepairReject, _repairIntent.Reject);
-    _rejects.On(PacketType.RuneReject, _runeIntent.Reject);
-    _rejects.On(PacketType.TalentReject, _talentIntent.Reject);
-    _rejects.On(PacketType.CraftReject, _craftIntent.Reject);
-    _rejects.On(PacketType.RunShopReject, _runShopIntent.Reject);
+    _rejects.On(PacketType.ItemIntent, _itemIntent.Reject);
+    _rejects.On(PacketType.PartyIntent, OnPartyReject);
+    _rejects.On(PacketType.ChatSend, OnChatReject);
+    _rejects.On(PacketType.EntryIntent, OnEntryReject);
+    _rejects.On(PacketType.LootIntent, _lootIntent.Reject);
+    _rejects.On(PacketType.VendorIntent, _vendorIntent.Reject);
+    _rejects.On(PacketType.BankIntent, _bankIntent.Reject);
+    _rejects.On(PacketType.TradeIntent, _tradeIntent.Reject);
+    _rejects.On(PacketType.RepairIntent, _repairIntent.Reject);
+    _rejects.On(PacketType.RuneIntent, _runeIntent.Reject);
+    _rejects.On(PacketType.TalentIntent, _talentIntent.Reject);
+    _rejects.On(PacketType.CraftIntent, _craftIntent.Reject);
+    _rejects.On(PacketType.RunShop, _runShopIntent.Reject);
 }
 }
 }

@@ -71,7 +71,7 @@ public sealed partial class GameClient
             case PacketType.MakerNames: OnMakerNames(data); break;
             case PacketType.Inspect: OnInspect(data); break;
             case PacketType.SwingResult: OnSwingResult(data); break;
-            case PacketType.ArrowExile: OnArrowEnd(data); break;
+            case PacketType.ArrowEnd: OnArrowEnd(data); break;
             case PacketType.SkillXp: OnSkillXp(data); break;
             case PacketType.FishCast: OnFishCast(data); break;
             case PacketType.FishResult: OnFishResult(data); break;
@@ -274,7 +274,7 @@ public sealed partial class GameClient
             int dirX = e.AimX, dirY = e.AimY;
             // A release with no aim falls back to the octant of the facing held before the step.
             if (dirX == 0 && dirY == 0)
-                IntGeometry.OctantVector(prevFacing, ref dirX, ref dirY);
+                IntGeometry.OctantVector(prevFacing, out dirX, out dirY);
             OnOwnRelease(_prevX, _prevY, dirX, dirY, index, e.ReleaseViewMs, exec ? 1 : 0);
         }
 

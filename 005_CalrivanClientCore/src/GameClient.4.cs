@@ -128,7 +128,7 @@ public sealed partial class GameClient
     void HoldLeftOut(ReadOnlySpan<EntityState> baseline, ushort seq, long nowMs)
     {
         ReadOnlySpan<EntityState> newest = default;
-        if (!_snap.TryGet(seq, ref newest))
+        if (!_snap.TryGet(seq, out newest))
         {
             return;
         }
@@ -157,7 +157,7 @@ public sealed partial class GameClient
         }
 
         ReadOnlySpan<EntityState> latest = default;
-        if (!_haveLatest || !_snap.TryGet(_latest, ref latest))
+        if (!_haveLatest || !_snap.TryGet(_latest, out latest))
         {
             return;
         }
@@ -601,6 +601,21 @@ public sealed partial class GameClient
         // is measured from it. A transfer clears this flag, so the first count after a move is
         // never logged.
         _logCoinsKnown = true;
+    }
+
+    /// <summary>Logs the xp and level gained since the last known stats; the first stats after a
+    /// welcome or a transfer only set the baseline.</summary>
+    void LogStats(in StatsPacket now)
+    {
+        if (_logStatsKnown && GameLogged is not null && RunLevel is null)
+        {
+            // OwnStats still holds the previous packet here, so this must run before it is replaced.
+            Span<GameLogEntry> lines = stackalloc GameLogEntry[2];
+            int n = GameLogEntries.FromStats(OwnStats, in now, lines);
+            for (int i = 0; i < n; i++) GameLogged(lines[i]);
+        }
+
+        _logStatsKnown = true;
     }
 
     void LogSkills(SkillXpEntry[] now)

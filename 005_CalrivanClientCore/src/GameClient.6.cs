@@ -520,6 +520,24 @@ public sealed partial class GameClient {
         }
     }
 
+    /// <summary>
+    /// The ground area the sample's monster attack covers, placed by the host's own area function at
+    /// the sample's stance; a charge from its start, cut short by <paramref name="zone"/> when one is
+    /// given. False for an attack this client cannot name.
+    /// </summary>
+    public static bool TryStrikeArea(in RemoteSample sample, out StrikeShape shape, out int x0, out int y0,
+        out int x1, out int y1, out int radius, ZoneData? zone = null) {
+        (shape, x0, y0, x1, y1, radius) = (default, 0, 0, 0, 0, 0);
+        if (MonsterAttacks.Of((AttackId)MonsterAction(in sample)) is not { } attack) return false;
+        bool charge = attack.Def == "tardale:tar_sow_charge";
+        MonsterAttacks.Area(in attack, sample.X, sample.Y, sample.Facing, charge ? 0 : sample.Flags2 >> 4,
+            out x0, out y0, out x1, out y1, out radius);
+        if (charge && zone != null)
+            MonsterAttacks.ChargeStop(zone, ReadOnlySpan<int>.Empty, sample.X, sample.Y, sample.Facing, ref x1, ref y1);
+        shape = attack.Shape;
+        return true;
+    }
+
     public static int TelegraphTicks(in RemoteSample s, int overrideTicks) {
         // A positive override wins. An unknown attack gives 0.
         if (overrideTicks > 0) return overrideTicks;
@@ -562,7 +580,7 @@ public sealed partial class GameClient {
         // The unsigned compare also rejects negative coordinates. Anything outside 0 to 2,048,000
         // on either axis reads as code 0.
         if (_surfaceStrips.Count == 0 || (uint)x >= 2048000u || (uint)y >= 2048000u) return 0;
-        return _surfaceStrips.TryGetValue(SurfaceStripWire.IdAt(x, y, out int cell), out SurfaceStripWire? strip)
+        return _surfaceStrips.TryGetValue(SurfaceStripWire.IdAt(x, y, out int cell), out SurfaceStripWire strip)
             ? strip.CodeAt(cell)
             : (byte)0;
     }

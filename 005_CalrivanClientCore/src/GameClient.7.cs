@@ -7,7 +7,6 @@ using Obririx.Net.Action;
 using Obririx.Sim.Kernel;
 using Calrivan.Protocol;
 using Calrivan.World;
-using Calrivan.World.Content;
 using Calrivan.World.Ports;
 using Calrivan.World.Village;
 
@@ -48,7 +47,7 @@ public sealed partial class GameClient
         // Only the local player's own Bolt casts with socket 255 start a cooldown. TalentCooldown
         // looks entries up by the rune's Hash, so p.Rune must carry that value for a cooldown to
         // show.
-        if (p.Kind == (byte)CastKind.Bolt && p.Socket == 255 && p.Caster == Self) _talentCastAt[p.Rune] = p.AtMs;
+        if (p.Kind == RuneCastPacket.KindCast && p.Socket == 255 && p.Caster == Self) _talentCastAt[p.Rune] = p.AtMs;
     }
 
     /// Send one test-hook packet. False before the join.
@@ -484,7 +483,7 @@ public sealed partial class GameClient
                     // Only a full charge of level 3 costs 10 focus.
                     if (c.Charged == 3) c.Runes.Focus -= 10;
                     // Any charged release replaces the input aim with the swing aim's direction.
-                    if (c.Charged > 0) c.Actions.SwingAim.Direction(c.Motion.Facing, ref c.AimX, ref c.AimY);
+                    if (c.Charged > 0) c.Actions.SwingAim.Direction(c.Motion.Facing, out c.AimX, out c.AimY);
                 }
                 else if (SwordHeavy.Holding(ref c.Actions)) SwordHeavy.Release(ref c.Actions, c.Tick, aim);
                 else if (AxeOverhead.Holding(ref c.Actions)) AxeOverhead.Release(ref c.Actions, c.Tick, aim);

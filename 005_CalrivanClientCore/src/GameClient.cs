@@ -1,6 +1,7 @@
 using Obririx.Net;
 using Obririx.Net.Action;
 using Calrivan.Protocol;
+using Calrivan.World;
 using Calrivan.World.Ports;
 using Calrivan.World.Village;
 
@@ -163,7 +164,7 @@ public sealed partial class GameClient
         int fx = control.Vx, fy = control.Vy;
         // With no stick input the facing octant stands in, so the tracker always gets a nonzero
         // direction.
-        if ((fx | fy) == 0) IntGeometry.OctantVector(_now.Facing, ref fx, ref fy);
+        if ((fx | fy) == 0) IntGeometry.OctantVector(_now.Facing, out fx, out fy);
         // A bolt shape reaches its bolt length plus a 150 mm margin beyond the aim reach, so a pad
         // just past the tip can still lock.
         int reach = aim.ReachMm + (aim.Move.BoltMm > 0 ? aim.Move.BoltMm + 150 : 0);
@@ -186,6 +187,45 @@ public sealed partial class GameClient
             if (a == -1 || a > best || (a == best && p.Index >= _padLit.Value.Index)) continue;
             best = a; _padLit = p;
         }
+    }
+
+    /// <summary>
+    /// The shape the own body aims now: a drawn bow's arrow, or a held charge (staff, axe overhead,
+    /// sword heavy) as a dash at its level; otherwise nothing, or with <paramref name="forced"/> the
+    /// swing the next press would throw. Nothing before the first prediction or while down.
+    /// </summary>
+    public AimShape AimShapeNow(bool forced = false)
+    {
+        if (!_havePred || _act.Down) return AimShape.None;
+        if (_act.Weapon == Weapon.Bow)
+            return _act.Drawing || forced ? AimShape.Shot(AimTuning, DrawTicksNow, TrueWindowNow) : AimShape.None;
+        bool staff = StaffCharge.Charging(in _act);
+        if ((staff || AxeOverhead.Holding(in _act)) && _act.Moveset.Charged is { Length: > 0 } charged)
+        {
+            int level = staff ? ChargeLevelNow : HeavyLevelNow;
+            return new(AimShapeKind.Dash, charged[Math.Clamp(level - 1, 0, charged.Length - 1)], level);
+        }
+        if (SwordHeavy.Holding(in _act)) return new(AimShapeKind.Dash, SwordHeavy.Lane, HeavyLevelNow);
+        return forced ? NextShape(NextTick) : AimShape.None;
+    }
+
+    /// <summary>The swing an attack press at <paramref name="tick"/> would throw: the moveset's next
+    /// combo move, or the plain sword's arc without a moveset.</summary>
+    private AimShape NextShape(long tick) => _act.Moveset is { } set
+        ? AimShape.Of(in set.Moves[PlayerActions.NextHit(in _act, tick)], 0)
+        : AimShape.Sword;
+
+    /// <summary>Where the next swing faces: the cursor's aim while it holds one, kept as the last
+    /// nonzero, or with a pad and no cursor the lit pad target, which then counts as targeted.</summary>
+    private void AimSwing(in ControlFrame control)
+    {
+        PickPadTarget(in control);
+        int x = control.AimX, y = control.AimY;
+        bool targeted = (x | y) == 0 && _padLit is not null;
+        if (targeted) TargetAim(out x, out y);
+        if ((x | y) == 0) return;
+        ClampAim(x, y, out _swingAimX, out _swingAimY);
+        _swingTargeted = targeted;
     }
 
     /// <summary>
@@ -588,6 +628,55 @@ public sealed partial class GameClient
         r.Key = OwnKey(_nextReleaseKey++);
         _releases[_releaseCount++] = r;
         return r.Key;
+    }
+
+    /// <summary>
+    /// The own staff bolt, read off the PRE-step state: an attack press the body could act on whose
+    /// combo move is a bolt is held through the move's wind-up, then launched as an own release from
+    /// where the body stood, along the press's aim. A dodge during the wind-up drops it.
+    /// </summary>
+    private void PredictBolt(in ActionState pre, byte facing, in InputEntry e, long tick)
+    {
+        if (e.Has(InputEntry.FlagDodge)) _bolt.Rolled = true;
+        if (e.Has(InputEntry.FlagAttack) && pre.Moveset is { } set && PlayerActions.CanAttack(in pre, tick)
+            && set.Moves[PlayerActions.NextHit(in pre, tick)] is { BoltMm: > 0 } next)
+            _bolt = new PendingBolt
+            {
+                Set = set, Hit = (byte)PlayerActions.NextHit(in pre, tick), PressTick = tick,
+                DueTick = tick + next.WindUpTicks, ViewMs = e.AttackViewMs + next.WindUpTicks * 20L,
+                Aim = CastAim.Toward(e.AttackAimX, e.AttackAimY),
+            };
+        if (_bolt.Set is null || tick < _bolt.DueTick) return;
+        var move = _bolt.Set.Moves[_bolt.Hit];
+        if (!_bolt.Rolled)
+        {
+            _bolt.Aim.Direction(facing, out int fx, out int fy);
+            IntGeometry.ScaleTo(fx, fy, BoltFlight.MmPerTick(move.BoltSpeedMps), out int vx, out int vy);
+            ArrowPath.Stop(_zone.Collision, _prevX, _prevY, vx, vy, move.ReachMm, out int stopX, out int stopY, out _);
+            AddOwnRelease(new OwnRelease
+            {
+                ViewMs = _bolt.ViewMs, X = _prevX, Y = _prevY, Vx = vx, Vy = vy, StopX = stopX, StopY = stopY,
+                Pierce = move.FirstOnly ? 0 : BoltFlight.PierceAll, LeftMm = move.ReachMm,
+                Attack = AttackCodes.Shipped.Of(move.Attack), RadiusMm = move.BoltMm,
+            });
+            BoltsLaunched++;
+        }
+        _bolt = default;
+    }
+
+    /// <summary>The width and pierce a bolt of <paramref name="attack"/> flies with, from the shipped
+    /// rune or moveset move that carries the attack: a first-only bolt pierces nothing, any other
+    /// every body. An attack no shipped def carries keeps the arrow's 60 mm and no pierce.</summary>
+    private static void BoltShape(AttackId attack, out int radiusMm, out int pierce)
+    {
+        (radiusMm, pierce) = (60, 0);
+        var id = AttackCodes.Shipped.IdOf(attack);
+        if (id is null) return;
+        foreach (var rune in HgContent.Shipped.All<RuneDef>("runes"))
+            if (rune.Id == id) { radiusMm = rune.BoltMm; return; }
+        foreach (var family in HgContent.Shipped.All<WeaponFamilyDef>("stats"))
+            foreach (var m in family.Moveset is { } set ? [.. set.Moves, .. set.Charged] : Array.Empty<MovesetMove>())
+                if (m.Attack == id) { (radiusMm, pierce) = (m.BoltMm, m.FirstOnly ? 0 : BoltFlight.PierceAll); return; }
     }
 
     /// <summary>

@@ -33,7 +33,7 @@ public static class GameLogEntries
             && e.Outcome is CombatOutcome.Hit or CombatOutcome.Crit or CombatOutcome.Kill or CombatOutcome.KillCrit)
         {
             bool kill = e.Outcome is CombatOutcome.Kill or CombatOutcome.KillCrit;
-            entry = new(kill ? GameLogKind.Kill : GameLogKind.Hit, e.Damage, other, (byte)e.Affinity, e.Crit);
+            entry = new(kill ? GameLogKind.Killed : GameLogKind.Hit, e.Damage, other, (byte)e.Affinity, e.Crit);
             return true;
         }
         // Strikes between other creatures give no line.
@@ -42,9 +42,9 @@ public static class GameLogEntries
 
         GameLogKind? k = e.Outcome switch
         {
-            CombatOutcome.Struck or CombatOutcome.Death or CombatOutcome.Timeout => GameLogKind.Taken,
+            CombatOutcome.Struck or CombatOutcome.Death or CombatOutcome.Timeout => GameLogKind.Struck,
             CombatOutcome.Miss or CombatOutcome.Blocked or CombatOutcome.Out or
-                 CombatOutcome.Immune or CombatOutcome.Counter => GameLogKind.Missed,
+                 CombatOutcome.Immune or CombatOutcome.Counter => GameLogKind.Guarded,
             CombatOutcome.Expired => GameLogKind.PetGone,
             CombatOutcome.Revived => GameLogKind.Revived,   // no damage to print — nothing was struck
             _ => null,

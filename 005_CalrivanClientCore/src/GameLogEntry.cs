@@ -20,5 +20,14 @@ public readonly record struct GameLogEntry(
 
     /// <summary>Combat lines and the rest are recorded apart: the window's labels change, the
     /// lines do not (<c>combat_log.cpp</c> leaves this to the frame).</summary>
-    public bool IsCombat => (byte)Kind >= (byte)GameLogKind.SelfHitDealt;
+    public bool IsCombat => (byte)Kind >= (byte)GameLogKind.Hit;
+}
+
+/// <summary>
+/// What a log line tells. Everything from <see cref="Hit"/> on is a combat line; 0 is no line.
+/// </summary>
+public enum GameLogKind : byte
+{
+    Loot = 1, Coins, Xp, Level, SkillXp, SkillLevel, QuestTaken, QuestStep, QuestDone, TradeDone, TradeItem,
+    Hit, Killed, Struck, Guarded, PetGone, Down, Revived, Wipe,
 }

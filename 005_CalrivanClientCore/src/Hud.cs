@@ -5,12 +5,6 @@ using Calrivan.World.Ports;
 
 namespace Calrivan.ClientCore;
 
-/// <summary>The whole overlay for one frame. Every field a renderer needs, so the seam is data, not pixels.</summary>
-public sealed record HudState(
-    bool InWorld, int HealthPercent, bool Down, int FadeToDown, int RttMs, int LossPercent, LinkQuality Link,
-    int Stamina = HudModel.NoStamina, int HitFlash = 0, int DodgeRefused = 0, int RiseInMs = -1, int ChipPercent = -1,
-    int PlaceName = 0);
-
 /// <summary>
 /// The client's carried HUD state. Time in, state out — no wall clock inside. Holds the only things that need memory: the
 /// dying edge (so the fade can run the right way) and the last health reading (so a fall can light a red flash).
@@ -148,12 +142,37 @@ public sealed class HudModel
             : "Strike",
     };
 
+    /// <summary>
+    /// The death card: who downed this player, in words ("" before any own death), with the hits
+    /// that did it written into <paramref name="into"/>: the ones the death event carried, else the
+    /// latest hits this client saw land on it, newest first.
+    /// </summary>
+    public static string DeathCard(GameClient client, List<DeathHit> into)
+    {
+        into.Clear();
+        if (!client.TryOwnDeath(out var death)) return "";
+        for (int i = 0; i < death.Hits.Count; i++)
+        {
+            var h = death.Hits[i];
+            into.Add(new DeathHit(SourceName(client, h.Attacker), AttackName(h.Attack), h.Outcome, h.Damage));
+        }
+        if (into.Count == 0)
+        {
+            Span<OwnHit> hits = stackalloc OwnHit[GameClient.OwnHitHistory];
+            int n = client.RecentHitsOnSelf(hits);
+            for (int i = 0; i < n; i++)
+                into.Add(new DeathHit(SourceName(client, hits[i].Attacker), AttackName(client, hits[i].Attacker),
+                    hits[i].Outcome, hits[i].Damage));
+        }
+        return KillerName(death.KillerKind);
+    }
+
     /// <summary>Who a live hit came from: a player entity, else the monster.</summary>
     private static string SourceName(GameClient client, uint id) =>
-        client.TryLatest(id, out var s, out _) && s.Kind == (byte)EntityKind.Player ? "Another player" : "Root-wolf";
+        client.TryLatest(id, out var s, out _) && s.Kind == (byte)BodyKind.Player ? "Another player" : "Root-wolf";
 
     private static string AttackName(GameClient client, uint id) =>
-        client.TryLatest(id, out var s, out _) && s.Kind == (byte)EntityKind.Player ? "Swing" : "Lunge";
+        client.TryLatest(id, out var s, out _) && s.Kind == (byte)BodyKind.Player ? "Swing" : "Lunge";
 
     /// <summary>Every wounded monster's bar for this frame, computed here rather than in each renderer.
     /// The lists are the caller's so a frame allocates nothing.</summary>
@@ -166,7 +185,7 @@ public sealed class HudModel
         long t = client.RenderTime(nowMs);
         foreach (uint id in ids)
         {
-            if (!client.TryLatest(id, out var s, out _) || s.Kind != (byte)EntityKind.Monster) continue;
+            if (!client.TryLatest(id, out var s, out _) || s.Kind != (byte)BodyKind.Monster) continue;
             // The monster state sits in the low three bits of the flags.
             var state = (MonsterState)(s.Flags & 0x07);
             if (state is MonsterState.Corpse || s.Hp == 0) continue; // a corpse gets no bar

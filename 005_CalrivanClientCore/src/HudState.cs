@@ -53,3 +53,6 @@ public readonly record struct MonsterBar(uint Id, int X, int Y, int HealthPercen
 /// <summary>How the last death was made: source (when the HP row carried one), attack name, the
 /// outcome of the strike and its damage.</summary>
 public readonly record struct DeathHit(string Source, string Attack, CombatOutcome Outcome, int Damage);
+
+/// <summary>The link line's tier. The order ranks a worse line higher; a link not yet measured is Unknown.</summary>
+public enum LinkQuality : byte { Unknown, Good, Fair, Poor }

@@ -157,3 +157,7 @@ public sealed class ImpactCalls
 
     private struct Entry { public uint Target; public long DueMs, AtMs; public bool Early; }
 }
+
+/// <summary>How a server confirmation met the client's own calls: still pending, agreed with a call,
+/// called with no confirmation yet, early (contact still pending), matched by no call, or unpredicted.</summary>
+public enum ConfirmMatch : byte { Pending, Agreed, Called, Early, Unmatched, Unpredicted }

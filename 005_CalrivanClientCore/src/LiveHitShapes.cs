@@ -38,8 +38,8 @@ public static class LiveHitShapes
             long reach = IntGeometry.ISqrt((long)(shape.X1 - shape.X0) * (shape.X1 - shape.X0)
                                          + (long)(shape.Y1 - shape.Y0) * (shape.Y1 - shape.Y0));
             int x0 = 0, y0 = 0, x1 = 0, y1 = 0;
-            Lunge.Direction(area.From, ref x0, ref y0);
-            Lunge.Direction(area.To, ref x1, ref y1);
+            Lunge.Direction(area.From, out x0, out y0);
+            Lunge.Direction(area.To, out x1, out y1);
             // The sum of the two heading directions points along their bisector.
             long ddx = x0 + x1, ddy = y0 + y1;
             long dLen = IntGeometry.ISqrt(ddx * ddx + ddy * ddy);

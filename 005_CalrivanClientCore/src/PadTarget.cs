@@ -98,5 +98,33 @@ public sealed partial class PadTarget
     /// </summary>
     private long _leftTick = -1;
 
+    /// <summary>
+    /// One look along the axis (a vector Scale long): the candidate nearest the axis inside the aim
+    /// cone and the reach (-1 for none), and where the current target stands (-1 when it is not
+    /// listed or out of reach). Angles are taken to the nearest edge of a body's circle, so a near
+    /// body fills more of the cone than a far one.
+    /// </summary>
+    private Seen Look(int x, int y, int axisX, int axisY, long reachMm, int apex, ReadOnlySpan<PadCandidate> monsters)
+    {
+        int best = -1, bestCos = 0, current = -1, currentCos = 0, currentSin = 0;
+        for (int i = 0; i < monsters.Length; i++)
+        {
+            var m = monsters[i];
+            long dx = m.X - x, dy = m.Y - y;
+            long along = (dx * axisX + dy * axisY) / Scale;
+            if (along <= 0 || along - m.RadiusMm > reachMm) continue; // behind, or past the reach
+            long across = Math.Max(0L, Math.Abs(dx * axisY - dy * axisX) / Scale - m.RadiusMm);
+            long dist = IntGeometry.ISqrt(along * along + across * across);
+            int cos = (int)(along * Scale / dist), sin = (int)(across * Scale / dist);
+            if (Target is { } t && t.Index == m.Index && t.Gen == m.Gen) (current, currentCos, currentSin) = (i, cos, sin);
+            // Ties keep the earlier candidate.
+            if (cos >= apex && cos > bestCos) (best, bestCos) = (i, cos);
+        }
+        return new Seen(best, bestCos, current, currentCos, currentSin);
+    }
+
     private readonly record struct Seen(int Best, int BestCos, int Current, int CurrentCos, int CurrentSin);
 }
+
+/// <summary>How strongly a held pad direction is helped onto a monster: off, the light cone, the full cone.</summary>
+public enum AimAssist : byte { Off, Light, Full }

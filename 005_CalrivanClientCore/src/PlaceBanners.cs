@@ -40,3 +40,6 @@ public static class PlayedWorld
         return [.. args, "--zone=" + path];
     }
 }
+
+/// <summary>The banner a place gets on entry: none, an area's, a sub-area's, or the large card.</summary>
+public enum PlaceBanner : byte { None, Area, SubArea, Large }

@@ -4,6 +4,10 @@ using Calrivan.Protocol;
 
 namespace Calrivan.ClientCore.Update;
 
+/// <summary>What the start screen learns: this build is the latest, a newer one is published, or the
+/// update server gave no usable answer.</summary>
+public enum StartCheckState : byte { UpToDate, Newer, Unreachable }
+
 /// <param name="Build">The newest published build id, for every state but
 /// <see cref="StartCheckState.Unreachable"/> (there is nothing to name).</param>
 /// <param name="Detail">The text the game writes under the panel.</param>

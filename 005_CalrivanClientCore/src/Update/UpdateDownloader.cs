@@ -180,3 +180,10 @@ public sealed class UpdateDownloader
         return rsp;
     }
 }
+
+/// <summary>A build staged and verified: the manifest's file entry, the unpacked root and the
+/// executable to start.</summary>
+public sealed record StagedBuild(BuildFile File, string Root, string ExePath);
+
+/// <summary>An update refused or failed; the message is shown to the player as it stands.</summary>
+public sealed class UpdateRefusedException(string message) : Exception(message);
