@@ -594,19 +594,19 @@ public GameClient(ClientConfig cfg, PacketSender send, PacketSender sendReliable
 /// <summary>Each intent lane's reject packet goes to its own handler.</summary>
 private void RouteRejects()
 {
-    _rejects.On(PacketType.ItemIntent, _itemIntent.Reject);
-    _rejects.On(PacketType.PartyIntent, OnPartyReject);
-    _rejects.On(PacketType.ChatSend, OnChatReject);
-    _rejects.On(PacketType.EntryIntent, OnEntryReject);
-    _rejects.On(PacketType.LootIntent, _lootIntent.Reject);
-    _rejects.On(PacketType.VendorIntent, _vendorIntent.Reject);
-    _rejects.On(PacketType.BankIntent, _bankIntent.Reject);
-    _rejects.On(PacketType.TradeIntent, _tradeIntent.Reject);
-    _rejects.On(PacketType.RepairIntent, _repairIntent.Reject);
-    _rejects.On(PacketType.RuneIntent, _runeIntent.Reject);
-    _rejects.On(PacketType.TalentIntent, _talentIntent.Reject);
-    _rejects.On(PacketType.CraftIntent, _craftIntent.Reject);
-    _rejects.On(PacketType.RunShop, _runShopIntent.Reject);
+    _rejects.On(PacketType.ItemReject, _itemIntent.Reject);
+    _rejects.On(PacketType.PartyReject, OnPartyReject);
+    _rejects.On(PacketType.ChatReject, OnChatReject);
+    _rejects.On(PacketType.EntryReject, OnEntryReject);
+    _rejects.On(PacketType.LootReject, _lootIntent.Reject);
+    _rejects.On(PacketType.VendorReject, _vendorIntent.Reject);
+    _rejects.On(PacketType.BankReject, _bankIntent.Reject);
+    _rejects.On(PacketType.TradeReject, _tradeIntent.Reject);
+    _rejects.On(PacketType.RepairReject, _repairIntent.Reject);
+    _rejects.On(PacketType.RuneReject, _runeIntent.Reject);
+    _rejects.On(PacketType.TalentReject, _talentIntent.Reject);
+    _rejects.On(PacketType.CraftReject, _craftIntent.Reject);
+    _rejects.On(PacketType.RunShopReject, _runShopIntent.Reject);
 }
 }
 }

@@ -71,7 +71,7 @@ public sealed partial class GameClient
             case PacketType.MakerNames: OnMakerNames(data); break;
             case PacketType.Inspect: OnInspect(data); break;
             case PacketType.SwingResult: OnSwingResult(data); break;
-            case PacketType.ArrowEnd: OnArrowEnd(data); break;
+            case PacketType.ArrowExile: OnArrowEnd(data); break;
             case PacketType.SkillXp: OnSkillXp(data); break;
             case PacketType.FishCast: OnFishCast(data); break;
             case PacketType.FishResult: OnFishResult(data); break;
