@@ -93,7 +93,7 @@ public sealed partial class GameClient
                 ComboStep = (byte)(((o.Flags & BagSlots) >> 3) + ((o.Flags2 & 64) != 0 ? 3 : 0)),
                 AttackReadyAt = nextTick + o.ComboTicksLeft - 25,
                 Down = (o.Flags & 4) != 0,
-                Weapon = (o.Flags & 64) != 0 ? Weapon.Unarmed : Weapon.Armed,
+                Weapon = (o.Flags & 64) != 0 ? Weapon.Bow : Weapon.SwordAndShield,
                 Moveset = MovesetDef.Shipped(o.Flags2 & 3),
                 Steps = AttackSteps.Shipped,
                 SwapReadyAt = nextTick + o.SwapTicksLeft,

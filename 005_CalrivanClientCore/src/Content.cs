@@ -13,11 +13,11 @@ public readonly record struct ArrowSample(
     ushort Id, int X, int Y, int Vx, int Vy,
     uint Key = 0, bool Own = false, bool Predicted = false,
     bool Burning = false, int Pierce = 0,
-    AttackId Attack = AttackId.WoodenArrow, int StartX = 0, int StartY = 0,
+    AttackId Attack = AttackId.PlayerArrow, int StartX = 0, int StartY = 0,
     int RadiusMm = 60)
 {
     // Anything other than the wooden arrow counts as a bolt.
-    public bool Bolt => Attack is not AttackId.WoodenArrow;
+    public bool Bolt => Attack is not AttackId.PlayerArrow;
 }
 
 /// <summary>One chat line, flattened for the boundary.</summary>

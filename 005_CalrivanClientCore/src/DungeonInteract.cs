@@ -45,16 +45,16 @@ public static class DungeonInteract
             bool acceptable;
             switch (p.Kind)
             {
-                case DungeonPointKind.Part:
+                case DungeonPointKind.BrandHearth:
                     acceptable = !brand;                  // `accepts_hand` covers the held brand too
                     break;
-                case DungeonPointKind.Stuck:
+                case DungeonPointKind.Lantern:
                     acceptable = brand && !s.On && !s.Rotted;   // `accepts_brand`
                     break;
-                case DungeonPointKind.Crystal:
+                case DungeonPointKind.Vent:
                     acceptable = true;
                     break;
-                case DungeonPointKind.Loot:
+                case DungeonPointKind.RestHearth:
                     acceptable = !s.On;                   // `accepts_bag` — a searched body holds nothing
                     break;
                 // Any other kind is never offered.
@@ -65,8 +65,8 @@ public static class DungeonInteract
             if (!acceptable) continue;
 
             // A stuck body whose state marks it crystallized is offered as that kind.
-            DungeonPointKind kind = p.Kind == DungeonPointKind.Stuck && s.Kind == DungeonPointKind.Crystallized
-                ? DungeonPointKind.Crystallized : p.Kind;
+            DungeonPointKind kind = p.Kind == DungeonPointKind.Lantern && s.Kind == DungeonPointKind.Brazier
+                ? DungeonPointKind.Brazier : p.Kind;
             // Best only moves on an accepted point, so a closer point that is refused does not
             // hide a farther one that is accepted.
             target = new InteractTarget(p.Id, kind, s.On, s.Held);

@@ -38,7 +38,7 @@ public sealed class FishPredictor
     public void Cast(in FishSetup s)
     {
         _setup = s;
-        Phase = FishPhase.Casting;
+        Phase = FishPhase.Bite;
         _attempt = 0;
         _attemptMs = s.CastMs;
         _reel = default;
@@ -61,7 +61,7 @@ public sealed class FishPredictor
         if (Phase == FishPhase.None)
             return default;
 
-        if (Phase == FishPhase.Casting)
+        if (Phase == FishPhase.Bite)
         {
             // Works on copies so At stays read-only: repeated calls never move the stored attempt.
             int attempt = _attempt;
@@ -77,13 +77,13 @@ public sealed class FishPredictor
                 nibbling |= view >= nm && view < nm + NibbleShowMs;
             }
             // Bite stays true from biteMs onward, not just at the instant.
-            return new FishLook(FishPhase.Casting, nibbling, view >= biteMs,
+            return new FishLook(FishPhase.Bite, nibbling, view >= biteMs,
                 0, 0, default, false, 0, s.Need, 0, s.TensionMax);
         }
 
         // A negative cycle means no cycle is running, so no surge is reported.
         long cycle = FishLine.CycleOf(in _reel, view);
-        return new FishLook(FishPhase.Reeling, false, false,
+        return new FishLook(FishPhase.Reel, false, false,
             _reel.CycleMs, FishLine.PhaseMs(in _reel, view), FishLine.BandAt(in s, in _reel),
             cycle >= 0 && FishLine.Surge(in s, cycle), _reel.Progress, s.Need, _reel.Tension, s.TensionMax);
     }
@@ -115,8 +115,8 @@ public sealed class FishPredictor
     }
 
     /// <summary>Time matters to both phases (a stray cast press is a valid save on a fish that pays nothing).</summary>
-    public bool CanPress(long view) => Phase == FishPhase.Casting
-        || (Phase == FishPhase.Reeling && FishLine.CycleOf(in _reel, view) >= 0);
+    public bool CanPress(long view) => Phase == FishPhase.Bite
+        || (Phase == FishPhase.Reel && FishLine.CycleOf(in _reel, view) >= 0);
 
     /// <summary>
     /// A press at <paramref name="view"/>, judged as the server will judge it: while reeling it
@@ -127,16 +127,16 @@ public sealed class FishPredictor
     public FishOutcome Press(long view, out ReelGrade grade)
     {
         grade = ReelGrade.Miss;
-        if (Phase == FishPhase.Reeling)
+        if (Phase == FishPhase.Reel)
         {
             grade = FishLine.Press(in _setup, ref _reel, view) ?? ReelGrade.Miss;
-            return FishOutcome.Reeled;
+            return FishOutcome.Reel;
         }
         return FishLine.HookOf(BiteMs(view), view) switch
         {
-            HookGrade.Perfect => FishOutcome.Won,
-            HookGrade.Good => FishOutcome.Bit,
-            _ => FishOutcome.Missed,
+            HookGrade.Perfect => FishOutcome.PerfectHook,
+            HookGrade.Good => FishOutcome.Hook,
+            _ => FishOutcome.Spook,
         };
     }
 
@@ -150,26 +150,26 @@ public sealed class FishPredictor
         FishSetup s = _setup;
         switch (p.Outcome)
         {
-            case FishOutcome.Landed:
-            case FishOutcome.Lost:
+            case FishOutcome.Catch:
+            case FishOutcome.Stop:
                 End();
                 break;
             case FishOutcome.Caught:
                 break;                      // a save lands the fish now and a Landed follows: nothing to show in between
-            case FishOutcome.Bit:
-            case FishOutcome.Won:
+            case FishOutcome.Hook:
+            case FishOutcome.PerfectHook:
                 // A repeat Bit or Won while reeling is ignored so the running reel is not
                 // restarted.
-                if (Phase == FishPhase.Reeling) break;
-                Phase = FishPhase.Reeling;
-                _reel = FishLine.StartReel(in s, p.JudgedMs, p.Outcome == FishOutcome.Won);
+                if (Phase == FishPhase.Reel) break;
+                Phase = FishPhase.Reel;
+                _reel = FishLine.StartReel(in s, p.JudgedMs, p.Outcome == FishOutcome.PerfectHook);
                 break;
-            case FishOutcome.Missed:
+            case FishOutcome.Spook:
                 // A Missed while still casting changes nothing: the attempt is already waiting.
-                if (Phase == FishPhase.Casting) break;
+                if (Phase == FishPhase.Bite) break;
                 ToNextBite(p.JudgedMs);
                 break;
-            case FishOutcome.Reeled:
+            case FishOutcome.Reel:
                 _reel.Progress = p.Progress;
                 _reel.Tension = p.Tension;
                 // Tension at or above the maximum ends this contest and starts the next attempt at
@@ -181,7 +181,7 @@ public sealed class FishPredictor
 
     void ToNextBite(long atMs)
     {
-        Phase = FishPhase.Casting;
+        Phase = FishPhase.Bite;
         // A new attempt index with its clock restarted at the judged time gives a fresh bite
         // schedule.
         _attempt++;

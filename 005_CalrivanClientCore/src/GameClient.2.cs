@@ -490,7 +490,7 @@ public (ushort seq, string reason) LastCraftReject => _craftIntent.LastReject;
 
 /// <summary>Send a craft intent over the reliable channel.</summary>
 public ushort SendCraftIntent(CraftOp op, uint recipe = 0, int count = 1,
-    CraftAction action = CraftAction.Proper, long nowMs = 0, uint property = 0)
+    CraftAction action = default, long nowMs = 0, uint property = 0)
 {
     if (!Welcomed) return 0;
     // Count is clamped to a byte. ViewMs is sent only for Craft, and Property only for Use.

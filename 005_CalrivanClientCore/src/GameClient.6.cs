@@ -496,19 +496,14 @@ public sealed partial class GameClient {
             int activeTicks = (int)Math.Max((long)attack.ActiveTicks, (travel + 500 - 1) / 500);
             var area = new StrikeArea(attack.Shape, s.X, s.Y, endX, endY, attack.RadiusMm);
             MonsterStrikeMessage message = StrikeWindow.Strike(in attack, in area, 1);
-            message.ActiveTicks = activeTicks;
-            message.TravelX = (int)travelX;
-            message.TravelY = (int)travelY;
-            strike = message;
+            strike = message with { ActiveTicks = activeTicks, TravelX = (int)travelX, TravelY = (int)travelY };
             return true;
         }
         if (attack.TravelMm > 0) {
             StrikeArea carried = MonsterAttacks.CarriedArea(in attack, s.X, s.Y, s.Facing,
                 MonsterAttacks.TravelFor(in attack, targetX - s.X, targetY - s.Y), out int carryX, out int carryY);
             MonsterStrikeMessage message = StrikeWindow.Strike(in attack, in carried, 1);
-            message.TravelX = carryX;
-            message.TravelY = carryY;
-            strike = message;
+            strike = message with { TravelX = carryX, TravelY = carryY };
             return true;
         }
         {
@@ -627,7 +622,7 @@ public sealed partial class GameClient {
         // Bar slots run from 0 to 3, and only Active abilities can be cast.
         if (!Welcomed || (uint)barSlot >= 4u) return false;
         AbilityBinding binding = ActiveTalents.Bar[barSlot];
-        if (binding.Kind != AbilityKind.Active) return false;
+        if (binding.Kind != AbilityKind.Talent) return false;
         BufferCast(10, barSlot, aimX, aimY);
         return true;
     }

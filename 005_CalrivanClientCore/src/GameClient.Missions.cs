@@ -118,8 +118,8 @@ public sealed partial class GameClient
             case QuestUpdateKind.Quest:
                 // Logged before the table changes, so it is logged even when the row is removed.
                 LogQuest(in packet.Quest);
-                // A Missing status removes the row instead of storing it.
-                if (packet.Quest.Status == QuestStatus.Missing) _quests.Remove(packet.Quest.Quest);
+                // A None status removes the row instead of storing it.
+                if (packet.Quest.Status == QuestRowEntry.StatusNone) _quests.Remove(packet.Quest.Quest);
                 else _quests[packet.Quest.Quest] = packet.Quest;
                 break;
             case QuestUpdateKind.Village:

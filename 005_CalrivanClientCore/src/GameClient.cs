@@ -416,8 +416,8 @@ public sealed partial class GameClient
         // before giving up.
         if (!matchedOwn && end.Bolt)
             (key, ownAttack, impactMs) = UnseenBolt(in end, x, y, endMs);
-        // A Shot end still closes the track above, but it never queues an impact.
-        if (end.Reason == ArrowEndReason.Shot) return;
+        // A Monster end still closes the track above, but it never queues an impact.
+        if (end.Reason == ArrowEndReason.Monster) return;
         // When the queue is full the first-queued entry goes. That is the oldest by arrival, not
         // necessarily the earliest due.
         if (_impactCount == MaxImpacts) DropImpact(0);
@@ -557,7 +557,7 @@ public sealed partial class GameClient
                 // A bow shot keeps the default radius; a bolt takes the shape of
                 // the attack that fired it.
                 _arrows[i].RadiusMm = 60;
-                if (_arrows[i].Attack != AttackId.BowShot)
+                if (_arrows[i].Attack != AttackId.PlayerArrow)
                     BoltShape(_arrows[i].Attack, out _arrows[i].RadiusMm,
                         out _arrows[i].Pierce);
             }
@@ -611,7 +611,7 @@ public sealed partial class GameClient
             ViewMs = viewMs, X = x + ox, Y = y + oy, Vx = vx, Vy = vy,
             StopX = stopX, StopY = stopY,
             Pierce = pierce,
-            Attack = AttackId.BowShot, RadiusMm = 60, // the committed shot's wire shape
+            Attack = AttackId.PlayerArrow, RadiusMm = 60, // the committed shot's wire shape
         });
     }
 
@@ -689,11 +689,11 @@ public sealed partial class GameClient
     /// The paired release sets the own delay and lends its stop and pierce.</summary>
     private uint MatchRelease(in ArrowState s, long atBowMs, ref ArrowTrack track)
     {
-        bool bolt = (AttackId)s.Attack != AttackId.BowShot;
+        bool bolt = (AttackId)s.Attack != AttackId.PlayerArrow;
         for (int i = 0; i < _releaseCount; i++)
         {
             ref var m = ref _releases[i];
-            if (m.Matched || (m.Attack != AttackId.BowShot) != bolt) continue;
+            if (m.Matched || (m.Attack != AttackId.PlayerArrow) != bolt) continue;
             // Marked matched before the direction check, so a same-kind release pointing another
             // way is consumed and never paired later.
             m.Matched = true;
@@ -759,7 +759,7 @@ public sealed partial class GameClient
             ref var o = ref _releases[i];
             if (o.Matched) continue;
             long back = atMs - o.ViewMs -
-                (o.Attack == AttackId.BowShot ? _ownArrowDelayMs : _ownBoltDelayMs);
+                (o.Attack == AttackId.PlayerArrow ? _ownArrowDelayMs : _ownBoltDelayMs);
             if (back < 0) continue; // not fired yet, by their delayed clock
             int bx = (int)(o.Vx * back / 20);
             int by = (int)(o.Vy * back / 20);

@@ -74,7 +74,7 @@ public sealed partial class GameClient
         if (FishCast is not { }) return;
         _fishLine.Confirm(r);               // the derived window switches to the authority's
         // Any other outcome keeps the window open for further presses.
-        if (r.Outcome is FishOutcome.RepeatedAway or FishOutcome.OutOfBudget)
+        if (r.Outcome is FishOutcome.Stop)
             FishCast = null;                // refusal ends the window
     }
 

@@ -127,15 +127,15 @@ public sealed class HudModel
     public static string KillerName(KillerKind kind) => kind switch
     {
         KillerKind.Player => "Another player",
-        KillerKind.Wolf => "Root-wolf",
+        KillerKind.RootWolf => "Root-wolf",
         _ => "Something",
     };
 
     /// <summary>The attack's name as a player reads it: the swings and the finisher by name, any other by its clip.</summary>
     public static string AttackName(AttackId attack) => attack switch
     {
-        AttackId.Heavy or AttackId.ComboThird => "Swing",
-        AttackId.FinisherRip => "Finisher",
+        AttackId.PlayerSwing1 or AttackId.PlayerSwing2 => "Swing",
+        AttackId.PlayerFinisher => "Finisher",
         // Every other name follows the clip its body plays
         _ => MonsterAttackTable.Shipped.ClipOf((byte)attack) is { Length: > 0 } clip
             ? char.ToUpperInvariant(clip[0]) + clip[1..].Replace('_', ' ')
@@ -188,7 +188,7 @@ public sealed class HudModel
             if (!client.TryLatest(id, out var s, out _) || s.Kind != (byte)BodyKind.Monster) continue;
             // The monster state sits in the low three bits of the flags.
             var state = (MonsterState)(s.Flags & 0x07);
-            if (state is MonsterState.Corpse || s.Hp == 0) continue; // a corpse gets no bar
+            if (state is MonsterState.Dead || s.Hp == 0) continue; // a corpse gets no bar
             if (s.Hp >= 100) continue;                                // full is not a bar
             var at = client.TrySample(id, t, out var q) ? q : s;      // where the renderer draws him this frame, else the newest sample
             // The position may be interpolated, but the health is always the newest sample's.

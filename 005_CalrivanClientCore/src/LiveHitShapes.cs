@@ -28,9 +28,9 @@ public static class LiveHitShapes
     {
         LiveArea area = StrikeWindow.At(in s, k);
         var shape = area.Area;
-        if (shape.Shape == StrikeShape.FrontalCone || shape.Shape == StrikeShape.Swing)
+        if (shape.Shape == StrikeShape.Cone || shape.Shape == StrikeShape.WideCone)
         {
-            int degrees = shape.Shape == StrikeShape.FrontalCone ? ConeDegrees : WideConeDegrees;
+            int degrees = shape.Shape == StrikeShape.Cone ? ConeDegrees : WideConeDegrees;
             if (area.From == area.To) return new LiveShape(LiveShapeKind.Cone, shape.X0, shape.Y0, shape.X1, shape.Y1, 0, degrees);
             // The bisector of the two headings, at the area's reach
             int span = area.To - area.From & (HeadingSteps - 1);

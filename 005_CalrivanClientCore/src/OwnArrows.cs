@@ -7,7 +7,7 @@ namespace Calrivan.ClientCore;
 /// and the attack (see <see cref="OwnArrowCalls"/>).
 /// </summary>
 public readonly record struct ArrowCall(uint Key, int Body, int X, int Y,
-                                        AttackId Attack = AttackId.BowArrow);
+                                        AttackId Attack = AttackId.PlayerArrow);
 
 /// <summary>
 /// How the client tells its own arrows from the stranger shots it decodes. Each track remembers
@@ -34,7 +34,7 @@ public sealed class OwnArrowCalls
         // This counts only non-bow attacks with Left above zero whose Last body differs from
         // bodyId.
         for (var i = 0; i < _count; i++)
-            if (_tracks[i].Attack != AttackId.BowArrow
+            if (_tracks[i].Attack != AttackId.PlayerArrow
                 && _tracks[i].Left > 0 && _tracks[i].Last != bodyId) return true;
         return false;
     }
@@ -45,7 +45,7 @@ public sealed class OwnArrowCalls
         {
             // Only bow arrows count here. Other attacks are seen through BoltFlyingTo.
             for (var i = 0; i < _count; i++)
-                if (_tracks[i].Attack == AttackId.BowArrow && _tracks[i].Left > 0) return true;
+                if (_tracks[i].Attack == AttackId.PlayerArrow && _tracks[i].Left > 0) return true;
             return false;
         }
     }

@@ -10,8 +10,8 @@ public static class PlaceBanners
     /// <summary>The banner the zone's place entry deserves.</summary>
     public static PlaceBanner For(PlaceKind kind) => kind switch
     {
-        PlaceKind.Area or PlaceKind.Region => PlaceBanner.Area,
-        PlaceKind.Hidden => PlaceBanner.None,
+        PlaceKind.Village or PlaceKind.Town => PlaceBanner.Area,
+        PlaceKind.Secret => PlaceBanner.None,
         _ => PlaceBanner.SubArea,
     };
 }

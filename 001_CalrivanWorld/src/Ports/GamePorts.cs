@@ -444,7 +444,8 @@ public enum FishOutcome : byte
     Reel = 3,
     Snap = 4,
     Catch = 5,
-    Stop = 6
+    Stop = 6,
+    Caught = 7
 }
 
 public enum FishPhase : byte

@@ -526,6 +526,39 @@ public static class MonsterAttacks
         return n;
     }
 
+    /// <summary>
+    /// Cuts a charge from (<paramref name="x"/>, <paramref name="y"/>) toward
+    /// (<paramref name="endX"/>, <paramref name="endY"/>) short where it meets a pillar, run as the
+    /// boss runs it: ChargeSpeedMmPerTick along <paramref name="h"/> each tick, stopping within
+    /// ChargeStepMm of a pillar. <paramref name="pillars"/> are the collider indices to test; empty
+    /// tests every tall circle of the zone.
+    /// </summary>
+    public static void ChargeStop(ZoneData zone, ReadOnlySpan<int> pillars, int x, int y, byte h,
+        ref int endX, ref int endY)
+    {
+        Lunge.Direction(h, out int hx, out int hy);
+        long dx = endX - x, dy = endY - y;
+        long length = IntGeometry.ISqrt(dx * dx + dy * dy);
+        ReadOnlySpan<ZoneCollider> colliders = zone.Colliders;
+        int n = pillars.IsEmpty ? colliders.Length : pillars.Length;
+        // The run is tested where it stands at each tick, from its start, as the boss tests it.
+        for (long run = 0; run < length; run += ChargeSpeedMmPerTick)
+        {
+            int px = (int)(x + hx * run / 10_000), py = (int)(y + hy * run / 10_000);
+            for (int k = 0; k < n; k++)
+            {
+                ZoneCollider c = colliders[pillars.IsEmpty ? k : pillars[k]];
+                // Only tall circles are pillars.
+                if (c.Kind != ColliderKind.Circle || c.Low) continue;
+                long cx = c.X - px, cy = c.Y - py, reach = (long)c.R + ChargeStepMm;
+                if (cx * cx + cy * cy > reach * reach) continue;
+                endX = px;
+                endY = py;
+                return;
+            }
+        }
+    }
+
     // --- the furry roster ---
 
     /// <summary>The furry roster's named attacks: the lynx's pounce and rake,

@@ -168,6 +168,14 @@ public static partial class PlayerActions
         a.AttackReadyAt + 25;
 
     /// <summary>
+    /// A deadline as the own-state tail carries it at <paramref name="tick"/>: the wire sends only
+    /// the ticks still left, so one reached or passed reads 0 and one ahead stands as it is. Two
+    /// states that agree on what still runs at the tick then compare equal.
+    /// </summary>
+    public static long MirrorDeadline(long deadline, long tick) =>
+        deadline > tick ? deadline : 0;
+
+    /// <summary>
     /// Returns the zero-based next hit. Hits 0, 1 and 2 chain; after the third hit or a lapsed
     /// window the combo restarts at 0.
     /// </summary>
