@@ -130,6 +130,12 @@ public class FeatureTests
         Assert.NotNull(s.Client.RequestFishPress(1100));
         s.Run(1100, 1200);
         Assert.Contains(s.Inputs(), e => e.ActionId == InputActionId.WorkSwing);
+        // The server's hook starts the reel; its stop closes the line.
+        s.Feed(new FishResultPacket { Outcome = FishOutcome.Hook, JudgedMs = 1100, Fish = 2 });
+        Assert.Equal(FishPhase.Reel, s.Client.FishAt(1200).Phase);
+        s.Feed(new FishResultPacket { Outcome = FishOutcome.Stop, Stop = FishStop.Moved });
+        Assert.Null(s.Client.FishCast);
+        Assert.Equal(FishPhase.None, s.Client.FishAt(1300).Phase);
     }
 
     [Fact]

@@ -36,9 +36,10 @@ public class SessionTests
         var walk = new ControlFrame { Vx = 100 };
         long now = s.Run(1000, 1100, walk);
         var first = s.LastInputs();
+        int sent = s.Sent.Count;
         now = s.Run(now + 20, now + 100, walk);
         var again = s.LastInputs();
-        Assert.Contains(again, e => e.Seq == first[^1].Seq);    // nothing acked: sent again
+        Assert.Contains(Sim.Entries(s.Sent[sent]), e => e.Seq == first[^1].Seq);    // nothing acked: sent again
         Assert.True(again[^1].Seq > first[^1].Seq);
         Assert.Equal(100, again[^1].Vx);
         Assert.True(s.Client.Predicted.X > Sim.X);

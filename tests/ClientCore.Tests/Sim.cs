@@ -67,7 +67,7 @@ sealed class Sim
     /// <summary>Every entry of every input packet sent.</summary>
     public IEnumerable<InputEntry> Inputs() => Sent.SelectMany(Entries);
 
-    static InputEntry[] Entries(byte[] packet)
+    public static InputEntry[] Entries(byte[] packet)
     {
         var r = new WireReader(packet.AsSpan(1));
         var entries = new InputEntry[InputPacket.MaxEntries];
