@@ -339,7 +339,7 @@ private void OnDayClock(ReadOnlySpan<byte> data)
 /// uncapped <see cref="ServerTimeEstimate"/> when the config picks it.
 /// </summary>
 public long ThreatTime(long nowMs) =>
-    Config.ThreatClock == HurtSurfaceClock.Render ? RenderTime(nowMs) : ServerTimeEstimate(nowMs);
+    Config.ThreatClock == ThreatClock.Render ? RenderTime(nowMs) : ServerTimeEstimate(nowMs);
 
 // ---- response ping -------------------------------------------------------
 /// <summary>Whether the clock sync is calibrated.</summary>
@@ -369,7 +369,7 @@ private void OnCombatEvents(ReadOnlySpan<byte> data)
     r.U8();                             // type
     uint tick = 0;
     // Fills at most n entries of the 48-slot scratch. The scratch is reused every packet.
-    var n = CombatEventsPacket.Read(ref r, ref tick, _combatScratch);
+    var n = CombatEventsPacket.Read(ref r, out tick, _combatScratch);
     for (int i = 0; i < n; i++)
     {
         // Each event goes to the UI queue, the own-hit ring and the log in that order.
@@ -451,7 +451,7 @@ public bool RequestTestCounter(long nowMs)
 {
     if (!Welcomed) return false;
     // Overwrites any pending action id, unlike the buffered cast, which waits for an empty slot.
-    _pendActionId = (byte)ActionKind.TestCounter; _pendActionArg = 0;
+    _pendActionId = InputActionId.TestCounter; _pendActionArg = 0;
     _pendActionView = ThreatTime(nowMs); return true;
 }
 
@@ -490,7 +490,7 @@ public (ushort seq, string reason) LastCraftReject => _craftIntent.LastReject;
 
 /// <summary>Send a craft intent over the reliable channel.</summary>
 public ushort SendCraftIntent(CraftOp op, uint recipe = 0, int count = 1,
-    CraftAction action = CraftAction.Proper, long nowMs = 0, uint property = 0)
+    CraftAction action = default, long nowMs = 0, uint property = 0)
 {
     if (!Welcomed) return 0;
     // Count is clamped to a byte. ViewMs is sent only for Craft, and Property only for Use.
@@ -553,7 +553,7 @@ private readonly IntentRejectRouter _rejects = new();
 private readonly HashSet<uint> _discovered = new();
 private readonly Queue<uint> _newPlaces = new();
 private readonly Dictionary<ulong, PartyMatePosition> _matePositions = new();
-private readonly Dictionary<uint, (byte, uint)> _species = new();
+private readonly Dictionary<uint, (byte Gen, uint Species)> _species = new();
 private readonly EntityInfoEntry[] _infoIn = new EntityInfoEntry[64];
 private readonly FishPredictor _fishLine = new();
 public FishLogLine[] FishLog { get; private set; } = Array.Empty<FishLogLine>();

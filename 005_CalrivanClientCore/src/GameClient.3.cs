@@ -274,7 +274,7 @@ public sealed partial class GameClient
             int dirX = e.AimX, dirY = e.AimY;
             // A release with no aim falls back to the octant of the facing held before the step.
             if (dirX == 0 && dirY == 0)
-                IntGeometry.OctantVector(prevFacing, ref dirX, ref dirY);
+                IntGeometry.OctantVector(prevFacing, out dirX, out dirY);
             OnOwnRelease(_prevX, _prevY, dirX, dirY, index, e.ReleaseViewMs, exec ? 1 : 0);
         }
 

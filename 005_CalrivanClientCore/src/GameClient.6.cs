@@ -496,19 +496,14 @@ public sealed partial class GameClient {
             int activeTicks = (int)Math.Max((long)attack.ActiveTicks, (travel + 500 - 1) / 500);
             var area = new StrikeArea(attack.Shape, s.X, s.Y, endX, endY, attack.RadiusMm);
             MonsterStrikeMessage message = StrikeWindow.Strike(in attack, in area, 1);
-            message.ActiveTicks = activeTicks;
-            message.TravelX = (int)travelX;
-            message.TravelY = (int)travelY;
-            strike = message;
+            strike = message with { ActiveTicks = activeTicks, TravelX = (int)travelX, TravelY = (int)travelY };
             return true;
         }
         if (attack.TravelMm > 0) {
             StrikeArea carried = MonsterAttacks.CarriedArea(in attack, s.X, s.Y, s.Facing,
                 MonsterAttacks.TravelFor(in attack, targetX - s.X, targetY - s.Y), out int carryX, out int carryY);
             MonsterStrikeMessage message = StrikeWindow.Strike(in attack, in carried, 1);
-            message.TravelX = carryX;
-            message.TravelY = carryY;
-            strike = message;
+            strike = message with { TravelX = carryX, TravelY = carryY };
             return true;
         }
         {
@@ -518,6 +513,24 @@ public sealed partial class GameClient {
             strike = StrikeWindow.FromBody(in message, s.X, s.Y, BodyBlock.Contact(bodyRadiusMm));
             return true;
         }
+    }
+
+    /// <summary>
+    /// The ground area the sample's monster attack covers, placed by the host's own area function at
+    /// the sample's stance; a charge from its start, cut short by <paramref name="zone"/> when one is
+    /// given. False for an attack this client cannot name.
+    /// </summary>
+    public static bool TryStrikeArea(in RemoteSample sample, out StrikeShape shape, out int x0, out int y0,
+        out int x1, out int y1, out int radius, ZoneData? zone = null) {
+        (shape, x0, y0, x1, y1, radius) = (default, 0, 0, 0, 0, 0);
+        if (MonsterAttacks.Of((AttackId)MonsterAction(in sample)) is not { } attack) return false;
+        bool charge = attack.Def == "tardale:tar_sow_charge";
+        MonsterAttacks.Area(in attack, sample.X, sample.Y, sample.Facing, charge ? 0 : sample.Flags2 >> 4,
+            out x0, out y0, out x1, out y1, out radius);
+        if (charge && zone != null)
+            MonsterAttacks.ChargeStop(zone, ReadOnlySpan<int>.Empty, sample.X, sample.Y, sample.Facing, ref x1, ref y1);
+        shape = attack.Shape;
+        return true;
     }
 
     public static int TelegraphTicks(in RemoteSample s, int overrideTicks) {
@@ -562,7 +575,7 @@ public sealed partial class GameClient {
         // The unsigned compare also rejects negative coordinates. Anything outside 0 to 2,048,000
         // on either axis reads as code 0.
         if (_surfaceStrips.Count == 0 || (uint)x >= 2048000u || (uint)y >= 2048000u) return 0;
-        return _surfaceStrips.TryGetValue(SurfaceStripWire.IdAt(x, y, out int cell), out SurfaceStripWire? strip)
+        return _surfaceStrips.TryGetValue(SurfaceStripWire.IdAt(x, y, out int cell), out SurfaceStripWire strip)
             ? strip.CodeAt(cell)
             : (byte)0;
     }
@@ -609,7 +622,7 @@ public sealed partial class GameClient {
         // Bar slots run from 0 to 3, and only Active abilities can be cast.
         if (!Welcomed || (uint)barSlot >= 4u) return false;
         AbilityBinding binding = ActiveTalents.Bar[barSlot];
-        if (binding.Kind != AbilityKind.Active) return false;
+        if (binding.Kind != AbilityKind.Talent) return false;
         BufferCast(10, barSlot, aimX, aimY);
         return true;
     }
