@@ -84,7 +84,7 @@ internal sealed class BankModule : IModule
                 EntityId npc = t.Rows.Get(e).OpenNpc;
                 if (npc != EntityId.None && NpcReach.Left(ctx.Entities, bodies, health, (int)e.Index, npc, ctx.Tick, 6000)) t.Close(e);
             }
-        }).Reads<IBodyView>().Reads<IHealthView>().Writes<BankTable>().After("combat/import-character");
+        }).Reads<IBodyView>().Reads<IHealthView>().Writes<BankTable>().After("combat/import-character").After("bodies/integrate");
         b.System("publish", Phase.Publish, static ctx =>
         {
             var t = ctx.Write<BankTable>();
@@ -221,7 +221,7 @@ internal sealed class BankModule : IModule
         var prices = _t.Def.ExpansionPrices;
         // a stale expansion index is rejected instead of charging twice
         if (c.Expansion != bought || bought >= prices.Count) return CommandResult.Reject("bank.no-expansion");
-        return ctx.Check(new CoinsTakeCommand(me, prices[bought], CoinReason.PurchaseExpanded, _t.Def.Hash));
+        return ctx.Check(new CoinsTakeCommand(me, prices[bought], CoinReason.BankSlots, _t.Def.Hash));
     }
 
     private void ExecuteBuySlots(CommandContext ctx, BankBuySlotsCommand c)
@@ -231,7 +231,7 @@ internal sealed class BankModule : IModule
         // The price is read at the current Bought count before it is incremented, so the charge is
         // for the expansion being bought; incrementing first would charge the next tier and could
         // index past the price list.
-        ctx.Issue(new CoinsTakeCommand(me, _t.Def.ExpansionPrices[(int)r.Bought], CoinReason.PurchaseExpanded, _t.Def.Hash));
+        ctx.Issue(new CoinsTakeCommand(me, _t.Def.ExpansionPrices[(int)r.Bought], CoinReason.BankSlots, _t.Def.Hash));
         r.Bought++;
         _t.Journal.Add(new BankChangedEvent(c.Player));
     }

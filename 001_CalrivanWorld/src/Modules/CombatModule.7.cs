@@ -141,7 +141,7 @@ internal sealed partial class CombatModule : IModule
         t.Journal.Add(new SwingHitEvent(bodies.PlayerAt((int)holder.Index), target, now, blow.Dealt, blow.Killed)
             { Affinity = affinity, Type = type, Immune = blow.Immune, Burn = burn });
         SendBlow(ctx, target, holder, blow.Dealt, blow.Killed, AttackId.None, 0,
-            surface: true, disturbs: false, spent: false, burn: false, judged: false, counts: true);
+            hurt: true, paid: false, heavy: false, dot: false, counter: false, added: true);
     }
 
     // ----- supports -----
@@ -219,7 +219,7 @@ internal sealed partial class CombatModule : IModule
         // truncates, e.g. 57 at 20 percent gives 11.
         if (damage <= 0 || t.SupportCount == 0) return (outcome, damage);
         // Ward eats a struck hit whole (013).
-        if (t.TakeWard(p.Defender, tick)) return (StrikeOutcome.Ward, 0);
+        if (t.TakeWard(p.Defender, tick)) return (StrikeOutcome.Warded, 0);
         // Bulwark chips a hit or a broken guard down to guard chip damage (018).
         if ((outcome == StrikeOutcome.Hit || outcome == StrikeOutcome.GuardBroken)
             && t.Bulwarked(bodies, i, p.X0, p.Y0, tick))
@@ -292,7 +292,7 @@ internal sealed partial class CombatModule : IModule
                     int final = Surfaces.BurnDamage(t.MaxHpCol[i], surfaces.Wet(e, tick), per);
                     MonsterBlow blow = t.DamageMonster(i, final, tick);
                     SendBlow(ctx, e, EntityId.None, blow.Dealt, blow.Killed, AttackId.None, 0,
-                        surface: true, disturbs: false, spent: false, burn: true, judged: false, counts: false);
+                        hurt: true, paid: false, heavy: false, dot: true, counter: false, added: false);
                 }
             }
             else if (surface == SurfaceType.Rot && heal && kind == BodyKind.Monster
@@ -349,8 +349,7 @@ internal sealed partial class CombatModule : IModule
         IntGeometry.ScaleTo(dx, dy, 1000, out int fx, out int fy);
         // Ignites only, a fixed step ahead along the facing.
         var ignite = Surfaces.Circle(SurfaceType.Fire, x + fx, y + fy, 0,
-            SurfaceSource.Brand, 0);
-        ignite.IgniteOnly = true;
+            SurfaceSource.Brand, 0) with { IgniteOnly = true };
         ctx.Send(attacker, ref ignite);
     }
 
@@ -452,7 +451,7 @@ internal sealed partial class CombatModule : IModule
                 // many such targets the lane reaches.
                 if (!railConducted && def.Effect == RuneEffect.Chain) { chain++; railConducted = true; }
             }
-            Land(ctx, t, bodies, def, in p, target, fromX - tx, fromY - ty, per, now, modifiers: false);
+            Land(ctx, t, bodies, def, in p, target, fromX - tx, fromY - ty, per, now);
             // Flashpoint fires only on the first target and takes the unboosted damage.
             if (hits == 1) Flashpoint(ctx, t, bodies, def, in p, target, tx, ty, damage, judged, now);
             // With Chain, hits counts the first target plus jumps, so ChainJumps 3 allows up to 4
@@ -521,7 +520,7 @@ internal sealed partial class CombatModule : IModule
                 t.Journal.Add(new SwingHitEvent(burn.Player, burn.Target, now, blow.Dealt, blow.Killed)
                 { Attack = burn.Attack, Type = burn.Type, Burn = true, Immune = blow.Immune });
                 SendBlow(ctx, burn.Target, burn.Attacker, blow.Dealt, blow.Killed, burn.Attack,
-                    impact: 0, surface: true, disturbs: false, spent: burn.Paid, burn: true, judged: false, counts: false);
+                    poise: 0, hurt: true, paid: burn.Paid, heavy: false, dot: true, counter: false, added: false);
                 // A burn that kills is dropped with its remaining steps.
                 if (blow.Killed) continue;
             }
@@ -534,12 +533,13 @@ internal sealed partial class CombatModule : IModule
     {
         b.Command<TestRevivingCommand>("hg.test-reviving",
             ValidateTestReviving, ExecuteTestReviving,
-            TestRevivingCommand.Encode, TestRevivingCommand.Decode);
+            static (w, c) => w.WriteBool(c.On), static (ref SimReader r) => new TestRevivingCommand(r.ReadBool()));
         b.Command<TestKillCommand>("hg.test-kill",
             ValidateTestKill, ExecuteTestKill,
-            TestKillCommand.Encode, TestKillCommand.Decode);
+            static (w, c) => w.WriteBool(c.All), static (ref SimReader r) => new TestKillCommand { All = r.ReadBool() });
         b.Command<TestBlowCommand>("hg.test-blow",
             ValidateTestBlow, ExecuteTestBlow,
-            TestBlowCommand.Encode, TestBlowCommand.Decode);
+            static (w, c) => { w.WriteInt32(c.Percent); w.WriteUInt32(c.Species); w.WriteBool(c.Heavy); },
+            static (ref SimReader r) => new TestBlowCommand(r.ReadInt32()) { Species = r.ReadUInt32(), Heavy = r.ReadBool() });
     }
 }
