@@ -170,13 +170,12 @@ public sealed class WorldCues
             if (!quiet && known && was != on)
             {
                 var at = file is null ? own : At(file, state.Id) ?? own;
-                // Vent plays on both transitions. Lantern and torch play only when lit, and
-                // brazier has a cue each way.
+                // Vent plays on both transitions. Lantern plays only when lit, and brazier has a
+                // cue each way.
                 var cue = state.Kind switch
                 {
                     DungeonPointKind.Lantern => on ? "lantern_light" : null,
                     DungeonPointKind.Vent => "vent",
-                    DungeonPointKind.Torch => on ? "brazier_light" : null,
                     DungeonPointKind.Brazier => on ? "brazier_light" : "brazier_douse",
                     _ => null,
                 };

@@ -44,6 +44,29 @@ public partial class MeterRing : Control
     public static readonly Color SurgeRed = new(0.86f, 0.24f, 0.18f, 1f);
     public const float FlashSeconds = 0.7f;
 
+    /// <summary>A dial of <paramref name="radius"/> px: sized to hold the ring, its rim and the
+    /// tension gauge under it; the flash label floats above and takes no clicks.</summary>
+    public MeterRing(float radius)
+    {
+        Radius = radius;
+        float thickness = Mathf.Max(5f, radius * 0.22f);
+        // The disc spans the radius plus half the ring and the rim on each side; the gauge adds
+        // a row of 6 px dashes under it.
+        float side = 2f * (radius + thickness + 3f);
+        CustomMinimumSize = new Vector2(side, side + 12f);
+        MouseFilter = MouseFilterEnum.Ignore;
+        _flash = new Label
+        {
+            Name = "Flash",
+            Visible = false,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            MouseFilter = MouseFilterEnum.Ignore,
+        };
+        _flash.AddThemeConstantOverride("outline_size", 4);
+        _flash.AddThemeColorOverride("font_outline_color", new Color(0.1f, 0.07f, 0.05f, 0.9f));
+        AddChild(_flash);
+    }
+
     public void SetPhase(int phaseMs)
     {
         // Redraw happens only on a change, and -1 hides the hand.

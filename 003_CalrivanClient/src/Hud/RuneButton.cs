@@ -75,7 +75,7 @@ public partial class RuneButton : Control
                 Vector2[] d = [c + new Vector2(0, -13), c + new Vector2(10, 0), c + new Vector2(0, 13), c + new Vector2(-10, 0)];
                 DrawColoredPolygon(d, fill);
                 DrawPolyline([d[0], d[1], d[2], d[3], d[0]], PlayerHud.Outline, 1.5f, true);
-                if (_view.Effect == RuneEffect.Heal)
+                if (_view.Effect == RuneEffect.Mend)
                     DrawCircle(c + new Vector2(0, 2), 3, PlayerHud.Outline);
                 else DrawLine(c + new Vector2(-4, 5), c + new Vector2(4, -5), PlayerHud.Outline, 2, true);
             }

@@ -267,7 +267,7 @@ public sealed class RuneFoodHud
             {
                 // A talent with no resolvable cast gets an empty view with no cost and not
                 // affordable.
-                return new RuneButtonView(slot, 0, "", RuneEffect.Heal, 0, false, 0, 0);
+                return new RuneButtonView(slot, 0, "", RuneEffect.Mend, 0, false, 0, 0);
             }
 
             // The talent's own tree paints the press with its colour: a caster's button is the tree this press SHOWS (the
@@ -307,7 +307,7 @@ public sealed class RuneFoodHud
         int rune = binding.Kind == AbilityKind.RuneSocket ? (int)binding.Value : RuneRules.DefaultSocket(slot);
         if (rune < 0 || rune >= 3 || !client.HasGear)
         {
-            return new RuneButtonView(slot, 0, "", RuneEffect.Heal, 0, false, 0, 0);
+            return new RuneButtonView(slot, 0, "", RuneEffect.Mend, 0, false, 0, 0);
         }
 
         ItemSlotEntry weapon = client.OwnGear[(int)RuneRules.WeaponSlot(client.PredictedActions.Weapon)];

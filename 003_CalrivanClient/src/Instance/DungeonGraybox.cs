@@ -74,7 +74,7 @@ public static class DungeonGraybox
                     WorldSpace.ToScene(c.X, c.Y) + new Vector3(0f, height / 2f, 0f),
                     0f);
 
-            case ColliderKind.OrientedRect:
+            case ColliderKind.Box:
                 return Block(
                     new BoxMesh { Size = new Vector3(2 * c.HalfX / 1000f, height, 2 * c.HalfY / 1000f) },
                     mat,

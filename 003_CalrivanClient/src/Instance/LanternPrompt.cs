@@ -64,8 +64,8 @@ public static class ObjectiveReach
 
     private static int Nearest(in ObjectivePacket objective, long x, long y, bool readyOnly)
     {
-        // Only LightDomains objectives carry lanterns. Every other kind reports none.
-        if (objective.Kind != ObjectiveKind.LightDomains) return -1;
+        // Only Light objectives carry lanterns. Every other kind reports none.
+        if (objective.Kind != ObjectiveKind.Light) return -1;
 
         // Starting one past 2000² = 4,000,000 keeps a lantern exactly 2000 mm away in reach.
         long best = TouchMm * TouchMm + 1L;

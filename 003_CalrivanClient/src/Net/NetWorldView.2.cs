@@ -100,9 +100,9 @@ public partial class NetWorldView : Node3D
         Vector3 head;
         switch (e.Outcome)
         {
-            // Monster outcomes apply only while the target is a known monster. Otherwise no case
-            // below matches and the event is dropped.
-            case CombatOutcome.MonsterHit or CombatOutcome.MonsterGuard or CombatOutcome.MonsterStagger or CombatOutcome.MonsterPerfectGuard
+            // A swing landing on a monster applies only while the target is a known monster.
+            // Otherwise no case below matches and the event is dropped.
+            case CombatOutcome.Hit or CombatOutcome.Kill
                 when _wolves.TryGetValue(e.Target, out var wolf):
                 // A miss is no event at all -- not a zero-damage line.
                 if (e.Damage <= 0 && !e.Immune)
@@ -124,10 +124,9 @@ public partial class NetWorldView : Node3D
                     // Invariant culture keeps the digits the same in every locale.
                     text = e.Damage.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     colour = e.Crit ? CritColour : e.Type == DamageType.Physical ? OwnHitColour : CastFx.ColourOf(e.Type, false);
-                    var save = e.Outcome is CombatOutcome.MonsterGuard or CombatOutcome.MonsterPerfectGuard;
-                    // A guarded crit on a weakness is 34 + 6 + 6 = 46. A plain hit into a resist
-                    // is 28 - 6 = 22.
-                    size = (save ? 34 : 28) + (e.Crit ? 6 : 0) + AffinitySize(e.Affinity);
+                    // A crit on a weakness is 28 + 6 + 6 = 40. A plain hit into a resist is
+                    // 28 - 6 = 22.
+                    size = 28 + (e.Crit ? 6 : 0) + AffinitySize(e.Affinity);
                     if (e.Crit)
                     {
                         text += "!";
@@ -140,8 +139,8 @@ public partial class NetWorldView : Node3D
                 }
 
                 break;
-            case CombatOutcome.Hit or CombatOutcome.Crit or CombatOutcome.Block or CombatOutcome.PerfectBlock or CombatOutcome.Dodge
-                or CombatOutcome.CleanDodge or CombatOutcome.Immune:
+            case CombatOutcome.Struck or CombatOutcome.Guarded or CombatOutcome.PerfectGuard or CombatOutcome.Dodged
+                or CombatOutcome.CleanDodge or CombatOutcome.Warded:
             {
                 if (!_players.TryGetValue(e.Target, out var player))
                 {
@@ -159,7 +158,7 @@ public partial class NetWorldView : Node3D
                 {
                     // Your own perfect block shows no guard word here while the feel setting for
                     // perfect-guard text is on.
-                    if (e.Outcome == CombatOutcome.PerfectBlock && e.Target == self
+                    if (e.Outcome == CombatOutcome.PerfectGuard && e.Target == self
                         && f.Fx.Feel.PerfectGuardText)
                     {
                         return;
@@ -167,9 +166,9 @@ public partial class NetWorldView : Node3D
 
                     text = Text(e.Outcome switch
                     {
-                        CombatOutcome.Dodge or CombatOutcome.CleanDodge => "combat.dodge",
-                        CombatOutcome.Immune => "combat.ward",
-                        CombatOutcome.Hit => "combat.hit",
+                        CombatOutcome.Dodged or CombatOutcome.CleanDodge => "combat.dodge",
+                        CombatOutcome.Warded => "combat.ward",
+                        CombatOutcome.Struck => "combat.hit",
                         _ => "combat.guard",
                     });
                     colour = SaveColour;
@@ -202,17 +201,17 @@ public partial class NetWorldView : Node3D
     void Emit(ViewFrame f, in CombatEvent e, bool mine, Vector3 at, string text, Color colour, int size)
     {
         // Someone else's plain hit on a winding-up monster shows no number: the wind-up draws alone.
-        if (!mine && (e.Outcome is CombatOutcome.MonsterHit or CombatOutcome.MonsterStagger)
+        if (!mine && e.Outcome == CombatOutcome.Hit
             && _wolves.TryGetValue(e.Target, out var winding) && winding.WindingUp && winding.Alive)
         {
             NumbersHidden++;
             return;
         }
 
-        // Only plain hits and staggers merge; crits and immune words always stand alone. Your own
+        // Only plain hits merge; crits and immune words always stand alone. Your own
         // physical hits never merge, so each swing shows its own number, while others' hits and
         // your non-physical damage count up.
-        var merges = e.Outcome is CombatOutcome.MonsterHit or CombatOutcome.MonsterStagger
+        var merges = e.Outcome == CombatOutcome.Hit
             && !e.Crit && !e.Immune && (!mine || e.Type != DamageType.Physical);
         // Packs the target id above a one-bit own flag, so your numbers and others' numbers on one
         // target merge separately: target 5 gives 11 for yours and 10 for others'. Shifting as
@@ -589,7 +588,7 @@ public partial class NetWorldView : Node3D
         // The buffer matches _arrowSamples in length, and only the first arrowsNow entries are
         // filled.
         var buf = new ArrowSample[_arrowSamples.Length];
-        var arrowsNow = c.ArrowsAt(_frame.RenderMs, buf, strict: true);
+        var arrowsNow = c.ArrowsAt(_frame.RenderMs, buf);
         for (var i = 0; i < arrowsNow; i++)
         {
             // Only your own arrows are listed.
@@ -725,8 +724,8 @@ public partial class NetWorldView : Node3D
 
     void HitFrom(in CombatEvent e, uint self)
     {
-        // Only hits and crits on you count, and only from a known monster.
-        if (e.Target != self || e.Outcome is not (CombatOutcome.Hit or CombatOutcome.Crit))
+        // Only strikes that land on you count, and only from a known monster.
+        if (e.Target != self || e.Outcome != CombatOutcome.Struck)
         {
             return;
         }

@@ -144,13 +144,13 @@ public partial class NetWorldView : Node3D
         int hits = _arrowCalls.Judge(_arrowSamples.AsSpan(0, n), _arrowEnds.AsSpan(0, ends),
                                      _drawn.AsSpan(0, drawn), _arrowCallScratch, out bool fly);
         // A shot still in flight starts the confirm wait.
-        if (fly) f.Calls.Watch(f.NowMs, f.ConfirmWaitMs);
+        if (fly) f.Calls.Watch(f.NowMs, f.ConfirmWaitMs, ImpactCalls.AnyTime);
         for (int i = 0; i < hits; i++)
         {
             ref ArrowCall h = ref _arrowCallScratch[i];
-            CombatTrace.Mark("arrive", h.Attack == AttackId.ArrowShot ? "arrow" : "bolt");
+            CombatTrace.Mark("arrive", h.Attack == AttackId.PlayerArrow ? "arrow" : "bolt");
             // h.Body indexes _drawnViews, which is parallel to _drawn.
-            if (h.Attack == AttackId.ArrowShot) _drawnViews[h.Body].ArrowContact(f, f.Client.LastShotTrue);
+            if (h.Attack == AttackId.PlayerArrow) _drawnViews[h.Body].ArrowContact(f, f.Client.LastShotTrue);
             else BoltCall(f, in h, drawn);
         }
     }
@@ -169,8 +169,8 @@ public partial class NetWorldView : Node3D
     private void NumberAndKill(ViewFrame f, in CombatEvent e, uint self)
     {
         DamageNumber(f, in e, self);
-        // Both Killed and Lethal record the kill spot.
-        if (e.Outcome is CombatOutcome.Killed or CombatOutcome.Lethal) NoteKill(f.Client, e.Target);
+        // Both a swing's kill and an arrow's kill record the kill spot.
+        if (e.Outcome is CombatOutcome.Kill or CombatOutcome.ArrowKill) NoteKill(f.Client, e.Target);
     }
 
     /// <summary>Remembers where a body went down, keyed by its species, for
@@ -553,7 +553,7 @@ public partial class NetWorldView : Node3D
     private void Practice(ViewFrame f, in CombatEvent e, uint self)
     {
         if (e.Attacker != self || !_wolves.TryGetValue(e.Target, out WolfView? wolf)) return;
-        bool guard = e.Drill == PracticeDrill.Guard;
+        bool guard = e.Drill == PracticeDrill.PerfectGuard;
         // Holds the last hit's credit, not a running sum.
         if (guard) _ownPracticeGuards = e.Damage; else _ownPracticeDodges = e.Damage;
         string text = Text(guard ? "combat.practice_guard" : "combat.practice_dodge").Replace("{0}",

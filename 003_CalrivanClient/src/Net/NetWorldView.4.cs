@@ -158,9 +158,9 @@ public partial class NetWorldView : Node3D
             live = Math.Max(live, wolf.LiveHitNow.Item1);
             liveTick = Math.Max(liveTick, wolf.LiveHitNow.Item2);
             cards += wolf.Card?.Count ?? 0;
-            // An action name is recorded only during WindUp or Attack, and never for action 0.
+            // An action name is recorded only during WindUp or Recover, and never for action 0.
             if (client.TryLatest(wolf.Id, out s, out stamp)
-                && (MonsterState)(byte)(s.Flags & 7) is MonsterState.WindUp or MonsterState.Attack
+                && (MonsterState)(byte)(s.Flags & 7) is MonsterState.WindUp or MonsterState.Recover
                 && GameClient.MonsterAction(ref s) != 0)
                 actions.Add(MonsterAttacks.ActionName(GameClient.MonsterAction(ref s)));
         }

@@ -252,7 +252,7 @@ public partial class NetWorldView : Node3D
         int fwdX = 0, fwdY = 0;
         // Outside preview this reads the own heading at zero intent; in preview, the aimed heading
         // at nominal intent.
-        client.AimDirectionNow(f.OwnAimX, f.OwnAimY, !preview, ref fwdX, ref fwdY);
+        client.AimDirectionNow(f.OwnAimX, f.OwnAimY, !preview, out fwdX, out fwdY);
         var facing = new Vector3(fwdX, 0, -fwdY).Normalized();
         _aim.Show(f, shape, preview, OwnPosition ?? Vector3.Zero, facing, feel.AimOpacity * (preview ? _previewFade : 1f), look);
 
@@ -454,13 +454,13 @@ public partial class NetWorldView : Node3D
         _impactsBy[(int)a.Material]++;
         var at = WorldSpace.ToScene(a.X, a.Y);
         at.Y = f.Height(at.X, at.Z); // the floor under the hit — the terrain, not the roof above it
-        var ground = a.Reason != ArrowEndReason.Blocked;
+        var ground = a.Reason != ArrowEndReason.Collider;
         // Off the surface, back along the flight line: the feel spawns on the normal.
         var flight = new Vector3(a.Vx, 0, -a.Vy);
         // A zero velocity has no direction to normalize, so the flight falls back to Forward.
         flight = flight.LengthSquared() > 0 ? flight.Normalized() : Vector3.Forward;
         var off = at;
-        // A shaft that ended Blocked is drawn at flight height; one that came down sits on the
+        // A shaft that ended on a collider is drawn at flight height; one that came down sits on the
         // floor.
         off.Y = at.Y + (ground ? 0f : ArrowHeight);
         var feel = f.Fx.Tune;
@@ -468,8 +468,8 @@ public partial class NetWorldView : Node3D
         // from. Others' bursts are scaled by the "others" tune and played as distant.
         f.Fx.Impact(off, ground ? Vector3.Zero : -flight, feel.ForSurface(a.Material),
             a.Own ? 1f : feel.BurstScale("others"), true, !a.Own);
-        // Bolts, and hits with no material, leave a burst but no shaft.
-        if (_kit is null || a.Bolt || a.Material == SurfaceMaterial.None) return;
+        // Bolts leave a burst but no shaft.
+        if (_kit is null || a.Bolt) return;
         var shaft = ArrowView.Stub(_kit);
         AddChild(shaft, forceReadableName: false);
         var yaw = ViewMath.YawOf(a.Vx, a.Vy);
@@ -605,7 +605,7 @@ public partial class NetWorldView : Node3D
     private void Opened(ViewFrame f, in CombatEvent e, uint self)
     {
         // Only a parry of a blow aimed at the own player opens the flash.
-        if (e.Outcome != CombatOutcome.Parried || e.Target != self) return;
+        if (e.Outcome != CombatOutcome.Countered || e.Target != self) return;
         if (!_wolves.TryGetValue(e.Attacker, out var monster)) return;
         DuelFlash(f, monster.Root.GlobalPosition);
     }
@@ -638,7 +638,7 @@ public partial class NetWorldView : Node3D
         // The flash shows for anyone's counter. The counts and OwnBlow apply only to the own
         // player.
         f.Fx.CounterFlash(w.Root.GlobalPosition + DuelFlashHeight, own: e.Attacker == self);
-        var chop = e.Outcome == CombatOutcome.ComboCounterHitChop;
+        var chop = e.Outcome == CombatOutcome.CounterChop;
         f.Fx.Sound.Play(chop ? "counter_chop" : "counter_thrust", w.Root.GlobalPosition);
         if (e.Attacker != self) return;
         if (chop) _ownCounterChops++; else _ownCounterThrusts++;

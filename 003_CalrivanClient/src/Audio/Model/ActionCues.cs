@@ -35,7 +35,7 @@ public sealed class ActionCues
         // Any change in the count counts as a new step, including a drop to a lower value.
         var fresh = workStepsReceived != _workSteps;
         _workSteps = workStepsReceived;
-        if (quiet || !fresh || step is not { Outcome: WorkOutcome.Progressed or WorkOutcome.Completed or WorkOutcome.Failed })
+        if (quiet || !fresh || step is not { Outcome: WorkOutcome.Running or WorkOutcome.Done or WorkOutcome.Cracked })
             return ActionCue.None;
         return ownWork == 4 ? ActionCue.CookWork : ActionCue.CraftWork;
     }

@@ -100,9 +100,9 @@ public static class RuneFoodRules
     /// <summary>One socket's button, renderer-ready. <paramref name="nextTick"/> is <see cref="ClientSession.NextTick"/>.</summary>
     public static RuneButtonView Button(int socket, RuneDef def, in RuneState r, long nextTick)
     {
-        // A null def yields Rune 0, which Empty reads as the dash. The Heal effect and zero costs
+        // A null def yields Rune 0, which Empty reads as the dash. The Mend effect and zero costs
         // are only filler.
-        if (def is null) return new RuneButtonView(socket, 0, "", RuneEffect.Heal, 0, false, 0, 0);
+        if (def is null) return new RuneButtonView(socket, 0, "", RuneEffect.Mend, 0, false, 0, 0);
         // A ready time already passed reads as no wait at all, never a negative one.
         long left = Math.Max(0L, r.ReadyAt(socket) - nextTick);
         // The floor of 1 keeps a nearly finished cooldown visible and keeps Ready false until the
@@ -278,7 +278,7 @@ public sealed class RuneEventFeed
                     // Socket 255 is the talent socket, so each such cast counts once toward
                     // TalentCasts.
                     if (ev.Socket == 255) _talentCasts[ev.Caster] = TalentCasts(ev.Caster) + 1; // talent socket
-                    if (book.Of(ev.Rune) is { Effect: RuneEffect.Heal } heal)
+                    if (book.Of(ev.Rune) is { Effect: RuneEffect.Mend } heal)
                         _mendUntil[ev.Caster] = nowMs + (heal.CastTicks + heal.HealTicks) * 20L;
                     if (book.Of(ev.Rune) is { Imbues: true } imbue)
                         _imbues[ev.Caster] = (ev.Rune, nowMs + imbue.BuffTicks * 20L);
@@ -354,9 +354,9 @@ public sealed class RuneEventFeed
         "base:rune_volley" => "rune_volley",
         _ => def?.Effect switch
         {
-            RuneEffect.Buff or RuneEffect.Ward => "staff_cast",
+            RuneEffect.Imbue or RuneEffect.Ward => "staff_cast",
             RuneEffect.Strike when def.HalfWidthMm > 0 => "staff_cast",
-            RuneEffect.Strike or RuneEffect.Bolt or RuneEffect.Nova or RuneEffect.Lunge or RuneEffect.Leap => "rune_brand",
+            RuneEffect.Strike or RuneEffect.Bolt or RuneEffect.Chain => "rune_brand",
             _ => "rune_mend",
         },
     };

@@ -101,9 +101,9 @@ public sealed class CastFx
         Vector3 dir = new Vector3(fxX, 0, -fxY) / 1000f;
         // The flare or arc starts at chest height, half a metre out along the aim.
         Vector3 origin = ground + Vector3.Up * ChestM + dir * 0.5f;
-        // Only ArcBack goes on to chain; every other effect that reaches here is drawn as a flare
+        // Only Chain goes on to chain; every other effect that reaches here is drawn as a flare
         // and counted as a bolt.
-        if (def.Effect != RuneEffect.ArcBack)
+        if (def.Effect != RuneEffect.Chain)
         {
             BoltsFired++;
             f.Fx.Flare(origin, colour, RuneBolt.FlashM * 0.55f);
@@ -357,12 +357,12 @@ public sealed class CastFx
         Shapes++;
         switch (def.Effect)
         {
-            case RuneEffect.ArcBack:
-            case RuneEffect.Boltweave:
+            case RuneEffect.Chain:
+            case RuneEffect.Bolt:
                 Fire(f, p, colour, px, py, ground);
-                LastShape = def.Effect == RuneEffect.ArcBack ? "chain" : "bolt";
+                LastShape = def.Effect == RuneEffect.Chain ? "chain" : "bolt";
                 break;
-            case RuneEffect.Damage:
+            case RuneEffect.Strike:
                 // Rain: a wave and a ring of sparks where the rune was aimed.
                 if (def.AtAim)
                 {
@@ -455,10 +455,10 @@ public sealed class CastFx
     /// a healing rune glows like healing, and a taunt reads as the provocation it is.</summary>
     public static Color ColourOf(RuneDef def) => def.Effect switch
     {
-        RuneEffect.Heal or RuneEffect.ManaRestore or RuneEffect.ManaSoak or RuneEffect.HandsflameRestore => HealColour,
-        RuneEffect.Shield or RuneEffect.Ward => WardColour,
+        RuneEffect.Mend or RuneEffect.HealAlly or RuneEffect.HealCircle or RuneEffect.Lifeline => HealColour,
+        RuneEffect.Ward or RuneEffect.Bulwark or RuneEffect.Unbroken or RuneEffect.LastLight => WardColour,
         RuneEffect.Taunt => TauntColour,
-        RuneEffect.Steel or RuneEffect.Disarm => SteelColour,
+        RuneEffect.Imbue => SteelColour,
         _ => ColourOf(def.DamageType, def.Fire),
     };
 

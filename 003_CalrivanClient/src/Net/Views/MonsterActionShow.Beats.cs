@@ -18,7 +18,7 @@ public sealed partial class MonsterActionShow
 
     /// <summary>The action cell of the species' charge (its <c>charge</c> role's attack); 0 when it has none,
     /// which no wound-up action is.</summary>
-    private static byte ChargeOf(string species)
+    public static byte ChargeOf(string species)
     {
         if (SpeciesDef(species) is not { } s || !s.Roles.Contains(BossScript.Charge)) return 0;
         return MonsterAttackTable.Shipped.Of(s.AttackFor(BossScript.Charge)) is { } charge ? (byte)charge.Id : (byte)0;

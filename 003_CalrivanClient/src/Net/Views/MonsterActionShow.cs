@@ -185,8 +185,7 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
         // back to idle.
         var action = haveLatest ? GameClient.MonsterAction(in latest) : (byte)0;
 
-        if ((state is MonsterState.WindUp or MonsterState.Recover) && _rig.Actions.ContainsKey(action)
-            && state is not MonsterState.Leaving) {
+        if ((state is MonsterState.WindUp or MonsterState.Recover) && _rig.Actions.ContainsKey(action)) {
             var spec = _rig.Actions[action];
             if (state == MonsterState.WindUp) {
                 var strike = GameClient.StrikeTick(in latest);
@@ -238,9 +237,9 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
         AreasHidden = 0;
         // A preview meter keeps the bar on screen while idle.
         if (_meter is not null && _previewMeter < 0) _meter.Visible = false;
-        // A leaving monster drops its areas at once. Otherwise pending areas fade out on their own
+        // A returning monster drops its areas at once. Otherwise pending areas fade out on their own
         // end times.
-        DrawAreas(f, keepPending: state != MonsterState.Leaving);
+        DrawAreas(f, keepPending: state != MonsterState.Return);
     }
 
     /// <summary>The time from an attack's wind-up start to its strike, by the shared table -
@@ -378,7 +377,7 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
         }
         StrikeShape shape = default;
         int x0 = 0, y0 = 0, x1 = 0, y1 = 0, radius = 0;
-        if (GameClient.TryStrikeArea(in s, ref shape, ref x0, ref y0, ref x1, ref y1, ref radius, f.Client.Zone)) {
+        if (GameClient.TryStrikeArea(in s, out shape, out x0, out y0, out x1, out y1, out radius, f.Client.Zone)) {
             var area = new StrikeArea(shape, x0, y0, x1, y1, radius);
             AddArea(f, in area, s.X, s.Y, startMs, strikeMs, dryrot, attack is { Big: true });
         }
@@ -487,7 +486,7 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
         if (_windTick != _strikeTick || !f.HasOwn || f.Own is not { } own) return;
         StrikeShape shape = default;
         int x0 = 0, y0 = 0, x1 = 0, y1 = 0, radius = 0;
-        if (!GameClient.TryStrikeArea(in _wind, ref shape, ref x0, ref y0, ref x1, ref y1, ref radius, f.Client.Zone)) return;
+        if (!GameClient.TryStrikeArea(in _wind, out shape, out x0, out y0, out x1, out y1, out radius, f.Client.Zone)) return;
         var inArea = Calrivan.World.Ports.MonsterAttacks.Covers(shape, f.OwnX, f.OwnY, x0, y0, x1, y1, radius);
         // A player up to 1.5 m outside the area is still judged, and counts as evaded unless a
         // press was in time.
@@ -583,7 +582,7 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
         StrikeShape shape = default;
         int x0 = 0, y0 = 0, x1 = 0, y1 = 0, radius = 0;
         // With no strike area, the zone is a zero-radius point at the attacker with no area kind.
-        if (!GameClient.TryStrikeArea(in _wind, ref shape, ref x0, ref y0, ref x1, ref y1, ref radius, f.Client.Zone)) {
+        if (!GameClient.TryStrikeArea(in _wind, out shape, out x0, out y0, out x1, out y1, out radius, f.Client.Zone)) {
             x0 = _wind.X;
             y0 = _wind.Y;
             x1 = _wind.X;
@@ -707,11 +706,11 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
         StrikeShape shape = default;
         int x = 0, y = 0, x1 = 0, y1 = 0, radius = 0;
         // The volley circles are read without the zone.
-        if (GameClient.TryStrikeArea(in latest, ref shape, ref x, ref y, ref x1, ref y1, ref radius, (ZoneData?)null))
+        if (GameClient.TryStrikeArea(in latest, out shape, out x, out y, out x1, out y1, out radius, (ZoneData?)null))
             MoveCircle(f, _strikeMs, x, y);
         // The prior circle strikes 300 ms before the current one, matching how wind-ups date their
         // areas. MoveCircle only moves circles whose StrikeMs matches exactly.
-        if (GameClient.TryPriorCircle(in latest, ref x, ref y, ref radius))
+        if (GameClient.TryPriorCircle(in latest, out x, out y, out radius))
             MoveCircle(f, _strikeMs - 300, x, y);
     }
 
@@ -732,7 +731,7 @@ public sealed partial class MonsterActionShow(Node3D parent, WolfView view, Mons
         LiveHitArea.Target(f, in _wind, out var x, out var y);
         var charge = _action == ChargeOf(_species);
         MonsterStrikeMessage strike = default;
-        if (GameClient.TryLiveStrike(in _wind, x, y, _view.BodyRadiusMm(f.Client), ref strike, f.Client.Zone, charge))
+        if (GameClient.TryLiveStrike(in _wind, x, y, _view.BodyRadiusMm(f.Client), out strike, f.Client.Zone, charge))
             _view.LiveHit.Start(in strike, _strikeMs, Dryrot);
     }
 

@@ -1,35 +1,40 @@
 using System;
 using System.Collections.Generic;
+using Calrivan.Protocol;
 using Calrivan.World.Ports;
 
 namespace Calrivan.Client.Net.Views;
 
-/// <summary>The client's read of the npcs the loaded packs authored, and their dialogue trees: by
-/// def hash, by the place the world stands them, and each one's tree for the dialogue window.</summary>
+/// <summary>The client's read of the people the loaded packs authored and
+/// their dialogue trees: read once at boot from the same content the server
+/// runs, so a dialogue node, a quest giver's name or an NPC's spot resolves
+/// on the client while the server keeps who is spawned.</summary>
 public sealed class NpcCatalog
 {
-    /// <summary>How far from where its def stands an npc still counts as that one.</summary>
-    public const int PlacedReachMm = 3000;
-
     private readonly Dictionary<uint, NpcDef> _byHash = new();
-    private readonly List<NpcDef> _npcs = new();
     private readonly Dictionary<string, DialogueDef> _trees = new(StringComparer.Ordinal);
+    private readonly List<NpcDef> _npcs = new();
 
     public NpcCatalog(IEnumerable<NpcDef> npcs, IEnumerable<DialogueDef> trees)
     {
+        // On a duplicate hash or tree id, the last one wins.
         foreach (var n in npcs) { _byHash[n.Hash] = n; _npcs.Add(n); }
         foreach (var t in trees) _trees[t.Id] = t;
     }
 
-    /// <summary>The shipped catalog, loaded once on first use; a broken pack logs and leaves it empty.</summary>
+    /// <summary>The shipped catalog (honouring HG_PACKS), loaded once on
+    /// first use. A broken pack degrades names and dialogue, never the boot:
+    /// it logs and falls back to an empty catalog.</summary>
     public static NpcCatalog Shipped => s_shipped.Value;
 
     private static readonly Lazy<NpcCatalog> s_shipped = new(() =>
     {
         try
         {
-            var db = Calrivan.World.HgContent.Shipped;
-            return new NpcCatalog(Calrivan.World.HgContent.Npcs(db), db.All<DialogueDef>(NpcDef.Module));
+            string packs = Environment.GetEnvironmentVariable("HG_PACKS");
+            var db = string.IsNullOrEmpty(packs) ? Calrivan.World.HgContent.Shipped
+                : Calrivan.World.HgContent.Load(packs);
+            return new NpcCatalog(Calrivan.World.HgContent.Npcs(db), db.All<DialogueDef>("npcs"));
         }
         catch (Exception e) when (e is System.IO.IOException or FormatException or Obririx.Sim.Kernel.SimFormatException)
         {
@@ -38,21 +43,19 @@ public sealed class NpcCatalog
         }
     });
 
-    public bool TryGet(uint hash, out NpcDef? def) => _byHash.TryGetValue(hash, out def);
+    /// <summary>The NPC at an authored id hash, if any.</summary>
+    public bool TryGet(uint hash, out NpcDef npc) => _byHash.TryGetValue(hash, out npc);
 
-    /// <summary>The npc the packs stand nearest a millimetre point, within <see cref="PlacedReachMm"/>; null when none.</summary>
+    /// <summary>The dialogue tree an NPC speaks from; null when its tree is not authored.</summary>
+    public DialogueDef? TreeOf(NpcDef npc) => _trees.TryGetValue(npc.Dialogue, out var tree) ? tree : null;
+
+    /// <summary>The NPC authored at a millimetre spot, as the wire rounds it (one
+    /// <see cref="Quant"/> step either way); null for none.</summary>
     public NpcDef? At(int x, int y)
     {
-        NpcDef? best = null;
-        long bestSq = (long)PlacedReachMm * PlacedReachMm + 1;
+        const int step = 1000 / Quant.StepsPerMetre + 1;
         foreach (var n in _npcs)
-        {
-            long dx = n.X - x, dy = n.Y - y, sq = dx * dx + dy * dy;
-            if (sq < bestSq) { bestSq = sq; best = n; }
-        }
-        return best;
+            if (Math.Abs(n.X - x) <= step && Math.Abs(n.Y - y) <= step) return n;
+        return null;
     }
-
-    /// <summary>The npc's dialogue tree, or null when its packs hold none by that name.</summary>
-    public DialogueDef? TreeOf(NpcDef npc) => _trees.TryGetValue(npc.Dialogue, out var tree) ? tree : null;
 }

@@ -28,18 +28,18 @@ public static class SurfaceStage
     private const int LitMm = 2000;
 
     /// <summary>
-    ///     Every strip the encounter lays: tar around each bell point, and for
-    ///     each orc slot a lane toward its room's spell point, stopped 1.5 m
+    ///     Every strip the encounter lays: tar around each tar-barrel point, and for
+    ///     each orc slot a lane toward its room's brazier point, stopped 1.5 m
     ///     short of it and capped at <see cref="LaneMaxMm" />, its near part
     ///     lit and its last <see cref="LitMm" /> idle. Sorted by id.
     /// </summary>
     public static List<SurfaceStripWire> For(DungeonData d)
     {
         // Keyed by strip id, so stamps landing in one strip merge, and a later stamp overwrites an
-        // earlier one tile by tile, lanes over bell tar.
+        // earlier one tile by tile, lanes over barrel tar.
         var strips = new Dictionary<uint, SurfaceStripWire>();
         foreach (var point in d.Points)
-            if (point.Kind == DungeonPointKind.Bell)
+            if (point.Kind == DungeonPointKind.TarBarrel)
                 Stamp(strips, SurfaceType.Tar, point.X, point.Y, point.X, point.Y, 2500);
 
         var orc = ContentId.Hash("tar_sow");
@@ -49,13 +49,13 @@ public static class SurfaceStage
                 continue;
             foreach (var point in d.Points)
             {
-                if (point.Kind != DungeonPointKind.Spell || point.Room != slot.Room)
+                if (point.Kind != DungeonPointKind.Brazier || point.Room != slot.Room)
                     continue;
                 // Squared millimetre distances can pass the int range, hence long.
                 var dx = (long)point.X - slot.X;
                 var dy = (long)point.Y - slot.Y;
                 var span = (long)Math.Sqrt((double)(dx * dx + dy * dy));
-                // Only the first spell point in the slot's room is used; when it lies within 2 m,
+                // Only the first brazier point in the slot's room is used; when it lies within 2 m,
                 // the slot gets no lane.
                 if (span <= LitMm)
                     break;
@@ -67,9 +67,9 @@ public static class SurfaceStage
                 var endY = slot.Y + (int)(dy * end / span);
                 var splitX = slot.X + (int)(dx * (end - LitMm) / span);
                 var splitY = slot.Y + (int)(dy * (end - LitMm) / span);
-                Stamp(strips, SurfaceType.TarLit, slot.X, slot.Y, splitX, splitY, LaneHalfMm);
+                Stamp(strips, SurfaceType.Fire, slot.X, slot.Y, splitX, splitY, LaneHalfMm);
                 // Laid after the lit part, so tiles both touch around the split end up idle.
-                Stamp(strips, SurfaceType.TarIdle, splitX, splitY, endX, endY, LaneHalfMm);
+                Stamp(strips, SurfaceType.Tar, splitX, splitY, endX, endY, LaneHalfMm);
                 break;
             }
         }
@@ -83,7 +83,7 @@ public static class SurfaceStage
     /// <summary>
     ///     The per-body look directives beside the strips, for the first orc
     ///     slot only: a tar body half-way down its lane and a burning one 1 m
-    ///     short of the lane's end, a rot body at its room's bell point and a
+    ///     short of the lane's end, a rot body at its room's tar-barrel point and a
     ///     wet one 3.5 m behind that.
     /// </summary>
     public static List<(int x, int y, BodyLook look)> Bodies(DungeonData d)
@@ -96,7 +96,7 @@ public static class SurfaceStage
                 continue;
             foreach (var point in d.Points)
             {
-                if (point.Kind != DungeonPointKind.Spell || point.Room != slot.Room)
+                if (point.Kind != DungeonPointKind.Brazier || point.Room != slot.Room)
                     continue;
                 var dx = (long)point.X - slot.X;
                 var dy = (long)point.Y - slot.Y;
@@ -115,10 +115,10 @@ public static class SurfaceStage
 
             foreach (var point in d.Points)
             {
-                if (point.Kind != DungeonPointKind.Bell || point.Room != slot.Room)
+                if (point.Kind != DungeonPointKind.TarBarrel || point.Room != slot.Room)
                     continue;
                 bodies.Add((point.X, point.Y, BodyLook.Rot));
-                // 2.5 m, the bell tar radius, plus 1 m, toward negative x.
+                // 2.5 m, the barrel tar radius, plus 1 m, toward negative x.
                 bodies.Add((point.X - 2500 - 1000, point.Y, BodyLook.Wet));
                 break;
             }

@@ -22,7 +22,7 @@ public sealed class ThreatWatch
     /// <summary>Warnings issued over this watch's life.</summary>
     public int Fired { get; private set; }
 
-    /// <summary>How a sample threatens this client. Only a spawned monster aimed at this client counts: an attacking one is judged by its action, a walking or chasing one is coming, anything else is no threat.</summary>
+    /// <summary>How a sample threatens this client. Only a spawned monster aimed at this client counts: one winding up is judged by its action, a chasing one is coming, anything else is no threat.</summary>
     public static Threat Of(in RemoteSample s, uint self)
     {
         if (s.Kind != 2 || (s.Flags2 & 8) == 0 || s.TargetId != self)
@@ -30,8 +30,8 @@ public sealed class ThreatWatch
         // The low three bits of Flags hold the state.
         return (MonsterState)(s.Flags & 7) switch
         {
-            MonsterState.Attack => WindUp(GameClient.MonsterAction(s)),
-            MonsterState.Walk or MonsterState.Chase => Threat.Coming,
+            MonsterState.WindUp => WindUp(GameClient.MonsterAction(s)),
+            MonsterState.Chase => Threat.Coming,
             _ => Threat.None,
         };
     }

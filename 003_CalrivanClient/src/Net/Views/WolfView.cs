@@ -206,7 +206,7 @@ public sealed class WolfView
         return mark;
     }
 
-    public const MonsterState AlertState = MonsterState.Perceiving;
+    public const MonsterState AlertState = MonsterState.Alert;
     int _bodyRadiusMm;
     Aabb? _bounds;
     Label3D? _mark;
@@ -575,9 +575,9 @@ public sealed class WolfView
         {
             return;
         }
-        // Only Perceiving wakes the body with a clip and sound. Any other waking state, or a rig
+        // Only Alert wakes the body with a clip and sound. Any other waking state, or a rig
         // without a wake clip, goes straight to locomotion.
-        if (state == MonsterState.Perceiving)
+        if (state == MonsterState.Alert)
         {
             string? wake = Entry.Rig?.Wake;
             if (wake is not null && Root.HasClip(wake))
@@ -607,17 +607,17 @@ public sealed class WolfView
         }
         if (state != MonsterState.Dead)
         {
-            // Every awake state is stored as Acquire, so the card won't show again until the body
+            // Every awake state is stored as Chase, so the card won't show again until the body
             // has rested. Death leaves the stored state as it was.
-            _engagedFrom = IsAwake(state) ? MonsterState.Acquire : state;
+            _engagedFrom = IsAwake(state) ? MonsterState.Chase : state;
         }
     }
 
     /// <summary>
-    /// This leans on the enum order: every state from Acquire to Held counts, plus Perceiving.
+    /// Chasing, winding up, recovering and alert count; idle, returning and dead do not.
     /// </summary>
     static bool IsAwake(MonsterState s) =>
-        s is >= MonsterState.Acquire and <= MonsterState.Held or MonsterState.Perceiving;
+        s is MonsterState.Chase or MonsterState.WindUp or MonsterState.Recover or MonsterState.Alert;
 
     MonsterState _engagedFrom = MonsterState.Idle;
 
@@ -1029,7 +1029,7 @@ public sealed class WolfView
     /// Only slow-state travel above 0.3 counts as walking; chasing and acting states are left out.
     /// </summary>
     bool Walking(MonsterState state) =>
-        _speed > 0.3f && state is MonsterState.Idle or MonsterState.Acquire or MonsterState.Return;
+        _speed > 0.3f && state is MonsterState.Idle or MonsterState.Alert or MonsterState.Return;
 
     void Animate(ViewFrame f, in RemoteSample s)
     {
@@ -1070,7 +1070,7 @@ public sealed class WolfView
     void StartHold(long nowMs, DamageType kind, long ms)
     {
         _holdUntilMs = nowMs + ms;
-        // A real hold replaces a preview, so from here the mark also needs the Held state.
+        // A real hold replaces a preview, so from here the mark also needs the Recover state.
         _holdPreview = false;
         if (_holdMark is null)
         {
@@ -1092,9 +1092,10 @@ public sealed class WolfView
         {
             return;
         }
-        // A preview shows for its time alone; a real hold also needs the Held state. Neither shows
+        // A preview shows for its time alone; a real hold also needs the Recover state the hold
+        // puts the monster in. Neither shows
         // on a body that is down.
-        bool shown = Alive && f.NowMs < _holdUntilMs && (_holdPreview || State == MonsterState.Held);
+        bool shown = Alive && f.NowMs < _holdUntilMs && (_holdPreview || State == MonsterState.Recover);
         _holdMark.SetShown(shown);
         if (shown)
         {

@@ -6,7 +6,7 @@ namespace Calrivan.Client.World.Lift;
 /// Drives the dungeon-timber-cage visual from the decoded lift state: the cage and its suspension-bridle
 /// hang at `-drop`, and the rope is cropped to the well-mouth-to-cage distance. The ROPE node is scaled
 /// about its TOP, the one point that never moves, so it shortens as the cage descends.
-public sealed class WellLiftView : Node
+public sealed partial class WellLiftView : Node
 {
     private static readonly StringName CageNode = "dungeon_timber_cage", BridleNode = "cage_rope", RopeNode = "lift_rope";
 

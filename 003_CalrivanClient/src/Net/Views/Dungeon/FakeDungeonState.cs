@@ -59,15 +59,15 @@ public sealed partial class FakeDungeonState : IDungeonStateSource
         for (var i = 0; i < _doors.Length; i++)
         {
             var door = _data.Doors[_doorIndex[i]];
-            // Geo doors start fully rooted at 1000 unless the scene is lit.
-            var extent = door.Rule == DoorRule.Geo ? (lit ? 0 : 1000) : 0;
+            // Roots doors start fully rooted at 1000 unless the scene is lit.
+            var extent = door.Rule == DoorRule.Roots ? (lit ? 0 : 1000) : 0;
             // "rootsN" seeds N thirds: roots1 333, roots2 666, roots3 1000.
-            if (door.Rule == DoorRule.Geo && scene.StartsWith("roots", StringComparison.Ordinal) && scene.Length == 6)
+            if (door.Rule == DoorRule.Roots && scene.StartsWith("roots", StringComparison.Ordinal) && scene.Length == 6)
                 extent = (scene[5] - '0') * 1000 / 3;
             _doors[i] = new DungeonDoorState(door.Id, Opens(door, extent), extent, !LinksLit(door), opened, false);
         }
 
-        // Point doors take the new point flags; geo doors are read back from their root clocks.
+        // Vents doors take the new point flags; roots doors are read back from their root clocks.
         Rebase(NowMs);
         // Root scenes hold still at the moment they were seeded.
         if (scene.StartsWith("roots", StringComparison.Ordinal))
@@ -119,11 +119,11 @@ public sealed partial class FakeDungeonState : IDungeonStateSource
     }
 
     /// <summary>
-    /// Non-geo doors count as linked, and so does a geo door with no links.
+    /// Non-roots doors count as linked, and so does a roots door with no links.
     /// </summary>
     bool LinksLit(DungeonDoor d)
     {
-        if (d.Rule != DoorRule.Geo)
+        if (d.Rule != DoorRule.Roots)
             return true;
         foreach (var link in d.Links)
             if (!On(link))
@@ -132,12 +132,12 @@ public sealed partial class FakeDungeonState : IDungeonStateSource
     }
 
     /// <summary>
-    /// AllExtinct doors are always open here; any rule but these two stays shut.
+    /// Open doors are always open here; any rule but these two stays shut.
     /// </summary>
     static bool Opens(DungeonDoor d, int extent) => d.Rule switch
     {
-        DoorRule.AllExtinct => true,
-        DoorRule.Geo => extent == 0,
+        DoorRule.Open => true,
+        DoorRule.Roots => extent == 0,
         _ => false,
     };
 
@@ -147,7 +147,7 @@ public sealed partial class FakeDungeonState : IDungeonStateSource
         version++;
     }
 
-    /// Point and geo doors follow their links; growing doors keep their clocks.
+    /// Vents and roots doors follow their links; growing doors keep their clocks.
     void Rebase(long nowMs)
     {
         var opened = nowMs / 20;
@@ -156,14 +156,14 @@ public sealed partial class FakeDungeonState : IDungeonStateSource
             var door = _data.Doors[_doorIndex[i]];
             switch (door.Rule)
             {
-                case DoorRule.Point:
-                    // A point door with no links is open.
+                case DoorRule.Vents:
+                    // A vents door with no links is open.
                     var open = true;
                     foreach (var link in door.Links)
                         open &= On(link);
                     _doors[i] = _doors[i] with { Open = open };
                     break;
-                case DoorRule.Geo:
+                case DoorRule.Roots:
                     // The extent comes from the door's own clock at nowMs; the door opens only at
                     // zero.
                     var extent = _doors[i].RootAt(nowMs);
