@@ -146,7 +146,11 @@ public static partial class EncounterFile
         }
         // Openings follow every spawn, so no slot is opened before all of its groups are queued.
         foreach (var name in open)
-            commands.Add(new SetEncounterSlotCommand(ContentId.Hash(name), EncounterSlotState.Unfought));
+            commands.Add(new SetEncounterSlotCommand(ContentId.Hash(name), EncounterSlotState.Live));
         return commands;
     }
+
+    /// <summary>The kind of the layout's slot with this id; null with no layout or no such slot.</summary>
+    static EncounterSlotKind? KindOf(DungeonData? layout, uint slot)
+        => layout?.SlotIndex(slot) is >= 0 and var i ? layout.Slots[i].Kind : null;
 }

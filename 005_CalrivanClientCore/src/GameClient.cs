@@ -1,6 +1,7 @@
 using Obririx.Net;
 using Obririx.Net.Action;
 using Calrivan.Protocol;
+using Calrivan.World;
 using Calrivan.World.Ports;
 using Calrivan.World.Village;
 
@@ -163,7 +164,7 @@ public sealed partial class GameClient
         int fx = control.Vx, fy = control.Vy;
         // With no stick input the facing octant stands in, so the tracker always gets a nonzero
         // direction.
-        if ((fx | fy) == 0) IntGeometry.OctantVector(_now.Facing, ref fx, ref fy);
+        if ((fx | fy) == 0) IntGeometry.OctantVector(_now.Facing, out fx, out fy);
         // A bolt shape reaches its bolt length plus a 150 mm margin beyond the aim reach, so a pad
         // just past the tip can still lock.
         int reach = aim.ReachMm + (aim.Move.BoltMm > 0 ? aim.Move.BoltMm + 150 : 0);
@@ -186,6 +187,45 @@ public sealed partial class GameClient
             if (a == -1 || a > best || (a == best && p.Index >= _padLit.Value.Index)) continue;
             best = a; _padLit = p;
         }
+    }
+
+    /// <summary>
+    /// The shape the own body aims now: a drawn bow's arrow, or a held charge (staff, axe overhead,
+    /// sword heavy) as a dash at its level; otherwise nothing, or with <paramref name="forced"/> the
+    /// swing the next press would throw. Nothing before the first prediction or while down.
+    /// </summary>
+    public AimShape AimShapeNow(bool forced = false)
+    {
+        if (!_havePred || _act.Down) return AimShape.None;
+        if (_act.Weapon == Weapon.Bow)
+            return _act.Drawing || forced ? AimShape.Shot(AimTuning, DrawTicksNow, TrueWindowNow) : AimShape.None;
+        bool staff = StaffCharge.Charging(in _act);
+        if ((staff || AxeOverhead.Holding(in _act)) && _act.Moveset.Charged is { Length: > 0 } charged)
+        {
+            int level = staff ? ChargeLevelNow : HeavyLevelNow;
+            return new(AimShapeKind.Dash, charged[Math.Clamp(level - 1, 0, charged.Length - 1)], level);
+        }
+        if (SwordHeavy.Holding(in _act)) return new(AimShapeKind.Dash, SwordHeavy.Lane, HeavyLevelNow);
+        return forced ? NextShape(NextTick) : AimShape.None;
+    }
+
+    /// <summary>The swing an attack press at <paramref name="tick"/> would throw: the moveset's next
+    /// combo move, or the plain sword's arc without a moveset.</summary>
+    private AimShape NextShape(long tick) => _act.Moveset is { } set
+        ? AimShape.Of(in set.Moves[PlayerActions.NextHit(in _act, tick)], 0)
+        : AimShape.Sword;
+
+    /// <summary>Where the next swing faces: the cursor's aim while it holds one, kept as the last
+    /// nonzero, or with a pad and no cursor the lit pad target, which then counts as targeted.</summary>
+    private void AimSwing(in ControlFrame control)
+    {
+        PickPadTarget(in control);
+        int x = control.AimX, y = control.AimY;
+        bool targeted = (x | y) == 0 && _padLit is not null;
+        if (targeted) TargetAim(out x, out y);
+        if ((x | y) == 0) return;
+        ClampAim(x, y, out _swingAimX, out _swingAimY);
+        _swingTargeted = targeted;
     }
 
     /// <summary>
@@ -376,8 +416,8 @@ public sealed partial class GameClient
         // before giving up.
         if (!matchedOwn && end.Bolt)
             (key, ownAttack, impactMs) = UnseenBolt(in end, x, y, endMs);
-        // A Shot end still closes the track above, but it never queues an impact.
-        if (end.Reason == ArrowEndReason.Shot) return;
+        // A Monster end still closes the track above, but it never queues an impact.
+        if (end.Reason == ArrowEndReason.Monster) return;
         // When the queue is full the first-queued entry goes. That is the oldest by arrival, not
         // necessarily the earliest due.
         if (_impactCount == MaxImpacts) DropImpact(0);
@@ -517,7 +557,7 @@ public sealed partial class GameClient
                 // A bow shot keeps the default radius; a bolt takes the shape of
                 // the attack that fired it.
                 _arrows[i].RadiusMm = 60;
-                if (_arrows[i].Attack != AttackId.BowShot)
+                if (_arrows[i].Attack != AttackId.PlayerArrow)
                     BoltShape(_arrows[i].Attack, out _arrows[i].RadiusMm,
                         out _arrows[i].Pierce);
             }
@@ -571,7 +611,7 @@ public sealed partial class GameClient
             ViewMs = viewMs, X = x + ox, Y = y + oy, Vx = vx, Vy = vy,
             StopX = stopX, StopY = stopY,
             Pierce = pierce,
-            Attack = AttackId.BowShot, RadiusMm = 60, // the committed shot's wire shape
+            Attack = AttackId.PlayerArrow, RadiusMm = 60, // the committed shot's wire shape
         });
     }
 
@@ -591,6 +631,55 @@ public sealed partial class GameClient
     }
 
     /// <summary>
+    /// The own staff bolt, read off the PRE-step state: an attack press the body could act on whose
+    /// combo move is a bolt is held through the move's wind-up, then launched as an own release from
+    /// where the body stood, along the press's aim. A dodge during the wind-up drops it.
+    /// </summary>
+    private void PredictBolt(in ActionState pre, byte facing, in InputEntry e, long tick)
+    {
+        if (e.Has(InputEntry.FlagDodge)) _bolt.Rolled = true;
+        if (e.Has(InputEntry.FlagAttack) && pre.Moveset is { } set && PlayerActions.CanAttack(in pre, tick)
+            && set.Moves[PlayerActions.NextHit(in pre, tick)] is { BoltMm: > 0 } next)
+            _bolt = new PendingBolt
+            {
+                Set = set, Hit = (byte)PlayerActions.NextHit(in pre, tick), PressTick = tick,
+                DueTick = tick + next.WindUpTicks, ViewMs = e.AttackViewMs + next.WindUpTicks * 20L,
+                Aim = CastAim.Toward(e.AttackAimX, e.AttackAimY),
+            };
+        if (_bolt.Set is null || tick < _bolt.DueTick) return;
+        var move = _bolt.Set.Moves[_bolt.Hit];
+        if (!_bolt.Rolled)
+        {
+            _bolt.Aim.Direction(facing, out int fx, out int fy);
+            IntGeometry.ScaleTo(fx, fy, BoltFlight.MmPerTick(move.BoltSpeedMps), out int vx, out int vy);
+            ArrowPath.Stop(_zone.Collision, _prevX, _prevY, vx, vy, move.ReachMm, out int stopX, out int stopY, out _);
+            AddOwnRelease(new OwnRelease
+            {
+                ViewMs = _bolt.ViewMs, X = _prevX, Y = _prevY, Vx = vx, Vy = vy, StopX = stopX, StopY = stopY,
+                Pierce = move.FirstOnly ? 0 : BoltFlight.PierceAll, LeftMm = move.ReachMm,
+                Attack = AttackCodes.Shipped.Of(move.Attack), RadiusMm = move.BoltMm,
+            });
+            BoltsLaunched++;
+        }
+        _bolt = default;
+    }
+
+    /// <summary>The width and pierce a bolt of <paramref name="attack"/> flies with, from the shipped
+    /// rune or moveset move that carries the attack: a first-only bolt pierces nothing, any other
+    /// every body. An attack no shipped def carries keeps the arrow's 60 mm and no pierce.</summary>
+    private static void BoltShape(AttackId attack, out int radiusMm, out int pierce)
+    {
+        (radiusMm, pierce) = (60, 0);
+        var id = AttackCodes.Shipped.IdOf(attack);
+        if (id is null) return;
+        foreach (var rune in HgContent.Shipped.All<RuneDef>("runes"))
+            if (rune.Id == id) { radiusMm = rune.BoltMm; return; }
+        foreach (var family in HgContent.Shipped.All<WeaponFamilyDef>("stats"))
+            foreach (var m in family.Moveset is { } set ? [.. set.Moves, .. set.Charged] : Array.Empty<MovesetMove>())
+                if (m.Attack == id) { (radiusMm, pierce) = (m.BoltMm, m.FirstOnly ? 0 : BoltFlight.PierceAll); return; }
+    }
+
+    /// <summary>
     /// Own keys always have bit 16 set and repeat every 65536 releases.
     /// </summary>
     private static uint OwnKey(uint n) => 0x10000u | (n & 0xFFFFu);
@@ -600,11 +689,11 @@ public sealed partial class GameClient
     /// The paired release sets the own delay and lends its stop and pierce.</summary>
     private uint MatchRelease(in ArrowState s, long atBowMs, ref ArrowTrack track)
     {
-        bool bolt = (AttackId)s.Attack != AttackId.BowShot;
+        bool bolt = (AttackId)s.Attack != AttackId.PlayerArrow;
         for (int i = 0; i < _releaseCount; i++)
         {
             ref var m = ref _releases[i];
-            if (m.Matched || (m.Attack != AttackId.BowShot) != bolt) continue;
+            if (m.Matched || (m.Attack != AttackId.PlayerArrow) != bolt) continue;
             // Marked matched before the direction check, so a same-kind release pointing another
             // way is consumed and never paired later.
             m.Matched = true;
@@ -670,7 +759,7 @@ public sealed partial class GameClient
             ref var o = ref _releases[i];
             if (o.Matched) continue;
             long back = atMs - o.ViewMs -
-                (o.Attack == AttackId.BowShot ? _ownArrowDelayMs : _ownBoltDelayMs);
+                (o.Attack == AttackId.PlayerArrow ? _ownArrowDelayMs : _ownBoltDelayMs);
             if (back < 0) continue; // not fired yet, by their delayed clock
             int bx = (int)(o.Vx * back / 20);
             int by = (int)(o.Vy * back / 20);

@@ -28,9 +28,9 @@ public static class LiveHitShapes
     {
         LiveArea area = StrikeWindow.At(in s, k);
         var shape = area.Area;
-        if (shape.Shape == StrikeShape.FrontalCone || shape.Shape == StrikeShape.Swing)
+        if (shape.Shape == StrikeShape.Cone || shape.Shape == StrikeShape.WideCone)
         {
-            int degrees = shape.Shape == StrikeShape.FrontalCone ? ConeDegrees : WideConeDegrees;
+            int degrees = shape.Shape == StrikeShape.Cone ? ConeDegrees : WideConeDegrees;
             if (area.From == area.To) return new LiveShape(LiveShapeKind.Cone, shape.X0, shape.Y0, shape.X1, shape.Y1, 0, degrees);
             // The bisector of the two headings, at the area's reach
             int span = area.To - area.From & (HeadingSteps - 1);
@@ -38,8 +38,8 @@ public static class LiveHitShapes
             long reach = IntGeometry.ISqrt((long)(shape.X1 - shape.X0) * (shape.X1 - shape.X0)
                                          + (long)(shape.Y1 - shape.Y0) * (shape.Y1 - shape.Y0));
             int x0 = 0, y0 = 0, x1 = 0, y1 = 0;
-            Lunge.Direction(area.From, ref x0, ref y0);
-            Lunge.Direction(area.To, ref x1, ref y1);
+            Lunge.Direction(area.From, out x0, out y0);
+            Lunge.Direction(area.To, out x1, out y1);
             // The sum of the two heading directions points along their bisector.
             long ddx = x0 + x1, ddy = y0 + y1;
             long dLen = IntGeometry.ISqrt(ddx * ddx + ddy * ddy);

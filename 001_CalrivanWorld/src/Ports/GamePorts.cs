@@ -50,7 +50,8 @@ public enum ArrowEndReason : byte
     Range = 0,
     Monster = 1,
     Collider = 2,
-    Border = 3
+    Border = 3,
+    Fizzle = 4
 }
 
 public enum AttackId : byte
@@ -59,7 +60,10 @@ public enum AttackId : byte
     PlayerSwing1 = 2,
     PlayerSwing2 = 3,
     PlayerFinisher = 4,
-    PlayerArrow = 5
+    PlayerArrow = 5,
+    StunRecover = 8,
+    StunFlinch = 9,
+    StunKnocked = 10
 }
 
 public static class BankLimits
@@ -440,7 +444,8 @@ public enum FishOutcome : byte
     Reel = 3,
     Snap = 4,
     Catch = 5,
-    Stop = 6
+    Stop = 6,
+    Caught = 7
 }
 
 public enum FishPhase : byte

@@ -5,7 +5,6 @@ using Godot;
 using Calrivan.Client.Localization.Contracts;
 using Calrivan.Client.Shell.Contracts;
 using Calrivan.Client.UiShell.Contracts;
-using Calrivan.Client.UiShell.Docks;
 using Calrivan.Client.UiShell.Menus;
 using Calrivan.Client.UiShell.Windows;
 using Calrivan.World.Ports;
@@ -105,7 +104,7 @@ public sealed class LeavePart : PromptHudPart
         var limit = (long)LeavePart.PortalReachMm * LeavePart.PortalReachMm + 1;
         foreach (var point in zone.File.Dungeon.Points)
         {
-            if (point.Kind != DungeonPointKind.Portal)
+            if (point.Kind != DungeonPointKind.Exit)
                 continue;
             // Widened to long before subtracting, so neither the difference nor its square
             // overflows int.

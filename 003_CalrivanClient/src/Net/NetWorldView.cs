@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using Godot;
 using Calrivan.Client.Game;
 using Calrivan.Client.Hud.Model;
-using Calrivan.Client.Hud.Runtime;
 using Calrivan.Client.Localization.Contracts;
 using Calrivan.Client.Net.Views;
 using Calrivan.Client.Net.Views.Dungeon;
 using Calrivan.Client.Settings.Contracts;
 using Calrivan.Client.UiShell.Windows;
-using Calrivan.Client.UiShell.Windows.Inventory.Runes.Rendering;
 using Calrivan.ClientCore;
 using Calrivan.Protocol;
 using Calrivan.World.Ports;
@@ -82,7 +80,7 @@ public partial class NetWorldView : Node3D
     private int _fireHintFrame;
     private bool _fireNear;
     private HazardView? _hazards;
-    private FrameCost? _frameCost;
+    private FrameCost _frameCost;
     public const float HitFromS = 1.2f;
     private bool? _kickOverride;
     private HitstopProfile? _hitstopOverride;
@@ -254,7 +252,7 @@ public partial class NetWorldView : Node3D
         int fwdX = 0, fwdY = 0;
         // Outside preview this reads the own heading at zero intent; in preview, the aimed heading
         // at nominal intent.
-        client.AimDirectionNow(f.OwnAimX, f.OwnAimY, !preview, ref fwdX, ref fwdY);
+        client.AimDirectionNow(f.OwnAimX, f.OwnAimY, !preview, out fwdX, out fwdY);
         var facing = new Vector3(fwdX, 0, -fwdY).Normalized();
         _aim.Show(f, shape, preview, OwnPosition ?? Vector3.Zero, facing, feel.AimOpacity * (preview ? _previewFade : 1f), look);
 
@@ -456,22 +454,22 @@ public partial class NetWorldView : Node3D
         _impactsBy[(int)a.Material]++;
         var at = WorldSpace.ToScene(a.X, a.Y);
         at.Y = f.Height(at.X, at.Z); // the floor under the hit — the terrain, not the roof above it
-        var ground = a.Reason != ArrowEndReason.Blocked;
+        var ground = a.Reason != ArrowEndReason.Collider;
         // Off the surface, back along the flight line: the feel spawns on the normal.
         var flight = new Vector3(a.Vx, 0, -a.Vy);
         // A zero velocity has no direction to normalize, so the flight falls back to Forward.
         flight = flight.LengthSquared() > 0 ? flight.Normalized() : Vector3.Forward;
         var off = at;
-        // A shaft that ended Blocked is drawn at flight height; one that came down sits on the
+        // A shaft that ended on a collider is drawn at flight height; one that came down sits on the
         // floor.
         off.Y = at.Y + (ground ? 0f : ArrowHeight);
         var feel = f.Fx.Tune;
         // A floor hit bursts with no normal; a blocked one bursts back toward where the arrow came
         // from. Others' bursts are scaled by the "others" tune and played as distant.
         f.Fx.Impact(off, ground ? Vector3.Zero : -flight, feel.ForSurface(a.Material),
-            a.Own ? 1f : feel.BurstScale("others"), play: true, distant: !a.Own);
-        // Bolts, and hits with no material, leave a burst but no shaft.
-        if (_kit is null || a.Bolt || a.Material == SurfaceMaterial.None) return;
+            a.Own ? 1f : feel.BurstScale("others"), true, !a.Own);
+        // Bolts leave a burst but no shaft.
+        if (_kit is null || a.Bolt) return;
         var shaft = ArrowView.Stub(_kit);
         AddChild(shaft, forceReadableName: false);
         var yaw = ViewMath.YawOf(a.Vx, a.Vy);
@@ -569,9 +567,9 @@ public partial class NetWorldView : Node3D
         // impact only once.
         if (bolt.Ended) return;
         bolt.Ended = true;
-        f.Fx.EndBolt(bolt.Fx, stopped: true, splash: bolt.SplashM, settle: 0.45f);
+        f.Fx.EndBolt(bolt.Fx, true, bolt.SplashM, 0.45f);
         if (bolt.Loop != 0) f.Fx.Sound.StopLoop(bolt.Loop);
-        f.Fx.Sound.Play("bolt_impact", bolt.At, tag: null, distant: !bolt.Own);
+        f.Fx.Sound.Play("bolt_impact", bolt.At, null, !bolt.Own);
     }
 
     /// <summary>
@@ -607,7 +605,7 @@ public partial class NetWorldView : Node3D
     private void Opened(ViewFrame f, in CombatEvent e, uint self)
     {
         // Only a parry of a blow aimed at the own player opens the flash.
-        if (e.Outcome != CombatOutcome.Parried || e.Target != self) return;
+        if (e.Outcome != CombatOutcome.Countered || e.Target != self) return;
         if (!_wolves.TryGetValue(e.Attacker, out var monster)) return;
         DuelFlash(f, monster.Root.GlobalPosition);
     }
@@ -640,7 +638,7 @@ public partial class NetWorldView : Node3D
         // The flash shows for anyone's counter. The counts and OwnBlow apply only to the own
         // player.
         f.Fx.CounterFlash(w.Root.GlobalPosition + DuelFlashHeight, own: e.Attacker == self);
-        var chop = e.Outcome == CombatOutcome.ComboCounterHitChop;
+        var chop = e.Outcome == CombatOutcome.CounterChop;
         f.Fx.Sound.Play(chop ? "counter_chop" : "counter_thrust", w.Root.GlobalPosition);
         if (e.Attacker != self) return;
         if (chop) _ownCounterChops++; else _ownCounterThrusts++;

@@ -5,9 +5,9 @@ namespace Calrivan.Client.Net;
 /// <summary>
 /// None is first and so 0, the value a default LoginGate holds.
 /// </summary>
-public enum LoginGate { None, Probing, Look, Invite, Login }
+public enum LoginGate { None, Probing, Look, Invite, Login, Unreachable }
 
-public enum NetSessionState { Offline, Connecting, Handshaking, InWorld, Disconnected }
+public enum NetSessionState { Offline, Connecting, Handshaking, InWorld, Disconnected, Idle = Offline }
 
 public enum NetSimPhase { None, BeforeClientUpdate, AfterClientUpdate }
 

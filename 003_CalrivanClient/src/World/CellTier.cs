@@ -2,11 +2,6 @@ using System;
 using Godot;
 using Calrivan.Client.UiShell.Contracts;
 using Calrivan.Client.UiShell.Menus;
-using Calrivan.Client.WorldRendering.Cohorts;
-using Calrivan.Client.WorldRendering.Environment;
-using Calrivan.Client.WorldRendering.Environment.Model;
-using Calrivan.Client.WorldRendering.Reconcile;
-using Calrivan.Client.WorldRendering.Reconcile.Model;
 
 namespace Calrivan.Client.World;
 
@@ -20,4 +15,4 @@ public enum CellTier { Near, Mid, Far }
 /// Solid is 0 and Void is 7, and these numbers are the draw order, so a new role goes where it
 /// should draw.
 /// </summary>
-public enum MeshRole { Solid, Foliage, Glow, GlowCore, DryrotGlow, Flame, Flow, Void }
+public enum MeshRole { Solid, Foliage, Glow, GlowCore, DryrotGlow, Flame, Flow, Void, EyesWhite, Mat, Paint }

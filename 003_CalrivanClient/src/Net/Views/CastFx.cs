@@ -101,9 +101,9 @@ public sealed class CastFx
         Vector3 dir = new Vector3(fxX, 0, -fxY) / 1000f;
         // The flare or arc starts at chest height, half a metre out along the aim.
         Vector3 origin = ground + Vector3.Up * ChestM + dir * 0.5f;
-        // Only ArcBack goes on to chain; every other effect that reaches here is drawn as a flare
+        // Only Chain goes on to chain; every other effect that reaches here is drawn as a flare
         // and counted as a bolt.
-        if (def.Effect != RuneEffect.ArcBack)
+        if (def.Effect != RuneEffect.Chain)
         {
             BoltsFired++;
             f.Fx.Flare(origin, colour, RuneBolt.FlashM * 0.55f);
@@ -163,8 +163,8 @@ public sealed class CastFx
         _struck.Add(struck);
         WolfView next = NextHop(f, imbue, struck);
         if (next == null) return;
-        Color colour = ColourOf(DamageType.Storm, burns: false);
-        f.Fx.Spark(Chest(struck), colour, 8, lit: false);
+        Color colour = ColourOf(DamageType.Lightning, burns: false);
+        f.Fx.Spark(Chest(struck), colour, 8, false);
         ArcsDrawn++;
         MeshInstance3D node = _arcNodes.Take() ?? NewArcNode();
         _arcs.Add(new Arc { Node = node, Points = new[] { Chest(next), Chest(struck) }, Colour = colour, Life = ArcSeconds, Seed = seed });
@@ -188,13 +188,13 @@ public sealed class CastFx
         for (WolfView hit = first; hit != null && _struck.Count <= def.ChainJumps && _struck.Count < MaxHops; )
         {
             _struck.Add(hit);
-            f.Fx.Spark(Chest(hit), colour, 10, lit: false);
+            f.Fx.Spark(Chest(hit), colour, 10, false);
             // NextHop skips everything in _struck, so the chain never returns to a wolf it has
             // already passed through.
             hit = _struck.Count <= def.ChainJumps ? NextHop(f, def, hit) : null;
             if (hit != null) points.Add(Chest(hit));
         }
-        if (first == null) f.Fx.Spark(to, colour, 8, lit: false); // a cast that hit nothing still lands on something
+        if (first == null) f.Fx.Spark(to, colour, 8, false); // a cast that hit nothing still lands on something
         ArcsDrawn++;
         MeshInstance3D node = _arcNodes.Take() ?? NewArcNode();
         _arcs.Add(new Arc { Node = node, Points = points.ToArray(), Colour = colour, Life = ArcSeconds, Seed = seed });
@@ -357,12 +357,12 @@ public sealed class CastFx
         Shapes++;
         switch (def.Effect)
         {
-            case RuneEffect.ArcBack:
-            case RuneEffect.Boltweave:
+            case RuneEffect.Chain:
+            case RuneEffect.Bolt:
                 Fire(f, p, colour, px, py, ground);
-                LastShape = def.Effect == RuneEffect.ArcBack ? "chain" : "bolt";
+                LastShape = def.Effect == RuneEffect.Chain ? "chain" : "bolt";
                 break;
-            case RuneEffect.Damage:
+            case RuneEffect.Strike:
                 // Rain: a wave and a ring of sparks where the rune was aimed.
                 if (def.AtAim)
                 {
@@ -455,10 +455,10 @@ public sealed class CastFx
     /// a healing rune glows like healing, and a taunt reads as the provocation it is.</summary>
     public static Color ColourOf(RuneDef def) => def.Effect switch
     {
-        RuneEffect.Heal or RuneEffect.ManaRestore or RuneEffect.ManaSoak or RuneEffect.HandsflameRestore => HealColour,
-        RuneEffect.Shield or RuneEffect.Ward => WardColour,
+        RuneEffect.Mend or RuneEffect.HealAlly or RuneEffect.HealCircle or RuneEffect.Lifeline => HealColour,
+        RuneEffect.Ward or RuneEffect.Bulwark or RuneEffect.Unbroken or RuneEffect.LastLight => WardColour,
         RuneEffect.Taunt => TauntColour,
-        RuneEffect.Steel or RuneEffect.Disarm => SteelColour,
+        RuneEffect.Imbue => SteelColour,
         _ => ColourOf(def.DamageType, def.Fire),
     };
 
@@ -467,7 +467,7 @@ public sealed class CastFx
     {
         DamageType.Fire => FireColour,
         DamageType.Frost => FrostColour,
-        DamageType.Storm => StormColour,
+        DamageType.Lightning => StormColour,
         DamageType.Rot => RotColour,
         _ => burns ? FireColour : PhysicalColour,
     };

@@ -101,13 +101,13 @@ public partial class SpellFxPreview : Node3D
         _glow.Visible = false;
 
         ActorKit kit = ActorKit.Load();
-        CharacterLook look = CharacterLook.Of(Appearance.Default());
+        CharacterLook look = CharacterLook.Of(Appearance.Default(0));
 
         // _actor is set before Setup, so a failed Setup leaves _staff null and _Process stays
         // idle.
         _actor = new CharacterActor { Name = "Caster" };
         AddChild(_actor);
-        if (!_actor.Setup(kit, "human_" + look.Build, look.Slots, Colors.White))
+        if (!_actor.Setup(kit, "human_" + look.Build, look.Slots, Colors.White, 0f))
             return false;
 
         // The gather clip joins the tree beside idle and run.

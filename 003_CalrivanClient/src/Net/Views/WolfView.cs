@@ -73,10 +73,7 @@ public sealed class WolfView
                 rig.Idle,
                 rig.Move,
                 windClips,
-                locoRootMotion: null,
-                run: rig.Run,
-                dormant: null,
-                death: null
+                run: rig.Run
             );
             _show = new MonsterActionShow(parent, this, rig, entry.Species);
             if (rig.Boss is not null)
@@ -92,10 +89,7 @@ public sealed class WolfView
                 "idle",
                 "prowl",
                 System.Array.Empty<string>(),
-                locoRootMotion: null,
-                run: "gallop",
-                dormant: null,
-                death: null
+                run: "gallop"
             );
         }
         _body = new MonsterBody(
@@ -212,7 +206,7 @@ public sealed class WolfView
         return mark;
     }
 
-    public const MonsterState AlertState = MonsterState.Perceiving;
+    public const MonsterState AlertState = MonsterState.Alert;
     int _bodyRadiusMm;
     Aabb? _bounds;
     Label3D? _mark;
@@ -471,7 +465,7 @@ public sealed class WolfView
         // is down.
         bool wantAlert = Alive && (IsAlert(state) || (hasLatest && IsAlert((MonsterState)((byte)latest.Flags & 0x07))) || f.NowMs < _previewAlertUntilMs);
         Alert(f, wantAlert);
-        _body.Turn(yaw, absorbed: wantAlert, f.Dt);
+        _body.Turn(yaw, wantAlert, f.Dt);
         Animate(f, in s);
         _flinch.Step(Root, f.Fx.Tune, f.Dt, f.AnimDtOf(HeldBody.Monster, Id));
     }
@@ -581,9 +575,9 @@ public sealed class WolfView
         {
             return;
         }
-        // Only Perceiving wakes the body with a clip and sound. Any other waking state, or a rig
+        // Only Alert wakes the body with a clip and sound. Any other waking state, or a rig
         // without a wake clip, goes straight to locomotion.
-        if (state == MonsterState.Perceiving)
+        if (state == MonsterState.Alert)
         {
             string? wake = Entry.Rig?.Wake;
             if (wake is not null && Root.HasClip(wake))
@@ -607,23 +601,23 @@ public sealed class WolfView
             return;
         }
         // The card shows only on going from Idle or Returning to awake.
-        if (IsAwake(state) && _engagedFrom is MonsterState.Idle or MonsterState.Returning)
+        if (IsAwake(state) && _engagedFrom is MonsterState.Idle or MonsterState.Return)
         {
             _card.Show(f.Text(id));
         }
         if (state != MonsterState.Dead)
         {
-            // Every awake state is stored as Acquire, so the card won't show again until the body
+            // Every awake state is stored as Chase, so the card won't show again until the body
             // has rested. Death leaves the stored state as it was.
-            _engagedFrom = IsAwake(state) ? MonsterState.Acquire : state;
+            _engagedFrom = IsAwake(state) ? MonsterState.Chase : state;
         }
     }
 
     /// <summary>
-    /// This leans on the enum order: every state from Acquire to Held counts, plus Perceiving.
+    /// Chasing, winding up, recovering and alert count; idle, returning and dead do not.
     /// </summary>
     static bool IsAwake(MonsterState s) =>
-        s is >= MonsterState.Acquire and <= MonsterState.Held or MonsterState.Perceiving;
+        s is MonsterState.Chase or MonsterState.WindUp or MonsterState.Recover or MonsterState.Alert;
 
     MonsterState _engagedFrom = MonsterState.Idle;
 
@@ -1035,7 +1029,7 @@ public sealed class WolfView
     /// Only slow-state travel above 0.3 counts as walking; chasing and acting states are left out.
     /// </summary>
     bool Walking(MonsterState state) =>
-        _speed > 0.3f && state is MonsterState.Idle or MonsterState.Acquire or MonsterState.Returning;
+        _speed > 0.3f && state is MonsterState.Idle or MonsterState.Alert or MonsterState.Return;
 
     void Animate(ViewFrame f, in RemoteSample s)
     {
@@ -1076,7 +1070,7 @@ public sealed class WolfView
     void StartHold(long nowMs, DamageType kind, long ms)
     {
         _holdUntilMs = nowMs + ms;
-        // A real hold replaces a preview, so from here the mark also needs the Held state.
+        // A real hold replaces a preview, so from here the mark also needs the Recover state.
         _holdPreview = false;
         if (_holdMark is null)
         {
@@ -1098,9 +1092,10 @@ public sealed class WolfView
         {
             return;
         }
-        // A preview shows for its time alone; a real hold also needs the Held state. Neither shows
+        // A preview shows for its time alone; a real hold also needs the Recover state the hold
+        // puts the monster in. Neither shows
         // on a body that is down.
-        bool shown = Alive && f.NowMs < _holdUntilMs && (_holdPreview || State == MonsterState.Held);
+        bool shown = Alive && f.NowMs < _holdUntilMs && (_holdPreview || State == MonsterState.Recover);
         _holdMark.SetShown(shown);
         if (shown)
         {
