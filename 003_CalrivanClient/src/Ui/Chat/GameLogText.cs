@@ -124,7 +124,7 @@ public sealed class GameLogText
             (DamageAffinity)e.Detail switch
             {
                 DamageAffinity.Weak => _text.Get("ui.log.weak"),
-                DamageAffinity.Resist => _text.Get("ui.log.resists"),
+                DamageAffinity.Resists => _text.Get("ui.log.resists"),
                 _ => "",
             },
         }.Where(n => n.Length > 0));
@@ -139,7 +139,7 @@ public sealed class GameLogText
         CombatOutcome.Guarded => "ui.log.guarded",
         CombatOutcome.GuardBroken => "ui.log.guard_broken",
         CombatOutcome.Dodged => "ui.log.dodged",
-        CombatOutcome.PerfectGuarded => "ui.log.perfect_guard",
+        CombatOutcome.PerfectGuard => "ui.log.perfect_guard",
         CombatOutcome.Evaded => "ui.log.evaded",
         CombatOutcome.Warded => "ui.log.warded",
         CombatOutcome.Countered => "ui.log.countered",

@@ -260,9 +260,9 @@ public sealed class BenchPart : ILaunchPart
     }
 
     /// <summary>
-    /// Opened and Busy both count as an open work session; a null step does not.
+    /// Running and Batch both count as an open work session; a null step does not.
     /// </summary>
-    static bool Open(WorkStepPacket? step) => step is { Outcome: WorkOutcome.Opened or WorkOutcome.Busy };
+    static bool Open(WorkStepPacket? step) => step is { Outcome: WorkOutcome.Running or WorkOutcome.Batch };
 
     /// <summary>
     /// Drive prompts/window focus from the source. Called by the instance holder's

@@ -208,7 +208,7 @@ public sealed class FishingPart : ILaunchPart
         var delta = (float)(_holder?.GetProcessDeltaTime() ?? 0);
         var look = s.Ready ? s.Look : default;
         Flashes(s, look);
-        var hooked = look.Phase == FishPhase.Hooked;
+        var hooked = look.Phase == FishPhase.Reel;
         // The ring stays up 0.7 s after the hook ends, so the final verdict flash can be seen.
         _linger = hooked ? 0.7f : Math.Max(0f, _linger - delta);
         _warn = Math.Max(0f, _warn - delta);
@@ -218,7 +218,7 @@ public sealed class FishingPart : ILaunchPart
         // viewport's centre.
         var at = FixedAt ?? OwnOnScreen(1.2f) ?? Ring.GetViewportRect().Size / 2f - GatherPart.Offset;
         PlaceRing(look, at);
-        _bite.Visible = look.Phase == FishPhase.Wait && look.Bite;
+        _bite.Visible = look.Phase == FishPhase.Bite && look.Bite;
         if (_bite.Visible) Place(_bite, _text.Get("ui.fish.bite"), (FixedAt ?? OwnOnScreen(BiteMarkM) ?? at) - new Vector2(0f, 40f));
         _catch.Visible = _catchLeft > 0f;
         if (_catch.Visible) Place(_catch, _catch.Text, at + GatherPart.Offset + new Vector2(0f, Ring.Size.Y / 2f + 26f));
@@ -233,8 +233,8 @@ public sealed class FishingPart : ILaunchPart
     private void PlaceRing(FishLook look, Vector2 centre)
     {
         var ring = Ring!;
-        var cast = look.Phase != FishPhase.Idle;
-        if (look.Phase == FishPhase.Hooked)
+        var cast = look.Phase != FishPhase.None;
+        if (look.Phase == FishPhase.Reel)
         {
             ring.SetFish(look.CycleMs, look.Band, look.Surge);
             ring.SetPhase(look.PhaseMs);
@@ -246,10 +246,10 @@ public sealed class FishingPart : ILaunchPart
         _caption.Visible = cast;
         if (!cast) return;
         var keys = InstanceHudHolder.InteractLabel(_keys);
-        var caption = look.Phase == FishPhase.Wait ? _text!.Get("ui.fish.wait", keys) : _text!.Get("ui.fish.reel", keys) + Skill();
+        var caption = look.Phase == FishPhase.Bite ? _text!.Get("ui.fish.wait", keys) : _text!.Get("ui.fish.reel", keys) + Skill();
         // While waiting, the caption rises by half the ring's height, since the meter is not
         // running.
-        Place(_caption, caption, centre + GatherPart.Offset + new Vector2(0f, ring.Size.Y / 2f + 4f) - new Vector2(0f, look.Phase == FishPhase.Wait ? ring.Size.Y / 2f : 0f));
+        Place(_caption, caption, centre + GatherPart.Offset + new Vector2(0f, ring.Size.Y / 2f + 4f) - new Vector2(0f, look.Phase == FishPhase.Bite ? ring.Size.Y / 2f : 0f));
     }
 
     private string Skill()
@@ -290,15 +290,15 @@ public sealed class FishingPart : ILaunchPart
         _resultsSeen = s.Results;
         switch (r.Outcome)
         {
-            case FishOutcome.Caught: Caught(r); break;
-            case FishOutcome.Bare:
+            case FishOutcome.Catch: Caught(r); break;
+            case FishOutcome.Stop:
                 // A stopped line says why it came in.
                 if (r.Stop is FishStop.Moved or FishStop.Idle)
                     ShowCatch(_text!.Get(r.Stop == FishStop.Moved ? "ui.fish.stop_moved" : "ui.fish.stop_idle"));
                 break;
             default:
                 // A hit predicted on the right grade is already on the ring.
-                if (s.Predicted is { } p && p.Outcome == r.Outcome && (r.Outcome != FishOutcome.Reeled || p.Grade == r.Grade)) break;
+                if (s.Predicted is { } p && p.Outcome == r.Outcome && (r.Outcome != FishOutcome.Reel || p.Grade == r.Grade)) break;
                 Flash(r.Outcome, r.Grade);
                 break;
         }
@@ -310,13 +310,13 @@ public sealed class FishingPart : ILaunchPart
         var ring = Ring!;
         switch (outcome)
         {
-            case FishOutcome.Spooked: ring.Flash(SwingGrade.Miss, _text!.Get("ui.fish.spook"), Dim); break;
-            case FishOutcome.Hooked: ring.Flash(SwingGrade.Good, _text!.Get("ui.fish.hook"), Pale); break;
-            case FishOutcome.Perfect: ring.Flash(SwingGrade.Perfect, _text!.Get("ui.fish.perfect_hook"), Gold); break;
-            case FishOutcome.Snapped: ring.Flash(SwingGrade.Miss, _text!.Get("ui.fish.snap"), MeterRing.SurgeRed); break;
-            case FishOutcome.Reeled:
-            case FishOutcome.Caught: // the grade word is the meter's own
-                if (grade == ReelGrade.Surge) ring.Flash(SwingGrade.Miss, _text!.Get("ui.fish.surge"), MeterRing.SurgeRed);
+            case FishOutcome.Spook: ring.Flash(SwingGrade.Miss, _text!.Get("ui.fish.spook"), Dim); break;
+            case FishOutcome.Hook: ring.Flash(SwingGrade.Good, _text!.Get("ui.fish.hook"), Pale); break;
+            case FishOutcome.PerfectHook: ring.Flash(SwingGrade.Perfect, _text!.Get("ui.fish.perfect_hook"), Gold); break;
+            case FishOutcome.Snap: ring.Flash(SwingGrade.Miss, _text!.Get("ui.fish.snap"), MeterRing.SurgeRed); break;
+            case FishOutcome.Reel:
+            case FishOutcome.Catch: // the grade word is the meter's own
+                if (grade == ReelGrade.SurgePress) ring.Flash(SwingGrade.Miss, _text!.Get("ui.fish.surge"), MeterRing.SurgeRed);
                 else
                 {
                     // Any grade other than Perfect or Good reads as a miss. The key is built from

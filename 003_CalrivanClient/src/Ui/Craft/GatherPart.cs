@@ -188,7 +188,7 @@ public sealed class GatherPart : ILaunchPart
 
   private static string WorkWord(WorkKind work) => work switch
   {
-    WorkKind.Hack => "chop",
+    WorkKind.Chop => "chop",
     WorkKind.Forage => "forage",
     WorkKind.Mine => "mine",
     _ => "chop"
@@ -275,7 +275,7 @@ public sealed class GatherPart : ILaunchPart
     if (!running) return;
 
     var kind = CraftCatalog.Shipped.Node(s.MeterKind);
-    var stance = _text.Get("ui.gather." + WorkWord(s.Meter?.Work ?? WorkKind.Hack));
+    var stance = _text.Get("ui.gather." + WorkWord(s.Meter?.Work ?? WorkKind.Chop));
     var skill = kind == null ? "" : CraftCatalog.Shipped.Skill(kind.SkillHash) is { } d
       ? $" · {_text.Get(CraftCatalog.SkillKey(d.Id))} {LevelIn(s, d).ToString(CultureInfo.InvariantCulture)}"
       : "";

@@ -401,7 +401,7 @@ public partial class WorkWindow : WindowContent
         if (_source.Steps != _seenSteps) Sync();
         var phase = _source.WorkPhaseMs;
         _ring.SetPhase(phase);
-        if (_source.Step is { Outcome: WorkOutcome.Batching } s
+        if (_source.Step is { Outcome: WorkOutcome.Batch } s
             && _catalog.Recipe(s.Recipe) is { BatchMs: > 0 } batch)
         {
             // The small clock advances the current fill, then waits for the next sitting fact.
@@ -429,13 +429,13 @@ public partial class WorkWindow : WindowContent
     private void AskLeave()
     {
         // With no step, or after the sit has ended, leaving only closes the window.
-        if (_source.Step is not { } s || s.Outcome != WorkOutcome.Running && s.Outcome != WorkOutcome.Batching)
+        if (_source.Step is not { } s || s.Outcome != WorkOutcome.Running && s.Outcome != WorkOutcome.Batch)
         {
             Frame?.Close();
             return;
         }
         // At the first step, or in a batch, there is nothing to lose: leaving abandons at once.
-        if (s.Step == 0 || s.Outcome == WorkOutcome.Batching || _windows == null)
+        if (s.Step == 0 || s.Outcome == WorkOutcome.Batch || _windows == null)
         {
             _source.Abandon();
             return;
@@ -572,10 +572,10 @@ public partial class WorkWindow : WindowContent
         // The fill restarts on every batch fact.
         _batchClock = 0;
         _batchBar.Value = 0;
-        _batchText.Text = s.Outcome == WorkOutcome.Batching
+        _batchText.Text = s.Outcome == WorkOutcome.Batch
             ? _text.Get("ui.work.batch_left", name, s.BatchLeft)
             : _text.Get("ui.work.batch_done", name);
-        Leave.Text = _text.Get(s.Outcome == WorkOutcome.Batching ? "ui.work.stop" : "ui.work.close");
+        Leave.Text = _text.Get(s.Outcome == WorkOutcome.Batch ? "ui.work.stop" : "ui.work.close");
     }
 
     // A decision card: the key glyph and the action's name, what the choice gains, then what it costs.
@@ -610,13 +610,13 @@ public partial class WorkWindow : WindowContent
     {
         switch (s.Outcome)
         {
-            case WorkOutcome.Complete:
+            case WorkOutcome.Done:
                 // Only a work recipe spends the coach chapter. A batch never does.
                 if (r.Kind == CraftKind.Work) FinishCoach();
                 ShowStatus(_text.Get("ui.work.done", name, r.OutputCount, _text.Get(BandKey(s.Band))), "good");
                 Leave.Text = _text.Get("ui.work.close");
                 break;
-            case WorkOutcome.Failed:
+            case WorkOutcome.Cracked:
                 if (r.Kind == CraftKind.Work) FinishCoach();
                 ShowStatus(_text.Get("ui.work.cracked", LostText(s)), "bad");
                 Leave.Text = _text.Get("ui.work.close");
@@ -645,7 +645,7 @@ public partial class WorkWindow : WindowContent
                 break;
             }
             default:
-                Leave.Text = _text.Get(s.Outcome == WorkOutcome.Batching ? "ui.work.stop" : "ui.work.leave");
+                Leave.Text = _text.Get(s.Outcome == WorkOutcome.Batch ? "ui.work.stop" : "ui.work.leave");
                 break;
         }
     }

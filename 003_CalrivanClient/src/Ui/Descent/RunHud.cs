@@ -154,7 +154,7 @@ public partial class RunHud : Control
         else bits.Add(o.ParSecondsLeft >= 0 ? _text.Get("descent.hud.par", clock) : _text.Get("descent.hud.over_par", clock));
         if (o.Creeping) bits.Add(_text.Get("descent.hud.creep", Num(o.CreepWaves)));
         // A pool still being filled also says whether it has stalled or is holding.
-        if (o.Kind == ObjectiveKind.FillPool && !o.Done && (o.Stalled || o.Holding))
+        if (o.Kind == ObjectiveKind.Hold && !o.Done && (o.Stalled || o.Holding))
             bits.Add(_text.Get(o.Stalled ? "descent.hud.stalled" : "descent.hud.holding"));
         _par.Text = string.Join("  ·  ", bits);
         // This overrides the visibility set from the objective above: a done, not-under-par,

@@ -70,8 +70,8 @@ public partial class RunScreensHolder : Control
     {
         var packet = new RunCampPacket { Camp = 1, Open = true, Heads = 1, RerollPrice = 10 };
         for (int k = 0; k < 3; k++) packet.Offers[k] = Offer(6 + k);
-        packet.Pots[0] = new RunPot(PotBuy.Heal, 50, 0, 0);
-        packet.Pots[1] = new RunPot(PotBuy.ClockBreak, 40, 20, 0);
+        packet.Pots[0] = new RunPot(PotBuy.Ration, 50, 0, 0);
+        packet.Pots[1] = new RunPot(PotBuy.Aura, 40, 20, 0);
         _part.FakeCamp = packet;
     }
 
@@ -100,15 +100,14 @@ public partial class RunScreensHolder : Control
         int x = 1024000, y = 1024000;
         if (_part.Client is { HasPrediction: true } c) { x = c.Predicted.X; y = c.Predicted.Y; }
         uint self = _part.SelfEntity;
-        // The flags build up with the phase: 0 is present and voting, 1 adds Road, 2 adds
-        // Counting, 3 adds Confirmed. Chosen is set only once confirmed, with a negative own vote
-        // read as stair 0.
+        // The flags build up with the phase: 0 is risen and open, 1 adds Voting, 2 adds the
+        // pull's countdown (PullTick), 3 adds Chosen. The Chosen index is set only then, with a
+        // negative own vote read as stair 0.
         var packet = new RunStairsPacket
         {
-            Flags = RunStairsFlags.Present | RunStairsFlags.Vote
-                | (phase >= 1 ? RunStairsFlags.Road : 0)
-                | (phase >= 2 ? RunStairsFlags.Counting : 0)
-                | (phase >= 3 ? RunStairsFlags.Confirmed : 0),
+            Flags = RunStairsFlags.Risen
+                | (phase >= 1 ? RunStairsFlags.Voting : 0)
+                | (phase >= 3 ? RunStairsFlags.Chosen : 0),
             Unmodified = 0, Chosen = phase >= 3 ? (sbyte)Math.Max(own, 0) : (sbyte)-1,
             RiseTicks = 80,
             RiseTick = (uint)(FakeTick - (phase == 0 ? 40 : 200)),
@@ -117,10 +116,10 @@ public partial class RunScreensHolder : Control
             Leader = selfLeads ? self : FakeAlly,
         };
         packet.Stairs[0] = new RunStair(x - FakeStairApartMm, y - FakeStairSouthMm, 2,
-            ObjectiveKind.HoldoutsOnPads, RouteKind.Ruined, 0,
+            ObjectiveKind.Hold, RouteKind.Ruined, 0,
             60, 0);
         packet.Stairs[1] = new RunStair(x + FakeStairApartMm, y - FakeStairSouthMm, 2,
-            ObjectiveKind.LimpTogether, RouteKind.Choice, ContentId.Hash("spore_bloom"),
+            ObjectiveKind.Clear, RouteKind.Choice, ContentId.Hash("spore_bloom"),
             85, 0);
         // A choice of -1 casts no vote. Choices 0 and 1 pick the two stairs staged above, and the
         // idle peer never votes.

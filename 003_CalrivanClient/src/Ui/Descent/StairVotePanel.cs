@@ -14,7 +14,7 @@ namespace Calrivan.Client.Ui.Descent;
 /// and who voted for it. Below the cards come the vote's phase and, once the vote
 /// is settled, the tie and idle lines.
 /// </summary>
-public class StairVotePanel : Control
+public partial class StairVotePanel : Control
 {
     const float Top = 56f;
     const float CardWidth = 230f;

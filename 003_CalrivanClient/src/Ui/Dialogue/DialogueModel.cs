@@ -103,12 +103,12 @@ public sealed class DialogueModel
     {
         foreach (var action in c.Actions)
         {
-            if (action.Kind == DialogueActionKind.AcceptQuest)
+            if (action.Kind == DialogueActionKind.QuestAccept)
             {
                 return "ui.dialogue.tag_new_quest";
             }
 
-            if (action.Kind == DialogueActionKind.TurnInSlot)
+            if (action.Kind == DialogueActionKind.QuestTurnIn)
             {
                 return "ui.dialogue.tag_hand_in";
             }
@@ -119,10 +119,10 @@ public sealed class DialogueModel
 
     public static string? NeedOf(DialogueCondition when) => when.Kind switch
     {
-        DialogueConditionKind.Standing => "ui.dialogue.need_standing",
+        DialogueConditionKind.StandingAtLeast => "ui.dialogue.need_standing",
         DialogueConditionKind.Origin => "ui.dialogue.need_origin",
-        DialogueConditionKind.StokerRank => "ui.dialogue.need_stoker_rank",
-        DialogueConditionKind.FolkCharm => "ui.dialogue.need_folk_charm",
+        DialogueConditionKind.StokerRankAtLeast => "ui.dialogue.need_stoker_rank",
+        DialogueConditionKind.HasFolkCharm => "ui.dialogue.need_folk_charm",
         _ => null,
     };
 

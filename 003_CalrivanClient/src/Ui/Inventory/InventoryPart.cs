@@ -266,7 +266,7 @@ public sealed class InventoryPart : ILaunchPart
                 // The hand pose reads the predicted actions, so without prediction there is none.
                 return game is null || !game.Welcomed || !game.HasPrediction
                     ? null
-                    : new DollHand(game.PredictedActions.Weapon == Calrivan.World.Ports.Weapon.Staff, game.PredictedActions.TwoHanded, game.PredictedActions.Staff);
+                    : new DollHand(game.PredictedActions.Weapon == Calrivan.World.Ports.Weapon.Bow, game.PredictedActions.TwoHanded, game.PredictedActions.Staff);
             };
         }
 

@@ -137,7 +137,7 @@ public sealed class NetInventorySource : IInventorySource, IPolledSource, IHando
         if (slot.Container != "bag") return MoveResult.Reject("ui.reject.slot");
 
         // The ledger id goes along so the server can refuse if the tile changed before it arrives.
-        var seq = c!.SendItemIntent(ItemOp.Discard, (byte)slot.Index, 0, 0, expectId: ItemIdAt(slot));
+        var seq = c!.SendItemIntent(ItemOp.Discard, (byte)slot.Index, 0, 0, itemId: ItemIdAt(slot));
         return seq != 0 ? MoveResult.Accepted : MoveResult.Reject("ui.reject.empty");
     }
 

@@ -282,9 +282,8 @@ public partial class QuestLogWindow : WindowContent
         b.Text = e.Title + "\n" + stage;
         // Set without a signal, so refilling a row never counts as a press and never reaches Pick.
         b.SetPressedNoSignal(e.Hash == _picked);
-        // Done quests get a filled dot and tracked open quests the track mark. All others get a
-        // hollow dot.
-        UiSkin.Badge(b, e.Done ? SkinGlyph.DOT : _tracked(e.Hash) ? SkinGlyph.TRACK_MARK : SkinGlyph.DOT_HOLLOW, 26);
+        // Done quests get the star and tracked open quests the pin. All others get the quest mark.
+        UiSkin.Badge(b, e.Done ? SkinGlyph.Star : _tracked(e.Hash) ? SkinGlyph.Pin : SkinGlyph.Quest, 26);
     }
 
     /// <summary>Wire the detail pane's focus: every row's right edge to the track button (only while the actions

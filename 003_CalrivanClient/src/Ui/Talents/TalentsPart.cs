@@ -269,7 +269,7 @@ public sealed class TalentsPart : ILaunchPart
     }
 
     /// <summary>Pass an intent to the sink, counting it when the sink accepts it.</summary>
-    private void Send(TalentOp op, byte arg, uint value, AbilityKind kind = AbilityKind.Ability)
+    private void Send(TalentOp op, byte arg, uint value, AbilityKind kind = AbilityKind.Talent)
     {
         if (Sink?.Send(op, arg, value, kind) == true)
         {

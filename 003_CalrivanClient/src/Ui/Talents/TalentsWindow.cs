@@ -412,7 +412,7 @@ public partial class TalentsWindow : WindowContent
         {
             // Only learned nodes whose definition is an active ability can be bound; any other
             // entry is passed over.
-            if (m.Book.Node(taken.Node) is not (TalentNodeDef def, _) || def.Kind != TalentNodeKind.ActiveAbility)
+            if (m.Book.Node(taken.Node) is not (TalentNodeDef def, _) || def.Kind != TalentNodeKind.Active)
             {
                 continue;
             }
@@ -428,7 +428,7 @@ public partial class TalentsWindow : WindowContent
         {
             uint socket = i;
             AddButton(row, "PickRune" + (i + 1), _text.Get("ui.talents.bar_rune", N((int)i + 1)),
-                () => Choose(AbilityKind.Rune, socket), "SecondaryButton");
+                () => Choose(AbilityKind.RuneSocket, socket), "SecondaryButton");
         }
 
         // A clear sends 0 as its value, which is ignored.
@@ -593,7 +593,7 @@ public partial class TalentsWindow : WindowContent
         string Binding(AbilityBinding b) => b.Kind switch
         {
             AbilityKind.Talent => "T" + b.Value.ToString(CultureInfo.InvariantCulture),
-            AbilityKind.Rune => "R" + b.Value.ToString(CultureInfo.InvariantCulture),
+            AbilityKind.RuneSocket => "R" + b.Value.ToString(CultureInfo.InvariantCulture),
             _ => "-",
         };
 

@@ -13,6 +13,17 @@ public partial class UiContextMenu : PanelContainer
     private readonly VBoxContainer _column;
     private Control? _origin;
 
+    /// Starts closed, with an empty column. `escape` is the host's hierarchy: an open menu is the
+    /// first thing Escape closes. Null in unit fixtures.
+    public UiContextMenu(IEscapeHierarchy? escape)
+    {
+        Name = "ContextMenu";
+        _escape = escape;
+        _column = new VBoxContainer { Name = "Column" };
+        AddChild(_column);
+        Visible = false;
+    }
+
     public bool IsOpen => Visible;
 
     /// The ids on screen now, in order.

@@ -122,7 +122,7 @@ public sealed class CraftCatalog
     {
         // A zeroed meter makes the outcome this one action's effect alone.
         var meter = new WorkBars(0, 0, 0, 0, fold, steady);
-        var outcome = CraftRules.Apply(ref meter, a, c, CraftRules.GradePerMille(SwingGrade.Nudged), int.MaxValue);
+        var outcome = CraftRules.Apply(ref meter, a, c, CraftRules.GradePerMille(SwingGrade.Good), int.MaxValue);
         // Negated so that an action which lowers temper shows a positive cost.
         return (outcome.Progress, outcome.Finish, -outcome.Temper);
     }

@@ -95,7 +95,7 @@ public sealed class FakeCraftSource : ICraftSource
         get
         {
             var s = Step;
-            return s is { Outcome: WorkOutcome.Crafting } ? SwingMeter.PhaseMs(_workStart, NowMs) : -1;
+            return s is { Outcome: WorkOutcome.Running } ? SwingMeter.PhaseMs(_workStart, NowMs) : -1;
         }
     }
     public long Steps { get; private set; }
@@ -209,10 +209,10 @@ public sealed class FakeCraftSource : ICraftSource
     /// test can tell the table is in play.</summary>
     public static readonly CraftCondition[] Deal =
     [
-        CraftCondition.Oily,
-        CraftCondition.Stiff,
-        CraftCondition.Damp,
-        CraftCondition.Warm,
+        CraftCondition.Bright,
+        CraftCondition.Dull,
+        CraftCondition.Even,
+        CraftCondition.Hot,
         CraftCondition.Brittle,
     ];
 
@@ -232,12 +232,12 @@ public sealed class FakeCraftSource : ICraftSource
         }
         // Workshop mode: a property is only named for a recipe that HAS one,
         // and only a workshop seals with one (#263).
-        if (property != 0 && (def.Kind != CraftKind.Workshop || def.PropertySlot < 0))
+        if (property != 0 && (def.Kind != CraftKind.Work || def.PropertySlot < 0))
         {
             return Reject("craft.no-property");
         }
         var short_input = def.Inputs.Any(x =>
-            Held(x.Role == InputRole.Forged && property != 0 ? property : x.Item) < x.Count * Math.Max(1, count));
+            Held(x.Role == InputRole.Property && property != 0 ? property : x.Item) < x.Count * Math.Max(1, count));
         if (short_input)
         {
             return Reject("craft.no-inputs");
@@ -247,7 +247,7 @@ public sealed class FakeCraftSource : ICraftSource
         _workStart = NowMs;
         _workCycle = -1;
         // The opening state has no progress, the recipe's full temper and patience, and the first
-        // two conditions of Deal as current and next. The batch counter is set only for Neva
+        // two conditions of Deal as current and next. The batch counter is set only for Batch
         // recipes.
         var s = new WorkState(
             def.Hash, def.Kind, 0,
@@ -255,19 +255,19 @@ public sealed class FakeCraftSource : ICraftSource
             Deal[0], Deal[1],
             false, false,
             _workStart,
-            def.Kind == CraftKind.Neva ? count : 0,
+            def.Kind == CraftKind.Batch ? count : 0,
             0);
-        // A Neva recipe opens in Pick and is driven by BatchStep; every other kind opens in
-        // Crafting and is driven by Act.
+        // A Batch recipe opens in Batch and is driven by BatchStep; every other kind opens in
+        // Running and is driven by Act.
         Set(WorkStepPacket.Of(ref s,
-            def.Kind == CraftKind.Neva ? WorkOutcome.Pick : WorkOutcome.Crafting,
+            def.Kind == CraftKind.Batch ? WorkOutcome.Batch : WorkOutcome.Running,
             (byte)255, default(SwingGrade), default(FinishBand)));
         return true;
     }
 
     public bool Act(CraftAction action)
     {
-        if (Step is not { Outcome: WorkOutcome.Crafting } s || _catalog.Recipe(s.Recipe) is not { } def)
+        if (Step is not { Outcome: WorkOutcome.Running } s || _catalog.Recipe(s.Recipe) is not { } def)
         {
             return Reject("craft.not-crafting");
         }
@@ -282,7 +282,7 @@ public sealed class FakeCraftSource : ICraftSource
 
         // On the beat, or fumble (#250): a timed action is graded by where the
         // meter stands right now.
-        var grade = SwingGrade.Uneven;
+        var grade = SwingGrade.Good;
         if (a.Timed)
         {
             var cycle = SwingMeter.CycleOf(_workStart, NowMs);
@@ -309,13 +309,13 @@ public sealed class FakeCraftSource : ICraftSource
             after.Fold, after.Steady,
             _workStart, 0, 0);
 
-        if (outcome == WorkOutcome.Crafted)
+        if (outcome == WorkOutcome.Done)
         {
             // Inputs leave the bag only when the craft completes; earlier steps cost nothing here.
             // A forged input is taken from the property the craft was started with.
             foreach (var x in def.Inputs)
             {
-                var key = x.Role == InputRole.Forged && StartedProperty != 0
+                var key = x.Role == InputRole.Property && StartedProperty != 0
                     ? StartedProperty
                     : x.Item;
                 _bag[key] = Held(key) - x.Count;
@@ -330,26 +330,26 @@ public sealed class FakeCraftSource : ICraftSource
 
     public bool Abandon()
     {
-        if (Step is not { Outcome: WorkOutcome.Crafting or WorkOutcome.Pick } p)
+        if (Step is not { Outcome: WorkOutcome.Running or WorkOutcome.Batch } p)
         {
             return Reject("craft.not-crafting");
         }
         Abandons++;
         // A step already taken costs the inputs a ruin loses — that is the
         // risk of starting (#263).
-        if (p.Outcome == WorkOutcome.Crafting && p.Step > 0 && _catalog.Recipe(p.Recipe) is { } def)
+        if (p.Outcome == WorkOutcome.Running && p.Step > 0 && _catalog.Recipe(p.Recipe) is { } def)
         {
             foreach (var x in def.Inputs)
             {
-                if (x.Role == InputRole.Lost)
+                if (x.Role == InputRole.Base)
                 {
                     _bag[x.Item] = Held(x.Item) - x.Count;
                 }
             }
-            Set(p with { Outcome = WorkOutcome.Ruined });
+            Set(p with { Outcome = WorkOutcome.Cracked });
             return true;
         }
-        Set(p with { Outcome = WorkOutcome.Abandoned });
+        Set(p with { Outcome = WorkOutcome.Stopped });
         return true;
     }
 
@@ -409,7 +409,7 @@ public sealed class FakeCraftSource : ICraftSource
             return Reject("craft.bad-render");
         }
         if (!_items.TryGet(give, out var from) || !_items.TryGet(want, out var to)
-            || from.Grade != MaterialGrade.Hunted || to.Grade != MaterialGrade.Hunted
+            || from.Grade != MaterialGrade.Rare || to.Grade != MaterialGrade.Rare
             || from.PartTier != to.PartTier)
         {
             return Reject("craft.bad-render");
@@ -458,12 +458,12 @@ public sealed class FakeCraftSource : ICraftSource
 
     public void BatchStep()
     {
-        if (Step is not { Outcome: WorkOutcome.Pick } s || _catalog.Recipe(s.Recipe) is not { } def)
+        if (Step is not { Outcome: WorkOutcome.Batch } s || _catalog.Recipe(s.Recipe) is not { } def)
         {
             return;
         }
         // Each call finishes one unit of the batch, taking inputs for one and adding output for
-        // one. A batch of 3 steps Pick, Pick, then Crafted. Outside Pick nothing happens.
+        // one. A batch of 3 steps Batch, Batch, then Done. Outside Batch nothing happens.
         foreach (var x in def.Inputs)
         {
             _bag[x.Item] = Held(x.Item) - x.Count;
@@ -473,7 +473,7 @@ public sealed class FakeCraftSource : ICraftSource
         Set(s with
         {
             BatchLeft = (byte)Math.Max(0, left),
-            Outcome = left > 0 ? WorkOutcome.Pick : WorkOutcome.Crafted,
+            Outcome = left > 0 ? WorkOutcome.Batch : WorkOutcome.Done,
         });
     }
 

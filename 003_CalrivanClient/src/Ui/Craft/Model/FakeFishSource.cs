@@ -28,7 +28,7 @@ public sealed class FakeFishSource : IFishSource
             return null;
         }
         ReelGrade grade = default;
-        var outcome = _line.Press(NowMs, ref grade);
+        var outcome = _line.Press(NowMs, out grade);
         Predicted = (outcome, grade);
         Presses++;
         return Predicted;
@@ -83,7 +83,7 @@ public sealed class FakeFishSource : IFishSource
         Results++;
         _line.Confirm(ref p);
         // Only a catch or a loss ends the cast; any other answer keeps the line out.
-        if (p.Outcome is FishOutcome.Caught or FishOutcome.Lost)
+        if (p.Outcome is FishOutcome.Catch or FishOutcome.Stop)
         {
             CastSpot = -1;
         }

@@ -43,7 +43,7 @@ public sealed class NetCraftSource : ICraftSource
     public int MeterPhaseMs => Live?.MeterPhaseMs(_now()) ?? -1;
 
     // The same phase arithmetic off the step's own anchor, while the step has no outcome yet.
-    public int WorkPhaseMs => Live is { WorkStep: { Outcome: WorkOutcome.None } s } c
+    public int WorkPhaseMs => Live is { WorkStep: { Outcome: WorkOutcome.Running } s } c
         ? SwingMeter.PhaseMs(s.MeterStartMs, c.MeterClock(_now())) : -1;
 
     public long Steps => Live?.WorkStepsReceived ?? 0;

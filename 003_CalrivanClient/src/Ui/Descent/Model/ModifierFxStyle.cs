@@ -63,7 +63,7 @@ public static class ModifierFxLook
         // them. The ally alpha 0.2125 is 0.85 / 4 written out, so it does not follow a change to
         // OwnAlpha.
         var styled = OwnColour(block, modifier, alpha);
-        // Example: Yield's (0.99, 0.86, 0.48) recedes to (0.661, 0.636, 0.466). Red is 0.99 +
+        // Example: Split's (0.99, 0.86, 0.48) recedes to (0.661, 0.636, 0.466). Red is 0.99 +
         // (0.52 - 0.99) * 0.7.
         return own ? styled : Recede(styled);
     }
@@ -81,11 +81,11 @@ public static class ModifierFxLook
     // its own colour; anything else keeps the family's honey.
     private static ModifierFxStyle OwnColour(ModifierBlock block, string modifier, float alpha) => block switch
     {
-        ModifierBlock.Yield => new(ModifierFxShape.Shards, 0.99f, 0.86f, 0.48f, alpha, BurstSeconds),
-        ModifierBlock.Cruelty => new(ModifierFxShape.Patch, 0.98f, 0.72f, 0.26f, alpha, BurstSeconds),
-        ModifierBlock.Appetite => new(ModifierFxShape.Ring, 0.55f, 0.85f, 0.45f, alpha, BurstSeconds),
-        ModifierBlock.Guard when modifier == "base:mod_mending_guard" => new(ModifierFxShape.Ring, 0.55f, 0.85f, 0.45f, alpha, BurstSeconds),
-        ModifierBlock.Guard when modifier == "base:mod_glacial_guard" => new(ModifierFxShape.Ring, 0.62f, 0.84f, 0.98f, alpha, BurstSeconds),
+        ModifierBlock.Split => new(ModifierFxShape.Shards, 0.99f, 0.86f, 0.48f, alpha, BurstSeconds),
+        ModifierBlock.Patch => new(ModifierFxShape.Patch, 0.98f, 0.72f, 0.26f, alpha, BurstSeconds),
+        ModifierBlock.Heal => new(ModifierFxShape.Ring, 0.55f, 0.85f, 0.45f, alpha, BurstSeconds),
+        ModifierBlock.Shockwave when modifier == "base:mod_mending_guard" => new(ModifierFxShape.Ring, 0.55f, 0.85f, 0.45f, alpha, BurstSeconds),
+        ModifierBlock.Shockwave when modifier == "base:mod_glacial_guard" => new(ModifierFxShape.Ring, 0.62f, 0.84f, 0.98f, alpha, BurstSeconds),
         _ => new(ModifierFxShape.Ring, 0.98f, 0.78f, 0.34f, alpha, BurstSeconds),
     };
 }

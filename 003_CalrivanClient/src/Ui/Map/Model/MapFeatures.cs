@@ -219,12 +219,12 @@ public sealed class MapFeatures
     private static string KeyOf(string contentId) =>
         contentId[(contentId.IndexOf(':') + 1)..];
 
-    /// <summary>Marks the zone's <see cref="ZoneDoorKind.CaveMouth"/> doors that name one of the zone's
+    /// <summary>Marks the zone's <see cref="ZoneDoorKind.SharedCave"/> doors that name one of the zone's
     /// cave files.</summary>
     private static void CaveMouths(ZoneFile zone, MapFeatures f, List<MapMarker> into)
     {
         foreach (var d in zone.Zone.Doors)
-            if (d.Kind == ZoneDoorKind.CaveMouth && d.Cave >= 0 && d.Cave < zone.CaveFiles.Count)
+            if (d.Kind == ZoneDoorKind.SharedCave && d.Cave >= 0 && d.Cave < zone.CaveFiles.Count)
                 into.Add(new MapMarker(MapMarkerKind.CaveMouth,
                     f.ToMap(d.OuterX, d.OuterY), zone.CaveFiles[d.Cave].Key));
     }

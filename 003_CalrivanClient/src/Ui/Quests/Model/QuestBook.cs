@@ -183,13 +183,13 @@ public sealed class QuestBook
         {
             QuestObjectiveKind.Talk => text.F("ui.quests.way.talk", Name(o.Target, text)),
             QuestObjectiveKind.Kill => text.F("ui.quests.way.kill", text.Species(o.Target)),
-            QuestObjectiveKind.ClearCamp => text.T("ui.quests.way.camp_clear"),
+            QuestObjectiveKind.CampClear => text.T("ui.quests.way.camp_clear"),
             QuestObjectiveKind.Gather => text.F("ui.quests.way.gather", text.Item(o.TargetHash)),
             QuestObjectiveKind.Deliver => text.F("ui.quests.way.deliver", text.Item(o.TargetHash)),
             QuestObjectiveKind.Interact => text.T("ui.quests.way.interact"),
             QuestObjectiveKind.PerfectGuard => text.T("ui.quests.way.perfect_guard"),
             QuestObjectiveKind.Kindle => text.T("ui.quests.way.kindle"),
-            QuestObjectiveKind.LightVillage => text.T("ui.quests.way.village_lit"),
+            QuestObjectiveKind.VillageLit => text.T("ui.quests.way.village_lit"),
             QuestObjectiveKind.DungeonFloor => text.T("ui.quests.way.dungeon_floor"),
             QuestObjectiveKind.Craft => text.F("ui.quests.way.craft", text.Item(o.TargetHash)),
             QuestObjectiveKind.Fish => o.TargetHash == 0

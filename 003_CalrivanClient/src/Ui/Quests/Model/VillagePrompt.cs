@@ -80,7 +80,7 @@ public static class VillagePrompt
             for (int i = 0; i < places.Count; i++)
             {
                 var p = places[i];
-                if (p.Kind != PlaceKind.Shrine) continue;
+                if (p.Kind != PlaceKind.Secret) continue;
                 // A place that only shows at night waits for the night.
                 if (!night && p.Reward.Night) continue;
                 if (!found(p.Hash)) Offer(p.X, p.Y, p.RadiusMm, new(QuestPromptKind.Secret, p.Hash, -1));

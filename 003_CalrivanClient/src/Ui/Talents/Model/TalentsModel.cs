@@ -84,9 +84,9 @@ namespace Calrivan.Client.Ui.Talents.Model
                     // tree are met. For example, level 10 and 5 points below.
                     bool open = level >= levelReq && book.SpentBelow(slot, Tree, tier) >= pointsReq;
                     var nodes = new List<TalentNodeView>();
-                    // Within a tier, keystones come before minors, and each group keeps the tree's
+                    // Within a tier, actives come before passives, and each group keeps the tree's
                     // definition order.
-                    foreach (TalentNodeKind kind in new[] { TalentNodeKind.Keystone, TalentNodeKind.Minor })
+                    foreach (TalentNodeKind kind in new[] { TalentNodeKind.Active, TalentNodeKind.Passive })
                     {
                         foreach (TalentNodeDef node in def.Nodes)
                         {
@@ -95,7 +95,7 @@ namespace Calrivan.Client.Ui.Talents.Model
                             // Open reflects the tier, while CanRank is true only when the book
                             // gives no refusal for this node at this level.
                             nodes.Add(new TalentNodeView(node.Hash, node.Id, tier,
-                                Active: kind == TalentNodeKind.Keystone,
+                                Active: kind == TalentNodeKind.Active,
                                 Rank: slot.Rank(node.Hash), Ranks: node.Ranks,
                                 Open: open, CanRank: book.RankRefusal(slot, node, level) is null,
                                 Castable: book.CastOf(node) is not null)
@@ -160,18 +160,18 @@ namespace Calrivan.Client.Ui.Talents.Model
             if (bind.Kind == AbilityKind.Talent
                 && Book.Node(bind.Value) is { } found)
                 return (TalentText.NameKey(found.Item1.Id), "");
-            // A rune binding names its socket directly, an engine binding uses the bar's default
+            // A rune binding names its socket directly, an empty binding uses the bar's default
             // socket, and anything else has none (-1).
-            int socket = bind.Kind == AbilityKind.Rune
+            int socket = bind.Kind == AbilityKind.RuneSocket
                 ? (int)bind.Value
-                : bind.Kind == AbilityKind.Engine ? RuneRules.DefaultSocket(bar) : -1;
+                : bind.Kind == AbilityKind.Empty ? RuneRules.DefaultSocket(bar) : -1;
             // The rune name is used only when the socket exists in the list and its name is
             // non-empty.
             if (socket >= 0 && WeaponRunes is { Count: > 0 } hexes
                 && socket < hexes.Count && hexes[socket].Length > 0)
                 return (hexes[socket], "");
             // Rune bindings fall back to a 1-based socket number, so Value 0 shows "1".
-            return bind.Kind != AbilityKind.Rune
+            return bind.Kind != AbilityKind.RuneSocket
                 ? ("ui.talents.bar_empty", "")
                 : ("ui.talents.bar_rune",
                     (bind.Value + 1u).ToString(CultureInfo.InvariantCulture));
