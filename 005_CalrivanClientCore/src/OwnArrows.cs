@@ -50,6 +50,77 @@ public sealed class OwnArrowCalls
         }
     }
 
+    /// <summary>
+    /// Judges this frame's own shots against the drawn bodies, along the path each took since
+    /// the last frame (an ended shot over its last stretch to where it stopped), by the reach the
+    /// world's hit rule gives. Each body met is called once into <paramref name="hits"/>, up to the
+    /// shot's pierce; returns how many were called. <paramref name="fly"/> is whether an own shot
+    /// is still in the air.
+    /// </summary>
+    public int Judge(ReadOnlySpan<ArrowSample> arrows, ReadOnlySpan<ArrowSample> ends,
+                     ReadOnlySpan<DrawnBody> bodies, ArrowCall[] hits, out bool fly)
+    {
+        _frame++;
+        fly = false;
+        var n = 0;
+        foreach (ref readonly var a in arrows)
+        {
+            if (!a.Own) continue;
+            var i = Find(a.Key);
+            // A shot first seen is swept from where it left the bow.
+            if (i < 0) i = Add(new Track { Key = a.Key, X = a.StartX, Y = a.StartY, Left = a.Pierce + 1,
+                                           Last = NoBody, RadiusMm = a.RadiusMm, Attack = a.Attack });
+            n = Sweep(ref _tracks[i], a.X, a.Y, bodies, hits, n);
+            if (_tracks[i].Left > 0) fly = true;
+        }
+        foreach (ref readonly var e in ends)
+        {
+            var i = Find(e.Key);
+            // A shot still drawn this frame reaches its end in a later one.
+            if (i >= 0 && _tracks[i].Frame == _frame) continue;
+            // An end whose flight was never seen is judged where it stopped.
+            if (i < 0) i = Add(new Track { Key = e.Key, X = e.X, Y = e.Y, Left = e.Pierce + 1,
+                                           Last = NoBody, RadiusMm = e.RadiusMm, Attack = e.Attack });
+            n = Sweep(ref _tracks[i], e.X, e.Y, bodies, hits, n);
+            // A stopped shot calls nothing more.
+            _tracks[i].Left = 0;
+        }
+        Forget();
+        return n;
+    }
+
+    /// <summary>Moves a track to (x, y), calling the bodies its step meets in the order it meets them.</summary>
+    private int Sweep(ref Track t, int x, int y, ReadOnlySpan<DrawnBody> bodies, ArrowCall[] hits, int n)
+    {
+        long sx = x - t.X, sy = y - t.Y, len2 = sx * sx + sy * sy;
+        var after = -1L;
+        while (t.Left > 0 && n < hits.Length)
+        {
+            int best = -1;
+            var bestT = long.MaxValue;
+            for (var j = 0; j < bodies.Length; j++)
+            {
+                ref readonly var b = ref bodies[j];
+                if (b.Id == t.Last) continue;
+                long ox = b.X - t.X, oy = b.Y - t.Y;
+                // A bolt never meets a body behind it.
+                if (t.Attack != AttackId.PlayerArrow && ox * sx + oy * sy < 0) continue;
+                if (!ProjectileHit.OnPath(ox, oy, sx, sy, len2, ProjectileHit.ReachMm(b.RadiusMm, t.RadiusMm), out var along)
+                    || along <= after || along >= bestT) continue;
+                best = j;
+                bestT = along;
+            }
+            if (best < 0) break;
+            after = bestT;
+            t.Last = bodies[best].Id;
+            t.Left--;
+            hits[n++] = new ArrowCall(t.Key, best, t.X + (int)(len2 == 0 ? 0 : sx * bestT / len2),
+                                      t.Y + (int)(len2 == 0 ? 0 : sy * bestT / len2), t.Attack);
+        }
+        (t.X, t.Y, t.Frame) = (x, y, _frame);
+        return n;
+    }
+
     private int Find(uint key)
     {
         for (var i = 0; i < _count; i++) if (_tracks[i].Key == key) return i;

@@ -394,7 +394,8 @@ public enum FishBehaviour : byte
     Darter = 2,
     Runner = 4,
     Tirer = 8,
-    Surge = 16
+    Surge = 16,
+    Breakpoint = 32
 }
 
 public static class FishLimits

@@ -163,7 +163,7 @@ public partial class BodySwayProbe : Node
         _kit ??= ActorKit.Load();
         var body = new CharacterActor { Name = "SwayBody" };
         AddChild(body);
-        if (!body.Setup(_kit, "human_average", null, Colors.White)) return "no body";
+        if (!body.Setup(_kit, "human_average", null, Colors.White, 0f)) return "no body";
         body.BuildTree(_kit.HumanClips, "idle", "run", Array.Empty<string>());
         body.Step(0.1f, 0.1f, false);    // first sample lands pipeline-settled
         var rest = Sample(body);
@@ -207,7 +207,7 @@ public partial class BodySwayProbe : Node
         _kit ??= ActorKit.Load();
         _legs = new CharacterActor { Name = "SwayLegs" };
         AddChild(_legs);
-        if (!_legs.Setup(_kit, "human_average", null, Colors.White)) return "no body";
+        if (!_legs.Setup(_kit, "human_average", null, Colors.White, 0f)) return "no body";
         _legs.BuildTree(_kit.HumanClips, "idle", "run", Array.Empty<string>());
         _legs.Step(0.1f, 0.1f, false);    // first sample lands pipeline-settled
         _footRest = Feet(_legs);

@@ -34,11 +34,11 @@ public partial class CreatureProbe : Node3D
     {
         var actor = new CharacterActor { Name = $"Creature{_actors.Count}" };
         AddChild(actor);
-        if (!actor.Setup(Kit, model)) return null;
+        if (!actor.Setup(Kit, model, null, Colors.White, 0f)) return null;
         actor.SetBoneNames(Kit.BonesFor(model));
         var clips = Kit.ClipsFor(model);
         // Falls back to "prowl" for creatures without a walk clip.
-        actor.BuildTree(clips, "idle", clips.ContainsKey("walk") ? "walk" : "prowl");
+        actor.BuildTree(clips, "idle", clips.ContainsKey("walk") ? "walk" : "prowl", []);
         actor.SetTailSpring(spring);
         _actors.Add(actor);
         return actor;
@@ -151,7 +151,7 @@ public partial class CreatureProbe : Node3D
         var pose = new List<(string, Vector3)>();
         for (long ms = 0; ms < (long)(seconds * 1000); ms += 33)
         {
-            life.Step(ms, 0.033f, 0, 0, hurt: true, walking: false, running: false, on: true);
+            life.Step(ms, 0.033f, 0, 0, free: true, attacking: false, watching: false, alive: true);
             if (life.Shaking && !was2) bouts++;
             was2 = life.Shaking;
             foreach (var (bone, rot) in life.With(pose, true))

@@ -22,10 +22,10 @@ public partial class EdgeCueProbe : Node3D
     /// </summary>
     private readonly List<(Vector3, Threat)> _threats = new()
     {
-        (new Vector3(-60f, 0f, -20f), Threat.Hostile),
-        (new Vector3(28f, 0f, -6f), Threat.Provoked),
-        (new Vector3(-6f, 0f, 22f), Threat.AttackNow),
-        (new Vector3(30f, 0f, 14f), Threat.Watching),
+        (new Vector3(-60f, 0f, -20f), Threat.Coming),
+        (new Vector3(28f, 0f, -6f), Threat.WindingUp),
+        (new Vector3(-6f, 0f, 22f), Threat.Unguardable),
+        (new Vector3(30f, 0f, 14f), Threat.HitFrom),
     };
 
     public override void _Ready()
@@ -50,7 +50,7 @@ public partial class EdgeCueProbe : Node3D
     {
         // The head cue sits 2.35 m above the origin; the same list and origin each call, so only
         // timeS varies between frames.
-        _edges.Set(_threats, Vector3.Zero, timeS, true, Vector3.Up * HeadM, 1f, midComposition: true);
+        _edges.Set(_threats, Vector3.Zero, timeS, true, Vector3.Up * HeadM, 1f);
     }
 
     /// The read-back the headed test asserts on: lit-overlay state, polarity, head cue, where.

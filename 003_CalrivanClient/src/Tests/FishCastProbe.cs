@@ -23,9 +23,9 @@ public partial class FishCastProbe : Node
         AddChild(_world);
         // The returned centre can differ from the requested (x, z), which is why Build reports
         // SpotCentre and not its inputs.
-        var centre = NodeView.SpotAt(_world, new Vector3(x, 0f, z), typeIndex: 0, typed: false);
+        var centre = NodeView.SpotAt(_world, new Vector3(x, 0f, z), index: 0, onWater: false);
         // Build must run before Step, since _spot stays null until here.
-        _spot = new NodeView(typeIndex: 0, nodeRef: 0u, centre, _world);
+        _spot = new NodeView(index: 0, kind: 0u, centre, _world);
         return $"{F(_spot.SpotCentre.X)},{F(_spot.SpotCentre.Z)}";
     }
 
@@ -39,9 +39,9 @@ public partial class FishCastProbe : Node
         // FishPhase.
         FishLook? look = phase == 0
             ? null
-            : new FishLook(FishPhase: (FishPhase)(byte)phase, Targeted: false, Bite: bite,
-                SwimMillisPerPathItem: 1200, Mode: 0, Band: default, HasBehavior: false,
-                BehaviorIndex: 0, Behavior: 3, Config: 0, AttractIndex: 3);
+            : new FishLook(Phase: (FishPhase)(byte)phase, Nibble: false, Bite: bite,
+                CycleMs: 1200, PhaseMs: 0, Band: default, Surge: false,
+                Progress: 0, Need: 0, Tension: 0, TensionMax: 0);
         // Only a negative time drops the anchor; zero still sends one. The angler point is pinned
         // to the floor at y 0.
         CastAnchor? anchor = castSeconds >= 0f

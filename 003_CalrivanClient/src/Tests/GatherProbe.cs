@@ -31,7 +31,7 @@ public partial class GatherProbe : Node
         _source.StartGather((WorkKind)(byte)work, node);
     }
 
-    public void StopGather() { _source.StopGather(GatherStop.Manual); }
+    public void StopGather() { _source.StopGather(GatherStop.Moved); }
 
     /// <summary>
     /// Elapsed time counts from the current meter's start, or from zero when no meter is running; a

@@ -37,7 +37,7 @@ public partial class GearProbe : Node3D
         float step = FixedDt > 0f ? FixedDt : (float)delta;
         foreach (CharacterActor a in _actors)
         {
-            a.Step(step, step, moving: false);
+            a.Step(step, step);
         }
     }
 
@@ -52,7 +52,7 @@ public partial class GearProbe : Node3D
     {
         CharacterActor a = new() { Name = $"Gear{_actors.Count}" };
         AddChild(a);
-        if (!a.Setup(Kit, model, null, Colors.White))
+        if (!a.Setup(Kit, model, null, Colors.White, 0f))
         {
             return null;
         }
@@ -172,7 +172,7 @@ public partial class GearProbe : Node3D
                 else if (wanted != look.Idle)
                 {
                     a.Play(wanted);
-                    a.Step(0.2f, 0.2f, moving: false);
+                    a.Step(0.2f, 0.2f);
                     if (a.State != wanted)
                     {
                         fails.Add(id + $": {wanted} does not play (state {a.State})");
@@ -204,7 +204,7 @@ public partial class GearProbe : Node3D
         {
             CharacterActor a = new();
             AddChild(a);
-            if (!a.Setup(Kit, "human_" + build, null, Colors.White))
+            if (!a.Setup(Kit, "human_" + build, null, Colors.White, 0f))
             {
                 fails.Add(build + ": setup failed");
                 continue;

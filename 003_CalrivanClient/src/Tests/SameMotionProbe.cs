@@ -111,8 +111,8 @@ public partial class SameMotionProbe : Node3D
         public void Observe(PlayerView p, string before, in RemoteSample row, float dt, long ms)
         {
             _frame++;
-            // Skilling is not part of this mask, so a draw alone never counts as a start.
-            bool fresh = (row.Flags & (EntityFlags.Attacking | EntityFlags.RollingOut | EntityFlags.Retiring)) != 0;
+            // Drawing is not part of this mask, so a draw alone never counts as a start.
+            bool fresh = (row.Flags & (EntityFlags.SwingMask | EntityFlags.Dodging)) != 0;
             // A start is the rising edge of the flags. The state recorded before staging lets the
             // next check tell when the root actually left it.
             if (fresh && !_was)
@@ -511,11 +511,11 @@ public partial class SameMotionProbe : Node3D
         byte flags = 0, attack = 0, pressure = 0;
         uint pair = 0;
         // The roll flag lasts 12 ticks, which is 240 ms.
-        if (tick >= rollAt && tick < rollAt + 12) { pair = EntityFlags2.StartLow(loopStart + rollAt); attack = 8; flags = (byte)(flags | EntityFlags.RollingOut); }
-        // The cast to byte keeps only the low 8 bits of the tick.
-        if (tick >= swingAt && tick < swingAt + SwingTicks) { flags = (byte)(flags | EntityFlags.Attacking); pressure = (byte)(loopStart + swingAt); }
-        // Assignment, not OR, so during the draw window Skilling replaces every other flag.
-        if (tick >= drawAt && tick < looseAt) { pair = EntityFlags2.StartLow(loopStart + drawAt); attack = 8; flags = EntityFlags.Skilling; }
+        if (tick >= rollAt && tick < rollAt + 12) { pair = EntityFlags2.StartLow(loopStart + rollAt); attack = 8; flags = (byte)(flags | EntityFlags.Dodging); }
+        // The swing bits carry combo step 1. The cast to byte keeps only the low 8 bits of the tick.
+        if (tick >= swingAt && tick < swingAt + SwingTicks) { flags = (byte)(flags | 1); pressure = (byte)(loopStart + swingAt); }
+        // Assignment, not OR, so during the draw window Drawing replaces every other flag.
+        if (tick >= drawAt && tick < looseAt) { pair = EntityFlags2.StartLow(loopStart + drawAt); attack = 8; flags = EntityFlags.Drawing; }
         return new(PlayerId, 0, 0, 1, flags, pressure, 100, player, 0, attack, pair, 0, 0, 0);
     }
 

@@ -28,7 +28,7 @@ public partial class TailProbe : Node3D
     {
         var a = new CharacterActor { Name = model };
         AddChild(a);
-        if (!a.Setup(Kit, model) || a.Skeleton is not { } skel)
+        if (!a.Setup(Kit, model, null, Colors.White, 0f) || a.Skeleton is not { } skel)
             return "none";
         a.SetBoneNames(Kit.BonesFor(model));
 

@@ -60,15 +60,15 @@ public partial class TalentsProbe : Node
             // Kind is logged as its byte value, and the entry is logged before it is applied. This
             // keeps a record of ops even when no case handles them.
             Log += (Log.Length > 0 ? "," : "") + $"{op}:{arg}:{value}:{(byte)kind}";
-            // Every op edits the slot that is active when it is sent. SwitchCharacter affects only
+            // Every op edits the slot that is active when it is sent. Switch affects only
             // later sends, and arg must be 0 or 1 to index the two slots.
             int a = Active;
             switch (op)
             {
-                case TalentOp.BuyRank:
+                case TalentOp.Rank:
                     Ranks[a][value] = (byte)(Ranks[a].GetValueOrDefault(value) + 1);
                     break;
-                case TalentOp.SellRank:
+                case TalentOp.Refund:
                 {
                     // Selling an id that has no ranks does nothing. A count that reaches 0 is
                     // removed, so State never lists a zero rank.
@@ -79,7 +79,7 @@ public partial class TalentsProbe : Node
                         Ranks[a].Remove(value);
                     break;
                 }
-                case TalentOp.MoveAttribute:
+                case TalentOp.AttributeSpend:
                 {
                     var s = Spread[a];
                     // Any arg that is not Might, Finesse or Lore raises Vigour.
@@ -92,11 +92,11 @@ public partial class TalentsProbe : Node
                     };
                     break;
                 }
-                case TalentOp.AssignBindingFromRoster:
+                case TalentOp.Bind:
                     // arg indexes a four-entry bar, so values of 4 or more throw.
                     Bar[a][arg] = new AbilityBinding(kind, value);
                     break;
-                case TalentOp.SwitchCharacter:
+                case TalentOp.Switch:
                     Active = arg;
                     break;
             }

@@ -145,7 +145,7 @@ public partial class TelegraphShapeProbe : Node3D
             {
                 ArcBackPerMille = SweepBackPerMille,
             };
-            AimCase(AimShape.Of(in move), "sweep", seen);
+            AimCase(AimShape.Of(in move, 0), "sweep", seen);
         }
     }
 
@@ -181,7 +181,7 @@ public partial class TelegraphShapeProbe : Node3D
             {
                 // A circle of the reach is used only to size the frame: side 2 × (reach + 1000
                 // mm), so 10 m for a 4000 mm reach.
-                var area = new StrikeArea(StrikeShape.Circle, x, y, x, y, shape.ReachMm);
+                var area = new StrikeArea(StrikeShape.Pool, x, y, x, y, shape.ReachMm);
                 cases.Add(new Case(label, draw,
                     (px, py) => MovesetDef.InMeleeReach(in move, px, py, x, y, fx, fy),
                     FrameOf(in area), 0));
@@ -290,10 +290,9 @@ public partial class TelegraphShapeProbe : Node3D
     }
 
     /// <summary>A sample from the seat under test, not the host's.</summary>
-    private RemoteSample Sample(AttackId id) => new(MonsterId: 1,
-        X: _x, Y: _y, State: (byte)MonsterState.Moving,
-        Current: 0, Finished: 0, Speed: 100, SinceChange: 0, Facing: Heading, Body: 128,
-        Player: 0, AttackId: (byte)id, Phase: 0, PhaseMs: 0);
+    private RemoteSample Sample(AttackId id) => new(Id: 1,
+        X: _x, Y: _y, Kind: 2, Flags: (byte)MonsterState.Chase, Aux: 0, Hp: 100,
+        Tick: 0, Facing: Heading, Action: (byte)id);
 
     private void Whole(in MonsterAttack a, int avoidMm, int growMm = 0, bool control = false)
     {
@@ -333,7 +332,7 @@ public partial class TelegraphShapeProbe : Node3D
         Lunge.Direction(Heading, out dirX, out dirY);
         int tx = _x + dirX * TargetAheadMm / 10_000;
         int ty = _y + dirY * TargetAheadMm / 10_000;
-        if (!GameClient.TryLiveStrike(sample: Sample(a.Id), tx, ty, bodyMm, out reach, charge: charge))
+        if (!GameClient.TryLiveStrike(Sample(a.Id), tx, ty, bodyMm, out reach, charge: charge))
             return;
         // At least one case is made even when there are no active ticks.
         int frames = Math.Max(reach.ActiveTicks, 1);
@@ -447,7 +446,7 @@ public partial class TelegraphShapeProbe : Node3D
     /// </summary>
     private void Floor(MonsterAttack a, (int, int, bool)[] braziers)
     {
-        var room = new DungeonRoom(1, 0, DungeonRoomKind.AreaDepths,
+        var room = new DungeonRoom(1, 0, DungeonRoomKind.Boss,
             _x - RoomHalfMm, _y - RoomHalfMm, _x + RoomHalfMm, _y + RoomHalfMm);
         var frame = new Rect2I(room.MinX - MarginMm, room.MinY - MarginMm,
             room.MaxX - room.MinX + 2 * MarginMm, room.MaxY - room.MinY + 2 * MarginMm);
@@ -458,7 +457,7 @@ public partial class TelegraphShapeProbe : Node3D
             Judged: (px, py) => px >= room.MinX && px <= room.MaxX && py >= room.MinY && py <= room.MaxY,
             FrameMm: frame, AvoidMm: 0));
         var (wx, wy, safe) = braziers[0];
-        var lit = new StrikeArea(StrikeShape.Circle, wx, wy, wx, wy, TargetAheadMm);
+        var lit = new StrikeArea(StrikeShape.Pool, wx, wy, wx, wy, TargetAheadMm);
         // Squared distances are long, so they cannot overflow.
         long safe2 = (long)TargetAheadMm * TargetAheadMm;
         _cases.Add(new Case(
@@ -481,7 +480,7 @@ public partial class TelegraphShapeProbe : Node3D
             {
                 // Only a circle with NearMm equal to FarMm is taken, so the 150 mm growth is the
                 // only difference between drawn and judged.
-                if (a.DamagePercent <= 0 || a.Shape != StrikeShape.Circle
+                if (a.DamagePercent <= 0 || a.Shape != StrikeShape.Pool
                     || a.NearMm != a.FarMm || a.Thrown || MonsterAttacks.IsTaprootSpecial(in a))
                     continue;
                 Whole(in a, BodyBlock.Contact(sp.BodyRadiusMm), growMm: ControlGrowMm, control: true);
@@ -494,7 +493,7 @@ public partial class TelegraphShapeProbe : Node3D
 
     /// <summary>Only arcs and wedges keep the avoid radius around the seat.</summary>
     private static int ApexOnly(in StrikeArea a, int avoidMm)
-        => a.Shape is StrikeShape.Arc or StrikeShape.Wedge ? avoidMm : 0;
+        => a.Shape is StrikeShape.Cone or StrikeShape.WideCone ? avoidMm : 0;
 
     private static void Decal(ViewFrame f, Node3D stage, in StrikeArea a, bool dryrot, bool big)
         => Draw(stage, MonsterActionShow.DecalOf(f, in a, dryrot, big));
@@ -511,7 +510,7 @@ public partial class TelegraphShapeProbe : Node3D
         long dx = a.X1 - a.X0, dy = a.Y1 - a.Y0;
         // An arc is framed around its seat X0,Y0 with its full length as the
         // pad; any other shape around its two points with its radius.
-        bool arcLike = a.Shape is StrikeShape.Arc or StrikeShape.Wedge;
+        bool arcLike = a.Shape is StrikeShape.Cone or StrikeShape.WideCone;
         // An arc's pad is its full seat-to-far length. For a circle of radius 2000 mm the frame is
         // a 6000 mm square about its centre.
         int pad = (arcLike ? (int)IntGeometry.ISqrt(dx * dx + dy * dy) : a.Radius)
