@@ -12,8 +12,8 @@ using System.Threading;
 /// </remarks>
 public sealed class OffTick : IDisposable {
 
-    private readonly BlockingCollection<(Func<System.Action> Work, Func<Exception, System.Action> Error)> _jobs = new();
-    private readonly ConcurrentQueue<System.Action> _done = new();
+    private readonly BlockingCollection<(Func<Action> Work, Func<Exception, Action> Error)> _jobs = new();
+    private readonly ConcurrentQueue<Action> _done = new();
     private readonly Thread _thread;
     private int _pending;
 
@@ -29,7 +29,7 @@ public sealed class OffTick : IDisposable {
     /// Queue <paramref name="work"/>, which returns the thunk to run once back on the draining thread — the reply, a notice, whatever the work produced — or throws, in which case <paramref name="onError"/> runs in its place.
     /// Both run inside <see cref="Drain"/>, so a thunk may touch anything the draining thread owns.
     /// </summary>
-    public void Post(Func<System.Action> work, Func<Exception, System.Action> onError) {
+    public void Post(Func<Action> work, Func<Exception, Action> onError) {
         // Counted before queuing, so Pending never reads zero while a job waits.
         Interlocked.Increment(ref _pending);
         _jobs.Add((work, onError));
@@ -37,7 +37,7 @@ public sealed class OffTick : IDisposable {
 
     /// <summary>Run the thunks of every job that has finished. Cheap, and a no-op with nothing pending.</summary>
     public void Drain() {
-        while (_done.TryDequeue(out System.Action? done)) {
+        while (_done.TryDequeue(out Action? done)) {
             // Decremented before the thunk runs, so a thunk reading Pending does not count its own
             // job.
             Interlocked.Decrement(ref _pending);
@@ -48,7 +48,7 @@ public sealed class OffTick : IDisposable {
     private void Run() {
         // GetConsumingEnumerable ends when the collection is completed — which Dispose does before joining, so closing out a replay cannot leave the thread parked forever on an empty queue.
         foreach (var (work, error) in _jobs.GetConsumingEnumerable()) {
-            System.Action done;
+            Action done;
             try { done = work(); }
             catch (Exception failure) { done = error(failure); }
             // Queued rather than run here, so every thunk runs on the draining thread.
