@@ -133,7 +133,7 @@ public sealed partial class EntitySnapshotBuilder<T, TSchema> where T : unmanage
                     : L.ChangedGroups(Cur(cands), Base(cands), out groups)))
                 change = groups;
             int age = held ? TSchema.AgeOf(in baseline[b]) : NewEntityAge;
-            _baseIdx[cands] = held ? b++ : -1;
+            _baseIdx[i] = held ? b++ : -1;
             if (change == 0) continue;
             _cand[cands] = i;
             _change[cands] = change;
@@ -185,11 +185,11 @@ public sealed partial class EntitySnapshotBuilder<T, TSchema> where T : unmanage
                 uint mask = 0;
                 for (int m = 0; m < L.MaskBytes; m++) mask |= (uint)back.U8() << (8 * m);
                 known[n++] = EntitySnapshotDecoder<T, TSchema>.ReadEntry(ref back, id, mask,
-                    _baseIdx[at] >= 0 ? baseline[_baseIdx[at]] : default, values);
+                    _baseIdx[i] >= 0 ? baseline[_baseIdx[i]] : default, values);
             }
             // A deferred or unchanged entity keeps the version the client holds, if it holds one.
-            else if ((at >= 0 ? _baseIdx[at] : BaselineIndex(baseline, TSchema.IdOf(in current[i]))) is int held and >= 0)
-                known[n++] = EntitySnapshotDecoder<T, TSchema>.Aged(baseline[held]);
+            else if (_baseIdx[i] >= 0)
+                known[n++] = EntitySnapshotDecoder<T, TSchema>.Aged(baseline[_baseIdx[i]]);
         }
         dest[countAt] = (byte)updates;
         dest[countAt + 1] = (byte)(updates >> 8);
@@ -198,25 +198,12 @@ public sealed partial class EntitySnapshotBuilder<T, TSchema> where T : unmanage
         return new EntitySnapshotStats(w.Position, n, current.Length, updates, cands - updates, removed, !isDelta);
     }
 
-    private static int BaselineIndex(ReadOnlySpan<T> baseline, uint id)
-    {
-        int lo = 0, hi = baseline.Length - 1;
-        while (lo <= hi)
-        {
-            int mid = (lo + hi) >>> 1;
-            uint at = TSchema.IdOf(in baseline[mid]);
-            if (at == id) return mid;
-            if (at < id) lo = mid + 1; else hi = mid - 1;
-        }
-        return -1;
-    }
-
     private int EntrySize(int j, ReadOnlySpan<T> current, ReadOnlySpan<T> baseline)
     {
         ref readonly T c = ref current[_cand[j]];
         bool spawn = (_change[j] & L.SpawnBit) != 0;
         int payload = TSchema.HandCoded
-            ? spawn ? TSchema.SpawnSize(in c) : TSchema.UpdateSize(in baseline[_baseIdx[j]], in c, _change[j])
+            ? spawn ? TSchema.SpawnSize(in c) : TSchema.UpdateSize(in baseline[_baseIdx[_cand[j]]], in c, _change[j])
             : L.Size(Cur(j), spawn ? default : Base(j), spawn ? AllGroups : _change[j], spawn);
         return WireWriter.VarUSize(TSchema.IdOf(in c)) + L.MaskBytes + payload;
     }
@@ -231,7 +218,7 @@ public sealed partial class EntitySnapshotBuilder<T, TSchema> where T : unmanage
         else if (spawn)
             TSchema.WriteSpawn(ref w, in c);
         else
-            TSchema.WriteUpdate(ref w, in baseline[_baseIdx[j]], in c, _change[j]);
+            TSchema.WriteUpdate(ref w, in baseline[_baseIdx[_cand[j]]], in c, _change[j]);
     }
 
     private int RemovalBytes(int removed)
