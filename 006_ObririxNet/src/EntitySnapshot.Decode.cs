@@ -74,11 +74,11 @@ public static partial class EntitySnapshotDecoder<T,TSchema> where T: unmanaged 
             if (e == entries) break;
             uint mask = 0;
             for (int i = 0; i < L.MaskBytes; i++) mask |= (uint)r.U8() << (8 * i);
-            bool held = b < baseline.Length && TSchema.IdOf(in baseline[b]) == next
-                && !Removed((uint)next, removedScratch[..(int)removed], ref ri);
+            bool inBaseline = b < baseline.Length && TSchema.IdOf(in baseline[b]) == next;
+            bool held = inBaseline && !Removed((uint)next, removedScratch[..(int)removed], ref ri);
             if (!held && (mask & L.SpawnBit) == 0) throw new FormatException("update of an entity the baseline lacks");
             Put(known, ref n, ReadEntry(ref r, (uint)next, mask, held ? baseline[b] : default, values));
-            if (held || b < baseline.Length && TSchema.IdOf(in baseline[b]) == next) b++;
+            if (inBaseline) b++;
             last = next;
         }
         if (ri != removed) throw new FormatException("removed id the baseline lacks");
