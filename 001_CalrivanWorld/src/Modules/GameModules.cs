@@ -116,8 +116,7 @@ internal enum GuardRaise : byte
     Held = 0,
     Perfect = 1,
     Late = 2,
-    None = 3,
-    Deflect = 4
+    None = 3
 }
 
 internal enum HoldPhase : byte
