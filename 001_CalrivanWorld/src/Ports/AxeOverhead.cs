@@ -67,12 +67,7 @@ public static partial class AxeOverhead
         // Level needs Drawing, so it is read before the hold is cleared.
         int level = Level(in a, tick);
         a.Drawing = false;
-        if (level == 0) return 0;
-        PlayerActions.AimRelease(ref a, aim);
-        int hit = HitOf(level);
-        a.ComboStep = (byte)(hit + 1);
-        a.AttackReadyAt = tick + PlayerActions.RecoveryTicks(in a, hit);
-        PlayerActions.Spend(ref a, PlayerActions.AttackCost(in a, hit), tick);
+        if (level != 0) PlayerActions.LatchCharged(ref a, tick, level, aim);
         return level;
     }
 }

@@ -31,6 +31,17 @@ public static partial class PlayerActions
     public static int AttackCost(in ActionState a, int hit) =>
         MoveOf(in a, hit, out var move) ? move.StaminaCost : AttackCost(hit);
 
+    /// <summary>A charge let go at <paramref name="level"/> (1 and up): the moveset's charged move
+    /// for it latched as the swing, its recovery and its stamina spent.</summary>
+    public static void LatchCharged(ref ActionState a, long tick, int level, CastAim aim)
+    {
+        AimRelease(ref a, aim);
+        int hit = MovesetDef.ChargedHit + level - 1;
+        a.ComboStep = (byte)(hit + 1);
+        a.AttackReadyAt = tick + RecoveryTicks(in a, hit);
+        Spend(ref a, AttackCost(in a, hit), tick);
+    }
+
     /// <summary>The cancel row of the swing under way: its move's own row, else the default row
     /// over the hit's recovery.</summary>
     public static CancelRow CancelRowOf(in ActionState a)
