@@ -44,9 +44,12 @@ internal sealed partial class DungeonTable
     public void RouteFire() => Layout.Route(On, Burning);
 
     /// <summary>Whether a boss room holds a live fight: one of its slots is standing.</summary>
-    public bool FightLive(int room)
+    public bool FightLive(int room) =>
+        (uint)room < (uint)Layout.Rooms.Length && Layout.BossRoom(room) && Fighting(room);
+
+    /// <summary>Whether one of the room's slots is standing.</summary>
+    private bool Fighting(int room)
     {
-        if ((uint)room >= (uint)Layout.Rooms.Length || !Layout.BossRoom(room)) return false;
         var slots = Layout.Slots;
         for (int s = 0; s < slots.Length; s++)
             if (slots[s].Room == room && Slots[s] == EncounterSlotState.Live) return true;
@@ -86,15 +89,8 @@ internal sealed partial class DungeonTable
     }
 
     /// <summary>Whether a point is held: a fight still stands in its room.</summary>
-    public bool PointHeld(int point)
-    {
-        if ((uint)point >= (uint)Layout.Points.Length) return false;
-        int room = Layout.Points[point].Room;
-        var slots = Layout.Slots;
-        for (int s = 0; s < slots.Length; s++)
-            if (slots[s].Room == room && Slots[s] == EncounterSlotState.Live) return true;
-        return false;
-    }
+    public bool PointHeld(int point) =>
+        (uint)point < (uint)Layout.Points.Length && Fighting(Layout.Points[point].Room);
 
     /// <summary>Whether a roots door's roots are growing back: its lanterns are not lit and the
     /// roots have not yet closed it full.</summary>
