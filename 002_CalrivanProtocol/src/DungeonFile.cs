@@ -104,72 +104,14 @@ public sealed partial class DungeonFile
     public DungeonFile At(DungeonTierDef? tier) => tier is { Floors: > 0 } ? Through((byte)tier.Floors) : this;
 
     /// <summary>
-    /// The dungeon cut to its first <paramref name="floors"/> floors: the rooms above go, and with them the
-    /// points, slots and doors in them and the channels whose hatch or lights they held. What stays keeps its
-    /// order and is numbered afresh, and the zone keeps its own colliders under the cut dungeon's walls.
+    /// The dungeon cut off after floor <paramref name="floors"/> as the world cuts it (<see cref="DungeonData.Through"/>):
+    /// the doors out of the last floor sealed, an exit by each. The rooms, the names and the zone's walls stay as read.
     /// </summary>
-    private DungeonFile Through(byte floors)
+    private DungeonFile Through(byte floors) => new()
     {
-        var d = Dungeon;
-        var roomAt = Map(d.Rooms.Length, i => d.Rooms[i].Floor <= floors);
-        var pointAt = Map(d.Points.Length, i => roomAt[d.Points[i].Room] >= 0);
-        var slotAt = Map(d.Slots.Length, i => roomAt[d.Slots[i].Room] >= 0);
-        var doorAt = Map(d.Doors.Length, i => roomAt[d.Doors[i].A] >= 0 && roomAt[d.Doors[i].B] >= 0);
-        var channelAt = Map(d.Channels.Length, i => Kept(pointAt, d.Channels[i].Hatch) && Kept(pointAt, d.Channels[i].Lights));
-        var dungeon = new DungeonData(d.Id, d.WallHalfMm,
-            Pick(d.Rooms, roomAt, r => r),
-            Pick(d.Doors, doorAt, o => o with
-            {
-                A = roomAt[o.A], B = roomAt[o.B],
-                // The links are slots for a cleared door, the room it opens from for a one-way one,
-                // and switch points otherwise.
-                Links = Renumber(o.Links, o.Rule switch { DoorRule.Cleared => slotAt, DoorRule.OneWay => roomAt, _ => pointAt }),
-            }),
-            Pick(d.Points, pointAt, p => p with { Room = roomAt[p.Room] }),
-            Pick(d.Slots, slotAt, s => s with { Room = roomAt[s.Room] }),
-            Pick(d.Channels, channelAt, c => c with
-            {
-                Hatch = At(pointAt, c.Hatch), Lights = At(pointAt, c.Lights),
-                Closed = At(channelAt, c.Closed), Open = At(channelAt, c.Open),
-            }));
-        var z = Zone;
-        // The dungeon's walls were appended after the zone's own colliders.
-        var colliders = new List<ZoneCollider>(z.Colliders[..^d.Walls().Length].ToArray());
-        colliders.AddRange(dungeon.Walls());
-        var exits = new Dictionary<int, string>();
-        foreach (var (point, kind) in ExitKinds)
-            if (pointAt[point] >= 0) exits[pointAt[point]] = kind;
-        return new DungeonFile
-        {
-            Zone = new ZoneData(z.OriginX, z.OriginY, z.SpawnX, z.SpawnY, z.HearthX, z.HearthY,
-                z.RespawnRadiusMm, z.MinX, z.MinY, z.MaxX, z.MaxY, colliders.ToArray()),
-            Dungeon = dungeon,
-            FloorNames = FloorNames.Take(floors).ToArray(),
-            RoomNames = Names(RoomNames, roomAt),
-            DoorNames = Names(DoorNames, doorAt),
-            PointNames = Names(PointNames, pointAt),
-            SlotNames = Names(SlotNames, slotAt),
-            ExitKinds = exits,
-        };
-
-        // Old index to new, -1 for one that goes.
-        static int[] Map(int n, Func<int, bool> keep)
-        {
-            var at = new int[n];
-            for (int i = 0, next = 0; i < n; i++) at[i] = keep(i) ? next++ : -1;
-            return at;
-        }
-        static bool Kept(int[] at, int i) => i < 0 || at[i] >= 0;
-        static int At(int[] at, int i) => i < 0 ? i : at[i];
-        static int[] Renumber(int[] links, int[] at) => links.Where(l => at[l] >= 0).Select(l => at[l]).ToArray();
-        static T[] Pick<T>(ReadOnlySpan<T> all, int[] at, Func<T, T> renumber)
-        {
-            var kept = new List<T>();
-            for (int i = 0; i < all.Length; i++) if (at[i] >= 0) kept.Add(renumber(all[i]));
-            return kept.ToArray();
-        }
-        static string[] Names(IReadOnlyList<string> names, int[] at) => names.Where((_, i) => at[i] >= 0).ToArray();
-    }
+        Zone = Zone, Dungeon = Dungeon.Through(floors), FloorNames = FloorNames, RoomNames = RoomNames,
+        DoorNames = DoorNames, PointNames = PointNames, SlotNames = SlotNames, ExitKinds = ExitKinds,
+    };
 
     private sealed partial class Reader
     {
