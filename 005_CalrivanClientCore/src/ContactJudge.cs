@@ -53,20 +53,28 @@ public static partial class ContactJudge
   /// a first-only bolt never meets a body behind the step's start.
   /// Answers its index, or `None`.</summary>
   public static int FirstOnPath(ReadOnlySpan<DrawnBody> drawn, int x, int y,
-      int dx, int dy, uint pierced, int boltMm, bool firstOnly)
+      int dx, int dy, uint pierced, int boltMm, bool firstOnly) =>
+    FirstOnPath(drawn, x, y, dx, dy, pierced, boltMm, firstOnly, -1, out _);
+
+  /// <summary>the same, met only past `after` along the step; `at` is
+  /// where along it the body is met, in the path test's units.</summary>
+  public static int FirstOnPath(ReadOnlySpan<DrawnBody> drawn, int x, int y,
+      int dx, int dy, uint pierced, int boltMm, bool firstOnly, long after,
+      out long at)
   {
     long len2 = (long)dx * dx + (long)dy * dy;
     int best = None;
-    long bestT = long.MaxValue;
+    at = long.MaxValue;
     for (int i = 0; i < drawn.Length; i++)
     {
       var b = drawn[i];
       long ox = b.X - x, oy = b.Y - y;
       if (b.Id == pierced || (firstOnly && ox * dx + oy * dy < 0)) continue;
       if (!ProjectileHit.OnPath(ox, oy, dx, dy, len2,
-          ProjectileHit.ReachMm(b.RadiusMm, boltMm), out long t)) continue;
+          ProjectileHit.ReachMm(b.RadiusMm, boltMm), out long t)
+          || t <= after) continue;
       // Equal distances keep the earlier body.
-      if (t < bestT) { best = i; bestT = t; }
+      if (t < at) { best = i; at = t; }
     }
     return best;
   }

@@ -92,30 +92,20 @@ public sealed class OwnArrowCalls
     /// <summary>Moves a track to (x, y), calling the bodies its step meets in the order it meets them.</summary>
     private int Sweep(ref Track t, int x, int y, ReadOnlySpan<DrawnBody> bodies, ArrowCall[] hits, int n)
     {
-        long sx = x - t.X, sy = y - t.Y, len2 = sx * sx + sy * sy;
+        int sx = x - t.X, sy = y - t.Y;
+        long len2 = (long)sx * sx + (long)sy * sy;
         var after = -1L;
         while (t.Left > 0 && n < hits.Length)
         {
-            int best = -1;
-            var bestT = long.MaxValue;
-            for (var j = 0; j < bodies.Length; j++)
-            {
-                ref readonly var b = ref bodies[j];
-                if (b.Id == t.Last) continue;
-                long ox = b.X - t.X, oy = b.Y - t.Y;
-                // A bolt never meets a body behind it.
-                if (t.Attack != AttackId.PlayerArrow && ox * sx + oy * sy < 0) continue;
-                if (!ProjectileHit.OnPath(ox, oy, sx, sy, len2, ProjectileHit.ReachMm(b.RadiusMm, t.RadiusMm), out var along)
-                    || along <= after || along >= bestT) continue;
-                best = j;
-                bestT = along;
-            }
+            // A bolt never meets a body behind it.
+            int best = ContactJudge.FirstOnPath(bodies, t.X, t.Y, sx, sy, t.Last, t.RadiusMm,
+                                                t.Attack != AttackId.PlayerArrow, after, out var along);
             if (best < 0) break;
-            after = bestT;
+            after = along;
             t.Last = bodies[best].Id;
             t.Left--;
-            hits[n++] = new ArrowCall(t.Key, best, t.X + (int)(len2 == 0 ? 0 : sx * bestT / len2),
-                                      t.Y + (int)(len2 == 0 ? 0 : sy * bestT / len2), t.Attack);
+            hits[n++] = new ArrowCall(t.Key, best, t.X + (int)(len2 == 0 ? 0 : sx * along / len2),
+                                      t.Y + (int)(len2 == 0 ? 0 : sy * along / len2), t.Attack);
         }
         (t.X, t.Y, t.Frame) = (x, y, _frame);
         return n;
