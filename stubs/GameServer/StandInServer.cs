@@ -3,6 +3,7 @@ using System.Net;
 using Calrivan.Protocol;
 using Calrivan.World.Ports;
 using Obririx.Net;
+using Obririx.Net.Action;
 using Obririx.Net.LiteNetLib;
 
 namespace Calrivan.GameServer;
@@ -136,7 +137,7 @@ public sealed class StandInServer : IServerHandler, IDisposable
         for (int i = 0; i < n; i++)
         {
             // The 16-bit seq read against the newest one queued.
-            long seq = p.Newest < 0 ? _entries[i].Seq : p.Newest + (short)(_entries[i].Seq - (ushort)p.Newest);
+            long seq = p.Newest < 0 ? _entries[i].Seq : Seq16.Unwrap(_entries[i].Seq, p.Newest);
             if (seq <= p.Newest) continue;
             p.Newest = seq;
             p.NewestAtMs = nowMs;
