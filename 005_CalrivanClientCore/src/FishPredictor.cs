@@ -121,7 +121,7 @@ public sealed class FishPredictor
     /// <summary>
     /// A press at <paramref name="view"/>, judged as the server will judge it: while reeling it
     /// settles on the reel (its grade in <paramref name="grade"/>); while casting it is a hook
-    /// against the bite, perfect (Won), in the window (Bit) or early or late (Missed), and the line
+    /// against the bite, perfect (PerfectHook), in the window (Hook) or early or late (Spook), and the line
     /// waits for the server's word before it reels.
     /// </summary>
     public FishOutcome Press(long view, out ReelGrade grade)
