@@ -2,14 +2,13 @@ using System;
 using System.IO;
 using Godot;
 using Obririx.Sim.Kernel;
-using Calrivan.Client.World;
 using Calrivan.World;
 
 namespace Calrivan.Client.Village;
 
 /// <summary>
-/// The server's shared content packs, when they sit on disk with the game: a <c>packs</c> folder
-/// holding <c>base/pack.json</c>, found at or above a data root. Loaded once; null without them.
+/// The server's shared content packs, when they sit on disk with the game: the shipped packs
+/// (<see cref="HgContent.Shipped"/>), which the rest of the client reads too. Null without them.
 /// </summary>
 public static class ServerPacks
 {
@@ -25,18 +24,12 @@ public static class ServerPacks
 
     static DefDb? Find()
     {
-        foreach (var root in CozyKit.DataRoots())
-            for (var d = new DirectoryInfo(root); d != null; d = d.Parent)
-            {
-                var packs = Path.Combine(d.FullName, HgContent.PacksFolder);
-                if (!File.Exists(Path.Combine(packs, "base", "pack.json"))) continue;
-                try { return HgContent.Load(packs); }
-                catch (Exception e) when (e is IOException or FormatException or InvalidOperationException)
-                {
-                    GD.PushWarning($"village: the shared packs at {packs} did not load ({e.Message})");
-                    return null;
-                }
-            }
-        return null;
+        try { return HgContent.Shipped; }
+        catch (DirectoryNotFoundException) { return null; }
+        catch (Exception e) when (e is IOException or FormatException or InvalidOperationException)
+        {
+            GD.PushWarning($"village: the shared packs did not load ({e.Message})");
+            return null;
+        }
     }
 }
