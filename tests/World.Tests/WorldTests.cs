@@ -6,43 +6,8 @@ namespace Calrivan.World.Tests;
 
 /// <summary>One test per world job, through HgWorld as created on the shipped packs, on the
 /// pilot zone's spawn and workbench (data/zones/pilot.json).</summary>
-public class WorldTests
+public class WorldTests : PilotWorld
 {
-    const int X = 1_024_000, Y = 1_024_000;
-    static readonly ZoneData Pilot = ZoneData.Empty.WithStations([new ZoneStation(H("base:workbench"), X, Y + 1000)]);
-    readonly Simulation _w = HgWorld.Create(7, zone: Pilot);
-
-    static uint H(string id) => ContentId.Hash(id);
-
-    /// <summary>One step with these commands; the reject code of each (null when accepted).</summary>
-    string?[] Do(params Command[] commands) => [.. _w.Step(commands).Commands.Select(c => c.RejectCode)];
-
-    void Ok(params Command[] commands) => Assert.All(Do(commands), Assert.Null);
-
-    void Steps(int n) { for (int i = 0; i < n; i++) _w.Step(); }
-
-    EntityId Join(int player, int x = X)
-    {
-        Ok(new JoinCommand(x, Y) { Player = player });
-        _w.View<IBodyView>().TryGetPlayer(player, out var e);
-        return e;
-    }
-
-    ItemStack Bag(EntityId e, int slot) => _w.View<IInventoryView>().At(e, slot);
-
-    long Coins(EntityId e) => _w.View<IWalletView>().Coins(e);
-
-    /// <summary>The npcs of the pilot zone spawned by the host, and the one of this id.</summary>
-    EntityId Npc(string id)
-    {
-        Ok(new SpawnNpcsCommand(H("base:pilot")));
-        var bodies = _w.View<IBodyView>();
-        for (int i = 0; i < bodies.SlotCount; i++)
-            if (bodies.Kind[i] == BodyKind.Npc && _w.View<INpcView>().NpcAt(i, bodies.Generation[i])?.Id == id)
-                return bodies.EntityAt(i);
-        throw new InvalidOperationException(id);
-    }
-
     [Fact]
     public void ReadmeExample_JoinMoveSaveLoad()
     {

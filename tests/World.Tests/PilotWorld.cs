@@ -1,0 +1,45 @@
+using Calrivan.Protocol;
+using Calrivan.World.Ports;
+using Obririx.Sim.Kernel;
+
+namespace Calrivan.World.Tests;
+
+/// <summary>A world as the host makes it: HgWorld on the shipped packs, with the pilot zone
+/// (data/zones/pilot.json) as its zone; a player joins at the zone's spawn.</summary>
+public abstract class PilotWorld
+{
+    protected const int X = 1_024_000, Y = 1_024_000;
+    protected static readonly ZoneFile Pilot = ZoneFile.Load(ZoneFile.Find("", AppContext.BaseDirectory)!);
+    protected readonly Simulation _w = HgWorld.Create(7, zone: Pilot.Zone);
+
+    protected static uint H(string id) => ContentId.Hash(id);
+
+    /// <summary>One step with these commands; the reject code of each (null when accepted).</summary>
+    protected string?[] Do(params Command[] commands) => [.. _w.Step(commands).Commands.Select(c => c.RejectCode)];
+
+    protected void Ok(params Command[] commands) => Assert.All(Do(commands), Assert.Null);
+
+    protected void Steps(int n) { for (int i = 0; i < n; i++) _w.Step(); }
+
+    protected EntityId Join(int player, int x = X, int y = Y)
+    {
+        Ok(new JoinCommand(x, y) { Player = player });
+        _w.View<IBodyView>().TryGetPlayer(player, out var e);
+        return e;
+    }
+
+    protected ItemStack Bag(EntityId e, int slot) => _w.View<IInventoryView>().At(e, slot);
+
+    protected long Coins(EntityId e) => _w.View<IWalletView>().Coins(e);
+
+    /// <summary>The npcs of the pilot zone spawned by the host, and the one of this id.</summary>
+    protected EntityId Npc(string id)
+    {
+        Ok(new SpawnNpcsCommand(H("base:pilot")));
+        var bodies = _w.View<IBodyView>();
+        for (int i = 0; i < bodies.SlotCount; i++)
+            if (bodies.Kind[i] == BodyKind.Npc && _w.View<INpcView>().NpcAt(i, bodies.Generation[i])?.Id == id)
+                return bodies.EntityAt(i);
+        throw new InvalidOperationException(id);
+    }
+}
