@@ -19,8 +19,10 @@ public static class Phases
         Phase.Commands,
         Phase.Pre, Phase.Setup, Phase.PreStep, Phase.BeforeNeed, Phase.BeforePrepare, Phase.BeforeSimulation,
         Phase.Send, Phase.Commit,
-        Phase.Simulate, Phase.Movement, Phase.Craft, Phase.Statuses, Phase.Changes, Phase.Simulation, Phase.Apply,
-        Phase.Effects, Phase.Spawn, Phase.Update, Phase.Gameplay, Phase.Bodies, Phase.Step, Phase.Deliver,
+        // Spawn (the monsters' brains) runs before Movement (combat), which reads the strikes,
+        // respawns and heals they send this tick.
+        Phase.Simulate, Phase.Spawn, Phase.Movement, Phase.Craft, Phase.Statuses, Phase.Changes, Phase.Simulation, Phase.Apply,
+        Phase.Effects, Phase.Update, Phase.Gameplay, Phase.Bodies, Phase.Step, Phase.Deliver,
         Phase.Index, Phase.Integrate, Phase.Encounter, Phase.World,
         Phase.Resolve, Phase.Reactions,
         Phase.Post, Phase.PostPhysics, Phase.SimulationPost, Phase.Late, Phase.CleanUp, Phase.Hazards,
