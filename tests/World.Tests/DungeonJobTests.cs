@@ -1,0 +1,92 @@
+using Calrivan.Protocol;
+using Calrivan.World.DungeonGen;
+using Calrivan.World.Ports;
+using Obririx.Sim.Kernel;
+
+namespace Calrivan.World.Tests;
+
+/// <summary>The dungeon and descent jobs on the shipped files, each world made as the host makes it:
+/// the rootcellar's zone file cut to its tier 0, and a descent level laid from the rootcellar arenas.</summary>
+public class DungeonJobTests : PilotWorld
+{
+    static void Ok(Simulation w, params Command[] commands) =>
+        Assert.All(w.Step(commands).Commands, c => Assert.Null(c.RejectCode));
+
+    static void Steps(Simulation w, int n, params Command[] commands)
+    {
+        Ok(w, commands);
+        for (int i = 1; i < n; i++) w.Step();
+    }
+
+    /// <summary>The rootcellar entered: its file at its tier 0, the loot place set, player 1 at its spawn.</summary>
+    static (Simulation W, DungeonFile File, EntityId Me) EnterRootcellar()
+    {
+        var file = DungeonFile.Load(DungeonFile.Find(AppContext.BaseDirectory)!);
+        var tier = HgContent.DungeonTiers(HgContent.Shipped, file.Dungeon.Id).Single(t => t.Tier == 0);
+        var cut = file.At(tier);
+        var w = HgWorld.Create(7, zone: cut.Zone, dungeon: cut.Dungeon);
+        Ok(w, new SetLootPlaceCommand(cut.Dungeon.Id) { BonusRolls = tier.BonusRolls },
+            new JoinCommand(cut.Zone.SpawnX, cut.Zone.SpawnY) { Player = 1 });
+        w.View<IBodyView>().TryGetPlayer(1, out var me);
+        return (w, cut, me);
+    }
+
+    [Fact]
+    public void DungeonIsEnteredItsFloorHeldByItsPackAndLeftByItsExit()
+    {
+        var (w, file, me) = EnterRootcellar();
+        var bodies = w.View<IBodyView>();
+        int Room() => w.View<IDungeonView>().RoomOf(bodies.X[(int)me.Index], bodies.Y[(int)me.Index]);
+        Assert.Equal(file.Room("rc_entry"), Room());
+        // While the den's pack stands, the door down to floor 2 holds the player in the den.
+        Steps(w, 250, new SetEncounterSlotCommand(H("rc_den_pack"), EncounterSlotState.Live),
+            new MoveCommand(120, 0) { Player = 1 });
+        Assert.Equal(file.Room("rc_den"), Room());
+        Steps(w, 120, new SetEncounterSlotCommand(H("rc_den_pack"), EncounterSlotState.Cleared));
+        var exit = file.Dungeon.Points[file.Point("rc_out")];
+        Assert.Equal((exit.Room, 0), (Room(), Math.Abs(bodies.X[(int)me.Index] - exit.X) / 2000));
+    }
+
+    [Fact]
+    public void ChestOfAKillInTheDungeonIsOpened()
+    {
+        var (w, _, me) = EnterRootcellar();
+        var bodies = w.View<IBodyView>();
+        // A lone wolf: the rootcellar's chest table is the root wolf's in this place.
+        Ok(w, new SpawnMonsterCommand(bodies.X[(int)me.Index] + 1200, bodies.Y[(int)me.Index]));
+        var wolf = bodies.EntityAt(Enumerable.Range(0, bodies.SlotCount).First(i => bodies.Kind[i] == BodyKind.Monster));
+        LootChestSpawnedEvent? chest = null;
+        for (int t = 0; t < 500 && chest is null; t++)
+            chest = w.Step(t % 20 == 0 ? [new AttackCommand { Player = 1, Target = wolf }] : [])
+                .Events.OfType<LootChestSpawnedEvent>().FirstOrDefault();
+        var bag = w.View<IInventoryView>();
+        int pelts = bag.At(me, 0).Count;
+        Steps(w, 2, new OpenChestCommand(chest!.Chest) { Player = 1 });
+        Assert.Equal((H("base:pelt"), pelts + 1), (bag.At(me, 0).Def, (int)bag.At(me, 0).Count));
+    }
+
+    [Fact]
+    public void DescentRunDownIsRevivedForASpark()
+    {
+        var arenas = DescentArenas.Load(DungeonFile.Find(DescentArenas.RootcellarPath, [AppContext.BaseDirectory])!);
+        var recipe = new LevelRecipe(1, 1, [arenas["rc_den"].Shape()], arenas["rc_landing"].Shape(), arenas["rc_stair"].Shape(), null);
+        var level = DescentLevel.Build(LevelAssembler.Assemble(recipe, 42, 1, []).Pieces, arenas);
+        var w = HgWorld.Create(7, zone: level.File.Zone, dungeon: level.File.Dungeon);
+        var zone = level.File.Zone;
+        // data/descent/act1.json's lives and downs: 2 sparks, 1 second wind, 30 s to bleed out, up at 30 %.
+        Ok(w, new RunLevelCommand(1, 1, 1, 2, 1, RunDownRules.Of(30_000, 30)),
+            new RunCampCommand(42, H("tardale:act1"), 1, 2, KillShare.Whole, level.Landing!.Value),
+            new JoinCommand(zone.SpawnX, zone.SpawnY) { Player = 1 }, new JoinCommand(zone.SpawnX + 800, zone.SpawnY) { Player = 2 });
+        var bodies = w.View<IBodyView>();
+        bodies.TryGetPlayer(1, out var a);
+        bodies.TryGetPlayer(2, out var b);
+        Ok(w, new SetPartyCommand(a, 1), new SetPartyCommand(b, 1), new MakeRunBodyCommand(a, 0), new MakeRunBodyCommand(b, 1));
+        var run = w.View<IDescentView>();
+        Assert.NotEqual(0u, run.Offer(a, 0));
+        Ok(w, new RestoreRunDownCommand(b, Wisp: false, BleedTicks: 1000));
+        var health = w.View<IHealthView>();
+        Assert.True(health.IsDown((int)b.Index, w.Tick));
+        Steps(w, 260, new ReviveCommand(b) { Player = 1 });
+        Assert.Equal((false, 1), (health.IsDown((int)b.Index, w.Tick), run.Sparks));
+    }
+}
