@@ -62,7 +62,7 @@ internal sealed class RunesModule : IModule
         // The After clauses put each system behind the stat, body and gear updates it reads in the
         // same tick.
         b.System("import", Phase.Changes, Import).Reads<IStatView>().Writes<RuneTable>().After("stats/update");
-        b.System("mend", Phase.Bodies, Mend).Reads<IHealthView>().Reads<IBodyView>().Writes<RuneTable>().After("bodies/integrate");
+        b.System("mend", Phase.Send, Mend).Reads<IHealthView>().Reads<IBodyView>().Writes<RuneTable>();
         b.System("gains", Phase.Events, Gains)
             .Reads<IBodyView>().Reads<ITalentView>().Reads<IStatView>().Reads<IHealthView>().Writes<RuneTable>()
             .After("bodies/aftermath").After("stats/gear");
