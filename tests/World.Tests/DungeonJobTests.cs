@@ -24,7 +24,7 @@ public class DungeonJobTests : PilotWorld
         var file = DungeonFile.Load(DungeonFile.Find(AppContext.BaseDirectory)!);
         var tier = HgContent.DungeonTiers(HgContent.Shipped, file.Dungeon.Id).Single(t => t.Tier == 0);
         var cut = file.At(tier);
-        var w = HgWorld.Create(7, zone: cut.Zone, dungeon: cut.Dungeon);
+        var w = HgWorld.Create(7, tuning: new CombatTuning { TestHooks = true }, zone: cut.Zone, dungeon: cut.Dungeon);
         Ok(w, new SetLootPlaceCommand(cut.Dungeon.Id) { BonusRolls = tier.BonusRolls },
             new JoinCommand(cut.Zone.SpawnX, cut.Zone.SpawnY) { Player = 1 });
         w.View<IBodyView>().TryGetPlayer(1, out var me);
@@ -38,11 +38,13 @@ public class DungeonJobTests : PilotWorld
         var bodies = w.View<IBodyView>();
         int Room() => w.View<IDungeonView>().RoomOf(bodies.X[(int)me.Index], bodies.Y[(int)me.Index]);
         Assert.Equal(file.Room("rc_entry"), Room());
-        // While the den's pack stands, the door down to floor 2 holds the player in the den.
-        Steps(w, 250, new SetEncounterSlotCommand(H("rc_den_pack"), EncounterSlotState.Live),
-            new MoveCommand(120, 0) { Player = 1 });
+        // The host mounts the rootcellar's encounters; while the den's pack stands, the door down
+        // to floor 2 holds the player in the den.
+        var groups = EncounterFile.Load(DungeonFile.Find(EncounterFile.RootcellarPath, [AppContext.BaseDirectory])!, file);
+        Steps(w, 250, [.. EncounterFile.Commands(groups, file.Dungeon), new MoveCommand(120, 0) { Player = 1 }]);
         Assert.Equal(file.Room("rc_den"), Room());
-        Steps(w, 120, new SetEncounterSlotCommand(H("rc_den_pack"), EncounterSlotState.Cleared));
+        // The pack killed (the test hook), the floor's door opens.
+        Steps(w, 120, new TestKillCommand { Player = 1, All = true });
         var exit = file.Dungeon.Points[file.Point("rc_out")];
         Assert.Equal((exit.Room, 0), (Room(), Math.Abs(bodies.X[(int)me.Index] - exit.X) / 2000));
     }

@@ -501,8 +501,8 @@ internal sealed partial class MonstersModule : IModule
         if (!d.Active) return CommandResult.Reject("dungeon.none");
         int e = d.Data.SlotIndex(c.Slot);
         if (e < 0) return CommandResult.Reject("dungeon.no-such-object");
-        // Only a monster-group slot may spawn an encounter.
-        if (d.Slot(e) != EncounterSlotState.Live)
+        // An encounter spawns into an empty slot; the slot command that follows its spawns opens it.
+        if (d.Slot(e) != EncounterSlotState.Empty)
             return CommandResult.Reject("dungeon.bad-slot-step");
         var s = d.Data.Slots[e];
         CommandResult spawn = ctx.Check(new AddBodyCommand(
