@@ -1,7 +1,8 @@
 // A plain stand-in of the game's server, which is not in this code and is not rebuilt here. It is
-// NOT the world simulation: it admits a connect whose versioned key carries this build's protocol,
-// takes any login proof, answers the character roster, welcomes the played character, moves each
-// player by the shared motion rules on the zone's colliders and sends every player a snapshot.
+// NOT the world simulation: it answers the hello (world 1, key login on), admits a connect whose
+// versioned key carries this build's protocol, takes any login proof, answers the character roster
+// of the login key the proof names, welcomes the played character, moves each player by the shared
+// motion rules on the zone's colliders and sends every player a snapshot.
 //
 //   dotnet run --project stubs/GameServer -- --port=9050 --key= --zone=data/zones/pilot.json
 using Calrivan.Protocol;
@@ -37,7 +38,7 @@ public static class Program
         using var stop = new CancellationTokenSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
         int bound = server.Start(port);
-        Console.WriteLine($"stand-in game server on 127.0.0.1:{bound}, key '{key}', protocol {BuildInfo.Protocol}, " +
+        Console.WriteLine($"stand-in game server on 127.0.0.1:{bound}, world {StandInServer.World}, key '{key}', protocol {BuildInfo.Protocol}, " +
             $"zone {path} (hash {data.Hash():x8}); Ctrl+C stops it");
         server.Run(stop.Token);
         return 0;

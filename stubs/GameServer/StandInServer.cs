@@ -1,4 +1,5 @@
 // A plain stand-in of the game's server (see Program.cs): not the world simulation.
+using System.Buffers.Binary;
 using System.Net;
 using Calrivan.Protocol;
 using Calrivan.World.Ports;
@@ -10,17 +11,21 @@ namespace Calrivan.GameServer;
 
 /// <summary>
 /// The stand-in's game side of a <see cref="ServerHost"/> on 127.0.0.1: the host's own key check
-/// admits or refuses, any proof logs in, the roster lives in memory for the run, and each tick
+/// admits or refuses, any proof logs in, each login key's roster lives in memory for the run, the
+/// hello is answered with world 1 and key login on, and each tick
 /// moves every playing peer by its inputs and sends it a full snapshot.
 /// </summary>
 public sealed class StandInServer : IServerHandler, IDisposable
 {
     const int TickHz = 50;
     const int SnapshotBudget = 1100;
+    /// <summary>The world the hello advertises: the client's own default.</summary>
+    public const int World = 1;
 
     /// <summary>One connection; Entity stays 0 until a character is played.</summary>
     sealed class Peer
     {
+        public required List<CharacterSummary> Roster;
         public uint Entity;
         public MotionState Motion;
         public readonly Queue<(long Seq, InputEntry Entry)> Inputs = new();
@@ -33,7 +38,7 @@ public sealed class StandInServer : IServerHandler, IDisposable
     readonly ServerHost _host;
     readonly ZoneData _zone;
     readonly Dictionary<int, Peer> _peers = [];
-    readonly List<CharacterSummary> _roster = [];
+    readonly Dictionary<ulong, List<CharacterSummary>> _rosters = [];
     readonly SnapshotBuilder _builder = new();
     readonly byte[] _packet = new byte[SnapshotBudget];
     readonly InputEntry[] _entries = new InputEntry[InputPacket.MaxEntries];
@@ -45,7 +50,9 @@ public sealed class StandInServer : IServerHandler, IDisposable
     {
         _zone = zone;
         _host = new ServerHost(new LiteNetServerTransport(new LiteNetSettings { Bind = IPAddress.Loopback }), this,
-            new ServerHostSettings { Key = key, Protocol = BuildInfo.Protocol, Build = BuildInfo.Commit, TickMs = 1000 / TickHz });
+            new ServerHostSettings { Key = key, Protocol = BuildInfo.Protocol, Build = BuildInfo.Commit, TickMs = 1000 / TickHz,
+                Hello = ServerHello.Probe })
+        { HelloAnswer = ServerHello.Answer(true, World) };
     }
 
     /// <summary>Listens; 0 takes a free port. Returns the port bound.</summary>
@@ -62,14 +69,24 @@ public sealed class StandInServer : IServerHandler, IDisposable
 
     public void OnRefused(IPEndPoint remote, RefusalStage stage) => Console.WriteLine($"refused {remote}: {stage}");
 
-    // Left undecided, the host applies the key's verdict; the proof is not checked.
+    // A key the host accepts is admitted here, with the roster of the login key its proof names
+    // (a key-file login's or redemption's key id; any other proof has key 0); the proof is not
+    // checked. Left undecided, the host applies the key's verdict.
     public void OnConnect(ConnectAttempt attempt)
     {
         if (attempt.Verdict != VersionedKey.Verdict.Accept)
+        {
             Console.WriteLine($"refused {attempt.Remote}: {attempt.Verdict} (protocol {attempt.Protocol}, build {attempt.Build})");
+            return;
+        }
+        var proof = attempt.Proof;
+        ulong login = proof.Length > 8 && (LoginKind)proof[0] is LoginKind.Login or LoginKind.Redeem
+            ? BinaryPrimitives.ReadUInt64LittleEndian(proof.AsSpan(1)) : 0;
+        if (!_rosters.TryGetValue(login, out var roster)) _rosters[login] = roster = [];
+        _peers[attempt.Accept()] = new Peer { Roster = roster };
     }
 
-    public void OnJoin(int peer) => _peers[peer] = new Peer();
+    public void OnJoin(int peer) { }
 
     public void OnLeave(int peer, DisconnectInfo info) => _peers.Remove(peer);
 
@@ -91,23 +108,24 @@ public sealed class StandInServer : IServerHandler, IDisposable
         }
     }
 
-    /// <summary>List, create, delete and play against the run's roster; a played character is welcomed.</summary>
+    /// <summary>List, create, delete and play against the login key's roster; a played character is welcomed.</summary>
     void Character(int peer, Peer p, CharacterRequestPacket q, bool nameOk)
     {
+        var roster = p.Roster;
         string code = "";
-        int at = _roster.FindIndex(c => c.Id == q.CharacterId);
+        int at = roster.FindIndex(c => c.Id == q.CharacterId);
         switch (q.Op)
         {
-            case CharacterOp.Create when !nameOk: code = "name"; break;
-            case CharacterOp.Create when _roster.Count >= CharacterReplyPacket.MaxCharacters: code = "full"; break;
+            case CharacterOp.Create when !nameOk || q.Look.Name.Length == 0: code = "name"; break;
+            case CharacterOp.Create when roster.Count >= CharacterReplyPacket.MaxCharacters: code = "full"; break;
             case CharacterOp.Create:
-                _roster.Add(new CharacterSummary { Id = _nextCharacter++, Level = 1, Look = q.Look });
+                roster.Add(new CharacterSummary { Id = _nextCharacter++, Level = 1, Look = q.Look });
                 break;
-            case CharacterOp.Delete when at < 0 || _roster[at].Look.Name != q.Look.Name: code = "unknown"; break;
-            case CharacterOp.Delete: _roster.RemoveAt(at); break;
+            case CharacterOp.Delete when at < 0 || roster[at].Look.Name != q.Look.Name: code = "unknown"; break;
+            case CharacterOp.Delete: roster.RemoveAt(at); break;
             case CharacterOp.Play when at < 0: code = "unknown"; break;
         }
-        var reply = new CharacterReplyPacket { Seq = q.Seq, Op = q.Op, Code = code, Characters = code.Length == 0 ? [.. _roster] : [] };
+        var reply = new CharacterReplyPacket { Seq = q.Seq, Op = q.Op, Code = code, Characters = code.Length == 0 ? [.. roster] : [] };
         var buffer = new byte[CharacterReplyPacket.MaxSize];
         _host.Send(peer, buffer.AsSpan(0, reply.Write(buffer)), Delivery.ReliableOrdered);
         if (q.Op != CharacterOp.Play || code.Length != 0) return;
@@ -127,7 +145,7 @@ public sealed class StandInServer : IServerHandler, IDisposable
             ZoneHash = _zone.Hash(), Epoch = 0, Build = BuildInfo.Commit,
         };
         _host.Send(peer, buffer.AsSpan(0, welcome.Write(buffer)), Delivery.ReliableOrdered);
-        Console.WriteLine($"peer {peer} plays {_roster[at].Look.Name} as entity {p.Entity}");
+        Console.WriteLine($"peer {peer} plays {roster[at].Look.Name} as entity {p.Entity}");
     }
 
     /// <summary>Queues the entries not seen before: the client resends each until it is acked.</summary>
@@ -168,7 +186,7 @@ public sealed class StandInServer : IServerHandler, IDisposable
         var rows = new List<EntityState>();
         foreach (var p in _peers.Values)
             if (p.Entity != 0)
-                rows.Add(new EntityState { Id = p.Entity, Kind = 1, Gen = 1, Hp = 100, Facing = p.Motion.Facing,
+                rows.Add(new EntityState { Id = p.Entity, Kind = (byte)BodyKind.Player, Gen = 1, Hp = 100, Facing = p.Motion.Facing,
                     Qx = Quant.Q(p.Motion.X), Qy = Quant.Q(p.Motion.Y) });
         rows.Sort((a, b) => a.Id.CompareTo(b.Id));
         EntityState[] current = [.. rows], known = new EntityState[current.Length];
