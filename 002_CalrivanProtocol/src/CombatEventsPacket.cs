@@ -89,9 +89,9 @@ public static class CombatEventsPacket
 				dest[i].Burn = (flags & FlagBurn) != 0;
 			}
 			// The zone flag's reaction-altitude ride: how close the touch came.
-			if (outcome == (byte)CombatOutcome.ZoneDanger) dest[i].Reaction = r.U8();
+			if (outcome == (byte)CombatOutcome.Reaction) dest[i].Reaction = r.U8();
 			// The drill ride: which practice drill the touch is part of.
-			if (outcome == (byte)CombatOutcome.ZoneDanger) dest[i].Drill = (PracticeDrill)r.U8();
+			if (outcome == (byte)CombatOutcome.Practice) dest[i].Drill = (PracticeDrill)r.U8();
 			if (outcome == (byte)CombatOutcome.EntityDown)
 			{
 				// Validated client-side off the network.

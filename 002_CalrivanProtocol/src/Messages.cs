@@ -15,7 +15,7 @@ public enum CombatOutcome : byte
     CleanDodge = 0x17, CounterChop = 0x18, Practice = 0x19,
     Down = 0x20, Revived = 0x21, Wipe = 0x22, BledOut = 0x23,
     SecondWind = 0x24, Expired = 0x25,
-    Hit = SwingHit, Slain = ArrowKill, ZoneDanger = Reaction, EntityDown = Down,
+    Hit = SwingHit, Slain = ArrowKill, EntityDown = Down,
     // The client's names; a crit rides in the hit's flags, not in its outcome.
     Crit = SwingHit, KillCrit = Kill, Struck = StrikeHit, TargetDied = Down, Death = Down,
     Timeout = BledOut, Miss = Dodged, Blocked = Guarded, Out = Evaded, Immune = Warded,
@@ -30,12 +30,12 @@ public enum CraftOp : byte
     Abandon = 0x02,
     Render = 0x03,
     Salvage = 0x04,
-    /// <summary>
-    /// Last shares Salvage's value as the upper bound. An op added after Salvage must move Last
-    /// too.
-    /// </summary>
-    Last = 0x04,         // the high edge
     SplitStack = 0x05,
+    /// <summary>
+    /// Last shares SplitStack's value as the upper bound. An op added after SplitStack must move
+    /// Last too.
+    /// </summary>
+    Last = 0x05,         // the high edge
     Craft = Act, Use = Start, RenderParts = Render,
 }
 

@@ -9,11 +9,11 @@ public enum RunShopOp : byte
     Buy = 0,
     Reroll = 1,
     ChipIn = 2,
-    /// <summary>
-    /// Last shares ChipIn's value; move it when adding an op.
-    /// </summary>
-    Last = 2,
     Save = 3,
+    /// <summary>
+    /// Last shares Save's value; move it when adding an op.
+    /// </summary>
+    Last = 3,
 }
 
 /// <summary>Which candle a route came out on.</summary>
