@@ -194,34 +194,34 @@ public static class ModuleCatalog
     // assembly and loads only when the manifest set named it.
     private static readonly HashSet<string> AlwaysLoad = new(StringComparer.Ordinal)
     {
-        "Belleno.Sim.Kernel",
-        "Belleno.Sim.Analyzers",
-        "Belleno.Sim.Cli",
-        "Belleno.Sim.Tests",
+        "Obririx.Sim.Kernel",
+        "Obririx.Sim.Analyzers",
+        "Obririx.Sim.Cli",
+        "Obririx.Sim.Tests",
     };
 
     /// <summary>
-    /// A null packAssemblies means no filtering: every Belleno.Pack.* file loads.
+    /// A null packAssemblies means no filtering: every Obririx.Pack.* file loads.
     /// </summary>
     private static List<Assembly> LoadAssemblies(
         string directory,
         SortedSet<string>? packAssemblies,
         Func<string, Assembly> load)
     {
-        // Both shipped name shapes (Belleno.Sim.* and Belleno.Pack.*), ordered by full path, which in
+        // Both shipped name shapes (Obririx.Sim.* and Obririx.Pack.*), ordered by full path, which in
         // one directory sorts as the names do.
         var assemblies = new List<Assembly>();
-        foreach (var path in Directory.GetFiles(directory, "Belleno.Sim.*.dll")
-            .Concat(Directory.GetFiles(directory, "Belleno.Pack.*.dll"))
+        foreach (var path in Directory.GetFiles(directory, "Obririx.Sim.*.dll")
+            .Concat(Directory.GetFiles(directory, "Obririx.Pack.*.dll"))
             .OrderBy(p => p, StringComparer.Ordinal))
         {
             var name = Path.GetFileNameWithoutExtension(path);
             // The filter goes by file name. AlwaysLoad names and *.Ports files are skipped in both
-            // modes. Other Belleno.Sim.* files always load.
+            // modes. Other Obririx.Sim.* files always load.
             if (AlwaysLoad.Contains(name)
                 || name.EndsWith(".Ports", StringComparison.Ordinal)
                 || (packAssemblies is not null
-                    && name.StartsWith("Belleno.Pack.", StringComparison.Ordinal)
+                    && name.StartsWith("Obririx.Pack.", StringComparison.Ordinal)
                     && !packAssemblies.Contains(name)))
             {
                 continue;

@@ -8,17 +8,5 @@ public static class StationPick
     /// <paramref name="kind"/> within <paramref name="reachMm"/> of (x, y); equal
     /// distances go to the lowest index. -1 when none is in reach.</summary>
     public static int Nearest(ReadOnlySpan<ZoneStation> stations, uint kind, int x, int y, int reachMm)
-    {
-        int best = -1;
-        long bestSq = (long)reachMm * reachMm;
-        for (int i = 0; i < stations.Length; i++)
-        {
-            if (stations[i].Kind != kind) { continue; }
-            long dx = x - stations[i].X, dy = y - stations[i].Y;
-            long dd = dx * dx + dy * dy;
-            if (dd > bestSq || (best >= 0 && dd == bestSq)) { continue; }
-            best = i; bestSq = dd;
-        }
-        return best;
-    }
+        => NodePick.Nearest(stations, (_, s) => s.Kind == kind ? (s.X, s.Y) : null, x, y, reachMm);
 }

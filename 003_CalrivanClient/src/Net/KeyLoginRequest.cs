@@ -44,11 +44,6 @@ public struct KeyLoginRequest
         return r;
     }
 
-    /// <summary>Whether the hash was made with <paramref name="signingKey"/>: the key on file for a login,
-    /// the invite's secret (ASCII) for a redemption.</summary>
-    public readonly bool Verify(ReadOnlySpan<byte> signingKey)
-        => CryptographicOperations.FixedTimeEquals(KeyCrypto.Mac(signingKey, Body()), Mac);
-
     public readonly byte[] ToBytes()
     {
         var body = Body();
@@ -68,23 +63,5 @@ public struct KeyLoginRequest
         Nonce.CopyTo(bytes, 21);
         NewKey?.CopyTo(bytes, HeaderSize);
         return bytes;
-    }
-
-    /// <summary>The server's read: a proof of the exact length its kind gives, or false.</summary>
-    public static bool TryRead(ReadOnlySpan<byte> src, out KeyLoginRequest r)
-    {
-        r = default;
-        if (src.IsEmpty || (LoginKind)src[0] is not (LoginKind.Login or LoginKind.Redeem)) return false;
-        var kind = (LoginKind)src[0];
-        var body = HeaderSize + (kind == LoginKind.Redeem ? KeyCrypto.KeyBytes : 0);
-        if (src.Length != body + KeyCrypto.MacBytes) return false;
-        r.Kind = kind;
-        r.KeyId = BinaryPrimitives.ReadUInt64LittleEndian(src[1..]);
-        r.WorldId = BinaryPrimitives.ReadInt32LittleEndian(src[9..]);
-        r.NowMs = BinaryPrimitives.ReadInt64LittleEndian(src[13..]);
-        r.Nonce = src.Slice(21, NonceBytes).ToArray();
-        r.NewKey = kind == LoginKind.Redeem ? src.Slice(HeaderSize, KeyCrypto.KeyBytes).ToArray() : null;
-        r.Mac = src[body..].ToArray();
-        return true;
     }
 }

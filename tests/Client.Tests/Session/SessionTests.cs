@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Net;
 using System.Text;
@@ -37,21 +38,20 @@ public sealed class SessionTests
 
         var redeem = login.Proof(new ServerEndpoint("h", 1, WorldId: 7, Invite: "12-abcde-fghjk-mnpqr-stvwx", KeyFile: path));
         Assert.True(login.Active);
-        Assert.True(KeyLoginRequest.TryRead(redeem, out var r));
-        Assert.Equal((LoginKind.Redeem, 12UL, 7), (r.Kind, r.KeyId, r.WorldId));
-        Assert.True(r.Verify(Encoding.ASCII.GetBytes("ABCDEFGHJKMNPQRSTVWX")));
+        Assert.Equal((LoginKind.Redeem, 12UL, 7), Head(redeem));
+        // A redemption is signed with the invite's secret and carries the new key before its hash.
+        Assert.Equal(KeyCrypto.Mac(Encoding.ASCII.GetBytes("ABCDEFGHJKMNPQRSTVWX"), redeem[..^KeyCrypto.MacBytes]), redeem[^KeyCrypto.MacBytes..]);
+        var newKey = redeem[^(KeyCrypto.KeyBytes + KeyCrypto.MacBytes)..^KeyCrypto.MacBytes];
 
         var proof = login.Proof(new ServerEndpoint("h", 1, KeyFile: path));
-        Assert.True(KeyLoginRequest.TryRead(proof, out var l));
-        Assert.Equal((LoginKind.Login, 12UL, 1), (l.Kind, l.KeyId, l.WorldId));
-        Assert.True(l.Verify(r.NewKey));
+        Assert.Equal((LoginKind.Login, 12UL, 1), Head(proof));
+        Assert.Equal(KeyCrypto.Mac(newKey, proof[..^KeyCrypto.MacBytes]), proof[^KeyCrypto.MacBytes..]);
         Assert.Equal(12UL, KeyFileLogin.KeyIdOnFile(new ServerEndpoint("h", 1, KeyFile: path)));
-
-        // A proof altered on the way fails the hash; one cut short is not a proof at all.
-        proof[^1] ^= 1;
-        Assert.True(KeyLoginRequest.TryRead(proof, out var altered) && !altered.Verify(r.NewKey));
-        Assert.False(KeyLoginRequest.TryRead(proof.AsSpan(0, proof.Length - 1), out _));
     }
+
+    /// <summary>A proof's kind, key id and world, little-endian from byte 0.</summary>
+    private static (LoginKind, ulong, int) Head(byte[] proof)
+        => ((LoginKind)proof[0], BinaryPrimitives.ReadUInt64LittleEndian(proof.AsSpan(1)), BinaryPrimitives.ReadInt32LittleEndian(proof.AsSpan(9)));
 
     private sealed class Handler : IServerHandler
     {
