@@ -76,7 +76,7 @@ public struct CombatEvent : IEquatable<CombatEvent>
 	public DamageAffinity Affinity; // flags bits 4-5: the weighted side (Q9)
 	public bool Burn;              // flags bit 6 (Q24)
 	public bool Immune;            // flags bit 7: a blunt blow the target turned aside (Q20)
-	public byte Reaction;          // ZoneDanger fruit: ReactionDanger level
+	public byte Reaction;          // Reaction fruit: ReactionDanger level
 	public PracticeDrill Drill;    // which practice drill the flagged touch is part of
 	/// <summary>The player-hit blocks (ADR-0085 Q4 amended; ADR-0088 Q10):
 	/// outcomes that carry a flags byte on the wire - the attacker's Hit..Slain range.</summary>
