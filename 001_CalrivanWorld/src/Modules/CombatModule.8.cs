@@ -195,7 +195,7 @@ internal sealed partial class CombatModule : IModule
     }
 
     private static void BuildWarmth(IModuleBuilder b) => b
-        .System("warmth", Phase.Effects, WarmthHeals)
+        .System("warmth", Phase.Index, WarmthHeals)
         .Writes<HealthTable>()
         .After("combat/burns");
 

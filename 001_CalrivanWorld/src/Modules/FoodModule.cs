@@ -215,10 +215,9 @@ internal sealed class FoodModule : IModule
 
         b.System("import", Phase.BeforeNeed, Import)
             .Writes<FoodTable>();
-        b.System("eat", Phase.Gameplay, Eat)
+        b.System("eat", Phase.Send, Eat)
             .Reads<IHealthView>()
-            .Writes<FoodTable>()
-            .After("bodies/integrate");
+            .Writes<FoodTable>();
         // This runs after the monster systems so this tick's landed grabs and brain targets are
         // seen.
         b.System("watch", Phase.Encounter, Watch)

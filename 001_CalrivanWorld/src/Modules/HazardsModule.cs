@@ -33,7 +33,7 @@ internal sealed class HazardsModule : IModule
             (ref SimReader r) => new TestHazardCommand((HazardKind)r.ReadByte(), r.ReadInt32()));
         //  Expire runs last, so a lifetime of one tick is one pulse and the next spawn sees the slot
         //  free again.
-        b.System("pulse", Phase.Gameplay, Pulse).Writes<HazardTable>();
+        b.System("pulse", Phase.Send, Pulse).Writes<HazardTable>();
         b.System("spawn", Phase.Reactions, Spawn).Writes<HazardTable>();
         b.System("expire", Phase.CleanUp, Expire).Writes<HazardTable>();
         b.SaveSection(1, w => _t.Write(w), (ref SimReader r, int v) => _t.Read(ref r, v));

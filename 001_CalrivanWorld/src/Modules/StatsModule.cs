@@ -35,7 +35,7 @@ internal sealed class StatsModule : IModule
             execute: (_, c) => _t.Sync(c.Level),
             encode: static (w, c) => w.WriteInt32(c.Level),
             decode: static (ref SimReader r) => new SetLevelSyncCommand(r.ReadInt32()));
-        b.System("update", Phase.Statuses, static ctx =>
+        b.System("update", Phase.Craft, static ctx =>
         {
             var t = ctx.Write<StatTable>();
             foreach (var m in ctx.Messages<CharacterSectionMessage>())
@@ -56,7 +56,7 @@ internal sealed class StatsModule : IModule
                 if (!ctx.Entities.IsAlive(e)) t.Rows.Remove(e);
                 else if (tick) t.Refill((int)e.Index, ctx.Tick);
         }).Writes<StatTable>();
-        b.System("gear", Phase.Craft, static ctx =>
+        b.System("gear", Phase.Statuses, static ctx =>
         {
             {
                 var t = ctx.Write<StatTable>();
@@ -70,7 +70,7 @@ internal sealed class StatsModule : IModule
                     if (ctx.Entities.IsAlive(m.Entity)) t.SetPartySync(t.Ensure(m.Entity), m.Payload.Level);
             }
         }).Writes<StatTable>();
-        b.System("earn", Phase.Resolve, ctx => Earn(ctx, ctx.Write<StatTable>()))
+        b.System("earn", Phase.Reactions, ctx => Earn(ctx, ctx.Write<StatTable>()))
          .Reads<IDescentView>().Writes<StatTable>().Before("descent/publish");
         // Stats persist as save section 6 with no migrations.
         b.SaveSection(6, w => _t.Write(w),

@@ -86,7 +86,7 @@ internal sealed class TalentsModule : IModule
             static (w, c) => w.WriteInt32(c.Level),
             static (ref SimReader r) => new AdminLevelCommand(r.ReadInt32()));
 
-        b.System("update", Phase.Late, Update).Reads<IStatView>().Writes<TalentTable>().After("stats/update");
+        b.System("update", Phase.Craft, Update).Reads<IStatView>().Writes<TalentTable>().After("stats/update");
         b.System("publish", Phase.View, Publish).Writes<TalentTable>();
 
         b.SaveSection(SaveVersion, Write, Read);

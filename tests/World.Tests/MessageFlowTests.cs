@@ -1,0 +1,87 @@
+using Calrivan.World.Ports;
+using Obririx.Sim.Kernel;
+
+namespace Calrivan.World.Tests;
+
+/// <summary>A message is readable only in a later phase of the tick it is sent in: one test per
+/// job whose message once went out after its reader had run.</summary>
+public class MessageFlowTests : PilotWorld
+{
+    /// <summary>A pilot world with the test hooks on (on these defs, else the shipped ones) and
+    /// player 1 joined at (x, y).</summary>
+    static Simulation Hooked(int x, int y, out EntityId me, DefDb? defs = null)
+    {
+        var w = HgWorld.Create(7, tuning: new CombatTuning { TestHooks = true }, zone: Pilot.Zone, defs: defs);
+        w.Step([new JoinCommand(x, y) { Player = 1 }]);
+        w.View<IBodyView>().TryGetPlayer(1, out me);
+        return w;
+    }
+
+    /// <summary>These commands, one a step, then 120 steps.</summary>
+    static void Run(Simulation w, params Command[] commands)
+    {
+        foreach (var c in commands) Assert.Null(w.Step([c]).Commands.Single().RejectCode);
+        for (int i = 0; i < 120; i++) w.Step();
+    }
+
+    static int Hp(Simulation w, EntityId e) => w.View<IHealthView>().Hp[(int)e.Index];
+
+    [Fact]
+    public void AWoundedPlayerAtTheHearthWarmsBackUp()
+    {
+        var w = Hooked(X, Y - 5000, out var me);
+        Run(w, new TestHealthCommand(50) { Player = 1 });
+        Assert.True(Hp(w, me) > 50);
+    }
+
+    [Fact]
+    public void EatenBreadHealsAWoundedPlayer()
+    {
+        // Away from the hearth, so only the bread heals: 20% of 100 in two drips.
+        var w = Hooked(X + 40_000, Y, out var me);
+        Run(w, new TestHealthCommand(50) { Player = 1 }, new GrantItemIdBlockCommand(1, 100),
+            new GrantItemCommand(me, H("base:bread"), 1, ItemSource.Admin, 0), new EatCommand(0) { Player = 1 });
+        Assert.Equal(70, Hp(w, me));
+    }
+
+    [Fact]
+    public void ASporePoolHurtsThePlayerStandingInIt()
+    {
+        var w = Hooked(X + 40_000, Y, out var me);
+        Run(w, new TestHazardCommand(HazardKind.SporePool, 10) { Player = 1 });
+        Assert.True(Hp(w, me) < w.View<IHealthView>().MaxHp[(int)me.Index]);
+    }
+
+    [Fact]
+    public void ASavedCharactersBuildReachesItsStatsWhenLoaded()
+    {
+        var me = Join(1);
+        Ok(new AdminLevelCommand(2) { Player = 1 });
+        Steps(2);
+        Ok(new AttributeSpendCommand(CoreAttribute.Lore) { Player = 1 });
+        Ok(new LoadCharacterCommand(5, CharacterSections.Export(_w, me, 5), X, Y) { Player = 2 });
+        Steps(1);
+        _w.View<IBodyView>().TryGetPlayer(2, out var loaded);
+        Assert.Equal(1, _w.View<IStatView>().At((int)loaded.Index, loaded.Generation).Lore);
+    }
+
+    [Fact]
+    public void AKillPaysItsKillerExperience()
+    {
+        // The shipped rules pay no kill xp: a copy of the packs whose rules do.
+        string root = HgContent.DefaultRoot(), packs = Directory.CreateTempSubdirectory().FullName;
+        foreach (var f in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
+        {
+            var to = Path.Combine(packs, Path.GetRelativePath(root, f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+            File.Copy(f, to);
+        }
+        var rules = Path.Combine(packs, "base/defs/stats/stat_rules.json");
+        File.WriteAllText(rules, File.ReadAllText(rules).Replace("\"id\": \"base:player\",",
+            "\"id\": \"base:player\", \"kill_xp_by_level\": [" + string.Join(",", Enumerable.Repeat(50, 50)) + "], \"kill_xp_per_mille_by_rank\": [1000, 1000, 1000, 1000], \"wild_kills_per_hour\": 10,"));
+        var w = Hooked(X, Y, out var me, HgContent.Load(packs));
+        Directory.Delete(packs, true);
+        Run(w, new SpawnCampCommand(X + 3000, Y, 0, 1, 20_000) { Species = H("tardale:root_wolf") }, new TestKillCommand { Player = 1 });
+        Assert.True(w.View<IStatView>().At((int)me.Index, me.Generation).Xp > 0);
+    }
+}
