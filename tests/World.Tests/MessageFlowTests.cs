@@ -7,11 +7,10 @@ namespace Calrivan.World.Tests;
 /// job whose message once went out after its reader had run.</summary>
 public class MessageFlowTests : PilotWorld
 {
-    /// <summary>A pilot world with the test hooks on (on these defs, else the shipped ones) and
-    /// player 1 joined at (x, y).</summary>
-    static Simulation Hooked(int x, int y, out EntityId me, DefDb? defs = null)
+    /// <summary>A pilot world with the test hooks on and player 1 joined at (x, y).</summary>
+    static Simulation Hooked(int x, int y, out EntityId me)
     {
-        var w = HgWorld.Create(7, tuning: new CombatTuning { TestHooks = true }, zone: Pilot.Zone, defs: defs);
+        var w = HgWorld.Create(7, tuning: new CombatTuning { TestHooks = true }, zone: Pilot.Zone);
         w.Step([new JoinCommand(x, y) { Player = 1 }]);
         w.View<IBodyView>().TryGetPlayer(1, out me);
         return w;
@@ -68,19 +67,7 @@ public class MessageFlowTests : PilotWorld
     [Fact]
     public void AKillPaysItsKillerExperience()
     {
-        // The shipped rules pay no kill xp: a copy of the packs whose rules do.
-        string root = HgContent.DefaultRoot(), packs = Directory.CreateTempSubdirectory().FullName;
-        foreach (var f in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
-        {
-            var to = Path.Combine(packs, Path.GetRelativePath(root, f));
-            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
-            File.Copy(f, to);
-        }
-        var rules = Path.Combine(packs, "base/defs/stats/stat_rules.json");
-        File.WriteAllText(rules, File.ReadAllText(rules).Replace("\"id\": \"base:player\",",
-            "\"id\": \"base:player\", \"kill_xp_by_level\": [" + string.Join(",", Enumerable.Repeat(50, 50)) + "], \"kill_xp_per_mille_by_rank\": [1000, 1000, 1000, 1000], \"wild_kills_per_hour\": 10,"));
-        var w = Hooked(X, Y, out var me, HgContent.Load(packs));
-        Directory.Delete(packs, true);
+        var w = Hooked(X, Y, out var me);
         Run(w, new SpawnCampCommand(X + 3000, Y, 0, 1, 20_000) { Species = H("tardale:root_wolf") }, new TestKillCommand { Player = 1 });
         Assert.True(w.View<IStatView>().At((int)me.Index, me.Generation).Xp > 0);
     }
