@@ -7,8 +7,10 @@ namespace Calrivan.World.Tests;
 
 /// <summary>The dungeon and descent jobs on the shipped files, each world made as the host makes it:
 /// the rootcellar's zone file cut to its tier 0, and a descent level laid from the rootcellar arenas.</summary>
-public class DungeonJobTests : PilotWorld
+public class DungeonJobTests
 {
+    static uint H(string id) => ContentId.Hash(id);
+
     static void Ok(Simulation w, params Command[] commands) =>
         Assert.All(w.Step(commands).Commands, c => Assert.Null(c.RejectCode));
 
