@@ -88,7 +88,7 @@ public static class CombatEventsPacket
 				dest[i].Affinity = (DamageAffinity)((flags >> AffinityShift) & 0b11);
 				dest[i].Burn = (flags & FlagBurn) != 0;
 			}
-			// The zone flag's reaction-altitude ride: how close the touch came.
+			// The reaction's altitude ride: how close the touch came.
 			if (outcome == (byte)CombatOutcome.Reaction) dest[i].Reaction = r.U8();
 			// The drill ride: which practice drill the touch is part of.
 			if (outcome == (byte)CombatOutcome.Practice) dest[i].Drill = (PracticeDrill)r.U8();

@@ -49,7 +49,7 @@ sealed class Pilot : IClientEvents, IDisposable
     public Pilot(ZoneData zone) => Client = new GameClient(new ClientConfig { Zone = zone },
         d => Session.Send(d, Delivery.Sequenced), d => Session.Send(d, Delivery.Reliable));
 
-    public void Connect(int port, string connectKey, byte[]? proof = null) => Session.ConnectWithKey("127.0.0.1", port, connectKey, proof);
+    public void Connect(int port, string connectKey) => Session.ConnectWithKey("127.0.0.1", port, connectKey);
 
     /// <summary>Sends a character request as the login does and waits for its reply.</summary>
     public CharacterReplyPacket Character(CharacterOp op, ulong id = 0, string name = "")

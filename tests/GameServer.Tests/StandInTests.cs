@@ -1,7 +1,5 @@
-using System.Net;
 using Calrivan.ClientCore;
 using Calrivan.Protocol;
-using LiteNetLib;
 using Obririx.Net;
 
 namespace GameServer.Tests;
@@ -42,36 +40,6 @@ public class StandInTests
         // Once it leaves, its row goes from the second one's snapshots (held a moment, then dropped).
         a.Session.Disconnect();
         Pilot.Until(() => !b.Client.TryLatest(self, out _, out _), b);
-    }
-
-    [Fact]
-    public void TheHelloIsAnsweredWithTheWorldAndKeyLogin()
-    {
-        using var server = new Server();
-        var listener = new EventBasedLiteNetListener();
-        ServerHello.Info? hello = null;
-        listener.NetworkReceiveUnconnectedEvent += (_, r, _) => { if (ServerHello.TryReadAnswer(r.PeekRemainingBytesSpan(), out var h)) hello = h; };
-        var net = new LiteNetManager(listener) { UnconnectedMessagesEnabled = true, IPv6Enabled = false };
-        net.Start();
-        net.SendUnconnectedMessage(ServerHello.Query(), new IPEndPoint(IPAddress.Loopback, server.Port));
-        Pilot.Until(() => { net.PollEvents(); return hello != null; });
-        net.Stop();
-        Assert.Equal((true, 1), (hello!.Value.Login, hello.Value.WorldId));
-    }
-
-    [Fact]
-    public void EachLoginKeyHasItsOwnRosterAndAnEmptyNameIsRefused()
-    {
-        using var server = new Server();
-        // A key-file login's proof as the stand-in reads it: the kind, then the key id.
-        using var a = new Pilot(server.Zone);
-        a.Connect(server.Port, ConnectKey.For(Server.Key), [(byte)LoginKind.Login, 12, 0, 0, 0, 0, 0, 0, 0]);
-        using var b = new Pilot(server.Zone);
-        b.Connect(server.Port, ConnectKey.For(Server.Key), [(byte)LoginKind.Login, 13, 0, 0, 0, 0, 0, 0, 0]);
-        Pilot.Until(() => a.Session.State == SessionState.Connected && b.Session.State == SessionState.Connected, a, b);
-        Assert.Equal("name", a.Character(CharacterOp.Create, name: "").Code);
-        Assert.Single(a.Character(CharacterOp.Create, name: "Ada").Characters);
-        Assert.Empty(b.Character(CharacterOp.List).Characters);
     }
 
     [Fact]

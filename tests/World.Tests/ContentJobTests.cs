@@ -4,7 +4,7 @@ using Obririx.Sim.Kernel;
 namespace Calrivan.World.Tests;
 
 /// <summary>One test per job of the shipped gathering, fishing, market, discovery, rune and
-/// talent content, on the pilot zone's nodes, spot and npcs (data/zones/pilot.json).</summary>
+/// talent content, on the pilot zone's nodes and spot (data/zones/pilot.json) and its npcs.</summary>
 public class ContentJobTests : PilotWorld
 {
     /// <summary>Steps until the next step is judged at <paramref name="ms"/> on the shared clock.</summary>
@@ -86,9 +86,7 @@ public class ContentJobTests : PilotWorld
     public void StarterRuneIsSocketedAndItsMendHeals()
     {
         // Focus and a wound come from the test hooks.
-        var w = HgWorld.Create(7, tuning: new CombatTuning { TestHooks = true }, zone: Pilot.Zone);
-        w.Step([new JoinCommand(X, Y) { Player = 1 }]);
-        w.View<IBodyView>().TryGetPlayer(1, out var me);
+        var w = Hooked(X, Y, out var me);
         foreach (var c in new Command[] { new GrantItemIdBlockCommand(1, 100), new GrantItemCommand(me, H("base:sword"), 1, ItemSource.Admin, 0),
                      new EquipCommand(0, (byte)ItemSlot.MainHand) { Player = 1 }, new StarterRuneCommand(me),
                      new TestFocusCommand(100) { Player = 1 }, new TestHealthCommand(50) { Player = 1 },

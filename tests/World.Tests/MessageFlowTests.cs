@@ -7,15 +7,6 @@ namespace Calrivan.World.Tests;
 /// job whose message once went out after its reader had run.</summary>
 public class MessageFlowTests : PilotWorld
 {
-    /// <summary>A pilot world with the test hooks on and player 1 joined at (x, y).</summary>
-    static Simulation Hooked(int x, int y, out EntityId me)
-    {
-        var w = HgWorld.Create(7, tuning: new CombatTuning { TestHooks = true }, zone: Pilot.Zone);
-        w.Step([new JoinCommand(x, y) { Player = 1 }]);
-        w.View<IBodyView>().TryGetPlayer(1, out me);
-        return w;
-    }
-
     /// <summary>These commands, one a step, then 120 steps.</summary>
     static void Run(Simulation w, params Command[] commands)
     {

@@ -12,6 +12,15 @@ public abstract class PilotWorld
     protected static readonly ZoneFile Pilot = ZoneFile.Load(ZoneFile.Find("", AppContext.BaseDirectory)!);
     protected readonly Simulation _w = HgWorld.Create(7, zone: Pilot.Zone);
 
+    /// <summary>A pilot world with the test hooks on and player 1 joined at (x, y).</summary>
+    protected static Simulation Hooked(int x, int y, out EntityId me)
+    {
+        var w = HgWorld.Create(7, tuning: new CombatTuning { TestHooks = true }, zone: Pilot.Zone);
+        w.Step([new JoinCommand(x, y) { Player = 1 }]);
+        w.View<IBodyView>().TryGetPlayer(1, out me);
+        return w;
+    }
+
     protected static uint H(string id) => ContentId.Hash(id);
 
     /// <summary>One step with these commands; the reject code of each (null when accepted).</summary>

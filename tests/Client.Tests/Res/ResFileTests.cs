@@ -20,20 +20,15 @@ public sealed class ResFileTests
         MapFeatures.FromOpenWorld(File.ReadAllText(Zone), Res("layout_pilot.json"), ZoneFile.Load(Zone));
 
     [Fact]
-    public void The_minimap_marks_the_pilot_hearth_and_workbench()
-    {
-        var markers = Pilot().Markers;
-
-        Assert.Contains(markers, m => m.Kind == MapMarkerKind.Hearth && m.Id == MapFeatures.RiseHearthId);
-        Assert.Contains(markers, m => m.Kind == MapMarkerKind.BuildingSite && m.Id == "base:workbench");
-    }
-
-    [Fact]
     public void The_region_sheet_anchors_the_pilot_zone_inside_it_and_has_what_the_painter_reads()
     {
         var sheet = RegionLayout.Parse(Res("maps/tardale.json"));
+        var pilot = Pilot();
+        // The minimap marks the pilot hearth and workbench.
+        Assert.Contains(pilot.Markers, m => m.Kind == MapMarkerKind.Hearth && m.Id == MapFeatures.RiseHearthId);
+        Assert.Contains(pilot.Markers, m => m.Kind == MapMarkerKind.BuildingSite && m.Id == "base:workbench");
         // RegionMapPart anchors the sheet on the pilot zone's origin cell.
-        var zone = RegionZone.From(Pilot(), new MapSpace(0, 0, sheet.ZoneOrigins["pilot"], sheet.CellMetres));
+        var zone = RegionZone.From(pilot, new MapSpace(0, 0, sheet.ZoneOrigins["pilot"], sheet.CellMetres));
 
         Assert.True(new Rect2(Vector2.Zero, sheet.SizeCells).Encloses(zone.Bounds));
         // The painter indexes these areas and outlines the lake and the town, and dashes the last river.
