@@ -25,7 +25,7 @@ internal sealed class PartyModule : IModule
             Execute, static (w, c) => { w.WriteEntity(c.Entity); w.WriteUInt32(c.PartyId); },
             static (ref SimReader r) => new SetPartyCommand(r.ReadEntity(), r.ReadUInt32()));
         // Leaving the world takes the membership.
-        b.System("prune", Phase.Simulation, Prune).Writes<PartyTable>();
+        b.System("prune", Phase.Craft, Prune).Writes<PartyTable>();
         BuildSync(b);
         b.SaveSection(1, (w) => _t.Write(w), (ref SimReader r, int v) => _t.Read(ref r, v), System.Array.Empty<SaveMigration>());
     }
@@ -54,8 +54,9 @@ internal sealed class PartyModule : IModule
         // The level regions are defs of this module's collection.
         b.DefType("level_region", LevelRegionDef.Parse);
         _regions = LevelRegionDef.Ordered(b.Defs.All<LevelRegionDef>(Id));
-        // Reads the clamped level, so it runs after the dead are pruned and the stats are updated.
-        b.System("sync", Phase.Simulation, Sync).Reads<PartyTable>().Reads<IBodyView>().Reads<IStatView>().Reads<ILevelSyncView>().After("party/prune").After("stats/update");
+        // Reads the clamped level, so it runs after the dead are pruned and the stats are updated;
+        // in Craft, so stats/gear (Statuses) reads its message in the same tick.
+        b.System("sync", Phase.Craft, Sync).Reads<PartyTable>().Reads<IBodyView>().Reads<IStatView>().Reads<ILevelSyncView>().After("party/prune").After("stats/update");
     }
 
     private void Sync(SystemContext ctx)
