@@ -74,7 +74,7 @@ public class ContentJobTests : PilotWorld
         Ok(new SetDiscoveryZoneCommand(H("base:pilot")));
         Steps(25);
         var found = _w.View<IDiscoveryView>();
-        Assert.Equal(3, found.Places.Count);
+        Assert.Equal(12, found.Places.Count);
         Assert.True(found.Has(me, 0));
         Assert.False(found.Has(seeker, 2));
         Ok(new FindSecretCommand(H("base:pilot_cache")) { Player = 2 });
