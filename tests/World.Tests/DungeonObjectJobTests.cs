@@ -1,0 +1,68 @@
+using Calrivan.Protocol;
+using Calrivan.World.Ports;
+using Obririx.Sim.Kernel;
+
+namespace Calrivan.World.Tests;
+
+/// <summary>A dungeon's objects used in the sunken mine as the host makes its world (its zone file), and the
+/// pilot zone's cave entered by its door (data/zones/pilot.json with its cave file).</summary>
+public class DungeonObjectJobTests
+{
+    static uint H(string id) => ContentId.Hash(id);
+
+    static void Ok(Simulation w, params Command[] commands) =>
+        Assert.All(w.Step(commands).Commands, c => Assert.Null(c.RejectCode));
+
+    static void Steps(Simulation w, int n, params Command[] commands)
+    {
+        Ok(w, commands);
+        for (int i = 1; i < n; i++) w.Step();
+    }
+
+    [Fact]
+    public void MineObjectsAreUsedAndAFallenPlayerRisesAtTheLitRestHearth()
+    {
+        var file = DungeonFile.Load(DungeonFile.Find(DungeonFile.SunkenMinePath, [AppContext.BaseDirectory])!);
+        var w = HgWorld.Create(7, tuning: new CombatTuning { TestHooks = true }, zone: file.Zone, dungeon: file.Dungeon);
+        Ok(w, new JoinCommand(file.Zone.SpawnX, file.Zone.SpawnY) { Player = 1 });
+        // Each object used from where it stands: the brand taken lights the lantern.
+        void Use(string id, Command c)
+        {
+            var p = file.Dungeon.Points[file.Point(id)];
+            Steps(w, 2, new WarpCommand(p.X, p.Y) { Player = 1 });
+            Ok(w, c with { Player = 1 });
+        }
+        Use("sm_brand", new TakeBrandCommand(H("sm_brand")));
+        Use("sm_lantern", new LightLanternCommand(H("sm_lantern")));
+        Use("sm_vent", new TurnVentCommand(H("sm_vent")));
+        Use("sm_rest", new LightHearthCommand(H("sm_rest")));
+        var dungeon = w.View<IDungeonView>();
+        Assert.All(new[] { "sm_lantern", "sm_vent", "sm_rest" }, id => Assert.True(dungeon.PointOn(file.Point(id))));
+        // Back at the spawn, at 1 % health, a wolf's bite fells the player.
+        Steps(w, 2, new WarpCommand(file.Zone.SpawnX, file.Zone.SpawnY) { Player = 1 }, new TestHealthCommand(1) { Player = 1 });
+        w.View<IBodyView>().TryGetPlayer(1, out var me);
+        Ok(w, new SpawnMonsterCommand(file.Zone.SpawnX + 1200, file.Zone.SpawnY));
+        var health = w.View<IHealthView>();
+        for (int t = 0; t < 500 && !health.IsDown((int)me.Index, w.Tick); t++) w.Step();
+        // Felled alone, the wolf gone, the player rises where the down runs out: by the lit rest hearth.
+        Steps(w, new CombatTuning().DownTicks + 5, new TestKillCommand { Player = 1 });
+        var bodies = w.View<IBodyView>();
+        var rest = file.Dungeon.Points[file.Point("sm_rest")];
+        Assert.False(health.IsDown((int)me.Index, w.Tick));
+        Assert.InRange(IntGeometry.DistSq(bodies.X[(int)me.Index], bodies.Y[(int)me.Index], rest.X, rest.Y),
+            0, (long)file.Zone.RespawnRadiusMm * file.Zone.RespawnRadiusMm);
+    }
+
+    [Fact]
+    public void CaveDoorOfThePilotZoneTakesAPlayerIntoTheCave()
+    {
+        var zone = ZoneFile.Load(ZoneFile.Find("", AppContext.BaseDirectory)!).Zone;
+        var door = zone.Doors[zone.DoorIndex(H("base:pilot_cave_door"))];
+        var w = HgWorld.Create(7, zone: zone);
+        Ok(w, new JoinCommand(door.OuterX, door.OuterY) { Player = 1 });
+        Steps(w, door.FadeTicks + 2, new UseDoorCommand(door.Id) { Player = 1 });
+        var bodies = w.View<IBodyView>();
+        bodies.TryGetPlayer(1, out var me);
+        Assert.True(zone.Caves[door.Cave].Contains(bodies.X[(int)me.Index], bodies.Y[(int)me.Index]));
+    }
+}
