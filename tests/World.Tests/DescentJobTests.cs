@@ -31,12 +31,12 @@ public class DescentJobTests
 
     /// <summary>A level's world at this depth: the run's level and camp set, player 1 brought in at the
     /// spawn, a new run body, or with the record it left the level above with.</summary>
-    static (Simulation W, EntityId Me) Enter(DescentLevel level, int depth, byte[]? record = null)
+    static (Simulation W, EntityId Me) Enter(DescentLevel level, int depth, byte[]? record = null, ulong camp = Seed)
     {
         var zone = level.File.Zone;
         var w = HgWorld.Create(7, tuning: new CombatTuning { TestHooks = true }, zone: zone, dungeon: level.File.Dungeon);
         Ok(w, new RunLevelCommand(Act.Act, depth, Act.Levels, Act.Sparks, Act.SecondWinds, Act.Downs),
-            new RunCampCommand(Seed, H(Act.Economy), depth, 1, KillShare.Whole, level.Landing!.Value),
+            new RunCampCommand(camp, H(Act.Economy), depth, 1, KillShare.Whole, level.Landing!.Value),
             record is null ? new JoinCommand(zone.SpawnX, zone.SpawnY) { Player = 1 }
                 : new LoadCharacterCommand(1, record, zone.SpawnX, zone.SpawnY) { Player = 1 });
         w.View<IBodyView>().TryGetPlayer(1, out var me);
@@ -90,5 +90,16 @@ public class DescentJobTests
         int max = health.MaxHp[(int)me.Index];
         Steps(w, 3, new BuyModifierCommand(offer, BuyModifierCommand.FirstEmpty) { Player = 1 });
         Assert.Equal(max * 1060 / 1000, health.MaxHp[(int)me.Index]);
+    }
+
+    [Fact]
+    public void ARunSavedWhileSplitShotIsHeldLoadsBack()
+    {
+        var level = Level();
+        var (w, me) = Enter(level, 1, camp: 1);                  // camp seed 1 offers base:mod_split_shot second
+        Cleared(w, level);
+        Assert.Equal(H("base:mod_split_shot"), w.View<IDescentView>().Offer(me, 1));
+        Steps(w, 3, new BuyModifierCommand(1, BuyModifierCommand.FirstEmpty) { Player = 1 });
+        Assert.Equal(w.StateHash(), HgWorld.Load(w.Save()).StateHash());
     }
 }

@@ -352,7 +352,7 @@ internal sealed class RunModTable
 			r.ReadInt32(),
 			(TalentEffect)r.ReadByte(),
 			r.ReadUInt32());
-		SaveRule.Require((byte)effect.Trigger <= (byte)ModifierTrigger.Kill, "combat save: a run modifier's trigger unknown");
+		SaveRule.Require((byte)effect.Trigger <= (byte)ModifierTrigger.ChargedHit, "combat save: a run modifier's trigger unknown");
 		var block = effect.Block;
 		SaveRule.Require((byte)block is >= (byte)ModifierBlock.Damage and <= (byte)ModifierBlock.EmberGreed, "combat save: a run modifier's block unknown");
 		int value = effect.Value;
