@@ -226,6 +226,7 @@ internal sealed partial class MonstersModule : IModule
                 LandSeeds(ctx, t, bodies, i, self, in l, fires[..nf], present[..n]);
                 break;
             case BossScript.Heartrot:
+            case BossScript.Eruption:
                 LandBurst(ctx, t, bodies, i, self, in l, fires[..nf], present[..n]);
                 break;
             case BossScript.Douse:

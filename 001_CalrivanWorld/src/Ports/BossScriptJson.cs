@@ -99,7 +99,8 @@ internal static class BossScriptJson
         {
             throw new FormatException(where + ": arena_role and lit_at_least come together");
         }
-        // Only target_within_mm stays null when absent; the other numbers go through DefJson.Int.
+        // Only target_within_mm stays null when absent; lit_at_least reads 0 when absent, as it must
+        // without an arena_role, and the other numbers go through DefJson.Int.
         // The file key meter_broken sets MeterOpen.
         return m with
         {
@@ -110,7 +111,7 @@ internal static class BossScriptJson
             HealthBelowPercent = DefJson.Int(w, "health_below_percent"),
             MeterOpen = Flag(where, w, "meter_broken"),
             ArenaRole = w.TryGetProperty("arena_role", out var ar) ? DefJson.Str(w, "arena_role") : null,
-            LitAtLeast = DefJson.Int(w, "lit_at_least"),
+            LitAtLeast = DefJson.Int(w, "lit_at_least", 0),
             Enraged = Flag(where, w, "enraged"),
             ExtraPattern = Flag(where, w, "extra_pattern"),
         };
