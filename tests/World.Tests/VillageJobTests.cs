@@ -32,7 +32,7 @@ public class VillageJobTests : PilotWorld
     public void FirstStepsIsTakenFromIngaByTheHearth()
     {
         var me = Join(1, 1_022_000, 1_015_500);                   // beside Inga, by the farmstead hearth
-        var inga = Npc("base:inga");
+        var inga = Npc("tardale:inga");
         Ok(new TalkCommand(inga) { Player = 1 }, new DialogueChooseCommand(inga, 1, 0) { Player = 1 });
         Assert.Equal(QuestStatus.Active, Status(me, "tardale:first_steps", out _));
     }
