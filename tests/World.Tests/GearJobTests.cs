@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Calrivan.Protocol;
 using Calrivan.World.DungeonGen;
 using Calrivan.World.Ports;
@@ -140,12 +139,9 @@ public class GearJobTests : PilotWorld
             new JoinCommand(level.File.Zone.SpawnX, level.File.Zone.SpawnY) { Player = 1 }, new GrantItemIdBlockCommand(1, 100));
         w.View<IBodyView>().TryGetPlayer(1, out var me);
         // The kit pick as the client's picker sends it (staff is its 4th family, heavy its 3rd
-        // weight), read off data/descent/act1.json's lists by position.
-        byte pick = KitPick.Of(3, 2);
-        using var act = JsonDocument.Parse(File.ReadAllText(DungeonFile.Find("data/descent/act1.json", [AppContext.BaseDirectory])!));
-        IEnumerable<string> Items(string list, int at) =>
-            act.RootElement.GetProperty(list)[at].GetProperty("items").EnumerateArray().Select(i => i.GetString()!);
-        uint[] kit = [.. Items("families", KitPick.Family(pick)).Concat(Items("weights", KitPick.Weight(pick))).Select(H)];
+        // weight), read off data/descent/act1.json by the act's own reader.
+        var act = DescentActFile.Load(DungeonFile.Find(DescentActFile.Act1Path, [AppContext.BaseDirectory])!);
+        uint[] kit = [.. act.Kit(KitPick.Of(3, 2)).Select(H)];
         Ok(w, [.. RunBody.Commands(me, 1, 1, kit, w.View<IInventoryView>())]);
         w.Step();
         var gear = w.View<ILoadoutView>();
