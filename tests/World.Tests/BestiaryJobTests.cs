@@ -2,6 +2,8 @@ using Calrivan.Protocol;
 using Calrivan.World.Ports;
 using Obririx.Sim.Kernel;
 
+using static Calrivan.World.Tests.PilotWorld;
+
 namespace Calrivan.World.Tests;
 
 /// <summary>The shipped bestiary as the host places it: the pilot zone's camps, and the sunken mine's
@@ -9,16 +11,9 @@ namespace Calrivan.World.Tests;
 /// lands on a standing player; each boss's fight starts, runs a scripted phase and ends in its death.</summary>
 public class BestiaryJobTests
 {
-    static readonly ZoneFile Pilot = ZoneFile.Load(ZoneFile.Find("", AppContext.BaseDirectory)!);
-
-    static uint H(string id) => ContentId.Hash(id);
-
     /// <summary>The action codes an attack takes: one, or one per repeat.</summary>
     static byte[] Codes(string attack) => MonsterAttackTable.Shipped.Of(attack) is { } a
         ? [.. Enumerable.Range((byte)a.Id, a.Repeats).Select(c => (byte)c)] : [];
-
-    static void Ok(Simulation w, params Command[] commands) =>
-        Assert.All(w.Step(commands).Commands, c => Assert.Null(c.RejectCode));
 
     /// <summary>The pilot camp of this species spawned as the host spawns it, then player 1 joined
     /// <paramref name="awayMm"/> east of its first monster.</summary>

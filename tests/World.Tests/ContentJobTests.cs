@@ -87,11 +87,10 @@ public class ContentJobTests : PilotWorld
     {
         // Focus and a wound come from the test hooks.
         var w = Hooked(X, Y, out var me);
-        foreach (var c in new Command[] { new GrantItemIdBlockCommand(1, 100), new GrantItemCommand(me, H("base:sword"), 1, ItemSource.Admin, 0),
-                     new EquipCommand(0, (byte)ItemSlot.MainHand) { Player = 1 }, new StarterRuneCommand(me),
-                     new TestFocusCommand(100) { Player = 1 }, new TestHealthCommand(50) { Player = 1 },
-                     new RuneCastCommand(0) { Player = 1, ViewMs = -1 } })
-            Assert.Null(w.Step([c]).Commands.Single().RejectCode);
+        OkEach(w, new GrantItemIdBlockCommand(1, 100), new GrantItemCommand(me, H("base:sword"), 1, ItemSource.Admin, 0),
+            new EquipCommand(0, (byte)ItemSlot.MainHand) { Player = 1 }, new StarterRuneCommand(me),
+            new TestFocusCommand(100) { Player = 1 }, new TestHealthCommand(50) { Player = 1 },
+            new RuneCastCommand(0) { Player = 1, ViewMs = -1 });
         Assert.Equal(H(RuneDef.EmberMend), w.View<ILoadoutView>().WornAt(me, ItemSlot.MainHand).Rune(0));
         for (int i = 0; i < 150; i++) w.Step();
         Assert.Equal(80, w.View<IHealthView>().Hp[(int)me.Index]);   // half health and 30% of it mended

@@ -10,12 +10,6 @@ public class CraftJobTests : PilotWorld
     /// <summary>Steps until the next step is judged at <paramref name="ms"/> on the shared clock.</summary>
     void Until(long ms) { while (Rewind.StateMs(_w.Tick) < ms) _w.Step(); }
 
-    /// <summary>These commands, one a step, each accepted.</summary>
-    static void Run(Simulation w, params Command[] commands)
-    {
-        foreach (var c in commands) Assert.Null(w.Step([c]).Commands.Single().RejectCode);
-    }
-
     static int Held(Simulation w, EntityId e, string item) =>
         Enumerable.Range(0, 24).Select(s => w.View<IInventoryView>().At(e, s)).Where(s => s.Def == H(item)).Sum(s => s.Count);
 
@@ -56,17 +50,17 @@ public class CraftJobTests : PilotWorld
     public void AntlersAreRenderedIntoAFangOnceAWolfIsKilled()
     {
         var w = Hooked(X, Y + 2000, out var me);                  // two metres from the renderer
-        Run(w, new SpawnNpcsCommand(H("base:pilot")), new GrantItemCommand(me, H("tardale:rot_elk_antler"), 3, ItemSource.Admin, 0));
+        OkEach(w, new SpawnNpcsCommand(H("base:pilot")), new GrantItemCommand(me, H("tardale:rot_elk_antler"), 3, ItemSource.Admin, 0));
         var bodies = w.View<IBodyView>();
         var renderer = bodies.EntityAt(Enumerable.Range(0, bodies.SlotCount).Single(i =>
             bodies.Kind[i] == BodyKind.Npc && w.View<INpcView>().NpcAt(i, bodies.Generation[i])?.Id == "base:renderer"));
         var render = new RenderPartsCommand(renderer, 0, H("tardale:rot_elk_antler"), H("tardale:rootwolf_fang")) { Player = 1 };
         Assert.Equal("craft.not-hunted", w.Step([render]).Commands.Single().RejectCode);
         // The fang is in the root wolf's table: a kill marks it hunted.
-        Run(w, new SpawnMonsterCommand(X + 1200, Y + 2000), new TestKillCommand { Player = 1 });
+        OkEach(w, new SpawnMonsterCommand(X + 1200, Y + 2000), new TestKillCommand { Player = 1 });
         for (int i = 0; i < 5; i++) w.Step();
         int fangs = Held(w, me, "tardale:rootwolf_fang");
-        Run(w, render);
+        OkEach(w, render);
         Assert.Equal((0, fangs + 1), (Held(w, me, "tardale:rot_elk_antler"), Held(w, me, "tardale:rootwolf_fang")));
     }
 
@@ -74,13 +68,13 @@ public class CraftJobTests : PilotWorld
     public void FreezeThunderclapAndEmberFieldAreCastAtAWolf()
     {
         var w = Hooked(X, Y, out var me);
-        Run(w, new AdminLevelCommand(10) { Player = 1 });
+        OkEach(w, new AdminLevelCommand(10) { Player = 1 });
         for (int i = 0; i < 2; i++) w.Step();
         // The ember tree's second tier opens at level 10 with five points in its first.
         string[] ranks = ["base:ember_fireball", "base:ember_fireball", "base:ember_fireball", "base:ember_flashpoint",
             "base:ember_coal_mend", "base:ember_field", "base:frost_ice_freeze", "base:storm_thunderclap"];
-        Run(w, [.. ranks.Select(n => new TalentRankCommand(H(n)) { Player = 1 })]);
-        Run(w, new AbilityBindCommand(0, AbilityKind.Talent, H("base:frost_ice_freeze")) { Player = 1 },
+        OkEach(w, [.. ranks.Select(n => new TalentRankCommand(H(n)) { Player = 1 })]);
+        OkEach(w, new AbilityBindCommand(0, AbilityKind.Talent, H("base:frost_ice_freeze")) { Player = 1 },
             new AbilityBindCommand(1, AbilityKind.Talent, H("base:storm_thunderclap")) { Player = 1 },
             new AbilityBindCommand(2, AbilityKind.Talent, H("base:ember_field")) { Player = 1 },
             new SpawnMonsterCommand(X + 1200, Y));
@@ -90,7 +84,7 @@ public class CraftJobTests : PilotWorld
         for (byte slot = 0; slot < 3; slot++)
         {
             int before = hp[wolf];
-            Run(w, new TestFocusCommand(100) { Player = 1 },
+            OkEach(w, new TestFocusCommand(100) { Player = 1 },
                 new TalentCastCommand(slot) { Player = 1, ViewMs = -1, Aim = CastAim.Toward(1, 0) });
             for (int i = 0; i < 120; i++) w.Step();
             Assert.True(hp[wolf] < before, $"bar slot {slot}");

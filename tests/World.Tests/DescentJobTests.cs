@@ -3,6 +3,8 @@ using Calrivan.World.DungeonGen;
 using Calrivan.World.Ports;
 using Obririx.Sim.Kernel;
 
+using static Calrivan.World.Tests.PilotWorld;
+
 namespace Calrivan.World.Tests;
 
 /// <summary>Descent act 1 run as the host runs it, from data/descent/act1.json: each level laid from the act's
@@ -17,17 +19,6 @@ public class DescentJobTests
     static readonly LevelRecipe Recipe = Act.Arenas.Recipe(Act.Run, Act.Levels);
     static readonly Dictionary<string, MonsterSpeciesDef> Species =
         HgContent.Shipped.All<MonsterSpeciesDef>("monsters").ToDictionary(s => s.Id);
-
-    static uint H(string id) => ContentId.Hash(id);
-
-    static void Ok(Simulation w, params Command[] commands) =>
-        Assert.All(w.Step(commands).Commands, c => Assert.Null(c.RejectCode));
-
-    static void Steps(Simulation w, int n, params Command[] commands)
-    {
-        Ok(w, commands);
-        for (int i = 1; i < n; i++) w.Step();
-    }
 
     /// <summary>A level's world at this depth: the run's level and camp set, player 1 brought in at the
     /// spawn, a new run body, or with the record it left the level above with.</summary>

@@ -3,23 +3,14 @@ using Calrivan.World.DungeonGen;
 using Calrivan.World.Ports;
 using Obririx.Sim.Kernel;
 
+using static Calrivan.World.Tests.PilotWorld;
+
 namespace Calrivan.World.Tests;
 
 /// <summary>The dungeon and descent jobs on the shipped files, each world made as the host makes it:
 /// the rootcellar's zone file cut to its tier 0, and a descent level laid from the rootcellar arenas.</summary>
 public class DungeonJobTests
 {
-    static uint H(string id) => ContentId.Hash(id);
-
-    static void Ok(Simulation w, params Command[] commands) =>
-        Assert.All(w.Step(commands).Commands, c => Assert.Null(c.RejectCode));
-
-    static void Steps(Simulation w, int n, params Command[] commands)
-    {
-        Ok(w, commands);
-        for (int i = 1; i < n; i++) w.Step();
-    }
-
     /// <summary>The rootcellar entered: its file at its tier 0, the loot place set, player 1 at its spawn.</summary>
     static (Simulation W, DungeonFile File, EntityId Me) EnterRootcellar()
     {

@@ -2,23 +2,14 @@ using Calrivan.Protocol;
 using Calrivan.World.Ports;
 using Obririx.Sim.Kernel;
 
+using static Calrivan.World.Tests.PilotWorld;
+
 namespace Calrivan.World.Tests;
 
 /// <summary>A dungeon's objects used in the sunken mine as the host makes its world (its zone file), and the
 /// pilot zone's cave entered by its door (data/zones/pilot.json with its cave file).</summary>
 public class DungeonObjectJobTests
 {
-    static uint H(string id) => ContentId.Hash(id);
-
-    static void Ok(Simulation w, params Command[] commands) =>
-        Assert.All(w.Step(commands).Commands, c => Assert.Null(c.RejectCode));
-
-    static void Steps(Simulation w, int n, params Command[] commands)
-    {
-        Ok(w, commands);
-        for (int i = 1; i < n; i++) w.Step();
-    }
-
     [Fact]
     public void MineObjectsAreUsedAndAFallenPlayerRisesAtTheLitRestHearth()
     {

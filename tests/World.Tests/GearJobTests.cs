@@ -9,9 +9,6 @@ namespace Calrivan.World.Tests;
 /// the pilot zone and its npcs (the smith and the general store of packs/tardale/defs/npcs).</summary>
 public class GearJobTests : PilotWorld
 {
-    static void Ok(Simulation w, params Command[] commands) =>
-        Assert.All(w.Step(commands).Commands, c => Assert.Null(c.RejectCode));
-
     ItemStack Worn(EntityId e, ItemSlot slot) => _w.View<ILoadoutView>().WornAt(e, slot);
 
     /// <summary>Player 1 joined at (x, y), wearing a fresh <paramref name="item"/> in <paramref name="slot"/>.</summary>

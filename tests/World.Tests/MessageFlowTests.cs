@@ -10,7 +10,7 @@ public class MessageFlowTests : PilotWorld
     /// <summary>These commands, one a step, then 120 steps.</summary>
     static void Run(Simulation w, params Command[] commands)
     {
-        foreach (var c in commands) Assert.Null(w.Step([c]).Commands.Single().RejectCode);
+        OkEach(w, commands);
         for (int i = 0; i < 120; i++) w.Step();
     }
 

@@ -9,7 +9,7 @@ namespace Calrivan.World.Tests;
 public abstract class PilotWorld
 {
     protected const int X = 1_024_000, Y = 1_024_000;
-    protected static readonly ZoneFile Pilot = ZoneFile.Load(ZoneFile.Find("", AppContext.BaseDirectory)!);
+    internal static readonly ZoneFile Pilot = ZoneFile.Load(ZoneFile.Find("", AppContext.BaseDirectory)!);
     protected readonly Simulation _w = HgWorld.Create(7, zone: Pilot.Zone);
 
     /// <summary>A pilot world with the test hooks on and player 1 joined at (x, y).</summary>
@@ -21,12 +21,29 @@ public abstract class PilotWorld
         return w;
     }
 
-    protected static uint H(string id) => ContentId.Hash(id);
+    internal static uint H(string id) => ContentId.Hash(id);
+
+    /// <summary>One step of <paramref name="w"/> with these commands, each accepted.</summary>
+    internal static void Ok(Simulation w, params Command[] commands) =>
+        Assert.All(w.Step(commands).Commands, c => Assert.Null(c.RejectCode));
+
+    /// <summary>These commands in one step of <paramref name="w"/>, each accepted, then n - 1 steps more.</summary>
+    internal static void Steps(Simulation w, int n, params Command[] commands)
+    {
+        Ok(w, commands);
+        for (int i = 1; i < n; i++) w.Step();
+    }
+
+    /// <summary>These commands, one a step of <paramref name="w"/>, each accepted.</summary>
+    internal static void OkEach(Simulation w, params Command[] commands)
+    {
+        foreach (var c in commands) Assert.Null(w.Step([c]).Commands.Single().RejectCode);
+    }
 
     /// <summary>One step with these commands; the reject code of each (null when accepted).</summary>
     protected string?[] Do(params Command[] commands) => [.. _w.Step(commands).Commands.Select(c => c.RejectCode)];
 
-    protected void Ok(params Command[] commands) => Assert.All(Do(commands), Assert.Null);
+    protected void Ok(params Command[] commands) => Ok(_w, commands);
 
     protected void Steps(int n) { for (int i = 0; i < n; i++) _w.Step(); }
 
