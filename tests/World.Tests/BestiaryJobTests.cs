@@ -69,14 +69,10 @@ public class BestiaryJobTests
     [InlineData("tardale:root_wolf", "tardale:root_wolf_lunge", 6000)]
     [InlineData("tardale:grey_wolf", "tardale:grey_wolf_rot_howl", 6000)]
     [InlineData("tardale:lynx", "tardale:lynx_pounce", 6000)]
-    public void FurryCampStrikesAStandingPlayer(string species, string attack, int awayMm) =>
-        Assert.True(Hurts(Camp(species, awayMm), species, 1500, Codes(attack)));
-
-    [Theory]
     [InlineData("tardale:rotrat", "tardale:rotrat_nip", 6000)]
     [InlineData("tardale:sporecap", "tardale:sporecap_lob", 5000)]
     [InlineData("tardale:barkback", "tardale:barkback_slam", 6000)]
-    public void FurnitureCampStrikesAStandingPlayer(string species, string attack, int awayMm) =>
+    public void CampMonsterStrikesAStandingPlayer(string species, string attack, int awayMm) =>
         Assert.True(Hurts(Camp(species, awayMm), species, 1500, Codes(attack)));
 
     [Fact]

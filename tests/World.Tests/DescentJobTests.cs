@@ -68,6 +68,19 @@ public class DescentJobTests
         Ok(w2, ObjectivePlan.For(Act, down.Level, down.Seed, 2, stairKind: down.Kind).Set);
     }
 
+    /// <summary>The refusals a level rests on: stairs before the level has its objective, and a light on a level
+    /// whose objective is a clear.</summary>
+    [Fact]
+    public void StairsBeforeTheObjectiveAndALightOnAClearAreRefused()
+    {
+        var level = Level();
+        var (w, _) = Enter(level, 1);
+        var stairs = new SetStairsCommand(level.Stairs[0], level.Stairs[1], 2000, 0, 250, 0, 0);
+        Assert.Equal("descent.no-objective", w.Step([stairs]).Commands.Single().RejectCode);
+        Ok(w, ObjectivePlan.For(Act, level, Seed, 1).Set);
+        Assert.Equal("descent.not-light", w.Step([new LightObjectiveCommand(0) { Player = 1 }]).Commands.Single().RejectCode);
+    }
+
     [Fact]
     public void ModifierBoughtAtTheCampGrowsItsHoldersHealth()
     {

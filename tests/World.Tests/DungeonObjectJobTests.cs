@@ -44,6 +44,21 @@ public class DungeonObjectJobTests
             0, (long)file.Zone.RespawnRadiusMm * file.Zone.RespawnRadiusMm);
     }
 
+    /// <summary>The refusals the objects rest on: a lantern lit with no brand in hand, a vent turned from out of
+    /// reach, and an id that is no object of the kind asked for.</summary>
+    [Fact]
+    public void LanternWithoutABrandVentOutOfReachAndAWrongObjectAreRefused()
+    {
+        var file = DungeonFile.Load(DungeonFile.Find(DungeonFile.SunkenMinePath, [AppContext.BaseDirectory])!);
+        var w = HgWorld.Create(7, zone: file.Zone, dungeon: file.Dungeon);
+        var lantern = file.Dungeon.Points[file.Point("sm_lantern")];
+        Ok(w, new JoinCommand(file.Zone.SpawnX, file.Zone.SpawnY) { Player = 1 });
+        Steps(w, 2, new WarpCommand(lantern.X, lantern.Y) { Player = 1 });
+        Assert.Equal("dungeon.no-brand dungeon.out-of-reach dungeon.no-such-object", string.Join(' ', w.Step([
+            new LightLanternCommand(H("sm_lantern")) { Player = 1 }, new TurnVentCommand(H("sm_vent")) { Player = 1 },
+            new TurnVentCommand(H("sm_lantern")) { Player = 1 }]).Commands.Select(c => c.RejectCode)));
+    }
+
     [Fact]
     public void CaveDoorOfThePilotZoneTakesAPlayerIntoTheCave()
     {

@@ -78,7 +78,7 @@ public class GearJobTests : PilotWorld
     }
 
     [Fact]
-    public void WornArmourIsRepairedAtTheSmithAndWithAKitBoughtThere()
+    public void WornArmourIsRepairedAtTheSmith()
     {
         var me = Wearing("base:chest_linen", ItemSlot.Chest, 1_021_000, 1_026_000);
         var smith = Npc("tardale:millbridge_smith");
@@ -87,10 +87,36 @@ public class GearJobTests : PilotWorld
         Ok(new VendorOpenCommand(smith) { Player = 1 });
         Ok(new SmithRepairCommand(smith, RepairTarget.All) { Player = 1 });
         Assert.Equal((0, 28L), ((int)Worn(me, ItemSlot.Chest).Wear, Coins(me)));   // 40 of 100 clicks of an 8-coin shirt at half: 2
-        Ok(new SetWornWearCommand(me, (byte)ItemSlot.Chest, linen.Def, linen.ItemId, 30));
+    }
+
+    [Fact]
+    public void WornArmourIsRepairedWithAKitBoughtAtTheSmith()
+    {
+        var me = Wearing("base:chest_linen", ItemSlot.Chest, 1_021_000, 1_026_000);
+        var smith = Npc("tardale:millbridge_smith");
+        var linen = Worn(me, ItemSlot.Chest);
+        Ok(new SetWornWearCommand(me, (byte)ItemSlot.Chest, linen.Def, linen.ItemId, 30), new CoinsAddCommand(me, 20, CoinReason.Admin));
+        Ok(new VendorOpenCommand(smith) { Player = 1 });
         Ok(new VendorBuyCommand(smith, DurabilityRules.Kit, 1) { Player = 1 });
         Ok(new UseRepairKitCommand(0) { Player = 1 });
-        Assert.Equal((0, 8L, true), ((int)Worn(me, ItemSlot.Chest).Wear, Coins(me), Bag(me, 0).IsEmpty));
+        Assert.Equal((0, 0L, true), ((int)Worn(me, ItemSlot.Chest).Wear, Coins(me), Bag(me, 0).IsEmpty));
+    }
+
+    /// <summary>The refusals these jobs rest on: a rune of another family, a piece worn in another
+    /// slot, a repair at a vendor who is no smith, and a kit that is no kit.</summary>
+    [Fact]
+    public void ForeignRuneWrongSlotNonSmithAndNonKitAreRefused()
+    {
+        var me = Wearing("base:sword", ItemSlot.MainHand, 1_026_000, 1_025_500);
+        var store = Npc("tardale:millbridge_general");
+        Ok(new GrantItemCommand(me, H(RuneDef.KindlingCleave), 1, ItemSource.Admin, 0),
+            new GrantItemCommand(me, H("base:chest_linen"), 1, ItemSource.Admin, 0), new CoinsAddCommand(me, 20, CoinReason.Admin));
+        Ok(new VendorOpenCommand(store) { Player = 1 });
+        Assert.Equal("rune.family gear.wrong-slot repair.not-smith repair.not-kit", string.Join(' ',
+            Do(new RuneSocketCommand((byte)ItemSlot.MainHand, 0, 0) { Player = 1 },
+                new EquipCommand(1, (byte)ItemSlot.Head) { Player = 1 },
+                new SmithRepairCommand(store, RepairTarget.All) { Player = 1 },
+                new UseRepairKitCommand(1) { Player = 1 })));
     }
 
     [Fact]

@@ -60,6 +60,22 @@ public class VillageJobTests : PilotWorld
         Assert.Equal(NoticeBoardRules.WithRested(logs.Coins, board.RestedMaxPct), Coins(me));
     }
 
+    /// <summary>The refusals the quest jobs rest on: a quest asked of an npc who doesn't give it, one taken
+    /// twice or handed in unready, and a board request taken out of the board's reach.</summary>
+    [Fact]
+    public void QuestOfAStrangerTakenTwiceOrUnreadyAndABoardOutOfReachAreRefused()
+    {
+        Join(1);
+        var trader = Npc("base:trader");
+        var board = _w.View<IQuestView>().Boards.Single(b => b.Id == "tardale:camp_board");
+        Ok(new QuestAcceptCommand(trader, H("base:bread_run")) { Player = 1 });
+        Assert.Equal("quest.not-giver quest.taken quest.not-ready board.out-of-range", string.Join(' ', Do(
+            new QuestAcceptCommand(trader, FirstSteps) { Player = 1 },
+            new QuestAcceptCommand(trader, H("base:bread_run")) { Player = 1 },
+            new QuestTurnInCommand(trader, H("base:bread_run")) { Player = 1 },
+            new BoardAcceptCommand(board.Hash, board.Requests[0].Quest.Hash) { Player = 1 })));
+    }
+
     [Fact]
     public void CharcoalCampIsKindledAndItsKilnsLit()
     {
