@@ -77,14 +77,22 @@ public class GearJobTests : PilotWorld
         Assert.True(Bag(me, 0).IsEmpty);
     }
 
-    [Fact]
-    public void WornArmourIsRepairedAtTheSmith()
+    /// <summary>Player 1 by the smith with <paramref name="coins"/> coins, wearing a linen shirt worn by
+    /// <paramref name="wear"/> clicks, the smith's window open.</summary>
+    (EntityId Me, EntityId Smith) WornLinenAtTheSmith(int wear, long coins)
     {
         var me = Wearing("base:chest_linen", ItemSlot.Chest, 1_021_000, 1_026_000);
         var smith = Npc("tardale:millbridge_smith");
         var linen = Worn(me, ItemSlot.Chest);
-        Ok(new SetWornWearCommand(me, (byte)ItemSlot.Chest, linen.Def, linen.ItemId, 40), new CoinsAddCommand(me, 30, CoinReason.Admin));
+        Ok(new SetWornWearCommand(me, (byte)ItemSlot.Chest, linen.Def, linen.ItemId, (ushort)wear), new CoinsAddCommand(me, coins, CoinReason.Admin));
         Ok(new VendorOpenCommand(smith) { Player = 1 });
+        return (me, smith);
+    }
+
+    [Fact]
+    public void WornArmourIsRepairedAtTheSmith()
+    {
+        var (me, smith) = WornLinenAtTheSmith(40, 30);
         Ok(new SmithRepairCommand(smith, RepairTarget.All) { Player = 1 });
         Assert.Equal((0, 28L), ((int)Worn(me, ItemSlot.Chest).Wear, Coins(me)));   // 40 of 100 clicks of an 8-coin shirt at half: 2
     }
@@ -92,11 +100,7 @@ public class GearJobTests : PilotWorld
     [Fact]
     public void WornArmourIsRepairedWithAKitBoughtAtTheSmith()
     {
-        var me = Wearing("base:chest_linen", ItemSlot.Chest, 1_021_000, 1_026_000);
-        var smith = Npc("tardale:millbridge_smith");
-        var linen = Worn(me, ItemSlot.Chest);
-        Ok(new SetWornWearCommand(me, (byte)ItemSlot.Chest, linen.Def, linen.ItemId, 30), new CoinsAddCommand(me, 20, CoinReason.Admin));
-        Ok(new VendorOpenCommand(smith) { Player = 1 });
+        var (me, smith) = WornLinenAtTheSmith(30, 20);
         Ok(new VendorBuyCommand(smith, DurabilityRules.Kit, 1) { Player = 1 });
         Ok(new UseRepairKitCommand(0) { Player = 1 });
         Assert.Equal((0, 0L, true), ((int)Worn(me, ItemSlot.Chest).Wear, Coins(me), Bag(me, 0).IsEmpty));
