@@ -63,7 +63,7 @@ internal static class BossScriptJson
         var move = new BossScriptMove(
             role,
             DefJson.Int(e, "phase"),
-            DefJson.Int(e, "every_ticks", DefJson.Int(e, "cooldown_ticks")),
+            e.TryGetProperty("every_ticks", out _) ? DefJson.Int(e, "every_ticks") : DefJson.Int(e, "cooldown_ticks"),
             DefJson.Int(e, "first_after_ticks"),
             block,
             DefJson.Int(e, "heal_percent"))
