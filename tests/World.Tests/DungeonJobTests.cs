@@ -1,5 +1,4 @@
 using Calrivan.Protocol;
-using Calrivan.World.DungeonGen;
 using Calrivan.World.Ports;
 using Obririx.Sim.Kernel;
 
@@ -63,10 +62,7 @@ public class DungeonJobTests
     [Fact]
     public void DescentRunDownIsRevivedForASpark()
     {
-        var arenas = DescentArenas.Load(DungeonFile.Find(DescentArenas.RootcellarPath, [AppContext.BaseDirectory])!);
-        var recipe = new LevelRecipe(1, 1, [arenas["rc_den"].Shape()], arenas["rc_landing"].Shape(), arenas["rc_stair"].Shape(), null);
-        var level = DescentLevel.Build(LevelAssembler.Assemble(recipe, 42, 1, []).Pieces, arenas);
-        var w = HgWorld.Create(7, zone: level.File.Zone, dungeon: level.File.Dungeon);
+        var (w, level) = DenLevel();
         var zone = level.File.Zone;
         // data/descent/act1.json's lives and downs: 2 sparks, 1 second wind, 30 s to bleed out, up at 30 %.
         Ok(w, new RunLevelCommand(1, 1, 1, 2, 1, RunDownRules.Of(30_000, 30)),

@@ -1,5 +1,4 @@
 using Calrivan.Protocol;
-using Calrivan.World.DungeonGen;
 using Calrivan.World.Ports;
 using Obririx.Sim.Kernel;
 
@@ -158,10 +157,7 @@ public class GearJobTests : PilotWorld
     [Fact]
     public void RunStartedWithAStaffKitAndAHeavyWeightGetsTheirItems()
     {
-        var arenas = DescentArenas.Load(DungeonFile.Find(DescentArenas.RootcellarPath, [AppContext.BaseDirectory])!);
-        var recipe = new LevelRecipe(1, 1, [arenas["rc_den"].Shape()], arenas["rc_landing"].Shape(), arenas["rc_stair"].Shape(), null);
-        var level = DescentLevel.Build(LevelAssembler.Assemble(recipe, 42, 1, []).Pieces, arenas);
-        var w = HgWorld.Create(7, zone: level.File.Zone, dungeon: level.File.Dungeon);
+        var (w, level) = DenLevel();
         Ok(w, new RunLevelCommand(1, 1, 1, 2, 1, RunDownRules.Of(30_000, 30)),
             new JoinCommand(level.File.Zone.SpawnX, level.File.Zone.SpawnY) { Player = 1 }, new GrantItemIdBlockCommand(1, 100));
         w.View<IBodyView>().TryGetPlayer(1, out var me);

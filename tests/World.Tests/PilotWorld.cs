@@ -1,4 +1,5 @@
 using Calrivan.Protocol;
+using Calrivan.World.DungeonGen;
 using Calrivan.World.Ports;
 using Obririx.Sim.Kernel;
 
@@ -22,6 +23,15 @@ public abstract class PilotWorld
     }
 
     internal static uint H(string id) => ContentId.Hash(id);
+
+    /// <summary>A rootcellar descent level laid from its den arena (seed 42), and a world of its own on it.</summary>
+    internal static (Simulation W, DescentLevel Level) DenLevel()
+    {
+        var arenas = DescentArenas.Load(DungeonFile.Find(DescentArenas.RootcellarPath, [AppContext.BaseDirectory])!);
+        var recipe = new LevelRecipe(1, 1, [arenas["rc_den"].Shape()], arenas["rc_landing"].Shape(), arenas["rc_stair"].Shape(), null);
+        var level = DescentLevel.Build(LevelAssembler.Assemble(recipe, 42, 1, []).Pieces, arenas);
+        return (HgWorld.Create(7, zone: level.File.Zone, dungeon: level.File.Dungeon), level);
+    }
 
     /// <summary>One step of <paramref name="w"/> with these commands, each accepted.</summary>
     internal static void Ok(Simulation w, params Command[] commands) =>
