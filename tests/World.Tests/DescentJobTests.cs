@@ -106,4 +106,25 @@ public class DescentJobTests
         Steps(w, 3, new BuyModifierCommand(1, BuyModifierCommand.FirstEmpty) { Player = 1 });
         Assert.Equal(w.StateHash(), HgWorld.Load(w.Save()).StateHash());
     }
+
+    /// <summary>Split shot, bought at the camp (seed 1's second offer): a full-drawn bow shot that lands also
+    /// strikes the monster beside the one it hit; a snap strikes that one alone.</summary>
+    [Theory]
+    [InlineData(31, 2)]
+    [InlineData(1, 1)]
+    public void AFullDrawnShotWithSplitShotHeldStrikesASecondMonster(int draw, int struck)
+    {
+        var level = Level();
+        var (w, me) = Enter(level, 1, camp: 1);
+        Cleared(w, level);
+        Steps(w, 3, new BuyModifierCommand(1, BuyModifierCommand.FirstEmpty) { Player = 1 });
+        Steps(w, 16, new SwapWeaponCommand { Player = 1 });
+        Steps(w, draw, new DrawCommand { Player = 1 });
+        var bodies = w.View<IBodyView>();
+        int x = bodies.X[(int)me.Index] + 1500, y = bodies.Y[(int)me.Index];
+        var hits = w.Step([new SpawnMonsterCommand(x, y), new SpawnMonsterCommand(x, y + 1500), new ReleaseCommand(1000, 0) { Player = 1 }])
+            .Events.OfType<SwingHitEvent>().ToList();
+        for (int t = 0; t < 5; t++) hits.AddRange(w.Step().Events.OfType<SwingHitEvent>());
+        Assert.Equal(struck, hits.Select(h => h.Monster).Distinct().Count());
+    }
 }

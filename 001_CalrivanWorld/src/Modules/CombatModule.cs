@@ -540,6 +540,10 @@ internal sealed partial class CombatModule : IModule
             // The imbue lands at the shot's rewound time, not now.
             t.Imbues.Hit(in a.Imbue, a.Shooter, player, monster, dealt, killed, false, now - a.RewindMs);
         }
+
+        // A full draw that lands is the ranged slot's charged hit.
+        if (a.Shot is ShotKind.Full or ShotKind.True)
+            RunTrigger(ctx, t, a.Shooter, ModifierTrigger.ChargedHit, bodies.X[i], bodies.Y[i], ItemSlot.Ranged, a.Damage, i);
     }
 
     void BuildCharacters(IModuleBuilder b)
