@@ -46,22 +46,25 @@ public class CraftJobTests : PilotWorld
         Assert.True(skills.Xp(me, skills.Skills.Select(s => s.Id).ToList().IndexOf("base:cooking")) > 0);
     }
 
-    [Fact]
-    public void AntlersAreRenderedIntoAFangOnceAWolfIsKilled()
+    /// <summary>The part wanted is in the table of the species killed: the fang in the root wolf's,
+    /// the antler in the barkback's.</summary>
+    [Theory]
+    [InlineData("tardale:rot_elk_antler", "tardale:rootwolf_fang", "tardale:root_wolf")]
+    [InlineData("tardale:rootwolf_fang", "tardale:rot_elk_antler", "tardale:barkback")]
+    public void PartsAreRenderedIntoAnotherOnceItsMonsterIsKilled(string from, string into, string species)
     {
         var w = Hooked(X, Y + 2000, out var me);                  // two metres from the renderer
-        OkEach(w, new SpawnNpcsCommand(H("base:pilot")), new GrantItemCommand(me, H("tardale:rot_elk_antler"), 3, ItemSource.Admin, 0));
+        OkEach(w, new SpawnNpcsCommand(H("base:pilot")), new GrantItemCommand(me, H(from), 3, ItemSource.Admin, 0));
         var bodies = w.View<IBodyView>();
         var renderer = bodies.EntityAt(Enumerable.Range(0, bodies.SlotCount).Single(i =>
             bodies.Kind[i] == BodyKind.Npc && w.View<INpcView>().NpcAt(i, bodies.Generation[i])?.Id == "base:renderer"));
-        var render = new RenderPartsCommand(renderer, 0, H("tardale:rot_elk_antler"), H("tardale:rootwolf_fang")) { Player = 1 };
+        var render = new RenderPartsCommand(renderer, 0, H(from), H(into)) { Player = 1 };
         Assert.Equal("craft.not-hunted", w.Step([render]).Commands.Single().RejectCode);
-        // The fang is in the root wolf's table: a kill marks it hunted.
-        OkEach(w, new SpawnMonsterCommand(X + 1200, Y + 2000), new TestKillCommand { Player = 1 });
+        OkEach(w, new SpawnCampCommand(X + 1200, Y + 2000, 0, 1, 20_000) { Species = H(species) }, new TestKillCommand { Player = 1 });
         for (int i = 0; i < 5; i++) w.Step();
-        int fangs = Held(w, me, "tardale:rootwolf_fang");
+        int parts = Held(w, me, into);
         OkEach(w, render);
-        Assert.Equal((0, fangs + 1), (Held(w, me, "tardale:rot_elk_antler"), Held(w, me, "tardale:rootwolf_fang")));
+        Assert.Equal((0, parts + 1), (Held(w, me, from), Held(w, me, into)));
     }
 
     [Fact]
