@@ -17,17 +17,19 @@ public class CraftJobTests : PilotWorld
     public void BowlIsWorkedAtTheBenchAndSalvaged()
     {
         var me = Join(1);
-        Ok(new GrantItemIdBlockCommand(1, 100), new GrantItemCommand(me, H("base:plank"), 2, ItemSource.Admin, 0));
+        Ok(new GrantItemIdBlockCommand(1, 100), new GrantItemCommand(me, H("base:plank"), 2, ItemSource.Admin, 0),
+            new GrantItemCommand(me, H("tardale:copper_ore"), 1, ItemSource.Admin, 0));
         long at = Rewind.StateMs(_w.Tick);
-        Ok(new CraftStartCommand(H("base:wooden_bowl")) { Player = 1 });
-        // Dead-centre strikes, one a swing cycle, until the progress bar is full.
-        for (int k = 0; k < 6 && Bag(me, 0).Def != H("base:wooden_bowl"); k++)
+        // The property slot's log swapped for copper ore, which carries its property.
+        Ok(new CraftStartCommand(H("base:wooden_bowl")) { Player = 1, Property = H("tardale:copper_ore") });
+        // Two dead-centre draws for a fine finish, then strikes, one a swing cycle, until the progress bar is full.
+        for (int k = 0; k < 8 && Bag(me, 0).Def != H("base:wooden_bowl"); k++)
         {
             Until(at + 900 + k * 1200);
-            Ok(new CraftActCommand(CraftAction.Strike) { Player = 1, ViewMs = -1 });
+            Ok(new CraftActCommand(k < 2 ? CraftAction.Draw : CraftAction.Strike) { Player = 1, ViewMs = -1 });
         }
         Assert.True(Bag(me, 0).IsUnique);
-        Assert.Equal(H("base:wooden_bowl"), Bag(me, 0).Def);
+        Assert.Equal((H("base:wooden_bowl"), H("tardale:copper_bound")), (Bag(me, 0).Def, Bag(me, 0).Property));
         // Salvaged, the bowl gives back half its planks.
         Ok(new SalvageCommand(0, Bag(me, 0).ItemId) { Player = 1 });
         Assert.Equal((H("base:plank"), (ushort)1), (Bag(me, 0).Def, Bag(me, 0).Count));
