@@ -105,4 +105,19 @@ public class BestiaryJobTests
     public void BloomMotherInTheCryptSumpFightsToItsDeath() =>
         BossFight(DungeonFile.DrownedCryptPath, 30, 8, "dc_mother", "tardale:bloom_mother", "tardale:bloom_mother_volley",
             "tardale:sump_mother_pool");
+
+    /// <summary>A boss killed leaves the chest of its species' table for its dungeon.</summary>
+    [Theory]
+    [InlineData(DungeonFile.SunkenMinePath, 47, 10, "tardale:old_taproot")]
+    [InlineData(DungeonFile.DrownedCryptPath, 30, 8, "tardale:bloom_mother")]
+    public void BossKilledLeavesItsChest(string path, int x, int y, string boss)
+    {
+        var (w, _) = Dungeon(path, x, y);
+        LootChestSpawnedEvent? chest = null;
+        // A blow every 20 steps: those in its phase shift find it immune, and the first after it kills.
+        for (int t = 0; t < 400 && chest is null; t++)
+            chest = w.Step(t % 20 == 0 ? [new TestBlowCommand(100) { Player = 1, Species = H(boss) }] : [])
+                .Events.OfType<LootChestSpawnedEvent>().FirstOrDefault();
+        Assert.Equal(H(boss), chest?.Boss);
+    }
 }
