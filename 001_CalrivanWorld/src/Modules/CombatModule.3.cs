@@ -59,6 +59,8 @@ internal sealed partial class CombatModule : IModule
                 CleanDodged(ctx, t, bodies, p.Defender, p.Monster, p.Shape, now);
                 break;
         }
+        if (outcome is StrikeOutcome.Parried or StrikeOutcome.Guarded)
+            Decay(ctx, p.Defender, 0x3000_0000u | p.Monster.Index, DurabilityRules.GuardsPerWear, WearSlots.OffHand);
 
         dealt = Softened(ctx, t, bodies, in p, hit,
             StatMath.AfterArmour(dealt, ctx.Read<IStatView>().At(hit, p.Defender.Generation).ArmourPerMille), now);
@@ -73,6 +75,7 @@ internal sealed partial class CombatModule : IModule
             var landed = new MonsterLandedMessage(p.Defender);
             ctx.Send(p.Monster, ref landed);
         }
+        Decay(ctx, p.Defender, 0x2000_0000u | p.Monster.Index, DurabilityRules.HitsPerWear, WearSlots.Armour);
         t.HpCol[hit] -= dealt;
         if (t.HpCol[hit] > 0 || t.Spared(p.Defender, ctx.Tick)) return true; // a survivor stands
 
@@ -91,6 +94,7 @@ internal sealed partial class CombatModule : IModule
         });
         var died = t.PlayerDied(p.Monster);
         ctx.Send(p.Defender, ref died);
+        ctx.Send(p.Defender, new WearMessage(DurabilityRules.DeathWear));
         return true;
     }
 
@@ -141,6 +145,16 @@ internal sealed partial class CombatModule : IModule
                   Counter = counter, Added = added };
             ctx.Send(monster, ref hurtMessage);
         }
+    }
+
+    /// <summary>
+    /// A decay roll: one in <paramref name="oneIn"/> wears the <paramref name="slots"/> of <paramref name="body"/> by
+    /// one click, the least wear there is.
+    /// </summary>
+    private static void Decay(SystemContext ctx, EntityId body, uint draw, int oneIn, ushort slots)
+    {
+        if (ctx.Rng.Below(body, draw, (uint)oneIn) != 0) return;
+        ctx.Send(body, new WearMessage(1) { Slots = slots });
     }
 
     /// <summary>

@@ -252,6 +252,7 @@ internal sealed partial class CombatModule : IModule
             var monster = bodies.EntityAt(i);
             t.Journal.Add(new SwingHitEvent(c.Player, monster, now, dealt, killed)
                 { Crit = crit, Affinity = affinity, Immune = hit.Immune });
+            Decay(ctx, c.Attacker, 0x1000_0000u | (uint)i, DurabilityRules.StrikesPerWear, WearSlots.MainHand);
             // A counter-thrust replaces the blow's poise with CounterThrusted's result.
             int blowPoise = counterPercent is not null ? CounterThrusted(ctx, t, c.Player, c.Attacker, monster, dealt, poise, now) : poise;
             SendBlow(ctx, monster, c.Attacker, dealt, killed, AttackId.None, blowPoise, true,

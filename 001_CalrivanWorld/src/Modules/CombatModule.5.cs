@@ -249,6 +249,7 @@ internal sealed partial class CombatModule : IModule
 		bool killed = wound.Killed;
 		l.T.Journal.Add(new SwingHitEvent(l.C.Player, monster, l.Now, applied, killed)
 			{ Attack = l.Attack, Crit = crit, Affinity = affinity, Type = l.Type, Immune = wound.Immune });
+		Decay(l.Ctx, l.C.Attacker, 0x1000_0000u | (uint)i, DurabilityRules.StrikesPerWear, WearSlots.MainHand);
 		// The reaction's poise rides on top of the chop's own.
 		int poise = ChopPoise(in l.Move, applied, counter) + (react?.Poise ?? 0);
 		SendBlow(l.Ctx, monster, l.C.Attacker, applied, killed, default(AttackId),
@@ -485,5 +486,6 @@ internal sealed partial class CombatModule : IModule
 		t.Journal.Add(new PlayerRevivedEvent(bodies.PlayerAt(i), bodies.PlayerAt(lead), channels, t.HpCol[i]));
 		RevivedMessage revived = new RevivedMessage(channels) { Run = t.RunDown.Rules.Active };
 		ctx.Send(target, ref revived);
+		ctx.Send(target, new WearMessage(DurabilityRules.ReviveWear));
 	}
 }

@@ -250,6 +250,7 @@ internal sealed partial class CombatModule : IModule
         cols.Journal.Add(new PlayerRevivedEvent(bodies.PlayerAt(i), raiser, helpers, cols.HpCol[i]));
         var revived = new RevivedMessage(helpers) { Run = cols.RunDown.Rules.Active };
         ctx.Send(bodies.EntityAt(i), ref revived);
+        ctx.Send(bodies.EntityAt(i), new WearMessage(DurabilityRules.ReviveWear));
     }
 
     // ----- ground hazards (015) -----
@@ -327,6 +328,7 @@ internal sealed partial class CombatModule : IModule
         });
         var died = t.PlayerDied(e);
         ctx.Send(e, ref died);
+        ctx.Send(e, new WearMessage(DurabilityRules.DeathWear));
     }
 
     private static int RotWeakenedDamage(HealthTable t, EntityId striker, int damage, long tick)

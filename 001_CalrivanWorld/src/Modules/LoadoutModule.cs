@@ -310,7 +310,7 @@ internal sealed class LoadoutModule : IModule
             static (ref SimReader r) => new SetWornWearCommand(
                 r.ReadEntity(), r.ReadByte(), r.ReadUInt32(), r.ReadInt64(), r.ReadUInt16()));
 
-        b.System("wear", Phase.Setup, Wear).Writes<LoadoutTable>()
+        b.System("wear", Phase.Craft, Wear).Writes<LoadoutTable>()
             .Before("bodies/integrate");
     }
 
