@@ -97,6 +97,24 @@ public class GearJobTests : PilotWorld
     }
 
     [Fact]
+    public void ArmourWornInAFightIsRepairedAtTheSmith()
+    {
+        var (me, smith) = WornLinenAtTheSmith(0, 30);
+        Monster(1_022_200, 1_026_000);
+        var health = _w.View<IHealthView>();
+        for (int t = 0; t < 3000 && !health.IsDown((int)me.Index, _w.Tick); t++) _w.Step();
+        // Bitten down: a click for a bite that rolled one in HitsPerWear, and DeathWear.
+        Assert.True(Worn(me, ItemSlot.Chest).Wear > DurabilityRules.DeathWear);
+        // Risen at the hearth, the player walks west, then north round it to the smith.
+        Steps(new CombatTuning().DownTicks + 1);
+        Ok(new RiseCommand { Player = 1 });
+        for (int t = 0; t < 130; t++) Ok(new MoveCommand(t < 40 ? -100 : 0, t < 40 ? 0 : 100) { Player = 1 });
+        Ok(new VendorOpenCommand(smith) { Player = 1 });
+        Ok(new SmithRepairCommand(smith, RepairTarget.All) { Player = 1 });
+        Assert.Equal(0, Worn(me, ItemSlot.Chest).Wear);
+    }
+
+    [Fact]
     public void WornArmourIsRepairedWithAKitBoughtAtTheSmith()
     {
         var (me, smith) = WornLinenAtTheSmith(30, 20);
