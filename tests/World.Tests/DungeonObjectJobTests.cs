@@ -87,6 +87,18 @@ public class DungeonObjectJobTests
         Assert.All(["nw", "ne", "se", "sw"], b => Assert.True(dungeon.PointOn(mf.Point("sm_heart_brazier_" + b))));
     }
 
+    /// <summary>The mine's tar barrel lays no tar while clean, from the first tick, and lays it once spilled.</summary>
+    [Fact]
+    public void MineBarrelLaysTarOnlyOnceSpilled()
+    {
+        var (w, file) = Enter(DungeonFile.SunkenMinePath, "sm_tar");
+        var tar = file.Dungeon.Points[file.Point("sm_tar")];
+        var surfaces = w.View<ISurfaceView>();
+        Assert.NotEqual(SurfaceType.Tar, surfaces.TypeAt(tar.X, tar.Y));
+        Steps(w, 2, new TestBarrelsCommand(TestBarrelsOp.Spill, 0) { Player = 1 });
+        Assert.Equal(SurfaceType.Tar, surfaces.TypeAt(tar.X, tar.Y));
+    }
+
     [Fact]
     public void CaveDoorOfThePilotZoneTakesAPlayerIntoTheCave()
     {

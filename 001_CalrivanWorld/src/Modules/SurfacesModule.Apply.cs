@@ -60,8 +60,8 @@ internal sealed partial class SurfacesModule
 
         for (int i = 0; i < points.Length; i++)
         {
-            // A barrel lays its tar on the tick it spills.
-            if (points[i].Kind == DungeonPointKind.TarBarrel && dungeon.SpilledTick(i) == tick)
+            // A spilled barrel lays its tar on the tick it spills; a clean one's tick reads 0, the first.
+            if (points[i].Kind == DungeonPointKind.TarBarrel && dungeon.PointOn(i) && dungeon.SpilledTick(i) == tick)
                 Stamp(Surfaces.TarBarrel(points[i].X, points[i].Y), tick, dungeon);
         }
     }
