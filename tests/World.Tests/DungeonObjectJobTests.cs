@@ -59,28 +59,16 @@ public class DungeonObjectJobTests
             new TurnVentCommand(H("sm_lantern")) { Player = 1 }]).Commands.Select(c => c.RejectCode)));
     }
 
-    /// <summary>A dungeon file as the host mounts it: cut to its tier 0, its encounters set, player 1 joined at a point.</summary>
-    static (Simulation W, DungeonFile File) Enter(string path, string at)
-    {
-        var found = DungeonFile.Find(path, [AppContext.BaseDirectory])!;
-        var file = DungeonFile.Load(found);
-        var cut = file.At(HgContent.DungeonTiers(HgContent.Shipped, file.Dungeon.Id).Single(t => t.Tier == 0));
-        var w = HgWorld.Create(7, tuning: new CombatTuning { TestHooks = true }, zone: cut.Zone, dungeon: cut.Dungeon);
-        var p = cut.Dungeon.Points[cut.Point(at)];
-        Ok(w, [new JoinCommand(p.X, p.Y) { Player = 1 }, .. EncounterFile.Commands(EncounterFile.Load(EncounterFile.Beside(found)!, cut), cut.Dungeon)]);
-        return (w, cut);
-    }
-
     /// <summary>A vent turned: the crypt's opens the sluice of its flooded entry, whose water runs out; the mine's
     /// sends the seam's fire to the heart's braziers while the Old Taproot holds its slot.</summary>
     [Fact]
     public void TurnedVentDrainsTheCryptFloodAndLightsTheTaprootsBraziers()
     {
-        var (crypt, cf) = Enter(DungeonFile.DrownedCryptPath, "dc_vent");
+        var (crypt, cf) = Dungeon(DungeonFile.DrownedCryptPath, 10, 8);
         var flood = cf.Dungeon.Points[cf.Point("dc_flood")];
         Steps(crypt, Surfaces.WaterTicks + 10, new TurnVentCommand(H("dc_vent")) { Player = 1 });
         Assert.NotEqual(SurfaceType.Water, crypt.View<ISurfaceView>().TypeAt(flood.X, flood.Y));
-        var (mine, mf) = Enter(DungeonFile.SunkenMinePath, "sm_vent");
+        var (mine, mf) = Dungeon(DungeonFile.SunkenMinePath, 10, 8);
         Steps(mine, 2, new TurnVentCommand(H("sm_vent")) { Player = 1 });
         var dungeon = mine.View<IDungeonView>();
         Assert.Equal(EncounterSlotState.Live, dungeon.Slot(mf.Slot("sm_taproot")));
@@ -91,7 +79,7 @@ public class DungeonObjectJobTests
     [Fact]
     public void MineBarrelLaysTarOnlyOnceSpilled()
     {
-        var (w, file) = Enter(DungeonFile.SunkenMinePath, "sm_tar");
+        var (w, file) = Dungeon(DungeonFile.SunkenMinePath, 6, 2);
         var tar = file.Dungeon.Points[file.Point("sm_tar")];
         var surfaces = w.View<ISurfaceView>();
         Assert.NotEqual(SurfaceType.Tar, surfaces.TypeAt(tar.X, tar.Y));

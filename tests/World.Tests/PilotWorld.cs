@@ -33,6 +33,22 @@ public abstract class PilotWorld
         return (HgWorld.Create(7, zone: level.File.Zone, dungeon: level.File.Dungeon), level);
     }
 
+    /// <summary>A dungeon entered as the host enters it: its file at tier 0, its encounters mounted,
+    /// player 1 at (x, y) metres of the file.</summary>
+    internal static (Simulation W, DungeonFile File) Dungeon(string path, decimal x, decimal y)
+    {
+        var found = DungeonFile.Find(path, [AppContext.BaseDirectory])!;
+        var file = DungeonFile.Load(found);
+        var tier = HgContent.DungeonTiers(HgContent.Shipped, file.Dungeon.Id).Single(t => t.Tier == 0);
+        var cut = file.At(tier);
+        var w = HgWorld.Create(7, tuning: new CombatTuning { TestHooks = true }, zone: cut.Zone, dungeon: cut.Dungeon);
+        var groups = EncounterFile.Load(EncounterFile.Beside(found)!, cut);
+        Ok(w, [new SetLootPlaceCommand(cut.Dungeon.Id) { BonusRolls = tier.BonusRolls },
+            new JoinCommand(cut.Zone.OriginX + (int)(x * 1000), cut.Zone.OriginY - (int)(y * 1000)) { Player = 1 },
+            .. EncounterFile.Commands(groups, cut.Dungeon)]);
+        return (w, cut);
+    }
+
     /// <summary>One step of <paramref name="w"/> with these commands, each accepted.</summary>
     internal static void Ok(Simulation w, params Command[] commands) =>
         Assert.All(w.Step(commands).Commands, c => Assert.Null(c.RejectCode));
