@@ -300,9 +300,9 @@ public sealed class DungeonGenerator
             GenGate gate = t.Switches.Length > 0 ? GenGate.Switches : GenGate.Cleared;
             string[] names = new string[by.Length];
             for (int i = 0; i < by.Length; i++) names[i] = _rooms[key].Name + "_" + by[i];
-            // Switch doors out of the locked beat's room that name no links yet take the key room's switches or slots.
+            // Locked doors out of the locked beat's room that name no links yet take the key room's switches or slots.
             for (int d = 0; d < _doors.Count; d++)
-                if (_doors[d].A == opener && _doors[d].Rule == GenGate.Switches && _doors[d].Links.Length == 0)
+                if (_doors[d].A == opener && _doors[d].Rule == GenGate.Lock && _doors[d].Links.Length == 0)
                     _doors[d] = _doors[d] with { Rule = gate, Links = names, Need = gate == GenGate.Switches ? _doors[d].Need : 0 };
         }
         return true;
