@@ -71,6 +71,7 @@ public class WorldTests : PilotWorld
         long id = Bag(me, 0).ItemId;
         Ok(new MoveItemCommand(0, 5) { Player = 1 });
         Assert.Equal(id, Bag(me, 5).ItemId);
+        Assert.Equal("inventory.foreign-slot", Do(new MoveItemCommand(5, 255) { Player = 1 }).Single());
         Ok(new EquipCommand(5, (byte)ItemSlot.MainHand) { Player = 1 });
         Assert.Equal(id, _w.View<ILoadoutView>().WornAt(me, ItemSlot.MainHand).ItemId);
     }

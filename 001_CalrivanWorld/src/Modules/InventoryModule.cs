@@ -100,6 +100,7 @@ internal sealed class InventoryModule : IModule
     {
         var r = Sender(ctx, c.Player, c.From, c.To, out var row);
         if (r is not null) return CommandResult.Reject(r);
+        if (c.To >= N) return CommandResult.Reject("inventory.foreign-slot");
         if (c.From == c.To || Slot(row, c.From).IsEmpty) return CommandResult.Reject("inventory.duplicate-move");
         return CommandResult.Accept;
     }
@@ -130,6 +131,7 @@ internal sealed class InventoryModule : IModule
     {
         var r = Sender(ctx, c.Player, c.From, c.To, out var row);
         if (r is not null) return CommandResult.Reject(r);
+        if (c.To >= N) return CommandResult.Reject("inventory.foreign-slot");
         if (c.From == c.To) return CommandResult.Reject("inventory.duplicate-move");
         var s = Slot(row, c.From);
         if (s.IsEmpty) return CommandResult.Reject("inventory.empty-slot");
