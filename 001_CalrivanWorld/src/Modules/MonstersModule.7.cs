@@ -381,7 +381,7 @@ internal sealed partial class MonstersModule : IModule
         for (int k = 0; k < t.MonsterTotal; k++)
         {
             int i = t.Monsters[k];
-            if (t.Sp[i].Night is null || t.Camp[i] is not (-3 or -2)) continue;
+            if (t.Sp[i].Night is null || t.Camp[i] is (-3 or -2)) continue;
             MonsterState state = t.StateCol[i];
             bool flagged = (t.NightBits[i] & 1) != 0;
             // Only idle or dead monsters flip, so a monster mid-fight keeps its current strength
