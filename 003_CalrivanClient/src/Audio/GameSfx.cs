@@ -118,7 +118,7 @@ public partial class GameSfx : Node, IWorldSfx
             case AudioStreamMP3 mp3: mp3.Loop = true; return mp3;
             case AudioStreamWav wav:
                 wav.LoopMode = AudioStreamWav.LoopModeEnum.Forward;
-                wav.LoopEnd = wav.Data.Length;
+                wav.LoopEnd = (int)Math.Round(wav.GetLength() * wav.MixRate);
                 return wav;
             // Other stream types are returned as loaded, without looping.
             default: return stream;
