@@ -57,7 +57,7 @@ public sealed record SfxVoice(int MaxVoices, SfxTier Tier, float VolumeSpreadDb)
     /// play merges into it rather than stacking.</summary>
     public int MinGapMs { get; init; }
 
-    /// <summary>The tier a play takes: an `others` source below Combat reads
-    /// as Others.</summary>
-    public SfxTier TierFor(bool others) => others && Tier < SfxTier.Combat ? SfxTier.Others : Tier;
+    /// <summary>The tier a play takes: an `others` source at Combat reads
+    /// as Others, below the player's own Combat.</summary>
+    public SfxTier TierFor(bool others) => others && Tier <= SfxTier.Combat ? SfxTier.Others : Tier;
 }
