@@ -74,7 +74,7 @@ public sealed partial class ArrowView
         // A pooled arrow coming back from hidden must not join its last flight's trail or keep its
         // burning flag. Without this reset the ribbon would streak from the old spot and ignite
         // would not fire again.
-        if (!_node.Visible) { _history.Clear(); _burning = false; }
+        if (!_node.Visible) { _history.Clear(); _burning = false; _head.MaterialOverride = s_steel; }
         // This is true only on the unlit-to-lit edge, so the caller's one-off ignition effect
         // plays once per flight.
         bool ignite = burning && !_burning;
