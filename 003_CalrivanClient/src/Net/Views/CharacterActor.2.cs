@@ -122,6 +122,8 @@ public partial class CharacterActor : Node3D
         // a change and new materials get every value pushed.
         _setFlash = float.NaN;
         _setCue = _setStipple = float.NaN;   // fresh materials know nothing of the cue
+        _setCueColour = new Color(float.NaN, float.NaN, float.NaN, float.NaN);
+        _setTar = _setWet = _setRot = _setBurn = _setRim = float.NaN;
     }
 
     static bool Contains(IReadOnlyCollection<string> list, string value)
