@@ -180,7 +180,7 @@ public partial class CharacterActor : Node3D
         Model.Position = new Vector3(Model.Position.X, -_legDip - _pelvisDrop, Model.Position.Z);
         for (int side = 0; side < 2; side++)
             if (_lockWeight[side] < 1)
-                _footTarget[side].GlobalPosition += Vector3.Up * (_pelvisDrop * (1 - _lockWeight[side]));
+                _footTarget[side].GlobalPosition += Vector3.Down * (_pelvisDrop * (1 - _lockWeight[side]));
     }
 
     /// <summary>Clears the cut flag and restarts the turn limit.</summary>
@@ -458,7 +458,7 @@ public partial class CharacterActor : Node3D
             // The model root takes part of the lean; the spine bones take
             // the rest below.
             Model.Rotation = _swayOn ? new Vector3(pose!.Value.Pitch * 0.4f, 0, pose!.Value.Roll * 0.4f) : Vector3.Zero;
-            Model.Position = _swayOn ? new Vector3(0, -pose!.Value.Dip, 0) : Vector3.Zero;
+            Model.Position = new Vector3(Model.Position.X, _swayOn ? -pose!.Value.Dip : 0, Model.Position.Z);
         }
         // The IK chains read this every frame they solve.
         _legDip = _swayOn ? pose!.Value.Dip : 0;
