@@ -212,7 +212,7 @@ public partial class SpellFxPreview : Node3D
             _actor.Seek("staff_gather",
                 PlayerView.GatherFrame((long)(held * 1000) / 20) / 30f);
         }
-        else if (charging && _move != BurstMove)
+        else if (charging && !gathering && _move != BurstMove)
         {
             // Turn now into the burst.
             _move = BurstMove;
