@@ -124,6 +124,8 @@ public sealed class SettingsStore : ISettingsStore
 		// later change goes through.
 		_engine.ApplyRunInBackground(Current.Camera.RunInBackground);
 		_engine.ApplyAudio(Current.Audio);
+		_engine.ApplyFrameCap(Current.Graphics.VerticalSyncCount);
+		_engine.ApplyVerticalSync(Current.Graphics.VerticalSync, Current.Graphics.VerticalSyncCount);
 	}
 
 	/// <summary>The version constant the current schema is defined at. Settings file compatibility, unrelated to the game release number.</summary>
