@@ -242,7 +242,7 @@ public partial class PerfOverlay : CanvasLayer
         double canvasScale = CanvasScale();
         // The override replaces only the screen scale. The real canvas scale is still passed, so
         // layout can account for the stretch actually applied.
-        double screenScale = ScaleOverride ?? canvasScale;
+        double screenScale = ScaleOverride ?? DisplayServer.ScreenGetScale();
 
         PerfStyle style = PerfLayout.For(screenScale, canvasScale, Size);
         float inset = TopInset?.Invoke() ?? 0.0f;
