@@ -50,10 +50,15 @@ public partial class CreatureProbe : Node3D
     {
         _sprung = Spawn(model, true) as CharacterActor;
         _plain = Spawn(model, false) as CharacterActor;
+        _relSprung = _relPlain = null;
+        _maxDev = _lastDev = 0;
+        _samples = 0;
+        _series.Clear();
         if (_sprung?.Skeleton is not { } sa || _plain?.Skeleton is not { } sb ||
             !_sprung.HasTailSpring) return null;
-        sa.SkeletonUpdated += () => _relSprung = Tip(_sprung, sa);
-        sb.SkeletonUpdated += () => _relPlain = Tip(_plain, sb);
+        var (s, p) = (_sprung, _plain);
+        sa.SkeletonUpdated += () => { if (_sprung == s) _relSprung = Tip(s, sa); };
+        sb.SkeletonUpdated += () => { if (_plain == p) _relPlain = Tip(p, sb); };
         return new Array<Node3D> { _sprung, _plain };
     }
 
