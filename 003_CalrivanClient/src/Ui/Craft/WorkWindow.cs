@@ -373,9 +373,11 @@ public partial class WorkWindow : WindowContent
         // Keys and buttons are ignored while hidden, while a confirm is open (the dialog answers
         // them), or when another window is foremost.
         if (!IsVisibleInTree() || PendingConfirm != null || (_windows != null && _windows.Foremost?.Content.Root != this)) return;
-        // B and Escape always mean leave. The check for them comes before the card lookup. Echo is
-        // excluded so a held key does not repeat the request.
-        if ((@event is InputEventJoypadButton { Pressed: true } j && j.ButtonIndex == JoyButton.B)
+        // Escape always means leave, and B does too unless the card it faces is open. The check for
+        // them comes before the card lookup. Echo is excluded so a held key does not repeat the request.
+        if ((@event is InputEventJoypadButton { Pressed: true } j && j.ButtonIndex == JoyButton.B
+             && Array.IndexOf(PadButtons, JoyButton.B) is var bi
+             && (bi < 0 || Actions[bi] is not { Disabled: false, Visible: true }))
             || (@event is InputEventKey { Pressed: true, Echo: false } k && k.Keycode == Key.Escape))
         {
             GetViewport().SetInputAsHandled();
