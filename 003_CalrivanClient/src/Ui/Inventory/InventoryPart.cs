@@ -200,7 +200,7 @@ public sealed class InventoryPart : ILaunchPart
         }
 
         // The lookup is set only when no other part has set it.
-        slots.ItemIdAt ??= slot => model.At(slot)?.Id;
+        slots.ItemIdAt ??= slot => Model?.At(slot)?.Id;
         return slots;
     }
 
