@@ -107,15 +107,18 @@ public partial class RegionMapCanvas : Control
 
     private void Clamp()
     {
-        // The origin stays within the zone's width plus a shadow margin on
+        // The origin stays within the zone's size plus a shadow margin on
         // both axes; Max keeps the upper bound from falling below the lower
         // one at the widest zoom.
         const float shadow = 0.5f; // cells of margin, less than the tightest view.
         var minX = -shadow;
         var maxX = _map.SizeCells.X + shadow - ViewCells;
+        // The view's height in cells follows the width's density.
+        var viewRows = Size.X > 0 ? Size.Y / PxPerCell : ViewCells;
+        var maxY = _map.SizeCells.Y + shadow - viewRows;
         ViewOrigin = new Vector2(
             Mathf.Clamp(ViewOrigin.X, minX, Mathf.Max(minX, maxX)),
-            Mathf.Clamp(ViewOrigin.Y, minX, Mathf.Max(minX, maxX)));
+            Mathf.Clamp(ViewOrigin.Y, minX, Mathf.Max(minX, maxY)));
         // The ground moved under a still pointer, so the hot place is picked again. In pad mode
         // the centre is used.
         UpdateHot(PadCursor ? Size / 2f : GetLocalMousePosition());
