@@ -109,7 +109,7 @@ public partial class ReadyCheckDialog : WindowContent
         _model.Changed -= Sync;
         // Closing the window while the check and the own answer are still
         // pending counts as a decline.
-        if (_model.Current is { Outcome: ReadyOutcome.Pending } check
+        if (_model.Current is { Outcome: ReadyOutcome.Open } check
             && check.Self is { Answer: ReadyAnswer.Pending })
             _model.Answer(false);
         base.OnClosed();
@@ -157,7 +157,7 @@ public partial class ReadyCheckDialog : WindowContent
 
         // With no self row, the check counts as not open, and both buttons stay disabled and
         // hidden.
-        var open = check.Outcome == ReadyOutcome.Pending
+        var open = check.Outcome == ReadyOutcome.Open
             && check.Self is { Answer: ReadyAnswer.Pending };
         AcceptButton.Disabled = !open;
         DeclineButton.Disabled = !open;
@@ -172,7 +172,7 @@ public partial class ReadyCheckDialog : WindowContent
             return;
 
         // Once resolved, the outcome text replaces the countdown and the bar empties.
-        if (check.Outcome != ReadyOutcome.Pending)
+        if (check.Outcome != ReadyOutcome.Open)
         {
             _countdown.Text = OutcomeText(check);
             _bar.Value = 0d;
