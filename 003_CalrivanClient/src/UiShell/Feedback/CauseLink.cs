@@ -170,9 +170,11 @@ public partial class CauseLink : Control
     public override void _GuiInput(InputEvent input)
     {
         // Only a left-button release opens, so a press dragged away does not.
+        // A release emulated from touch is left to the touch handler, which opens on its own.
         if (input is InputEventMouseButton mouse
             && mouse.ButtonIndex == MouseButton.Left
-            && !mouse.Pressed)
+            && !mouse.Pressed
+            && mouse.Device != InputEvent.DeviceIdEmulation)
         {
             Open();
         }
