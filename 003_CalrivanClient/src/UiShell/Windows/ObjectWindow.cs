@@ -188,7 +188,7 @@ public sealed class ObjectWindow<TObject> : IObjectWindow<TObject>, IWindowConte
     {
         int index = _content.Tabs?.Active ?? 0;
 
-        if (IsTabIndex(index) && !Managed(index))
+        if (_attached && IsTabIndex(index) && !Managed(index))
         {
             _tabs[index].OnHidden();
         }
@@ -196,7 +196,7 @@ public sealed class ObjectWindow<TObject> : IObjectWindow<TObject>, IWindowConte
 
     private void TabChanged(int before, int after)
     {
-        if (IsTabIndex(before) && !Managed(before))
+        if (_attached && IsTabIndex(before) && !Managed(before))
         {
             _tabs[before].OnHidden();
         }
