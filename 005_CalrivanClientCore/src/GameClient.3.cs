@@ -432,7 +432,7 @@ public sealed partial class GameClient
         // just goes stale in TryPartyPosition.
         foreach (PartyPosition m in p.Members)
             _matePositions[m.CharacterId] = new PartyMatePosition(
-                m.XDm * MaxContactCorrectionMm, m.YDm * MaxContactCorrectionMm, nowMs);
+                m.XDm * 100, m.YDm * 100, nowMs);
     }
 
     // ---------------------------------------------------------------------
