@@ -7,7 +7,7 @@ namespace Calrivan.World;
 /// <summary>
 /// One character section: its id, the oldest and current versions it reads, its view, its port
 /// interface, its fit test and its task. The roster is fixed by the save format: ids, order (the
-/// record writer verifies it), versions. Row 15 is retired (runes, §T65.4). (§T51.1, §T52.)
+/// record writer verifies it), versions. Row 15 is retired (runes).
 /// </summary>
 public sealed record CharacterSectionRow(ushort Id, ushort Oldest, ushort Current, Func<Simulation, ICharacterSection?> View)
 {
@@ -15,15 +15,15 @@ public sealed record CharacterSectionRow(ushort Id, ushort Oldest, ushort Curren
     /// <c>null!</c>, which is a worse bug source than a compile error.</summary>
     public required Type Interface { get; init; }
 
-    /// <summary>The task that graduates this row (§T58.1); empty once it's spoken for.</summary>
+    /// <summary>The task that graduates this row; empty once it's spoken for.</summary>
     public string Task { get; init; } = "";
 
-    /// <summary>The checker's parse test (§T55.4): whether a slice of the given version fits.
+    /// <summary>The checker's parse test: whether a slice of the given version fits.
     /// Null for a section with no fit test.</summary>
     public Func<byte[], ushort, bool>? Fits { get; init; }
 }
 
-/// <summary>The single character-section list and the derivations over it (§T52.3, §T57.3):
+/// <summary>The single character-section list and the derivations over it:
 /// the versions the roster knows, the views, export, the checker's fit test and the place
 /// rewrite.</summary>
 public static class CharacterSections
@@ -49,26 +49,26 @@ public static class CharacterSections
         // The quest log: no fit test.
         new CharacterSectionRow(8, Oldest: 2, Current: 2, sim => sim.View<IQuestsSection>())
             { Interface = typeof(IQuestsSection), Task = "T55" },
-        // The skill table's persistence (§T59.1) and the crafting table's crafted table (§T60.4).
+        // The skill table's persistence and the crafting table's crafted table.
         new CharacterSectionRow(9, Oldest: 1, Current: 1, sim => sim.View<ISkillsSection>())
             { Interface = typeof(ISkillsSection),
               Fits = (b, v) => SkillsTable.SliceParses(b, v), Task = "T59" },
         new CharacterSectionRow(10, Oldest: 1, Current: 1, sim => sim.View<ICraftingSection>())
             { Interface = typeof(ICraftingSection),
               Fits = (b, v) => CraftingTable.SliceParses(b, v), Task = "T60" },
-        // The rep ledgers (§T58.1, §T66.4): two 8-byte values.
+        // The rep ledgers: two 8-byte values.
         new CharacterSectionRow(11, Oldest: 1, Current: 1, sim => sim.View<IStandingSection>())
             { Interface = typeof(IStandingSection), Fits = (b, _) => b.Length == 2 * 8, Task = "T54" },
-        // The pair of targets (§T68.2a): an entity id each.
+        // The pair of targets: an entity id each.
         new CharacterSectionRow(12, Oldest: 2, Current: 2, sim => sim.View<IFocusSection>())
             { Interface = typeof(IFocusSection), Fits = (b, _) => b.Length == 2 * 8, Task = "T70" },
-        // The history's food log (§T64.4).
+        // The history's food log.
         new CharacterSectionRow(13, Oldest: 1, Current: 1, sim => sim.View<IFoodSection>())
             { Interface = typeof(IFoodSection), Fits = (b, _) => b.Length == 4 + 4 + 2 + 2, Task = "T63" },
-        // The discoveries (§T67.4).
+        // The discoveries.
         new CharacterSectionRow(14, Oldest: 1, Current: 1, sim => sim.View<IDiscoverySection>())
             { Interface = typeof(IDiscoverySection), Fits = (b, _) => b.Length == 32, Task = "T67" },
-        // ID 15 (runes) is retired (§T65.4). ID 16 is talents.
+        // ID 15 (runes) is retired. ID 16 is talents.
         new CharacterSectionRow(16, Oldest: 1, Current: 1, sim => sim.View<ITalentsSection>())
             { Interface = typeof(ITalentsSection),
               Fits = (b, v) => TalentTable.SliceParses(b, v), Task = "talents" }, // T98.1
@@ -80,7 +80,7 @@ public static class CharacterSections
         new CharacterSectionRow(18, Oldest: 1, Current: 1, sim => sim.View<IFishingSection>())
             { Interface = typeof(IFishingSection),
               Fits = (b, v) => FishLogTable.SliceParses(b, v), Task = "L3b" },
-        // The looting log (§T83.3).
+        // The looting log.
         new CharacterSectionRow(19, Oldest: 1, Current: 1, sim => sim.View<ILootPartsSection>())
             { Interface = typeof(ILootPartsSection),
               Fits = (b, v) => LootTable.PartsSliceParses(b, v), Task = "T61" },
@@ -119,7 +119,7 @@ public static class CharacterSections
     static readonly CharacterSectionRow?[] ById = IndexRows();
 
     /// <summary>The checker's section-fit test: null when the slice's row has no fit test or the
-    /// slice fits, else the error key. (§T55.4.)</summary>
+    /// slice fits, else the error key.</summary>
     internal static string? CheckSlice(in CharacterSlice s)
     {
         // An id with no row yields null, so an unknown or retired id passes unchecked.

@@ -46,7 +46,7 @@ public readonly record struct RemoteSample(
     long Tick, byte Facing = 0, byte Flags2 = 0, uint TargetId = 0,
     byte Action = 0, byte Work = 0, byte Warp = 0)
 {
-    // Presentation-only extras (Combativity PR-1, fields 8/9/17). A Kind
+    // Presentation-only extras (fields 8/9/17). A Kind
     // may add packet-borne presentation data (Dark's attunement damage
     // kind); the CLIENT owns the kind->color map, so no render concern
     // leaks into the wire/snapshot codec (DESIGN.md §5). Own shots
@@ -57,11 +57,11 @@ public readonly record struct RemoteSample(
 
     /// <summary>The owner's QUANTIZED AIM BEARING, 0..255
     /// (Calrivan.Protocol.AimCodec.EncodeBearing) — the avatar's cast stance
-    /// (Warden PR-5 §Q8: the palette DIRECTIONAL stance artwork,
+    /// (the palette DIRECTIONAL stance artwork,
     /// broadcast with the BODY, not a cosmetic readout). Decode with
     /// Calrivan.Protocol.AimCodec.DecodeFacing. Server-unconsumed (like Facing);
     /// FILTERED to 0 for a watcher without line of the owner
-    /// (PR-5 self-disclosure). A PlayerParty triple, and — V12 Q1 — a
+    /// (self-disclosure). A PlayerParty triple, and a
     /// TrialBody/SquadElement field (trial avatars cast too); old-client
     /// truncation reads the byte as DO-NOT-CARE, a safe stale-cast-stance
     /// fallback.</summary>
@@ -108,7 +108,7 @@ public sealed class ClientStats
     public List<int> CorrectionMm { get; } = new();
     /// <summary>Corrections above <see cref="LargeCorrectionMm"/>,
     /// COUNTED UNCLAMPED — the histogram's safety cap (live.cs's
-    /// ReconcileMs trim, PR #368) can hide it, and a >=100mm
+    /// ReconcileMs trim) can hide it, and a >=100mm
     /// correction is a sim bug regardless of the ≤1mm aggregates.</summary>
     public const int LargeCorrectionMm = 100;
     public long LargeCorrections;

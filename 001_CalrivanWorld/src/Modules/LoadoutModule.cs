@@ -8,7 +8,7 @@ namespace Calrivan.World.Modules;
  
 /// <summary>
 /// Owns what a character carries: the 9-slot <c>LoadoutTable</c>, the <c>hg.swap</c> two-stage swap,
-/// the saved section, and the import/rise systems (E3 +3/+4). <see cref="DamageModule"/> reads
+/// the saved section, and the import/rise systems. <see cref="DamageModule"/> reads
 /// weapon data through <see cref="ILoadoutView"/>, so it imports nothing concrete from here.
 /// </summary>
 internal sealed class LoadoutModule : IModule
@@ -49,9 +49,9 @@ internal sealed class LoadoutModule : IModule
             static (w, c) => { },
             static (ref SimReader r) => new SwapWeaponCommand());
 
-        // E3 +3: the client-intent moves. The bag, the worn row and BindRef all change together. Slot
+        // The client-intent moves. The bag, the worn row and BindRef all change together. Slot
         // rides as a byte and the servant casts back; an int32 made 12 bytes a move for 255 slots that
-        // redeem at most 9 gear kinds (review M3).
+        // redeem at most 9 gear kinds.
         b.Command<EquipCommand>("hg.gear.equip", ValidateEquip, ExecuteEquip,
             static (w, c) => { w.WriteByte(c.BagSlot); w.WriteByte(c.Slot); },
             static (ref SimReader r) => new EquipCommand(r.ReadByte(), r.ReadByte()));
@@ -71,7 +71,7 @@ internal sealed class LoadoutModule : IModule
 
         b.System("import", Phase.Send, Import).Writes<LoadoutTable>();
         b.System("rise", Phase.Apply, Rise).Writes<LoadoutTable>();
-        // The party cap settles before `wear` runs. Party levels only arrive from Main's driver (review M8).
+        // The party cap settles before `wear` runs. Party levels only arrive from Main's driver.
         b.System("party-cap", Phase.Setup, PartyCaps).Writes<LoadoutTable>()
             .Before("loadout/wear");
         BuildDurability(b);
@@ -144,7 +144,7 @@ internal sealed class LoadoutModule : IModule
         if (Busy(ctx, e)) return CommandResult.Reject("gear.busy");
         var stack = _bags.Value.At(e, c.BagSlot);
         if (stack.IsEmpty) return CommandResult.Reject("inventory.empty-slot");
-        // By the compiled id, not a pack string: a mod def in this slot is fine, its id is its own (E3 +3).
+        // By the compiled id, not a pack string: a mod def in this slot is fine, its id is its own.
         var def = _t.Def(stack.Def);
         if (def is null) return CommandResult.Reject("inventory.unknown-item");
         // Only a unique def whose own Slot equals the requested slot can be worn there. A
@@ -200,10 +200,10 @@ internal sealed class LoadoutModule : IModule
         // Preview skips the liveness gate, and an unguarded Span[index] from an already-issued command
         // would throw inside Tick: the shape devil F1 named at play9's boundary, here in the sim.
         if (!ctx.IsPreview && !ctx.IsAlive(c.Entity)) return CommandResult.Reject("body.no-entity");
-        // By the worn stack's def: a customized weapon under a live Worn row prices its own runes (E3 +1.2).
+        // By the worn stack's def: a customized weapon under a live Worn row prices its own runes.
         var stack = _t.WornAt(c.Entity, c.Slot);
         if (stack.IsEmpty || _t.Def(stack.Def) is not { } def) return CommandResult.Reject("inventory.empty-slot");
-        // Capped at three sockets as well, so the byte on the wire names at most three sockets (review M3).
+        // Capped at three sockets as well, so the byte on the wire names at most three sockets.
         return c.Socket < def.RuneSlots && c.Socket < 3
             ? CommandResult.Accept : CommandResult.Reject("rune.socket");
     }
@@ -294,7 +294,7 @@ internal sealed class LoadoutModule : IModule
         }
     }
 
-    // E3 +4: the wear claim names the worn stack by slot, def hash and id.
+    // The wear claim names the worn stack by slot, def hash and id.
     private void BuildDurability(IModuleBuilder b)
     {
         b.Command<SetWornWearCommand>("hg.gear.wear", ValidateWear, ExecuteWear,
@@ -318,8 +318,7 @@ internal sealed class LoadoutModule : IModule
     /// durability.</summary>
     private CommandResult ValidateWear(CommandReadContext ctx, SetWornWearCommand c)
     {
-        // By the worn stack's def: a customized weapon under a live Worn row takes the weapon wear path
-        // (E3 +1.2).
+        // By the worn stack's def: a customized weapon under a live Worn row takes the weapon wear path.
         if (!ctx.IsPreview && !ctx.IsAlive(c.Entity)) return CommandResult.Reject("body.no-entity");
         if (c.Slot >= 9) return CommandResult.Reject("gear.wrong-slot");
         var stack = _t.WornAt(c.Entity, (ItemSlot)c.Slot);

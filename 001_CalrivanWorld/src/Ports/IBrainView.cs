@@ -127,7 +127,7 @@ public interface ICellView
     int CellOfIndex(int index);
 }
 
-/// <summary>Wallet: plain non-negative integer, no caps, no progression (PLAN-ECONOMY.md). The sim echoes coins at
+/// <summary>Wallet: plain non-negative integer, no caps, no progression. The sim echoes coins at
 /// `Wallet.cs:25-28` under `debug runtime state`; this port is the single read seam for it.</summary>
 public interface IWalletView
 {
@@ -283,7 +283,7 @@ public interface IHazardView
 }
 
 /// <summary>Per-area wooing socket — the end of waiting around for the fish to do the work
-/// (PLAN-FISH1.1.md §5.4). Presentation-only: fill starves the card and doubles the pick, a reel
+/// Presentation-only: fill starves the card and doubles the pick, a reel
 /// at 0 breaks, none of it enters bite/snap/lay/nibble (§B). The port owns NOTHING: the host
 /// keeps `_fillProvider`/`_revealProvider`/`OnReelEnd` subscriptions (fillable-area-socket-1)
 /// and re-echoes `FishingState` at crest/extinction/re-socket; wrappers cache these rows and probe the
@@ -318,8 +318,8 @@ public interface IRuneView
                                             //   ALIVEnotUP = hp>0 && Down off; occupied-slot = key non-empty (command.rs:1858). Frozen reads the pool.
 }
 
-/// <summary>Now-pages XP bar: level / XP toward next / the slice-1 recipe curve (Stats.cs:201 ·
-/// PLAN-COMBAT.md C3). Ignored fields (weapon damage, stat attunement, crit) are plan-owned at 0/None.</summary>
+/// <summary>Now-pages XP bar: level / XP toward next / the slice-1 recipe curve (Stats.cs:201).
+/// Ignored fields (weapon damage, stat attunement, crit) are plan-owned at 0/None.</summary>
 public interface ISkillsView
 {
     IReadOnlyList<SkillDef> Skills { get; }                       // rows from run start (descent-3 over-cap); sim order is canon now
@@ -351,7 +351,7 @@ public interface IPartyView
     uint PartyOf(int index, uint generation);            // membership at render now; emptied after the level-98 judge
 }
 
-/// <summary>Character sheet (MENU-1 §3b · PO Q(g)). The live snapshot is shared/party-synced state —
+/// <summary>Character sheet. The live snapshot is shared/party-synced state —
 /// E5 echo-3's application is #113 (OWED). The LOCAL combat loadout stays client-side: three live attunement
 /// switches. The wrapper offers bare (gear OUT of scope).</summary>
 public interface IStatView
@@ -364,7 +364,7 @@ public interface IStatView
     int XpToNext(int level);                             // (L+1)^2; the EXP front's bar denominator
 }
 
-/// <summary>Shared/party-synced party level (PLAN-SHARE-1 §4 / PLAN-TEST-1 §6). The host keeps the eid labels/grove graveyard,
+/// <summary>Shared/party-synced party level. The host keeps the eid labels/grove graveyard,
 /// `_raceOptions`, and the React side; the port owns the rows.</summary>
 public interface ILevelSyncView
 {
@@ -373,7 +373,7 @@ public interface ILevelSyncView
 }
 
 /// <summary>Loadout = item ledger slots (Schema B, L4): the five visual categories + utility — the SAME ids
-/// damage reads (MENU-1 §3.1). "Unarmed" is -1. Empty <c>Items</c> ⇒ ungeared viewers read the earmuff fallback.</summary>
+/// damage reads. "Unarmed" is -1. Empty <c>Items</c> ⇒ ungeared viewers read the earmuff fallback.</summary>
 public interface ILoadoutView
 {
     Loadout At(int index, uint generation);
@@ -396,7 +396,7 @@ public interface IHealthView
     /// The Ms spans are wall milliseconds, while RiseAtTick, AutoRiseAtTick and GraceUntilTick are
     /// in ticks. Never compare one against the other without converting.
     /// </summary>
-    ReadOnlySpan<long> GuardStartMs { get; }       // WALL 1/1000s, like BodyState.RotGuardStarted (PLAN-ROT-1 §M1)
+    ReadOnlySpan<long> GuardStartMs { get; }       // WALL 1/1000s, like BodyState.RotGuardStarted
     ReadOnlySpan<long> GuardJudgedMs { get; }      // ColdJudged (combat.md §11): minus the full held [start, judge] gap
     int PendingHits { get; }
     ReadOnlySpan<int> MaxHp { get; }
@@ -577,8 +577,8 @@ public interface ITuningView
     CombatTuning Tuning { get; }
 }
 
-/// <summary>Vendor page data (PLAN-VENDORS.md V5): def table, per-character buyback rows (dirty
-/// BuybackChange), per-vendor stock counts + economy flags (no dirty gate — V-1: no periodic restock
+/// <summary>Vendor page data: def table, per-character buyback rows (dirty
+/// BuybackChange), per-vendor stock counts + economy flags (no dirty gate — no periodic restock
 /// tick, so a miss re-read is never wrong). Client port per reactive-sim-1 §M2.</summary>
 public interface IVendorView
 {
@@ -594,7 +594,7 @@ public interface IVendorView
     bool SwitchedOff(EconomySwitch kind);
 }
 
-/// <summary>Village page data (village-2 §M5): def table, per-village mirror fields (villages.rs
+/// <summary>Village page data: def table, per-village mirror fields (villages.rs
 /// fields + the brazier x2 residual). villager_hop lands with #55. Sim-private.</summary>
 public interface IVillageView
 {

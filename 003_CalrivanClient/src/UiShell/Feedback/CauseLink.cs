@@ -6,11 +6,11 @@ using HSpace = Calrivan.Client.UiShell.Theme.UiTokens;
 namespace Calrivan.Client.UiShell.Feedback;
 
 /// <summary>
-/// The FD-0021 §5 affordance: a hairline dashed underline bound to a readout, and the
+/// The cause affordance: a hairline dashed underline bound to a readout, and the
 /// gesture that opens the tooltip or the ledger entry. Pointer: dwell — hover for
 /// <see cref="DisplayTunables.HoverDelay"/> then show; a click opens the cause. Touch: a
 /// long press shows the tooltip; a tap opens the cause. Not rendered when the readout has
-/// no causes (FD-0021 §10 E3).
+/// no causes.
 /// </summary>
 public partial class CauseLink : Control
 {
@@ -90,7 +90,7 @@ public partial class CauseLink : Control
 
         if (LongPressPassed(now))
         {
-            // Long press is a shortcut to the same explicit look (FD-0016 §10), not a second
+            // Long press is a shortcut to the same explicit look, not a second
             // opener: hold-to-peek then release does not open the cause.
             ShowFromPress();
         }
