@@ -100,7 +100,7 @@ public sealed class VillageData
         // the nav graph knows nothing of doors or spots, so the doors' stops are
         // worked out first from what the world file gave, and everything else is
         // attached to it afterwards
-        var raw = new List<(string Id, VPoint P, int W, int H, int Sill, int Yaw, int Deg)>();
+        var raw = new List<(string Id, VPoint P, int OutX, int OutZ, int W, int H, int Sill)>();
         // A repeated name adds a second door, but Door() returns the first, so the later one can
         // never be found by id.
         foreach (JsonProperty d in root.GetProperty("doors").EnumerateObject())
@@ -117,7 +117,7 @@ public sealed class VillageData
         foreach (var r in raw)
         {
             // Node stays -1 here; these doors exist only to give Build their step and face points.
-            var door = new VDoor(r.Id, r.P, r.W, r.H, r.Sill, r.Yaw, r.Deg, -1);
+            var door = new VDoor(r.Id, r.P, r.OutX, r.OutZ, r.W, r.H, r.Sill, -1);
             steps.Add(door.Step); faces.Add(door.Face);
         }
 
@@ -128,7 +128,7 @@ public sealed class VillageData
 
         foreach (var r in raw)
         {
-            var door = new VDoor(r.Id, r.P, r.W, r.H, r.Sill, r.Yaw, r.Deg, -1);
+            var door = new VDoor(r.Id, r.P, r.OutX, r.OutZ, r.W, r.H, r.Sill, -1);
             v.Doors.Add(door with { Node = nav.Attach(door.Step) });
         }
         foreach (JsonProperty s in root.GetProperty("spots").EnumerateObject())
