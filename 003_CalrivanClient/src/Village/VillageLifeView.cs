@@ -141,7 +141,7 @@ public partial class VillageLifeView : Node3D
         var t = ClockMs(cycle);
         var day = t / cycle;
         // The plan is rebuilt whenever the day or the cycle length changes.
-        var permille = (int)(t - day * cycle);
+        var dayMs = (int)(t - day * cycle);
 
         // The plan is built lazily on the first frame and again whenever the day number or cycle
         // length changes.
@@ -164,11 +164,11 @@ public partial class VillageLifeView : Node3D
             // spread.
             var off = Cosmetic.Offset((uint)i, 28945u, CycleSpreadMs);
             _villagers[i].Actor.ClockLoops(t + off, off / (float)CycleSpreadMs);
-            Draw(_villagers[i], _plan.Sample(i, permille), dt);
+            Draw(_villagers[i], _plan.Sample(i, dayMs), dt);
         }
 
         foreach (var d in _doors)
-            DrawDoor(d, _plan.DoorOpen(d.Data.Id, permille) / 1000f);
+            DrawDoor(d, _plan.DoorOpen(d.Data.Id, dayMs) / 1000f);
     }
 
     /// <summary>Probe: what the village looks like this frame, named for tests.</summary>
