@@ -318,15 +318,15 @@ public partial class NetWorldView : Node3D
 
     void CleanDodge(ViewFrame f, in CombatEvent e, uint self)
     {
-        // The player looked up is the attacker, whose swing was cleanly dodged. It flashes for
-        // everyone, but only your own clean dodges count and play the sound.
-        if (!_players.TryGetValue(e.Attacker, out var victim))
+        // A clean dodge is a player's own action, so the player who dodged rides as the attacker.
+        // It flashes for everyone, but only your own clean dodges count and play the sound.
+        if (!_players.TryGetValue(e.Attacker, out var dodger))
         {
             return;
         }
 
-        victim.Root.Flash();
-        var at = victim.Root.GlobalPosition + new Vector3(0, 0.9f, 0);
+        dodger.Root.Flash();
+        var at = dodger.Root.GlobalPosition + new Vector3(0, 0.9f, 0);
         f.Fx.Ring(at, new Color(0.92f, 0.97f, 1f, 1f));
         f.Fx.Spark(at, new Color(1f, 1f, 1f, 1f), 18, e.Attacker == self);
         if (e.Attacker != self)
@@ -335,7 +335,7 @@ public partial class NetWorldView : Node3D
         }
 
         _ownCleanDodges++;
-        f.Fx.Sound.Play("clean_dodge", victim.Root.GlobalPosition);
+        f.Fx.Sound.Play("clean_dodge", dodger.Root.GlobalPosition);
     }
 
     /// <summary>Own-player clean dodges.</summary>
