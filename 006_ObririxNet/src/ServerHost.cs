@@ -57,15 +57,7 @@ public sealed class ServerHost : IServerEvents, IDisposable
     public int ConnectedCount => _transport.ConnectedCount;
 
     /// <summary>Монотонные миллисекунды от старта хоста; ось времени для лимитеров и тиков.</summary>
-    public long NowMs
-    {
-        get
-        {
-            long d = System.Diagnostics.Stopwatch.GetTimestamp() - _t0;
-            long f = System.Diagnostics.Stopwatch.Frequency;
-            return d / f * 1000 + d % f * 1000 / f;
-        }
-    }
+    public long NowMs => System.Diagnostics.Stopwatch.GetElapsedTime(_t0).Ticks / TimeSpan.TicksPerMillisecond;
 
     /// <summary>Идёт ли сейчас обслуживание.</summary>
     public bool Maintenance { get; set; }
