@@ -65,8 +65,9 @@ public static class SurfaceStage
                 // Multiplying before dividing keeps millimetre precision.
                 var endX = slot.X + (int)(dx * end / span);
                 var endY = slot.Y + (int)(dy * end / span);
-                var splitX = slot.X + (int)(dx * Math.Max(end - LitMm, 0L) / span);
-                var splitY = slot.Y + (int)(dy * Math.Max(end - LitMm, 0L) / span);
+                var split = Math.Max(end - LitMm, 0L);
+                var splitX = slot.X + (int)(dx * split / span);
+                var splitY = slot.Y + (int)(dy * split / span);
                 Stamp(strips, SurfaceType.Fire, slot.X, slot.Y, splitX, splitY, LaneHalfMm);
                 // Laid after the lit part, so tiles both touch around the split end up idle.
                 Stamp(strips, SurfaceType.Tar, splitX, splitY, endX, endY, LaneHalfMm);
@@ -108,8 +109,9 @@ public static class SurfaceStage
                 // 3500 mm from the slot.
                 bodies.Add((slot.X + (int)(dx * end / 2 / span), slot.Y + (int)(dy * end / 2 / span),
                     BodyLook.Tar));
-                bodies.Add((slot.X + (int)(dx * Math.Max(end - 1000, 0L) / span),
-                    slot.Y + (int)(dy * Math.Max(end - 1000, 0L) / span), BodyLook.Burning));
+                var burning = Math.Max(end - 1000, 0L);
+                bodies.Add((slot.X + (int)(dx * burning / span),
+                    slot.Y + (int)(dy * burning / span), BodyLook.Burning));
                 break;
             }
 
