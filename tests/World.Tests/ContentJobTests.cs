@@ -48,6 +48,42 @@ public class ContentJobTests : PilotWorld
         Assert.Equal(H("tardale:pond_perch"), Bag(me, 1).Def);
     }
 
+    /// <summary>A perch hooked with a find in a pond that holds treasure lands into a bag whose only room is
+    /// on the perch stack: the find that will not fit is lost, and the line closes.</summary>
+    [Fact]
+    public void PerchWithAFindIsLandedIntoAFullBag()
+    {
+        var packs = Directory.CreateTempSubdirectory().FullName;
+        var shipped = HgContent.DefaultRoot();
+        foreach (var file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+        {
+            var to = Path.Combine(packs, Path.GetRelativePath(shipped, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(to)!);
+            File.Copy(file, to);
+        }
+        File.WriteAllText(Path.Combine(packs, "tardale", "defs", "skills", "fish_treasure.json"), """
+            { "type": "fish_treasure", "defs": [{ "id": "tardale:pond_finds", "waters": ["pond"], "chance_per_mille": 1000,
+              "entries": [{ "item": "base:log", "weight": 1 }] }] }
+            """);
+        var w = HgWorld.Create(7, zone: Pilot.Zone, defs: HgContent.Load(packs));
+        Ok(w, new JoinCommand(X - 4500, Y - 3000) { Player = 1 });
+        w.View<IBodyView>().TryGetPlayer(1, out var me);
+        Ok(w, new SpawnNodesCommand());
+        Ok(w, [new GrantItemIdBlockCommand(1, 100), new GrantItemCommand(me, H("tardale:pond_perch"), 1, ItemSource.Admin, 0),
+            .. Enumerable.Range(0, 23).Select(_ => new GrantItemCommand(me, H("tardale:fishing_rod"), 1, ItemSource.Admin, 0))]);
+        var cast = w.Step([new FishCastCommand(3) { Player = 1 }]);
+        var setup = cast.Events.OfType<FishCastEvent>().Single().Setup;
+        long hook = FishLine.BiteMs(setup, 0, setup.CastMs);
+        foreach (var at in new[] { hook, hook + 900, hook + 2100 })
+        {
+            while (Rewind.StateMs(w.Tick) < at) w.Step();
+            var r = w.Step([new FishPressCommand { Player = 1, ViewMs = -1 }]);
+            Assert.Null(r.Commands.Single().RejectCode);
+            if (at == hook + 2100) Assert.Contains(r.Events, e => e is FishCaughtEvent);
+        }
+        Assert.True(w.View<IInventoryView>().At(me, 0).Count > 1);
+    }
+
     [Fact]
     public void MarketListingIsBoughtAndCollected()
     {

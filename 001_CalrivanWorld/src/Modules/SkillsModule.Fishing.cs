@@ -271,11 +271,8 @@ namespace Calrivan.World.Modules
                 return CommandResult.Accept;
             FishDef def = _f.DefOf(r.Fish);
             int count = 1 + (sim.Clean ? 1 : 0);
-            CommandResult granted = ctx.Check(new GrantItemCommand(me, def.ItemHash, (ushort)count, ItemSource.Gather, def.Hash));
-            FishFind extra = _f.FindOf(r);
-            return granted.Ok && extra.Item != 0
-                ? ctx.Check(new GrantItemCommand(me, extra.Item, (ushort)extra.Count, ItemSource.Gather, def.Hash))
-                : granted;
+            // Only the fish must fit: a find that will not is lost and the line still closes.
+            return ctx.Check(new GrantItemCommand(me, def.ItemHash, (ushort)count, ItemSource.Gather, def.Hash));
         }
 
         private void ExecutePress(CommandContext ctx, FishPressCommand c)
