@@ -56,7 +56,7 @@ namespace Calrivan.Client.Net.Views
         public DamageType Kind { get; private set; }
 
         /// <summary>Whether the motes are emitting on a worn imbue.</summary>
-        public bool MotesOn => Weapon != null && _motes is { Emitting: true };
+        public bool MotesOn => Weapon != null && GodotObject.IsInstanceValid(Weapon) && _motes is { Emitting: true };
 
         /// <summary>
         /// Any element other than Ember or Frost is painted as Storm.
@@ -179,7 +179,9 @@ namespace Calrivan.Client.Net.Views
         public void Glow(long nowMs, uint seed)
         {
             // Every element other than Storm keeps the steady values set in Put.
-            if (Weapon == null || Kind != DamageType.Lightning || _overlay == null || _light == null)
+            // A weapon freed while still worn took the light and aura with it.
+            if (Weapon == null || !GodotObject.IsInstanceValid(Weapon) || Kind != DamageType.Lightning
+                || _overlay == null || _light == null)
                 return;
             // Keeping the top 24 bits of the roll and dividing by 2^24 gives a fraction in [0, 1),
             // so the flicker runs from 0.5 up to just under 1.5. The roll changes once per 70 ms
