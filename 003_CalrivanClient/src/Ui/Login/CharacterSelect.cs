@@ -127,13 +127,7 @@ public partial class CharacterSelect : MenuPanel
     /// leaves the list as it was, unless it answers a delete.</summary>
     public void Show(CharacterReplyPacket reply)
     {
-        // A listing with no error code returns here, before the busy flag is cleared.
-        if (reply.Op == CharacterOp.Listed && reply.Code.Length == 0)
-        {
-            return;
-        }
-
-        // Any other reply ends the wait, so Enter and Delete come back on in the Sync that
+        // Any reply ends the wait, so Enter and Delete come back on in the Sync that
         // follows.
         _busy = false;
         _status.Text = reply.Code.Length > 0 ? _text.Get(Refused, reply.Code) : "";
