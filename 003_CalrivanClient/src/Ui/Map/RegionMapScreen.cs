@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Linq;
 using Godot;
 using Calrivan.Client.Localization.Contracts;
+using Calrivan.Client.Localization.Core;
 using Calrivan.Client.Settings.Contracts;
 using Calrivan.Client.UiShell.Windows;
 
@@ -39,7 +40,7 @@ public partial class RegionMapScreen : Control
     private InputDevice _hintsFor;
     private string _partyKey;
 
-    public RegionMapScreen() : this(new RegionLayout(), null) { }
+    public RegionMapScreen() : this(new RegionLayout(), new Localizer()) { }
 
     public RegionMapScreen(RegionLayout map, ILocalizer text)
     {
