@@ -219,7 +219,7 @@ public sealed class FakePartySource : IPartySource, IPolledSource
     void Update()
     {
         // Answers follow member order, and a member absent from Script stays Pending. A single
-        // decline ends the check at once; Completed needs every member, self included.
+        // decline ends the check at once; AllReady needs every member, self included.
         var answers = _members.Select(m => _answers.GetValueOrDefault(m.Id, ReadyAnswer.Pending)).ToArray();
         var outcome = answers.Contains(ReadyAnswer.Declined) ? ReadyOutcome.Declined
             : answers.All(a => a == ReadyAnswer.Accepted) ? ReadyOutcome.AllReady
